@@ -1,0 +1,54 @@
+using System;
+
+namespace BrariVo;
+
+public static class Paths
+{
+    // A bare drive keeps its trailing separator ("C:\") so it stays a rooted path.
+    public static string Normalize(string path) { var full = System.IO.Path.GetFullPath(path).TrimEnd('\\'); return full.EndsWith(':') ? full + "\\" : full; }
+    /// <summary>
+    /// Case-insensitive, and the match must end on a separator, so "C:\Data" is not under "C:\Dat".
+    /// </summary>
+    public static bool Under(string path, string root) => path.Equals(root, StringComparison.OrdinalIgnoreCase) || path.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+    /// <summary>
+    /// Returns an empty string for a root, which has no parent.
+    /// </summary>
+    public static string Parent(string path) => System.IO.Path.GetDirectoryName(path.TrimEnd('\\')) is { } parent ? Normalize(parent!) : "";
+    /// <summary>
+    /// A root has no file name, so the path itself is returned.
+    /// </summary>
+    public static string Name(string path) => System.IO.Path.GetFileName(path.TrimEnd('\\')) is { Length: > 0 } name ? name : path;
+}
+
+/// <summary>Stable cross-scan identity of a disk, process or endpoint entity.</summary>
+public readonly record struct EntityIdentity(string Value)
+{
+    /// <summary>
+    /// Disk identities are scoped by root and scan mode, so equal ids from different roots or modes
+    /// stay distinct.
+    /// </summary>
+    public static EntityIdentity Disk(string root, bool processPathsOnly, long id) => new($"disk:{DiskCacheIdentity.For(root, processPathsOnly)}:{id}");
+    /// <summary>
+    /// Process keys are used unprefixed, unlike disk and endpoint keys.
+    /// </summary>
+    public static EntityIdentity Process(string stableKey) => new(stableKey);
+    public static EntityIdentity Endpoint(string stableKey) => new("endpoint:" + stableKey);
+    public override string ToString() => Value;
+}
+
+public static class DiskCacheIdentity
+{
+    /// <summary>
+    /// Normalised and upper-cased before hashing, so case or trailing-separator variants of a root
+    /// share one key. Only the first 24 hex characters, 96 bits, are kept.
+    /// </summary>
+    public static string For(string root, bool processPathsOnly) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Paths.Normalize(root).ToUpperInvariant()))).Substring(0, 24) + (processPathsOnly ? "-process" : "");
+}
+
+public sealed record EntityRelationship(EntityIdentity From, EntityIdentity To, RelationshipKind Kind);
+/// <summary>
+/// A null Value means no reading; IsComplete defaults to true.
+/// </summary>
+public sealed record EntityMeasurement(EntityIdentity Entity, string Name, double? Value, string Unit, DateTime SourceUtc, DateTime ObservedUtc, bool IsComplete = true);
+
+public sealed record EntityChange(EntityIdentity Entity, EntityKind Kind, ActivityKind Change, DateTime SourceUtc, DateTime ObservedUtc);

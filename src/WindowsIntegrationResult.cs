@@ -1,0 +1,3 @@
+namespace BrariVo;
+
+public sealed record WindowsIntegrationResult(bool Success, string Message);
