@@ -1,22 +1,13 @@
 using System.Threading;
 using System.Text.Json;
 using System.Text.Unicode;
-using FileSystem;
-using NativeUi;
 using Microsoft.Win32;
-using static BuiltInWorkspaces;
-using static NativeUi.CompactUi;
-using static NativeUi.UiColour;
-using static NativeUi.FilesFormatting;
+using static BrariVo.BuiltInWorkspaces;
 using static System.Environment;
 using static System.Numerics.Vector2;
 using static System.Nullable;
 using static System.StringComparer;
 using static System.StringSplitOptions;
-using static TreeMapFormatting;
-using RestartManager;
-using NtfsMap;
-using WindowsFilenames;
 
 namespace BrariVo;
 

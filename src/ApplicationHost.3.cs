@@ -1,6 +1,5 @@
 using System.Drawing.Imaging;
 using System.Text.Json;
-using BrariVo.Core;
 using Application = System.Windows.Forms.Application;
 using IWin32Window = System.Windows.Forms.IWin32Window;
 using SystemIcons = System.Drawing.SystemIcons;

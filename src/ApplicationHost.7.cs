@@ -4,8 +4,6 @@ using System.Numerics;
 using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Windows.Forms;
-using BrariVo.Capabilities;
-using BrariVo.Storage;
 
 namespace BrariVo;
 

@@ -1,4 +1,3 @@
-using BrariVo.Native;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -395,7 +395,7 @@ public sealed unsafe partial class CompactUi
     // panel's folder. A composition's address is its chosen folder.
     private string? PanelAddress(PanelState q) => q.Kind switch
     {
-        PanelKind.Files when q.FilesLocation.Kind is FilesLocationKind.Computer or FilesLocationKind.Folder => q.Folder,
+        PanelKind.Files when q.FilesLocation.Kind is FilesLocationKind.ThisPC or FilesLocationKind.Folder => q.Folder,
         PanelKind.FolderMap => MapAddress(q),
         PanelKind.Composition => ScopePath(q),
         PanelKind.Timeline when q.TimelineOf is TimelineOf.Map => ScopePath(q),

@@ -8,8 +8,6 @@ using System.Numerics;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
 using ImGui = ImGuiNET.ImGui;
 using ImGuiCond = ImGuiNET.ImGuiCond;
 using ImGuiMouseButton = ImGuiNET.ImGuiMouseButton;

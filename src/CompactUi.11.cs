@@ -9,9 +9,6 @@ using System.Runtime.InteropServices;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Security.Principal;
-using Vortice.DXGI;
-using Vortice.Direct3D;
-using Vortice.Direct3D11;
 
 namespace BrariVo;
 

@@ -495,7 +495,7 @@ public sealed partial class CompactUi : IDisposable
         return input;
     }
 
-    private static bool FilesSearchLocation(PanelState panel) => panel.FilesLocation.Kind is FilesLocationKind.Directory or FilesLocationKind.Drives;
+    private static bool FilesSearchLocation(PanelState panel) => panel.FilesLocation.Kind is FilesLocationKind.Folder or FilesLocationKind.ThisPC;
     private static bool FilesLiveQuery(PanelState panel) => panel.FilesLocation is { IsQuery: true, FavouriteId: "" };
     /// <summary>The Files header's fixed height in field rows: 3 while the panel is at a folder or
     /// drives location or shows a live query, 2 otherwise.</summary>
@@ -659,7 +659,7 @@ public sealed partial class CompactUi : IDisposable
             FilesOf(panel).Back.TryPeek(out previous);
         // Back is taken only when the previous location is a folder or the drives list; other
         // history entries leave Escape to the field.
-        back = back && previous!.Kind is FilesLocationKind.Directory or FilesLocationKind.Drives;
+        back = back && previous!.Kind is FilesLocationKind.Folder or FilesLocationKind.ThisPC;
         if (back)
         {
             GoBack(panel);

@@ -1,6 +1,5 @@
 using System.Numerics;
 using ImGuiNET;
-using static BrariVo.ImGuiContextStyles;
 
 namespace BrariVo;
 

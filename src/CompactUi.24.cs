@@ -1,7 +1,6 @@
 using System.Numerics;
 using System.Text.Json;
 using ImGuiNET;
-using BrariVo.Filesystem;
 
 namespace BrariVo;
 

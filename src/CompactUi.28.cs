@@ -114,7 +114,7 @@ public sealed partial class CompactUi
         }
         else
         {
-            listing = panel.FilesLocation.Kind == FilesLocationKind.Computer ? FolderBrowser.ListComputer() : FolderBrowser.ListFolder(panel.Folder, SizeTreeRowLimit, token);
+            listing = panel.FilesLocation.Kind == FilesLocationKind.ThisPC ? FolderBrowser.ListComputer() : FolderBrowser.ListFolder(panel.Folder, SizeTreeRowLimit, token);
         }
         // The token is checked again here because the below-folder lookup takes no token and would
         // otherwise not observe a cancel.

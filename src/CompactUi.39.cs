@@ -20,8 +20,6 @@ using System.Text.Unicode;
 using System.Threading.Channels;
 using ImGuiNET;
 using Microsoft.Data.Sqlite;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
 
 namespace BrariVo;
 

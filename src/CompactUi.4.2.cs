@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Numerics;
 using ImGuiNET;
-using static BrariVo.ImGuiContextStyles;
 
 namespace BrariVo;
 

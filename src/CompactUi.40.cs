@@ -1,7 +1,6 @@
 using System.Numerics;
 using System.Text.RegularExpressions;
 using ImGuiNET;
-using Vortice.Mathematics;
 
 namespace BrariVo;
 

@@ -3,12 +3,6 @@ using System.Drawing.Drawing2D;
 using System.Numerics;
 using System.Runtime.InteropServices;
 using ImGuiNET;
-using SharpGen.Runtime;
-using Vortice.D3DCompiler;
-using Vortice.Direct3D;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using Vortice.Mathematics;
 using Point = System.Drawing.Point;
 using Rectangle = System.Drawing.Rectangle;
 

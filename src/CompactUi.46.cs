@@ -5,11 +5,6 @@ using System.Runtime;
 using System.Security.Principal;
 using Microsoft.Win32;
 using ImGuiNET;
-using SharpGen.Runtime;
-using Vortice.Direct3D;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using Vortice.Mathematics;
 
 namespace BrariVo;
 

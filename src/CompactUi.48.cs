@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Numerics;
 using ImGuiNET;
 using BrariVo;
-using Vortice.Direct3D11;
 
 namespace BrariVo;
 

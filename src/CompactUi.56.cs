@@ -1,9 +1,6 @@
 using System;
 using System.Net.Sockets;
 using ImGuiNET;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using Vortice.Mathematics;
 namespace BrariVo;
 public sealed partial class CompactUi : IDisposable
 {

@@ -6,9 +6,6 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using static BrariVo.Imgui;
 
 namespace BrariVo;
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Vortice.Direct3D11;
 using ImGuiNET;
 using System.Numerics;
 

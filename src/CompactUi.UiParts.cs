@@ -1,9 +1,6 @@
 using System.Numerics;
 using System.Text.Json;
 using ImGuiNET;
-using Vortice.D3DCompiler;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
 
 namespace BrariVo;
 

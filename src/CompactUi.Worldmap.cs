@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using ImGuiNET;
-using Vortice.Direct3D11;
 
 namespace BrariVo;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Vortice.Mathematics;
 
 namespace BrariVo {
 

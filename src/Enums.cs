@@ -35,13 +35,6 @@ public enum AreaMetric
     Files,
 }
 
-public enum BandMode
-{
-    Replace,
-    Toggle,
-    Extend,
-}
-
 public enum BurstKind
 {
     Write,
@@ -140,15 +133,6 @@ public enum FileOperationOutcome
     Skipped,
     Cancelled,
     Failed,
-}
-
-public enum FilesLocationKind
-{
-    ThisPC,
-    Folder,
-    FavouriteGroup,
-    Query,
-    RecycleBin,
 }
 
 public enum FilesViewMode

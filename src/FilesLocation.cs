@@ -10,7 +10,7 @@ namespace BrariVo;
 ///</summary>
 public enum FilesLocationKind
 {
-  Home = 0,
+  ThisPC = 0,
   Folder,
   RecycleBin,
   FavouriteGroup,
@@ -23,7 +23,7 @@ public enum FilesLocationKind
 ///</summary>
 public sealed record FilesLocation
 {
-  public FilesLocationKind Kind { get; init; } = FilesLocationKind.Home;
+  public FilesLocationKind Kind { get; init; } = FilesLocationKind.ThisPC;
 
   /// <summary>The browse key (Folder only), as FolderBrowser.Key gives it.</summary>
   public string Path { get; init; } = "";
@@ -48,7 +48,7 @@ public sealed record FilesLocation
   [JsonIgnore] public bool IsFileSystem => Kind == FilesLocationKind.Folder;
   [JsonIgnore] public bool IsRecycleBin => Kind == FilesLocationKind.RecycleBin;
   [JsonIgnore]
-  public bool IsSystemPlace => Kind is FilesLocationKind.Home or FilesLocationKind.RecycleBin;
+  public bool IsSystemPlace => Kind is FilesLocationKind.ThisPC or FilesLocationKind.RecycleBin;
   [JsonIgnore]
   public bool IsDirty => IsQuery && (FavouriteId.Length == 0 || Query != BaseDefinition);
 
@@ -143,7 +143,7 @@ public sealed record FilesLocation
   {
     // Undefined kinds, as read from stored JSON, collapse to the root location.
     if (!Enum.IsDefined(Kind)) return ThisPC;
-    if (Kind == FilesLocationKind.Home) return ThisPC;
+    if (Kind == FilesLocationKind.ThisPC) return ThisPC;
     if (Kind == FilesLocationKind.RecycleBin) return RecycleBin;
     if (Kind == FilesLocationKind.FavouriteGroup) return ForGroup(Bounded(GroupId, 64));
     if (Kind == FilesLocationKind.Folder)

@@ -2,20 +2,6 @@ using System.Collections.Frozen;
 
 namespace BrariVo;
 
-public enum FollowFileMode { Off, Observed, Written }
-
-/// <summary>Independent Process/File/Connection pages over one fixed, coherent snapshot.</summary>
-public sealed record InvestigationRequest(int Generation, SpectateTarget? Spectate, FilterQuery Query, string Find,
-    FilterField ProcessSortField, bool ProcessDescending, FilterField ConnectionSortField, bool ConnectionDescending,
-    int ProcessOffset, int ConnectionOffset, string Search, int SearchPage, int PageSize, string SelectedKey, string SelectedObservedPath,
-    FollowFileMode FollowFiles = FollowFileMode.Observed);
-
-public sealed record InvestigationCounts(int Processes, long Files, long Connections, long Activity);
-/// <summary>A bounded lens over the exact spectated process lifetimes; never process names or executable paths.</summary>
-public sealed record FollowFileLens(FollowFileMode Mode, string Explanation, FileIoFlow[] Flows,
-    IReadOnlySet<string> FileKeys, IReadOnlySet<string> AncestorFileKeys, IReadOnlySet<string> RetainedLifetimes, bool Incomplete,
-    int UnresolvedPathCount, int ProcessContextCount);
-
 /// <summary>Every display uses one observed snapshot and cannot mix live and persisted freshness cohorts.</summary>
 public sealed class InvestigationProjector
 {
@@ -213,8 +199,8 @@ public sealed class InvestigationProjector
                 if (process.ExecutablePath != null && NormalizeExecutable(process.ExecutablePath).Equals(watched, StringComparison.OrdinalIgnoreCase)
                     && followedLifetimes.Count < ProcessLimit) followedLifetimes.Add(process.Key);
         }
-        if (request.FollowFiles == FollowFileMode.Off) return null;
-        // Written mode needs at least one write. Observed mode accepts any counted operation, so
+        if (request.FollowFiles == FollowFileMode.All) return null;
+        // Written mode needs at least one write. Touched mode accepts any counted operation, so
         // flows with all-zero counters never show.
         bool matches(FileIoFlow flow) => request.FollowFiles == FollowFileMode.Written
             ? flow.WriteCount > 0 : flow.ReadCount > 0 || flow.WriteCount > 0 || flow.OpenCount > 0 || flow.CloseCount > 0 || flow.FlushCount > 0 || flow.RenameCount > 0 || flow.DeleteCount > 0;

@@ -4,7 +4,7 @@ public sealed record InvestigationPreferences
 {
   public FilterQuery Query { get; init; } = new();
   public SpectateTarget? Spectate { get; init; }
-  public FollowFileMode FollowFiles { get; init; } = FollowFileMode.Off;
+  public FollowFileMode FollowFiles { get; init; } = FollowFileMode.All;
   public FilterField SortField { get; init; } = FilterField.Any;
   public bool Descending { get; init; }
   public FilterField ProcessSortField { get; init; } = FilterField.Any;
@@ -30,7 +30,7 @@ public sealed record InvestigationPreferences
     // half-valid.
     if (spectate is null || string.IsNullOrEmpty(spectate.Identity) || !Enum.IsDefined(spectate.Kind)) spectate = null;
     var follow = FollowFiles;
-    if (!Enum.IsDefined(follow)) follow = FollowFileMode.Off;
+    if (!Enum.IsDefined(follow)) follow = FollowFileMode.All;
     // Null entries and blank names are removed before the cap, so up to 32 usable filters survive;
     // names are cut to 80 characters and each filter's query is normalized too.
     var savedFilters = (SavedFilters ?? [])
@@ -60,7 +60,7 @@ public sealed record InvestigationRequest
   public FilterQuery Query { get; init; } = new();
   public string Find { get; init; } = "";
   public SpectateTarget? Spectate { get; init; }
-  public FollowFileMode FollowFiles { get; init; } = FollowFileMode.Off;
+  public FollowFileMode FollowFiles { get; init; } = FollowFileMode.All;
   public string SelectedKey { get; init; } = "";
 
   /// <summary>
@@ -84,7 +84,7 @@ public sealed record InvestigationRequest
     Query               = (Query ?? new FilterQuery()).Normalize(),
     SelectedKey         = SelectedKey ?? "",
     Find                = (Find ?? "")[..Math.Min((Find ?? "").Length, 512)],
-    FollowFiles         = Enum.IsDefined(FollowFiles) ? FollowFiles : FollowFileMode.Off,
+    FollowFiles         = Enum.IsDefined(FollowFiles) ? FollowFiles : FollowFileMode.All,
     SelectedObservedPath = (SelectedKey?.StartsWith("observed-file:", StringComparison.Ordinal) ?? false)
       && !string.IsNullOrWhiteSpace(SelectedObservedPath)
       ? SelectedObservedPath : null,

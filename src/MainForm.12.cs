@@ -2,11 +2,7 @@ using System.Drawing;
 using System.Numerics;
 using System.Text.Json;
 using System.Windows.Forms;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using Vortice.Mathematics;
 using ImGuiNET;
-using SharpGen.Runtime;
 
 namespace BrariVo;
 

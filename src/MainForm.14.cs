@@ -1,12 +1,10 @@
 using System.Globalization;
 using System.IO.Compression;
 using System.Numerics;
-using Vortice.DXGI;
 using System.Text.Json;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.Drawing;
-using BrariVo.Mftscan;
 using System.Drawing.Imaging;
 using BitmapColorMode = System.Drawing.Imaging.ColorMode;
 using DrawingGraphics = System.Drawing.Graphics;

@@ -2,8 +2,6 @@ using System.Globalization;
 using System.Numerics;
 using System.Text.Json;
 using ImGuiNET;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
 namespace BrariVo; public sealed partial class MainForm:Form
 {
 bool SceneAvailable(){var instruments=session.Instruments;return instruments.Apps?.Length>0; } bool PerfFixtureAvailable()=>session.Machine.Snapshot.Resources.Length>2 && session.Usage.Buckets.Any(b=>b?.Cpu?.Length > 0); bool ProgramRowsAvailable()=>ui.HasControl("performance.who.0"); bool ReadyScene()=>scene?.Items.Length > 0 && !session.Opening; bool RowStateVisible() => session.Message.Contains("At most",StringComparison.Ordinal);

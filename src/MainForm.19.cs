@@ -3,8 +3,6 @@ using System.IO.Compression;
 using System.Numerics;
 using System.Windows.Forms;
 using ImGuiNET;
-using BrariVo.Core;
-using BrariVo.Tempo;
 
 namespace BrariVo;
 

@@ -3,8 +3,6 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.Json;
 using ImGuiNET;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
 using Forms = System.Windows.Forms;
 
 namespace BrariVo;

@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.Text.Json;
-using BrariVo.Capture;
-using BrariVo.Capture.NativeUi;
 
 namespace BrariVo;
 

@@ -5,9 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using Vortice.Direct3D11;
-using Vortice.D3DCompiler;
-using Vortice.Mathematics;
 
 namespace BrariVo;
 

@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Numerics;
 using System.Collections.Concurrent;
 using Microsoft.Win32;
-using Vortice.Direct3D11;
 
 namespace BrariVo;
 

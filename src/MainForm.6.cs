@@ -2,8 +2,6 @@ using System.Data;
 using System.Diagnostics;
 using System.Text.Json;
 using ImGuiNET;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
 namespace BrariVo;
 
 public sealed partial class MainForm:Form

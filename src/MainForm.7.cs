@@ -12,10 +12,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using ImGuiNET;
 using BrariVo;
-using Vortice.Direct3D;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using Vortice.Mathematics;
 using Buffer = Vortice.Direct3D11.Buffer;
 
 namespace BrariVo

@@ -1,10 +1,5 @@
 using System.Security.Principal;
 using System.Text.Json;
-using Vortice.DXGI;
-using Vortice.Direct3D;
-using Vortice.Direct3D11;
-using Vortice.D3DCompiler;
-using Vortice.Mathematics;
 
 namespace BrariVo
 {

@@ -1,4 +1,3 @@
-using BrariVo.Utilities;
 
 namespace BrariVo;
 

@@ -1,5 +1,4 @@
 using System.Numerics;
-using Vortice.Mathematics;
 
 namespace BrariVo;
 

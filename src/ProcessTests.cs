@@ -1,4 +1,3 @@
-using BrariVo.UI;
 using Microsoft.Data.Sqlite;
 using System.Diagnostics;
 using System.IO.Compression;

@@ -1,4 +1,3 @@
-using BrariVo.Media;
 
 namespace BrariVo;
 

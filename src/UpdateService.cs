@@ -1,8 +1,6 @@
 namespace BrariVo;
 
 /// <summary>Where an update check or install stands.</summary>
-public enum UpdatePhase { Checking, Current, Available, Downloading, Applying, Failed }
-
 /// <summary>The current state of an update check or install.</summary>
 public sealed record UpdateStatus(
     UpdatePhase Phase, string Detail, ReleaseManifest? Release, double Progress, DateTime? CheckedUtc, bool CanInstall);

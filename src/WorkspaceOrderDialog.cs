@@ -8,9 +8,6 @@ using System.Windows.Forms;
 using System.Windows.Forms.VisualStyles;
 using ImGuiNET;
 using BrariVo;
-using Vortice.Direct3D;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
 
 namespace BrariVo;
 
