@@ -1,0 +1,62 @@
+// Stand-in for members of .NET 5+ types that net48 lacks and Polyfill doesn't give: nint.Zero and
+// nint.Add, Array.Fill, string.Replace with a StringComparison, PipeOptions.CurrentUserOnly,
+// FileAttributes.None, TcpListener.AcceptTcpClientAsync(CancellationToken) and
+// FolderBrowserDialog.UseDescriptionForTitle. Each does what its .NET namesake does, as far as net48
+// can.
+using System.IO.Pipes;
+using System.Net.Sockets;
+using System.Text;
+
+static class MemberShims
+{
+    extension(nint)
+    {
+        public static nint Zero => IntPtr.Zero;
+        public static nint Add(nint pointer, int offset) => IntPtr.Add(pointer, offset);
+    }
+
+    extension(Array)
+    {
+        public static void Fill<T>(T[] array, T value)
+        {
+            for (int i = 0; i < array.Length; i++) array[i] = value;
+        }
+    }
+
+    public static string Replace(this string text, string oldValue, string? newValue, StringComparison comparison)
+    {
+        if (oldValue.Length == 0) throw new ArgumentException("The string to replace can't be empty.", nameof(oldValue));
+        var result = new StringBuilder(text.Length);
+        int at = 0;
+        for (int found; (found = text.IndexOf(oldValue, at, comparison)) >= 0; at = found + oldValue.Length)
+            result.Append(text, at, found - at).Append(newValue);
+        return result.Append(text, at, text.Length - at).ToString();
+    }
+
+    extension(PipeOptions)
+    {
+        // The value .NET gives the flag: the pipe is limited to the user who created it.
+        public static PipeOptions CurrentUserOnly => (PipeOptions)0x20000000;
+    }
+
+    extension(FileAttributes)
+    {
+        public static FileAttributes None => 0;
+    }
+
+    public static async Task<TcpClient> AcceptTcpClientAsync(this TcpListener listener, CancellationToken token)
+    {
+        // net48 can't cancel an accept; stopping the listener ends it, as cancellation does.
+        using (token.Register(listener.Stop))
+        {
+            try { return await listener.AcceptTcpClientAsync().ConfigureAwait(false); }
+            catch (Exception) when (token.IsCancellationRequested) { throw new OperationCanceledException(token); }
+        }
+    }
+
+    extension(FolderBrowserDialog dialog)
+    {
+        // net48's dialog always shows its own title; the description is shown inside it instead.
+        public bool UseDescriptionForTitle { get => false; set { } }
+    }
+}
