@@ -24,6 +24,8 @@ public enum ActivityKind
     FileFlushed,
     FileRenamed,
     FileDeleted,
+    FileIoBurst,
+    FileIoLimited,
 }
 
 /// <summary>
@@ -133,6 +135,8 @@ public enum FileOperationOutcome
     Skipped,
     Cancelled,
     Failed,
+    /// <summary>A run the shell aborted or the user cancelled mid-way; counted with Cancelled.</summary>
+    Aborted = Cancelled,
 }
 
 public enum FilesViewMode

@@ -75,6 +75,7 @@ public sealed class FavouriteLibrary
         Revision++;
         return id;
     }
+    public string? Add(string parent, string path) => Add(parent, path, Directory.Exists(path));
     public string? Add(string parent, string path, bool directory)
     {
         if (RecyclePaths.IsInternal(path)) return AddPlace(parent, SystemPlaceKind.RecycleBin);

@@ -32,8 +32,8 @@ internal static class FileIoSceneProjector
    var read=flow.LastReadObservedUtc??flow.LastReadUtc;var write=flow.LastWriteObservedUtc??flow.LastWriteUtc;var other=flow.LastOtherObservedUtc??flow.LastOtherUtc;var at=flow.LastFlushUtc??(flow.LastOtherOperation==FileIoOperation.Flush?flow.LastOtherUtc:null);var commit=flow.LastFlushObservedUtc??at;
    if(Accepted(flow.LastReadUtc??read,read))Emit(VisualActivityKind.Read,flow.LastReadUtc??read!.Value,read!.Value,flow.ReadCount,flow.ReadBytesPerSecond);
    if(Accepted(flow.LastWriteUtc??write,write))Emit(VisualActivityKind.Write,flow.LastWriteUtc??write!.Value,write!.Value,flow.WriteCount,flow.WriteBytesPerSecond);
-   if(Accepted(flow.LastOtherUtc??other,other)&&flow.LastOtherOperation is FileIoOperation.Create or FileIoOperation.Delete)Emit(VisualActivityKind.Metadata,flow.LastOtherUtc??other!.Value,other!.Value,1,0);
-   if(Accepted(at??commit,commit))Emit(VisualActivityKind.CacheFlush,at??commit!.Value,commit!.Value,1,0);
+   if(Accepted(flow.LastOtherUtc??other,other)&&flow.LastOtherOperation is FileIoOperation.Open or FileIoOperation.Delete)Emit(VisualActivityKind.OpenClose,flow.LastOtherUtc??other!.Value,other!.Value,1,0);
+   if(Accepted(at??commit,commit))Emit(VisualActivityKind.Flush,at??commit!.Value,commit!.Value,1,0);
    void Emit(VisualActivityKind kind,DateTime at,DateTime detected,long count,double rate){
     // Rates count only when the sample is valid, not stale, not in the future and at most 2
     // seconds old; otherwise energy is 0.
@@ -50,7 +50,7 @@ internal static class FileIoSceneProjector
    // Read links are drawn from the file to the process, write links the other way; the file end is
    // raised by 0.12.
    var read=key.Kind==VisualActivityKind.Read;var start=(source.Minimum+source.Maximum)/2;var end=(target.Minimum+target.Maximum)/2+new Vector3(0,0.12f,0);var index=lines.Count;bindings.Add(new(index,read?target.Key:source.Key,read?source.Key:target.Key));lines.Add(new SceneLine{A=read?end:start,B=read?start:end,Color=ThemeColors.Alpha(EventHighlightColors.For(key.Kind),0.45f*fitLevel),Activity=new((float)rate,0,1,2)});
-   relations.Add(new EntityRelationship(new EntityIdentity(source.Key),new EntityIdentity(target.Key),read?RelationshipKind.ProducedDuringOverlappingInterval:RelationshipKind.ConsumedDuringOverlappingInterval));}
+   relations.Add(new EntityRelationship(new EntityIdentity(source.Key),new EntityIdentity(target.Key),read?RelationshipKind.ReadsFrom:RelationshipKind.WritesTo));}
   return style.Encode(scene with{Lines=lines.ToArray(),LineBindings=bindings.ToArray(),Relationships=relations.ToArray()},observed,epoch);
  }
 }

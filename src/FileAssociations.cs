@@ -255,7 +255,7 @@ public sealed class FilesNarrowing
     /// The rows of the "Opens with" menu: each known program with the number of files it opens, sorted most
     /// files first, then by label, then by key, and cut to `max` rows; a chosen program not among them takes
     /// the last row.
-    public static (FileProgram program, int files)[] OpensWithRows(IReadOnlyDictionary<string, int> extensions,
+    public static (FileProgram Program, int Count)[] OpensWithRows(IReadOnlyDictionary<string, int> extensions,
         FileAssociations associations, string chosen = "", int max = MenuRows)
     {
         var programs = new Dictionary<string, (FileProgram program, int files)>(StringComparer.OrdinalIgnoreCase);

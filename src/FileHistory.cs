@@ -187,13 +187,13 @@ public sealed class FileHistory
     }
 
     /// <summary>Take the last step for undo or redo, or null.</summary>
-    public Step? Take(bool redoing, Step? expected = null)
+    public Step? Take(bool redo, Step? expected = null)
     {
         lock (gate)
         {
             // Redo and undo are both last-in first-out, so the top of each list is the most recent
             // step.
-            var stack = redoing ? redo : undo;
+            var stack = redo ? this.redo : undo;
             // Identity keeps two equal captures in the right order; nothing was done when the next Undo/Redo changes.
             if (expected is not null && (stack.Count == 0 || !ReferenceEquals(stack[^1], expected)))
                 throw new InvalidOperationException(
@@ -211,7 +211,7 @@ public sealed class FileHistory
     }
 
     /// <summary>After undo or redo, file the reverse step where the other direction finds it.</summary>
-    public void Done(Step reverse, bool redoing)
+    public void Done(Step reverse, bool back)
     {
         if (reverse.Changes.Length == 0)
             return;
@@ -222,7 +222,7 @@ public sealed class FileHistory
             // back for this change.
             if (Size(reverse) > MetadataLimit)
                 return;
-            (redoing ? undo : redo).Add(reverse);
+            (back ? undo : redo).Add(reverse);
             Trim();
         }
     }

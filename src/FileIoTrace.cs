@@ -67,7 +67,7 @@ internal sealed class FileIoTraceSession
                     // only the start time is queried.
                     ProcessObservation initial = programs.Length == 0
                         ? null
-                        : ProcessNative.Read(pid, 0, "Unknown", false);
+                        : ProcessNative.Read(pid, 0, "Unknown", true);
                     DateTime? started = initial?.StartedUtc ?? ProcessNative.ReadStartedUtc(pid);
                     // The executable path is taken only when the read process plausibly is the one
                     // that started at this event, so a reused PID cannot lend its path.
@@ -222,7 +222,7 @@ internal sealed class FileIoTraceSession
                 // events for already running processes then find existing entries, and rundown
                 // duplicates are skipped.
                 correlation.SeedProcesses(ProcessNative.Enumerate(), DateTime.UtcNow);
-                publish(new ProcessWire { Event = "ready", At = DateTime.UtcNow, Generation = generation, Source = "fileio" });
+                publish(new ProcessWire("ready") { SourceUtc = DateTime.UtcNow, Generation = generation, Capability = "fileio" });
                 var stopped = stop.Token;
                 // Cancellation must stop the source, or the blocking Process call below never
                 // returns and the loop never ends.
@@ -276,19 +276,19 @@ internal sealed class FileIoTraceSession
                     {
                         // Operation losses are also counted in Unresolved.
                         // Publish unaffected traces as one truthful gap.
-                        publish(new ProcessWire { Event = "gap", At = emitted, Lost = unmatched, Detail = "File I/O observations or correlations were lost; historical operations cannot be reconstructed.", Generation = generation, Source = "fileio" });
+                        publish(new ProcessWire("gap") { SourceUtc = emitted, Lost = unmatched, Error = "File I/O observations or correlations were lost; historical operations cannot be reconstructed.", Generation = generation, Capability = "fileio" });
                     }
                     // An empty batch is still published every tick so consumers see the interval,
                     // Unresolved and Dropped even when idle.
                     if (ready.Length == 0)
                     {
-                        publish(new ProcessWire { Event = "fileio", At = emitted, Generation = generation, Source = "fileio", SampleSeconds = interval, FileIo = [], Unresolved = unresolved, Dropped = dropped });
+                        publish(new ProcessWire("fileio") { SourceUtc = emitted, Generation = generation, Capability = "fileio", IntervalSeconds = interval, FileIo = [], UnresolvedPaths = unresolved, DroppedRecords = dropped });
                     }
                     // Observations are split into messages of at most 16. Each message repeats the
                     // same time, interval and counters.
                     foreach (var chunk in ready.Chunk(16))
                     {
-                        publish(new ProcessWire { Event = "fileio", At = emitted, Generation = generation, Source = "fileio", SampleSeconds = interval, FileIo = chunk, Unresolved = unresolved, Dropped = dropped });
+                        publish(new ProcessWire("fileio") { SourceUtc = emitted, Generation = generation, Capability = "fileio", IntervalSeconds = interval, FileIo = chunk, UnresolvedPaths = unresolved, DroppedRecords = dropped });
                     }
                     bool rebuild;
                     lock (gate)
@@ -332,7 +332,7 @@ internal sealed class FileIoTraceSession
             {
                 // Any other failure is turned into a single error notice. The worker task then
                 // completes normally.
-                publish(new ProcessWire { Event = "error", At = DateTime.UtcNow, Detail = exception.Message, Generation = generation, Source = "fileio" });
+                publish(new ProcessWire("error") { SourceUtc = DateTime.UtcNow, Error = exception.Message, Generation = generation, Capability = "fileio" });
             }
             finally
             {

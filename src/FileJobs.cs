@@ -56,7 +56,7 @@ public sealed partial class FileJobs : IDisposable
     private int nextId;
     internal bool QuietForTests;
     internal Func<nint, bool>? EmptyBinForTests;
-    internal Action<IReadOnlyList<(string Old, string New)>>? RenameHistoryForTests;
+    internal Action<IReadOnlyList<(string From, string To)>>? RenameHistoryForTests;
 
     public Task Completion => completion.Task;
     public FileHistory History { get; }

@@ -39,4 +39,30 @@ public sealed record FileOperationResult(
                              + (Truncated ? " Undo tracking reached its memory limit." : "");
 }
 
+/// <summary>
+/// What one shell callback or one input ended as. Identity is the destination's identity, kept
+/// only when it is proven to be the source's contents; Recycled is the exact bin entry a recycle
+/// made, and SourceRecycleId the bin entry a restore or permanent deletion started from.
+/// </summary>
+public sealed record FileOperationReceipt(
+    FileOperationKind Kind,
+    string Source,
+    string Destination,
+    FileOperationOutcome Outcome,
+    int HResult,
+    bool DestinationExisted,
+    FileIdentity? Identity,
+    RecycleEntry? Recycled,
+    RecycleItemId? SourceRecycleId = null,
+    uint Flags = 0,
+    string? Problem = null)
+{
+    /// <summary>
+    /// Rough cost in bytes: a fixed 128, two per character of the stored strings, and the
+    /// identity's and recycle entry's own figures.
+    /// </summary>
+    public long MetadataBytes => 128 + 2L * (Source.Length + Destination.Length + (Problem?.Length ?? 0) + (SourceRecycleId?.Value.Length ?? 0))
+        + (Identity?.MetadataBytes ?? 0) + (Recycled?.MetadataBytes ?? 0);
+}
+
 #endregion

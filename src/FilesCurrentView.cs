@@ -7,8 +7,13 @@ namespace BrariVo;
 /// <summary>
 /// The rows the Files page currently shows for one location key, and the selection rules over them.
 /// </summary>
-public sealed record FilesCurrentView(string Key, BrowseEntry[] Rows, bool Ready = true)
+public sealed record FilesCurrentView(string Key, BrowseEntry[] Rows)
 {
+  public FilesCurrentView(string key, BrowseEntry[] rows, bool listingReady) : this(key, rows) => Ready = listingReady;
+
+  /// <summary>False while the listing is still loading or was denied.</summary>
+  public bool Ready { get; init; } = true;
+
   /// <summary>
   /// Built lazily on first Reconcile and cached; safe only because Rows is never replaced on this
   /// instance.
@@ -43,7 +48,7 @@ public sealed record FilesCurrentView(string Key, BrowseEntry[] Rows, bool Ready
     selection.RemoveWhere(path => !visible.Contains(path));
   }
 
-  public BrowseEntry? Primary(ISet<string> selection, string cursor)
+  public BrowseEntry? Primary(HashSet<string> selection, string cursor)
   {
     var selected = Selected(selection);
     if (selected is not { Length: > 0 })

@@ -315,7 +315,11 @@ public sealed partial class FolderBrowser : IDisposable {
     static extern int SHGetKnownFolderPath(ref Guid folder, uint flags, IntPtr token, out IntPtr path);
 
     static string KnownFolderPath(Guid id) {
-        int hr = SHGetKnownFolderPath(ref id, 0, IntPtr.Zero, out IntPtr buffer);
+        int hr;
+        IntPtr buffer;
+        // Without the Windows shell (Mono on another system) no known folder resolves.
+        try { hr = SHGetKnownFolderPath(ref id, 0, IntPtr.Zero, out buffer); }
+        catch (DllNotFoundException) { return ""; }
         // The buffer is freed even when the call failed.
         try { return hr < 0 ? "" : Marshal.PtrToStringUni(buffer) ?? ""; }
         finally { Marshal.FreeCoTaskMem(buffer); }

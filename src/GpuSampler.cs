@@ -12,7 +12,7 @@ internal sealed record GpuSampleBatch(
     DateTime SampledUtc, DateTime? WindowStartUtc,
     GpuCounterSample[] Counters, bool Valid, string? Error = null);
 internal sealed record GpuProcessIdentity(
-    string Key, int Pid, DateTime StartedUtc, bool StartTimeEstimated);
+    string Key, int Pid, DateTime StartedUtc, bool StartTimeEstimated = false);
 
 /// <summary>Samples the documented Windows GPU Engine PDH object.</summary>
 internal sealed class GpuSampler : IDisposable

@@ -124,7 +124,7 @@ public sealed partial class ImGuiRenderer : IDisposable
         UiTheme.Apply(scale);
         BuildFonts(scale);
         var io = ImGui.GetIO();
-        io.Fonts.GetTexDataAsRGBA32(out var pixels, out var width, out var height, out _);
+        io.Fonts.GetTexDataAsRGBA32(out IntPtr pixels, out var width, out var height, out _);
         var font = UiFonts.Mono;
         UiTheme.FitControls(font.FontSize, scale);
         // The old atlas texture is released only after the new atlas pixels exist, and before the
@@ -180,7 +180,7 @@ public sealed partial class ImGuiRenderer : IDisposable
                 var index = (byte*)ib.DataPointer;
                 for (var i = 0; i < data.CmdListsCount; i++)
                 {
-                    var list = data.CmdLists[i];
+                    var list = data.CmdListsRange[i];
                     var bytes = (long)list.VtxBuffer.Size * 20;
                     var indexBytes = (long)list.IdxBuffer.Size * 2;
                     // Lists are packed back to back, which is why the draw loop adds running
@@ -224,7 +224,7 @@ public sealed partial class ImGuiRenderer : IDisposable
         var idxOffset = 0u;
         for (var list = 0; list < data.CmdListsCount; list++)
         {
-            var draws = data.CmdLists[list];
+            var draws = data.CmdListsRange[list];
             for (var index = 0; index < draws.CmdBuffer.Size; index++)
             {
                 var cmd = draws.CmdBuffer[index];

@@ -8,7 +8,7 @@ namespace BrariVo;
 /// maps are fixed-size lane buffers indexed by a sampling bin and guarded by the bin stamp;
 /// every long history is capped by a stable key or event count.
 /// </summary>
-public sealed class InstrumentProjector
+public sealed partial class InstrumentProjector
 {
     // 2.5s bins × 360 = 15 minutes. Clock jitter updates or drops the current bin; it
     // cannot advance the ring. The larger watch bin keeps a follow-sized 5..300s window
@@ -729,6 +729,4 @@ public sealed class InstrumentProjector
         byPid.TryGetValue(child.ParentPid, out List<Lifetime>? list)
             ? list.Where(candidate => ChildOf(child, candidate)).OrderByDescending(c => c.Start).FirstOrDefault()
             : null;
-
-    private LifetimeRows_Placeholder_Guard? _unused;
 }

@@ -42,7 +42,7 @@ namespace BrariVo; internal sealed class NetworkTable { private readonly Diction
  /// observation.
  /// </summary>
  private void Expire(DateTime now){foreach(var k in flows.Where(p=>closed.TryGetValue(p.Key,out var s)?(now-s).TotalSeconds>30:p.Value.Protocol=="UDP"&&p.Value.RemoteAddress.Length>0&&(now-p.Value.LastObservedUtc).TotalSeconds>30).Select(p=>p.Key).ToArray()){flows.Remove(k);closed.Remove(k);rates.Remove(k);Revision++;}}
- public NetworkFlow[] Snapshot(DateTime now,bool live)
+ public NetworkFlow[] Snapshot(DateTime now,bool live=true)
  { Expire(now);
    var recent=SampledUtc is{}last&&(now-last).TotalSeconds<=2;
    var end=SampledUtc??now;var begin=end.AddSeconds(-1);

@@ -68,7 +68,7 @@ internal static class PlaceIcons
 	private static (string? File, int Index) KnownLocation(KnownPlace place)
 	{
 		// The ordinary folder keeps the well-known Documents icon Windows shows everywhere else.
-		if (place == KnownPlace.Personal)
+		if (place == KnownPlace.Documents)
 			return (Path.Combine(Environment.SystemDirectory, "imageres.dll"), -123);
 		var known = ThisPc.KnownFolderId(place);
 		// The folder description key holds the GUID in upper-case braced form; a missing key or

@@ -293,14 +293,14 @@ internal sealed class ProcessTraceSession
               ? observation with { StartedUtc = start, StartTimeEstimated = true }
               : observation;
             known[data.ProcessID] = observation.StartedUtc;
-            Emit(new ProcessWire("start", Observation: observation,
-              Timestamp: start));
+            Emit(new ProcessWire("start", Entry: observation,
+              SourceUtc: start));
           };
           session.Source.Kernel.ProcessStop += data =>
           {
             known.Remove(data.ProcessID, out DateTime? start);
             Emit(new ProcessWire("stop", Pid: data.ProcessID,
-              StartedUtc: start, Timestamp: data.TimeStamp.ToUniversalTime()));
+              StartedUtc: start, SourceUtc: data.TimeStamp.ToUniversalTime()));
           };
 
           // The snapshot is taken after the handlers are attached, and events are processed only
@@ -311,9 +311,9 @@ internal sealed class ProcessTraceSession
             readExecutablePaths: true);
           foreach (ProcessObservation item in snapshot)
             known[item.Pid] = item.StartedUtc;
-          Emit(new ProcessWire("snapshot", Snapshot: snapshot,
-            Timestamp: started));
-          Emit(new ProcessWire("ready", Timestamp: started));
+          Emit(new ProcessWire("snapshot", Entries: snapshot,
+            SourceUtc: started));
+          Emit(new ProcessWire("ready", SourceUtc: started));
 
           // Cancelling stop ends Process() on its own thread; exceptions from a session that is
           // already stopping are ignored.
@@ -342,9 +342,9 @@ internal sealed class ProcessTraceSession
             long delta = Math.Max(0, lost - previousLost) + takeLost();
             previousLost = lost;
             if (delta > 0)
-              Emit(new ProcessWire("gap", Timestamp: DateTime.UtcNow,
-                Message: "Process events lost; snapshot reconciliation remains active.",
-                LostEvents: delta));
+              Emit(new ProcessWire("gap", SourceUtc: DateTime.UtcNow,
+                Error: "Process events lost; snapshot reconciliation remains active.",
+                Lost: delta));
           }
           await processing;
           // Process() returning without a stop request is turned into an error message for the
@@ -357,8 +357,8 @@ internal sealed class ProcessTraceSession
         }
         catch (Exception ex)
         {
-          publish(new ProcessWire("error", Timestamp: DateTime.UtcNow,
-            Message: ex.Message, Capability: "process", Generation: generation));
+          publish(new ProcessWire("error", SourceUtc: DateTime.UtcNow,
+            Error: ex.Message, Capability: "process", Generation: generation));
         }
       }
       finally

@@ -33,16 +33,16 @@ internal static class ProcessIoSampling
     // Each rate is the counter delta over elapsed time; for example, 6,000,000 read bytes over 2
     // seconds gives 3,000,000 bytes per second.
     return new ProcessIoMetrics(
-      DiskReadBytesPerSecond: (current.ReadBytes - prior.ReadBytes) / seconds,
-      DiskWriteBytesPerSecond: (current.WriteBytes - prior.WriteBytes) / seconds,
-      DiskOtherBytesPerSecond: (current.OtherBytes - prior.OtherBytes) / seconds,
-      DiskReadOperationsPerSecond: (current.ReadOperations - prior.ReadOperations) / seconds,
-      DiskWriteOperationsPerSecond: (current.WriteOperations - prior.WriteOperations) / seconds,
-      DiskOtherOperationsPerSecond: (current.OtherOperations - prior.OtherOperations) / seconds,
-      SampledAtUtc: now,
-      Available: true);
+      ReadBytesPerSecond: (current.ReadBytes - prior.ReadBytes) / seconds,
+      WriteBytesPerSecond: (current.WriteBytes - prior.WriteBytes) / seconds,
+      OtherBytesPerSecond: (current.OtherBytes - prior.OtherBytes) / seconds,
+      ReadOperationsPerSecond: (current.ReadOperations - prior.ReadOperations) / seconds,
+      WriteOperationsPerSecond: (current.WriteOperations - prior.WriteOperations) / seconds,
+      OtherOperationsPerSecond: (current.OtherOperations - prior.OtherOperations) / seconds,
+      SampledUtc: now,
+      Valid: true);
   }
 
   public static ProcessIoMetrics Unknown(DateTime at) =>
-    new(0, 0, 0, 0, 0, 0, at, Available: false);
+    new(0, 0, 0, 0, 0, 0, at, Valid: false);
 }

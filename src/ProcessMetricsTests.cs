@@ -107,7 +107,7 @@ public static class ProcessMetricsTests
 
         var table = new ProcessTable();
         var observation = new ProcessObservation(42, 0, "test", @"C:\test.exe", start,
-            0, 100, false, true, true, IoCounters: older, IoValid: true);
+            0, 100, false, true, true, IoCounters: older);
         string key = table.Upsert(observation, start, start, false);
         Assert(table.Snapshot(start)[0].Io is { Valid: false }, "table requires two I/O measurements");
         table.Upsert(observation with { IoCounters = newer, CpuTicks = 10_000_000 },

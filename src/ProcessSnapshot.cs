@@ -11,6 +11,6 @@ public sealed record ProcessSnapshot(
     ProcessEntity[] Processes,
     WorldActivity[] Activities,
     string Mode,
-    string? Error,
-    long LostEvents,
+    string? Error = null,
+    long LostEvents = 0,
     IReadOnlyDictionary<string, ProcessMetricSample[]>? History = null);

@@ -142,7 +142,7 @@ public sealed partial class ProcessSource : IDisposable
                     if (!token.IsCancellationRequested)
                     {
                         // The first pass runs with generation false.
-                        table.Reconcile(observations, now, generation: !initial);
+                        table.Reconcile(observations, now, emit: !initial);
                         pollingError = null;
                     }
                 }
@@ -159,6 +159,59 @@ public sealed partial class ProcessSource : IDisposable
             try
             {
                 await Task.Delay(500, token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                break;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Samples the GPU engine counters once a second and ties them to the live identities whose
+    /// start time is read again for the sample, so a reused pid never inherits usage. A failed
+    /// sample marks every identity's GPU reading unknown with the reason; without the counter
+    /// library at all the sampling ends there.
+    /// </summary>
+    private async Task PollGpuAsync(CancellationToken token)
+    {
+        using var sampler = new GpuSampler();
+        while (!token.IsCancellationRequested)
+        {
+            GpuSampleBatch batch;
+            bool unavailable = false;
+            try
+            {
+                batch = sampler.Collect();
+            }
+            catch (Exception error) when (error is DllNotFoundException or EntryPointNotFoundException)
+            {
+                batch = new GpuSampleBatch(DateTime.UtcNow, null, [], false, "GPU counters unavailable: " + error.Message);
+                unavailable = true;
+            }
+            GpuProcessIdentity[] identities;
+            lock (gate)
+            {
+                identities = token.IsCancellationRequested ? [] : table.GpuIdentities();
+            }
+            HashSet<int> sampled = batch.Counters.Select(c => c.Pid).ToHashSet();
+            Dictionary<int, DateTime?> starts = identities.Select(i => i.Pid).Where(sampled.Contains).Distinct()
+                .ToDictionary(pid => pid, ProcessNative.ReadStartedUtc);
+            var measurements = GpuSampler.Associate(batch, identities, starts);
+            lock (gate)
+            {
+                if (!token.IsCancellationRequested)
+                {
+                    table.ApplyGpu(measurements, DateTime.UtcNow);
+                }
+            }
+            if (unavailable)
+            {
+                break;
+            }
+            try
+            {
+                await Task.Delay(1000, token).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
@@ -186,7 +239,7 @@ public sealed partial class ProcessSource : IDisposable
                     if (message.Entry is not null)
                     {
                         // Only a start event emits an activity.
-                        table.Upsert(message.Entry, now, message.SourceUtc, emitActivity: true);
+                        table.Upsert(message.Entry, now, message.SourceUtc, emit: true);
                     }
                     break;
                 case "stop":
@@ -197,7 +250,7 @@ public sealed partial class ProcessSource : IDisposable
                     {
                         // Traced snapshots use the event's source time rather than the local
                         // clock.
-                        table.Reconcile(message.Entries, message.SourceUtc, generation: false);
+                        table.Reconcile(message.Entries, message.SourceUtc, emit: false);
                     }
                     break;
                 case "gap":

@@ -22,7 +22,7 @@ public sealed record RecycleEntry(RecycleItemId Id, string Name,
 }
 
 public sealed record RecycleSnapshot(RecycleEntry[] Entries, long Revision,
-	DateTime ListedUtc, bool Loading, bool Partial, string? Error, string? LiveUpdates = null)
+	DateTime ListedUtc, bool Loading = false, bool Partial = false, string? Error = null, string? LiveUpdates = null)
 {
 	public static RecycleSnapshot Empty { get; } = new([], 0, DateTime.MinValue, false, false, null);
 }

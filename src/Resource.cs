@@ -30,7 +30,7 @@ public sealed record MachineResource(string Id, MachineKind Kind, string Name, s
 }
 
 /* One poll of the machine. EndUtc is when the poll ended; Error is set when the poll could not be made. */
-public sealed record MachineSnapshot(DateTime EndUtc, int Seconds, MachineResource[] Resources, string Error)
+public sealed record MachineSnapshot(DateTime EndUtc, int Seconds, MachineResource[] Resources, string Error = null)
 {
 	/// <summary>
 	/// Empty stands in before any poll has finished. MinValue marks it as never taken, and its

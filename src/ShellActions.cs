@@ -148,7 +148,7 @@ public static class ShellActions
         if (paths.Length == 0 || paths.Any(p => !Path.IsPathFullyQualified(p) ||
             Path.GetPathRoot(p) == p))
             throw new ArgumentException("Only full paths below a drive's root can be recycled.");
-        return ShellFileOperations.Recycle(owner, paths, confirm: false).Succeeded;
+        return ShellFileOperations.Recycle(owner, paths, quiet: false).Succeeded;
     }
 
     public static bool CopyTo(nint owner, string[] paths, string folder) =>
@@ -165,7 +165,7 @@ public static class ShellActions
         var problem = TransferProblem(paths, folder, operation == Operation.Move);
         if (problem is not null) throw new ArgumentException(problem);
         return ShellFileOperations.Transfer(owner, paths, folder,
-            operation == Operation.Move, allowUndo: false, silent: false).Succeeded;
+            operation == Operation.Move, quiet: false).Succeeded;
     }
 
     /// <summary>Several sources, several destinations, one dialog and one undo journal entry.</summary>
@@ -177,7 +177,7 @@ public static class ShellActions
         if (pairs.Any(p => !Path.IsPathFullyQualified(p.From) ||
             !Path.IsPathFullyQualified(p.To) || Path.GetPathRoot(p.From) == p.From))
             throw new ArgumentException("Only full paths below a drive's root can be moved.");
-        return ShellFileOperations.MovePairs(owner, pairs.ToArray(), silent: false).Succeeded;
+        return ShellFileOperations.MovePairs(owner, pairs.ToArray(), quiet: false).Succeeded;
     }
 
     /// <summary>What stands in the way of a copy or move, or null if nothing does.</summary>

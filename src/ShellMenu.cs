@@ -74,7 +74,7 @@ public static class ShellMenuRules
     /// <summary>Splits Windows' two-part label at the tab: the text loses its
     /// accelerator markers and control characters, and both parts are trimmed
     /// and cut to <see cref="MaxText"/>.</summary>
-    public static (string text, string shortcut) Label(string raw)
+    public static (string Text, string Shortcut) Label(string raw)
     {
         var receased = raw.IndexOf('\t');
         var menuText = receased >= 0 ? raw[..receased] : raw;

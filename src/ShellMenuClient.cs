@@ -36,12 +36,12 @@ public sealed partial class ShellMenuClient {
   readonly object gate = new();
   readonly List<Helper> busy = [];
   Helper? current;
-  readonly Timer idle;
+  readonly System.Threading.Timer idle;
 
   ShellMenuClient() {
     // Each tick only checks the current helper. The first check comes one minute after
     // construction.
-    idle = new Timer(_ => LetGoIdle(), null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
+    idle = new System.Threading.Timer(_ => LetGoIdle(), null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
   }
 
   /// <summary>The helper's ProcessId, or null once there is no live helper.</summary>

@@ -79,7 +79,7 @@ public static class ShellNew
 
     [DllImport("shlwapi.dll", CharSet = CharSet.Unicode)]
     private static extern int SHLoadIndirectString(string source,
-        StringBuilder output, int size, IntPtr reserved);
+        StringBuilder output, int size, nint reserved);
 
     /// <summary>The one entry that names no extension.</summary>
     public static readonly ShellNewEntry Folder = new(
@@ -290,7 +290,7 @@ public static class ShellNew
     /// </summary>
     private static string Clean(string name)
     {
-        var core = ShellMenuRules.Label(name).Core;
+        var core = ShellMenuRules.Label(name).Text;
         // Falls back to the raw name so a menu rule never leaves a kind nameless.
         return core is { Length: > 0 } ? core : name.Trim();
     }

@@ -88,6 +88,34 @@ public sealed partial class TracingCoordinator : IDisposable
         }
         return SendConfigurationAsync();
     }
+    /// <summary>
+    /// Sends the current capabilities, generations and file I/O scope to the helper as one
+    /// command and waits for its "configured" reply. Without an authenticated helper there is
+    /// nothing to send: the helper gets the configuration current when it connects.
+    /// </summary>
+    private async Task SendConfigurationAsync()
+    {
+        TracingCommand command;TaskCompletionSource acknowledged;
+        // Commands go out whole and in request order, because the helper ends the session on a
+        // request id that does not rise; the id is therefore taken under the write gate.
+        await writeGate.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            StreamWriter target;
+            lock(gate)
+            {
+                if(disposed||writer==null)return;
+                target=writer;
+                command=new TracingCommand(TracingCommand.CurrentVersion,++requestId,processEnabled,networkEnabled,processGeneration,networkGeneration,fileIoEnabled,fileIoGeneration,fileIoRoots,runtimeExclusion,fileIoPrograms);
+                acknowledged=new(TaskCreationOptions.RunContinuationsAsynchronously);
+                acknowledgements[command.RequestId]=acknowledged;
+            }
+            await target.WriteLineAsync(JsonSerializer.Serialize(command)).ConfigureAwait(false);
+        }
+        finally{writeGate.Release();}
+        try{await acknowledged.Task.ConfigureAwait(false);}
+        finally{lock(gate)acknowledgements.Remove(command.RequestId);}
+    }
     public void RetryElevated(string? capability=null)
     {
         var restart=false;
@@ -114,7 +142,7 @@ public sealed partial class TracingCoordinator : IDisposable
     // arbitrarily large malformed line before the application sees it.
     private static readonly ConditionalWeakTable<StreamReader,ReaderState> readers=new();
     private sealed class ReaderState{public readonly char[] Buffer=new char[8192];public int Offset,Count;}
-    internal static async Task<string?> ReadBoundedLineAsync(StreamReader reader,int limit,CancellationToken token)
+    internal static async Task<string?> ReadBoundedLineAsync(StreamReader reader,int limit,CancellationToken token=default)
     {
         // Buffered chars must outlive a single call, because one read can hold the tail of this
         // line and the start of the next. The state is therefore keyed to the reader.

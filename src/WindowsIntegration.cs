@@ -5,6 +5,8 @@ public sealed record WindowsIntegrationStatus(bool Available,bool MenuEnabled,bo
 public sealed class WindowsIntegration
 {
     internal const string Journal=@"Software\BrariVo\ShellIntegration",Verb="BrariVo.OpenFolder",CleanupProtocolMarker="# BrariVo Windows integration cleanup protocol: 1",UninstallKey=@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{6E1C2A8D-5B7F-4C3E-9A41-2F8D0B7C9E15}_is1";
+    /// <summary>The layout of the journal this version writes and recognises as its own.</summary>
+    internal const string SchemaVersion="1";
     internal static readonly string[] Classes={"Directory","Drive"},MenuClasses={"Directory","Drive","Directory\\Background"};
     private readonly IIntegrationRegistry registry;private readonly string executable,unavailable;private readonly Action notify;private readonly Func<IDisposable> acquire;private readonly bool allowRemoval;
     /// <summary>
@@ -16,8 +18,8 @@ public sealed class WindowsIntegration
     /// even if no availability message is produced.
     /// </summary>
     public static WindowsIntegration ForCurrent(string runtime,bool isolated=false)
-    {var store=new IntegrationRegistry();var exe=Environment.ProcessPath??Path.Combine(AppContext.BaseDirectory,"BrariVo.exe");var isolated2=isolated||Environment.GetEnvironmentVariable("BRARIVO_ISOLATED_APP")=="1"||Program.DevelopmentLayout||!SamePath(runtime,Path.Combine(Path.GetDirectoryName(exe)!,"runtime"));var why=InstalledProblem(store,exe,runtime,isolated||Environment.GetEnvironmentVariable("BRARIVO_ISOLATED_APP")=="1",Program.DevelopmentLayout,CleanupBridgeSupported(exe));return new WindowsIntegration(store,exe,why,NotifyShell,Acquire,!isolated2);}
-    internal static string InstalledProblem(IIntegrationRegistry store,string executable,string runtime,bool isolated,bool development,bool cleanupBridge=true)
+    {var store=new IntegrationRegistry();var exe=Environment.ProcessPath??Path.Combine(AppContext.BaseDirectory,"BrariVo.exe");var isolated2=isolated||Environment.GetEnvironmentVariable("BRARIVO_ISOLATED_APP")=="1"||Program.DevelopmentLayout||!SamePath(runtime,Path.Combine(Path.GetDirectoryName(exe)!,"runtime"));var why=InstalledProblem(store,exe,runtime,isolated||Environment.GetEnvironmentVariable("BRARIVO_ISOLATED_APP")=="1",CleanupBridgeSupported(exe),Program.DevelopmentLayout);return new WindowsIntegration(store,exe,why,NotifyShell,Acquire,!isolated2);}
+    internal static string InstalledProblem(IIntegrationRegistry store,string executable,string runtime,bool isolated=false,bool cleanupBridge=true,bool development=false)
     {if(isolated||development)return "Windows integration is unavailable in an isolated or development copy.";var folder=Path.GetDirectoryName(Path.GetFullPath(executable))!;if(!SamePath(runtime,Path.Combine(folder,"runtime")))return "Windows integration requires this installation's ordinary data folder.";var root=store.Read(UninstallKey,"InstallLocation").Data as string;if(root==null||!SamePath(root,folder))return "Install BrariVo to enable Windows integration. Portable copies can still open folders from the command line.";return cleanupBridge?"":"This installation's Windows cleanup bridge is missing or out of date. Reinstall the current BrariVo version before enabling integration.";}
     /// <summary>
     /// The bridge must be at most 64 KiB and carry the protocol marker within its first 12 lines.
@@ -30,7 +32,7 @@ public sealed class WindowsIntegration
     /// </summary>
     private static bool SamePath(string a,string b){try{return Path.GetFullPath(a).TrimEnd('\\').Equals(Path.GetFullPath(b).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase);}catch(Exception e)when(e is ArgumentException or NotSupportedException){return false;}}
     private string[]? Identity=>registry.Read(Journal,"Identity").Data as string[];private string? Owner=>Identity is {Length:3}raw?raw[1] : null;private string? OwnerId=>Identity is {Length:3}raw?raw[2] : null;
-    private bool OurJournal=>Identity is {Length:3}raw&&raw[0]=="1"&&SamePath(raw[1],executable)&&raw[2].Length==32;
+    private bool OurJournal=>Identity is {Length:3}raw&&raw[0]==SchemaVersion&&SamePath(raw[1],executable)&&raw[2].Length==32;
     /// <summary>
     /// Ownership needs both this executable's path and the journal's random id, so another copy at
     /// the same path is not treated as ours.
@@ -99,7 +101,7 @@ public sealed class WindowsIntegration
     {if(registry.Exists(Journal) && !registry.Read(Journal,"Identity").Exists && !MenuClasses.Any(t=>registry.Exists(Menu(t))) && !Classes.Any(DefaultIsOurs))PruneJournal();
         // The journal identity is written and flushed before any menu key exists. The "N" GUID
         // format is 32 hex digits, which is the length OurJournal checks for.
-        if(!registry.Exists(Journal)){if(MenuClasses.Any(t=>registry.Exists(Menu(t))))throw new IOException("Another BrariVo registration already uses these commands. Remove that registration first.");registry.Write(Journal,"Identity",new IntegrationValue(true,RegistryValueKind.MultiString,new[]{"1",executable,Guid.NewGuid().ToString("N")}));registry.Flush();}
+        if(!registry.Exists(Journal)){if(MenuClasses.Any(t=>registry.Exists(Menu(t))))throw new IOException("Another BrariVo registration already uses these commands. Remove that registration first.");registry.Write(Journal,"Identity",new IntegrationValue(true,RegistryValueKind.MultiString,new[]{SchemaVersion,executable,Guid.NewGuid().ToString("N")}));registry.Flush();}
         if(!OurJournal)throw new IOException("Windows integration belongs to another copy or its recovery record is incomplete. Remove or repair it first.");
         // Any extra value, a differing value or an unexpected subkey under our verb or its command
         // stops the change, leaving foreign edits intact. Owner values are written first so a

@@ -90,6 +90,10 @@ public sealed class WorldShapes
         return null;
     }
 
+    /// <summary>The name the shapes give a two-letter country code, or null when none of them has it.</summary>
+    public string? CountryName(string code) => code.Length == 0 ? null
+        : Countries.FirstOrDefault(c => c.Code.Equals(code, StringComparison.OrdinalIgnoreCase))?.Name;
+
     public static WorldShapes Load(string file)
     {
         using var fileStream = File.OpenRead(file);
