@@ -25,7 +25,7 @@ internal sealed class ActivitySceneProjector {
    // to Budget.
    if(current.Count>=Budget*2)break;
    if(!Accepts(scene,a.SourceUtc,a.ObservedUtc,now,epoch) || !a.Source.StartsWith("filesystem",StringComparison.Ordinal)
-    || a.Kind is ActivityKind.Overflow or ActivityKind.Error)continue;
+    || a.Kind is ActivityKind.Gap)continue;
    var path=a.Details?.OriginalPath??a.Path; var oldPath=a.Details?.OriginalOldPath??a.OldPath??path;
    var vk=a.Kind switch { ActivityKind.Added=>VisualActivityKind.Added, ActivityKind.Deleted=>VisualActivityKind.Deleted, ActivityKind.Renamed=>VisualActivityKind.Moved, _=>VisualActivityKind.Modified };
    var key="disk-event:"+a.Id+":"+a.Kind+":"+a.ObservedUtc.Ticks; bool hasGhost=false;
@@ -55,7 +55,7 @@ internal sealed class ActivitySceneProjector {
   var next=ghosts.Values.Concat(current).ToArray();
   // The region map is refreshed only when the disk entries array is replaced, so ghosts look up
   // the layout from before the latest change.
-  if(!ReferenceEquals(entries,disk.Entries)){ previous=new(regions,StringComparer.OrdinalIgnoreCase); entries=disk.Entries; }
+  if(!ReferenceEquals(entries,disk.Entries)){ previous=regions.ToDictionary(p=>p.Key,p=>p.Value,StringComparer.OrdinalIgnoreCase); entries=disk.Entries; }
   return Encode(scene,next,epoch);
  }
  public SceneSnapshot Encode(SceneSnapshot scene,IReadOnlyList<SceneActivity> observations,DateTime epoch){

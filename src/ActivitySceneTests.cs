@@ -119,7 +119,7 @@ public static class ActivitySceneTests
         Expect(ioScene.Lines.Any(l => l.B == processCenter && l.A.X == (file.Minimum.X + file.Maximum.X) / 2) &&
             ioScene.Lines.Any(l => l.A == processCenter && l.B.X == (file.Minimum.X + file.Maximum.X) / 2),
             "I/O link direction is file-to-process for read and process-to-file for write");
-        Expect(ioScene.Relationships.Count(r => r.Kind is RelationshipKind.WritesData or RelationshipKind.ReadsData) == 2,
+        Expect(ioScene.Relationships.Count(r => r.Kind is RelationshipKind.WritesTo or RelationshipKind.ReadsFrom) == 2,
             "observed I/O relationship meaning stays distinct from executable location");
         Expect(ioScene.LineBindings is { Length: 2 } &&
             ioScene.LineBindings.Any(b => b.AKey == file.Key && b.BKey == process.Key) &&

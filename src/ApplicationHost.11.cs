@@ -13,7 +13,7 @@ namespace BrariVo;
 
 internal sealed partial class ApplicationHost:ApplicationContext
 {
-	private async void ProcessAppMcpRequest(McpRequest request,TaskCompletionSource<object> pending,CancellationToken token)
+	private async void ProcessAppMcpRequest(McpLink.Request request,TaskCompletionSource<object> pending,CancellationToken token)
 	{
 		if(token.IsCancellationRequested||exiting)
 		{

@@ -400,7 +400,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             CopyGlobals(view.Settings, Settings);
             // Lowering MCP permission below control cancels the requests
             // queued in every window.
-            if (oldMcpLevel >= McpLevel.Control && Settings.McpLevel < McpLevel.Control)
+            if (oldMcpLevel >= McpLevel.Act && Settings.McpLevel < McpLevel.Act)
             {
                 foreach (var window in windows)
                 {

@@ -43,6 +43,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
         var origin = windows.SingleOrDefault(w => !prior.Contains(w.Record.Id))
             ?? throw new InvalidOperationException("The owned conflict exercise could not open its temporary workspace.");
         FileJobs.Job? job = null; nint conflict = 0;
+        Task ExerciseWaitAsync(Func<bool> ready, string text) => WaitForAsync(ready, text);
         try
         {
             await ExerciseWaitAsync(() => origin.Form.ActivationReady, "The owned conflict workspace did not open.");
@@ -112,6 +113,12 @@ internal sealed partial class ApplicationHost : ApplicationContext
         }
     }
 
+    /// <summary>One named result of an exercise check, for its report.</summary>
+    private static class Diagnostics
+    {
+        internal static object Check(bool passed, string name) => new { name, passed };
+    }
+
     nint[] OwnedFileWorkDialogs() =>
         FileWorkWindows.Find(dialogOwnerHandle, Jobs.Pending.Any(j => j.Started && !j.Done));
 
@@ -122,7 +129,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
         var answer = new TaskCompletionSource<ActivationReply>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Cancellation answers Busy. The posted callback then sees the token and skips the work,
         // so only one result is ever set.
-        await using var registration = token.Register(delegate { answer.TrySetResult(ActivationReply.Busy); });
+        using var registration = token.Register(delegate { answer.TrySetResult(ActivationReply.Busy); });
         Post(() =>
         {
             if (token.IsCancellationRequested) return;

@@ -27,6 +27,12 @@ internal sealed partial class ApplicationHost : ApplicationContext
 
         void OnLauncherOpened(object sender, EventArgs e) => opened++;
 
+        // The waits of this exercise are in seconds.
+        Task WaitForAsync(Func<bool> ready, string text, int seconds) => WaitBrieflyAsync(ready, text, seconds);
+
+        // One launcher key, pressed and released on the hardware path.
+        void SendLauncherKey(Keys key) => TapKey(key);
+
         // Presses the bound Win+S chord on the hardware path and waits for the launcher.
         async Task OpenLauncherAsync()
         {
@@ -281,6 +287,19 @@ internal sealed partial class ApplicationHost : ApplicationContext
             activeTab = w.Settings.Workspaces.ElementAtOrDefault(w.Settings.ActiveWorkspace)?.Id,
             tabs = w.Settings.Workspaces.Select(t => new { id = t.Id, name = t.Name, source = w.Record.SourceOf(t), open = true }).ToArray(),
         }).ToArray();
+    }
+
+    /// <summary>
+    /// Hands a request from the MCP pipe to the dispatcher thread, where the windows are, and waits
+    /// there for its answer; a request that stops waiting is refused.
+    /// </summary>
+    private async Task<object> DispatchMcpAsync(McpLink.Request request, CancellationToken token)
+    {
+        var pending = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var registration = token.Register(() => pending.TrySetException(
+            new McpRefusal("The target window closed or the request stopped waiting; nothing further was done.")));
+        Post(() => ProcessAppMcpRequest(request, pending, token));
+        return await pending.Task.ConfigureAwait(false);
     }
 
     private async Task<object> AnswerMcpAsync(McpLink.Request request, CancellationToken token)

@@ -51,7 +51,7 @@ internal sealed partial class ApplicationHost:ApplicationContext{
  private readonly FolderActivationQueue folderActivations=new();
  private bool drainingFolders;
  private bool importedExternalWindows;
- private(string Path,string Mode,string Extension)? freshExternalTarget;
+ private(string WindowId,string WorkspaceId,string PanelId)? freshExternalTarget;
  internal Action<ApplicationRequest,string>? FolderFailureForExercise;
  private readonly SemaphoreSlim workspaceApplyGate=new(1,1);
  private bool workspaceMcpExerciseStarted;

@@ -73,6 +73,8 @@ internal sealed record ApplicationRequest (string Intent, string Path = "", stri
 /// <summary>Status of an activation request as reported by the receiving process.</summary>
 internal sealed record ActivationReply (string Status, string Error = null) {
     internal static ActivationReply Ok { get; } = new("accepted");
+    /// <summary>The answer when the running instance could not take the request in time.</summary>
+    internal static ActivationReply Busy { get; } = new("busy", "BrariVo is busy and did not take this request in time. Try again in a moment.");
     internal bool Accepted => Status == "accepted";
     internal static ActivationReply Refused (string why) => new("refused", why);
 }

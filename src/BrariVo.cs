@@ -147,10 +147,10 @@ public sealed record FolderView(int Step, int Sort, bool Descending) {
 
     public void ApplyTo(PanelState panel) {
         panel.ItemViewStep = FileViewGeometry.Normalize(Step, FilesViewMode.List);
-        // Steps below 3 are grid sizes, others list. The mode is derived from the step, so Step
-        // alone is stored.
+        // Steps below 3 are the list, others tile sizes. The mode is derived from the step, so
+        // Step alone is stored.
         panel.FilesViewMode = panel.ItemViewStep < 3
-            ? FilesViewMode.Grid : FilesViewMode.List;
+            ? FilesViewMode.List : FilesViewMode.Tiles;
         panel.SortColumn = Sort;
         panel.SortDescending = Descending;
     }

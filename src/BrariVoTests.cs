@@ -217,7 +217,7 @@ public static class EventPropagationTests
         {
             Kind = VisualActivityKind.Write,
             TypeColor = EventHighlightColors.For(VisualActivityKind.Write),
-            Reference = new ActivityReference(ProcessId: "p1"),
+            Reference = new ActivityReference(ProcessKey: "p1"),
             Intensity = .82f,
             DelaySeconds = .5f
         };
@@ -243,7 +243,7 @@ public static class EventPropagationTests
                 DelaySeconds = 0,
                 Count = long.MaxValue,
                 Rate = 1e100,
-                Reference = new ActivityReference(ProcessId: "p2")
+                Reference = new ActivityReference(ProcessKey: "p2")
             }
         ], base0, 1, now);
         // Two coincident events of the same kind differ only in count, rate and process. The

@@ -10,7 +10,7 @@ public sealed record BrowseEntry(
     bool IsDirectory,
     long Bytes,
     DateTime? ModifiedUtc,
-    bool Hidden)
+    bool Hidden = false)
 {
     /// <summary>
     /// Init-only extras; a plain file leaves the drive fields at their defaults.

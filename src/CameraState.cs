@@ -19,7 +19,7 @@ public sealed class CameraState
     public float Azimuth = MathF.PI / 4;
     public float Elevation = MathF.PI * 7 / 36;
     public float Scale = 115f; public Vector3 Target = Vector3.Zero;
-    public (Vector3 right, Vector3 up, Vector3 view) Basis() {
+    public (Vector3 Right, Vector3 Up, Vector3 Forward) Basis() {
         // Unit vector from the target towards the eye: elevation 0 lies in the horizontal plane,
         // elevation pi/2 points straight up.
         var view = new Vector3(MathF.Cos(Elevation) * MathF.Sin(Azimuth), MathF.Sin(Elevation), MathF.Cos(Elevation) * MathF.Cos(Azimuth));
@@ -32,17 +32,17 @@ public sealed class CameraState
     // viewer is close to horizontal.
     // The depth range reaches the floor no matter how shallow the viewer. Scale-based clearance
     // only covers the default tilt, and on very tall slices that left the floor past the far plane.
-    public Matrix4x4 ViewProjection(float aspect) { var s = Basis(); var tilt = MathF.Max(MathF.Sin(Elevation), MinimumTiltSine); var floor = Math.Max(HeightAllowance, (Scale * .5f * MathF.Cos(Elevation) + HeightAllowance) / tilt); var distance = Math.Max(Math.Max(300, Scale * 2), floor); var eyeHeight = distance - Target.Y / tilt; return new Matrix4x4(s.right.X, s.up.X, s.view.X, 0, s.right.Y, s.up.Y, s.view.Y, 0, s.right.Z, s.up.Z, s.view.Z, 0, -Vector3.Dot(s.right, Target), -Vector3.Dot(s.up, Target), -Vector3.Dot(s.view, Target) - eyeHeight, 1) * Matrix4x4.CreateOrthographic(Scale * aspect, Scale, .1f, distance * 2 + 1000); }
+    public Matrix4x4 ViewProjection(float aspect) { var s = Basis(); var tilt = MathF.Max(MathF.Sin(Elevation), MinimumTiltSine); var floor = Math.Max(HeightAllowance, (Scale * .5f * MathF.Cos(Elevation) + HeightAllowance) / tilt); var distance = Math.Max(Math.Max(300, Scale * 2), floor); var eyeHeight = distance - Target.Y / tilt; return new Matrix4x4(s.Right.X, s.Up.X, s.Forward.X, 0, s.Right.Y, s.Up.Y, s.Forward.Y, 0, s.Right.Z, s.Up.Z, s.Forward.Z, 0, -Vector3.Dot(s.Right, Target), -Vector3.Dot(s.Up, Target), -Vector3.Dot(s.Forward, Target) - eyeHeight, 1) * Matrix4x4.CreateOrthographic(Scale * aspect, Scale, .1f, distance * 2 + 1000); }
     public void OrbitAround(Vector3 pivot, float azimuth, float elevation) {
         // Rotate around the anchored world point instead of the target. The target's offset from
         // the pivot is kept in camera coordinates so the pivot stays where it was on screen.
         var old = Basis(); var offset = Target - pivot;
         // Offset expressed in the old camera axes; rebuilt from the new axes below, so the pivot
         // keeps its screen position.
-        var planeOffset = new Vector3(Vector3.Dot(offset, old.right), Vector3.Dot(offset, old.up), Vector3.Dot(offset, old.view));
+        var planeOffset = new Vector3(Vector3.Dot(offset, old.Right), Vector3.Dot(offset, old.Up), Vector3.Dot(offset, old.Forward));
         // Elevation is clamped to horizontal through straight down; azimuth is not wrapped.
         Azimuth = azimuth; Elevation = Math.Clamp(elevation, 0, MathF.PI / 2);
-        var next = Basis(); Target = pivot + next.right * planeOffset.X + next.up * planeOffset.Y + next.view * planeOffset.Z;
+        var next = Basis(); Target = pivot + next.Right * planeOffset.X + next.Up * planeOffset.Y + next.Forward * planeOffset.Z;
     }
     /// <summary>World-space ray through a pixel of the viewport, from the near towards the far
     /// plane. Navigation and click picking use the same projection.</summary>
@@ -66,7 +66,7 @@ public sealed class CameraState
         point = default;
         if (!Ray(pixel, viewport, out var origin, out var direction)) return false;
         // A ray parallel to the view plane has no intersection.
-        var view = Basis().view; var denominator = Vector3.Dot(direction, view); if (MathF.Abs(denominator) < 1e-6f) return false;
+        var view = Basis().Forward; var denominator = Vector3.Dot(direction, view); if (MathF.Abs(denominator) < 1e-6f) return false;
         point = origin + direction * (Vector3.Dot(anchor - origin, view) / denominator); return true;
     }
     /// <summary>Centre on the bounds and choose a scale at which all eight corners fit the
@@ -90,10 +90,10 @@ public sealed class CameraState
     }
     // Slides the target in the screen plane by the distance the pointer moved, so the scene
     // follows the cursor.
-    public void Pan(Vector2 from, Vector2 to, Vector2 viewport) { if (viewport.X <= 0 || viewport.Y <= 0) return; var b = Basis(); Target += (b.right * (from.X - to.X) + b.up * (to.Y - from.Y)) * (Scale / viewport.Y); }
+    public void Pan(Vector2 from, Vector2 to, Vector2 viewport) { if (viewport.X <= 0 || viewport.Y <= 0) return; var b = Basis(); Target += (b.Right * (from.X - to.X) + b.Up * (to.Y - from.Y)) * (Scale / viewport.Y); }
     // The world point under the cursor stays fixed: on the given horizontal plane when the cursor
     // hits it, otherwise on the camera-facing plane through the target.
-    public void ZoomAt(Vector2 pixel, Vector2 viewport, float wheelSteps, float planeY) {
+    public void ZoomAt(Vector2 pixel, Vector2 viewport, float wheelSteps, float planeY = 0) {
         var onPlane = PointOnPlane(pixel, viewport, planeY, out var before);
         var anchored = onPlane || PointOnViewPlane(pixel, viewport, Target, out before);
         // Each wheel step multiplies scale by 0.88. Two steps give 115 * 0.7744 ≈ 89.1.

@@ -26,6 +26,8 @@ public enum ActivityKind
     FileDeleted,
     FileIoBurst,
     FileIoLimited,
+    /// <summary>An ancestor of a changed entry: something inside it changed.</summary>
+    Contained,
 }
 
 /// <summary>
@@ -206,6 +208,10 @@ public enum FilterField
     ExecutablePath,
     Country,
     Owner,
+    Directory,
+    PreviousName,
+    PreviousPath,
+    Any,
 }
 
 public enum FilterOperator

@@ -14,8 +14,8 @@ public sealed record FileIoSnapshot(
     FileIoFlow[] Flows,
     WorldActivity[] Activities,
     DateTime? SampledUtc,
-    long UnresolvedPaths,
-    long DroppedRecords)
+    long UnresolvedPaths = 0,
+    long DroppedRecords = 0)
 {
     /// <summary>
     /// The empty snapshot is disabled, so any narrowing of it stays disabled with no rows.

@@ -15,7 +15,7 @@ public static partial class FileVisuals
     const int EntryLimit = 2048;
     const int QueueLimit = 256;
     internal static readonly TimeSpan RecheckInterval = TimeSpan.FromSeconds(15);
-    internal const int StaleLoadLimit = 3;
+    internal const int MaximumRetries = 3;
     internal static readonly TimeSpan RetryBase = TimeSpan.FromSeconds(2);
     internal static readonly TimeSpan RetryCap = TimeSpan.FromMinutes(1);
     static readonly object gate = new();
@@ -81,7 +81,7 @@ public static partial class FileVisuals
     /// <summary>
     /// Unknown keys report zero failures and a default time.
     /// </summary>
-    internal static (int Failures, DateTime NotBefore) RetryState(FileVisualKey key)
+    internal static (int Streak, DateTime Due) RetryState(FileVisualKey key)
     {
         lock (gate)
             return entries.TryGetValue(key, out Entry? entry)
@@ -96,7 +96,7 @@ public static partial class FileVisuals
         get { lock (gate) return (entries.Count, bytes, pending.Count); }
     }
 
-    public static FileVisualKey Key(string path, bool directory, bool thumbnail, int side, long modified = 0)
+    public static FileVisualKey Key(string path, bool directory = false, bool thumbnail = true, int side = 32, long modified = 0)
     {
         string extension = Path.GetExtension(path).ToLowerInvariant();
         // Only images and videos asked as thumbnails, and every .exe, are keyed by their own path

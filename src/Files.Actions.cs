@@ -72,6 +72,10 @@ public static class ShellFileOperations
 		}
 		try
 		{
+			// The shell's file operation is a COM object of Windows; elsewhere (Mono) activating it
+			// would bring the whole runtime down.
+			if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+				throw new PlatformNotSupportedException("File operations need the Windows shell.");
 			operation = (ShellCom.IFileOperation)Activator.CreateInstance(
 				Type.GetTypeFromCLSID(new Guid("3AD05575-8857-4850-9277-11B85BDB8E09")))!;
 			Marshal.ThrowExceptionForHR(operation.SetOwnerWindow(owner));

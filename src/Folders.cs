@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace BrariVo;
 
-public sealed record FolderListing(string Path, BrowseEntry[] Entries, DateTime ListedUtc, bool Truncated, string Error) {
+public sealed record FolderListing(string Path, BrowseEntry[] Entries, DateTime ListedUtc, bool Truncated, string Error = null) {
     public string LiveUpdates { get; init; }
 }
 

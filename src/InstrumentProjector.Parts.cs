@@ -174,6 +174,19 @@ public sealed partial class InstrumentProjector
         }
     }
 
+    /// <summary>
+    /// A span as people read it: seconds under a minute, then minutes and seconds, hours and
+    /// minutes, days and hours. A negative span reads as none.
+    /// </summary>
+    public static string Duration(TimeSpan span)
+    {
+        if (span < TimeSpan.Zero) span = TimeSpan.Zero;
+        return span.TotalMinutes < 1 ? $"{(int)span.TotalSeconds} s"
+            : span.TotalHours < 1 ? $"{(int)span.TotalMinutes} min {span.Seconds} s"
+            : span.TotalDays < 1 ? $"{(int)span.TotalHours} h {span.Minutes} min"
+            : $"{(int)span.TotalDays} d {span.Hours} h";
+    }
+
     /// <summary>Lifetimes of one executable share a lane: keyed by its normalized path, or by name without one.</summary>
     private static string LaneKey(Lifetime lifetime) => lifetime.Path is { Length: > 0 } path
         ? InvestigationProjector.NormalizeExecutable(path)

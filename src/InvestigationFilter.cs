@@ -59,6 +59,10 @@ public static class InvestigationFilter
         return Evaluate(query, FilterDomain.Processes, p.Name + " " + p.Pid + " " + p.ExecutablePath, Field, Number);
     }
 
+    /// <summary>How many of the processes the query matches, each evaluated as Matches does without a network snapshot.</summary>
+    public static int? CountMatches(FilterQuery query, IEnumerable<ProcessEntity> processes) =>
+        processes.Count(p => Matches(query, p));
+
     public static bool Matches(FilterQuery query, DiskEntry file, bool cached = false)
     {
         string Extension() => Path.GetExtension(file.Name);

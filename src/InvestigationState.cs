@@ -359,6 +359,21 @@ public sealed class InvestigationProjector
             : desc ? values.OrderByDescending(nf).ThenBy(p => p.Key) : values.OrderBy(nf).ThenBy(p => p.Key);
     }
 
+    /// <summary>
+    /// Files sort like the other lists: text fields case-insensitively, sizes and times as
+    /// numbers with an unknown time below every real one, and the path breaking ties so paging
+    /// stays deterministic. Without a sort field the list goes by path.
+    /// </summary>
+    internal static IEnumerable<DiskEntry> SortDisk(IEnumerable<DiskEntry> values, InvestigationRequest request)
+    {
+        var field = request.SortField; bool desc = request.Descending;
+        bool text = field is not (FilterField.Size or FilterField.Modified);
+        Func<DiskEntry, string> tf = field switch { FilterField.Name => e => e.Name, FilterField.Extension => e => Path.GetExtension(e.Name), FilterField.Type => e => e.IsDirectory ? "folder" : "file", _ => e => e.Path };
+        Func<DiskEntry, double> nf = field == FilterField.Size ? e => e.IsUnscanned ? -1 : e.TotalBytes : e => e.ModifiedUtc?.Ticks ?? -1;
+        return text ? (desc ? values.OrderByDescending(tf, StringComparer.OrdinalIgnoreCase) : values.OrderBy(tf, StringComparer.OrdinalIgnoreCase)).ThenBy(e => e.Path, StringComparer.OrdinalIgnoreCase)
+            : (desc ? values.OrderByDescending(nf) : values.OrderBy(nf)).ThenBy(e => e.Path, StringComparer.OrdinalIgnoreCase);
+    }
+
     internal static IEnumerable<NetworkFlow> SortConnections(IEnumerable<NetworkFlow> values, InvestigationRequest request)
     {
         var field = request.ConnectionSortField; bool desc = request.ConnectionDescending;

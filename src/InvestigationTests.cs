@@ -87,7 +87,7 @@ public static class InvestigationTests
             Expect(injection.TotalMatches == 0, "search patterns remain parameterized literal metadata");
             // Only files aged one and two days fall after the cutoff three days back, giving
             // exactly two matches; the cutoff is written in round-trip "O" form.
-            var recent = store.Query(Q(FilterDomain.Files, FilterField.Time, FilterOperator.AfterOrEqual, now.AddDays(-3).ToString("O")),
+            var recent = store.Query(Q(FilterDomain.Files, FilterField.Modified, FilterOperator.After, now.AddDays(-3).ToString("O")),
                 0, 200, FilterField.Name);
             Expect(recent.TotalMatches == 2, "date predicates operate on UTC metadata timestamps");
             var enumerated = store.Query(Q(FilterDomain.Files, FilterField.Extension, FilterOperator.Equals, ".bin"),

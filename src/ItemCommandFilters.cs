@@ -33,7 +33,7 @@ public static class ItemCommandFilters
         }
         // Directories match everything beneath them through the prefix operator, so excluding one
         // excludes its whole subtree.
-        return new FilterClause(FilterField.Path, item.IsDirectory ? FilterOperator.PathPrefix : FilterOperator.Equals,
+        return new FilterClause(FilterField.Path, item.IsDirectory ? FilterOperator.Under : FilterOperator.Equals,
             [item.Path], exclude);
     }
 }

@@ -26,29 +26,25 @@ public static class ItemCommandFiltersTests
             RemoteAddress: "198.51.100.20",
             RemotePort: 443,
             State: "Established",
-            FirstSeenUtc: at,
-            LastSeenUtc: at);
+            FirstObservedUtc: at,
+            LastObservedUtc: at);
         var endpoint = new SceneItem(
             Id: 1,
             Key: "endpoint:" + NetworkSceneLayout.EndpointKey(flow),
             Label: "TCP peer · label",
             Path: "TCP 198.51.100.20:443",
             IsGroup: false,
-            Position: Vector3.Zero,
-            Size: Vector3.One,
-            IsFolder: false,
+            Minimum: Vector3.Zero,
+            Maximum: Vector3.One,
+            IsDirectory: false,
             IsProcess: false,
-            IsActivity: false,
-            FilePath: null,
             MemberKeys: [flow.Key],
             IsNetwork: true,
-            Energy: 0,
-            EndpointKey: NetworkSceneLayout.EndpointKey(flow),
-            GroupCount: 1);
+            EndpointKey: NetworkSceneLayout.EndpointKey(flow));
 
         // The filter is built from EndpointKey, not from Label or Path, so changing the display
         // text must not change what matches.
-        FilterClause endpointClause = ItemCommandFilters.ForItem(endpoint, excluded: false);
+        FilterClause endpointClause = ItemCommandFilters.ForItem(endpoint, exclude: false);
         FilterQuery endpointQuery = Query(endpointClause);
         Expect(
             endpointClause.Field == FilterField.EndpointKey && InvestigationFilter.Matches(endpointQuery, flow),
@@ -69,7 +65,7 @@ public static class ItemCommandFiltersTests
             "canvas peer command covers its genuine grouped connections across process lifetimes");
 
         // Exclusion inverts only this identity. A flow to another port of the same host stays in.
-        FilterQuery excludedEndpointQuery = Query(ItemCommandFilters.ForItem(endpoint, excluded: true));
+        FilterQuery excludedEndpointQuery = Query(ItemCommandFilters.ForItem(endpoint, exclude: true));
         Expect(
             !InvestigationFilter.Matches(excludedEndpointQuery, flow) &&
             InvestigationFilter.Matches(excludedEndpointQuery, flow with { RemotePort = 8443 }),
@@ -80,7 +76,7 @@ public static class ItemCommandFiltersTests
         var local = flow with { Key = "flow:bind", Protocol = "UDP", RemoteAddress = "", RemotePort = 0, LocalAddress = "::", LocalPort = 5353 };
         FilterQuery localQuery = Query(ItemCommandFilters.ForItem(
             endpoint with { Key = "endpoint:" + NetworkSceneLayout.EndpointKey(local), Path = "UDP local [::]:5353", EndpointKey = NetworkSceneLayout.EndpointKey(local) },
-            excluded: false));
+            exclude: false));
         Expect(
             InvestigationFilter.Matches(localQuery, local) && !InvestigationFilter.Matches(localQuery, local with { LocalPort = 5354 }) &&
             !InvestigationFilter.Matches(localQuery, local with { LocalAddress = "::1" }) && !InvestigationFilter.Matches(localQuery, local with { Protocol = "TCP" }),
@@ -90,8 +86,8 @@ public static class ItemCommandFiltersTests
         // another lifetime of the same peer does not match.
         FilterClause connectionClause = ItemCommandFilters.ForItem(
             new SceneItem(0, flow.Key, "peer", flow.RemoteAddress, false, Vector3.Zero, Vector3.Zero, false, false,
-                false, null, null, IsNetwork: true, 0, null, GroupCount: 1),
-            excluded: false);
+                false, null, null, IsNetwork: true, 0, null),
+            exclude: false);
         Expect(
             connectionClause.Field == FilterField.ConnectionKey && InvestigationFilter.Matches(Query(connectionClause), flow) &&
             !InvestigationFilter.Matches(Query(connectionClause), flow with { Key = "same-endpoint-other-lifetime" }),
@@ -100,33 +96,33 @@ public static class ItemCommandFiltersTests
         // An overflow group stands for several endpoints it does not list, so ForItem must return
         // null rather than make a filter.
         Expect(
-            ItemCommandFilters.ForItem(endpoint with { Key = "endpoint:overflow", IsGroup = true, EndpointKey = "overflow" }, excluded: false) == null,
+            ItemCommandFilters.ForItem(endpoint with { Key = "endpoint:overflow", IsGroup = true, EndpointKey = "overflow" }, exclude: false) == null,
             "overflow endpoint group cannot create an invented filter identity");
 
         // 80 lifetimes of the same PID are more than the 32-member limit in the check message. The
         // last one has exited, to cover ended processes.
         ProcessEntity[] processes = Enumerable.Range(0, 80).Select(i => new ProcessEntity(
             Key: "process:42:" + i,
-            Pid: 42, Generation: 1, Name: "browser", ExecutablePath: "C:\\apps\\日本語\\browser.exe",
-            StartTime: at.AddMinutes(-i), ExitTime: i == 79 ? at : null, Cpu: 0, MemoryBytes: 0,
-            LastSeenUtc: at, Ghost: false, Running: true, AccessFullyObserved: true, at, at)).ToArray();
+            Pid: 42, ParentPid: 1, Name: "browser", ExecutablePath: "C:\\apps\\日本語\\browser.exe",
+            StartedUtc: at.AddMinutes(-i), ExitedUtc: i == 79 ? at : null, CpuPercent: 0, WorkingSet: 0,
+            ObservedUtc: at, StartTimeEstimated: false, CpuValid: true, MemoryValid: true, at, at)).ToArray();
         var application = new SceneItem(
             -1, "process-group:" + "C:\\apps\\日本語\\browser.exe".ToUpperInvariant(), "browser ×80",
             "C:\\apps\\日本語\\browser.exe", false, Vector3.Zero, Vector3.One, true, true, false, null,
             processes.Select(p => p.Key).ToArray());
-        FilterClause applicationClause = ItemCommandFilters.ForItem(application, excluded: false);
+        FilterClause applicationClause = ItemCommandFilters.ForItem(application, exclude: false);
         FilterQuery applicationQuery = Query(applicationClause);
         // One path value means the group is matched by executable, not by 80 listed process keys
         // that a limit could cut short.
         Expect(
             applicationClause.Field == FilterField.ExecutablePath && applicationQuery.Clauses.Single().Values.Length == 1 &&
-            processes.All(p => InvestigationFilter.Matches(applicationQuery, p, now: at)),
+            processes.All(p => InvestigationFilter.Matches(applicationQuery, p, observedNow: at)),
             "application groups beyond 32 members use one full executable path and match every lifetime");
         // Path comparison ignores case, so an upper-cased path from a restart still matches. The
         // same file name in another folder does not.
         Expect(
-            InvestigationFilter.Matches(applicationQuery, processes[0] with { ExecutablePath = "C:\\apps\\日本語\\browser.exe".ToUpperInvariant(), Key = "process:42:restarted" }, now: at) &&
-            !InvestigationFilter.Matches(applicationQuery, processes[0] with { ExecutablePath = "D:\\another\\browser.exe" }, now: at),
+            InvestigationFilter.Matches(applicationQuery, processes[0] with { ExecutablePath = "C:\\apps\\日本語\\browser.exe".ToUpperInvariant(), Key = "process:42:restarted" }, observedNow: at) &&
+            !InvestigationFilter.Matches(applicationQuery, processes[0] with { ExecutablePath = "D:\\another\\browser.exe" }, observedNow: at),
             "application identity includes later lifetimes and path casing but excludes same-name binaries elsewhere");
         Expect(
             processes.All(p => InvestigationFilter.Matches(applicationQuery, Related(p, new ActivityReference(null, p.Key, null, p.ExecutablePath)))) &&
@@ -142,26 +138,26 @@ public static class ItemCommandFiltersTests
             InvestigationFilter.Matches(applicationQuery with { Domain = FilterDomain.Connections }, flow) &&
             !InvestigationFilter.Matches(applicationQuery, flow with { ExecutablePath = "D:\\another\\browser.exe" }),
             "application related connections use the complete executable location");
-        FilterQuery excludedApplication = Query(ItemCommandFilters.ForItem(application, excluded: true));
+        FilterQuery excludedApplication = Query(ItemCommandFilters.ForItem(application, exclude: true));
         Expect(
-            processes.All(p => !InvestigationFilter.Matches(excludedApplication, p, now: at)) &&
-            InvestigationFilter.Matches(excludedApplication, processes[0] with { ExecutablePath = "D:\\another\\browser.exe" }, now: at),
+            processes.All(p => !InvestigationFilter.Matches(excludedApplication, p, observedNow: at)) &&
+            InvestigationFilter.Matches(excludedApplication, processes[0] with { ExecutablePath = "D:\\another\\browser.exe" }, observedNow: at),
             "excluding a large application group excludes all members without truncation");
         // The same overflow rule applies to process groups. Key and label together mark the item
         // as an overflow pin.
         Expect(
-            ItemCommandFilters.ForItem(application with { Key = "process-overflow", Path = "Additional processes", Label = "+80 process pins" }, excluded: false) == null,
+            ItemCommandFilters.ForItem(application with { Key = "process-overflow", Path = "Additional processes", Label = "+80 process pins" }, exclude: false) == null,
             "overflow process groups do not create a fake process-lifetime filter");
 
         FilterQuery processQuery = Query(ItemCommandFilters.ForItem(application with
         {
             Key = processes[0].Key, IsGroup = false, MemberKeys = [processes[0].Key]
-        }, excluded: false));
+        }, exclude: false));
         // Processes 0 and 1 share PID 42 but differ in key. An exact process command must pick one
         // lifetime only.
         Expect(
-            InvestigationFilter.Matches(processQuery, processes[0], now: at) &&
-            !InvestigationFilter.Matches(processQuery, processes[1], now: at),
+            InvestigationFilter.Matches(processQuery, processes[0], observedNow: at) &&
+            !InvestigationFilter.Matches(processQuery, processes[1], observedNow: at),
             "an exact process command still distinguishes reused PID lifetimes");
         Console.WriteLine($"Item command filter checks: {checks} passed.");
 
@@ -174,9 +170,9 @@ public static class ItemCommandFiltersTests
         // Builds activity that points back to a process only through Reference, so the checks
         // exercise structured matching.
         SessionActivity Related(ProcessEntity process, ActivityReference? reference) => new(
-            SessionKey: "session", WorkspaceKey: null,
-            Event: new WorldActivity(1, ActivityKind.ProcessStarted, process.ExecutablePath ?? "", null, at, at,
-                Source: "process", ProcessName: process.Name, File: null, Reference: reference));
+            Origin: "session", Root: null,
+            Activity: new WorldActivity(1, ActivityKind.ProcessStarted, process.ExecutablePath ?? "", null, at, at,
+                Source: "process", Detail: process.Name, Details: null, Reference: reference));
     }
 
     /// <summary>

@@ -15,7 +15,7 @@ internal static class LauncherList
         var visible = Visible(workspaces, hidden);
         var rows = new List<LauncherRow>();
         rows.AddRange(BuiltInWorkspaces.All.Select(entry => new LauncherRow(LauncherRowKind.BuiltIn, entry.Name, entry.Key, BuiltIn: entry)));
-        rows.AddRange(visible.Select(tab => new LauncherRow(LauncherRowKind.Workspace, tab.Name, TakeKey(tab.Name, taken), WorkspaceId: tab.Id)));
+        rows.AddRange(visible.Select(tab => new LauncherRow(LauncherRowKind.Saved, tab.Name, TakeKey(tab.Name, taken), WorkspaceId: tab.Id)));
         rows.Add(new LauncherRow(LauncherRowKind.Customize, CustomizeLabel));
         return rows.ToArray();
     }

@@ -11,6 +11,24 @@ namespace BrariVo;
 public sealed record ListSummary(
     string Cursor, int Folders, int Files, int Denied, int Checks, double Seconds, string? Error = null);
 
+/// <summary>One folder of a listing, in the order it travels.</summary>
+/// <param name="Parent">Index of the folder it is in, among the folders listed before it; -1 for the root.</param>
+/// <param name="Name">Its name; the root's is its full path.</param>
+/// <param name="Created">Creation time as a FILETIME.</param>
+/// <param name="Modified">Last write time as a FILETIME.</param>
+/// <param name="File">The volume's file reference for it.</param>
+/// <param name="Listable">False when what is in it was not listed: access was denied, or it is a reparse point.</param>
+public sealed record ListedFolder(
+    int Parent, string Name, FileAttributes Attributes, long Created, long Modified, ulong File, bool Listable);
+
+/// <summary>One file of a listing, in the order it travels.</summary>
+/// <param name="Folder">Index of the folder it is in.</param>
+/// <param name="Allocated">Bytes the volume gives it.</param>
+/// <param name="File">The volume's file reference, shared by every name of a hard-linked file.</param>
+/// <param name="Linked">True when the file has more than one name.</param>
+public sealed record ListedFile(
+    int Folder, string Name, FileAttributes Attributes, long Size, long Allocated, long Created, long Modified, ulong File, bool Linked);
+
 /// <summary>
 /// The listing's wire protocol, shared by the service and its viewers.
 /// </summary>

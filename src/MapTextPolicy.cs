@@ -3,7 +3,7 @@ namespace BrariVo;
 internal static class MapTextPolicy
 {
 	public static SceneItem[] Candidates(SceneSnapshot scene,
-		string selectedKey, string hoveredKey, Func<SceneItem, bool>? onScreen = null)
+		string selectedKey, string? hoveredKey = null, Func<SceneItem, bool>? include = null)
 	{
 		// The footprint is measured on X and Z only; height is ignored.
 		float Area(SceneItem item) =>
@@ -17,7 +17,7 @@ internal static class MapTextPolicy
 		// with larger footprints winning ties; together they are then ordered closest first so
 		// the spatial grid's first registration is also the closest.
 		var everythingVisible = scene.Items.Where(
-			i => !i.IsProcess && !i.IsNetwork && (onScreen is null || onScreen(i))).ToArray();
+			i => !i.IsProcess && !i.IsNetwork && (include is null || include(i))).ToArray();
 		// Folders and files each have their own cap, so a large number of files cannot crowd out
 		// every folder name.
 		var directories = everythingVisible.Where(i => i.IsDirectory)

@@ -15,11 +15,11 @@ public sealed record NetworkFlow(
     string? State,
     DateTime FirstObservedUtc,
     DateTime LastObservedUtc,
-    long SentBytes,
-    long ReceivedBytes,
-    double SendBytesPerSecond,
-    double ReceiveBytesPerSecond,
-    bool RatesValid,
+    long SentBytes = 0,
+    long ReceivedBytes = 0,
+    double SendBytesPerSecond = 0,
+    double ReceiveBytesPerSecond = 0,
+    bool RatesValid = false,
     bool IsStale = false,
     PeerPlace? Place = null);
 
@@ -29,13 +29,13 @@ public sealed record NetworkSnapshot(
     NetworkFlow[] Flows,
     WorldActivity[] Activities,
     string Mode,
-    string? Error,
-    long LostEvents,
-    bool Enabled,
-    bool TrafficAvailable,
-    long ObservedSentBytes,
-    long ObservedReceivedBytes,
-    DateTime? SampledUtc)
+    string? Error = null,
+    long LostEvents = 0,
+    bool Enabled = false,
+    bool TrafficAvailable = false,
+    long ObservedSentBytes = 0,
+    long ObservedReceivedBytes = 0,
+    DateTime? SampledUtc = null)
 {
     /// <summary>
     /// Shared instance returned on every access: revision 0, no flows or activities, mode

@@ -23,7 +23,7 @@ internal sealed class NetworkSceneLayout
         var endpoints = network.Flows.Where(flow => allProcesses || root.Length == 0 || FlowSelected(flow, selectedKey, options, processPins) || flow.ExecutablePath is not null && Paths.Under(flow.ExecutablePath, root)).ToArray()
             .GroupBy(flow => EndpointKey(flow), StringComparer.Ordinal)
             .Select(g => new Endpoint(g.Key, Label(g.First()), g.ToArray(), g.Sum(Rate), g.Any(flow => FlowSelected(flow, selectedKey, options, processPins)))).ToArray();
-        var modeBudget = options.NetworkMode == NetworkDisplayMode.AllCompact ? 32 : EndpointBudget;
+        var modeBudget = options.NetworkMode == NetworkDisplayMode.BusiestAndSelected ? 32 : EndpointBudget;
         var all = endpoints.Where(e => options.NetworkMode != NetworkDisplayMode.SelectedOnly || e.Selected).ToArray();
         int selectedCount = all.Count(e => e.Selected);
         // Selected endpoints may push past the compact limit of 32 but never past EndpointBudget:
@@ -57,9 +57,9 @@ internal sealed class NetworkSceneLayout
             var first = endpoint.Flows.Max(f => f.FirstObservedUtc);
             // A traffic value of -1 in Meta marks rates that cannot be trusted this frame.
             instances.Add(new GpuInstance { Bounds = new Vector4(slot3.X - .25f, slot3.Z - .25f, .5f, .5f), Shape = new Vector4(slot3.Y, .15f, (float)(first - epoch).TotalSeconds, 0), Color = ThemeColors.Network, Meta = new Vector4(uid, sel ? 1 : 0, valid ? ProcessMetricScale.Normalize(ProcessMetric.Network, endpoint.Rate) : -1, 2) });
-            // For the overflow marker, MemberCount is the number of distinct hidden endpoints
+            // For the overflow marker, IndicatorCount is the number of distinct hidden endpoints
             // rather than 1.
-            items.Add(new SceneItem(uid, key, endpoint.Label, endpoint.Label, false, new Vector3(slot3.X - .25f, slot3.Y, slot3.Z - .25f), new Vector3(slot3.X + .25f, slot3.Y + .15f, slot3.Z + .25f), false, endpoint.Key == "overflow", false, null, endpoint.Flows.Select(f => f.Key).ToArray(), true, 8, endpoint.Key, MemberCount: endpoint.Key == "overflow" ? endpoint.Flows.Select(EndpointKey).Distinct(StringComparer.Ordinal).Count() : 1));
+            items.Add(new SceneItem(uid, key, endpoint.Label, endpoint.Label, false, new Vector3(slot3.X - .25f, slot3.Y, slot3.Z - .25f), new Vector3(slot3.X + .25f, slot3.Y + .15f, slot3.Z + .25f), false, endpoint.Key == "overflow", false, null, endpoint.Flows.Select(f => f.Key).ToArray(), true, 8, endpoint.Key, IndicatorCount: endpoint.Key == "overflow" ? endpoint.Flows.Select(EndpointKey).Distinct(StringComparer.Ordinal).Count() : 1));
             visible[endpoint.Key] = items[^1];
         }
         foreach (var endpoint in visibleEndpoints) AddEndpoint(endpoint);

@@ -238,6 +238,113 @@ public sealed class NtfsVolume : IDisposable
     }
 
 
+    /// <summary>
+    /// Reads the changes since the last read, or since the volume was opened or its position reset, and
+    /// moves the position past them. False when the journal was deleted or recreated, or could not be read.
+    /// </summary>
+    public bool ReadChanges(Action<UsnEntry> each)
+    {
+        try {
+            while (true) {
+                var page = ReadFrom(JournalId, NextUsn, 1 << 16, each);
+                if (page is not { } read) {
+                    return false;
+                }
+
+                NextUsn = read.Next;
+                if (!read.More) {
+                    return true;
+                }
+            }
+        } catch (Win32Exception) {
+            return false;
+        }
+    }
+
+
+    /// <summary>
+    /// Lists every entry of the file table, each as a record of its file, folder and name, in file
+    /// number order.
+    /// </summary>
+    public void Enumerate(Action<UsnEntry> each, CancellationToken cancellation)
+    {
+        // The whole usn range is asked for, so every entry comes back whatever its last change.
+        EnumData enumeration = new() {
+            StartFileReferenceNumber = 0,
+            LowUsn = 0,
+            HighUsn = long.MaxValue
+        };
+
+        // A 1 MiB buffer holds a few thousand records per call.
+        byte[] buffer = new byte[1 << 20];
+        unsafe {
+            while (true) {
+                cancellation.ThrowIfCancellationRequested();
+                fixed (byte* pointer = buffer) {
+                    if (!DeviceIoControl(handle, EnumUsnData,
+                     &enumeration, (uint)sizeof(EnumData),
+                     pointer, (uint)buffer.Length, out var returned, IntPtr.Zero)) {
+                        int error = Marshal.GetLastWin32Error();
+                        // The end of the file table is reported as an end-of-file error.
+                        if (error == HandleEof) {
+                            return;
+                        }
+
+                        throw new Win32Exception(error);
+                    }
+
+                    if (returned <= sizeof(ulong)) {
+                        return;
+                    }
+
+                    // The output starts with the file number to continue from, then the records.
+                    Parse(buffer.AsSpan(sizeof(ulong), (int)returned - sizeof(ulong)), each);
+                    enumeration.StartFileReferenceNumber = *(ulong*)pointer;
+                }
+            }
+        }
+    }
+
+
+    /// <summary>
+    /// Lists the file table's layout: each entry with its names, its data's size, its times and its
+    /// security id. With <paramref name="foldersOnly"/> only folders are given.
+    /// </summary>
+    public void Layout(bool foldersOnly, Action<LayoutEntry> each, CancellationToken cancellation)
+    {
+        LayoutInput input = new() {
+            Flags = LayoutRestart | LayoutNames | LayoutStreams | LayoutExtraInfo | LayoutEmptyStreams,
+            FilterType = 0 /* the whole volume */
+        };
+
+        // A 4 MiB buffer; the volume fills it with whole records and says how many it wrote.
+        byte[] buffer = new byte[4 << 20];
+        unsafe {
+            while (true) {
+                cancellation.ThrowIfCancellationRequested();
+                fixed (byte* pointer = buffer) {
+                    if (!DeviceIoControl(handle, QueryFileLayout,
+                     &input, (uint)sizeof(LayoutInput),
+                     pointer, (uint)buffer.Length, out var returned, IntPtr.Zero)) {
+                        int error = Marshal.GetLastWin32Error();
+                        // Every record has been returned once the volume answers end of file.
+                        if (error == HandleEof) {
+                            return;
+                        }
+
+                        throw new Win32Exception(error);
+                    }
+
+                    ParseLayout(buffer.AsSpan(0, (int)returned), foldersOnly, each);
+                }
+
+                // Later calls go on from where the last one stopped.
+                input.Flags &= ~LayoutRestart;
+            }
+        }
+    }
+
+
     /// <summary>Extracts the file layout data recorded in one buffer.</summary>
     public static void ParseLayout(ReadOnlySpan<byte> output, bool foldersOnly,
      Action<LayoutEntry> each)
@@ -283,7 +390,7 @@ public sealed class NtfsVolume : IDisposable
                         if (flags != 2 /* DOS name */) {
                             names.Add(new LayoutName(
                              BitConverter.ToUInt64(record[(offset + 8)..]),
-                             new string(MemoryMarshal.Cast<byte, char>(record.Slice(offset + 24, chars)))));
+                             MemoryMarshal.Cast<byte, char>(record.Slice(offset + 24, chars)).ToString()));
                         }
 
                         int next = (int)BitConverter.ToUInt32(record[offset..]);
@@ -408,13 +515,13 @@ public sealed class NtfsVolume : IDisposable
                 each(new UsnEntry(
                     File: file,
                     Parent: parent,
-                    Name: new string(MemoryMarshal.Cast<byte, char>(record.Slice(nameOffset, nameLength))),
-                    IsDirectory: (attributes & 0x10) != 0,
+                    Name: MemoryMarshal.Cast<byte, char>(record.Slice(nameOffset, nameLength)).ToString(),
+                    Directory: (attributes & 0x10) != 0,
                     Reason: reason,
                     Usn: usn,
 
-                    Seconds: seconds,
-                    Size: 0));
+                    TimeStamp: seconds,
+                    ModifiedTicks: 0));
             }
 
             // Records start on 8-byte boundaries, so the step is rounded up. A record of length 90

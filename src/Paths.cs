@@ -18,6 +18,23 @@ public static class Paths
     /// A root has no file name, so the path itself is returned.
     /// </summary>
     public static string Name(string path) => System.IO.Path.GetFileName(path.TrimEnd('\\')) is { Length: > 0 } name ? name : path;
+    /// <summary>
+    /// One folder or file under two spellings: letter case and a trailing separator do not count.
+    /// </summary>
+    public static bool Same(string a, string b) => PathOrder.Equal(a, b);
+    public static bool Same(ReadOnlySpan<char> a, string b) => Same(a.ToString(), b);
+    /// <summary>
+    /// A file's length, or the lengths of every file below a folder (links to other folders are not
+    /// entered); null when nothing is there. A folder that cannot be read throws.
+    /// </summary>
+    public static long? Bytes(string path) =>
+        System.IO.File.Exists(path) ? new System.IO.FileInfo(path).Length
+        : System.IO.Directory.Exists(path) ? Below(path).Sum(file => file.Length) : null;
+    /// <summary>The files below a folder, at every level; null when it is not there.</summary>
+    public static int? Files(string path) => System.IO.Directory.Exists(path) ? Below(path).Count() : null;
+    private static IEnumerable<System.IO.FileInfo> Below(string folder) =>
+        new System.IO.DirectoryInfo(folder).EnumerateFiles("*", new System.IO.EnumerationOptions
+        { RecurseSubdirectories = true, IgnoreInaccessible = false, AttributesToSkip = System.IO.FileAttributes.ReparsePoint });
 }
 
 /// <summary>Stable cross-scan identity of a disk, process or endpoint entity.</summary>
@@ -42,7 +59,7 @@ public static class DiskCacheIdentity
     /// Normalised and upper-cased before hashing, so case or trailing-separator variants of a root
     /// share one key. Only the first 24 hex characters, 96 bits, are kept.
     /// </summary>
-    public static string For(string root, bool processPathsOnly) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Paths.Normalize(root).ToUpperInvariant()))).Substring(0, 24) + (processPathsOnly ? "-process" : "");
+    public static string For(string root, bool processPathsOnly = false) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Paths.Normalize(root).ToUpperInvariant()))).Substring(0, 24) + (processPathsOnly ? "-process" : "");
 }
 
 public sealed record EntityRelationship(EntityIdentity From, EntityIdentity To, RelationshipKind Kind);

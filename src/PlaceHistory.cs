@@ -128,6 +128,36 @@ static extern int GetUserDefaultGeoName(System.Text.StringBuilder name, int coun
         if (dirty && now - savedUtc > System.TimeSpan.FromSeconds(30)) Save(now);
     }
 
+    /// <summary>
+    /// Writes what changed since the last save to the runtime folder, through a temporary file so
+    /// an interrupted write leaves the previous history whole. A failed write keeps the changes
+    /// for the next save and is thrown to the caller; without a runtime folder nothing is written.
+    /// </summary>
+    public void Save(System.DateTime now)
+    {
+        string json;
+        lock (gate)
+        {
+            savedUtc = now;
+            if (file is null || !dirty) return;
+            json = JsonSerializer.Serialize(stored);
+            dirty = false;
+        }
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            var temporary = file + ".tmp";
+            File.WriteAllText(temporary, json);
+            if (File.Exists(file)) File.Replace(temporary, file, null);
+            else File.Move(temporary, file);
+        }
+        catch (Exception ex) when (ex is IOException or System.UnauthorizedAccessException)
+        {
+            lock (gate) dirty = true;
+            throw;
+        }
+    }
+
     PlaceSnapshot Prepare(System.DateTime now)
     {
         var day = localDay(now);

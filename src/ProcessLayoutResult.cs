@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using EdgeIndex = System.Collections.Generic.Dictionary<ushort, System.Collections.Generic.HashSet<(ushort Other, BrariVo.CachedRelationEdgeFlags Flags)>>;
-using EdgeTransformer = System.Func<ushort, ushort, BrariVo.CachedRelationEdgeFlags, System.Collections.Generic.IEnumerable<(ushort, ushort, BrariVo.CachedRelationEdgeFlags)>>;
 
 namespace BrariVo;
 

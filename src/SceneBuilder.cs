@@ -31,7 +31,7 @@ public sealed class SceneBuilder
     internal int ExpansionCount => expanded.Count;
 
     public SceneSnapshot Build(DiskSnapshot disk, ProcessSnapshot processes, AreaMetric metric, bool allProcesses,
-        CameraState camera, int width, int height, float now, DateTime epoch, string? selectedKey,
+        CameraState camera, int width, int height, float now, DateTime epoch, string? selectedKey = null,
         SceneOptions? options = null, NetworkSnapshot? network = null, FileIoSnapshot? fileIo = null)
     {
         var timer = Stopwatch.StartNew();
@@ -62,7 +62,7 @@ public sealed class SceneBuilder
         if (worldMetric != metric) activityLayout.Clear();
         // Rebuilding is keyed on the entries array reference, not its contents. A new snapshot
         // array forces a rebuild even if it holds the same entries.
-        if (options.FilesystemView == FilesystemViewMode.UsageTreemap &&
+        if (options.FilesystemView == FilesystemViewMode.DiskMap &&
             (!ReferenceEquals(worldEntries, disk.Entries) || worldFocus != disk.Focus || worldMetric != metric))
             PrepareWorld(disk, metric);
         var instances = new List<GpuInstance>();
@@ -103,16 +103,16 @@ public sealed class SceneBuilder
             disk.Root, disk.Focus, disk.Status.Entries, 0, processResult.Groups,
             EventDurationSeconds: EventVisualTiming.Duration(options.EventDurationSeconds),
             AncestorDelaySeconds: EventVisualTiming.AncestorDelay(options.AncestorDelaySeconds),
-            TimelineUtc: displayedUtc,
+            EventVisualUtc: displayedUtc,
             LineBindings: bindings.ToArray(), FilesystemView: options.FilesystemView,
-            ExpiringBindings: options.ExplorationPaused ? [] : expiring,
-            ExplorationRegion: FilesystemViews.IsExploration(options.FilesystemView)
+            ExplorationDemand: options.ExplorationPaused ? [] : expiring,
+            FocusItem: FilesystemViews.IsExploration(options.FilesystemView)
                 ? worldRegions.GetValueOrDefault(disk.Focus) : null,
-            ExplorationStatus: FilesystemViews.IsExploration(options.FilesystemView) ? explorationLayout.Status : null,
-            Lens: options.Lens == MapLens.Usage || FilesystemViews.IsExploration(options.FilesystemView)
+            ExplorationView: FilesystemViews.IsExploration(options.FilesystemView) ? explorationLayout.Status : null,
+            Legend: options.Lens == MapLens.Size || FilesystemViews.IsExploration(options.FilesystemView)
                 ? null : Legend(options.Lens, displayedUtc),
             Findings: FilesystemViews.IsExploration(options.FilesystemView) ? null : Findings(displayedUtc),
-            ExplorationFocusFrame: FilesystemViews.IsExploration(options.FilesystemView)
+            FocusFrame: FilesystemViews.IsExploration(options.FilesystemView)
                 ? explorationLayout.FocusFrame : null);
         // The projectors run in order, and each takes the previous scene. File I/O projection
         // reads the activity layout state, so it must run after activity projection.
@@ -132,7 +132,7 @@ public sealed class SceneBuilder
             var color = entry.IsUnscanned ? ThemeColors.Intensity(ThemeColors.Unknown, .45f)
                 : ThemeColors.Intensity(entry.IsDirectory ? ThemeColors.Disk : ThemeColors.File,
                     .45f + Math.Min(node.Depth, 15) * .015f);
-            if (options.Lens != MapLens.Usage && !entry.IsUnscanned &&
+            if (options.Lens != MapLens.Size && !entry.IsUnscanned &&
                 LensValue(entry, options.Lens, displayedUtc) is { } lensIndex)
             {
                 var lensColor = options.Lens == MapLens.Type
@@ -169,7 +169,7 @@ public sealed class SceneBuilder
                 var childProjected = Math.Min(child.Bounds.W, child.Bounds.D) * height / Math.Max(1f, camera.Scale);
                 // Unscanned children with a zero metric need 3 projected pixels instead of 2.5, so
                 // the small placeholder tiles drop out before real content does.
-                float minimum = child.Entry.IsUnscanned && (metric == AreaMetric.Allocation
+                float minimum = child.Entry.IsUnscanned && (metric == AreaMetric.Bytes
                     ? child.Entry.TotalBytes : child.Entry.Files) == 0 ? 3 : 2.5f;
                 if (childProjected >= minimum) Add(child);
                 if (instances.Count >= 97_310) break;
@@ -184,7 +184,7 @@ public sealed class SceneBuilder
             float x0 = float.MaxValue, y0 = float.MaxValue, x1 = float.MinValue, y1 = float.MinValue;
             foreach (var point in points)
             {
-                var p = Vector4.Transform(new(point, 1), matrix);
+                var p = Vector4.Transform(new Vector4(point, 1), matrix);
                 x0 = Math.Min(x0, p.X / p.W); x1 = Math.Max(x1, p.X / p.W);
                 y0 = Math.Min(y0, p.Y / p.W); y1 = Math.Max(y1, p.Y / p.W);
             }
@@ -248,7 +248,7 @@ public sealed class SceneBuilder
                 // the parent's corner. Each square is at most 2.4, or one fourteenth of the
                 // parent's shorter side. For example, a 14 by 28 parent gives side 1 and gap 0.05.
                 var empty = childEntries.Where(e => e is { IsUnscanned: true } &&
-                    (metric == AreaMetric.Allocation ? e.TotalBytes : e.Files) == 0).Take(48).ToArray();
+                    (metric == AreaMetric.Bytes ? e.TotalBytes : e.Files) == 0).Take(48).ToArray();
                 for (int i = 0; i < empty.Length && prepared < WorldBudget; i++)
                 {
                     float side = Math.Min(2.4f, Math.Min(rect.W, rect.D) / 14);
@@ -260,10 +260,10 @@ public sealed class SceneBuilder
                 }
                 // Only children with a positive metric take part in the treemap. Zero-weight
                 // scanned children get no tile.
-                var real = childEntries.Where(e => (metric == AreaMetric.Allocation ? e.TotalBytes : e.Files) > 0).ToArray();
+                var real = childEntries.Where(e => (metric == AreaMetric.Bytes ? e.TotalBytes : e.Files) > 0).ToArray();
                 if (real.Length > 0)
                 {
-                    var weights = real.Select(e => (double)(metric == AreaMetric.Allocation ? e.TotalBytes : e.Files)).ToArray();
+                    var weights = real.Select(e => (double)(metric == AreaMetric.Bytes ? e.TotalBytes : e.Files)).ToArray();
                     var bytes = real.Select(e => e.Id).ToArray();
                     string key = entry.Path + "|" + metric;
                     Rect[] local;
@@ -591,7 +591,7 @@ public sealed class SceneBuilder
         {
             var top = item.IsNetwork ? (item.Minimum + item.Maximum) * .5f : new(
                 (item.Minimum.X + item.Maximum.X) * .5f, item.Maximum.Y, (item.Minimum.Z + item.Maximum.Z) * .5f);
-            var clip = Vector4.Transform(new(top, 1), pinMatrix);
+            var clip = Vector4.Transform(new Vector4(top, 1), pinMatrix);
             // Markers behind the camera or outside the depth range are skipped.
             if (clip.W <= 0 || clip.Z / clip.W is < 0 or > 1) continue;
             var marker = new Vector2((clip.X / clip.W + 1) * viewport.X / 2,

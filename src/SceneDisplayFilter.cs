@@ -85,7 +85,7 @@ public static class SceneDisplayFilter
         foreach (EntityRelationship relationship in scene.Relationships ?? Array.Empty<EntityRelationship>())
             // Graph facts name complete scene keys, not legacy process instances. Include process/socket
             // peers here; the spectate lens below then suppresses everything not touched by that process.
-            if (relationship.Kind != RelationshipKind.UsesExecutable)
+            if (relationship.Kind != RelationshipKind.RunsFrom)
             {
                 // Matches spread one hop in both directions as context. Context does not spread
                 // further through relationships.

@@ -18,19 +18,19 @@ public sealed record SceneOptions
 {
     public FilesystemViewMode FilesystemView { get; init; }
     public bool ExplorationPaused { get; init; }
-    public AreaMetric Metric { get; init; } = AreaMetric.Balanced;
+    public AreaMetric Metric { get; init; } = AreaMetric.Bytes;
     public bool AllProcesses { get; init; }
     public int HeatWindowSeconds { get; init; } = 60;
     public bool ShowProcesses { get; init; } = true;
     public ProcessMetric ProcessMetric { get; init; } = ProcessMetric.Overview;
     public NetworkDisplayMode NetworkMode { get; init; }
-    public ProcessGroupingMode ProcessGrouping { get; init; } = ProcessGroupingMode.Name;
+    public ProcessGroupingMode ProcessGrouping { get; init; } = ProcessGroupingMode.Automatic;
     // Sets of process keys, compared without regard to order.
-    public IReadOnlySet<string> ExpandedProcessGroups { get; init; } = new HashSet<string>(StringComparer.Ordinal);
+    public HashSet<string> ExpandedProcessGroups { get; init; } = new(StringComparer.Ordinal);
     /// <summary>
     /// The ordinal comparer keeps keys that differ only by case as separate members.
     /// </summary>
-    public IReadOnlySet<string> SpectatedProcessKeys { get; init; } = new HashSet<string>(StringComparer.Ordinal);
+    public IReadOnlySet<string> SpectatedProcessKeys { get; set; } = new HashSet<string>(StringComparer.Ordinal);
     /// <summary>
     /// SameView compares these floats exactly, so even a tiny change in duration or delay counts as
     /// a different view.

@@ -344,7 +344,7 @@ public static class SceneSemantics {
                 || existing.ObservedUtc < activity.ObservedUtc) {
                 changes[item.Key] = new EntityChange(
                     new EntityIdentity(item.Key),
-                    item.IsProcess ? EntityKind.Process : item.IsDirectory ? EntityKind.Directory
+                    item.IsProcess ? EntityKind.Process : item.IsDirectory ? EntityKind.Folder
                         : EntityKind.File,
                     kind,
                     activity.SourceUtc,

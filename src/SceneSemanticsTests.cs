@@ -69,7 +69,7 @@ public static class SceneSemanticsTests
         // Runs-from must target the nested folder, and no read or write relationship may appear
         // from where a process runs.
         s.check(nested.Relationships.Any(r => r.Kind == RelationshipKind.RunsFrom && r.From.Value == s.pin.Key && r.To.Value == s.folder.Key)
-            && nested.Relationships.All(r => r.Kind is not (RelationshipKind.Reads or RelationshipKind.Writes)), "the nearest visible containing folder is the executable anchor and never fabricates read/write observations");
+            && nested.Relationships.All(r => r.Kind is not (RelationshipKind.ReadsFrom or RelationshipKind.WritesTo)), "the nearest visible containing folder is the executable anchor and never fabricates read/write observations");
         // The group holds the live and exited members; the exited one's 80 CPU and 999999 working
         // set must be left out, so the figures equal the live process's 5 and 1024.
         s.check(s.projected.Measurements.Single(m => m.Entity.Value == s.pin.Key && m.Name == "cpu").Value == 5

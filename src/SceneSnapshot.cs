@@ -23,4 +23,15 @@ public sealed record SceneSnapshot(long Revision, GpuInstance[] Instances, Scene
   ExplorationViewStatus? ExplorationView=null,
   LensLegend? Legend=null,
   MapFindings? Findings=null,
-  SceneBounds? FocusFrame=null);
+  SceneBounds? FocusFrame=null)
+{
+  // Filters and tests narrow a copy made with `with` in place, so these streams are settable.
+  public SceneItem[] Items { get; set; } = Items;
+  public SceneGroup[]? Groups { get; set; } = Groups;
+  public EntityRelationship[]? Relationships { get; set; } = Relationships;
+  public EntityMeasurement[]? Measurements { get; set; } = Measurements;
+  public EntityChange[]? Changes { get; set; } = Changes;
+  public SceneActivity[]? ActivityObservations { get; set; } = ActivityObservations;
+  public GpuActivity[]? ActivityInstances { get; set; } = ActivityInstances;
+  public SceneLineBinding[]? LineBindings { get; set; } = LineBindings;
+}

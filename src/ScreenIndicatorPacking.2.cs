@@ -37,7 +37,7 @@ internal sealed class ScreenIndicatorPacking {
 
     public static Vector2 Size(
         int count,
-        float uiScale,
+        float uiScale = 1f,
         Vector2? glyphSize = null,
         Vector2? countTextSize = null) {
         var glyph = GlyphSize(glyphSize);

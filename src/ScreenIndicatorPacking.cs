@@ -11,7 +11,7 @@ namespace BrariVo;
 /// `CountTextSize` lets cluster widgets reserve enough label width before placement so
 /// the visible `xN` text stays inside the stage.
 /// </summary>
-internal readonly record struct ScreenIndicatorCandidate(
+internal record struct ScreenIndicatorCandidate(
     string Key,
     Vector2 Anchor,
     int Count = 1,

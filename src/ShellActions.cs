@@ -71,7 +71,7 @@ public static class ShellActions
     public static void OpenInExplorer(string folder) => Start(ExplorerStart(folder, false));
 
     public static void RevealInExplorer(string item) => Start(ExplorerStart(item, true));
-    internal static ProcessStartInfo ExplorerStart(string path, bool select)
+    internal static ProcessStartInfo ExplorerStart(string path, bool reveal)
     {
         RecyclePaths.RequireOrdinary(path);
         // The path is converted into a form for explorer.exe. Refusal is an argument error, so
@@ -82,7 +82,7 @@ public static class ShellActions
         // neither a folder handler nor the search path can stand in for it.
         return new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.Windows), "explorer.exe")) { UseShellExecute = false,
-            ArgumentList = { select ? "/select," + windows : windows } };
+            ArgumentList = { reveal ? "/select," + windows : windows } };
     }
 
     public static void Open(string path)
@@ -279,6 +279,26 @@ public static class ShellActions
         var cut = effect is { Length: >= 4 }
             && (BitConverter.ToInt32(effect.ToArray(), 0) & 2) != 0;
         return (paths, cut);
+    }
+
+    /// <summary>
+    /// Pins dropped or pasted items into a favourites group as shortcuts: whether each is a folder
+    /// is read off the UI thread, since a path may sit on a slow or absent drive. Gives the ids of
+    /// the shortcuts that are new; one already in the group, or a library that is full, adds none.
+    /// </summary>
+    public static async Task<List<string>> AddFavouriteLinksAsync(UserSettings settings, string group, string[] paths)
+    {
+        var targets = await Task.Run(() => paths.Where(Path.IsPathFullyQualified)
+            .Select(path => (Path: path, Directory: Directory.Exists(path))).ToArray()).ConfigureAwait(true);
+        var library = settings.Favourites;
+        List<string> added = [];
+        foreach (var (path, directory) in targets)
+        {
+            var before = library.Entries.Length;
+            if (library.Add(group, path, directory) is { } id && library.Entries.Length > before && !added.Contains(id))
+                added.Add(id);
+        }
+        return added;
     }
 
     /// <summary>Renames in place.</summary>

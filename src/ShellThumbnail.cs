@@ -22,7 +22,7 @@ internal static class ShellThumbnail
             if (factory.GetImage(new SIZE { cx = side, cy = side }, SIIGBF_THUMBNAILONLY, out bitmap) < 0 || bitmap == 0) return null;
             return Pixels(bitmap);
         }
-        catch (Exception e) when (e is COMException or IOException or UnauthorizedAccessException or ArgumentException) { return null; }
+        catch (Exception e) when (e is COMException or IOException or UnauthorizedAccessException or ArgumentException or DllNotFoundException) { return null; }
         finally
         {
             if (bitmap != 0) DeleteObject(bitmap);

@@ -1,0 +1,31 @@
+namespace BrariVo;
+
+/// <summary>
+/// Admits at most one frame per interval of a frame-rate limit, on a monotonic clock in seconds.
+/// A limit of 0 or less is unlimited. An admitted frame keeps the cadence when it is less than one
+/// interval late; a later frame starts a fresh interval, so lateness never causes catch-up bursts.
+/// Changing the limit admits at once and starts the new interval.
+/// </summary>
+public sealed class FramePacer
+{
+    private int limit;
+    private double next;
+
+    public bool TryBegin(int frameLimit, double now)
+    {
+        if (frameLimit <= 0 || frameLimit != limit)
+        {
+            limit = frameLimit;
+            if (frameLimit > 0) next = now + 1.0 / frameLimit;
+            return true;
+        }
+        if (now < next) return false;
+        double interval = 1.0 / frameLimit;
+        next = now - next < interval ? next + interval : now + interval;
+        return true;
+    }
+
+    /// <summary>Seconds until the next frame may begin; 0 when it may begin now or there is no limit.</summary>
+    public double DelaySeconds(int frameLimit, double now) =>
+        frameLimit <= 0 || frameLimit != limit ? 0 : Math.Max(0, next - now);
+}
