@@ -187,7 +187,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
 	            Watchdog();
 	        }
 	        /// <summary>A preset tab shown as an entry sheet.</summary>
-	        private void AddPresetShot(string template, string title, Func<bool> ready, bool map, int readyMs = 10000) => shots.Add(new SheetShot
+	        private void PresetShot(string template, string title, Func<bool> ready, bool map, int readyMs = 10000) => shots.Add(new SheetShot
 	        {
 	            Id = "preset-" + template.ToLowerInvariant(), Group = "presets", Title = "Preset: " + title,
 	            Setup = () => ShowAsync(PresetTab(template)),
@@ -197,7 +197,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
 	            Adjust = map ? FitAsync : null,
 	        });
 	        /// <summary>List modes share one walk differing only in which records they build.</summary>
-	        private void AddListShot(string id, ListMode mode, string title, Func<bool> ready, int readyMs = 8000) =>
+	        private void ListShot(string id, ListMode mode, string title, Func<bool> ready, int readyMs = 8000) =>
 	            PanelShot("list-" + id, "List: " + title, PanelKind.List,
 	                p => p.ListOf = mode, true,
 	                ready,

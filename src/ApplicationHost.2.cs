@@ -187,6 +187,9 @@ internal sealed partial class ApplicationHost : ApplicationContext
         }
     }
 
+    internal void ShowTabInNewWindow(MainForm origin, WorkspaceTab tab, NewTabOpening opening) =>
+        OpenTabInNewWindow(tab, opening, origin.View);
+
     internal void OpenTabInNewWindow(WorkspaceTab tab, NewTabOpening opening, SessionController origin)
     {
         if (exiting || FocusPendingConsent()) { return; }

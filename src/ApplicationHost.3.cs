@@ -245,6 +245,8 @@ internal sealed partial class ApplicationHost : ApplicationContext
         if (!exiting) workspaceMenu.ShowAtCursor();
     }
 
+    internal void ShowWorkspaceLauncher() => ShowWorkspaceMenu();
+
     internal void ApplyOrganized(WorkspaceOrderDialog dialog)
     {
         // Removals come first, so that renames and the new order only deal with workspaces that
@@ -327,6 +329,12 @@ internal sealed partial class ApplicationHost : ApplicationContext
         FilesViewMode originalMode = panel.FilesViewMode;
         bool originalPreview = Settings.PreviewSelectedImages;
         float originalScale = owner.Settings.UiScale;
+        void Check(bool passed, string name)
+        {
+            checks.Add(new { name, passed });
+            if (!passed) throw new InvalidOperationException(name);
+        }
+        static Task Visual(Func<bool> ready) => WaitForFavouritesAsync(ready);
         try
         {
             owner.Form.BringForward();
@@ -542,6 +550,38 @@ internal sealed partial class ApplicationHost : ApplicationContext
         string alpha = Paths.Normalize(Path.Combine(keys, "Alpha"));
         string other = Paths.Normalize(Path.Combine(fixture, "Other"));
         WindowEntry? first = null;
+        // Every check is recorded; a failed one fails the run without stopping the later ones.
+        void Check(bool value, string name, object? detail)
+        {
+            checks.Add(new { name, passed = value, detail });
+            passed &= value;
+        }
+        static Task WaitFor(Func<bool> ready, string what, int milliseconds) => WaitForFilesKeysAsync(ready, what, milliseconds);
+        PanelState[] FilesPanes() => WorkspaceLayout.VisibleFiles(first!.Form.View.ActiveTab);
+        PanelState FilesPaneA() => FilesPanes()[0];
+        PanelState FilesPaneB() => FilesPanes()[1];
+        static bool IsListView(PanelState pane) => HasSmallItems(pane);
+        static bool ShowsFolder(PanelState pane, string folder) => IsInFolder(pane, folder);
+        Task ClickFilesButton(string control) => ClickControlAsync(first!.Form, control);
+        // Opens the folder in the pane and gives that pane the keyboard, as a click in it would.
+        async Task FocusFilesFolder(PanelState pane, string folder)
+        {
+            first!.Form.Interface.NavigateFilesForExercise(pane.Id, folder);
+            await WaitFor(() => ShowsFolder(pane, folder) && first.Form.FilesRowsReady(pane.Id), "the pane shows " + folder, 8000);
+            first.Form.Interface.FocusFiles(pane.Id);
+        }
+        // Chooses a view from pane A's View menu, as a user does, and waits for the pane to show it.
+        async Task SelectViewFor(string view)
+        {
+            await ClickFilesButton("files.view." + FilesPaneA().Id);
+            await ClickFilesButton("files.view." + view + "." + FilesPaneA().Id);
+            await WaitFor(() => IsListView(FilesPaneA()) == (view == "list"), "the View menu chooses " + view, 8000);
+        }
+        async Task CheckView(string when)
+        {
+            await Task.Delay(150);
+            Check(IsListView(FilesPaneA()), "View still reports List " + when, new { step = FilesPaneA().ItemViewStep });
+        }
         try
         {
             // Updates, statistics and the shortcut are turned off so the run makes no network

@@ -20,6 +20,16 @@ internal sealed partial class ApplicationHost : ApplicationContext
         // This folder is created only later, before Retry, so the first request for it must fail.
         var missing=Path.Combine(fixture,"Not yet available");
         var failures=new List<string>();var scansStarted=0;
+        // An expectation is recorded; one that fails stops the exercise.
+        void Expect(bool value,string step){checks.Add(new{step,passed=value});if(!value){passed=false;throw new InvalidOperationException(step);}}
+        // A second launch of the program with these arguments, sent over the real activation pipe
+        // off the window thread, which answers it.
+        async Task ExerciseSecondaryRequest(string[] args)
+        {
+            if(!ApplicationRequest.TryParse(args,out var request,out var error))throw new InvalidOperationException("The secondary request does not parse: "+error);
+            var reply=await Task.Run(() => ApplicationActivation.Send(runtime,request,4000));
+            if(!reply.Accepted)throw new InvalidOperationException("The running instance refused the secondary request: "+reply.Error);
+        }
         try
         {
             // Every fixture folder exists before the first request; d and mapFolder hold a file
@@ -102,7 +112,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             // Clearing the filter only happens through the clear-filter control, which completes
             // the pending selection.
             var clear=second.Form.Interface.ControlPoint("files.external.clear-filter."+cPanel.Id);await second.Form.ClickForExercise(clear);
-            await WaitAsync(() => cPanel.Filter is {Text.Length:0}&&second.Form.View.Files.TryGetValue(cPanel.Id,out var cleared)&&cleared.Items.Any(i => FileBrowserService.PathEquals(i.FullPath,selected)),"clearing the filter selects the requested item in the real list");
+            await WaitAsync(() => cPanel.Filter is {Text.Length:0}&&second.Form.View.Files.TryGetValue(cPanel.Id,out var cleared)&&cleared.Items.Any(i => PathOrder.Equal(i.FullPath,selected)),"clearing the filter selects the requested item in the real list");
             Expect(string.IsNullOrEmpty(cPanel.Filter?.Text),"Clear filter is an explicit user action");
             // This file is written only after the row click, so the request is pending while it is
             // absent.
@@ -127,7 +137,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             // Creating the late file and refreshing c checks that a listing arriving after the
             // click does not bring back the cancelled selection.
             File.WriteAllText(later,"owned delayed selection fixture");Session.Browser.Refresh(c);
-            await WaitAsync(() => second.Form.View.Files.TryGetValue(cPanel.Id,out var delayed)&&delayed.Items.Any(i => FileBrowserService.PathEquals(i.FullPath,later)),"delayed item appears after manual selection");
+            await WaitAsync(() => second.Form.View.Files.TryGetValue(cPanel.Id,out var delayed)&&delayed.Items.Any(i => PathOrder.Equal(i.FullPath,later)),"delayed item appears after manual selection");
             Expect(second.Form.Interface.FilesSelection(cPanel.Id).SequenceEqual(new[]{selected}),"manual row selection cancels pending external selection before a late listing arrives");
             // The workspace pairs a map panel with a Files panel on e and is saved but not active.
             var mixed=WorkspaceLayout.CreateTab("Disk");mixed.Name="Inactive mixed workspace";mixed.MapPanel.Folder=mapFolder;

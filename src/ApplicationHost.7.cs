@@ -262,6 +262,8 @@ internal sealed partial class ApplicationHost : ApplicationContext
         });
 
         Vector2 ListPoint() => ui.ControlPoint("files.list." + panel.Id);
+
+        static Task Wait(Func<bool> condition) => WaitTimedAsync(condition, "Polish condition timed out.");
     }
 
     internal async Task SampleResourcesAsync(string stage, List<object> checks)
@@ -361,7 +363,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             // Waits until the favourite appears as a Location under the nested group; the target
             // path is compared with PathCase.
             await Wait(() => Settings.Favourites.Children(nested).Any(f => f.Kind == FavouriteKind.Location &&
-                PathCase.Equals(f.Target, rar)));
+                PathOrder.Equal(f.Target, rar)));
             Check(true, "the newest RAR is added to a nested project group through its Search context menu");
 
             WindowEntry filesOwner = windows.First(w => WorkspaceLayout.VisibleFiles(w.Form.View.ActiveTab, null).Length > 0);
@@ -371,7 +373,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             filesOwner.Form.BringForward(false);
             filesOwner.Form.Interface.NavigateFavouriteForExercise(filesPanel.Id, nested);
             string link = first.View.Settings.Favourites.Children(nested).Single(f => f.Kind == FavouriteKind.Location &&
-                PathCase.Equals(f.Target, rar)).Id;
+                PathOrder.Equal(f.Target, rar)).Id;
             // Navigating to the group should open the RAR itself as the panel's folder.
             await Wait(() => Paths.Same(filesPanel.Folder, rar));
             if (filesPanel.FilesViewMode != FilesViewMode.Tiles)
@@ -382,13 +384,13 @@ internal sealed partial class ApplicationHost : ApplicationContext
             Check(filesPanel.FilesViewMode == FilesViewMode.Tiles, "the project group opens in Files and switches to visual tiles");
 
             string renamed = Path.Combine(folder, "brarivo-exercise-renamed.rar");
-            CommandJob rename = Jobs.EnqueueRename([new(rar, renamed)], filesOwner.Record.Id);
+            FileJobs.Job rename = Jobs.EnqueueRename([new(rar, renamed)], filesOwner.Record.Id);
             // Each job is awaited through its completed result before the panel is expected to
             // follow the renamed or restored path.
             await Wait(() => Jobs.Completed.TryGetValue(rename.Id, out CommandResult? result) && result.Succeeded);
             await Wait(() => Paths.Same(filesPanel.Folder.AsSpan(), renamed));
             Check(rename.Succeeded && File.Exists(renamed), "a successful rename updates the project shortcut across windows");
-            CommandJob undo = Jobs.EnqueueHistory(false, filesOwner.Record.Id);
+            FileJobs.Job undo = Jobs.EnqueueHistory(false, filesOwner.Record.Id);
             await Wait(() => Jobs.Completed.TryGetValue(undo.Id, out CommandResult? result) && result.Succeeded);
             await Wait(() => Paths.Same(filesPanel.Folder.AsSpan(), rar));
             Check(undo.Succeeded && File.Exists(rar), "Undo restores the RAR and its project shortcut");
@@ -411,5 +413,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
         first.Close();
 
         void Check(bool passed, string name) => checks.Add(new { name, passed });
+
+        static Task Wait(Func<bool> condition) => WaitForRarProjectAsync(condition);
     }
 }

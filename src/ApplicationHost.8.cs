@@ -20,8 +20,14 @@ internal sealed partial class ApplicationHost : ApplicationContext
         OpenBuiltIn("Search");
         MainForm searchForm = windows.Last().Form;
         PanelState queryPanel = searchForm.View.ActiveTab.Panels.Single();
-        FilesService visualUi = visualForm.Interface, queryUi = searchForm.Interface;
+        CompactUi visualUi = visualForm.Interface, queryUi = searchForm.Interface;
         using var keepAlive = new CancellationTokenSource();
+        void Ok(bool passed, string name) => checks.Add(new { name, passed });
+        // The measured suite runs in the Search window; its phase is waited for off the window thread.
+        static void WaitPhase(ExercisePhase phase)
+        {
+            if (!phase.Wait(TimeSpan.FromMinutes(5))) throw new TimeoutException("The query performance suite did not finish.");
+        }
         try
         {
             Rectangle bounds = Screen.FromControl(visualForm).WorkingArea;
@@ -164,6 +170,14 @@ internal sealed partial class ApplicationHost : ApplicationContext
         string[] original = Settings.Workspaces.Select(w => w.Id).ToArray();
         var extra = WorkspaceLayout.CreateTab("Blank");
         extra.Name = "Order fixture";
+        void Ok(bool passed, string name) => checks.Add(new { name, passed });
+        // Opens the organizer as the tray does and works it from inside its modal loop, once shown.
+        void WithOrganizer(Action<WorkspaceOrderDialog> work)
+        {
+            using WorkspaceOrderDialog dialog = new(Settings.Workspaces, Settings.LauncherHidden) { AskName = AskWorkspaceName };
+            dialog.Shown += (_, _) => work(dialog);
+            if (dialog.ShowDialog() == DialogResult.OK) ApplyOrganized(dialog);
+        }
         // Windows present before the walk are remembered so that the one opened from the launcher
         // can be found and, on failure, closed.
         var initial = windows.Select(w => w.Record.Id).ToHashSet(StringComparer.Ordinal);
@@ -189,9 +203,9 @@ internal sealed partial class ApplicationHost : ApplicationContext
                 OrganizeWorkspaces();
             }
             Ok(Settings.Workspaces[0].Id == extra.Id, "native organizer buttons change saved launcher order");
-            Ok(live.All(w => windows.Single(x => x.Record.Id == w.Id).Settings.Workspaces
+            Ok(live.All(w => windows.Single(x => x.Record.Id == w.Item1).Settings.Workspaces
                     .Select(t => t.Id).SequenceEqual(w.Item2) &&
-                windows.Single(x => x.Record.Id == w.Id).Form.View.ActiveTab.Id == w.Item3),
+                windows.Single(x => x.Record.Id == w.Item1).Form.View.ActiveTab.Id == w.Item3),
                 "organizing saved workspaces changes no local tab order or active tab");
             // Flushing and reloading from disk proves the order survives normalization, not just
             // the copy held in memory.
@@ -208,7 +222,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             // names as they were.
             WithOrganizer(organizer =>
             {
-                couldRemove = organizer.RemoveButtonAvailableForExercise;
+                couldRemove = organizer.CanRemoveForExercise;
                 organizer.CancelForExercise();
             });
             Ok(couldRemove, "Organize workspaces offers Remove for a selected saved workspace");
@@ -217,10 +231,10 @@ internal sealed partial class ApplicationHost : ApplicationContext
 
             WithOrganizer(organizer =>
             {
-                organizer.Select(doomed.Id);
-                organizer.MarkSelectedForRemovalForExercise();
-                organizer.RenameSelected("Renamed fixture");
-                organizer.AcceptForExercise();
+                organizer.SelectForExercise(doomed.Id);
+                organizer.RemoveForExercise();
+                organizer.RenameForExercise(extra.Id, "Renamed fixture");
+                organizer.ApplyForExercise();
             });
             Ok(Settings.Workspaces.All(w => w.Id != doomed.Id),
                 "Apply removes the staged saved workspace");
@@ -290,7 +304,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             // Exactly one new window is expected from the launcher click; Single throws if none or
             // several were opened.
             MainForm created = windows.Single(w => !initial.Contains(w.Record.Id)).Form;
-            FilesService createdUi = created.Interface;
+            CompactUi createdUi = created.Interface;
             Stopwatch clock = Stopwatch.StartNew();
             // At least three frames must be drawn before the tab control point is clicked, so the
             // tab exists on screen; ten seconds is the limit.
@@ -323,5 +337,11 @@ internal sealed partial class ApplicationHost : ApplicationContext
             RemoveSavedWorkspace(extra.Id);
             ApplyWorkspaceOrder(original);
         }
+    }
+
+    /// <summary>The window messages the exercises send to the launcher.</summary>
+    private static class WindowMessage
+    {
+        internal const uint MOUSEMOVE = 0x0200, LBUTTONDOWN = 0x0201, LBUTTONUP = 0x0202, RBUTTONDOWN = 0x0204, RBUTTONUP = 0x0205;
     }
 }

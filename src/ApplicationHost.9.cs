@@ -16,6 +16,20 @@ internal sealed partial class ApplicationHost : ApplicationContext
         bool passed = true;
         string namesPath = Path.Combine(runtime, TabRestoreNames);
         bool skipExitCapture = false;
+        // A check is recorded and the run goes on; an expectation that fails also stops the phase.
+        void Check(bool value, string text, object? detail, ref bool passed)
+        {
+            checks.Add(new { check = text, passed = value, detail });
+            passed &= value;
+        }
+        void Expect(bool value, string text, object? detail, ref bool passed)
+        {
+            Check(value, text, detail, ref passed);
+            if (!value) throw new InvalidOperationException(text);
+        }
+        static string[] Restored(WindowEntry entry) => WindowIds(entry);
+        static int Subordinate(WorkspaceTab tab) => VisibleFilesCount(tab);
+        static Task WaitUntilAsync(Func<bool> ready, int milliseconds) => WaitAsync(ready, milliseconds);
         try
         {
             // Update checks, statistics, the first-run prompt and the global shortcut are turned
@@ -101,7 +115,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
 
                 // The hidden dialog owner is asked first, then every open window; a zero reply to
                 // message 17 would veto a Windows shutdown, so each reply must be non-zero.
-                IntPtr[] targets = new[] { dialogOwnerHandle }.Concat(windows.Select(w => w.Form.Handle)).ToArray();
+                IntPtr[] targets = new IntPtr[] { dialogOwnerHandle }.Concat(windows.Select(w => w.Form.Handle)).ToArray();
                 for (int target = 0; target < targets.Length; target++)
                 {
                     IntPtr handle = targets[target];
@@ -125,7 +139,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
                 // file; "C" holds the solo window's copy rather than the main window's tab, and
                 // "folders" holds the folder tab count so phases 2 and 3 compare against the same
                 // number.
-                File.WriteAllText(namesPath, JsonSerializer.Serialize(new Dictionary<string, string>(made.Select(m => KeyValuePair.Create(m.Key, m.Value.Id))) { ["C"] = soloTabId, ["F"] = fresh, ["folders"] = folders.ToString() }));
+                File.WriteAllText(namesPath, JsonSerializer.Serialize(new Dictionary<string, string>(made.ToDictionary(m => m.Key, m => m.Value.Id)) { ["C"] = soloTabId, ["F"] = fresh, ["folders"] = folders.ToString() }));
                 // Phase 1 ends as a session shutdown would end it, so the exit below must not
                 // capture the windows again and overwrite what the shutdown already wrote.
                 skipExitCapture = true;
@@ -194,6 +208,23 @@ internal sealed partial class ApplicationHost : ApplicationContext
 
     internal string? SavedWorkspaceName(WorkspaceWindowRecord window, string tabId) =>
         window.Sources.TryGetValue(tabId, out string? sourceId) ? savedWorkspaceNames.GetValueOrDefault(sourceId) : null;
+
+    /// <summary>The window a workspace tab is open in, if any.</summary>
+    private WindowEntry? WindowOfTab(string tabId) => windows.FirstOrDefault(w => w.Record.Workspaces.Any(t => t.Id == tabId));
+
+    /// <summary>The name of the saved workspace an open tab came from, for the window's tab menu.</summary>
+    internal string? SuggestSavedName(string tabId) =>
+        WindowOfTab(tabId) is { } entry ? SavedWorkspaceName(entry.Record, tabId) : null;
+
+    /// <summary>A command from a window's tab menu acts on that window's tab.</summary>
+    internal void HandleWorkspaceCommand(MainForm form, WorkspaceCommand command, string tabId) =>
+        ExecuteWorkspaceCommand(command, windows.FirstOrDefault(w => ReferenceEquals(w.Form, form))?.Record.Id, tabId);
+
+    /// <summary>A rename typed on a window's tab renames that window's tab.</summary>
+    internal void PrepareSavedWorkspaceRename(string tabId, string value)
+    {
+        if (WindowOfTab(tabId) is { } entry) RenameWorkspace(entry.Record.Id, tabId, value);
+    }
 
     internal void ExecuteWorkspaceCommand(WorkspaceCommand command, string? windowId, string id)
     {

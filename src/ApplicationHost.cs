@@ -115,7 +115,7 @@ internal sealed partial class ApplicationHost:ApplicationContext{
   // after Application.Run starts the message loop.
   using var host=new ApplicationHost(runtime,args);host.Post(()=>{
    if(args.Contains("--folder-integration-exercise"))_=host.RunFolderIntegrationExerciseAsync();
-   else if(args.Contains("--multiwindow-exercise"))_=args.Contains("--launcher-only")?host.RunLauncherExerciseAsync():host.RunMultiwindowExerciseAsync();
+   else if(args.Contains("--multiwindow-exercise"))_=args.Contains("--launcher-only")?host.RunLauncherExerciseAsync():host.RunNativeExerciseAsync();
    else host.AcceptActivation(request);
   });
   // The mutex is released even when the message loop throws, so a later launch can become the

@@ -72,7 +72,7 @@ public static class ArchitectureTests
             try { await disk.OpenAsync(other); }
             catch (SqliteException) { rejected = true; }
             // A failed live open also has to keep the cached identities, not just the root label.
-            Check(rejected && disk.Snapshot(maxEntries: 100000).Entries.Any(e => e.Id == identity),
+            Check(rejected && disk.Snapshot(maxRecords: 100000).Entries.Any(e => e.Id == identity),
                 "failed live replacement preserves cached identities");
             await disk.OpenAsync(root);
             await WaitUntil(() => disk.Status.Phase == "Live", "reopen after failed candidate");

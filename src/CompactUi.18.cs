@@ -83,10 +83,10 @@ public sealed partial class CompactUi : IDisposable
         bool hovered = false;
         if (interactive)
         {
-            SetNextItemAllowOverlap();
             // The button is at least one pixel each way, because a zero-sized item would break
-            // ImGui's item handling.
+            // ImGui's item handling. Dear ImGui 1.89 lets an item be overlapped only once it is drawn.
             bool clickedNow = InvisibleButton("graph-" + id, Vector2.Max(Vector2.One, size));
+            SetItemAllowOverlap();
             hovered = IsItemHovered();
             if (clicked != null)
             {

@@ -135,7 +135,7 @@ public sealed partial class CompactUi : IDisposable
     string worldTallyFor = "", worldMenuCountry = "";
     Vector2[] ringScratch = new Vector2[256];
 
-    public CompactUi(SessionController session, Action chooseFolder, Action fit, Action presentationChanged, bool allowElevation)
+    public CompactUi(SessionController session, Action chooseFolder, Action fit, Action presentationChanged, bool allowElevation = true)
     { this.session = session; this.chooseFolder = chooseFolder; this.fit = fit; this.presentationChanged = presentationChanged; this.allowElevation = allowElevation; EnsureWorkspaces(); search = ""; }
 
     public bool HasControl(string id) => controls.ContainsKey(id);
@@ -156,7 +156,7 @@ public sealed partial class CompactUi : IDisposable
     /// Returns false only when the point is over the hovered map and no panel is being dragged.
     /// Dragging a seam always keeps pointer capture, even over the map.
     /// </summary>
-    public bool CapturesPointer(Vector2 p, bool throughMenus = false) => !(MapRect.Contains(p) && (throughMenus ? mapHoveredThroughMenus : MapHovered) && dragPanel is null) || seamDragging;
+    public bool CapturesPointer(Vector2 p, bool throughMenus = false) => !(MapRect.Contains(p) && (throughMenus ? mapHoveredThroughMenus : MapHovered) && dragPanel is null) || SeamDragging;
 
     public event Action? RestartToUpdateRequested;
     public void ReviewReports() => reportReviewRequested = true;

@@ -366,7 +366,7 @@ public sealed class DiskStore : IDisposable
                     }
                 }
             }
-            var groups = twins.Values.Zip(twins.Keys, (t, k) => (t.Name, k.Bytes, t.Copies)).Where(g => g.Copies > 1).ToList();
+            var groups = twins.Where(t => t.Value.Copies > 1).Select(t => (t.Value.Name, t.Key.Bytes, t.Value.Copies)).ToList();
             var duplicates = groups.OrderByDescending(g => g.Bytes * (g.Copies - 1)).ThenBy(g => g.Name, StringComparer.Ordinal).Take(64)
                 .Select(g => new DuplicateGroup(g.Name, g.Bytes, g.Copies)).ToArray();
             long regenerableBytes = regenerable.Values.Sum(r => r.Bytes), regenerableFiles = regenerable.Values.Sum(r => r.Files);

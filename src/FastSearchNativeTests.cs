@@ -30,7 +30,7 @@ static class FastSearchNativeTests {
     }
     private sealed class NativeSearch {
         public bool impersonated;public VolumeIndex?index;
-        public IndexReply? Search (){ return OverPipe(new SearchRequest("*.rar",SearchSort.Modified,true,0,300),request=>{ using var identity=System.Security.Principal.WindowsIdentity.GetCurrent();impersonated|=identity.ImpersonationLevel==System.Security.Principal.TokenImpersonationLevel.Impersonation;return IndexSearch.Find(new(index!),new(request.Query,request.Sort,request.Descending,request.Offset,request.Limit),path=>VolumeListing.CanList(path)==true,"ready",default,SearchItemAccess.CanRead,null); }); }
+        public IndexReply? Search (){ return OverPipe(new SearchRequest("*.rar",SearchSort.Modified,true,0,300),request=>{ using var identity=System.Security.Principal.WindowsIdentity.GetCurrent();impersonated|=identity.ImpersonationLevel==System.Security.Principal.TokenImpersonationLevel.Impersonation;return IndexSearch.Find([index!],new(request.Query,request.Sort,request.Descending,request.Offset,request.Limit),path=>VolumeListing.CanList(path)==true,"ready",default,SearchItemAccess.CanRead,null); }); }
     }
     internal static IndexReply SessionOverPipe(IndexEngine engine,IndexRequest request){
         var name="BrariVo.Search.session-"+Guid.NewGuid().ToString("N");using var server=new NamedPipeServerStream(name,PipeDirection.InOut,1,PipeTransmissionMode.Byte,PipeOptions.Asynchronous);

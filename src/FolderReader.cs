@@ -24,7 +24,7 @@ public static class FolderReader
     private static extern bool GetFileInformationByHandleEx(SafeFileHandle file, int informationClass, byte[] buffer, int size);
 
     [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetFileInformationByHandle(SafeFileHandle file, out FileInformation information);
+    internal static extern bool GetFileInformationByHandle(SafeFileHandle file, out FileInformation information);
 
     public static List<FolderItem> Read(string folder)
     {
@@ -76,7 +76,7 @@ public static class FolderReader
             int length = BitConverter.ToInt32(entry[60..]);
             if (104 + length > entry.Length)   // a name reaching past the buffer would read out of range
                 return;
-            string name = new(MemoryMarshal.Cast<byte, char>(entry.Slice(104, length)));
+            string name = MemoryMarshal.Cast<byte, char>(entry.Slice(104, length)).ToString();
             // The dot entries describe the folder itself and its parent, so they are left out of
             // the items.
             bool metadata = name is "." or "..";
@@ -105,7 +105,7 @@ public static class FolderReader
         return time.Year <= 1601 ? null : time;
     }
 
-    private static SafeFileHandle Open(string folder)
+    internal static SafeFileHandle Open(string folder)
     {
         // The \\?\ prefix lifts the MAX_PATH limit; a UNC path needs the \\?\UNC\ form with its
         // leading backslashes dropped, as in \\server\share to \\?\UNC\server\share.
@@ -138,7 +138,7 @@ public static class FolderReader
     /// Pack 4 matches the native layout, where the FILETIME fields sit on 4-byte boundaries.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 4)]
-    private struct FileInformation   // BY_HANDLE_FILE_INFORMATION
+    internal struct FileInformation   // BY_HANDLE_FILE_INFORMATION
     {
         public uint Attributes;
         public long Created, Accessed, Written;

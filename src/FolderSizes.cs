@@ -88,7 +88,7 @@ public sealed class FolderSizes(DiskSourcePool pool, string runtime)
     }
 
     // Descendants known to any catalog, matched by name. Read-only across every database.
-    public (BrowseEntry[] Entries, bool Capped) FindBelow(string folder, string filter, int limit = 2000)
+    public (BrowseEntry[] Items, bool Capped) FindBelow(string folder, string filter, int limit = 2000)
     {
         // The LIKE escape character is '!', so it is doubled before % and _ are escaped.
         static string Escape(string text) => text.Replace("!", "!!").Replace("%", "!%").Replace("_", "!_");

@@ -104,7 +104,7 @@ public sealed partial class IndexEngine : IDisposable {
                 LayoutName name = entry.Names[0];
                 each(new UsnEntry(entry.File, name.Parent, name.Name, entry.IsDirectory, 0, 0, 0,
                     SearchDateMetadata.FileTimeTicks(entry.Modified)));
-            }, token), replay: true);
+            }, token), fallback: true);
         } else drive.Index.Build(each => drive.Volume.Enumerate(each, token));
         // If catch-up fails, the snapshot just built still lacks changes made since the listing
         // began, so the next pass must rebuild the drive instead of reading on from here.
@@ -114,7 +114,7 @@ public sealed partial class IndexEngine : IDisposable {
             // collection returns that memory. Later refreshes use a background collection to keep
             // searches responsive.
             GCSettings.LargeObjectHeapCompactionMode = GCLargeObjectHeapCompactionMode.CompactOnce;
-            GC.Collect(2, GCCollectionMode.Aggressive, blocking: true, compacting: true);
+            GC.Collect(2, GCCollectionMode.Forced, blocking: true, compacting: true);
         } else GC.Collect(2, GCCollectionMode.Forced, blocking: false);
         // Dates are marked ready only if they were on at the start and are still on now, and
         // catch-up succeeded.
@@ -476,7 +476,7 @@ public sealed partial class IndexEngine : IDisposable {
             DateMetadataState = results0.DateMetadataState, Timings = results0.Timings, FiltersAvailable = results0.FiltersAvailable,
             ScopeAvailable = results0.ScopeAvailable, Cursor = results0.PageCursor, RevisionExpired = results0.RevisionExpired,
             Outcome = request.Op == "search5"
-                ? results0.ScopeAvailable && results0.FiltersAvailable && indexes.Length > 0 ? SearchOutcome.Complete : SearchOutcome.Unavailable
+                ? results0.ScopeAvailable && results0.FiltersAvailable && indexes.Length > 0 ? SearchOutcome.Success : SearchOutcome.Unavailable
                 : null, ErrorCode = !results0.ScopeAvailable ? "scope-unavailable" : !results0.FiltersAvailable ? "filters-unavailable" : indexes.Length == 0 ? "coverage-unavailable" : "",
             Drives = reply.Drives.Where(d => query.RelevantRoot(d.Root)).ToArray() };
     }

@@ -32,6 +32,12 @@ internal sealed class MachineSampler : IDisposable
 
     private readonly SecondLines lines = new(Seconds);
     private readonly CpuProcessorHistory processors = new();
+
+    /// <summary>
+    /// Whether each logical processor's and core's last two minutes are kept; only the processor
+    /// grids read them, so they are off until a view asks.
+    /// </summary>
+    public bool ProcessorHistory { get; set; }
     private MachineNative.Counters? counters;
     private long second = -1;
     private string? error;
@@ -129,7 +135,7 @@ internal sealed class MachineSampler : IDisposable
             ? known.Logical.ToArray()
             : readings.Keys.OrderBy(k => k).Select(k => new CpuLogicalProcessor((int)(k / 4096), (int)(k % 4096), null)).ToArray();
         foreach (var p in logical) if (!readings.ContainsKey(p.Key)) readings[p.Key] = float.NaN;
-        processors.Record(at, readings);
+        if (ProcessorHistory) processors.Record(at, readings);
         lines.Set("cpu", at, total);
         // Processor performance is the share of the base frequency the cores run at.
         double? performance = counters.Read(PerformancePath).Where(p => p.Instance == "_Total").Select(p => (double?)p.Value).FirstOrDefault();
@@ -222,7 +228,7 @@ internal sealed class MachineSampler : IDisposable
         MachineLine Line(string label, string key) => new(label, lines.Window(key, at));
         var resources = new List<MachineResource>();
 
-        var usage = BuildProcessorUsage(topology, logical, readings, logical.Length, at, processors);
+        var usage = BuildProcessorUsage(topology, logical, readings, logical.Length, at, ProcessorHistory ? processors : null);
         var cpuFacts = new List<MachineFact>
         {
             new("Logical processors", MachineUnit.Count, logical.Length),

@@ -188,6 +188,7 @@ public sealed partial class MainForm : Form
         ui.CapturingTabView += tab => { SaveNavigation(); tab.Camera = new[] { camera.Target.X, camera.Target.Y, camera.Target.Z, camera.Scale, camera.Azimuth, camera.Elevation }; };
         ui.TabChanged += (previous, next) => { LoadCameraForCurrentView(); ResetNavigation(); RefreshTitle(); OverheadView(); };
         ui.FreezeChanged += value => { if (!value) { lastFrozenScene = ui.Active?.Scene; ui.ActivateDetail(); } };
+        ui.FreezeChanged += Wiring.FreezeChanged;
         KeyPreview = true;
         scriptedInput = args.Any(a => a == "--exercise" || a.EndsWith("-exercise", StringComparison.Ordinal));
         MouseMove += OnMouseMove;

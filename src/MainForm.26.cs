@@ -56,7 +56,7 @@ public sealed partial class MainForm : Forms.Form
         }
     }
 
-    private sealed class ActivityFixture
+    private sealed class ActivityWorld
     {
         public string root = null!;
 

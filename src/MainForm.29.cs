@@ -39,7 +39,7 @@ public sealed partial class MainForm : Form
         bool wasNetworkMonitoring = session.Workspace.NetworkMonitoring;
         // Fails at once when the layout has no free slot, before the listener, client or settings
         // are touched.
-        ListState programPanel = WorkspaceLayout.TryAdd(tab, PanelKind.List, activeId, DockZone.Center) ?? throw new InvalidOperationException("The native item-menu fixture needs one available panel slot.");
+        PanelState programPanel = WorkspaceLayout.TryAdd(tab, PanelKind.List, activeId, DockZone.Center) ?? throw new InvalidOperationException("The native item-menu fixture needs one available panel slot.");
         programPanel.ListOf = ListMode.Programs;
         programPanel.FollowTab = false;
         programPanel.Filter = new()

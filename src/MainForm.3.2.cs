@@ -195,7 +195,7 @@ public sealed partial class MainForm
         }
     }
 
-    private sealed class LineCheck
+    private sealed class FlowLineCheck
     {
         public SceneItem one;
         public SceneItem two;

@@ -67,7 +67,7 @@ public sealed partial class MainForm : Form
     /// all placed at known coordinates. The leaf carries a single Modified activity stamped at the
     /// observed time, which lets highlight timing be checked for the given duration and interval.
     /// </summary>
-    private (SceneSnapshot, DiskSnapshot, SceneItem, SceneItem, SceneItem) EventHighlightFixture(DateTime observed, float duration, float delay)
+    private (SceneSnapshot Graph, DiskSnapshot Buffer, SceneItem File, SceneItem Parent, SceneItem Root) EventHighlightFixture(DateTime observed, float duration, float delay)
     {
         var root = Path.Combine(runtime, "synthetic-event-world");
         SceneItem Item(long id, string path, bool folder, System.Numerics.Vector3 minimum, System.Numerics.Vector3 maximum) =>

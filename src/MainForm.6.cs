@@ -166,7 +166,7 @@ public sealed partial class MainForm:Form
    int serverPort=0,clientPort=0;
    await WaitUntil(()=>session.NetworkSnapshot.TrafficAvailable,15000);
    using var limit=new CancellationTokenSource(TimeSpan.FromSeconds(8));
-   using var listener=new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback,0);
+   var listener=new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback,0);
    listener.Start();serverPort=((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
    using var client=new System.Net.Sockets.TcpClient();
    // Accept is started before connecting so the loopback connection has a waiting acceptor; both

@@ -59,7 +59,7 @@ public sealed partial class MainForm : Form
             await frames(2);
             await ToolStep("recipe.editor.apply");
             check(!ui.RecipeEditorOpen
-                && RecipeParser.Parse(panel.Recipe).Recipe?.Scope == new RecipeScope("fixed", focused),
+                && RecipeParser.Parse(panel.Recipe).Recipe?.Scope == new global::BrariVo.RecipeScope("fixed", focused),
                 "Apply stores an absolute portable folder inside the recipe");
             // The JsonElement is cloned because it must stay valid after this document is
             // disposed.

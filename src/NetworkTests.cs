@@ -167,7 +167,7 @@ public static class NetworkTests
         using var processes = new ProcessSource(runtimeDirectory, coordinator);
         using var network = new NetworkSource(coordinator, processes);
         Pass(!network.Snapshot().Enabled && network.Snapshot().Flows.Length == 0, "network starts disabled");
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         using var client = new TcpClient();

@@ -129,7 +129,7 @@ namespace BrariVo
                 itemViewStep = value is 1 or 2 ? 0 : value;
                 // Only steps 0 to 6 move the view mode; a step outside that range is stored as
                 // given but leaves the mode unchanged.
-                if (value is >= 0 and <= 6) filesViewMode = itemViewStep < 3 ? FilesViewMode.Details : FilesViewMode.Tiles;
+                if (value is >= 0 and <= 6) filesViewMode = itemViewStep < 3 ? FilesViewMode.List : FilesViewMode.Tiles;
             }
         }
         int itemViewStep;

@@ -20,7 +20,7 @@ internal static class ProgramsTabTests
         WorkspaceTab created = WorkspaceLayout.CreateTab("Programs");
         Check(created.Template == "Programs" && created.Name == "Programs"
               && created.Panels.Count == 3 && created.MapPanel == null
-              && created.Panels.Any(p => p is { Kind: PanelKind.List, ListOf: ListMode.Processes }
+              && created.Panels.Any(p => p is { Kind: PanelKind.List, ListOf: ListMode.Programs }
                   && p.ProgramSort == FilterField.Cpu && p.ProgramSortDescending)
               && created.Panels.Any(p => p.Kind == PanelKind.Performance)
               && created.Panels.Any(p => p is { Kind: PanelKind.Details, DetailsOf: DetailsMode.Selection }),

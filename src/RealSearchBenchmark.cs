@@ -68,7 +68,7 @@ public static class RealSearchBenchmark
                   next = ListWire.ReadAsync(pipe, CancellationToken.None).GetAwaiter().GetResult()
                       ?? throw new IOException("The listing ended before its summary.");
               }
-            }, includeDirectories: true);
+            }, fallback: true);
             indexes.Add(index);
             Console.WriteLine($"Imported {index.Count:N0} permitted real metadata entries.");
         }

@@ -11,7 +11,7 @@ public sealed record RecipeProblem(string Where, string Message);
 public sealed record RecipeColumn(string Name, RecipeType Type, MachineUnit Unit = MachineUnit.Count, bool Varies = false, string Label = "", bool Identifier = false)
 {
     ///<summary>Whether the column holds text rather than a number.</summary>
-    public bool Textual => Type is RecipeType.Text or RecipeType.Material or RecipeType.Item or RecipeType.FluidBox;
+    public bool Textual => Type is RecipeType.Text;
 }
 
 ///<summary>One row. Cells agree with the columns by index.</summary>

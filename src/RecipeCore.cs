@@ -17,7 +17,7 @@ public sealed record RecipeShown(string Column, string Label);
 /// <summary>
 /// Unit is optional.
 /// </summary>
-public sealed record RecipeCompute(string Name, string Formula, MachineUnit? Unit) : RecipeStep;
+public sealed record RecipeCompute(string Name, string Formula, MachineUnit? Unit = null) : RecipeStep;
 public sealed record RecipeColumns(RecipeShown[] Shown) : RecipeStep;
 public sealed record RecipeView(string Kind, string? Value = null, string? Label = null, string? Lines = null,
     double? Max = null, double? WarnAt = null);

@@ -523,7 +523,7 @@ public static class RecipeFormula
 
     /// <summary>The names a sentence may be written against, beside what each is for, so that the writer is not left
     /// to guess.</summary>
-    public static readonly (string Signature, string Describes)[] Functions =
+    public static readonly (string Name, string Help)[] Functions =
     [
         ("if(condition, then, else)", "then when the condition holds, else otherwise"),
         ("min(a, b, ...) / max(a, b, ...)", "the least or greatest number"),

@@ -129,7 +129,7 @@ public sealed class RecipeHistory
         }
     }
 
-    public (string[] Names, float[][] Lines) Lines()
+    public (string[] Names, float[][] Values) Lines()
     {
         var names = lines.Select(l => l.Name).ToArray();
 

@@ -66,7 +66,7 @@ INSERT INTO meta(key,value) VALUES('finished','{"unreadable":false}');
     try
     {
       var scan = new ScanRead(file, root, false, File.GetLastWriteTimeUtc(file), false, 0, 0, null, "Saved", true);
-      foreach (var example in RecipeVocabulary.ScanExamples.Append(("All entries, bounded table display",
+      foreach (var example in RecipeVocabulary.ScanExamples.Append<(string Query, string Recipe)>(("All entries, bounded table display",
                                                                      "{\"source\":\"scan\",\"view\":{\"table\":{}}}")))
       {
         long start = Stopwatch.GetTimestamp();

@@ -133,7 +133,7 @@ internal static class RecipeTests
 
         // A column that a step derives is offered by the steps *after* it. Memory per copy, for
         // example, needs copies counted first. The editor offers the same to the view's column pickers.
-        var source = RecipeVocabulary.Examples.First(e => e.Name.StartsWith("Memory per copy"));
+        var source = RecipeVocabulary.Examples.First(e => e.Title.StartsWith("Memory per copy"));
         var derived = new RecipeDraft(source.Json);
         // Before(i) gives the columns step i can use: copies exists only after step 0 has counted
         // it.
@@ -177,7 +177,7 @@ internal static class RecipeTests
         var preview = new PanelState
         {
             Kind = PanelKind.Custom,
-            Recipe = RecipeVocabulary.Examples.First(e => e.Name.StartsWith("Temperatures")).Json
+            Recipe = RecipeVocabulary.Examples.First(e => e.Title.StartsWith("Temperatures")).Json
         };
         // The same demand query runs with and without the preview, so Machine is set only because
         // the preview is present.

@@ -121,7 +121,7 @@ public static class RecipeSources
                             if (seen.Add(resource.Id + "\n" + line.Label))
                                 rows.Add(new([resource.Name, KindName(resource.Kind), line.Label,
                                     line.Current, RecipeVocabulary.UnitName(graph.Unit), null, null, null, null],
-                                    resource, Unit: graph.Unit, Values: line.Values));
+                                    resource, Unit: graph.Unit, Recent: line.Values));
                 // Per logical processor and per core of the CPU resource, when the snapshot
                 // carries them: the recipe names logical and core, each with its own history.
                 var processor = data.Machine.Find("cpu");
@@ -137,7 +137,7 @@ public static class RecipeSources
                         var percent = float.IsFinite(reading.Percent) ? (double?)reading.Percent : null;
                         rows.Add(new([processor.Name, reading.Processor.HasValue ? "processor" : "core", reading.Label, percent,
                             "percent", (double?)reading.Processor, (double?)reading.Core, (double)reading.Group, percent],
-                            processor, Unit: MachineUnit.Percent, Values: reading.History));
+                            processor, Unit: MachineUnit.Percent, Recent: reading.History));
                     }
                     // Partial per-processor coverage is reported rather than hidden, for example
                     // "available for 64 of 128".

@@ -15,8 +15,10 @@ public sealed class ScanRecipes : IDisposable
     internal ScanRecipes(ScanCatalog catalog, Func<DateTime>? clock = null) { this.catalog = catalog; this.clock = clock ?? (() => DateTime.UtcNow); workers = [Task.Run(Worker), Task.Run(Worker)]; }
     internal int CachedCount { get { lock (gate) return cache.Count; } }
     internal int PendingCount { get { lock (gate) return pending.Count; } }
-    public async Task<RecipeResult> EvaluateAsync(Recipe recipe, RecipeQueryContext context, string filter, CancellationToken cancellation = default)
+    public async Task<RecipeResult> EvaluateAsync(Recipe recipe, RecipeQueryContext context, string filter = "", CancellationToken cancellationToken = default)
     {
+        var cancellation = cancellationToken;
+        filter ??= "";
         cancellation.ThrowIfCancellationRequested();
         // Each step is serialized with its runtime type so derived-type fields take part in the
         // key.
@@ -26,10 +28,19 @@ public sealed class ScanRecipes : IDisposable
         // The folder is compared case-insensitively and the filter without surrounding whitespace,
         // so requests differing only in these share one key.
         var key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new[] { recipe_key, normalized_folder.ToUpperInvariant(), filter.Trim() }))));
+        // A prepared result answers again while the covering scan is unchanged and, for a recipe
+        // that reads the clock, for a minute.
+        var covering = normalized_folder.Length == 0 ? null : catalog.Resolve(normalized_folder);
+        var identity = covering is null ? default : ScanRecipeEngine.Identity(covering);
         Work work;
         lock (gate)
         {
             ObjectDisposedException.ThrowIf(disposed, this);
+            if (covering is not null && cache.TryGetValue(key, out var cached) && cached.Origin == identity.Origin && cached.Revision == identity.Revision && clock() < cached.Next)
+            {
+                cache[key] = cached with { Used = clock() };
+                return cached.Result;
+            }
             // A pending run whose token is already cancelled is not joined; a new run replaces it
             // under the same key.
             if (!pending.TryGetValue(key, out work!) || work.Cancel.IsCancellationRequested)
@@ -42,7 +53,14 @@ public sealed class ScanRecipes : IDisposable
             }
             work.Waiters++;
         }
-        try { return await work.Done.Task.WaitAsync(cancellation).ConfigureAwait(false); }
+        try
+        {
+            var result = await work.Done.Task.WaitAsync(cancellation).ConfigureAwait(false);
+            // A live result prepared for a scan generation that has since been replaced is refused.
+            if (result.Coverage is { Availability: "live" } coverage && catalog.Resolve(normalized_folder) is { Live: true } now && now.Generation != coverage.Generation)
+                throw new OperationCanceledException("The scan this result was prepared from has been replaced.");
+            return result;
+        }
         finally { lock (gate) { work.Waiters--; if (work.Waiters == 0 && !work.Done.Task.IsCompleted) work.Cancel.Cancel(); } }
     }
     private async Task Worker()
@@ -63,8 +81,28 @@ public sealed class ScanRecipes : IDisposable
             catch (Exception ex) { result = Unavailable("unavailable", work.Folder, ex.Message); }
             // Removes the entry only if it still maps to this run, so a newer run queued under the
             // same key after this one was cancelled keeps its entry and waiters.
-            lock (gate) { if (pending.TryGetValue(work.Key, out var current) && current == work) pending.Remove(work.Key); Executed++; work.Done.TrySetResult(result); }
+            lock (gate)
+            {
+                if (pending.TryGetValue(work.Key, out var current) && current == work) pending.Remove(work.Key);
+                Executed++;
+                Keep(work, result);
+                work.Done.TrySetResult(result);
+            }
         }
+    }
+    /// <summary>
+    /// Keeps a result read from a scan, under the scan's identity as it was read, so an equal
+    /// request is answered without running again. At most sixteen are kept; the least recently
+    /// used goes first.
+    /// </summary>
+    private void Keep(Work work, RecipeResult result)
+    {
+        if (disposed || result.Coverage is not { Availability: "live" or "saved" } coverage) return;
+        if (catalog.Resolve(work.Folder) is not { } scan || scan.Root != coverage.Root) return;
+        var (origin, revision) = ScanRecipeEngine.Identity(scan);
+        var now = clock();
+        cache[work.Key] = new Cached(origin, revision, result, RecipeText.UsesClock(work.Recipe) ? now.AddSeconds(60) : DateTime.MaxValue, now);
+        while (cache.Count > 16) cache.Remove(cache.MinBy(c => c.Value.Used).Key);
     }
     private static RecipeResult Unavailable(string state, string folder, string note) => new(new RecipeTable([], [], [note]), null, [], new RecipeCoverage(state, folder, "", null, DateTime.UtcNow, false, false, 0, 0, "", 0));
     /// <summary>

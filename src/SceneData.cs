@@ -8,7 +8,8 @@ namespace BrariVo;
 /// process-container marker, a scan-group marker, a group's unscanned-extent marker or a
 /// network marker. GroupKey names the group a member range belongs to; MemberKeys names the
 /// member ranges a group marker aggregates. PickRadiusPixels is the screen-space pick distance;
-/// 0 means the full silhouette is the click target. Equality is by value, except that
+/// 0 means the full silhouette is the click target. GroupingCenter is where a screen-space marker
+/// was anchored before packing moved it to IndicatorCenter. Equality is by value, except that
 /// MemberKeys is compared by array reference.
 /// </summary>
 public sealed record SceneItem(long Id, string Key, string Label, string Path, bool IsDirectory,
@@ -18,7 +19,7 @@ public sealed record SceneItem(long Id, string Key, string Label, string Path, b
     float? ContentTop = null, int IndicatorCount = 1, Vector2? IndicatorCenter = null,
     float IndicatorSize = 0f, bool IndicatorHidden = false, Vector2? IndicatorFootprint = null,
     SceneRegionShape RegionShape = SceneRegionShape.Rectangle, Vector3? LabelAnchor = null,
-    long? FileBytes = null);
+    long? FileBytes = null, Vector2? GroupingCenter = null);
 
 /// <summary>
 /// Ties a line in the scene to the two items it links, named by their keys AKey and BKey. Index is

@@ -11,6 +11,8 @@ internal sealed class ScreenSpaceIndicatorPresenter
 {
     private const int MaximumIndicators = 642;
     private const int MaximumLines = 1025;
+    /// <summary>How far packing may move a marker from its anchor, in pixels at 1x scale.</summary>
+    public const float MaximumRadialDisplacement = ScreenIndicatorPacking.MaximumDisplacement;
     private readonly ScreenIndicatorPacking packing = new();
     private SceneSnapshot? source;
     private SceneSnapshot? owned;
@@ -137,7 +139,7 @@ internal sealed class ScreenSpaceIndicatorPresenter
                 var half = worldSize * .5f;
                 item = item with { Minimum = worldCenter - half, Maximum = worldCenter + half,
                     IndicatorCenter = center, IndicatorSize = indicatorSize, IndicatorHidden = false,
-                    IndicatorFootprint = footprints[n] };
+                    IndicatorFootprint = footprints[n], GroupingCenter = anchors[n] };
                 // The instance holds the box as x/z bounds plus y base and height in Shape.
                 // Signal.Y is 1 for a placed marker and -1 for a hidden one.
                 instance.Bounds = new(item.Minimum.X, item.Minimum.Z, worldSize.X, worldSize.Z);
@@ -148,7 +150,7 @@ internal sealed class ScreenSpaceIndicatorPresenter
             else
             {
                 item = item with { IndicatorCenter = null, IndicatorSize = indicatorSize, IndicatorHidden = true,
-                    IndicatorFootprint = null };
+                    IndicatorFootprint = null, GroupingCenter = null };
                 instance.Signal.Y = -1;
                 if (crowdedKeys.Contains(item.Key))
                 {

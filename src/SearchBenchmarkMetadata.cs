@@ -81,7 +81,7 @@ public static class SearchBenchmarkMetadata
                     frame = ListWire.ReadAsync(pipe, cancellation).GetAwaiter().GetResult() ??
                         throw new IOException("The listing ended before its summary.");
                 }
-            }, live: true);
+            }, fallback: true);
             imported.Add(index);
             log?.Invoke($"Imported {index.Count:N0} permitted entries from {drive.Root}.");
         }

@@ -47,7 +47,7 @@ public static class SearchChurnBenchmark
                     }
                 }
             }
-        }, restoreOrders: true);
+        }, fallback: true);
         indexed.Stop();
 
         // This is the real file count after the remainder was dropped, and every random pick below
@@ -250,7 +250,7 @@ public static class SearchChurnBenchmark
             }
 
             NameResults Search(SearchRequest request) =>
-                IndexSearch.Find(new { index }, request, _ => true, "ready", default, _ => true, null);
+                IndexSearch.Find([index], request, _ => true, "ready", default, _ => true, null);
         }
         finally { stop.Dispose(); }
     }
@@ -395,7 +395,7 @@ public static class SearchChurnBenchmark
         return costs;
 
         NameResults Measure(SearchRequest request) =>
-            IndexSearch.Find(new { index }, request, _ => true, "ready", default, _ => true, null);
+            IndexSearch.Find([index], request, _ => true, "ready", default, _ => true, null);
 
         double Rename(int leafAt)
         {

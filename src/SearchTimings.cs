@@ -34,9 +34,9 @@ namespace BrariVo
     /// </summary>
     public sealed record SearchPreparationProgress(
         string Stage,
-        string Root,
-        int Batch,
-        int RawRows,
-        int Eligible,
-        double ElapsedMs);
+        string Root = "",
+        int Batch = 0,
+        int RawRows = 0,
+        int Eligible = 0,
+        double ElapsedMs = 0);
 }

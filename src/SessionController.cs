@@ -700,7 +700,7 @@ public sealed class SessionController : IDisposable
                 if (!status.Root.Equals(previousRoot, StringComparison.OrdinalIgnoreCase))
                 { previousRoot = status.Root; runs.Clear(); Volatile.Write(ref spaces, new Dictionary<string, SpaceComposition>(StringComparer.OrdinalIgnoreCase)); }
                 // Copy-on-write: a tooltip may be formatting the old retained graph.
-                var next = new Dictionary<string, SpaceComposition>(Volatile.Read(ref spaces), StringComparer.OrdinalIgnoreCase);
+                var next = Volatile.Read(ref spaces).ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
                 // Paths that are no longer requested are dropped from both the output and the run
                 // record. If they are requested again, they are recomputed right away.
                 foreach (var stale in next.Keys.Where(k => !requested.Contains(k, StringComparer.OrdinalIgnoreCase)).ToArray()) { next.Remove(stale); runs.Remove(stale); }

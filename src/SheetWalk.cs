@@ -893,6 +893,56 @@ private sealed partial class SheetWalk
         }
     }
 
+    /// <summary>
+    /// The walk: it reads its options, prepares the fixture and the settings, opens one window at
+    /// the sheet's size, then takes every shot in turn while the fixture is stirred. The reports are
+    /// always written and the app exits; the watchdog ends the process when the walk overruns.
+    /// </summary>
+    internal async Task RunAsync()
+    {
+        watchdog = new System.Threading.Timer(Watchdog, null, StartUpLimit + Cap + TimeSpan.FromMilliseconds(ShotLimitMs), Timeout.InfiniteTimeSpan);
+        using var stir = new CancellationTokenSource();
+        Task? stirring = null;
+        try
+        {
+            ParseGroups();
+            ChooseFolders();
+            PrepareSettings();
+            WorkspaceTab baseTab = WorkspaceLayout.CreateTab("Blank");
+            baseId = baseTab.Id;
+            var record = new WorkspaceWindowRecord { Main = true, Workspaces = [baseTab], Copies = [baseTab.Id] };
+            if (host.CreateWindow(record) is null) throw new InvalidOperationException("the walk's window did not open");
+            entry = host.windows.Single(w => w.Record.Id == record.Id);
+            Form.WindowState = FormWindowState.Normal;
+            Form.ClientSize = new Size(Width, Height);
+            dpiScale = Form.DeviceDpi / 96f;
+            windowText = $"{Form.Width}x{Form.Height}";
+            clientText = $"{Form.ClientSize.Width}x{Form.ClientSize.Height}";
+            if (!await UntilAsync(() => Form.ExerciseFrames > 3, (int)StartUpLimit.TotalMilliseconds))
+                throw new TimeoutException("the walk's window did not draw within " + StartUpLimit.TotalMinutes + " minutes");
+            BuildShots();
+            if (stirFiles.Count > 0) stirring = StirAsync(stir.Token);
+            shotsClock.Start();
+            foreach (SheetShot shot in shots.ToArray()) await RunShotAsync(shot);
+        }
+        catch (Exception error)
+        {
+            lock (gate) fatal = fatal.Length > 0 ? fatal : error.GetType().Name + ": " + error.Message;
+        }
+        finally
+        {
+            stir.Cancel();
+            if (stirring is not null) await stirring;
+            finished = DateTime.UtcNow;
+            WriteReports();
+            reportsFinal = true;
+            // From here on the watchdog bounds only the exit.
+            watchdog.Change(ExitLimit, Timeout.InfiniteTimeSpan);
+            host.ExerciseExitCode = Passed ? 0 : 1;
+            await host.ExitAsync(false, false, false);
+        }
+    }
+
     // The walk's own fixture is built once: a marker file says it is complete, so a later run
     // only collects the files to stir.
     private void BuildFixture(string fixture)

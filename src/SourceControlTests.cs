@@ -81,7 +81,7 @@ public static class SourceControlTests
                 "disabled-source retries neither enable them nor elevate the active process source");
             // Port 0 lets the OS pick a free port, so the test never collides with a fixed port;
             // the listener gives the network source a known endpoint owned by this process.
-            using var listener=new System.Net.Sockets.TcpListener(
+            var listener=new System.Net.Sockets.TcpListener(
                 System.Net.IPAddress.Loopback,0);
             listener.Start();
             int port=((System.Net.IPEndPoint)listener.LocalEndpoint).Port;

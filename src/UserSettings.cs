@@ -181,8 +181,8 @@ public sealed partial class UserSettings
             // the usual match of panel kinds and list modes in order.
             var untouched =
                 saved.Template == "Files"
-                  && saved.Panels is [{ Kind: PanelKind.Files, ListOf: ListMode.Tasks }, { Kind: PanelKind.Files, ListOf: ListMode.Tasks },
-                                      { Kind: PanelKind.Details, ListOf: ListMode.Tasks, DetailsOf: DetailsMode.Selection }]
+                  && saved.Panels is [{ Kind: PanelKind.Files, ListOf: ListMode.Programs }, { Kind: PanelKind.Files, ListOf: ListMode.Programs },
+                                      { Kind: PanelKind.Details, ListOf: ListMode.Programs, DetailsOf: DetailsMode.Selection }]
                    || live.SequenceEqual(template.Panels.Select(p => (p.Kind, p.ListOf)));
             if (!untouched)
             {

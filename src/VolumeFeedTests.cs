@@ -528,7 +528,7 @@ public static class VolumeFeedTests
         return b.ToArray();
     }
 
-    static LayoutEntry FolderEntry(ulong file, ulong parent, string name, uint security, FileAttributes extra = FileAttributes.None) => new(
+    static LayoutEntry FolderEntry(ulong file, ulong parent, string name, uint security, FileAttributes extra = default) => new(
         file, FileAttributes.Directory | extra, 1, 2, 0, 0, security,
         [new LayoutName(parent, name)]);
 

@@ -1079,7 +1079,7 @@ public static class WorkspaceLayout
             // ItemView, so a saved mode that disagrees with its step is overwritten.
             if (!Enum.IsDefined(p.FilesViewMode)) p.FilesViewMode = FilesViewMode.List;
             p.ItemViewStep = FileViewGeometry.Normalize(p.ItemViewStep, p.FilesViewMode);
-            p.FilesViewMode = p.ItemViewStep < 3 ? FilesViewMode.List : FilesViewMode.ItemView;
+            p.FilesViewMode = p.ItemViewStep < 3 ? FilesViewMode.List : FilesViewMode.Tiles;
             if (!FilesViewDefaults.ValidColumns(p.ItemColumns, 5)) p.ItemColumns = "";
             if (!FilesViewDefaults.ValidColumns(p.RecycleColumns, 4)) p.RecycleColumns = "";
             // Cuts the recycle filter to at most 256 characters; a null filter becomes "".

@@ -1,9 +1,10 @@
 // Stand-in for members of .NET 5+ types that net48 lacks and Polyfill doesn't give: nint.Zero and
 // nint.Add, Array.Fill, string.Replace with a StringComparison, PipeOptions.CurrentUserOnly,
-// FileAttributes.None, TcpListener.AcceptTcpClientAsync(CancellationToken) and
+// FileAttributes.None, TcpListener.AcceptTcpClientAsync and TcpClient.ConnectAsync with a CancellationToken, and
 // FolderBrowserDialog.UseDescriptionForTitle. Each does what its .NET namesake does, as far as net48
 // can.
 using System.IO.Pipes;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
@@ -35,8 +36,9 @@ static class MemberShims
 
     extension(PipeOptions)
     {
-        // The value .NET gives the flag: the pipe is limited to the user who created it.
-        public static PipeOptions CurrentUserOnly => (PipeOptions)0x20000000;
+        // net48's pipes refuse .NET's flag; there the pipe security the code sets limits the pipe
+        // to its user instead.
+        public static PipeOptions CurrentUserOnly => PipeOptions.None;
     }
 
     extension(FileAttributes)
@@ -50,6 +52,16 @@ static class MemberShims
         using (token.Register(listener.Stop))
         {
             try { return await listener.AcceptTcpClientAsync().ConfigureAwait(false); }
+            catch (Exception) when (token.IsCancellationRequested) { throw new OperationCanceledException(token); }
+        }
+    }
+
+    public static async Task ConnectAsync(this TcpClient client, IPAddress address, int port, CancellationToken token)
+    {
+        // net48 can't cancel a connect; closing the client ends it, as cancellation does.
+        using (token.Register(client.Close))
+        {
+            try { await client.ConnectAsync(address, port).ConfigureAwait(false); }
             catch (Exception) when (token.IsCancellationRequested) { throw new OperationCanceledException(token); }
         }
     }
