@@ -20,7 +20,7 @@ internal sealed partial class ApplicationHost:System.Windows.Forms.ApplicationCo
     /// under the fixture folder. It records results in checks and always tries to recover leftover
     /// fixture items and restore both windows afterwards.
     /// </summary>
-    private async System.Threading.Tasks.Task ExerciseRecycleFiles(System.Collections.Generic.List<object> checks,string fixture)
+    private async System.Threading.Tasks.Task ExerciseRecycleFilesAsync(System.Collections.Generic.List<object> checks,string fixture)
     {
         // At least two windows must already show a files panel. Otherwise the indexing below
         // throws before the try block, so no cleanup runs.

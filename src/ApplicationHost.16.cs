@@ -55,6 +55,20 @@ internal sealed partial class ApplicationHost : ApplicationContext
         bool resultWritten = false;
         int uiThread = Environment.CurrentManagedThreadId;
         EventHandler? onExit = null;
+        // An expectation is recorded; one that fails ends the run, which the catch below records.
+        void Expect(bool value, string check)
+        {
+            checks.Add(new { check, pass = value });
+            if (!value) throw new InvalidOperationException(check);
+        }
+        static Task WaitUntil(Func<bool> ready) => WaitForWindowsAsync(ready);
+        void WriteResult(string fixture, bool succeeded, List<object> results)
+        {
+            resultWritten = true;
+            ExerciseExitCode = succeeded ? 0 : 1;
+            File.WriteAllText(Path.Combine(runtime, "multiwindow-result.json"), JsonSerializer.Serialize(
+                new { passed = succeeded, fixture, checks = results }, new JsonSerializerOptions { WriteIndented = true }));
+        }
         // This handler writes the result if the message loop ends before the finally block runs.
         // It does nothing on any thread but the one that started the exercise, and it unsubscribes
         // itself after writing.

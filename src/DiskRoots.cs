@@ -25,6 +25,9 @@ internal sealed class ScanCatalog
         this.runtime = runtime;
     }
 
+    /// <summary>True once the pool of live sources has closed, so no live answer can be trusted.</summary>
+    internal bool Disposed => pool?.Disposed == true;
+
     public ScanRead Resolve(string folder)
     {
         // A live source wins outright, even when a saved root lies deeper under the folder.

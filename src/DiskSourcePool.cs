@@ -47,6 +47,9 @@ public sealed class DiskSourcePool(string runtimeDirectory) : IDisposable
     public int OpenCount
     { get { lock (gate) return entries.Count; } }
 
+    internal bool Disposed
+    { get { lock (gate) return disposed; } }
+
     public DiskLease Acquire(string root)
     {
         root = Paths.Normalize(root);

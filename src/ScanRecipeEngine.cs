@@ -35,10 +35,17 @@ internal static class ScanRecipeEngine
     }
 
     /// <summary>
-    /// What a result was read from: the scan's root, kind and place in time. A cached result stands
-    /// only while the covering scan still has the same identity.
+    /// What a result was read from: the kind of scan, its root and its place in time (a live
+    /// source's generation and revision, a saved snapshot's write time). A kept result stands only
+    /// while the covering scan still has the same identity.
     /// </summary>
     internal static (string Origin, string Revision) Identity(ScanRead scan) =>
-        ((scan.Live ? "live:" : "saved:") + scan.Root.ToUpperInvariant() + "|" + scan.File,
-         scan.Live ? scan.Generation + ":" + scan.Revision : scan.Written.Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        Identity(scan.Live ? "live" : "saved", scan.Root, scan.Generation, scan.Revision, scan.Written);
+
+    internal static (string Origin, string Revision) Identity(RecipeCoverage coverage) =>
+        Identity(coverage.Availability, coverage.Root, coverage.Generation, coverage.Revision, coverage.AsOfUtc ?? DateTime.MinValue);
+
+    private static (string Origin, string Revision) Identity(string availability, string root, long generation, long revision, DateTime written) =>
+        (availability + ":" + root.ToUpperInvariant(),
+         availability == "live" ? generation + ":" + revision : written.Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture));
 }

@@ -98,8 +98,7 @@ public sealed class ScanRecipes : IDisposable
     private void Keep(Work work, RecipeResult result)
     {
         if (disposed || result.Coverage is not { Availability: "live" or "saved" } coverage) return;
-        if (catalog.Resolve(work.Folder) is not { } scan || scan.Root != coverage.Root) return;
-        var (origin, revision) = ScanRecipeEngine.Identity(scan);
+        var (origin, revision) = ScanRecipeEngine.Identity(coverage);
         var now = clock();
         cache[work.Key] = new Cached(origin, revision, result, RecipeText.UsesClock(work.Recipe) ? now.AddSeconds(60) : DateTime.MaxValue, now);
         while (cache.Count > 16) cache.Remove(cache.MinBy(c => c.Value.Used).Key);

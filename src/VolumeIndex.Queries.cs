@@ -312,7 +312,7 @@ public sealed partial class VolumeIndex
         List<RowKey> keys = [];
         lock (gate)
         {
-            existing = selections.TryGetValue(key, out var found) ? found : null;
+            existing = Prepared(key);
             seq = changeSeq;
             read = built;
             if (existing is { Broad: false, Members: { } members })

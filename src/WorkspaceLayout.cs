@@ -799,7 +799,7 @@ public static class WorkspaceLayout
             Id = NewId(),
             Kind = kind,
             Scope = kind == PanelKind.Activity || kind == PanelKind.Composition || kind == PanelKind.Timeline
-                ? PanelScope.AnyFolder : PanelScope.OpenFolder,
+                ? PanelScope.MapFolder : PanelScope.OpenFolder,
             FollowTab = kind != PanelKind.List,
         };
         return panel;

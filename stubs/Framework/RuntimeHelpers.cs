@@ -7,10 +7,13 @@ namespace System.Runtime.CompilerServices;
 
 internal static class RuntimeHelpers
 {
-    private static readonly Func<object, int> identityHash = (Func<object, int>)typeof(object).Assembly
-        .GetType("System.Runtime.CompilerServices.RuntimeHelpers")!
+    private static readonly Type framework = typeof(object).Assembly.GetType("System.Runtime.CompilerServices.RuntimeHelpers")!;
+
+    private static readonly Func<object, int> identityHash = (Func<object, int>)framework
         .GetMethod("GetHashCode", BindingFlags.Public | BindingFlags.Static, null, [typeof(object)], null)!
         .CreateDelegate(typeof(Func<object, int>));
+
+    public static int OffsetToStringData { get; } = (int)framework.GetProperty("OffsetToStringData")!.GetValue(null)!;
 
     public static T[] GetSubArray<T>(T[] array, Range range)
     {
