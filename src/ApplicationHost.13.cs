@@ -62,6 +62,42 @@ internal sealed partial class ApplicationHost:System.Windows.Forms.ApplicationCo
             Handle=sender is Form item&&item.IsHandleCreated?item.Handle.ToString():null});
         // Unsubscribed in finally; both forms outlive this method.
         form.KeyPress+=keyTrace;other.Form.KeyPress+=keyTrace;
+        var lto=new lto{ltg=this,fixture=fixture,checks=checks};
+        var recycle=new yk{lto=lto,ui=ui,form=form,tab=tab,panel=panel,otherPanel=otherPanel,leaf=leaf,originalPanels=originalPanels,prefix=prefix,alpha=alpha,beta=beta,gamma=gamma,inputTrace=inputTrace};
+        void Checks(bool value,string text)=>lto.lth(value,text);
+        static Task WaitUntil(Func<bool> ready,string label,int milliseconds)=>WaitForRecycleAsync(ready,label,milliseconds);
+        static Task Click(MainForm at,string control,MouseButtons button)=>ClickControlAsync(at,control,button);
+        static Task PressControlMouse(MainForm at,PanelState pane,string parent,string entry,bool middle)=>ClickFavouriteRowAsync(at,pane,parent,entry,middle);
+        void Trace(string step)=>recycle.ltr(step);
+        RecycleEntry FindRecycled(string path)=>lto.ltj(path)??throw new InvalidOperationException("The Bin shows no entry recycled from "+path);
+        bool IsPromptOpen(IntPtr window)=>lto.ltk(window);
+        bool PromptReplyPending(IntPtr prompt,bool yes)=>lto.ltl(prompt,yes);
+        Task SelectRecycled(PanelState at,RecycleItemId id)=>recycle.ClickOwnedRecycleRow(at,id);
+        async Task ConfirmPermanentDelete(PanelState at,RecycleItemId id,bool yes)
+        {
+            try{await recycle.DeletePermanently(at,id,yes);}
+            finally{permanentPrompt=recycle.permanentPrompt;}
+        }
+        // A new favourite group, made where the user makes one and waited for in the other window.
+        async Task<string> FavouriteGroup(string parent,string name)
+        {
+            var id=ui.CreateFavouriteGroupForExercise(parent,name);
+            await WaitUntil(()=>other.Settings.Favourites.Find(id)!=null,"favourite group "+name+" reaches the other window",30000);
+            return id;
+        }
+        // A system place filed into a favourite group, shared with the other window.
+        async Task SystemPlaceToFolder(SystemPlaceKind place,string group)
+        {
+            var id=form.View.Settings.Favourites.AddPlace(group,place)??throw new InvalidOperationException("Favourites are full.");
+            form.View.Settings.Favourites.Revision++;CaptureView(form.View);Session.SaveSettings();
+            await WaitUntil(()=>Settings.Favourites.Find(id)!=null&&other.Settings.Favourites.Find(id)!=null,FavouriteLibrary.PlaceName(place)+" is filed in the group",30000);
+        }
+        // The Bin pane's own name filter, as typed into it.
+        async Task SetRecycleFilter(MainForm at,PanelState pane,string filter)
+        {
+            pane.RecycleFilter=filter;
+            await WaitUntil(()=>at.Interface.FilesStateForExercise(pane.Id).Contains("Filter: "+filter),"the Bin filter shows "+filter,30000);
+        }
         try
         {
             // Fixed sizes keep the clicked controls on screen. Original bounds are restored in

@@ -435,10 +435,10 @@ public sealed partial class CompactUi : IDisposable
                         ? start : "";
         // Going back pushes the old location onto Forward. Any other move pushes it onto Back, and
         // only a forward move keeps the Forward stack.
-        if (how == Going.Back) Push(state.Forward, oldLocation);
+        if (how == Going.Back) PushLimited(state.Forward, oldLocation);
         else
         {
-            Push(state.Back, oldLocation);
+            PushLimited(state.Back, oldLocation);
             if (how != Going.Forward) state.Forward.Clear();
         }
         // Leaving a query view stops it, so query views stay temporary.

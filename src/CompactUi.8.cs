@@ -324,8 +324,8 @@ public sealed partial class CompactUi : IDisposable
     public static string TableText(string[] headers, IEnumerable<object[]> rows)
     {
         // Rows end with CRLF and columns are tab-separated, so a paste fills spreadsheet cells.
-        var text = new StringBuilder(string.Join('\t', headers.Select(TextField))).Append("\r\n");
-        foreach (var row in rows) text.Append(string.Join('\t', row.Select(v => TextField(Guarded(v))))).Append("\r\n");
+        var text = new StringBuilder(string.Join('\t', headers.Select(TsvField))).Append("\r\n");
+        foreach (var row in rows) text.Append(string.Join('\t', row.Select(v => TsvField(Guarded(v))))).Append("\r\n");
         return text.ToString();
     }
 

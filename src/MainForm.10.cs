@@ -150,7 +150,7 @@ public sealed partial class MainForm : Form
         // seen.
         for (var i = 0; i < drawData.CmdListsCount; i++)
         {
-            var list = drawData.CmdLists[i];
+            var list = drawData.CmdListsRange[i];
             if (!list._OwnerName.ToString().StartsWith("##Popup", StringComparison.Ordinal) || list.VtxBuffer.Size == 0) continue;
             popupSeen = true;
             // The bounds start inverted, so the first vertex always replaces them.

@@ -46,7 +46,7 @@ internal static double RecipeMilliseconds()=>RunningCost.NamedMilliseconds().Spl
 /// <summary>
 /// Only tooltip draw lists that actually emitted vertices count as visible.
 /// </summary>
-internal static bool NativeTooltipIsVisible() { var data=ImGui.GetDrawData(); for (var i=0;i<data.CmdListsCount;i++) { var list=data.CmdLists[i]; if (list._OwnerName.ToString().StartsWith("##Tooltip",StringComparison.Ordinal) && list.VtxBuffer.Size>0) return true; } return false; }
+internal static bool NativeTooltipIsVisible() { var data=ImGui.GetDrawData(); for (var i=0;i<data.CmdListsCount;i++) { var list=data.CmdListsRange[i]; if (list._OwnerName.ToString().StartsWith("##Tooltip",StringComparison.Ordinal) && list.VtxBuffer.Size>0) return true; } return false; }
 /// <summary>
 /// Both flow ends must land on a process item, either by its own key or as a member of a grouped
 /// item; a missing second flow means no edge.

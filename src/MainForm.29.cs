@@ -8,7 +8,6 @@ global using System.Data.Common;
 global using System.Diagnostics.CodeAnalysis;
 global using System.Diagnostics.Eventing.Reader;
 global using System.Drawing;
-global using System.Drawing.Drawing2D;
 global using System.Globalization;
 global using System.Linq;
 global using System.Runtime.InteropServices;

@@ -541,7 +541,7 @@ public sealed partial class MainForm : Form
         if (session.FileIoSnapshot.Enabled) features.Add("fileio");
         if (settings.Workspaces.Any(t => PanelInputs.SubjectApp(t) is not null)) features.Add("follow");
         if (settings.Workspaces.Any(t => t.Panels.Any(p => PanelInputs.HasApp(p) && !p.FollowTab && p.Target is not null))) features.Add("own-app");
-        if (settings.Workspaces.Any(t => t.MapPanel is { View: not MapView.Disk })) features.Add("layouts");
+        if (settings.Workspaces.Any(t => t.MapPanel is { View: not FilesystemViewMode.DiskMap })) features.Add("layouts");
         // The largest open root by entry count; with no roots it is 0.
         long largest = session.OpenRoots.Select(r => r.Status.Entries).DefaultIfEmpty(0).Max();
         float scale = settings.UiScale;

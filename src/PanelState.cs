@@ -106,6 +106,9 @@ namespace BrariVo
             // kind.
             set { filesLocation = value ?? FilesLocation.ThisPC; if (Kind == PanelKind.Files) folder = filesLocation.Kind == FilesLocationKind.Folder ? filesLocation.Path : ""; favouriteGroupId = filesLocation.Kind == FilesLocationKind.FavouriteGroup ? filesLocation.GroupId : ""; }
         }
+        /// <summary>The folder a Files pane shows, or null for any other pane or location.</summary>
+        [JsonIgnore]
+        public string? FilesPath => FilesNavigation.LocationPath(this);
         public string ItemColumns { get; set; } = "";
         public string RecycleColumns { get; set; } = "";
         public string RecycleFilter { get; set; } = "";

@@ -66,6 +66,35 @@ internal sealed partial class SettingsWriter : IDisposable
         catch (OperationCanceledException) { }
     }
 
+    /// <summary>
+    /// Writes the newest queued snapshot now, if there is one. Writes never overlap, and a request
+    /// made while one is being written waits for the next flush instead of blocking its caller.
+    /// </summary>
+    public void Flush()
+    {
+        lock (writeGate)
+        {
+            (UserSettings Settings, WorkspaceState Workspace) snapshot;
+            lock (gate)
+            {
+                if (pending is not { } next)
+                    return;
+                snapshot = next;
+                pending = null;
+            }
+            try
+            {
+                TestBeforeWrite?.Invoke();
+                snapshot.Settings.Save(runtime);
+                snapshot.Workspace.Save(runtime);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                report("Settings could not be saved: " + ex.Message);
+            }
+        }
+    }
+
     /// <summary>Stops and joins the worker, then writes the newest queued snapshot once.</summary>
     public void Dispose()
     {

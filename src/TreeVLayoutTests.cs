@@ -242,7 +242,7 @@ public static class TreeVLayoutTests
                 .. folders.Select((e, i) => new ExplorationFolder(e.Path,
                     i == 0 ? ExplorationLoadState.Loading
                     : i == 1 ? ExplorationLoadState.Partial
-                    : ExplorationLoadState.Inaccessible)),
+                    : ExplorationLoadState.Unavailable)),
                 new ExplorationFolder(nested.Path, ExplorationLoadState.Loaded)
             ]
         };
@@ -433,13 +433,12 @@ public static class TreeVLayoutTests
     private static DiskEntry Entry(long id, string path, string parent, bool directory,
         long bytes = 100) => new(id, path, parent, Paths.Name(path),
             directory, directory ? 0 : bytes, null, directory ? 0 : 1,
-            directory ? 0 : bytes, IsDirectory: directory);
+            directory ? 0 : bytes);
 
     private static DiskSnapshot Snapshot(string root, DiskEntry[] entries,
         ExplorationFolder[]? states = null) =>
         new(1, root, root, entries, [],
-            new DiskStatus("Exploring", root, entries.Length, 0, 0, 0, 0, true, Progress: 0,
-                Authoritative: false), states);
+            new DiskStatus("Exploring", root, entries.Length, 0, 0, 0, 0, true, null, 0), states);
 
     private static Vector2 Center(SceneItem i) =>
         new((i.Minimum.X + i.Maximum.X) / 2, (i.Minimum.Z + i.Maximum.Z) / 2);

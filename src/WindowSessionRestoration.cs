@@ -6,7 +6,7 @@ internal static class WindowSessionRestoration
 {
     /// <summary>Splits a saved window so the main keeps at most <paramref name="allowance"/>
     /// tabs, starting from its active one; the remaining tabs move to an extra window.</summary>
-    internal static (WorkspaceWindowRecord Main, WorkspaceWindowRecord? Extra) ForAllowance(
+    internal static (WorkspaceWindowRecord Record, WorkspaceWindowRecord? Pending) ForAllowance(
         WorkspaceWindowRecord saved, int allowance)
     {
         var main = saved.Copy();

@@ -75,6 +75,63 @@ public sealed class WorkspaceState
         camera.Scale = CameraScale; camera.Azimuth = CameraAzimuth; camera.Elevation = CameraElevation;
     }
 
+    /// <summary>
+    /// Reads workspace.json. When it is missing or unreadable, the archived world.json is read
+    /// instead and left as it is: either a workspace in this shape, or the version-1 world whose
+    /// one folder is the settings' last folder. Anything else starts empty.
+    /// </summary>
+    public static WorkspaceState Load(string runtime, UserSettings settings)
+    {
+        var state = Read(Path.Combine(runtime, "workspace.json"), null) ?? Read(Path.Combine(runtime, "world.json"), settings) ?? new WorkspaceState();
+        state.Normalize();
+        return state;
+    }
+
+    static WorkspaceState? Read(string file, UserSettings? settings)
+    {
+        try
+        {
+            var text = File.ReadAllText(file);
+            using var json = JsonDocument.Parse(text);
+            if (json.RootElement.ValueKind != JsonValueKind.Object) return null;
+            // Only the archive can hold the old world, which names its schema.
+            if (settings is not null && json.RootElement.TryGetProperty("SchemaVersion", out _))
+                return FromWorld(json.RootElement, settings);
+            return JsonSerializer.Deserialize<WorkspaceState>(text);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
+        { return null; }
+    }
+
+    /// <summary>
+    /// The version-1 world: one folder (the last one the settings opened, else its first disk root),
+    /// the folder it was cut to, one switch for all monitoring and the orbit camera. The result
+    /// stays version 1, so the session moves the folder into the map and its tab.
+    /// </summary>
+    static WorkspaceState FromWorld(JsonElement world, UserSettings settings)
+    {
+        string Text(JsonElement e, string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
+        float? Number(string name) => world.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetSingle(out var n) ? n : null;
+        JsonElement[] Items(string name) => world.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array ? v.EnumerateArray().Where(i => i.ValueKind == JsonValueKind.Object).ToArray() : [];
+        var root = settings.LastFolder is { Length: > 0 } last ? last
+            : Items("AliasRoots").Where(a => Text(a, "Kind") == "disk").Select(a => Text(a, "Path")).FirstOrDefault(p => p.Length > 0) ?? "";
+        var monitoring = !(world.TryGetProperty("DiskMonitoring", out var disk) && disk.ValueKind == JsonValueKind.False);
+        var state = new WorkspaceState
+        {
+            Version = 1, Root = root, DiskMonitoring = monitoring, ProcessMonitoring = monitoring,
+            Focus = root.Length == 0 ? "" : Items("CutPaths").Select(c => Text(c, "Path")).FirstOrDefault(p => p.Length > 0 && Paths.Under(p, root)) ?? "",
+            SelectedKey = world.TryGetProperty("HasSelection", out var selected) && selected.ValueKind == JsonValueKind.True ? Text(world, "SelectedKey") : "",
+        };
+        if (Number("CameraX") is { } x && Number("CameraY") is { } y && Number("CameraZ") is { } z)
+        {
+            state.HasCamera = true; state.CameraX = x; state.CameraY = y; state.CameraZ = z;
+            state.CameraScale = Number("Scale") ?? state.CameraScale;
+            state.CameraElevation = Number("RotationX") ?? state.CameraElevation;
+            state.CameraAzimuth = Number("RotationY") ?? state.CameraAzimuth;
+        }
+        return state;
+    }
+
     public void Save(string runtime)
     {
         // The state is normalized before writing, so the file only ever holds cleaned values.

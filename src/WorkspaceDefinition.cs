@@ -19,7 +19,7 @@ public static class WorkspaceDefinition {
 	static readonly HashSet<string> ViewFields = ["metric", "lens", "show_processes", "all_processes", "process_metric", "network_mode", "process_grouping", "heat_window_seconds", "event_duration_seconds", "ancestor_delay_seconds", "activity_strength", "screen_space_indicators", "indicator_layout", "indicator_spacing", "show_map_text", "show_folder_labels", "show_file_labels", "show_process_labels", "show_network_labels", "show_indicator_counts", "show_map_tooltips", "map_label_mode", "follow_files"];
 
 	public sealed record Candidate(WorkspaceTab Tab, IReadOnlyDictionary<string, string> Panels);
-	public sealed class Invalid : Exception { public string Where { get; } }
+	public sealed class Invalid : Exception { public string Where { get; } public Invalid(string where, string message) : base(message) => Where = where; }
 
 	public static Candidate Parse(JsonElement definition, WorkspaceTab? previous = null) {
 		// The size limit is 48 × 1024 = 49152 UTF-8 bytes and is checked before any field is read.
@@ -87,7 +87,7 @@ public static class WorkspaceDefinition {
 			// The mode is set before the folder check, because a Timeline accepts a folder only
 			// when its mode is already Folder.
 			if (reader.Has("mode")) SetMode(panel, reader.Text("mode", 32), at + ".mode");
-			if (reader.Has("folder")) { Require(panel.Kind is PanelKind.FolderMap or PanelKind.Composition or PanelKind.Files || panel.Kind is PanelKind.Timeline && panel.TimelineOf == TimelineMode.Folder, at + ".folder", "this panel has no folder input."); panel.Folder = AbsolutePath(reader.Text("folder", 2048), at + ".folder", true); }
+			if (reader.Has("folder")) { Require(panel.Kind is PanelKind.FolderMap or PanelKind.Composition or PanelKind.Files || panel.Kind is PanelKind.Timeline && panel.TimelineOf == TimelineMode.Folders, at + ".folder", "this panel has no folder input."); panel.Folder = AbsolutePath(reader.Text("folder", 2048), at + ".folder", true); }
 			if (reader.Has("scope")) { Require(PanelInputs.HasFolder(panel), at + ".scope", "this panel has no folder scope."); panel.Scope = Model<PanelScope>(reader.Value("scope"), at + ".scope"); }
 			// This runs after both folder and scope are read, so the field order in the JSON
 			// doesn't matter.
@@ -369,7 +369,7 @@ public static class WorkspaceDefinition {
 	/// The activate flag is part of the hash, so the same definition with a different flag yields a
 	/// different fingerprint.
 	/// </summary>
-	public static string Fingerprint(JsonElement definition, bool activate) => Hash(Canonical(definition) + (activate ? "\ntrue" : "\nfalse"));
+	public static string Fingerprint(JsonElement definition, bool activate = false) => Hash(Canonical(definition) + (activate ? "\ntrue" : "\nfalse"));
 	static string Hash(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
 	static string Canonical(JsonElement value) { using var stream = new MemoryStream(); using (var writer = new Utf8JsonWriter(stream)) WriteCanonical(writer, value); return Encoding.UTF8.GetString(stream.ToArray()); }
 	/// <summary>

@@ -28,7 +28,7 @@ internal sealed class WorkspaceHotkey : NativeWindow, IDisposable
         CreateHandle(new CreateParams
         {
             Caption = "BrariVo workspace shortcut",
-            Parent = new nint(-3)
+            Parent = (nint)(-3)
         });
     }
 
@@ -110,7 +110,7 @@ internal sealed class WorkspaceHotkey : NativeWindow, IDisposable
                     if (swallowing)
                     {
                         if (!down) swallowing = false;
-                        return new nint(1);
+                        return (nint)1;
                     }
                     // Only plain Win+S is taken; with Ctrl, Shift or Alt also held, the key passes
                     // through.
@@ -123,7 +123,7 @@ internal sealed class WorkspaceHotkey : NativeWindow, IDisposable
                         // Posted rather than invoked here so the hook callback returns quickly and
                         // the action runs on the window's thread.
                         PostMessage(endpoint, InvokeMessage, nint.Zero, nint.Zero);
-                        return new nint(1);
+                        return (nint)1;
                     }
                 }
                 return CallNextHookEx(nint.Zero, code, message, data);

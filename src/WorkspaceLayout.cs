@@ -681,6 +681,7 @@ public static class WorkspaceLayout
     /// the source panel. The copy takes none of the source's selection, scroll, page
     /// or history — only the way it is laid out.
     /// </summary>
+    [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
     public static PanelState OpenFolderTab(WorkspaceTab tab, string sourcePanelId, string folder = null)
     {
         var source = tab.Panel(sourcePanelId);
@@ -728,7 +729,7 @@ public static class WorkspaceLayout
     /// nothing — unless the caller named a leaf.
     /// </summary>
     public static bool Place(WorkspaceTab tab, PanelState panel, string besideId,
-        DockZone zone, float share)
+        DockZone zone, float share = 0.5f)
     {
         if (!AllowsMore(tab) || !AllowsAnother(tab, panel.Kind)
             || tab.Panels.Any(p => p.Id == panel.Id)) return false;
@@ -793,7 +794,7 @@ public static class WorkspaceLayout
     public static PanelState Create(PanelKind kind)
     {
         // An Activity, a Composition and a Timeline read whole folders on disk, so they
-        // default to Any folder; every kind but a List follows the tab.
+        // default to the tab's map folder; every kind but a List follows the tab.
         var panel = new PanelState
         {
             Id = NewId(),
@@ -839,6 +840,7 @@ public static class WorkspaceLayout
                 var map = P(PanelKind.FolderMap);
                 var busy = List(ListMode.BusyFolders);
                 var events = P(PanelKind.Events);
+                events.Shows = LogShow.Files;
                 var details = Details(DetailsMode.Selection);
                 tab.Layout = LayoutNode.H(0.70f, L(map),
                     LayoutNode.V(0.40f, L(busy), LayoutNode.Leaf(events.Id, details.Id)));

@@ -1018,7 +1018,7 @@ public static partial class WorkspaceLayoutTests
         var activity = WorkspaceLayout.CreateTab("Activity");
         Check(activity.Panels is [{ Kind: PanelKind.FolderMap },
                 { Kind: PanelKind.List, ListOf: ListMode.BusyFolders },
-                { Kind: PanelKind.Events, Shows: EventMode.Files },
+                { Kind: PanelKind.Events, Shows: LogShow.Files },
                 { Kind: PanelKind.Details, DetailsOf: DetailsMode.Selection }] &&
             SameLayout(activity.Layout, LayoutNode.H(0.7f, Solo(activity.Panels[0]),
                 LayoutNode.V(0.4f, Solo(activity.Panels[1]),

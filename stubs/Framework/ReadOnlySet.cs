@@ -1,7 +1,11 @@
 // Stand-in for IReadOnlySet<T> (.NET 5+). net48's HashSet<T> doesn't implement it, so the code's
-// HashSet<T> is this subclass that does; ToHashSet gives one too.
+// HashSet<T> is this subclass that does; ToHashSet gives one too, and so does a collection
+// expression written for an IReadOnlySet<T>.
+using System.Runtime.CompilerServices;
+
 namespace System.Collections.Generic
 {
+    [CollectionBuilder(typeof(BrariVo.HashSetShims), nameof(BrariVo.HashSetShims.Create))]
     public interface IReadOnlySet<T> : IReadOnlyCollection<T>
     {
         bool Contains(T item);
@@ -24,8 +28,10 @@ namespace BrariVo
         public HashSet(int capacity, IEqualityComparer<T>? comparer) : base(capacity, comparer) { }
     }
 
-    static class HashSetShims
+    public static class HashSetShims
     {
         public static HashSet<T> ToHashSet<T>(this IEnumerable<T> source, IEqualityComparer<T>? comparer = null) => new(source, comparer);
+
+        public static IReadOnlySet<T> Create<T>(ReadOnlySpan<T> items) => new HashSet<T>(items.ToArray());
     }
 }

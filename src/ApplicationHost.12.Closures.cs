@@ -1,0 +1,61 @@
+using System.Windows.Forms;
+namespace BrariVo;
+internal sealed partial class ApplicationHost : ApplicationContext
+{
+    // The Recycle Files exercise's shared state: the windows, panes and owned fixture files it
+    // works on, the permanent-delete prompt it answers, and the trace of what it did.
+    private sealed partial class yk
+    {
+        public lto lto;
+        public CompactUi ui;
+        public MainForm form;
+        public WorkspaceTab tab;
+        public PanelState panel;
+        public PanelState otherPanel;
+        public LayoutNode leaf;
+        public System.Collections.Generic.HashSet<string> originalPanels;
+        public string prefix;
+        public string alpha;
+        public string beta;
+        public string gamma;
+        public System.IntPtr permanentPrompt;
+        public System.Collections.Generic.List<object> inputTrace;
+        /// <summary>Records a step with the Bin pane's state, so a failure shows what led to it.</summary>
+        internal void ltr(string step) { inputTrace.Add(new { Step = step, Now = System.DateTime.UtcNow, State = ui.RecycleStateForExercise(panel.Id) }); }
+    }
+    // The Recycle Files exercise's outer state: the host, the fixture folder and the checks.
+    private sealed class lto
+    {
+        public ApplicationHost ltg;
+        public string fixture;
+        public System.Collections.Generic.List<object> checks;
+        /// <summary>Records the result under a "Recycle Files: " label and throws on failure.</summary>
+        internal void lth(bool value, string text)
+        {
+            checks.Add(new { Name = "Recycle Files: " + text, Passed = value });
+            if (!value) throw new System.InvalidOperationException(text);
+        }
+        /// <summary>The newest Bin entry recycled from this path, or null while there is none.</summary>
+        internal RecycleEntry ltj(string path) { return ltg.Session.Recycling.Snapshot.Entries.Where(e => PathOrder.Equal(e.OriginalPath, path)).OrderByDescending(e => e.DeletedUtc).FirstOrDefault(); }
+        /// <summary>Whether the window is still an open file-work dialog of this application.</summary>
+        internal bool ltk(System.IntPtr window) { return window != System.IntPtr.Zero && ltg.IsOwnedFileWorkDialog(window); }
+        /// <summary>
+        /// Answers the owned confirmation with Yes (6) or No (7) by clicking that button; false when
+        /// the window is no longer owned file work or has no such button.
+        /// </summary>
+        internal bool ltl(System.IntPtr prompt, bool yes)
+        {
+            const uint BM_CLICK = 0x00F5;
+            if (!ltk(prompt)) return false;
+            var button = RecycleDialogButton(prompt, yes ? 6 : 7);
+            if (button == System.IntPtr.Zero) return false;
+            RecycleDialogMessage(button, BM_CLICK, System.IntPtr.Zero, System.IntPtr.Zero);
+            return true;
+        }
+    }
+    internal static System.Threading.Tasks.Task goc(System.Func<bool> ready, string label, int milliseconds) { return WaitForRecycleAsync(ready, label, milliseconds); }
+    internal static System.Threading.Tasks.Task god(MainForm at, string control, MouseButtons button) { return ClickControlAsync(at, control, button); }
+    internal static System.Threading.Tasks.Task gof(System.Func<bool> condition, string label, int milliseconds) { return WaitForSavedSearchesAsync(condition, label, milliseconds); }
+    internal static System.Threading.Tasks.Task gog(MainForm target, string control) { return ClickSavedSearchAsync(target, control); }
+    internal static System.Threading.Tasks.Task goh(MainForm target, string panelId, string action) { return RunSearchActionAsync(target, panelId, action); }
+}

@@ -1,0 +1,291 @@
+using System.Diagnostics;
+using System.Drawing;
+using System.Numerics;
+
+namespace BrariVo;
+
+// The other halves of the exercises' decompiled state classes: the fields their methods read,
+// and the small lifted steps (frames, clicks) they call by their generated names.
+public sealed partial class MainForm
+{
+    /// <summary>One check as the reports list it: what was checked, and whether it held.</summary>
+    private sealed record bh<TName, TPassed>(TName name, TPassed passed);
+
+    /// <summary>A check that carries a note beside its outcome.</summary>
+    private sealed record iu<TName, TPassed, TNote>(TName name, TPassed passed, TNote note);
+
+    /// <summary>One tab-controls check and its outcome.</summary>
+    private sealed record Pair<TName, TPassed>(TName name, TPassed passed);
+
+    /// <summary>The acceptance run's checks, passed by reference to its Check.</summary>
+    private struct AcceptanceScene
+    {
+        public List<string> checks;
+    }
+
+    /// <summary>The visual capture audit's checks, passed by reference to its Check.</summary>
+    private struct VisualCaptureAudit
+    {
+        public List<string> checks;
+    }
+
+    /// <summary>Cached delegates of the exercises' static lambdas.</summary>
+    private sealed partial class aci
+    {
+        public static readonly aci mvb = new();
+        public static Func<(string, int?, int), bool>? mzy, nag;
+        public static Func<(string, int?, int), string>? mzz, nah;
+        public static Func<WorkspaceTab, IEnumerable<PanelState>>? nal, nap, nay;
+        public static Func<ProgramColumn, bool>? nao;
+        public static Func<PanelState, bool>? naq;
+
+        /// <summary>A program's own row, not one of its expanded copies.</summary>
+        internal bool nkm((string Key, int? Pid, int Members) r) => !r.Pid.HasValue;
+        internal string nkn((string Key, int? Pid, int Members) r) => r.Key;
+        /// <summary>A program that runs as several copies.</summary>
+        internal bool nku((string Key, int? Pid, int Members) r) => r.Members > 1;
+        internal string nkv((string Key, int? Pid, int Members) r) => r.Key;
+        internal IEnumerable<PanelState> nkz(WorkspaceTab t) => t.Panels;
+        /// <summary>A column the person hid, kept with the panel.</summary>
+        internal bool nlc(ProgramColumn c) => !c.Visible;
+        internal IEnumerable<PanelState> nld(WorkspaceTab t) => t.Panels;
+        /// <summary>A panel back on the default columns keeps none of its own.</summary>
+        internal bool nle(PanelState p) => p.ProgramColumns.Length == 0;
+        internal IEnumerable<PanelState> nlm(WorkspaceTab t) => t.Panels;
+    }
+
+    /// <summary>The self-test run the Files checks belong to.</summary>
+    private sealed class adc
+    {
+        public MainForm nsx = null!;
+    }
+
+    private sealed partial class FilesCheck
+    {
+        public adc nuk = null!;
+    }
+
+    /// <summary>The scope exercise's window.</summary>
+    private sealed class aeo
+    {
+        public MainForm nzv = null!;
+    }
+
+    private sealed partial class ael
+    {
+        public aeo oab = null!;
+        public PanelState mapPanel = null!;
+        public string root = null!;
+        public string executable = null!;
+        public Func<SceneItem, bool>? oac;
+    }
+
+    /// <summary>The indicator exercise: its coincident cluster and the projection its probes use.</summary>
+    private sealed class afl
+    {
+        public afo ofx = null!;
+        public SceneSnapshot cluster = null!;
+    }
+
+    private sealed class afo
+    {
+        public MainForm form = null!;
+        public Vector2 viewport;
+        public afq ofq = null!;
+
+        /// <summary>A world point on the canvas, in the canvas's own pixels (as indicator centres are).</summary>
+        internal Vector2 ofw(Vector3 world)
+        {
+            Vector4 clip = Vector4.Transform(new Vector4(world, 1), form.camera.ViewProjection(viewport.X / viewport.Y));
+            return new Vector2((clip.X / clip.W + 1f) * viewport.X / 2f, (1f - clip.Y / clip.W) * viewport.Y / 2f);
+        }
+    }
+
+    private sealed class afq
+    {
+        public SceneSnapshot scene = null!;
+    }
+
+    /// <summary>The instrument exercise: the window and the checks it has passed.</summary>
+    private sealed partial class ahv
+    {
+        public MainForm otb = null!;
+        public List<string> checks = null!;
+
+        /// <summary>Throws on the first failure, so the checks list only what held.</summary>
+        internal void otc(bool passed, string text)
+        {
+            if (!passed) throw new InvalidOperationException(text);
+            checks.Add(text);
+        }
+
+        /// <summary>A click on a control as a person makes it: over it, press, release, frames
+        /// between, the point read again after the hover frames in case they moved it.</summary>
+        internal async Task otd(string id)
+        {
+            Vector2 at = otb.ui.ControlPoint(id);
+            otb.OnMouseMove(otb, new MouseEventArgs(MouseButtons.None, 0, (int)at.X, (int)at.Y, 0));
+            await otb.gti(2);
+            at = otb.ui.ControlPoint(id);
+            otb.OnMouseDown(otb, new MouseEventArgs(MouseButtons.Left, 1, (int)at.X, (int)at.Y, 0));
+            await otb.gti(2);
+            otb.OnMouseUp(otb, new MouseEventArgs(MouseButtons.Left, 1, (int)at.X, (int)at.Y, 0));
+            await otb.gti(3);
+        }
+    }
+
+    /// <summary>The rectangle-selection exercise: its window, pane and the last tile width seen.</summary>
+    private sealed partial class ahh
+    {
+        public MainForm opl = null!;
+        public PanelState panel = null!;
+        public float lastWidth;
+
+        internal Task opo(int count) => WaitFramesAsync(count);
+
+        /// <summary>The pointer to a point, with the left button held or not.</summary>
+        internal void opp(Vector2 at, bool held)
+        {
+            opl.renderer?.ActivateContext();
+            opl.OnMouseMove(opl, new MouseEventArgs(held ? MouseButtons.Left : MouseButtons.None, 0, (int)at.X, (int)at.Y, 0));
+        }
+
+        /// <summary>A control's far (bottom-right) corner: its centre is halfway from the near one.</summary>
+        internal Vector2 opu(string id) => opl.ui.ControlPoint(id) * 2 - opl.ui.ControlCorner(id);
+    }
+
+    private sealed partial class ahn
+    {
+        internal Task osc(int count) => form.Frames(count);
+
+        internal Task osd(Vector2 at) => form.ClickDiagnostic(at);
+    }
+
+    /// <summary>The Windows menu exercise: its window and the owned fixture folder.</summary>
+    private sealed partial class ail
+    {
+        public MainForm ovf = null!;
+        public string folder = null!;
+
+        internal Task ovi(int count) => ovf.Frames(count);
+    }
+
+    private sealed class ArchiveScope
+    {
+        public ail Parent = null!;
+    }
+
+    sealed partial class ArchiveDialogScope
+    {
+        public HashSet<int> existing = null!;
+        public IntPtr dialog;
+        public uint frontPid;
+    }
+
+    private sealed partial class UiProbe
+    {
+        public MainForm owner = null!;
+        public string created = null!;
+    }
+
+    private sealed partial class ActivityExercise
+    {
+        public MainForm form = null!;
+        public Stopwatch elapsed = null!;
+        public double previousStart = -1;
+        public List<double> intervals = null!;
+        public float previousTime;
+        public int frames;
+        public long uploads;
+        public List<double> submissions = null!;
+        public long gpuCount;
+        public List<double> gpuSamples = null!;
+    }
+
+    sealed partial class FrameProbe
+    {
+        /// <summary>Frames drawn one by one and measured, the same replay the activity exercise
+        /// times; what it counts is kept here.</summary>
+        internal async Task PumpFramesAsync(int count)
+        {
+            var replay = new ActivityExercise
+            {
+                form = Form, elapsed = elapsed, previousStart = previousStart, intervals = intervals,
+                previousTime = previousTime, frames = frames, uploads = uploads, submissions = submissions,
+                gpuCount = gpuCount, gpuSamples = gpuSamples
+            };
+            try { await replay.Exercise(count); }
+            finally
+            {
+                previousStart = replay.previousStart; previousTime = replay.previousTime;
+                frames = replay.frames; uploads = replay.uploads; gpuCount = replay.gpuCount;
+            }
+        }
+    }
+
+    /// <summary>The interface verification: the window and the checks it has passed.</summary>
+    private sealed partial class InterfaceVerification
+    {
+        public MainForm form = null!;
+        public List<string> checks = null!;
+
+        internal void Check(bool value, string text)
+        {
+            if (!value) throw new InvalidOperationException(text);
+            checks.Add(text);
+        }
+
+        internal async Task ClickAsync(string id)
+        {
+            Vector2 at = form.ui.ControlPoint(id);
+            form.OnMouseMove(form, new MouseEventArgs(MouseButtons.None, 0, (int)at.X, (int)at.Y, 0));
+            await form.WaitFramesAsync(2);
+            at = form.ui.ControlPoint(id);
+            form.OnMouseDown(form, new MouseEventArgs(MouseButtons.Left, 1, (int)at.X, (int)at.Y, 0));
+            await form.WaitFramesAsync(2);
+            form.OnMouseUp(form, new MouseEventArgs(MouseButtons.Left, 1, (int)at.X, (int)at.Y, 0));
+            await form.WaitFramesAsync(3);
+        }
+
+        /// <summary>The control must lie inside the settings popup, 8 pixels clear of its top and
+        /// bottom; the popup is scrolled toward it, a wheel notch at a time, up to 16 times.</summary>
+        internal async Task ExpectInPopupAsync(string label, Vector2 minimum, Vector2 maximum, string id)
+        {
+            bool inside = false;
+            Vector2 at = default;
+            for (int step = 0; step < 16; step++)
+            {
+                at = form.ui.ControlPoint(id);
+                inside = at.X > minimum.X && at.X < maximum.X && at.Y > minimum.Y + 8 && at.Y < maximum.Y - 8;
+                if (inside) break;
+                Vector2 middle = (minimum + maximum) * .5f;
+                form.OnMouseMove(form, new MouseEventArgs(MouseButtons.None, 0, (int)middle.X, (int)middle.Y, 0));
+                await form.WaitFramesAsync(2);
+                form.OnWheel(form, new MouseEventArgs(MouseButtons.None, 0, (int)middle.X, (int)middle.Y, at.Y >= maximum.Y - 8 ? -120 : 120));
+                await form.WaitFramesAsync(2);
+            }
+            Check(inside, label + " settings control is inside the popup: " + id +
+                $" (control {at}, popup {minimum}–{maximum}, host {form.ClientSize.Width}×{form.ClientSize.Height})");
+        }
+
+        internal async Task ClickInPopupAsync(string label, Vector2 minimum, Vector2 maximum, string id)
+        {
+            await ExpectInPopupAsync(label, minimum, maximum, id);
+            await ClickAsync(id);
+        }
+    }
+
+    // The exercises' lifted steps, under their generated names, joined to the named helpers
+    // that hold the same bodies.
+    private Task gti(int count) => Frames(count);
+    private Task gth(string name) => CaptureShot(name);
+    private Task gqd(Vector2 at) => ClickDiagnostic(at);
+    private static bool gqo(string a, string b) => SamePath(a, b);
+    private static (int Width, int Height) grd(Bitmap actual, Bitmap baseline, Vector2 center, int radius) =>
+        ChangedExtent(actual, baseline, center, radius);
+    private static Vector3 gre(SceneItem item) => ItemCenter(item);
+    private static CanvasRect grf(SceneItem item, float scale) => IndicatorBounds(item, scale);
+    private static bool grg(CanvasRect a, CanvasRect b, float gap) => AreSeparated(a, b, gap);
+    private static float grh(CanvasRect a, CanvasRect b) => RectDistance(a, b);
+    private Vector2 gsp(SceneItem item) => ItemTop(item);
+}
