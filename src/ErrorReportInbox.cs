@@ -8,7 +8,7 @@ public sealed class ErrorReportInbox
     readonly string server;
     volatile bool sending;
     long outcomeTicks;
-    (string, ErrorReport)[] pending = Array.Empty<(string, ErrorReport)>();
+    (string Path, ErrorReport Report)[] pending = Array.Empty<(string, ErrorReport)>();
     volatile string outcome = "";
     volatile string sendingPath = "";
 

@@ -41,7 +41,7 @@ public static partial class ErrorReports
             // fields.
             var c = context ?? new Context();
             var report = new ErrorReport(
-                Protocol: 1,
+                Schema: 1,
                 Id: Guid.NewGuid().ToString("N"),
                 Kind: kind,
                 Utc: DateTime.UtcNow,

@@ -159,6 +159,37 @@ public sealed partial class MainForm : Form
             if (!passed) throw new InvalidOperationException(name);
             checks.Add(name);
         }
+        // The layout steps: frames, a layout switch through the map's own menu, the process layer.
+        var steps = new aeq { checks = checks, owner = this };
+        Task settle(int count) => steps.WaitFramesAsync(count);
+        Task SetFilesystemView(FilesystemViewMode mode) => steps.SwitchLayoutAsync(mode);
+        Task EnableProcessLayer() => steps.ApplyAndSettleAsync(steps.ShowAllProcesses);
+        // TreeV's links are locked to its drawn folders: every line bound once, between visible folders.
+        bool HasLockedTreeVGeometry() => steps.LinesBoundToDirectories();
+        bool isHexagon(VisibleGeometry g) => g.Shape.W == TreeVNodeShape;
+        // The frames that take the newest process snapshot into the map before it is read.
+        void WriteProcessSource(int frames)
+        {
+            for (int frame = 0; frame < frames; frame++) DrawFrame(false);
+        }
+        // A step run on the window's thread between frames; a step that saves a picture is handed
+        // this exercise's screenshot path.
+        Task onMain(Delegate step)
+        {
+            var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            BeginInvoke(() =>
+            {
+                try
+                {
+                    renderer?.ActivateContext();
+                    if (step is Action<string> save) save(Path.Combine(runtime, "exploration-native.png"));
+                    else ((Action)step)();
+                    done.SetResult(true);
+                }
+                catch (Exception error) { done.SetException(error); }
+            });
+            return done.Task;
+        }
 
         try
         {
@@ -177,7 +208,7 @@ public sealed partial class MainForm : Form
             ui.ToggleFreeze();
             await onMain(renderer!.SaveScreenshot);
             session.CancelScan();
-            await WaitUntil(() => session.Status.Phase == OperationPhase.Cancelled, 8000);
+            await WaitUntil(() => session.Status.Phase == "Cancelled", 8000);
             await settle(3);
             check(ui.ExplorationStatusText == "Discovery paused - Rescan to resume", "paused discovery has an explicit resume instruction");
             // Generation, entry count and request count are captured once the scan is cancelled.

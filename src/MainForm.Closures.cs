@@ -288,4 +288,44 @@ public sealed partial class MainForm
     private static bool grg(CanvasRect a, CanvasRect b, float gap) => AreSeparated(a, b, gap);
     private static float grh(CanvasRect a, CanvasRect b) => RectDistance(a, b);
     private Vector2 gsp(SceneItem item) => ItemTop(item);
+
+    /// <summary>Where the map's activity overlay stands: nothing shown, events still lit, or all
+    /// of them faded.</summary>
+    private enum ActivityOverlayState { None, Current, Faded }
+
+    /// <summary>Current while any shown event is still inside its own duration (its ancestor
+    /// delay included), measured on the session's clock.</summary>
+    private ActivityOverlayState ActivityStatusState(TabContext display)
+    {
+        SceneActivity[]? observations = scene?.ActivityObservations;
+        if (observations is not { Length: > 0 }) return ActivityOverlayState.None;
+        DateTime now = Epoch.AddSeconds(Elapsed);
+        float duration = EventVisualTiming.Duration(display.EventDurationSeconds);
+        return observations.Any(a => (now - a.ObservedUtc).TotalSeconds < duration + a.DelaySeconds)
+            ? ActivityOverlayState.Current : ActivityOverlayState.Faded;
+    }
+
+    /// <summary>The shape code a TreeV hierarchy node is drawn with: after the circles' 10 and the
+    /// bands' 11 that the layouts' picking shapes use.</summary>
+    private const float TreeVNodeShape = 12;
+
+    /// <summary>One drawn piece of the map: the item and the GPU instance that draws it (a scene's
+    /// Items and Instances run in step).</summary>
+    private readonly record struct VisibleGeometry(SceneItem Item, GpuInstance Instance)
+    {
+        public string Key => Item.Key;
+        public string Path => Item.Path;
+        public Vector3 Minimum => Item.Minimum;
+        public Vector3 Maximum => Item.Maximum;
+        public bool IsDirectory => Item.IsDirectory;
+        public bool IsProcess => Item.IsProcess;
+        public bool IsNetwork => Item.IsNetwork;
+        public Vector4 Shape => Instance.Shape;
+        public Vector4 Signal => Instance.Signal;
+    }
+
+    /// <summary>What the map draws now, item by item with its instance.</summary>
+    private VisibleGeometry[] GeometryVisible => scene is { } shown
+        ? shown.Items.Zip(shown.Instances, (item, instance) => new VisibleGeometry(item, instance)).ToArray()
+        : [];
 }

@@ -28,6 +28,31 @@ public sealed partial class MainForm : Form
 
         double previousStart = -1d;
         double previousTime = Elapsed;
+        // Frames are drawn and clicked through the exercise's own replay, which measures each one;
+        // what it counts comes back into this run's figures.
+        FrameProbe Probe() => new()
+        {
+            checks = checks, elapsed = elapsed, previousStart = previousStart, intervals = intervals,
+            previousTime = (float)previousTime, frames = frames, uploads = uploads, submissions = submissions,
+            gpuCount = gpuCount, gpuSamples = gpuSamples, Form = this
+        };
+        void Keep(FrameProbe probe)
+        {
+            previousStart = probe.previousStart; previousTime = probe.previousTime;
+            frames = probe.frames; uploads = probe.uploads; gpuCount = probe.gpuCount;
+        }
+        async Task RenderFramesAsync(int count)
+        {
+            FrameProbe probe = Probe();
+            try { await probe.PumpFramesAsync(count); }
+            finally { Keep(probe); }
+        }
+        async Task ClickThroughFrameAsync(Vector2 point)
+        {
+            FrameProbe probe = Probe();
+            try { await probe.ClickAsync(point); }
+            finally { Keep(probe); }
+        }
         ProcessMetric originalMetric = context.ProcessMetric;
         float originalUi = settings.UiScale;
         float originalActivity = context.ActivityStrength;
@@ -165,6 +190,11 @@ public sealed partial class MainForm : Form
         ProcessEntity idle = cpu with { Key = "process:fixture:idle", Pid = 60002, Name = "Idle sample", ExecutablePath = leaves[7].Path, CpuPercent = 0, Io = new ProcessIoMetrics(0, 0, 0, 0, 0, 0, at, true), Gpu = new ProcessGpuMetrics(new[] { new GpuEngineUsage("fixture-adapter", "3D", "3D", 0) }, at, true, null) };
         ProcessEntity unknown = cpu with { Key = "process:fixture:unknown", Pid = 60003, Name = "Unknown sample", ExecutablePath = leaves[10].Path, CpuValid = false, MemoryValid = false, Io = null, Gpu = null };
         ProcessSnapshot processes = new(1, [cpu, idle, unknown], [], "Synthetic", null, 0, null);
+        // The fixture's disk snapshots, changes and I/O records, built as the presentation fixture builds them.
+        ActivityWorld world = new() { root = root, at = at, leaves = leaves, cpu = cpu };
+        DiskSnapshot Activity(DiskEntry[] files, WorldActivity[] events) => world.FixtureSnapshot(files, events);
+        WorldActivity Diff(long id, ActivityKind kind, string path, string? old = null) => world.Activity(id, kind, path, old);
+        FileIoFlow FileIo(string key, DiskEntry file, FileIoOperation operation) => world.Flow(key, file, operation);
         NetworkFlow flow = new("fixture-network", cpu.Key, cpu.Pid, cpu.Name, cpu.ExecutablePath, "TCP", "127.0.0.1", 40000, "192.0.2.1", 443, "ESTABLISHED", Epoch.AddMinutes(-1), at, 2048, 4096, 1024, 2048, true, false, null);
         NetworkSnapshot networkEvidence = new(1, [flow], [], "Synthetic", null, 0, true, true, 2048, 4096, at);
         SceneOptions options = new() { ProcessMetric = metric, EventDurationSeconds = context.EventDurationSeconds, AncestorDelaySeconds = context.AncestorDelaySeconds };
@@ -211,6 +241,9 @@ public sealed partial class MainForm : Form
             checks.Add(new { name, ok });
             if (!ok) throw new InvalidOperationException(name);
         }
+
+        // The activity the map shows now.
+        SceneActivity[] Activity() => scene?.ActivityObservations ?? [];
 
         bool originalAll = context.AllProcesses, originalVisible = context.ShowProcesses;
         try
@@ -357,6 +390,11 @@ public sealed partial class MainForm : Form
             checks.Add(new { name, ok, details });
             if (!ok) throw new InvalidOperationException(name);
         }
+        // Keys, typing and frames go the way the address search's own steps send them.
+        var steps = new AddressSearchExercise { checks = checks, form = this, id = id, fixture = fixture, folder = folder, panel = panel };
+        Task SendKeyPress(Keys key) => steps.PressKey(key);
+        Task TypeSearchText(string text) => steps.TypeText(text);
+        Task RenderFramesAsync(int count) => steps.WakeFrames(count);
         Activate();
         BringToFront();
         await RenderFramesAsync(3);
@@ -382,7 +420,7 @@ public sealed partial class MainForm : Form
         await WaitUntil(() => panel.FilesLocation is { IsQuery: true, State: LocationState.Ready }, 45000);
         double scopedMs = Stopwatch.GetElapsedTime(entered).TotalMilliseconds;
         var query = panel.FilesLocation.Query;
-        string scope = CompactUi.ScopeOf(query).Folder;
+        string scope = CompactUi.ScopeOf(query).Scope;
         NameHit[] hits = ui.QueryState(id).Result.Hits;
         // Every hit must be on the query's volume and inside the scope; for the filesystem volume
         // its root is passed so paths can be resolved against it.
@@ -421,7 +459,7 @@ public sealed partial class MainForm : Form
         var everywhere = panel.FilesLocation.Query;
         // A search with no folder scope has no fixed set of results to compare, so only the scope,
         // sort and order are checked.
-        Check(CompactUi.ScopeOf(everywhere).Folder is null && everywhere.Sort == SearchSort.Modified &&
+        Check(CompactUi.ScopeOf(everywhere).Scope is null && everywhere.Sort == SearchSort.Modified &&
               everywhere.Descending,
               "a pattern alone searches every covered drive, newest first, and finds the new fixture",
               new { everywhere.Query, hits = ui.QueryState(id).Result.Total, everywhereMs, ui.QueryState(id).Result.State });

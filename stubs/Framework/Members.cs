@@ -1,5 +1,5 @@
 // Stand-in for members of .NET 5+ types that net48 lacks and Polyfill doesn't give: nint.Zero and
-// nint.Add, Array.Fill, string.Replace with a StringComparison, PipeOptions.CurrentUserOnly,
+// nint.Add, Array.Fill, string.Replace with a StringComparison, PipeOptions.CurrentUserOnly and FirstPipeInstance,
 // FileAttributes.None, TcpListener.AcceptTcpClientAsync and TcpClient.ConnectAsync with a CancellationToken, and
 // FolderBrowserDialog.UseDescriptionForTitle. Each does what its .NET namesake does, as far as net48
 // can.
@@ -39,6 +39,10 @@ static class MemberShims
         // net48's pipes refuse .NET's flag; there the pipe security the code sets limits the pipe
         // to its user instead.
         public static PipeOptions CurrentUserOnly => PipeOptions.None;
+
+        // net48 refuses .NET's flag too; there a pipe made with one instance allowed is already
+        // the only one.
+        public static PipeOptions FirstPipeInstance => PipeOptions.None;
     }
 
     extension(FileAttributes)
