@@ -39,7 +39,7 @@ public sealed class WorkspaceArrangement {
     public WorkspaceArrangement Copy() => new() { Name = Name, Ini = Ini, OpenPanels = new(OpenPanels, StringComparer.Ordinal) };
 }
 
-public sealed class DockWorkspaceSettings {
+public sealed partial class DockWorkspaceSettings {
     /// <summary>The longest dock layout state accepted.</summary>
     public const int MaximumIniLength = 131_072;
 

@@ -341,7 +341,7 @@ public sealed partial class CompactUi : IDisposable
         ImGui.TableSetupScrollFreeze(0, 1);
 
         var sort = HeaderSort();
-        if (sort is { WidthUid: var fid } && fid > 0)
+        if (sort is { Column: var fid } && fid > 0)
         {
             // Column user ids are the index plus 1, so 0 means no column; subtracting 1 recovers
             // the index.

@@ -42,7 +42,7 @@ public sealed partial class CompactUi : IDisposable
             // Only an empty-space press in Replace mode clears the selection up front; a press
             // that began on a row keeps it so a plain click on that row still selects normally if
             // the band never moves.
-            if (fromEmptySpace && view.BandMode == RubberBandMode.Replace) view.Selected.Clear();
+            if (fromEmptySpace && view.BandMode == BandMode.Replace) view.Selected.Clear();
             return;
         }
         view.BandRowPress = false;

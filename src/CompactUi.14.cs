@@ -20,7 +20,7 @@ public sealed partial class CompactUi : IDisposable
 
   void FilesOpen(PanelState p, BrowseEntry e)
   {
-    if (e.IsDirectory) { BrowseTo(p, e.Path, push: true); return; }
+    if (e.IsDirectory) { BrowseTo(p, e.Path, byUser: true); return; }
     var path = e.Path;
     Shell(_ => ShellActions.Open(path));
   }
@@ -237,11 +237,12 @@ public sealed partial class CompactUi : IDisposable
     var io = ImGui.GetIO();
     var selectedView = CurrentFilesSelection(p).Select(e => e.Path).ToArray();
     bool Repeat(ImGuiKey key) => ImGui.IsKeyPressed(key, true);
+    bool Pressed(ImGuiKey key) => ImGui.IsKeyPressed(key, false);
 
     // Ctrl+Shift+T is tested before plain Ctrl+T; the Ctrl+T test also excludes Shift, so either
     // order holds only while both checks stay strict.
     if (io.KeyCtrl && io.KeyShift && !io.KeyAlt && Pressed(ImGuiKey.T)) { ReopenFolderTab(p); return; }
-    if (io.KeyCtrl && !io.KeyShift && !io.KeyAlt && Pressed(ImGuiKey.T)) { NewFolderTab(p, null); return; }
+    if (io.KeyCtrl && !io.KeyShift && !io.KeyAlt && Pressed(ImGuiKey.T)) { NewFolderTab(p); return; }
     if (io.KeyCtrl && !io.KeyShift && !io.KeyAlt && Pressed(ImGuiKey.W)) { CloseFolderTab(p); return; }
     if (io.KeyCtrl && !io.KeyShift && !io.KeyAlt && Pressed(ImGuiKey.PageUp)) { SwitchFolderTab(p, -1); return; }
     if (io.KeyCtrl && !io.KeyShift && !io.KeyAlt && Pressed(ImGuiKey.PageDown)) { SwitchFolderTab(p, 1); return; }
@@ -491,26 +492,26 @@ public sealed partial class CompactUi : IDisposable
     if (i < 0)
     {
       // The folder isn't in the tree: Down goes to its first row.
-      if (down(ImGuiKey.DownArrow) && all.Count > 0) BrowseTo(p, all[0].Path, push: true);
+      if (down(ImGuiKey.DownArrow) && all.Count > 0) BrowseTo(p, all[0].Path, byUser: true);
       return;
     }
     var cur = all[i];
     // Two-stage: the first step expands or collapses, the second moves.
-    if (down(ImGuiKey.DownArrow) && i + 1 < all.Count) BrowseTo(p, all[i + 1].Path, push: true);
-    else if (down(ImGuiKey.UpArrow) && i > 0) BrowseTo(p, all[i - 1].Path, push: true);
+    if (down(ImGuiKey.DownArrow) && i + 1 < all.Count) BrowseTo(p, all[i + 1].Path, byUser: true);
+    else if (down(ImGuiKey.UpArrow) && i > 0) BrowseTo(p, all[i - 1].Path, byUser: true);
     else if (down(ImGuiKey.RightArrow) || down(ImGuiKey.KeypadAdd))
     {
       // Shift expands even an already-expanded branch, so its descendants can be expanded too.
       if (!cur.Expanded || combine) SetExpanded(p, view, cur.Path, true, combine);
       else if (i + 1 < all.Count && all[i + 1].Depth > cur.Depth
-        && !ImGui.IsKeyDown(ImGuiKey.KeypadAdd)) BrowseTo(p, all[i + 1].Path, push: true);
+        && !ImGui.IsKeyDown(ImGuiKey.KeypadAdd)) BrowseTo(p, all[i + 1].Path, byUser: true);
     }
     else if (down(ImGuiKey.LeftArrow) || down(ImGuiKey.KeypadSubtract))
     {
       if (cur.Expanded) SetExpanded(p, view, cur.Path, false, combine);
       else if (!ImGui.IsKeyDown(ImGuiKey.KeypadSubtract)) for (int j = i - 1; j >= 0; j--)
         {
-          if (all[j].Depth < cur.Depth) { BrowseTo(p, all[j].Path, push: true); return; }
+          if (all[j].Depth < cur.Depth) { BrowseTo(p, all[j].Path, byUser: true); return; }
         }
     }
     else if (ImGui.IsKeyPressed(ImGuiKey.KeypadMultiply, false)) SetExpanded(p, view, cur.Path, true, true);
@@ -558,7 +559,7 @@ public sealed partial class CompactUi : IDisposable
     // Files get a preview below.
     if (!e.IsDirectory)
     {
-      PreviewControls(path, directiveControls: true);
+      PreviewControls(path, afterActions: true);
       PreviewBody();
     }
   }

@@ -98,7 +98,7 @@ public sealed partial class CompactUi : IDisposable
     }
     internal string[] TreeRowsOf(string panelId) =>
         filesViews.TryGetValue(panelId, out var v)
-            ? v.TreeRows.Select(r => $"{r.Depth}:{r.Path}:{(r.Open ? "open" : "")}").ToArray()
+            ? v.TreeRows.Select(r => $"{r.Depth}:{r.Path}:{(r.Expanded ? "open" : "")}").ToArray()
             : Array.Empty<string>();
     internal string TreeRevealState(string panelId)
     {

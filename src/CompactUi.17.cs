@@ -243,7 +243,7 @@ public sealed partial class CompactUi
         }
         // Favourite expansion state also survives for closed tabs still in the reopen list, so
         // reopening restores it.
-        HashSet<string> retainedFavourites = files.Concat(closedFolders.Select(c => c.State.Panel.Id)).ToHashSet(StringComparer.Ordinal);
+        HashSet<string> retainedFavourites = files.Concat(closedFolders.Select(c => c.Layout.Panel.Id)).ToHashSet(StringComparer.Ordinal);
         foreach (string id in favouriteExpanded.Keys.Where(id => !retainedFavourites.Contains(id)).ToArray())
             favouriteExpanded.Remove(id);
         foreach (string id in filesSearchInputs.Keys.Where(id => !files.Contains(id)).ToArray()) filesSearchInputs.Remove(id);

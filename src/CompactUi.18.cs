@@ -154,7 +154,7 @@ public sealed partial class CompactUi : IDisposable
         if (large)
         {
             // Percent graphs always label their top as 100% rather than the computed ceiling.
-            string ceilingText = data.Unit == GraphUnit.Percent ? "100%" : MachineText(data.Unit, ceiling);
+            string ceilingText = data.Unit == MachineUnit.Percent ? "100%" : MachineText(data.Unit, ceiling);
             ShadowText(draw, min + new Vector2(S(4), S(2)), Palette.U(Palette.Body, 1f), ceilingText);
             if (data.Lines.Length > 1)
             {

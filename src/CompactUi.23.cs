@@ -424,7 +424,7 @@ public sealed partial class CompactUi : IDisposable
         (string Text, Vector4 Color)[] actions =
         [
             (treeLayout ? "platforms " : "area ", Palette.Muted),
-            (treeLayout ? "hierarchy" : explorationView ? "browsing only" : Context.Metric == SizeMetric.Size ? "size" : "file count", Palette.Body),
+            (treeLayout ? "hierarchy" : explorationView ? "browsing only" : Context.Metric == AreaMetric.Bytes ? "size" : "file count", Palette.Body),
             (treeLayout ? "  file height " : "", Palette.Muted),
             (treeLayout ? "logarithmic size" : "", Palette.Body),
             ("  heat ", Palette.Muted),

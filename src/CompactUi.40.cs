@@ -94,10 +94,10 @@ public sealed partial class CompactUi : IDisposable {
 			ImGui.TableSetupScrollFreeze(0, 1);
 			// Column 0 means no mapped column. Subtracting 1 turns the user ID back into the
 			// 0-based index kept on the panel.
-			if (HeaderSort() is { } sort && !state.InitialColumns && sort.column > 0 &&
-				((int)sort.column - 1 != panel.RecycleSortColumn || sort.descending != panel.RecycleSortDescending)) {
-				panel.RecycleSortColumn = (int)sort.column - 1;
-				panel.RecycleSortDescending = sort.descending;
+			if (HeaderSort() is { } sort && !state.InitialColumns && sort.Column > 0 &&
+				((int)sort.Column - 1 != panel.RecycleSortColumn || sort.Descending != panel.RecycleSortDescending)) {
+				panel.RecycleSortColumn = (int)sort.Column - 1;
+				panel.RecycleSortDescending = sort.Descending;
 				SaveLayout();
 			}
 			state.InitialColumns = false;
@@ -319,6 +319,8 @@ public sealed partial class CompactUi : IDisposable {
 		focusedPanel = panel.Id;
 	}
 	void DrawRecycleActions(PanelState panel, RecycleEntry[] items, bool menu) {
+		// In a popup an action is a menu item; in the header it is a small button on the same row.
+		bool Item(string label, bool available = true) => AddressMenuEntry(label, menu, available);
 		var enabled = items.Length > 0 && !Frozen;
 		// Below 250 scaled pixels, all actions collapse into a single popup button.
 		if (!menu && ImGui.GetContentRegionAvail().X < S(250)) {

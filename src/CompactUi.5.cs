@@ -37,7 +37,7 @@ public sealed partial class CompactUi:IDisposable{
   if(Frozen)return;var tab=Context;
   // Map clicks only toggle groups under automatic grouping; list clicks pass fromList and skip
   // this check.
-  if(!fromList&&tab.ProcessGrouping!=ProcessGrouping.Automatic){session.ReportMessage("Switch Process grouping to Automatic in the map settings to expand or collapse groups.");return;}
+  if(!fromList&&tab.ProcessGrouping!=ProcessGroupingMode.Automatic){session.ReportMessage("Switch Process grouping to Automatic in the map settings to expand or collapse groups.");return;}
   // Expanding appends the key and keeps only the newest McpPathLimit entries, so the oldest
   // expanded group collapses first when the list is full.
   tab.ExpandedProcessGroups=tab.ExpandedProcessGroups.Contains(key)?tab.ExpandedProcessGroups.Where(k=>k!=key).ToArray():tab.ExpandedProcessGroups.Append(key).TakeLast(McpPathLimit).ToArray();Changed();

@@ -178,6 +178,7 @@ public sealed partial class CompactUi : IDisposable
 	{
 		var request = new NewByWindowsRequest
 		{
+			ui = this,
 			folder = folder,
 			view = view,
 			item = item,
@@ -571,7 +572,7 @@ public sealed partial class CompactUi : IDisposable
 
 	private void RequireWorkspacePermission()
 	{
-		if (this.Settings.McpLevel < McpPermissionLevel.Arrange)
+		if (this.Settings.McpLevel < McpLevel.Arrange)
 			throw new McpRefusal("Applying a workspace needs Arrange permission in BrariVo.");
 	}
 

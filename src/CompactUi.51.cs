@@ -167,7 +167,7 @@ public sealed partial class CompactUi : IDisposable {
         public readonly HashSet<string> Swept = new(StringComparer.OrdinalIgnoreCase);
         public string SweepStart = "";
         public readonly List<(string, int, float, bool)> SweepRows = new();
-        public readonly List<(string, int, bool)> TreeRows = new();
+        public readonly List<(string Path, int Depth, bool Expanded)> TreeRows = new();
         public readonly HashSet<string> TreeSeen = new(StringComparer.OrdinalIgnoreCase);
         public string[] SelectWhenListed = [];
         public string ExternalSelection = "";
@@ -187,6 +187,15 @@ public sealed partial class CompactUi : IDisposable {
         public string Editing = "";
         public string EditText = "";
         public string EditWhenListed = "";
+
+        /// <summary>
+        /// The row n visual rows below a cursor (above for a negative n): through the grouped grid
+        /// where one lays these rows out, else a whole line of step entries at a time. With no
+        /// cursor, moving down starts at the first row.
+        /// </summary>
+        public int StepDown(BrowseEntry[] rows, int cursor, int n, int step) =>
+            Grid is { } grid && grid.IsFor(rows) ? grid.Move(cursor, n)
+            : cursor < 0 ? (n > 0 ? 0 : -1) : cursor + n * step;
     }
 
     internal readonly record struct AddressIntent(AddressKind Kind, string Path, string? Folder = null, string Query = "");

@@ -17,7 +17,7 @@ public sealed partial class CompactUi : IDisposable
         CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
-        if (Settings.McpLevel < McpAccess.Read) throw new McpRefusal("See access is no longer allowed.");
+        if (Settings.McpLevel < McpLevel.Read) throw new McpRefusal("See access is no longer allowed.");
         // The check does not block. When no slot is free, the read is refused at once instead of
         // queueing.
         if (!mcpPanelWorkers.Wait(0)) throw new McpRefusal("Two panel reads are already preparing. Try again in a moment.");
@@ -144,7 +144,7 @@ public sealed partial class CompactUi : IDisposable
             // WaitAsync can finish just as the timer fires, so the timeout is checked again before
             // any state is read.
             stop.Token.ThrowIfCancellationRequested();
-            if (disposed || Settings.McpLevel < McpAccess.Read)
+            if (disposed || Settings.McpLevel < McpLevel.Read)
                 throw new McpRefusal("Panel read cancelled because See access was removed or the window closed.");
             // Preparation ran without holding the UI, so everything captured before the await is
             // checked again. A new revision, another stamp, a pause or resume, a new pause time,

@@ -576,7 +576,7 @@ public sealed partial class CompactUi
         else if (io.KeyCtrl && ImGui.IsKeyPressed(ImGuiKey.T))
         {
             if (io.KeyShift) ReopenFolderTab(panel);
-            else NewFolderTab(panel, null);
+            else NewFolderTab(panel);
         }
         else if (io.KeyCtrl && ImGui.IsKeyPressed(ImGuiKey.W)) CloseFolderTab(panel);
         else if (ImGui.IsKeyPressed(ImGuiKey.Enter))

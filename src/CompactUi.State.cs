@@ -55,9 +55,10 @@ public sealed partial class CompactUi
     PreparedShellMenu? windowsMenu, newMenu;
     (string[] Paths, string Folder)? nativeMenuWanted;
     Task<string?>? fullWindowsMenu;
-    Task<ShellNewEntry[]>? shellNewCatalog;
-    DateTime shellNewCatalogUtc;
-    readonly object shellNewGate = new();
+    // Windows' New catalog is one per process: read at most once a minute, whichever window asks.
+    static Task<ShellNewEntry[]>? shellNewCatalog;
+    static DateTime shellNewCatalogUtc;
+    static readonly object shellNewGate = new();
 
     // Confirmation dialogs for file and process actions.
     internal bool ActionDialogOpen { get; private set; }

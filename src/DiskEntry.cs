@@ -15,4 +15,9 @@ public sealed record DiskEntry(
     long Files,
     long TotalBytes,
     DateTime? CreatedUtc = null,
-    bool IsUnscanned = false);
+    bool IsUnscanned = false)
+{
+    /// <summary>A file's extension with its dot, as Path.GetExtension gives it; empty for a folder.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string Extension => IsDirectory ? "" : System.IO.Path.GetExtension(Name);
+}

@@ -2,7 +2,7 @@ namespace BrariVo;
 
 /// <summary>
 /// What of a root a scan reads. A full scope reads every folder under the root. A process-paths
-/// scope reads only the folders on the way to its required directories and those directories
+/// scope reads only the root, the folders on the way to its required directories and those directories
 /// themselves; everything else shows as an unscanned frontier. An exploration scope is a
 /// process-paths scope whose required directories are the folders opened so far.
 /// </summary>
@@ -32,12 +32,12 @@ public sealed class DiskScanScope
 
     /// <summary>
     /// Whether the scan lists what is in this directory: every directory under the root for a full
-    /// scope, otherwise a required directory or one on the way to it.
+    /// scope, otherwise the root itself, a required directory or one on the way to it.
     /// </summary>
     public bool Enumerates(string directory, string root)
     {
         if (!Paths.Under(directory, root)) return false;
-        if (!ProcessPathsOnly) return true;
+        if (!ProcessPathsOnly || directory.Equals(root, StringComparison.OrdinalIgnoreCase)) return true;
         foreach (var required in RequiredDirectories)
             if (Paths.Under(required, directory)) return true;
         return false;

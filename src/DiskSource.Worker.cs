@@ -98,6 +98,14 @@ public sealed partial class DiskSource
     }
 
     /// <summary>
+    /// The view of the open root once its first fill has completed; null while nothing is open or
+    /// the first scan, listing or exploration is still under way.
+    /// </summary>
+    public DiskSnapshot? CompletedSnapshot =>
+        Volatile.Read(in current) is { } s && (s.ScanSeconds > 0 || s.Scope.Exploration) && s.Phase is "Live" or "Monitoring unavailable"
+            ? Snapshot() : null;
+
+    /// <summary>
     /// Moves a session that is not on the shared feed back onto it when the feed serves the root
     /// again. The next poll time doubles as the time the feed is asked again.
     /// </summary>

@@ -455,6 +455,10 @@ public enum Relief
     Sunken,
     SoftRaised,
     SoftSunken,
+    /// <summary>No edge at all: a control at rest.</summary>
+    Flat,
+    /// <summary>A control held down: the soft sunken edge.</summary>
+    Pressed = SoftSunken,
 }
 
 public enum SceneRegionShape
@@ -504,6 +508,7 @@ internal enum SearchRunCause
     Retry,
     Clock,
     Background,
+    Typed,
 }
 
 public enum SearchSort

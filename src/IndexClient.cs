@@ -52,7 +52,7 @@ public static class IndexClient {
 		// ClientId and CancelId.
 		using var _ = cancellation.Register(() => {
 			if ( request.ClientId.Length > 0 )
-				Task.Run(() => Ask(new("search-cancel", ClientId: request.ClientId, CancelId: requestId), 300));
+				Task.Run(() => Ask(new("search-cancel", ClientId: request.ClientId, RequestId: requestId), 300));
 		});
 		var current = HasCurrentSearch();
 		// Operation choice: continuation if the running service advertises it, else the filter
@@ -62,9 +62,9 @@ public static class IndexClient {
 			Offset: request.Offset, Sort: request.Sort, Descending: request.Descending,
 			Folder: request.Folder, Recursive: request.Recursive, Kind: request.Kind,
 			ModifiedFromUtc: request.ModifiedFromUtc, ModifiedUntilUtc: request.ModifiedUntilUtc,
-			ClientId: request.ClientId, CancelId: requestId, Cursor: request.PageCursor,
+			ClientId: request.ClientId, RequestId: requestId, Cursor: request.PageCursor,
 			QueryToken: request.QueryToken, IndexRevision: request.IndexRevision,
-			Request: Interlocked.Increment(ref searchSequence));
+			Sequence: Interlocked.Increment(ref searchSequence));
 		// Continuation searches get a 35-second reply window; the others keep the default of four
 		// times the connect timeout.
 		int? replyTimeout = current ? 35000 : null;
@@ -79,7 +79,7 @@ public static class IndexClient {
 		return reply;
 	}
 	public static IndexReply? SetSearchDates ( bool enabled, int timeoutMs = 2000 ) {
-		return Ask( new IndexRequest("search-dates", ModifiedDateChanges: enabled), timeoutMs );
+		return Ask( new IndexRequest("search-dates", SearchDates: enabled), timeoutMs );
 	}
 	public static IndexReply? Status ( int timeoutMs = 800 ) => RememberSearchInfo( Ask( new IndexRequest("status"), timeoutMs));
 	public static IndexReply? SearchRevision ( int timeoutMs = 800 ) => RememberSearchInfo( Ask( new IndexRequest("search-revision"), timeoutMs));

@@ -112,7 +112,7 @@ internal static class IndexTray
         {
             var service = IndexClient.State(out _);
             // An absent service ends the tray, since there is no index left to report on.
-            if (service == IndexServiceState.Absent) { Application.Exit(); return; }
+            if (service == IndexServiceState.NotInstalled) { Application.Exit(); return; }
             var status = service == IndexServiceState.Running ? await Task.Run(() => IndexClient.Status(800)) : null;
             // Example: drives with 1200 and 300 files at roots C:\ and D:\ give "Index: 1,500
             // names on C: D: · " followed by the state.

@@ -97,4 +97,63 @@ public static partial class LicenseKeys
 			+ new string('=', (4 - text.Length % 4) % 4));
 	}
 
+	/// <summary>
+	/// Reads a key and checks its signature against <paramref name="publicKeys"/>. Returns null, with
+	/// the reason in a sentence, when the text is not a key or none of the keys signed it. The
+	/// products are returned as signed; which of them unlock something is the caller's choice.
+	/// </summary>
+	public static LicenseKey? Read(string? text, IReadOnlyList<string> publicKeys, out string reason)
+	{
+		// A key pasted from a mail or a ticket may be wrapped over lines; whitespace is never part of it.
+		string key = new((text ?? "").Where(c => !char.IsWhiteSpace(c)).ToArray());
+		string[] parts = key.Split('.');
+		reason = "This does not look like a BrariVo license key.";
+		if (key.Length > MaxLength || parts.Length != 3 || parts[0] != Format) {
+			return null;
+		}
+		byte[] payload, signature;
+		try {
+			payload = FromBase64Url(parts[1]);
+			signature = FromBase64Url(parts[2]);
+		}
+		catch (FormatException) {
+			return null;
+		}
+		// A P-256 signature is r then s, 32 bytes each; a DER signature is another format.
+		if (signature.Length != 64) {
+			return null;
+		}
+		byte[] signed = System.Text.Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]);
+		try {
+			if (!publicKeys.Any(publicKey => Verifies(publicKey, signed, signature))) {
+				reason = "This key was not issued by BrariVo.";
+				return null;
+			}
+		}
+		catch (Exception error) when (error is NotImplementedException or PlatformNotSupportedException) {
+			// Without ECDSA on this system no signature can be checked, so no key is accepted.
+			reason = "License keys cannot be checked on this system.";
+			return null;
+		}
+		// Only a signed payload is read. Fields the app does not know are ignored.
+		try {
+			using var document = JsonDocument.Parse(payload);
+			JsonElement body = document.RootElement;
+			if (body.ValueKind == JsonValueKind.Object
+				&& body.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String
+				&& body.TryGetProperty("p", out var products) && products.ValueKind == JsonValueKind.Array
+				&& products.EnumerateArray().All(name => name.ValueKind == JsonValueKind.String)
+				&& body.TryGetProperty("d", out var day) && day.ValueKind == JsonValueKind.String
+				&& DateOnly.TryParseExact(day.GetString(), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture,
+					System.Globalization.DateTimeStyles.None, out var issued)) {
+				reason = "";
+				return new LicenseKey(id.GetString()!, [.. products.EnumerateArray().Select(name => name.GetString()!)], issued);
+			}
+		}
+		catch (JsonException) {
+			// A payload that is not JSON is no key, whoever signed it.
+			return null;
+		}
+		return null;
+	}
 }

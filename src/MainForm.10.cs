@@ -37,6 +37,19 @@ public sealed partial class MainForm : Form
     private async Task ExerciseUiAsync()
     {
         var checks = new List<string>();
+        // The interface checks' own steps: counted frames, screenshots, the source drawers'
+        // toggles, reachable controls, hints and the settings popup's verification.
+        var probe = new UiProbe { owner = this };
+        var route = new SettingsRouteProbe { checks = checks, form = this };
+        var sources = new ahv { otb = this, checks = checks };
+        var verification = new InterfaceVerification { checks = checks, form = this };
+        void Assert(bool value, string text) => route.Check(value, text);
+        Task RenderFramesAsync(int count) => probe.WaitFrames(count);
+        Task RenderPngAsync(string name) => CaptureShot(name);
+        Task ClickToggle(string id) => sources.ClickSourceControl(id);
+        Task ClickC(string id) => route.ClickControl(id);
+        bool CustomTipOpen() => NativeTooltipIsVisible();
+        Task CheckTipAsync(bool compact, string image, string label) => verification.VerifySettingsPopupAsync(label, image, compact);
         try
         {
         await WaitUntil(() => string.Equals(session.ProcessSnapshot.State, "Complete", StringComparison.Ordinal), 12000);

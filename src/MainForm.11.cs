@@ -19,6 +19,10 @@ public sealed partial class MainForm : Form
 	async Task ExerciseViewAsync()
 	{
 		var checks = new List<object>();
+		// The performance panel's own steps: checks, and a rate chosen through its control.
+		var diagnostics = new DiagnosticsChecks { checks = checks, our = this };
+		void Check(bool value, string test) => diagnostics.Check(value, test);
+		Task Exercise(int rate) => diagnostics.SetFrameRate(rate);
 		try
 		{
 			await WaitUntil(() => scene is not null && renderer is not null, 10000);

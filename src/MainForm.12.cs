@@ -37,6 +37,24 @@ public sealed partial class MainForm : Form
         // The panel's folder before the exercise, so the finally block can navigate back to it;
         // empty means there is nothing to return to.
         string returnTo = files.Folder;
+        // The Windows menu exercise's own steps: its checks and notes, a row's control, right
+        // clicks with modifiers, submenus revealed by hovering, menus closed by clicking beside.
+        var pointer = new ail { ovf = this, folder = folder };
+        var menuChecks = new WindowsMenuChecks { checks = checks, form = this };
+        void check(bool passed, string test) => menuChecks.Check(passed, test);
+        void Hollow(string test, string note) => menuChecks.Note(test, note);
+        string Rect(string path) => "files.row." + files.Id + "." + path;
+        Task Press(System.Numerics.Vector2 at, Keys modifiers) => pointer.RightClickAt(at, modifiers);
+        Task Reveal(string control) => pointer.HoverControl(control);
+        async Task ClickMenuExercise(string control)
+        {
+            await WaitUntil(() => ui.HasControl(control), 8000);
+            await ClickDiagnostic(ui.ControlPoint(control));
+            await Frames(3);
+        }
+        Task ClearSelection() => pointer.CloseMenusByClickingBeside();
+        Task ControlClick(System.Numerics.Vector2 at) => pointer.ControlClickAt(at);
+        Task OpenBackgroundMenu() => pointer.RightClickAt(ui.ControlPoint("files.listend." + files.Id));
         try
         {
             BringForward(false);

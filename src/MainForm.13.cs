@@ -338,7 +338,7 @@ partial class MainForm
                     Check(capacityRefused, "bounded workspace capacity refuses another create without evicting existing work");
                     // Capacity is reached by refusal, so both workflow workspaces must still exist
                     // afterwards.
-                    Check(settings.Workspaces.Any(w => w.TabId == tab) && settings.Workspaces.Any(w => w.TabId == archiveTab), "capacity refusal preserves both workflow workspaces");
+                    Check(settings.Workspaces.Any(w => w.Id == tab) && settings.Workspaces.Any(w => w.Id == archiveTab), "capacity refusal preserves both workflow workspaces");
                     JsonElement view = await CallTool("get_view", new { });
                     Check(view.TryGetProperty("capacity", out _) && view.TryGetProperty("launcher", out _), "get_view exposes saved/open capacity and launcher identities");
                 }
@@ -459,6 +459,56 @@ partial class MainForm
             // This sits outside the try, so the failure thrown by Check is not swallowed as a
             // refusal.
             Check(false, text);
+        }
+
+        // The workspace proof's reading of answers and fixtures, as its shared scope holds them.
+        string PanelIdFrom(JsonElement answer, string local) => Local(answer, local);
+        JsonElement RenamedDefinition(JsonElement definition, string name) => Named(definition, name);
+        string DescribeTableMismatch(JsonElement held, JsonElement? drawn) =>
+            new WorkspaceScope { held = held, drawn = drawn }.DescribeDrawnDifference();
+        (string Program, double? Cpu) ProgramCpuEntry(JsonElement row, int index, int cpuColumn, int pathColumn) =>
+            new WorkspaceScope { cpuColumn = cpuColumn, pathColumn = pathColumn }.RowKey(row, index);
+        WorkspaceScope Archives(string fixture, DateTime newer, string archivePanel = null) => new()
+        {
+            fixture = fixture, newer = newer, archivePanel = archivePanel,
+            Client = new StdioClient { host = applicationHost, Exercise = new WorkspaceExercise { Form = this, checks = checks, phase = phase, transcript = transcript } }
+        };
+        void WriteArchiveFixture(string fixture, DateTime newer) => Archives(fixture, newer).WriteArchiveFixture();
+        NameResults SearchArchiveFixture(string fixture, DateTime newer) => Archives(fixture, newer).FindArchives();
+        bool ArchivePanelPrepared(string archivePanel) => Archives("", default, archivePanel).ArchiveDrawn();
+
+        // A panel answer already being prepared is discarded when, meanwhile, permission is
+        // lowered (revoke) or the target is edited: preparation is held open through the hook
+        // until the change has landed.
+        async Task ProveBackgroundWorkspaceAsync(Func<string, object, Task<JsonElement>> callTool, string tab, string panel, bool revoke)
+        {
+            var entered = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var release = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            ui.McpPanelPreparationForExercise = async token =>
+            {
+                entered.TrySetResult(true);
+                await release.Task.WaitAsync(token);
+            };
+            PanelState saved = settings.Workspaces.Single(w => w.Id == tab).Panel(panel);
+            string title = saved.Title;
+            try
+            {
+                Task<JsonElement> pending = callTool("get_panel", new { panel });
+                await entered.Task.WaitAsync(TimeSpan.FromSeconds(5));
+                if (revoke) applicationHost!.Session.SetMcpLevel(McpLevel.Read);
+                else saved.Title = "Edited while preparing";
+                release.TrySetResult(true);
+                await ExpectRefusal(() => pending, revoke
+                    ? "permission revocation discards an already-preparing real stdio panel answer"
+                    : "a target edit discards an already-preparing real stdio panel answer");
+            }
+            finally
+            {
+                release.TrySetResult(true);
+                ui.McpPanelPreparationForExercise = null;
+                saved.Title = title;
+                applicationHost!.Session.SetMcpLevel(McpLevel.Arrange);
+            }
         }
     }
 }

@@ -158,7 +158,7 @@ public sealed partial class MainForm : Form
             for (int i = 0; i < count; i++) {
                 // Reads the frame counter before waking the renderer, so only a frame that starts
                 // after the wake satisfies the wait.
-                int frame = owner.renderer.Stats.Frames;
+                long frame = owner.renderer.Stats.Frames;
                 owner.WakeFrame(false);
                 await WaitUntil(() => owner.renderer.Stats.Frames > frame, 5000);
             }

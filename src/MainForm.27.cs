@@ -20,6 +20,26 @@ public sealed partial class MainForm : Form
             Target = camera.Target
         };
         var screenshot = Path.Combine(runtime, "event-highlight-native.png");
+        // Frames at explicit times, their captures and pixel samples, through the highlight
+        // exercise's own probe; the colour arithmetic is the shared helpers'.
+        var probe = new HighlightProbe { checks = checks, owner = this, elapsed = elapsed };
+        // A failed check is recorded as failed rather than thrown; only an exception fails the run.
+        string Check(string name, bool passed) => (passed ? "passed: " : "FAILED: ") + name;
+        async Task<Bitmap> RenderAtAsync(string label, float at)
+        {
+            try { return await probe.CaptureAsync(label, at); }
+            finally { frames = probe.frames; }
+        }
+        async Task RenderFrameAsync(float at)
+        {
+            try { await probe.RenderFrameAsync(at); }
+            finally { frames = probe.frames; }
+        }
+        System.Numerics.Vector3 Pixel(Bitmap image, System.Numerics.Vector3 world) => probe.SampleColor(image, world);
+        System.Numerics.Vector3 Rgb(System.Numerics.Vector4 color) => ToByteColor(color);
+        double PixelDelta(System.Numerics.Vector3 baseline, System.Numerics.Vector3 sample, System.Numerics.Vector3 color) => ColorProgress(baseline, sample, color);
+        float[] Values(System.Numerics.Vector3 color) => ToComponents(color);
+        bool FramesEqual(Bitmap a, Bitmap b) => SampledEqual(a, b);
         // Suspend interactive rendering and the timer so that only the explicit-time frames below
         // reach the backbuffer. Otherwise a timer frame could replace a sampled one.
         renderingSuspended = true;

@@ -13,6 +13,34 @@ public sealed partial class MainForm
         string? error = null;
         int frames = 0;
         string output = Path.Combine(runtime, "indicator-packed-Grid-gap4-2x.png");
+        void check(bool passed, string description)
+        {
+            if (!passed) throw new InvalidOperationException(description);
+            checks.Add(description);
+        }
+        // One explicit frame with only the map drawn, captured to indicator-<label>.png and read back.
+        async Task<Bitmap> Capture(string label)
+        {
+            lifetime.Token.ThrowIfCancellationRequested();
+            if (renderer == null) throw new InvalidOperationException("Renderer was lost during native indicator verification.");
+            string path = Path.Combine(runtime, "indicator-" + label + ".png");
+            renderer.SaveScreenshot(path);
+            renderer.Render(camera, Elapsed, 1f / 30f, 1f, 1f, () => { }, false,
+                () => new CanvasRect(0f, 0f, ClientSize.Width, ClientSize.Height), false);
+            frames++;
+            await Task.Delay(1, lifetime.Token);
+            return new Bitmap(path);
+        }
+        // The fixture pieces and pixel measures the indicator checks share.
+        SceneItem Rect(string key, bool network, Vector3 center) => ItemFrom(key, network, center);
+        GpuInstance Geometry(SceneItem item) => GpuInstanceFrom(item);
+        SceneItem Box(string key, Vector3 center, Vector3 half) => DirectoryItem(key, center, half);
+        (int horizontal, int vertical) Measure(Bitmap actual, Bitmap baseline, Vector2 center, int radius) =>
+            ChangedExtent(actual, baseline, center, radius);
+        double PixelDelta(Bitmap actual, Bitmap baseline, Vector2 point) => PixelDifference(actual, baseline, point);
+        SceneSnapshot FormationScene() => FormationFixture();
+        SceneSnapshot CoincidentCluster() => IndicatorFixture();
+        float GridExtent(Vector2[] centers) => CenterSpread(centers);
         // Rendering is paused and the timer stopped so that only the explicit captures below draw
         // frames while scenes are swapped.
         renderingSuspended = true;
@@ -253,7 +281,7 @@ public sealed partial class MainForm
                 check(scene.LineBindings.Length == 8 && scene.LineBindings.All(b =>
                     shownByKey.TryGetValue(b.AKey, out var marker) &&
                     Array.IndexOf(points, marker.IndicatorCenter ?? new Vector2(float.NaN)) is var index && index >= 0 &&
-                    Vector2.Distance(scene.Lines[b.LineIndex].A, anchors[index]) < .001f),
+                    Vector2.Distance(scene.Lines[b.Index].A, anchors[index]) < .001f),
                     $"projected formation stems retain exact world bases at zoom {formationScale}");
                 check(shown.All(i => SceneBuilder.Pick(scene, camera, i.IndicatorCenter!.Value, viewport)?.Key == i.Key),
                     $"each projected-formation marker is picked at its displayed center at zoom {formationScale}");
@@ -314,11 +342,11 @@ public sealed partial class MainForm
                         var folderBindings = scene.LineBindings.Where(b => b.BKey == "folder").ToArray();
                         check(folderBindings.Length == 12 && folderBindings.All(b =>
                             Vector2.Distance(items[b.AKey].IndicatorCenter!.Value, b.FlowSource) < .001f &&
-                                Vector2.Distance(scene.Lines[b.LineIndex].A, items[b.AKey].IndicatorCenter!.Value) < .001f),
+                                Vector2.Distance(scene.Lines[b.Index].A, items[b.AKey].IndicatorCenter!.Value) < .001f),
                             $"packing preserves real folder anchors while stems connect to displayed process markers at UI scale {scale}");
                         check(scene.LineBindings.Where(b => b.BKey != "folder").All(b =>
-                            Vector2.Distance(scene.Lines[b.LineIndex].A, items[b.AKey].IndicatorCenter!.Value) < .001f &&
-                                Vector2.Distance(scene.Lines[b.LineIndex].B, items[b.BKey].IndicatorCenter!.Value) < .001f),
+                            Vector2.Distance(scene.Lines[b.Index].A, items[b.AKey].IndicatorCenter!.Value) < .001f &&
+                                Vector2.Distance(scene.Lines[b.Index].B, items[b.BKey].IndicatorCenter!.Value) < .001f),
                             $"packed process and network ends remain connected at UI scale {scale}");
                         // Item 0 is the folder disk; packing may move only the screen-space
                         // indicators, never the world geometry.

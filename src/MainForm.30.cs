@@ -18,6 +18,24 @@ public sealed partial class MainForm : Form
     private async Task RunScopeInteractionCheckAsync()
     {
         List<string> checks = [];
+        // The scope checks' own steps: the map's scan menu, and what each stage waits for.
+        var scan = new MapScanChecks { checks = checks, form = this };
+        void Check(List<string> record, bool passed, string name) => new MapScanChecks { checks = record, form = this }.Check(passed, name);
+        Task SelectMapScanModeAsync(MapScanMode mode) => scan.ChooseScanMode(mode);
+        bool IsScopeCheckReady() => scan.IsLive() && ui.ActiveTab.MapPanel != null && lastStatus.Root.Length > 0;
+        ProcessPathsCheck Paths(string root) => new() { mapPanel = ui.ActiveTab.MapPanel!, root = root, scanChecks = scan };
+        ael Branches(string root, string executable = "") => new()
+        {
+            oab = new aeo { nzv = this }, mapPanel = ui.ActiveTab.MapPanel!, root = root, executable = executable
+        };
+        bool IsScopedMapOpened(string root) => Paths(root).ProcessPathsLive();
+        bool IsScopedScanSettled(string root) => Paths(root).RootUnscanned();
+        bool IsProcessPathDiscovered(string executable) => Branches(lastStatus.Root, executable).ExecutableShown();
+        bool IsFocusedBranchExpanded(string root) => Branches(root).DocumentsFocused();
+        bool IsFullScanDone(string root) => Branches(root).FullScanLive();
+        bool IsSettingsSaved() => scan.FullScanSaved();
+        bool IsScopedCacheReopened(string root) => Branches(root).ProcessPathsLive();
+        bool IsScanStopped() => scan.IsCancelled();
         try
         {
             await MainForm.WaitUntil(IsScopeCheckReady, 15_000);

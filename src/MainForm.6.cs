@@ -184,13 +184,13 @@ public sealed partial class MainForm:Form
    // ephemeral port, which together single out this test's connection.
    await WaitUntil(()=>(flow=session.NetworkSnapshot.Flows.FirstOrDefault(f=>f.RemoteAddress=="127.0.0.1"&&f.RemotePort==serverPort&&f.LocalPort==clientPort))!=null,4000);
    ui.SelectFlow(flow);
-   await WaitUntil(()=>selectedKey=="flow:"+flow?.Id&&(scene?.Relationships.Any(r=>r.Source==selectedKey||r.Target==selectedKey)??false),3000);
+   await WaitUntil(()=>selectedKey==flow?.Key&&(scene?.Relationships?.Any(r=>r.From.Value==selectedKey||r.To.Value==selectedKey)??false),3000);
    checks.Add(new{scenario="observed network flow reaches selected map endpoint",passed=stopwatch.Elapsed.TotalMilliseconds<=2000,latencyMs=stopwatch.Elapsed.TotalMilliseconds});
-   var process=processSnapshot.Processes.First(p=>session.NetworkSnapshot.Flows.Any(f=>f.RemoteAddress=="127.0.0.1"&&f.RemotePort==serverPort&&f.LocalPort==clientPort&&f.ProcessId==p.Id));
+   var process=processSnapshot.Processes.First(p=>session.NetworkSnapshot.Flows.Any(f=>f.RemoteAddress=="127.0.0.1"&&f.RemotePort==serverPort&&f.LocalPort==clientPort&&f.Pid==p.Pid));
    ui.SelectProcess(process);
    await WaitUntil(()=>selectedKey==process.Key,3000);
    checks.Add(new{scenario="network owner can be revealed and selected",passed=selectedKey==process.Key});
-   checks.Add(new{scenario="communication relationship is typed",passed=scene!.Relationships?.Any(r=>r.Kind=="communication-channel")==true});
+   checks.Add(new{scenario="communication relationship is typed",passed=scene!.Relationships?.Any(r=>r.Kind==RelationshipKind.CommunicatesWith)==true});
    // The checks are anonymous objects, so "passed" is read by reflection; a check without a bool
    // "passed" counts as failed.
    bool passed=checks.All(check=>check.GetType().GetProperty("passed")?.GetValue(check) is bool value&&value);
@@ -205,6 +205,9 @@ public sealed partial class MainForm:Form
  async Task ExercisePrivacyAsync()
  {
   List<string> checks=[];string? failure=null;var stopwatch=Stopwatch.StartNew();
+  // The first failed check ends the run; the ones before it stay listed.
+  void Check(bool passed,string name){if(!passed)throw new InvalidOperationException(name);checks.Add(name);}
+  Task ClickAsync(System.Numerics.Vector2 at)=>ClickCanvas(at);
   try
   {
    await WaitUntil(()=>renderer?.Stats.Frames>2,10000);
@@ -294,6 +297,12 @@ public sealed partial class MainForm:Form
   // end of the run can restore the recipe.
   var original=panel.Recipe;
   var clipboard=Clipboard.GetDataObject();
+  // Clicks and keys the way the Custom panel's own steps give them; a menu command is reached
+  // through the panel's native menu and given frames to show its effect.
+  var recipe=new RecipeScope{form=this,frames=frames,id=id};
+  Task ClickAsync(string control)=>recipe.ClickAsync(control);
+  Task TypeAsync(Keys key)=>recipe.PressKeyAsync(key);
+  async Task ClickObservedAsync(string control){await recipe.ClickAsync("panel.menu.Custom."+id);await recipe.ClickAsync(control);await frames(3);}
   try
   {
    await ClickObservedAsync("recipe.copy."+id);
@@ -304,7 +313,7 @@ public sealed partial class MainForm:Form
     await ClickAsync("recipe.examples."+id);
     await ClickAsync("recipe.example."+id+"."+e);
     // Examples are compared trimmed, since the panel keeps the trimmed text.
-    check(panel.Recipe==RecipeVocabulary.Examples[e].text.Trim(),"the native example menu applies: "+RecipeVocabulary.Examples[e].name);
+    check(panel.Recipe==RecipeVocabulary.Examples[e].Json.Trim(),"the native example menu applies: "+RecipeVocabulary.Examples[e].Title);
    }
    Clipboard.SetText(original);
    await ClickObservedAsync("recipe.paste."+id);

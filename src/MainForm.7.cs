@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using ImGuiNET;
 using BrariVo;
-using Buffer = Vortice.Direct3D11.Buffer;
 
 namespace BrariVo
 {
@@ -29,7 +28,7 @@ namespace BrariVo
             // value, proving that typing, Cancel and a refused Apply never write to the panel.
             var panel = ui.ActiveTab.Panel(id)!; var original = panel.Recipe;
             await tool("update_tab", new { layout = WorkspaceLayout.Row, active = id });
-            await tool("update_panel", new { panel = id, type = PanelType.Custom.ToString().ToLowerInvariant(), maximized = false });
+            await tool("update_panel", new { panel = id, type = PanelKind.Custom.ToString().ToLowerInvariant(), maximized = false });
             await frames(3);
             // Sets the text of one editor field, retrying once: if the draft text has not changed
             // after the first set, the input is sent again and only then checked to equal text
@@ -66,7 +65,7 @@ namespace BrariVo
             renderer.SaveScreenshot(Path.Combine(runtime, "recipe-editor-problem.png"));
             await frames(2);
 
-            await TypeText("recipe.editor.text", RecipeVocabulary.Examples.First(e => e.Name.StartsWith("Memory per copy")).Json);
+            await TypeText("recipe.editor.text", RecipeVocabulary.Examples.First(e => e.Title.StartsWith("Memory per copy")).Json);
             await tool("ui_click", new { control = "recipe.editor.controls" }); await frames(4);
             // Moving step 1 up puts the compute formula ahead of the group step that produces the
             // copies column, so the parser must report a problem naming copies.
@@ -147,6 +146,8 @@ namespace BrariVo
                 "{\"recipe\":1,\"title\":\"Memory per copy\",\"source\":\"programs\",\"steps\":[{\"group\":{\"by\":[\"program\"],\"add\":{\"memory\":\"sum memory\",\"copies\":\"count\"}}},{\"compute\":{\"name\":\"per_copy\",\"formula\":\"memory / copies\",\"unit\":\"bytes\"}},{\"sort\":{\"by\":\"per_copy\",\"descending\":true}},{\"top\":10}],\"view\":{\"table\":{}}}",
                 "{\"recipe\":1,\"title\":\"Memory readout\",\"source\":\"performance\",\"steps\":[{\"where\":{\"column\":\"kind\",\"equals\":\"memory\"}},{\"where\":{\"column\":\"reading\",\"equals\":\"In use\"}}],\"view\":{\"readout\":{\"label\":\"resource\",\"value\":\"value\"}}}" };
             var samples = new List<object>();
+            // Recipe work is timed under RunningCost's "recipe" name since the process started.
+            double RecipeSecondsSinceProcessStart() => RecipeMilliseconds() / 1000;
             try
             {
                 // Two idle and two loaded periods interleave so that a steady drift in cost can be
@@ -196,6 +197,7 @@ namespace BrariVo
                 // The first picker, asked for a folder, never sets picked and returns a path that
                 // is never created; the checks below count this run as a cancelled folder picker.
                 DiagnosticPicker = showFile => { picked = true; return showFile ? Path.Combine(root, "Band", "first.bin") : Path.Combine(runtime, "chosen-folder"); };
+                Task FramesAsync(int count) => Frames(count);
                 await FramesAsync(1);
                 // A failing check throws, so checks lists every step that passed plus the one that
                 // failed.
@@ -209,13 +211,13 @@ namespace BrariVo
                 OnMouseUp(this, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); await WaitUntil(() => nativeDialogQueued, 3000);
                 // Five frames beyond the count taken here show that rendering went on while the
                 // dialog was queued.
-                int resumed = renderer.Stats.Frames; await WaitUntil(() => renderer.Stats.Frames > resumed + 5, 3000);
+                long resumed = renderer.Stats.Frames; await WaitUntil(() => renderer.Stats.Frames > resumed + 5, 3000);
                 Check(!nativeDialogQueued, "cancelled folder picker restores rendering and clears queued state");
                 // This time only a folder request sets picked, so the wait below proves that the
                 // folder request itself reopened the picker.
                 picked = false; DiagnosticPicker = showFile => { if (showFile) return Path.Combine(root, "Band", "first.bin"); picked = true; return Path.Combine(runtime, "chosen-folder"); };
                 ChooseFolder(); await WaitUntil(() => picked, 5000); await WaitUntil(() => scene?.FileLayout != null, 10000); Check(!nativeDialogQueued && scene?.Root == root, "picker can reopen and accept a folder after cancellation"); DiagnosticPicker = null;
-                int count = renderer.Stats.Frames;
+                long count = renderer.Stats.Frames;
                 // Marking a frame as in progress makes DrawFrame a reentrant call, and the frame
                 // count must not move.
                 frameInProgress = true;
@@ -281,6 +283,35 @@ namespace BrariVo
             foreach (string file in names)
                 File.WriteAllText(file, "owned rectangle selection fixture");
             for (int i = 0; i < 300; i++) File.WriteAllText(Path.Combine(many, $"many-{i:000}.txt"), "owned");
+
+            // The pointer, keys and frames go through the rectangle exercise's own steps.
+            var steps = new ahh { opl = this, panel = panel };
+            Task FramesAsync(int count) => steps.WaitFramesAsync(count);
+            System.Numerics.Vector2 RowSpan(string id) => steps.opu(id);
+            Task DragAsync(System.Numerics.Vector2 at) => steps.PressAtAsync(at);
+            Task DropAsync(System.Numerics.Vector2 at) => steps.ReleaseAtAsync(at);
+            Task Key(Keys key, bool down) => steps.KeyAsync(down, key);
+            // The held pointer moved from one point to another in even steps, a frame each.
+            async Task DragRegionAsync(System.Numerics.Vector2 from, System.Numerics.Vector2 to, int count)
+            {
+                for (int step = 1; step <= count; step++)
+                {
+                    steps.opp(System.Numerics.Vector2.Lerp(from, to, step / (float)count), true);
+                    await steps.opo(1);
+                }
+            }
+            // The held pointer kept over a point, as a drag resting there.
+            void DragOver(System.Numerics.Vector2 at, bool held) => steps.opp(at, held);
+            void Check(bool passed, string name, object? detail = null)
+            {
+                checks.Add(new { name = "Rectangle selection: " + name, passed, detail });
+                if (!passed) throw new InvalidOperationException("Rectangle selection: " + name);
+            }
+            // A step that could not be judged here, recorded with why.
+            void Note(bool passed, string name, object? detail = null) =>
+                checks.Add(new { name = "Rectangle selection: " + name, passed, note = true, detail });
+            string[] Selected() => ui.FilesSelection(panel.Id);
+            string[] Band(params int[] rows) => rows.Select(row => names[row]).ToArray();
 
             // The window is brought forward so that the simulated mouse and key input reaches this
             // form.

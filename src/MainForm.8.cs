@@ -25,6 +25,13 @@ public sealed partial class MainForm : Form
         // scanned map. The 8 hex characters of a fresh GUID keep each run's folder distinct.
         string offline = Path.Combine(Path.GetDirectoryName(root)!, "sc-offline-" + Guid.NewGuid().ToString("N")[..8]);
         string largeFixture = Option("--recipe-large-fixture");
+        // The recipe steps: the scan recipe text, the editor opened from the panel menu, a click
+        // through the tool protocol, and keys as the panel's own steps press them.
+        var steps = new RecipeScope { form = this, frames = frames, id = id };
+        object ScanRecipe(object? scope) => LinuxScan(scope);
+        Task OpenRecipeEditor() => steps.OpenEditorAsync();
+        async Task ToolStep(string control) { await tool("ui_click", new { control }); await frames(4); }
+        Task SendKey(Keys key) => steps.PressKeyAsync(key);
         await Task.Run(() => IndexFixtures.WriteReparse(offline));
         try
         {
@@ -184,7 +191,7 @@ public sealed partial class MainForm : Form
         string channel = settings.UpdateChannel;
         // The service start is fire-and-forget, so the window never waits on it. The settings are
         // read on the UI thread before the task starts.
-        _ = Task.Run(() => IndexStartup.EnsureAsync(automatic, channel));
+        _ = Task.Run(() => IndexStartup.EnsureAsync(automatic, channel, lifetime.Token));
     }
 
     protected override void WndProc(ref Message m)
@@ -219,6 +226,16 @@ public sealed partial class MainForm : Form
         // Only the prefix changes, so the renamed file stays in the same folder and on the same
         // drive.
         string renamed = created.Replace("brarivo-live-", "brarivo-moved-", StringComparison.Ordinal);
+        // The service exercise's own steps: checks, frames, clicks, and a control clicked until the
+        // service says it is busy with it. A wait keeps frames coming and says why it gave up.
+        var service = new ahn { checks = checks, form = this, created = created, renamed = renamed };
+        var probe = new UiProbe { owner = this, created = created };
+        void check(bool value, string description) => service.Check(value, description);
+        Task RenderExercise(int count) => service.osc(count);
+        Task ClickAt(System.Numerics.Vector2 at) => service.osd(at);
+        Task ToolStep(string control) => service.ClickUntilBusyAsync(control);
+        Task WaitUntil(Func<bool> condition, int milliseconds, Func<string>? why = null) =>
+            probe.WaitFor(condition, milliseconds, why ?? (() => "the service exercise timed out"));
         try
         {
             // The status text starts with "Waiting" until the window first hears from the service,

@@ -16,6 +16,12 @@ namespace BrariVo
             // workspace that was active on entry.
             string original = ui.ActiveTab.Id;
             var temporary = new List<string>();
+            // The tab controls' own steps: checks, frames, keys and a drag between two points.
+            var probe = new TabControlsProbe { checks = checks, form = this };
+            void Check(bool value, string text) => probe.Check(value, text);
+            Task PauseAsync(int count) => probe.WaitFrames(count);
+            Task PressAsync(Keys key) => probe.PressKey(key);
+            Task DragForExercise(System.Numerics.Vector2 from, System.Numerics.Vector2 to) => probe.Drag(from, to);
             try
             {
                 string left = Path.Combine(fixture, "T1"), other = Path.Combine(fixture, "T2"),
@@ -101,7 +107,7 @@ namespace BrariVo
                       files.Panel(recoveredId)?.Folder == left && leaf.Panels.Count == 1,
                     "Ctrl+Shift+T restores the folder over its untouched This PC with a fresh ID");
                 Check(files.Panel(recoveredId)?.Filter?.Text == "*.txt" &&
-                      ui.FolderStateForExercise(recoveredId).history == before.history,
+                      ui.FolderStateForExercise(recoveredId).Back == before.history,
                     "reopened folder retains its filter and navigation history");
 
                 WorkspaceTab firstTab = ui.NewTab("Blank", false);

@@ -322,6 +322,8 @@ public sealed partial class MainForm
         public bool IsNetwork => Item.IsNetwork;
         public Vector4 Shape => Instance.Shape;
         public Vector4 Signal => Instance.Signal;
+
+        public static implicit operator SceneItem(VisibleGeometry geometry) => geometry.Item;
     }
 
     /// <summary>What the map draws now, item by item with its instance.</summary>

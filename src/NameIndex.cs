@@ -271,6 +271,53 @@ public sealed partial class NameIndex
         return connection;
     }
 
+    /// <summary>
+    /// Reads the saved scans in the folder, one per scanned root: a full scan before a process-paths
+    /// one, then the newest. A cache whose version is unchanged keeps the root already read.
+    /// </summary>
+    void Load()
+    {
+        Root[] previous;
+        lock (gate) previous = roots;
+        var next = new List<Root>();
+        string reason;
+        try
+        {
+            var caches = new List<(string Cache, string Path, DateTime Written, bool ProcessPathsOnly)>();
+            if (Directory.Exists(folder))
+                foreach (var cache in Directory.EnumerateFiles(folder, "*.sqlite"))
+                {
+                    try
+                    {
+                        using var connection = Open(cache);
+                        using var command = connection.CreateCommand();
+                        command.CommandText = "SELECT path FROM entries WHERE parent='' LIMIT 1";
+                        if (command.ExecuteScalar() is string path && path.Length > 0)
+                            caches.Add((cache, path, File.GetLastWriteTimeUtc(cache),
+                                Path.GetFileNameWithoutExtension(cache).EndsWith("-process", StringComparison.OrdinalIgnoreCase)));
+                    }
+                    catch (SqliteException) { }
+                }
+            foreach (var chosen in caches.GroupBy(c => c.Path, StringComparer.OrdinalIgnoreCase)
+                         .Select(g => g.OrderBy(c => c.ProcessPathsOnly).ThenByDescending(c => c.Written).First())
+                         .OrderBy(c => c.Path, StringComparer.OrdinalIgnoreCase))
+            {
+                var version = VersionOf(chosen.Cache);
+                var same = previous.FirstOrDefault(r => r.Cache == chosen.Cache && r.Version == version);
+                if ((same ?? LoadRoot(chosen.Cache, chosen.Path, chosen.Written, version)) is { } root) next.Add(root);
+            }
+            reason = next.Count == 0 ? "No folder has been scanned yet"
+                : $"{next.Sum(r => (long)r.Count):N0} names in {next.Count:N0} saved scan{(next.Count == 1 ? "" : "s")}";
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            // The roots already read stay searchable when the folder itself cannot be listed.
+            next = [.. previous];
+            reason = "Saved scans could not be read: " + error.Message;
+        }
+        lock (gate) { roots = [.. next]; state = reason; loaded = true; }
+    }
+
     /// <summary>Reads one scan database into a root: folders first, then files under them.</summary>
     static Root? LoadRoot(string cache, string rootPath, DateTime written, CacheVersion version)
     {

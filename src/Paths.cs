@@ -4,20 +4,22 @@ namespace BrariVo;
 
 public static class Paths
 {
-    // A bare drive keeps its trailing separator ("C:\") so it stays a rooted path.
-    public static string Normalize(string path) { var full = System.IO.Path.GetFullPath(path).TrimEnd('\\'); return full.EndsWith(':') ? full + "\\" : full; }
+    // The system's separator: \ on Windows; under Mono elsewhere, /.
+    private static readonly char Separator = System.IO.Path.DirectorySeparatorChar;
+    // A bare drive keeps its trailing separator ("C:\") so it stays a rooted path, as does "/".
+    public static string Normalize(string path) { var full = System.IO.Path.GetFullPath(path).TrimEnd('\\', Separator); return full.EndsWith(':') ? full + "\\" : full.Length == 0 ? Separator.ToString() : full; }
     /// <summary>
     /// Case-insensitive, and the match must end on a separator, so "C:\Data" is not under "C:\Dat".
     /// </summary>
-    public static bool Under(string path, string root) => path.Equals(root, StringComparison.OrdinalIgnoreCase) || path.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+    public static bool Under(string path, string root) => path.Equals(root, StringComparison.OrdinalIgnoreCase) || path.StartsWith(root.TrimEnd('\\', Separator) + Separator, StringComparison.OrdinalIgnoreCase);
     /// <summary>
-    /// Returns an empty string for a root, which has no parent.
+    /// Returns an empty string for a root ("C:\\", "/"), which has no parent.
     /// </summary>
-    public static string Parent(string path) => System.IO.Path.GetDirectoryName(path.TrimEnd('\\')) is { } parent ? Normalize(parent!) : "";
+    public static string Parent(string path) => path.TrimEnd('\\', Separator) is { Length: > 0 } trimmed && System.IO.Path.GetDirectoryName(trimmed) is { } parent ? Normalize(parent!) : "";
     /// <summary>
     /// A root has no file name, so the path itself is returned.
     /// </summary>
-    public static string Name(string path) => System.IO.Path.GetFileName(path.TrimEnd('\\')) is { Length: > 0 } name ? name : path;
+    public static string Name(string path) => System.IO.Path.GetFileName(path.TrimEnd('\\', Separator)) is { Length: > 0 } name ? name : path;
     /// <summary>
     /// One folder or file under two spellings: letter case and a trailing separator do not count.
     /// </summary>

@@ -86,8 +86,8 @@ internal sealed class SavedSearchSaveDraft
         saved = null;
         // Several candidates with none picked stop the save before the library is touched.
         if (Candidates.Length > 1 && Target is null)
-            return LastResult = FavouriteSaveResult.Ambiguous;
-        return LastResult = library.SaveNamedSearch(Parent, Name, Definition, Target, out saved);
+            return (LastResult = FavouriteSaveResult.Ambiguous).Value;
+        return (LastResult = library.SaveNamedSearch(Parent, Name, Definition, Target, out saved)).Value;
     }
 
     public FavouriteEntry? NewerTarget(FavouriteLibrary library)
@@ -109,8 +109,8 @@ internal sealed class SavedSearchSaveDraft
     public FavouriteSaveResult Replace(FavouriteLibrary library, out FavouriteEntry? saved)
     {
         saved = null;
-        return CanReplace(library)
+        return (CanReplace(library)
             ? LastResult = library.SaveNamedSearch(Parent, Name, Definition, NewerTarget(library), out saved)
-            : LastResult = FavouriteSaveResult.Missing;
+            : LastResult = FavouriteSaveResult.Missing).Value;
     }
 }

@@ -19,7 +19,7 @@ public static class SavedSearchTests
 
         // One fixed instant keeps every relative-date resolution and the basis ticks reproducible.
         var now = new DateTimeOffset(2026, 11, 4, 12, 0, 0, TimeSpan.Zero);
-        var blank = new SearchDefinition("", null, true, SearchKind.Both, SearchDateMode.PastWeek, null, null, SearchSort.Modified, true);
+        var blank = new SearchDefinition("", null, true, SearchKind.Both, SearchDateMode.Past7Days, null, null, SearchSort.Modified, true);
         var filterOnly = blank.Resolve(now);
         // PastWeek resolves to the range now-7 days up to now, and an empty query with a date
         // filter becomes "*".

@@ -17,9 +17,7 @@ public sealed class ScanRecipes : IDisposable
     internal int PendingCount { get { lock (gate) return pending.Count; } }
     public async Task<RecipeResult> EvaluateAsync(Recipe recipe, RecipeQueryContext context, string filter = "", CancellationToken cancellationToken = default)
     {
-        var cancellation = cancellationToken;
-        filter ??= "";
-        cancellation.ThrowIfCancellationRequested();
+        cancellationToken.ThrowIfCancellationRequested();
         // Each step is serialized with its runtime type so derived-type fields take part in the
         // key.
         var recipe_key = recipe.Source + "|" + string.Join('|', recipe.Steps.Select(s => JsonSerializer.Serialize(s, s.GetType())));
@@ -55,7 +53,7 @@ public sealed class ScanRecipes : IDisposable
         }
         try
         {
-            var result = await work.Done.Task.WaitAsync(cancellation).ConfigureAwait(false);
+            var result = await work.Done.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
             // A live result prepared for a scan generation that has since been replaced is refused.
             if (result.Coverage is { Availability: "live" } coverage && catalog.Resolve(normalized_folder) is { Live: true } now && now.Generation != coverage.Generation)
                 throw new OperationCanceledException("The scan this result was prepared from has been replaced.");

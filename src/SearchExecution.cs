@@ -10,7 +10,7 @@ internal sealed class SearchExecution
     internal DateTime? RetryAtUtc { get; private set; }
     internal int AutomaticRetries { get; private set; }
 
-    internal bool Running => Phase is SearchViewPhase.Starting or SearchViewPhase.Searching;
+    internal bool Running => Phase is SearchViewPhase.Searching or SearchViewPhase.Refreshing;
 
     /// <summary>
     /// Whether this pass is one the user can be shown mid-way through rather than waited on: a delayed
@@ -56,7 +56,7 @@ internal sealed class SearchExecution
 
     internal void Begin(bool hasResults, DateTime now, bool quiet = false)
     {
-        Phase = hasResults ? SearchViewPhase.Searching : SearchViewPhase.Starting;
+        Phase = hasResults ? SearchViewPhase.Refreshing : SearchViewPhase.Searching;
         StartedUtc = now;
         Error = "";
         RetryAtUtc = null;

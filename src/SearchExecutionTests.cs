@@ -86,7 +86,7 @@ public static class SearchExecutionTests
         view.Execution.Begin(false, start);
         // Complete runs before Result is assigned; the phase check below relies on the controller,
         // not on the result object, to reach Empty.
-        view.Execution.Complete(refreshWasPaused: false);
+        view.Execution.Complete(hasMatches: false);
         view.Result = new NameResults("*", [], 0, false, 1, 12L, "saved coverage", false);
         Expect(view.Execution.Phase == SearchViewPhase.Empty &&
             CompactUi.QueryStatusText(view, start).StartsWith("No matches.", StringComparison.Ordinal),
@@ -103,7 +103,7 @@ public static class SearchExecutionTests
 
         // Retaining previous rows does not make an unrelated or empty table look like the current
         // answer; the status row above it explains the retained result while replacement is pending.
-        view.Execution.Begin(retainingRows: true, start);
+        view.Execution.Begin(hasResults: true, start);
         Expect(view.Execution.Phase == SearchViewPhase.Refreshing,
             "replacement work keeps existing results in Refreshing");
         // PreparedFor and Asked differ only in query text, which is enough for the status to label
@@ -112,11 +112,11 @@ public static class SearchExecutionTests
         view.Asked = new SearchRequest("new", SearchSort.Modified, true, 0, 300);
         Expect(CompactUi.QueryStatusText(view, start).Contains("Showing previous results"),
             "retained rows are labelled when request criteria differ");
-        view.Execution.Complete(refreshWasPaused: true);
+        view.Execution.Complete(hasMatches: true);
         view.PreparedFor = view.Asked;
         // A hidden pause after a completed answer must leave the phase Ready and the retry count
         // at zero.
-        view.Execution.Pause(hidden: true, completedAnswer: true);
+        view.Execution.Pause(hasResults: true, hasMatches: true);
         Expect(view.Execution.Phase == SearchViewPhase.Ready && view.Execution.AutomaticRetries == 0,
             "a completed query is Ready and quiet polling need not change its phase");
 
@@ -159,7 +159,7 @@ public static class SearchExecutionTests
                 // returning an empty result.
                 EverywhereSearch.Find(noRows, new SearchRequest("*", SearchSort.Modified, true, 0, 300),
                     _ => new IndexReply("search5", [], 0, false, [],
-                        "fixture", "Owned execution failure", 0, searchOutcome: expected));
+                        "fixture", "Owned execution failure", 0, Outcome: expected));
             }
             catch (SearchRequestException error) { thrown = error; }
             // Only Busy and TimedOut are retryable; Cancelled, Failed and Unavailable must come

@@ -16,7 +16,7 @@ public static class SearchProbe
         NameResults? last = null;
         // Name sorts ascending and every other order sorts descending, so newest-first is the
         // default when the sort name cannot be parsed as Modified.
-        var request = new SearchDefinition(query, null, true, SearchKind.All, SearchDateMode.Any, null, null, sort, sort != SearchSort.Name)
+        var request = new SearchDefinition(query, null, true, SearchKind.Both, SearchDateMode.Any, null, null, sort, sort != SearchSort.Name)
             .Resolve(DateTimeOffset.Now, null) with { ClientId = Guid.NewGuid().ToString("N") };
         var revisionMs = Milliseconds(() => EverywhereSearch.Revision(names));
         double firstMs;

@@ -6,7 +6,7 @@ namespace BrariVo;
 /// Value object for an index search.
 public sealed record SearchRequest(string Query,
     SearchSort Sort = SearchSort.Modified, bool Descending = true,
-    int Offset = 0, int Limit = PageLimit) {
+    int Offset = 0, int Limit = SearchRequest.PageLimit) {
     public const int PageLimit = 300;
     public const int ResultLimit = 100_000;
     public string? ClientId { get; init; } = "";

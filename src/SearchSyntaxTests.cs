@@ -140,7 +140,7 @@ public static class SearchSyntaxTests
             "ranges include their last day; open ranges stay open");
 
         // typed text beats the popup, only where it speaks
-        var fromPopup = new SearchDefinition("", @"D:\Assets", true, SearchKind.Folders, SearchDateMode.LastWeek, null, null, SearchSort.Modified, true);
+        var fromPopup = new SearchDefinition("", @"D:\Assets", true, SearchKind.Folders, SearchDateMode.Past7Days, null, null, SearchSort.Modified, true);
         // Every popup field the text names is replaced: folder, kind and date. The date equals
         // today's, not the popup's last week.
         var request = Q(@"C:\WORK file: dm:today x", fromPopup);

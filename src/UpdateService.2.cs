@@ -226,9 +226,9 @@ public sealed class UpdateService : IDisposable
                 response.EnsureSuccessStatusCode();
                 using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 long total = 0;
-                await using (var input = await response.Content.ReadAsStreamAsync(limit.Token)
+                using (var input = await response.Content.ReadAsStreamAsync(limit.Token)
                     .ConfigureAwait(false))
-                await using (var output = new FileStream(partial, FileMode.Create, FileAccess.Write,
+                using (var output = new FileStream(partial, FileMode.Create, FileAccess.Write,
                     FileShare.None, 65_536, useAsync: true))
                 {
                     var buffer = new byte[65_536];

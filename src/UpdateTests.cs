@@ -294,7 +294,7 @@ public static class UpdateTests
             string sessions = Path.Combine(owned, "sessions");
             Directory.CreateDirectory(ErrorReports.Folder(sessions));
             File.WriteAllText(Path.Combine(ErrorReports.Folder(sessions), "session-999999.marker"), JsonSerializer.Serialize(
-                new { ProcessId = 999999, Started = DateTime.UtcNow.AddMinutes(-5), Version = "0.9.0" }));
+                new { pid = 999999, startedUtc = DateTime.UtcNow.AddMinutes(-5), version = "0.9.0" }));
             // The marker's process id, 999999, is not this process, so BeginSession treats it as a
             // session that ended without closing. The delegate supplies only an explanation of a
             // restart, so no report is raised.
@@ -308,7 +308,7 @@ public static class UpdateTests
             // A session that Windows recorded as crashed is one.
             ErrorReports.EndSession(sessions);
             File.WriteAllText(Path.Combine(ErrorReports.Folder(sessions), "session-999999.marker"), JsonSerializer.Serialize(
-                new { ProcessId = 999999, Started = DateTime.UtcNow.AddMinutes(-5), Version = "0.9.0" }));
+                new { pid = 999999, startedUtc = DateTime.UtcNow.AddMinutes(-5), version = "0.9.0" }));
             // This time the delegate returns a crash record for pid 999999, which is the pid in
             // the stale marker, so exactly one report is raised.
             raised = ErrorReports.BeginSession(sessions, (pid, _) => new ErrorReports.SessionEnding(pid == 999999

@@ -1,6 +1,8 @@
 // Stand-in for text members that net48 lacks: System.Text.Ascii (IsValid, ToLowerInPlace),
 // StringSplitOptions.TrimEntries with the string.Split forms that take it, and the [GeneratedRegex]
 // attribute, whose partial methods read their pattern back through GeneratedRegexAttribute.For.
+// TrimEntries has a type of its own (TrimmedSplitOptions), so a call that passes it can't bind to
+// net48's own string.Split(char[], StringSplitOptions), which throws on the value.
 using System.Buffers;
 using System.Collections.Concurrent;
 using System.Reflection;
@@ -56,16 +58,30 @@ namespace System.Text.RegularExpressions
 
 namespace BrariVo
 {
+    /// <summary>Split options that include TrimEntries.</summary>
+    public readonly struct TrimmedSplitOptions(StringSplitOptions options)
+    {
+        public StringSplitOptions Options { get; } = options;
+
+        public static TrimmedSplitOptions operator |(StringSplitOptions left, TrimmedSplitOptions right) => new(left | right.Options);
+
+        public static TrimmedSplitOptions operator |(TrimmedSplitOptions left, StringSplitOptions right) => new(left.Options | right);
+    }
+
     static class SplitShims
     {
         private const StringSplitOptions Trim = (StringSplitOptions)2;
 
         extension(StringSplitOptions)
         {
-            public static StringSplitOptions TrimEntries => Trim;
+            public static TrimmedSplitOptions TrimEntries => new(Trim);
         }
 
         public static string[] Split(this string text, char separator, StringSplitOptions options) => Split(text, [separator], options);
+
+        public static string[] Split(this string text, char separator, TrimmedSplitOptions options) => Split(text, [separator], options.Options);
+
+        public static string[] Split(this string text, char[] separators, TrimmedSplitOptions options) => Split(text, separators, options.Options);
 
         public static string[] Split(this string text, char[] separators, StringSplitOptions options)
         {
