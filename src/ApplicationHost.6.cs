@@ -24,6 +24,20 @@ internal sealed partial class ApplicationHost : ApplicationContext {
         string archive = InFixture("Archive");
         string longName = InFixture("Reference photos and scans from the summer shoot, sorted and renamed");
         string[] unused = ["Backups", "Fonts", "Invoices", "Music", "Old exports", "Scans", "Video"];
+        // Each check is recorded, and the first that fails ends the run.
+        void check(bool value, string text, object? detail = null) => FolderUseCheck(value, text, detail, checks, ref passed);
+        string InFixture(string name) => Paths.Normalize(Path.Combine(fixture, name));
+        static Task Wait(Func<bool> ready, int milliseconds) => WaitForFolderUseAsync(ready, milliseconds);
+        static UserSettings Current(WindowEntry w) => SettingsOf(w);
+        static PanelState Panel(WindowEntry w) => FolderUseFiles(w);
+        static FolderUseEntry Count(WindowEntry w, string folder) => FolderUseOf(w, folder);
+        static float? Val(WindowEntry w, string folder) => WarmthOf(w, folder);
+        static bool Tint(WindowEntry w, string folder) => HasUseMark(w, folder);
+        static bool Mark(WindowEntry w, string folder) => HasVisitedMark(w, folder);
+        // Navigate opens a folder and stays in it; Nav only passes through.
+        static Task Navigate(WindowEntry w, string folder) => VisitFolderUseAsync(w, folder);
+        static Task Nav(WindowEntry w, string folder) => OpenFolderUseAsync(w, folder);
+        static object Ctx(WindowEntry w) => FolderUseRows(w);
         try {
             // Update checks, usage statistics and the workspace shortcut are switched off so they
             // stay out of the run and out of the screenshots.
@@ -296,6 +310,18 @@ internal sealed partial class ApplicationHost : ApplicationContext {
             // A since-date must be set again by the first new open. The count starts at 1 rather
             // than continuing from the forgotten 61.
             check(Count(first, projects)?.Opens == 1 && Current(first).FolderUseSinceUtc is not null, "counting starts again from empty", Ctx(first));
+
+            // The pane's column and sort state, read from what it shows.
+            bool OpensShown() => FilesColumnSet.Shown(Current(first).FilesColumnsShown, FilesColumnSet.OpensColumn);
+            string[] Tops() => first.Form.FilesShownForExercise(paneId).Take(3).ToArray();
+            bool SortedByOpens() => Panel(first).SortColumn == FilesColumnSet.OpensColumn && Panel(first).SortDescending
+                && Tops().SequenceEqual(new[] { projects, textures, longName }, StringComparer.OrdinalIgnoreCase);
+            // Whether a control is on screen once fresh frames have been drawn.
+            async Task<bool> ContextControl(string control) {
+                await first.Form.WaitFramesAsync(2);
+                return ui.HasControl(control);
+            }
+            Task WaitFrames(int count) => first.Form.WaitFramesAsync(count);
         }
         catch (Exception exception) {
             passed = false;
@@ -329,6 +355,12 @@ internal sealed partial class ApplicationHost : ApplicationContext {
         // Only these two paths are normalized. The fixture path itself is used only to build them.
         string left = Paths.Normalize(Path.Combine(fixture, "Photos"));
         string right = Paths.Normalize(Path.Combine(fixture, "Documents"));
+        // Each check is recorded, and the first that fails ends the phase.
+        void check(bool value, string text, object? detail) => FolderUseCheck(value, text, detail, checks, ref passed);
+        static Task Wait(Func<bool> ready, int milliseconds) => WaitForFolderViewAsync(ready, milliseconds);
+        static PanelState Current(WindowEntry w) => FolderViewFiles(w);
+        static Task Navigate(WindowEntry w, string folder) => OpenFolderViewAsync(w, folder);
+        static object Ctx(WindowEntry w) => FolderViewState(w);
         try {
             Settings.CheckForUpdates = false;
             Settings.UsageStatistics = false;

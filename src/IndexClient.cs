@@ -112,6 +112,32 @@ public static class IndexClient {
 		}
 	}
 	static readonly TimeSpan ListTurnPatience = TimeSpan.FromMinutes(5);
+
+	/// Asks the service for a whole drive's listing and hands back the connection its ListWire frames
+	/// arrive on; the caller owns and disposes it. The service lists one drive at a time, so the
+	/// connection may wait ListTurnPatience for its turn. Null when the service is not running, or
+	/// when the pipe is not the service's.
+	public static async Task<Stream> ListAsync ( string root, CancellationToken cancellation = default ) {
+		if ( State(out var serviceId) != IndexServiceState.Running ) return null!;
+		var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Impersonation);
+		try {
+			await pipe.ConnectAsync((int)ListTurnPatience.TotalMilliseconds, cancellation).ConfigureAwait(false);
+			if ( !GetNamedPipeServerProcessId(pipe.SafePipeHandle, out var actual) || actual != serviceId ) {
+				pipe.Dispose();
+				return null!;
+			}
+			var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new IndexRequest(ListWire.Feature, root)) + "\n");
+			await pipe.WriteAsync(bytes, 0, bytes.Length, cancellation).ConfigureAwait(false);
+			await pipe.FlushAsync(cancellation).ConfigureAwait(false);
+			return pipe;
+		} catch ( TimeoutException ) {
+			pipe.Dispose();
+			return null!;
+		} catch {
+			pipe.Dispose();
+			throw;
+		}
+	}
 	/// One request/reply on a fresh connection (service closes after each reply, keeping the pipe
 	/// free). Any fault → null, or a failure reply for continuation searches; callers fall back to local paths.
 	///
@@ -277,7 +303,10 @@ public static class IndexClient {
 
 	private static IndexServiceState QueryState( out uint pid ) {
 		pid = 0;
-		var manager = OpenSCManager(null, null, 0x1);
+		nint manager;
+		// Where there is no Windows service manager at all, no service can be installed.
+		try { manager = OpenSCManager(null, null, 0x1); }
+		catch( Exception x ) when ( x is DllNotFoundException or EntryPointNotFoundException ) { return IndexServiceState.NotInstalled; }
 		if( manager == nint.Zero ) return IndexServiceState.Unknown;
 		try {
 			var service = OpenService(manager, ServiceName, 0x0004);

@@ -161,7 +161,7 @@ public sealed partial class MainForm : Forms.Form
         }
     }
 
-    private sealed class FileIoProbe
+    private sealed partial class FileIoProbe
     {
         public string selectedRoot = null!;
 

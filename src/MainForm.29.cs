@@ -48,6 +48,31 @@ public sealed partial class MainForm : Form
         // Port 0 lets the OS pick a free loopback port. The chosen port is read back after Start
         // and used to pick out this test's own flow.
         TcpListener remoteServer = new(IPAddress.Loopback, 0);
+        // The item-menu checks' own steps: outcomes recorded before a failure throws, frames, and
+        // an item's menu opened as a person opens it.
+        Task WaitFramesAsync(List<object> record, int count) => new MenuCheck { checks = record, form = this }.Frames(count);
+        void RecordCheck(List<object> record, bool passed, string test) => new MenuCheck { checks = record, form = this }.Check(passed, test);
+        // A right click on the item's row where the list draws one for it, else the item selected
+        // and the menu key pressed; the menu must open, run nothing, and close on Escape.
+        async Task OpenItemMenuAsync(List<object> record, PanelState panel, string key, string kind)
+        {
+            var menus = new MenuCheck { checks = record, form = this };
+            string row = "programs.row." + panel.Id + "." + key;
+            if (ui.HasControl(row)) await menus.Click(ui.ControlPoint(row), MouseButtons.Right);
+            else
+            {
+                if (kind == "connection") ui.SelectFlow(session.NetworkSnapshot.Flows.First(flow => flow.Key == key));
+                else ui.SelectProcess(session.ProcessSnapshot.Processes.First(process => process.Key == key));
+                await menus.Frames(2);
+                await PressKey(Keys.Apps);
+                await menus.Frames(2);
+            }
+            menus.Check(ui.ContextMenuOpen, "the " + kind + " opens its item menu");
+            menus.Check(menus.OwnProcessAlive(), "opening the " + kind + "'s menu runs none of its commands");
+            await PressEscape();
+            await menus.Frames(2);
+            menus.Check(!ui.ContextMenuOpen, "Escape closes the " + kind + "'s menu");
+        }
         using TcpClient remoteClient = new(AddressFamily.InterNetwork);
         TcpClient? peerClient = null;
         try

@@ -23,13 +23,13 @@ public sealed partial class MainForm : Form
         void Check(List<string> record, bool passed, string name) => new MapScanChecks { checks = record, form = this }.Check(passed, name);
         Task SelectMapScanModeAsync(MapScanMode mode) => scan.ChooseScanMode(mode);
         bool IsScopeCheckReady() => scan.IsLive() && ui.ActiveTab.MapPanel != null && lastStatus.Root.Length > 0;
-        ProcessPathsCheck Paths(string root) => new() { mapPanel = ui.ActiveTab.MapPanel!, root = root, scanChecks = scan };
+        ProcessPathsCheck ScopedPaths(string root) => new() { mapPanel = ui.ActiveTab.MapPanel!, root = root, scanChecks = scan };
         ael Branches(string root, string executable = "") => new()
         {
             oab = new aeo { nzv = this }, mapPanel = ui.ActiveTab.MapPanel!, root = root, executable = executable
         };
-        bool IsScopedMapOpened(string root) => Paths(root).ProcessPathsLive();
-        bool IsScopedScanSettled(string root) => Paths(root).RootUnscanned();
+        bool IsScopedMapOpened(string root) => ScopedPaths(root).ProcessPathsLive();
+        bool IsScopedScanSettled(string root) => ScopedPaths(root).RootUnscanned();
         bool IsProcessPathDiscovered(string executable) => Branches(lastStatus.Root, executable).ExecutableShown();
         bool IsFocusedBranchExpanded(string root) => Branches(root).DocumentsFocused();
         bool IsFullScanDone(string root) => Branches(root).FullScanLive();

@@ -330,4 +330,17 @@ public sealed partial class MainForm
     private VisibleGeometry[] GeometryVisible => scene is { } shown
         ? shown.Items.Zip(shown.Instances, (item, instance) => new VisibleGeometry(item, instance)).ToArray()
         : [];
+
+    private sealed partial class FileIoProbe
+    {
+        /// <summary>A read the observed process made, drawn on the map.</summary>
+        public bool IsReadObservation(SceneActivity a) =>
+            a.Kind == VisualActivityKind.Read && a.Reference?.ProcessKey == observed.ProcessKey;
+
+        public bool IsWriteObservation(SceneActivity a) =>
+            a.Kind == VisualActivityKind.Write && a.Reference?.ProcessKey == observed.ProcessKey;
+
+        /// <summary>A link drawn for observed file I/O (its activity's W is 2).</summary>
+        public bool IsActivityLine(SceneLine l) => l.Activity.W == 2f;
+    }
 }

@@ -13,6 +13,10 @@ internal static class RuntimeHelpers
         .GetMethod("GetHashCode", BindingFlags.Public | BindingFlags.Static, null, [typeof(object)], null)!
         .CreateDelegate(typeof(Func<object, int>));
 
+    private static readonly Action<Array, RuntimeFieldHandle> initializeArray = (Action<Array, RuntimeFieldHandle>)framework
+        .GetMethod("InitializeArray", BindingFlags.Public | BindingFlags.Static)!
+        .CreateDelegate(typeof(Action<Array, RuntimeFieldHandle>));
+
     public static int OffsetToStringData { get; } = (int)framework.GetProperty("OffsetToStringData")!.GetValue(null)!;
 
     public static T[] GetSubArray<T>(T[] array, Range range)
@@ -24,4 +28,6 @@ internal static class RuntimeHelpers
     }
 
     public static new int GetHashCode(object o) => identityHash(o);
+
+    public static void InitializeArray(Array array, RuntimeFieldHandle fldHandle) => initializeArray(array, fldHandle);
 }
