@@ -174,7 +174,7 @@ internal sealed partial class ApplicationHost:System.Windows.Forms.ApplicationCo
             var undoRestore=Jobs.EnqueueHistory(false,other.Record.Id,null);
             await WaitUntil(()=>!System.IO.File.Exists(restoredBeta),"Undo of Restore to recycles only its actual output",30000);
             Checks(undoRestore.Succeeded&&System.IO.File.Exists(alpha),"Undo of restored beta leaves alpha intact");
-            await WaitUntil(()=>ui.RecycleRowsForExercise(panel.Id).Any(i=>i.Path==restoredBeta),"Bin observes the Undo recycle receipt",30000);
+            await WaitUntil(()=>ui.RecycleRowsForExercise(panel.Id).Any(i=>i.OriginalPath==restoredBeta),"Bin observes the Undo recycle receipt",30000);
             var betaAgain=FindRecycled(restoredBeta);
             await SelectRecycled(panel,betaAgain.Id);
             await form.RefreshSavedSearchControls(new[]{"recycle.row."+panel.Id+"."+betaAgain.Id.Value});
@@ -295,7 +295,7 @@ internal sealed partial class ApplicationHost:System.Windows.Forms.ApplicationCo
                     FileWorkPost(permanentPrompt,16,IntPtr.Zero,IntPtr.Zero);
                 // Cleanup must start only after queued fixture jobs settle, or their results would
                 // be missing from the snapshot.
-                await WaitUntil(()=>!Jobs.Busy,"accepted fixture jobs finish before cleanup",15000);
+                await WaitUntil(()=>Jobs.Pending.Length==0,"accepted fixture jobs finish before cleanup",15000);
                 using var cleanupSource=new RecycleBinSource();
                 cleanupSource.Show(true);
                 // Revision rises above 0 only after this fresh source has loaded once. A load
@@ -304,7 +304,7 @@ internal sealed partial class ApplicationHost:System.Windows.Forms.ApplicationCo
                 if(cleanupSource.Snapshot.Error!=null)throw new System.IO.IOException(cleanupSource.Snapshot.Error);
                 // An entry must come from under the fixture folder and its file name must start
                 // with this run's prefix. Both conditions are needed to restore it.
-                var fixtureEntries=cleanupSource.Snapshot.Entries.Where(i=>i.Path.StartsWith(fixture+@"\",StringComparison.OrdinalIgnoreCase)&&System.IO.Path.GetFileName(i.Path).StartsWith(prefix,StringComparison.Ordinal)).ToArray();
+                var fixtureEntries=cleanupSource.Snapshot.Entries.Where(i=>i.OriginalPath.StartsWith(fixture+@"\",StringComparison.OrdinalIgnoreCase)&&System.IO.Path.GetFileName(i.OriginalPath).StartsWith(prefix,StringComparison.Ordinal)).ToArray();
                 // A separate quiet job queue with no owner window, so recovery raises no UI and
                 // adds nothing to the windows' history.
                 using var fixtureRestore=new FileJobs(()=>IntPtr.Zero,null);fixtureRestore.QuietForTests=true;

@@ -11,15 +11,15 @@ sealed partial class ApplicationHost : ApplicationContext
 		string savedQuery = "saved-native-*.txt";
 		// Two windows with visible Files panels are required. With fewer, candidates[1] throws
 		// before any state is changed.
-		var candidates = windows.Where(w => w.Form.View.ActiveTab.VisibleFiles().Length > 0).Take(2).ToArray();
+		var candidates = windows.Where(w => WorkspaceLayout.VisibleFiles(w.Form.View.ActiveTab).Length > 0).Take(2).ToArray();
 		WindowEntry owner = candidates[0], other = candidates[1];
 		MainForm form = owner.Form;
 		CompactUi ui = form.Interface;
 		WorkspaceTab tab = form.View.ActiveTab;
-		PanelState panel = tab.VisibleFiles()[0], otherPanel = other.Form.View.ActiveTab.VisibleFiles()[0];
-		var destination = tab.VisibleFiles(panel.Id).First();
+		PanelState panel = WorkspaceLayout.VisibleFiles(tab)[0], otherPanel = WorkspaceLayout.VisibleFiles(other.Form.View.ActiveTab)[0];
+		var destination = WorkspaceLayout.VisibleFiles(tab, panel.Id).First();
 		FilesLocation original = panel.FilesLocation, otherOriginal = otherPanel.FilesLocation;
-		LayoutNode originalLeaf = tab.Layout.LeafOf(panel.Id);
+		LayoutNode originalLeaf = WorkspaceLayout.LeafOf(tab.Layout, panel.Id);
 		var originalPanels = tab.Panels.Select(p => p.Id).ToHashSet(StringComparer.Ordinal);
 		Rectangle formBounds = form.Bounds, otherBounds = other.Form.Bounds;
 		bool? originalTree = originalLeaf.FilesTreeVisible;
@@ -41,6 +41,18 @@ sealed partial class ApplicationHost : ApplicationContext
 		// group exists.
 		string parent = null, saved = null;
 		MainForm searchForm = null;
+		// Each check is recorded under "Saved searches: " and the first that fails stops the
+		// workflow; Save goes through the panel's own Save dialog.
+		var savedSearchChecks = new SavedSearchChecks { checks = checks, host = this };
+		void Check(bool value, string label) => savedSearchChecks.Check(value, label);
+		Task SaveSearch(MainForm target, string panelId, string name, string group) => savedSearchChecks.SaveSearch(target, panelId, name, group);
+		static Task WaitFor(Func<bool> condition, string label) => WaitForSavedSearchesAsync(condition, label);
+		static Task Click(MainForm target, string control) => ClickSavedSearchAsync(target, control);
+		static Task SavedSearchControl(MainForm target, string panelId, string action) => RunSearchActionAsync(target, panelId, action);
+		static Task Favourite(MainForm target, PanelState at, string group, string entry) => OpenFavouriteAsync(target, at, group, entry);
+		// A file counts as shown once the query has it and its row is drawn.
+		static Task FileFavourite(MainForm target, PanelState at, string path) =>
+			WaitForSavedSearchesAsync(new ResultVisibility { target = target, at = at, path = path }.ResultShown, "the saved query shows " + Path.GetFileName(path));
 		try
 		{
 			// A fixed size and a hidden tree give stable control positions for the
@@ -65,7 +77,7 @@ sealed partial class ApplicationHost : ApplicationContext
 			string[] columns = { "Name", "Modified", "Size", "Folder", "Source" };
 			await searchForm.RefreshSavedSearchControls(columns.Select(c => $"search.header.{c}.{searchId}").ToArray());
 			Check(columns.All(c => searchForm.Interface.ControlPoint($"search.header.{c}.{searchId}") != default), "Search results draw Name, Modified, Size, Folder and Source headers");
-			CompactUi queryUi = searchForm.Interface; var clock = queryUi.SearchClock; await WaitFor(() => queryUi.QueryState(searchId).PreparedFor?.Definition == definition, "relative-date controller settles before advancing its clock");
+			CompactUi queryUi = searchForm.Interface; var clock = queryUi.SearchClock; await WaitFor(() => queryUi.QueryState(searchId) is { PreparedFor: not null } answered && answered.AnsweredDefinition == definition.Normalize(), "relative-date controller settles before advancing its clock");
 			CompactUi.SearchView renderedQuery = queryUi.QueryState(searchId); string initialRevision = renderedQuery.ObservedRevision;
 			// The bound is captured before the clock changes so it can be compared with the bound
 			// after expiry.
@@ -84,7 +96,7 @@ sealed partial class ApplicationHost : ApplicationContext
 				checks.Add(new { Name = "Saved searches: rolling-date source revision observation", Informational = true, SameRevision = expired.ObservedRevision == initialRevision, InitialRevision = initialRevision, ExpiredRevision = expired.ObservedRevision, Passed = false, BoundBeforeExpiry = boundBeforeExpiry, BoundAfterExpiry = expired.PreparedFor?.ModifiedUntilUtc });
 			}
 			finally { queryUi.SearchClock = clock; queryUi.RefreshQueryView(searchId); }
-			await WaitFor(() => queryUi.QueryState(searchId).PreparedFor?.Definition == definition, "restoring the clock and explicit Refresh restore eligible relative-date results");
+			await WaitFor(() => queryUi.QueryState(searchId) is { PreparedFor: not null } answered && answered.AnsweredDefinition == definition.Normalize(), "restoring the clock and explicit Refresh restore eligible relative-date results");
 			// Clearing the text leaves a filter-only definition, so the suggested Save name must
 			// come from the filters rather than the default title.
 			await searchForm.ReplaceSavedSearchInput($"search.input.{searchId}", "");
@@ -102,24 +114,24 @@ sealed partial class ApplicationHost : ApplicationContext
 			// change to panes shows up as a text difference.
 			string originalLayout = JsonSerializer.Serialize(tab.Layout); await Favourite(form, panel, nested, saved);
 			await FileFavourite(form, panel, alpha); await FileFavourite(form, panel, child);
-			Check(!ui.QueryState(panel.Id).Result.Hits.Any(i => i.Source == outside || i.Source == old), "scope, date and kind exclude ineligible rows before display");
+			Check(!ui.QueryState(panel.Id).Result.Hits.Any(i => i.Path == outside || i.Path == old), "scope, date and kind exclude ineligible rows before display");
 			Check(tab.Panels.Count == tabCount && JsonSerializer.Serialize(tab.Layout) == originalLayout, "opening a saved favourite replaces only the current Files location");
-			string favouriteSort = panel.SortColumn; bool favouriteSortDescending = panel.SortDescending;
+			int favouriteSort = panel.SortColumn; bool favouriteSortDescending = panel.SortDescending;
 			await Click(form, $"query.header.{panel.Id}.Name");
 			await WaitFor(() => panel.FilesLocation.Query?.Sort == SearchSort.Name, "Name header changes the local query sort");
 			Check(panel.SortColumn == favouriteSort && panel.SortDescending == favouriteSortDescending && Settings.Favourites.Find(saved).Search.Sort == SearchSort.Modified, "query header sorting edits only the local draft and preserves ordinary folder sorting");
 			await Click(form, $"search.sort.{panel.Id}");
 			await Click(form, $"search.sort.Modified.{panel.Id}");
 			await WaitFor(() => panel.FilesLocation.Query?.Sort == SearchSort.Modified, "Sort menu restores the saved Modified order");
-			await WaitFor(() => ui.QueryState(panel.Id).Result.Hits.Any(i => i.Source == alpha), "the rendered Modified page settles before capturing its row click target");
+			await WaitFor(() => ui.QueryState(panel.Id).Result.Hits.Any(i => i.Path == alpha), "the rendered Modified page settles before capturing its row click target");
 			await Click(form, $"result.item.{panel.Id}.{alpha}");
-			await WaitFor(() => panel.FilesLocation.Selection.Contains(alpha), "query selection reaches Details and file commands");
+			await WaitFor(() => ui.DetailsFilePath == alpha && ui.FilesCommandPaths(panel.Id).SequenceEqual(new[] { alpha }), "query selection reaches Details and file commands");
 			await form.PressFilesForExercise(Keys.Alt | Keys.Up);
 			await WaitFor(() => panel.FavouriteGroupId == nested, "Up opens the saved query's group");
 			await form.ClickSavedSearchControl($"files.fav.row.{panel.Id}.{saved}", MouseButtons.Middle);
 			await WaitFor(() => tab.Panels.Any(p => !originalPanels.Contains(p.Id)), "middle click opens a query tab");
 			PanelState queryTab = tab.Panels.Single(p => !originalPanels.Contains(p.Id));
-			Check(ReferenceEquals(originalLeaf, tab.Layout.LeafOf(queryTab.Id)) && panel.FavouriteGroupId == nested, "middle click creates an independent folder tab in the same pane");
+			Check(ReferenceEquals(originalLeaf, WorkspaceLayout.LeafOf(tab.Layout, queryTab.Id)) && panel.FavouriteGroupId == nested, "middle click creates an independent folder tab in the same pane");
 			await Click(form, $"files.tab.close.{queryTab.Id}");
 			await Favourite(form, panel, nested, saved);
 			await Favourite(other.Form, otherPanel, nested, saved);
@@ -173,7 +185,7 @@ sealed partial class ApplicationHost : ApplicationContext
 			await form.PressFilesForExercise(Keys.Control | Keys.V); await Task.Delay(250);
 			Check(!File.Exists(Path.Combine(left, Path.GetFileName(incoming))), "query keyboard Paste does not use its scope as a destination");
 			var summaryPoint = ui.ControlPoint($"search.summary.{panel.Id}");
-			Check(ui.ExternalDragOver(new[] { incoming }, summaryPoint, false, false, true) == DragDropEffects.None && ui.ExternalDrop(new[] { incoming }, summaryPoint, false, false, true) == DragDropEffects.None, "query background rejects incoming file drops");
+			Check(ui.ExternalDragOver(new[] { incoming }, summaryPoint, false, false, true) == (int)DragDropEffects.None && ui.ExternalDrop(new[] { incoming }, summaryPoint, false, false, true) == (int)DragDropEffects.None, "query background rejects incoming file drops");
 			await Click(form, $"result.item.{panel.Id}.{alpha}");
 			await form.PressFilesForExercise(Keys.Control | Keys.C);
 			await form.RefreshSavedSearchControls(new[] { $"files.star.{destination.Id}" });
@@ -195,7 +207,7 @@ sealed partial class ApplicationHost : ApplicationContext
 			string renamed = Path.Combine(left, "saved-native-renamed.txt");
 			await WaitFor(() => !File.Exists(alpha) && File.Exists(renamed), "rename completes");
 			await FileFavourite(form, panel, renamed);
-			Check(!ui.QueryState(panel.Id).Result.Hits.Any(i => i.Source == alpha), "live query drops the old identity after Rename");
+			Check(!ui.QueryState(panel.Id).Result.Hits.Any(i => i.Path == alpha), "live query drops the old identity after Rename");
 			await Click(form, $"result.item.{panel.Id}.{renamed}");
 			await form.PressFilesForExercise(Keys.Control | Keys.Z);
 			await WaitFor(() => File.Exists(alpha) && !File.Exists(renamed), "Undo restores renamed item");
@@ -288,7 +300,7 @@ sealed partial class ApplicationHost : ApplicationContext
 			if (searchForm is not null && !searchForm.IsDisposed) searchForm.Close();
 			// Tabs that did not exist at the start (a reopened query tab or the placeholder) are
 			// dropped by Id, so the original panel set is what gets persisted afterwards.
-			foreach (PanelState p in tab.Panels.Where(p => !originalPanels.Contains(p.Id)).ToArray()) tab.Remove(p.Id);
+			foreach (PanelState p in tab.Panels.Where(p => !originalPanels.Contains(p.Id)).ToArray()) WorkspaceLayout.Remove(tab, p.Id);
 			// Only folder locations can be navigated back to. Favourite, group or query starting
 			// locations fall back to the empty path.
 			ui.NavigateFilesForExercise(panel.Id, original.Kind == FilesLocationKind.Folder ? original.Path : "");

@@ -192,7 +192,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
                         // allows for a slow first scan.
                         await WaitUntil(() => queryFixtureOwner.Form.View.Disk.CompletedSnapshot is not null
                             && queryFixtureOwner.Form.View.ActiveTab.MapPanel.SelectedId!.Equals(left, StringComparison.OrdinalIgnoreCase), 25000);
-                        await ExerciseSavedSearchesAsync(checks, root);
+                        await SavedSearchWorkflowExercise(root, checks);
                     }
                     finally
                     {
@@ -363,7 +363,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
                 await WaitUntil(() => mapFirst.Form.View.Disk.CompletedSnapshot is not null
                     && mapFirst.Form.View.ActiveTab.MapPanel.SelectedId!.Equals(left, StringComparison.OrdinalIgnoreCase), 25000);
                 if (arguments.Contains("--saved-search-exercise"))
-                    await ExerciseSavedSearchesAsync(checks, root);
+                    await SavedSearchWorkflowExercise(root, checks);
                 await ExerciseDailySearchAsync(checks, left);
                 OpenWorkspace(mapTab.Id);
                 mapCopy = windows.Last();
@@ -420,7 +420,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
                 // Started is read only after the job is running or already done. If the job
                 // finished before the wait saw it running, the check still holds as long as it had
                 // started.
-                await WaitUntil(() => queued.State == FileJobs.JobState.Running || queued.IsComplete);
+                await WaitUntil(() => queued.Started || queued.Done);
                 bool started = queued.Started;
                 var firstPanes = WorkspaceLayout.VisibleFiles(first.Form.View.ActiveTab)
                     .Select(p => (p.Id, p.FilesLocation)).ToArray();
@@ -428,7 +428,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
                     && firstPanes[1].FilesLocation == FilesLocation.ForFolder(right),
                     "the first window's panes retain their separate locations before close");
                 first.Form.Close();
-                await WaitUntil(() => queued.IsComplete, 45000);
+                await WaitUntil(() => queued.Done, 45000);
                 Expect(started && queued.Succeeded && File.Exists(Path.Combine(right, "copy-survival.bin")),
                     "accepted copy survives its originating window closing");
                 Expect(!copy.Form.IsDisposed && Session.ViewCount == 1,
@@ -437,7 +437,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
                 // shared rather than tied to the window that ran the copy.
                 var undo = Jobs.EnqueueHistory(false, copy.Record.Id);
                 Expect(undo is not null, "file history is available from the surviving window");
-                await WaitUntil(() => undo!.IsComplete, 30000);
+                await WaitUntil(() => undo!.Done, 30000);
                 Expect(undo!.Succeeded && !File.Exists(Path.Combine(right, "copy-survival.bin")),
                     "survivor can undo the other window's copy");
                 var survivorPanes = WorkspaceLayout.VisibleFiles(copy.Form.View.ActiveTab)

@@ -76,10 +76,10 @@ internal sealed partial class ApplicationHost : ApplicationContext
             var second=windows.Last();
             // Waits until the race ducks settle so the navigation below is not overridden by
             // startup layout work.
-            await WaitAsync(() => second.Form.View.ActiveTab is {Kind:WorkspaceKind.Files} torn && torn.Panels.Count(p => p.Kind==PanelKind.Files)==1 && !second.Form.Interface.AreRaceDucksSettling(),"second Files window ready");
+            await WaitAsync(() => second.Form.View.ActiveTab is {Template:"Files"} torn && torn.Panels.Count(p => p.Kind==PanelKind.Files)==1 && !second.Form.Interface.AreRaceDucksSettling(),"second Files window ready");
             var secondTab=second.Form.View.ActiveTab;var cPanel=secondTab.Panels.First(p => p.Kind==PanelKind.Files);
             second.Form.Interface.NavigateFilesForExercise(cPanel.Id,c);
-            await WaitAsync(() => second.Form.View.Files.TryGetValue(cPanel.Id, out var loaded) && loaded.Folder==c&&loaded.Pending is null&&loaded.Error is null,"selection fixture listed");
+            await WaitAsync(() => cPanel.Folder==c&&second.Form.View.GetVisibleFolder(c) is {Error:null},"selection fixture listed");
             // Focus goes to the first window and the second is minimized, so a match on c must
             // itself restore the second window.
             first.Form.BringForward(false);second.Form.WindowState=FormWindowState.Minimized;
@@ -93,7 +93,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             await WaitAsync(() => secondTab.Panels.Count(p => p.Kind==PanelKind.Files)==before+1,"MRU window adds new sibling folder tab");
             var dPanel=secondTab.Panels.Single(p => p.Kind==PanelKind.Files&&p.FilesLocation.Kind==FilesLocationKind.ThisPC&&p.Folder==d);
             Expect(cPanel.Folder==c&&first.Settings.Workspaces.SelectMany(t => t.Panels).Any(p => p.Kind==PanelKind.Files&&p.FilesLocation.Kind==FilesLocationKind.ThisPC&&p.Folder==selected),"new request keeps both prior folders unchanged");
-            await WaitAsync(() => second.Form.View.Files.TryGetValue(dPanel.Id,out var loaded)&&loaded.Folder==d,"new folder listing");
+            await WaitAsync(() => dPanel.Folder==d&&second.Form.View.GetVisibleFolder(d) is not null,"new folder listing");
             // A filter and selection on d give the state that an exact repeat request must keep.
             second.Form.Interface.SetFilesFilter(dPanel.Id,"*.txt",false);second.Form.Interface.PickInFiles(dPanel.Id,Path.Combine(d,"keep.txt"));
             // Lets the filter and pick settle before the state snapshot.
@@ -112,7 +112,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             // Clearing the filter only happens through the clear-filter control, which completes
             // the pending selection.
             var clear=second.Form.Interface.ControlPoint("files.external.clear-filter."+cPanel.Id);await second.Form.ClickForExercise(clear);
-            await WaitAsync(() => cPanel.Filter is {Text.Length:0}&&second.Form.View.Files.TryGetValue(cPanel.Id,out var cleared)&&cleared.Items.Any(i => PathOrder.Equal(i.FullPath,selected)),"clearing the filter selects the requested item in the real list");
+            await WaitAsync(() => cPanel.Filter is {Text.Length:0}&&second.Form.View.GetVisibleFolder(cPanel.Folder) is {Error:null} cleared&&cleared.Entries.Any(i => PathOrder.Equal(i.Path,selected)),"clearing the filter selects the requested item in the real list");
             Expect(string.IsNullOrEmpty(cPanel.Filter?.Text),"Clear filter is an explicit user action");
             // This file is written only after the row click, so the request is pending while it is
             // absent.
@@ -137,14 +137,14 @@ internal sealed partial class ApplicationHost : ApplicationContext
             // Creating the late file and refreshing c checks that a listing arriving after the
             // click does not bring back the cancelled selection.
             File.WriteAllText(later,"owned delayed selection fixture");Session.Browser.Refresh(c);
-            await WaitAsync(() => second.Form.View.Files.TryGetValue(cPanel.Id,out var delayed)&&delayed.Items.Any(i => PathOrder.Equal(i.FullPath,later)),"delayed item appears after manual selection");
+            await WaitAsync(() => second.Form.View.GetVisibleFolder(cPanel.Folder) is {Error:null} delayed&&delayed.Entries.Any(i => PathOrder.Equal(i.Path,later)),"delayed item appears after manual selection");
             Expect(second.Form.Interface.FilesSelection(cPanel.Id).SequenceEqual(new[]{selected}),"manual row selection cancels pending external selection before a late listing arrives");
             // The workspace pairs a map panel with a Files panel on e and is saved but not active.
             var mixed=WorkspaceLayout.CreateTab("Disk");mixed.Name="Inactive mixed workspace";mixed.MapPanel.Folder=mapFolder;
             var mixedFiles=WorkspaceLayout.Add(mixed,PanelKind.Files,null,DockZone.Right);mixedFiles.Folder=e;
             second.Settings.Workspaces.Add(mixed);second.Form.View.SaveSettings();
             await ExerciseSecondaryRequest(["--open-folder",e]);
-            await WaitAsync(() => second.Form.View.ActiveTab.Id==mixed.Id&&second.Form.View.Files.TryGetValue(mixedFiles.Id,out var loaded)&&loaded.Folder==e&&loaded.Pending is null&&loaded.Error is null,"inactive mixed workspace opens Files without its map");
+            await WaitAsync(() => second.Form.View.ActiveTab.Id==mixed.Id&&mixedFiles.Folder==e&&second.Form.View.GetVisibleFolder(e) is {Error:null},"inactive mixed workspace opens Files without its map");
             // Opening e must switch to the workspace without scanning its map or changing the map
             // folder.
             Expect(Session.Disks.OpenCount==0&&scansStarted==0&&mixed.MapPanel.Folder==mapFolder,"all folder launches leave recursive scans and map configuration untouched");
@@ -162,7 +162,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             Expect(Session.Disks.OpenCount==1&&second.Form.View.Status.Root==liveRoot,"exact Files focus preserves an already active map");
             // Missing addresses are retained, reported and retried only by the user.
             await ExerciseSecondaryRequest(["--open-folder",missing]);
-            await WaitAsync(() => second.Form.View.Files.TryGetValue(mixedFiles.Id,out var loaded)&&loaded.Failed&&loaded.Folder==missing,"missing address retained");
+            await WaitAsync(() => mixedFiles.Folder==missing&&second.Form.View.GetVisibleFolder(missing) is {Error:not null},"missing address retained");
             var absent=mixed.Panels.Single(p => p.Id==mixedFiles.Id);
             await WaitAsync(() => second.Form.Interface.DescribePane(mixedFiles.Id).RetryVisible,"unavailable folder offers Retry");
             Expect(absent.Folder==missing&&Session.Disks.OpenCount==1,"unavailable folder neither falls back nor starts another scan");
@@ -170,7 +170,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             // recover it.
             Directory.CreateDirectory(missing);File.WriteAllText(Path.Combine(missing,"back.txt"),"owned retry fixture");
             await second.Form.ClickForExercise(second.Form.Interface.ControlPoint("files.retry."+absent.Id));
-            await WaitAsync(() => second.Form.Interface.FilesFolder(mixedFiles.Id)==missing&&second.Form.View.Files.TryGetValue(mixedFiles.Id,out var loaded)&&loaded.Pending is null&&loaded.Error is null,"Retry recovers newly available folder");
+            await WaitAsync(() => second.Form.Interface.FilesFolder(mixedFiles.Id)==missing&&second.Form.View.GetVisibleFolder(missing) is {Error:null},"Retry recovers newly available folder");
             // Integration tabs continue to the existing tab limit. The shared 12-entry
             // launcher is saved-workspace storage only and must not consume tab capacity.
             while(WorkspaceLayout.AllowsMore(mixed))WorkspaceLayout.OpenFolderTab(mixed,mixedFiles.Id,e);
@@ -194,17 +194,17 @@ internal sealed partial class ApplicationHost : ApplicationContext
             // A new window is session state; the full catalogue is already present.
             OpenFreshFiles();
             var freshAtCapacity=windows.Last();
-            await WaitAsync(() => freshAtCapacity.Form.View.ActiveTab.Kind==WorkspaceKind.Files&&freshAtCapacity.Form.View.Files.TryGetValue(freshAtCapacity.Form.View.ActiveTab.Panels.Single().Id,out _),"fresh Files with full launcher");
+            await WaitAsync(() => freshAtCapacity.Form.View.ActiveTab.Template=="Files"&&freshAtCapacity.Form.View.GetVisibleFolder(freshAtCapacity.Form.View.ActiveTab.Panels.Single().Folder) is not null,"fresh Files with full launcher");
             Expect(windows.Count==3&&System.Text.Json.JsonSerializer.Serialize(Settings.Workspaces)==catalogueBefore,"fresh Files window opens with twelve saved entries without growing launcher");
             freshAtCapacity.Form.Close();
             second.Form.BringForward(false);
-            await WaitAsync(() => second.Form.View.ActiveTab.Kind==WorkspaceKind.Files&&second.Form.View.Files.TryGetValue(second.Form.View.ActiveTab.Panels.Single().Id,out _),"full Files pane focused");
+            await WaitAsync(() => second.Form.View.ActiveTab.Template=="Files"&&second.Form.View.GetVisibleFolder(second.Form.View.ActiveTab.Panels.Single().Folder) is not null,"full Files pane focused");
             await ExerciseSecondaryRequest(["--open-folder",Path.Combine(fixture,"Full launcher escape")]);
             await WaitAsync(() => windows.Count==3&&folderActivations.Count==0,"folder activation opens solo Files with full launcher");
             Expect(System.Text.Json.JsonSerializer.Serialize(Settings.Workspaces)==catalogueBefore,"external folder opening does not save another launcher entry");
             windows.Last().Form.Close();
             second.Form.BringForward(false);
-            await WaitAsync(() => second.Form.View.ActiveTab.Kind==WorkspaceKind.Files&&second.Form.View.Files.TryGetValue(second.Form.View.ActiveTab.Panels.Single().Id,out _),"full Files pane refocused");
+            await WaitAsync(() => second.Form.View.ActiveTab.Template=="Files"&&second.Form.View.GetVisibleFolder(second.Form.View.ActiveTab.Panels.Single().Folder) is not null,"full Files pane refocused");
             // Sets the budget of 12 minus open and deferred workspaces, so the extra deferred
             // window leaves no room.
             var openWithoutCapacity=12-windows.Sum(w => w.Record.Workspaces.Count)-deferredWindows.Sum(w => w.Workspaces.Count);
@@ -230,7 +230,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             // Opening the saved workspace creates a separate copy. Renaming only that
             // copy must never mutate its saved source.
             OpenWorkspace(sourceId);var savedCopyWindow=windows.Last();
-            await WaitAsync(() => savedCopyWindow.Form.View.ActiveTab is {Kind:WorkspaceKind.Files} torn && torn.Panels.Count(p => p.Kind==PanelKind.Files)==1 && !savedCopyWindow.Form.Interface.AreRaceDucksSettling(),"independent copy ready for explicit save");
+            await WaitAsync(() => savedCopyWindow.Form.View.ActiveTab is {Template:"Files"} torn && torn.Panels.Count(p => p.Kind==PanelKind.Files)==1 && !savedCopyWindow.Form.Interface.AreRaceDucksSettling(),"independent copy ready for explicit save");
             var independent=savedCopyWindow.Settings.Workspaces[0];
             RenameWorkspace(savedCopyWindow.Record.Id,independent.Id,"Explicit independent copy");
             ExecuteWorkspaceCommand(WorkspaceCommand.SaveAsNew,savedCopyWindow.Record.Id,independent.Id);

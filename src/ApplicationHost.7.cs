@@ -360,10 +360,10 @@ internal sealed partial class ApplicationHost : ApplicationContext
             await first.ClickControlForPolish("context.favourite.group." + project);
             await first.ClickControlForPolish("context.favourite.group." + nested);
             await first.ClickControlForPolish("context.favourite.here." + nested);
-            // Waits until the favourite appears as a Location under the nested group; the target
+            // Waits until the favourite appears as a Shortcut under the nested group; the target
             // path is compared with PathCase.
-            await Wait(() => Settings.Favourites.Children(nested).Any(f => f.Kind == FavouriteKind.Location &&
-                PathOrder.Equal(f.Target, rar)));
+            await Wait(() => Settings.Favourites.Children(nested).Any(f => f.Kind == FavouriteKind.Shortcut &&
+                PathOrder.Equal(f.Path, rar)));
             Check(true, "the newest RAR is added to a nested project group through its Search context menu");
 
             WindowEntry filesOwner = windows.First(w => WorkspaceLayout.VisibleFiles(w.Form.View.ActiveTab, null).Length > 0);
@@ -372,8 +372,8 @@ internal sealed partial class ApplicationHost : ApplicationContext
             int originalStep = filesPanel.ItemViewStep;
             filesOwner.Form.BringForward(false);
             filesOwner.Form.Interface.NavigateFavouriteForExercise(filesPanel.Id, nested);
-            string link = first.View.Settings.Favourites.Children(nested).Single(f => f.Kind == FavouriteKind.Location &&
-                PathOrder.Equal(f.Target, rar)).Id;
+            string link = first.View.Settings.Favourites.Children(nested).Single(f => f.Kind == FavouriteKind.Shortcut &&
+                PathOrder.Equal(f.Path, rar)).Id;
             // Navigating to the group should open the RAR itself as the panel's folder.
             await Wait(() => Paths.Same(filesPanel.Folder, rar));
             if (filesPanel.FilesViewMode != FilesViewMode.Tiles)
@@ -387,11 +387,11 @@ internal sealed partial class ApplicationHost : ApplicationContext
             FileJobs.Job rename = Jobs.EnqueueRename([new(rar, renamed)], filesOwner.Record.Id);
             // Each job is awaited through its completed result before the panel is expected to
             // follow the renamed or restored path.
-            await Wait(() => Jobs.Completed.TryGetValue(rename.Id, out CommandResult? result) && result.Succeeded);
+            await Wait(() => rename.Done && rename.Succeeded);
             await Wait(() => Paths.Same(filesPanel.Folder.AsSpan(), renamed));
             Check(rename.Succeeded && File.Exists(renamed), "a successful rename updates the project shortcut across windows");
             FileJobs.Job undo = Jobs.EnqueueHistory(false, filesOwner.Record.Id);
-            await Wait(() => Jobs.Completed.TryGetValue(undo.Id, out CommandResult? result) && result.Succeeded);
+            await Wait(() => undo.Done && undo.Succeeded);
             await Wait(() => Paths.Same(filesPanel.Folder.AsSpan(), rar));
             Check(undo.Succeeded && File.Exists(rar), "Undo restores the RAR and its project shortcut");
             // The panel's original location and zoom step are put back so later tests start from

@@ -376,6 +376,37 @@ internal sealed partial class ApplicationHost : ApplicationContext
         .Where(property => property.Name is not ("Tab" or "Id" or "MruFolders" or "MruFiles" or "Workspaces" or "Windows"
             or "LastMainWindow" or "MachineIdentity" or "MachineContextId" or "WorkspacePath" or "GlobalPath")).ToArray();
 
+    /// <summary>
+    /// Drives first-run consent through the host: with consent pending, opening the saved workspace
+    /// twice shows one welcome window, Continue there gives consent for the whole application, and
+    /// the window is closed again so the launcher stays resident with no window. Each step waits for
+    /// the host to settle and fails the run when it does not.
+    /// </summary>
+    private async Task ExerciseSingleConsentAsync(string workspaceId, List<object> checks)
+    {
+        int accepted = Settings.FirstRunVersion;
+        bool suppressed = SuppressFirstRunMapping;
+        // The welcome window maps no folder of its own, so the exercise starts no scan.
+        SuppressFirstRunMapping = true;
+        Settings.FirstRunVersion = 0;
+        try
+        {
+            OpenWorkspace(workspaceId);
+            OpenWorkspace(workspaceId);
+            await WaitForConsentAsync(() => windows.Count == 1 && windows[0].Form.Interface.FirstRunOpen);
+            WindowEntry welcome = windows[0];
+            await welcome.Form.ClickForExercise(welcome.Form.Interface.ControlPoint("firstrun.continue"));
+            await WaitForConsentAsync(() => Settings.FirstRunVersion >= 5 && !welcome.Form.Interface.FirstRunOpen);
+        }
+        finally
+        {
+            Settings.FirstRunVersion = Math.Max(Settings.FirstRunVersion, accepted);
+            SuppressFirstRunMapping = suppressed;
+            foreach (WindowEntry window in windows.ToArray()) window.Form.Close();
+        }
+        await WaitForConsentAsync(() => windows.Count == 0);
+    }
+
     internal static async Task WaitForConsentAsync(Func<bool> condition)
     {
         Stopwatch clock = Stopwatch.StartNew();

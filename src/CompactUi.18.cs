@@ -437,7 +437,7 @@ public sealed partial class CompactUi : IDisposable
 
     /// `rows` in the list's chosen sort by one of `keys`; nulls last, then compared by HandComparer,
     /// ties in their given order.
-    IEnumerable<T> HandOrder<T>(string list, IEnumerable<T> rows, Func<T, object>[] keys)
+    IEnumerable<T> HandOrder<T>(string list, IEnumerable<T> rows, params Func<T, object>[] keys)
     {
         var (column, descending) = HandSort(list);
         // With no sort, or a column with no key, rows come back in their given order.

@@ -39,6 +39,29 @@ public sealed partial class CompactUi : IDisposable {
             CancelTip();
         }
 
+        // The linked hover this list set stays only while the pointer is over the list.
+        void CancelTip() {
+            if (!ImGui.IsWindowHovered(ImGuiHoveredFlags.ChildWindows) && hoverNext is { Path: { } hovered }
+                && items.Hits.Any(hit => hit.Path.Equals(hovered, StringComparison.OrdinalIgnoreCase)))
+                hoverNext = null;
+        }
+
+        // A zoom changes the panel's step, or Quick Find's when the list has no panel.
+        void ApplyItemStep(string _, int next) {
+            if (panel is null) SetQuickFindViewStep(next);
+            else SetItemViewStep(panel, next);
+        }
+
+        // A click picks the entry as a result list does; the second click of a double click opens it.
+        void ApplyItemSelection(int index) =>
+            ResultClicked(items, index, inspectionOwner, hit => OpenFileItem(ResultEntry(hit), inspectionOwner));
+
+        // The entry under the pointer: its hover, hint, context menu and drag.
+        void HandleItemPointer(int index) {
+            if (ImGui.IsItemHovered()) items.HoveredPath = items.Hits[index].Path;
+            ResultItemCommands(items, index, inspectionOwner, hit => OpenFileItem(ResultEntry(hit), inspectionOwner));
+        }
+
         // Hover state is cleared at the start of every frame. The tile or row hovered this frame
         // then sets it again through HandleItemPointer, and a pointer that left the list leaves no
         // stale hover or tooltip behind.

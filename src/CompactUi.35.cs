@@ -339,7 +339,7 @@ public sealed partial class CompactUi : IDisposable
     }
 
     /// <summary>The verdict for a group, once it was compared: how many different contents there are, and where each identical set lies.</summary>
-    private (string Label, Vector4 Color, string Tip)? ContentVerdict(string folder, DuplicateGroup group)
+    private (string Text, Vector4 Color, string Detail)? ContentVerdict(string folder, DuplicateGroup group)
     {
         if (!contentChecks.TryGetValue(ContentKey(folder, group.Name, group.Bytes), out var result))
         {

@@ -34,7 +34,7 @@ public sealed partial class CompactUi : IDisposable
     internal string IndicatorCrowding { get; set; } = "";
     readonly Dictionary<string, Vector2> controlCorners = new(StringComparer.Ordinal);
     readonly Dictionary<string, RecipeState> recipeStates = new(StringComparer.Ordinal);
-    readonly Dictionary<string, (string Kind, string Key)> recipeSelections = new(StringComparer.Ordinal);
+    readonly Dictionary<string, (string Selection, string? Path)> recipeSelections = new(StringComparer.Ordinal);
     readonly List<DropSpot> dropSpots = new();
     string[] dragFiles = Array.Empty<string>(), externalFiles = Array.Empty<string>();
     string everywhereAsked = "";

@@ -187,7 +187,7 @@ CancelMcpRequests("The target window closed.");DisposeFilesStates();panelBodyRec
   bool scan=RecipeVocabulary.Source(recipe.Source)?.DiskQuery==true;var context=RecipeContext(recipe,owner);var panelFilter=WorkspaceLayout.EffectiveFilter(owner,p).Normalize();
   // For disk-query sources the bound key includes the folder in upper case, so folder changes that
   // differ only by letter case do not restart the recipe.
-  var origin=panelFilter.Mode is SearchMode.Selection or SearchMode.Visible?FilterKey(panelFilter):"";string bound=(scan?context.Folder.ToUpperInvariant()+"|"+origin:"")+"|"+FilterKey(panelFilter);
+  string bound=(scan?context.Folder.ToUpperInvariant()+"|":"")+"|"+FilterKey(panelFilter);
   // A changed folder or filter invalidates everything from the old binding: the pending run is
   // cancelled and the result, graph, history and schedule are reset, so stale totals never mix
   // with the new scope.
@@ -197,20 +197,18 @@ CancelMcpRequests("The target window closed.");DisposeFilesStates();panelBodyRec
   // Disk-query recipes never take that shortcut.
   string key=revision+"|"+bound;if(state.Busy||now<state.NextUtc||(!scan&&state.Key==key&&state.Ready&&!RecipeText.UsesClock(recipe)))return state;
   state.Busy=true;var cancellation=new CancellationTokenSource();state.Cancellation=cancellation;var filter=panelFilter.Text;Run(async()=>{
+   var watch=System.Diagnostics.Stopwatch.StartNew();
    try{
-    // A graph that is still queued or running is polled again after 200 ms without taking the key,
-    // so the next call retries rather than treating it as done.
-    if(recipe.Layout==RecipeTerms.Graph){var sizeLookup=scan?DiskIdentityLookup(data.Places):null;var graph=await Task.Run(()=>RecipeEvaluator.EvaluateGraph(recipe,data,filter==null?s=>true:Filter.Compile(filter,SearchMode.Global,ProcessGrouping.Automatic),cancellation.Token,sizeLookup),cancellation.Token);if(cancellation.IsCancellationRequested)return;if(graph.Queued||graph.Running){state.Ready=false;state.NextUtc=DateTime.UtcNow.AddMilliseconds(200);return;}state.Key=key;state.NextUtc=DateTime.UtcNow.AddSeconds(1);state.Result=null;state.Graph=(graph.Mermaid,graph.Truncated);return;}
-    var result=await RecipeEvaluator.EvaluateAsync(recipe,data,filter==null?s=>true:Filter.Compile(filter,SearchMode.Global,ProcessGrouping.Automatic),cancellation.Token,context);
+    var result=await RecipeEvaluation.EvaluateAsync(recipe,parsed.Uses,data,session.ScanRecipes,context,filter,cancellation.Token);
     // Clock-based recipes refresh every second unless the source is "process"; others every five
-    // seconds.
-    if(cancellation.IsCancellationRequested)return;state.Key=key;state.NextUtc=DateTime.UtcNow.AddSeconds(RecipeText.UsesClock(recipe)&&recipe.Source!="process"?1:5);state.Result=result;state.Graph=null;
-    // Only the first successful record into empty history prompts the user and saves settings;
-    // later results are recorded silently.
-    if(state.History.All.Length==0&&state.History.Record(context.Folder,new[]{result},now)){Changed();session.ReportMessage("Recipe changed; record this report to keep running totals.");}
-    else state.History.Record(context.Folder,new[]{result},now);
+    // seconds. A graph view adds this result to its history and draws what the history holds.
+    if(cancellation.IsCancellationRequested)return;state.Key=key;state.NextUtc=DateTime.UtcNow.AddSeconds(RecipeText.UsesClock(recipe)&&recipe.Source!="process"?1:5);(state.Result,state.Graph)=EvaluateGraph(recipe,result,data,state.History);state.Ready=true;
    }
-   catch(ArgumentException){if(!cancellation.IsCancellationRequested){state.Key=key;state.NextUtc=DateTime.UtcNow.AddSeconds(1);state.Graph=null;state.Result=new(recipe.Unit,Array.Empty<Datum>(),0,0,"",AuthorityLabel.Authoritative,TimeSpan.FromMilliseconds(1));}}
+   // A formula or filter the data cannot take is shown as the recipe's problem, and tried again a
+   // second later.
+   catch(ArgumentException error){if(!cancellation.IsCancellationRequested){state.Key=key;state.NextUtc=DateTime.UtcNow.AddSeconds(1);state.Graph=null;state.Result=new(new RecipeTable([],[],[]),null,[new RecipeProblem("recipe",error.Message)]);state.Ready=true;}}
+   // A run that ends for any reason frees the recipe for its next one; its time tells how often it may run.
+   finally{if(ReferenceEquals(state.Cancellation,cancellation)){state.Busy=false;state.Milliseconds=watch.Elapsed.TotalMilliseconds;}}
   });return state;
  }
  RecipeData RecipeDataNow(string source,DateTime now){

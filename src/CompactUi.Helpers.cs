@@ -419,3 +419,61 @@ public sealed partial class CompactUi
     void ShowInExplorer(string path, bool isDirectory) =>
         Shell(_ => { if (isDirectory) ShellActions.OpenInExplorer(path); else ShellActions.RevealInExplorer(path); });
 }
+
+public sealed partial class CompactUi
+{
+    // A zoom waiting for its new rows: the step it asked for and the row height it left.
+    readonly Dictionary<string, (int Step, float RowHeight)> itemZoomFrom = new(StringComparer.Ordinal);
+
+    /// <summary>
+    /// Ctrl+wheel over a list or its tiles: the next larger or smaller item step, or the same one.
+    /// Works from the last drawn geometry (row height, tiles per row, where rows begin); the item
+    /// under the pointer is remembered and put back under it once the rows are measured at the new step.
+    /// </summary>
+    int HandleItemZoom(string id, int step, int count, float rowHeight, int columns, float tileSide, float rowTop)
+    {
+        columns = Math.Max(1, columns);
+        if (itemZoomAnchors.TryGetValue(id, out var anchor) && itemZoomFrom.TryGetValue(id, out var from))
+        {
+            // Another step than the one asked for means the view moved on; the anchor is dropped.
+            if (from.Step != step) { itemZoomAnchors.Remove(id); itemZoomFrom.Remove(id); }
+            else if (rowHeight > 0 && Math.Abs(rowHeight - from.RowHeight) > .5f)
+            {
+                float y = rowTop + anchor.Index / columns * rowHeight + anchor.Fraction * rowHeight;
+                ImGui.SetScrollY(Math.Max(0, y - (anchor.PointerY - ImGui.GetWindowPos().Y)));
+                itemZoomAnchors.Remove(id);
+                itemZoomFrom.Remove(id);
+            }
+        }
+        var io = ImGui.GetIO();
+        if (!io.KeyCtrl || io.MouseWheel == 0 || !ImGui.IsWindowHovered(ImGuiHoveredFlags.ChildWindows)) return step;
+        var steps = FileViewGeometry.Steps.ToArray();
+        int at = Array.IndexOf(steps, step);
+        if (at < 0) return step;
+        int next = steps[Math.Clamp(at + Math.Sign(io.MouseWheel), 0, steps.Length - 1)];
+        if (next == step) return step;
+        if (rowHeight > 0 && count > 0)
+        {
+            float content = io.MousePos.Y - ImGui.GetWindowPos().Y + ImGui.GetScrollY() - rowTop;
+            int row = Math.Max(0, (int)(content / rowHeight));
+            int column = tileSide > 0 ? Math.Clamp((int)((io.MousePos.X - ImGui.GetWindowPos().X) / Math.Max(1, tileSide)), 0, columns - 1) : 0;
+            itemZoomAnchors[id] = new ItemZoomAnchor(Math.Min(count - 1, row * columns + column),
+                Math.Clamp(content / rowHeight - row, 0, 1), io.MousePos.Y);
+            itemZoomFrom[id] = (next, rowHeight);
+        }
+        return next;
+    }
+}
+
+public sealed partial class CompactUi
+{
+    /// <summary>Whether a disk snapshot is the size tree's to show: current data for the map's folder, read
+    /// with the same scope, and holding that folder.</summary>
+    static bool PreparedSizeTree(bool current, string root, bool scope, DiskSnapshot disk) =>
+        current && root.Length > 0 && Paths.Same(disk.Root, root) && disk.Status.ProcessPathsOnly == scope
+        && disk.Entries.Any(e => Paths.Same(e.Path, root));
+
+    /// <summary>The snapshot the size tree draws: the one held at the pause, else the live one once it is prepared.</summary>
+    DiskSnapshot? SizeTreeDisk => Frozen ? Held?.Disk
+        : PreparedSizeTree(CurrentData, viewRoot, viewScope, session.DiskSnapshot) ? session.DiskSnapshot : null;
+}

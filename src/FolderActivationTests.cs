@@ -117,7 +117,7 @@ internal static class FolderActivationTests
    settings.ActiveWorkspace = 0;
    using SessionController view = session.CreateView(settings);
    // The map workspace is activated without navigating, as a browse-only switch would be.
-   view.ActivateTab(mapWorkspace, rememberFolder: true, navigate: false);
+   view.ActivateTab(mapWorkspace, browseOnly: true);
    Check(view.OpenRootCount == 0 && view.Status.Phase == "Map not opened" && mapWorkspace.MapPanel.Folder == owned, "browsing an inactive mixed workspace does not acquire or start its saved map");
    Check(view.Settings.LastFolder != owned, "browse-only activation does not change map history");
   }

@@ -114,9 +114,9 @@ public static class IndexClient {
 	static readonly TimeSpan ListTurnPatience = TimeSpan.FromMinutes(5);
 
 	/// Asks the service for a whole drive's listing and hands back the connection its ListWire frames
-	/// arrive on; the caller owns and disposes it. The service lists one drive at a time, so the
-	/// connection may wait ListTurnPatience for its turn. Null when the service is not running, or
-	/// when the pipe is not the service's.
+	/// arrive on; the caller owns and disposes it. Connecting may wait ListTurnPatience for the service
+	/// to take the connection. Null when the service is not running, does not take the connection in
+	/// time, or the pipe is not the service's.
 	public static async Task<Stream> ListAsync ( string root, CancellationToken cancellation = default ) {
 		if ( State(out var serviceId) != IndexServiceState.Running ) return null!;
 		var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Impersonation);

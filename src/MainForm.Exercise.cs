@@ -350,4 +350,14 @@ public sealed partial class MainForm
 
     /// <summary>The item-menu exercise the host runs is this window's own.</summary>
     internal Task ExerciseItemCommandMenusAsync(List<object> checks) => RunTutorialAsync(checks);
+
+    /// <summary>The window holds the focus (it was activated and not left since).</summary>
+    internal bool ExerciseFocused => windowActive && !closing;
+
+    internal bool FilesShownPath(string panelId, string path) =>
+        ui.FilesShown(panelId).Contains(path, StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>The row is shown and its thumbnail has reached the GPU.</summary>
+    internal bool RowImageLoaded(string panelId, string path) =>
+        FilesShownPath(panelId, path) && ui.VisualImageReady(path, true);
 }

@@ -426,7 +426,7 @@ public sealed partial class MainForm : Form
         // its root is passed so paths can be resolved against it.
         Check(scope is not null && Paths.Normalize(scope).Equals(folder, StringComparison.OrdinalIgnoreCase) &&
               hits.All(h => h.Volume.VolumeId == query.Volume.VolumeId &&
-                            CompactUi.PathInScope(h.Path, h.Name, h.Kind is EntryKind.Directory, h.Volume.VolumeId == "filesystem" ? h.Volume.Root : "", scope)),
+                            CompactUi.PathInScope(h.Path, h.Name, h.IsDirectory, h.Volume.VolumeId == "filesystem" ? h.Volume.Root : "", scope)),
               "the Search box carries the pattern into results scoped to this folder",
               new { query.Query, query.Folder, hits = hits.Length, scopedMs });
         Check(query.Sort == SearchSort.Modified && query.Descending, "the scoped search lists the newest first");

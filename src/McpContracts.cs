@@ -116,7 +116,7 @@ public string archivePanel;
 public string workspaceId;
 public string archiveTab;
 public StdioClient Client;
-internal Task<JsonElement> ApplyChangedRetry()=>Client.CallToolAsync("apply_workspace",new{definition=WithDisplayName(definition,"Changed retry"),requestId});
+internal Task<JsonElement> ApplyChangedRetry()=>Client.CallToolAsync("apply_workspace",new{definition=Named(definition,"Changed retry"),requestId});
 /// <summary>
 /// Holds panel preparation open through the hook, changes permission or the target mid-preparation,
 /// then expects the already-started answer to be refused.

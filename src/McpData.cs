@@ -1067,7 +1067,7 @@ sealed internal class McpData
                         // gaps whose root covers this path.
                         count.CommandText = "SELECT count(*) FROM session_activity WHERE kind=$gap AND "
                             + "observedutc>=$since AND (root IS NULL OR brarivo_covers(root)=1)";
-                        count.Parameters.AddWithValue("$gap", (int)ActivityKind.CoverageGap);
+                        count.Parameters.AddWithValue("$gap", (int)ActivityKind.Gap);
                         count.Parameters.AddWithValue("$since", since.Ticks);
                         coverageGaps = Convert.ToInt64(count.ExecuteScalar());
                     }

@@ -241,6 +241,8 @@ internal sealed partial class McpLinkServer(Func<McpLevel> level,
         try
         {
             var result = await answer(request!, limit.Token).ConfigureAwait(false);
+            // A panel read or a question to the user answers with the task that settles it.
+            if (result is Task<object> pending) result = await pending.WaitAsync(limit.Token).ConfigureAwait(false);
             return new(true, McpLink.Element(result));
         }
         catch (McpRefusal ex) { return Refused(ex.Message); }

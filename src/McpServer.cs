@@ -40,9 +40,9 @@ namespace BrariVo
                     (name, arguments, token) =>
                     {
                         var found = McpTools.Find(name);
-                        // Tools at Interact level or above go to the running app. Lower-level
+                        // Tools at See level or above go to the running app. Lower-level
                         // tools are answered from metadata in this process.
-                        if (found != null && found.Level >= McpLevel.Interact)
+                        if (found != null && found.Level >= McpLevel.See)
                             return WindowAsync(server!.ClientName, name, arguments, token, runtime);
                         return data.CallAsync(name, arguments, token);
                     });
@@ -73,7 +73,7 @@ namespace BrariVo
         {
             if (name == "open_brarivo") return false;
             var tool = McpTools.Find(name);
-            return tool != null && tool.Level >= McpLevel.Interact;
+            return tool != null && tool.Level >= McpLevel.See;
         }
 
         /// <summary>Start or raise a normal BrariVo window.</summary>
@@ -137,16 +137,16 @@ namespace BrariVo
                 // value gives Nothing, never a guessed level.
                 if (root.TryGetProperty(nameof(McpLevel), out var value))
                     return value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int raw) && Enum.IsDefined(typeof(McpLevel), raw) ? (McpLevel)raw : McpLevel.Nothing;
-                // Without McpLevel, the boolean McpEnabled set to true maps to MetadataOnly.
+                // Without McpLevel, the boolean McpEnabled set to true maps to Read.
                 // Anything else maps to Nothing.
                 return root.TryGetProperty("McpEnabled", out var old) && old.ValueKind == JsonValueKind.True
-                    ? McpLevel.MetadataOnly : McpLevel.Nothing;
+                    ? McpLevel.Read : McpLevel.Nothing;
             }
             catch (Exception error) when (error is System.IO.IOException or UnauthorizedAccessException
                 or JsonException or NotSupportedException) { return McpLevel.Nothing; }
         }
 
-        internal static bool IsEnabled(string runtime) => LevelFrom(runtime) >= McpLevel.MetadataOnly;
+        internal static bool IsEnabled(string runtime) => LevelFrom(runtime) >= McpLevel.Read;
 
         internal async System.Threading.Tasks.Task RunAsync(System.IO.Stream input,
             System.IO.Stream output, System.IO.TextWriter log, System.Threading.CancellationToken token = default)
@@ -362,7 +362,7 @@ namespace BrariVo
             private readonly int limit;
             public LimitedStream(int limit) { this.limit = limit; }
             public override void Write(byte[] buffer, int offset, int count) { if (Length + count > limit) throw new ReplyTooLargeException(); base.Write(buffer, offset, count); }
-            public override void Write(ReadOnlySpan<byte> buffer) { if (Length + buffer.Length > limit) throw new ReplyTooLargeException(); base.Write(buffer); }
+            public void Write(ReadOnlySpan<byte> buffer) { if (Length + buffer.Length > limit) throw new ReplyTooLargeException(); base.Write(buffer.ToArray(), 0, buffer.Length); }
             public override void WriteByte(byte value) { if (Length == limit) throw new ReplyTooLargeException(); base.WriteByte(value); }
         }
 

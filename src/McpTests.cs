@@ -561,14 +561,14 @@ internal static class McpTests
         // The index service is faked as running, and its find reply includes a settings file path
         // that search must drop.
         McpData liveIndex = new(runtime, indexState: () => IndexServiceState.Running,
-            indexList: () => new IndexReply("status", [], 0, false,
-                [new IndexDrive("C:\\", 12, 3, now, "live")], "fixture"),
-            indexFind: (_, _) => new IndexReply("find",
+            indexStatus: () => new IndexReply("status", [], 0, false,
+                [new IndexDrive("C:\\", 12, 3, now, "live")], "fixture", "live"),
+            indexSearch: (_, _) => new IndexReply("find",
             [
                 new IndexHitWire(@"C:\Elsewhere\file.txt", false, 321, now.Ticks),
                 new IndexHitWire(Path.Combine(runtime, "settings.json"), false, 999, now.Ticks)
             ],
-            2, false, [new IndexDrive("C:\\", 12, 3, now, "live")], "fixture"));
+            2, false, [new IndexDrive("C:\\", 12, 3, now, "live")], "fixture", "live"));
         using JsonDocument emptyArgs = JsonDocument.Parse("{}");
         // Called on McpData directly, without the server, so the result object is serialized with
         // camelCase names to match the wire format.

@@ -33,7 +33,7 @@ public static class ServiceListingCheck
         ListSummary? summary = null;
         while (true)
         {
-            var frame = await ListWire.ReadAsync(pipe);
+            var frame = await ListWire.ReadAsync(pipe, default);
             if (frame is null) break;
             if (first < 0) first = clock.Elapsed.TotalSeconds;
             foreach (var item in frame.Folders)

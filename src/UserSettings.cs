@@ -124,7 +124,7 @@ public sealed partial class UserSettings
         try
         {
             var text = File.ReadAllText(Path.Combine(runtime, "settings.json"));
-            var settings = JsonSerializer.Deserialize<UserSettings>(text);
+            var settings = JsonSerializer.Deserialize<UserSettings>(text, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             if (settings is null)
             {
                 // A file holding JSON null falls back to defaults, normalized just like a missing
@@ -137,7 +137,7 @@ public sealed partial class UserSettings
             using var json = JsonDocument.Parse(text);
             // A file written before Version existed is treated as version 1, not the current
             // version the property initialiser would give it, so that Normalize sees it as old.
-            if (!json.RootElement.TryGetProperty("Version", out _)) settings.Version = 1;
+            if (!json.RootElement.EnumerateObject().Any(p => p.Name.Equals("Version", StringComparison.OrdinalIgnoreCase))) settings.Version = 1;
             settings.Normalize();
             return settings;
         }

@@ -247,9 +247,11 @@ public static class WorkspaceDefinition {
 	static void ReadFiles(PanelState p, JsonElement value, string at) {
 		var r = new Reader(value, at, "location", "use_defaults", "view_step", "columns", "item_columns", "recycle_columns", "below", "recycle_filter", "recycle_sort", "recycle_descending");
 		if (r.Has("location")) p.FilesLocation = Location(r.Value("location"), at + ".location");
-		p.ItemViewStep = r.Int("view_step", 0, 0, 6);
-		// A view_step of 1 or 2 passes the range check but is refused here.
-		Require(p.ItemViewStep is 0 or (>= 3 and <= 6), at + ".view_step", "use 0 for list or 3–6 for tiles.");
+		var step = r.Int("view_step", 0, 0, 6);
+		// A view_step of 1 or 2 passes the range check but is refused here, before the panel would
+		// store it as 0.
+		Require(step is 0 or (>= 3 and <= 6), at + ".view_step", "use 0 for list or 3–6 for tiles.");
+		p.ItemViewStep = step;
 		p.FilesColumns = FilesViewDefaults.WithoutVisible(r.Text("columns", 4096));
 		p.ItemColumns = r.Text("item_columns", 4096);
 		p.RecycleColumns = r.Text("recycle_columns", 4096);
