@@ -61,7 +61,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             checks.Add(new { check, pass = value });
             if (!value) throw new InvalidOperationException(check);
         }
-        static Task WaitUntil(Func<bool> ready) => WaitForWindowsAsync(ready);
+        static Task WaitUntil(Func<bool> ready, int milliseconds = 15000) => WaitForWindowsAsync(ready, milliseconds);
         void WriteResult(string fixture, bool succeeded, List<object> results)
         {
             resultWritten = true;

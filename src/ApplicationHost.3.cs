@@ -119,7 +119,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             ResumeAfterExitFailure("Could not delete data: " + deleteError);
             return;
         }
-        if (update && !Updates.LaunchInstaller(restart: true, out string updateError))
+        if (update && !Updates.LaunchInstaller(relaunch: true, out string updateError))
         {
             ResumeAfterExitFailure(updateError);
             return;
@@ -129,7 +129,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
         if (!maintenance && !update && !deleteData
             && Updates.Status.CanInstall && !Program.DevelopmentLayout)
         {
-            Updates.LaunchInstaller(restart: false, out _);
+            Updates.LaunchInstaller(relaunch: false, out _);
         }
         hotkey.Dispose();
         tray.Visible = false;
