@@ -49,16 +49,18 @@ public sealed partial class CompactUi : IDisposable
             throw new McpRefusal("Exact program times need process monitoring running: resume it (processes true), with a panel that shows programs.");
 
         var done = new List<string>();
+        // The switches as they are applied, and the calls that apply them as commands.
+        var toggles = new McpToggleRequest { args = arguments, owner = this };
         // Pause runs first, so the switches that follow apply after it.
-        if (paused is { } sleep) { pause = sleep; Run(Pause); done.Add(pause ? "paused everything" : "resumed everything"); }
+        if (paused is { } sleep) { toggles.pause = sleep; Run(toggles.SetPausedAll); done.Add(toggles.pause ? "paused everything" : "resumed everything"); }
         if (processes is { } show)
         {
-            p = show;
+            toggles.processes = show;
             // Resuming processes together with exact times starts both in one step, so the
             // separate retry below is used only when processes is not given.
-            var elevate = p && names == true;
-            Run(CheckP);
-            done.Add(p
+            var elevate = toggles.processes && names == true;
+            Run(new ProcessToggle { elevate = elevate, toggles = toggles }.SetProcessMonitoring);
+            done.Add(toggles.processes
                 ? "process monitoring resumed" + (elevate ? ", with exact program times; Windows asks the user for administrator rights" : "")
                 : "process monitoring paused");
         }
@@ -69,10 +71,10 @@ public sealed partial class CompactUi : IDisposable
         }
         if (network is { } lookAtIt)
         {
-            n = lookAtIt;
-            var elevate = n && counters == true;
-            Run(CheckN);
-            done.Add(n
+            toggles.network = lookAtIt;
+            var elevate = toggles.network && counters == true;
+            Run(new NetworkToggle { elevate = elevate, toggles = toggles }.SetNetworkMonitoring);
+            done.Add(toggles.network
                 ? "network monitoring resumed" + (elevate ? ", counting traffic; Windows asks the user for administrator rights" : "")
                 : "network monitoring paused");
         }
@@ -83,15 +85,13 @@ public sealed partial class CompactUi : IDisposable
         }
         if (trace is { } record)
         {
-            this.trace = record;
-            /// <summary>
-            /// The collector is touched only when the requested state differs from the state read
-            /// before any change was made.
-            /// </summary>
-            if (this.trace != wasTracing) Run(CheckIO);
-            done.Add(this.trace == wasTracing
-                ? (this.trace ? "file activity tracing was already on" : "file activity tracing was already off")
-                : (this.trace ? "file activity tracing starting; Windows asks the user for administrator rights" : "file activity tracing stopped"));
+            toggles.trace = record;
+            // The collector is touched only when the requested state differs from the state read
+            // before any change was made.
+            if (toggles.trace != wasTracing) Run(toggles.SetFileIo);
+            done.Add(toggles.trace == wasTracing
+                ? (toggles.trace ? "file activity tracing was already on" : "file activity tracing was already off")
+                : (toggles.trace ? "file activity tracing starting; Windows asks the user for administrator rights" : "file activity tracing stopped"));
         }
         return (new
         {
@@ -177,7 +177,7 @@ public sealed partial class CompactUi : IDisposable
         if (Settings.Workspaces.FirstOrDefault(tab => ReferenceEquals(tab.Panel(panel.Id), panel)) is not { } owner)
             return;
         // A rendered List names its rows before searching.
-        if (panel.Kind == PanelKind.List && panel.ListOf is ListMode.Program or ListMode.Folder &&
+        if (panel.Kind == PanelKind.List && panel.ListOf is ListMode.Programs or ListMode.Files &&
             panelRows.TryGetValue(panel.Id, out var rows) && rows.PreparedStamp is { } prepared)
             mcpPanelStamps[panel.Id] = prepared;
         else mcpPanelStamps[panel.Id] = McpStamp(owner, panel);
@@ -228,7 +228,7 @@ public sealed partial class CompactUi : IDisposable
         var limit = arguments.TryGetProperty("limit", out var take) ? take.GetInt32() : 50;
         // The range must match this message: McpPanelRowLimit is taken to be 100,000.
         if (offset is < 0 or >= McpPanelRowLimit || limit is < 1 or > 500) throw new McpRefusal("offset is 0–99,999 and limit is 1–500.");
-        return (ReadMcpPanelAsync(owner, panel, offset, limit, token),
+        return (McpReadPanelAsync(owner, panel, offset, limit, token),
             "read the " + McpKindName(panel.Kind) + " panel" +
             (McpModeName(panel) is { } mode ? " (" + mode + ")" : ""));
     }

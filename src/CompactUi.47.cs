@@ -127,7 +127,7 @@ public sealed partial class CompactUi : IDisposable
             var row = rows[i];
             var y = origin.Y + i * rowH;
             var ty = y + (rowH - line) / 2f;
-            var subjectRow = this.ExecutableRef(row.ExecutablePath, "");
+            var subjectRow = ExecutableRef(row.ExecutablePath, "");
             if (i == hoverRow)
                 draw.AddRectFilled(new Vector2(origin.X - this.S(4), y), new Vector2(origin.X + avail.X, y + rowH), Palette.U(Palette.Raised, 0.7f));
             else
@@ -158,23 +158,23 @@ public sealed partial class CompactUi : IDisposable
         if (hoverRow >= 0)
         {
             var row = rows[hoverRow];
-            this.hoverNext = this.ExecutableRef(row.ExecutablePath, "");
+            this.hoverNext = ExecutableRef(row.ExecutablePath, "");
             ImGui.BeginTooltip();
             ImGui.TextUnformatted(row.Name);
-            this.TextColored(Palette.Muted, row.ExecutablePath ?? "Executable path unavailable");
+            TextColored(Palette.Muted, row.ExecutablePath ?? "Executable path unavailable");
             if (hoverBin >= 0)
             {
                 // Bins run oldest to newest, so the hovered bin ends (bins − 1 − hoverBin) bin
                 // lengths before the window end; with 60 bins of 5 s, bin 58 ends 5 s before the
                 // end.
                 var end = window.EndUtc - TimeSpan.FromSeconds((bins - 1 - hoverBin) * window.BinSeconds);
-                this.TextColored(Palette.Muted, $"{(end - TimeSpan.FromSeconds(window.BinSeconds)).ToLocalTime():HH:mm:ss}–{end.ToLocalTime():HH:mm:ss}");
+                TextColored(Palette.Muted, $"{(end - TimeSpan.FromSeconds(window.BinSeconds)).ToLocalTime():HH:mm:ss}–{end.ToLocalTime():HH:mm:ss}");
                 var bv = row.Cpu[hoverBin];
                 ImGui.TextUnformatted(float.IsFinite(bv) ? $"CPU {bv:0.0}% of the machine" : "Not running or not sampled");
             }
-            this.TextColored(Palette.Muted, $"Average {row.Average:0.0}% · peak {row.Peak:0.0}% while running, last {window.Seconds / 60d:0} min");
-            this.TextColored(Palette.Faint, "All its processes together. Click to select its busiest running process.");
-            this.EndTooltip();
+            TextColored(Palette.Muted, $"Average {row.Average:0.0}% · peak {row.Peak:0.0}% while running, last {window.Seconds / 60d:0} min");
+            TextColored(Palette.Faint, "All its processes together. Click to select its busiest running process.");
+            EndTooltip();
             // A click selects the running process of this program with the highest valid CPU;
             // processes with no valid reading rank as -1 and are picked only if none is valid.
             if (clickedCanvas && this.session.ProcessSnapshot.Processes.Where(x => x.ExitedUtc is null && InstrumentProjector.AppKey(x) == row.Key)
@@ -288,7 +288,7 @@ public sealed partial class CompactUi : IDisposable
             Select(candidate, "Selected: " + candidate.Name, "selected");
             selectedPath = candidate.ExecutablePath;
         }
-        this.TextDisabled("Running programs, busiest first");
+        TextDisabled("Running programs, busiest first");
         var ranked = running
             .GroupBy(p => p.ExecutablePath!, StringComparer.OrdinalIgnoreCase)
             .Where(group => !group.Key.Equals(selectedPath, StringComparison.OrdinalIgnoreCase))
@@ -308,7 +308,7 @@ public sealed partial class CompactUi : IDisposable
         {
             Select(process, name, process.Key);
             ImGui.SameLine(detailX);
-            this.TextDisabled($"{average:0.0}%");
+            TextDisabled($"{average:0.0}%");
         }
 
         void Select(ProcessEntity process, string name, object id)
@@ -317,15 +317,15 @@ public sealed partial class CompactUi : IDisposable
             // one.
             var rowIndex = index++;
             this.SelectableText(name, rowIndex == 0, rowIndex, false);
-            var subject = this.ExecutableRef(process.ExecutablePath, "");
+            var subject = ExecutableRef(process.ExecutablePath, "");
             if (ImGui.IsItemHovered())
             {
                 this.hoverNext = subject;
                 ImGui.BeginTooltip();
                 ImGui.TextUnformatted(process.Name);
-                this.TextColored(Palette.Muted, process.ExecutablePath ?? "Executable path unavailable");
-                this.TextColored(Palette.Muted, $"Process {process.Pid}");
-                this.EndTooltip();
+                TextColored(Palette.Muted, process.ExecutablePath ?? "Executable path unavailable");
+                TextColored(Palette.Muted, $"Process {process.Pid}");
+                EndTooltip();
             }
             if (ImGui.IsItemClicked()) this.LinkClick(subject, LiveValue.Identity(process), id);
         }
@@ -334,19 +334,19 @@ public sealed partial class CompactUi : IDisposable
     /// <summary>Starts the program's trace.</summary>
     private void DrawProgramTraceButton(string path, string name, bool running)
     {
-        this.Flow(TraceAction, this.ButtonWidth(TraceAction));
+        this.Flow(TraceAction, ButtonWidth(TraceAction));
         // Disabled while frozen, for programs not running, or for paths that cannot be traced; the
         // hint below explains which.
         ImGui.BeginDisabled(this.Frozen || !running || !Traceable(path));
-        var clicked = this.Button(TraceAction);
-        var newWindow = this.NewWindowClick(false);
+        var clicked = Button(TraceAction);
+        var newWindow = NewWindowClick(false);
         // A null path can still pass the disabled state's checks only if Traceable accepts it, so
         // the click is ignored without a path.
         if ((clicked || newWindow) && path != null)
             this.QueueTraceProgramFromUser(new SpectateTarget(SpectateKind.Application, path, name), newWindow);
         ImGui.EndDisabled();
         this.RecordProgramControl("details.trace");
-        this.Tip(TraceProgramHint(path, running) + "\nMiddle-click: new window");
+        Tip(TraceProgramHint(path, running) + "\nMiddle-click: new window");
     }
 
     internal static TraceListRequest? TraceRequest(WorkspaceTab tab, PanelState panel)
@@ -388,7 +388,7 @@ public sealed partial class CompactUi : IDisposable
         var request = TraceRequest(tab, panel);
         var rows = request == null ? null : this.CurrentTraceRows(tab, request, this.session.Instruments);
         var body = rows?.Rows ?? [];
-        var data = this.McpOfferedRows(new(TraceHeaders,
+        var data = McpOfferedRows(new(TraceHeaders,
             () => body.Where(row => publicRow([row.Path])).Select(TraceCells)),
             rows?.SampledUtc, rows is { Live: true } ? "ready" : "idle", offset, limit, publicRow, token);
         return data

@@ -29,7 +29,7 @@ public sealed partial class CompactUi : IDisposable
     }
 
     private sealed record WorldPlace(string Country, int Connections,
-        (string Name, int Connections)[] Programs, (string Name, int Connections)[] Owners,
+        (string Program, int Count)[] Programs, (string Owner, int Count)[] Owners,
         double Receive, double Send, bool RatesValid);
 
     private sealed record WorldTally(System.Collections.Generic.Dictionary<string, WorldPlace> Countries,

@@ -477,3 +477,13 @@ public sealed partial class CompactUi
     DiskSnapshot? SizeTreeDisk => Frozen ? Held?.Disk
         : PreparedSizeTree(CurrentData, viewRoot, viewScope, session.DiskSnapshot) ? session.DiskSnapshot : null;
 }
+
+public sealed partial class CompactUi
+{
+    /// <summary>How often each name occurs, the most frequent first and then by name.</summary>
+    static (string Name, int Count)[] Tally(IEnumerable<string> names) => names
+        .GroupBy(name => name, StringComparer.OrdinalIgnoreCase)
+        .Select(g => (g.Key, g.Count()))
+        .OrderByDescending(x => x.Item2).ThenBy(x => x.Key, StringComparer.OrdinalIgnoreCase)
+        .ToArray();
+}

@@ -33,7 +33,7 @@ public sealed partial class CompactUi
         // The free-text part of the filter is left out of matching here, though it is still part
         // of the cache key.
         var conditions = kept with { Text = "" };
-        var flows = network.Flows.Where(f => WorldFlowMatches(f, app, family, conditions)).ToArray();
+        var flows = network.Flows.Where(f => LiveFlowShown(f, app, family, conditions, conditions)).ToArray();
         int local = 0, unknown = 0;
         var byCountry = new Dictionary<string, List<NetworkFlow>>(StringComparer.Ordinal);
         foreach (var flow in flows)
@@ -55,7 +55,7 @@ public sealed partial class CompactUi
             // Flows with no place, or with an empty country, fall through to unknown.
             unknown++;
         }
-        var countries = byCountry.ToDictionary(pair => pair.Key, pair => WorldPlaceOf(pair.Key, pair.Value), StringComparer.Ordinal);
+        var countries = byCountry.ToDictionary(pair => pair.Key, pair => ToWorldPlace(pair, network), StringComparer.Ordinal);
         // Max stays 0 when no country was counted. The shading and the legend read 0 as "nothing
         // to shade".
         worldTally = new WorldTally(countries, local, unknown, flows.Length, countries.Count == 0 ? 0 : countries.Values.Max(c => c.Connections));
@@ -122,6 +122,10 @@ public sealed partial class CompactUi
         float fit = MathF.Min(canvas.X / span.X, canvas.Y / span.Y) * 0.96f;
         var mid = origin + canvas / 2f;
         float scale = fit * view.Zoom;
+        // Map points to the screen and back, with the placement of this frame.
+        Vector2 Screen(Vector2 w) => WorldToScreen(view, mid, scale, w);
+        Vector2 Back(Vector2 s) => ScreenToWorld(view, mid, scale, s);
+
         if (dragging && ImGui.IsMouseDragging(ImGuiMouseButton.Left, 2f))
             view.Center -= new Vector2(io.MouseDelta.X, -io.MouseDelta.Y) / scale;
         if (hovered && io.MouseWheel != 0f)
@@ -443,7 +447,7 @@ public sealed partial class CompactUi
         // right-aligned.
         ImGui.Dummy(new Vector2(Math.Max(1f, width - ImGui.CalcTextSize(PlacesCreditText).X - S(4f)), line));
         ImGui.SameLine();
-        PlacesCredit();
+        PlacesCredit(false);
         var places = IpPlaces.Shared;
         Tip(places is not null ? "Countries and owners come from DB-IP's free data (" + places.Source + "), licensed CC BY 4.0, looked up on this PC. Country shapes: Natural Earth (public domain). Click to visit db-ip.com." : "");
     }

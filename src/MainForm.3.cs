@@ -618,13 +618,12 @@ public sealed partial class MainForm : Form
         var spots = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
         // One frame's placement: which items are labelled first, where a label fits on the canvas
         // without covering a panel, and which folder paths are clear (cached in spots).
-        var placement = new LabelPlacement { form = this, matrix = matrix, canvas = canvas, spots = spots };
-        bool PrimaryLabel(SceneItem item, Dictionary<string, bool> known) => placement.Labelled(item);
-        bool LabelledPath(string path, Dictionary<string, bool> known) =>
-            (ReferenceEquals(known, placement.spots) ? placement : new LabelPlacement { form = this, matrix = matrix, canvas = canvas, spots = known }).Clear(path);
+        LabelPlacement Placement(CanvasRect on, Matrix4x4 view, Dictionary<string, bool> known) =>
+            new() { form = this, canvas = on, matrix = view, spots = known };
+        bool PrimaryLabel(SceneItem item, Dictionary<string, bool> known) => Placement(canvas, matrix, known).Labelled(item);
+        bool LabelledPath(string path, Dictionary<string, bool> known) => Placement(canvas, matrix, known).Clear(path);
         bool TryPoint(SceneItem item, CanvasRect on, Matrix4x4 view, out Vector2 point, out Vector2 size, out string name) =>
-            (on.Equals(placement.canvas) && view == placement.matrix ? placement : new LabelPlacement { form = this, matrix = view, canvas = on, spots = spots })
-                .Locate(item, out point, out size, out name);
+            Placement(on, view, spots).Locate(item, out point, out size, out name);
         IEnumerable<SceneItem> candidates = labels;
         if (hovered != null)
         {
