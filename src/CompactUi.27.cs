@@ -328,15 +328,17 @@ public sealed partial class CompactUi : IDisposable
             Coverage = result.Coverage, Partial = result.Coverage?.Partial == true || result.Total > result.Table.Rows.Length
         };
         // Expose the same row identity as the panel: a reopen intersects the matching Paths/Processes/Network/Connections rows.
-        data.Identities = shown.Select<RecipeRow, string?>(row => row.Item switch
+        return data with
         {
-            RecipeDiskItem disk => EntityIdentity.Disk(disk.Root, disk.ProcessPathsOnly, disk.Entry.Id).Value,
-            ProcessEntity process => process.Key,
-            NetworkFlow flow => flow.Key,
-            _ => null
-        }).ToArray();
-        data.Groups = shown.Select(row => row.GroupKey).ToArray();
-        return data;
+            Identities = shown.Select<RecipeRow, string?>(row => row.Item switch
+            {
+                RecipeDiskItem disk => EntityIdentity.Disk(disk.Root, disk.ProcessPathsOnly, disk.Entry.Id).Value,
+                ProcessEntity process => process.Key,
+                NetworkFlow flow => flow.Key,
+                _ => null
+            }).ToArray(),
+            Groups = shown.Select(row => row.GroupKey).ToArray(),
+        };
     }
 
     /// <summary>MCP reads the same machine reading the panel just drew.</summary>
