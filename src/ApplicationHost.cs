@@ -137,7 +137,7 @@ internal sealed partial class ApplicationHost:ApplicationContext{
   // Settings work requested from another thread is marshalled to the dispatcher; on the dispatcher
   // thread it runs inline.
   Session=new(runtime){CaptureViewSettings=CaptureView,SettingsDispatcher=action=>{if(dispatcher.InvokeRequired)Post(action);else action();}};
-  Updates=new UpdateService(runtime,AppContext.BaseDirectory,Settings.UpdateChannel,internetAllowed:!Program.DevelopmentLayout);
+  Updates=new UpdateService(runtime,AppContext.BaseDirectory,Settings.UpdateChannel,installable:!Program.DevelopmentLayout);
   Reports=new ErrorReportInbox(runtime);Usage=new UsageStatistics(runtime);License=new LicenseService(runtime);
   Jobs=new FileJobs(()=>dialogOwnerHandle);frames=new WindowFrameScheduler(DrawWindows);workspaceMenu=new LauncherWindow(this);
   var menu=new ContextMenuStrip();

@@ -61,7 +61,7 @@ public sealed partial class CompactUi:IDisposable
             // A live process is matched by its exact process key first, then by its app key. A
             // program that has exited therefore resolves to null and is drawn muted.
             var process=use.ProcessKey is not null&&liveProcesses.TryGetValue(use.ProcessKey,out var live)?live:liveApps.GetValueOrDefault(use.AppKey);
-            var link=process!=null?new LinkRef(process.Key,ProcessSceneLayout.GroupKey(process),processPath:process.ExecutablePath??use.ExecutablePath):ExecutableRef(use.ExecutablePath);
+            var link=process!=null?new LinkRef(process.Key,ProcessSceneLayout.GroupKey(process),Exe:process.ExecutablePath??use.ExecutablePath):ExecutableRef(use.ExecutablePath);
             var origin=ImGui.GetCursorScreenPos();
             var rowMax=origin+new Vector2(w,lineHeight+S(2));
             // The row index makes each invisible button's ID unique, because the button label
