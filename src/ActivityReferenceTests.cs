@@ -44,7 +44,7 @@ public static class ActivityReferenceTests
                 assert(importThenStructured.Append("identity", new[] { structured, structured with { Reference = reference with { ProcessKey = "process:42:200" } } }, null) == 2, "otherwise identical id-free events retain distinct process lifetimes");
                 // Repeating the first structured event adds zero rows, so the reference is part of
                 // the identity of an event that has no id.
-                assert(importThenStructured.Append("identity", structured, null) == 0, "structured id-free event deduplicates on repeat");
+                assert(importThenStructured.Append("identity", new[] { structured }, null) == 0, "structured id-free event deduplicates on repeat");
             }
         }
         // Two matching rows are expected: the one merged by import and the one appended directly

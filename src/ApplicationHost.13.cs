@@ -354,4 +354,8 @@ internal sealed partial class ApplicationHost:System.Windows.Forms.ApplicationCo
             if(failure!=null&&!keepFixture)throw new System.IO.IOException("Recycle fixture cleanup failed.",failure);
         }
     }
+
+    /// <summary>The saved-search benchmark as --saved-search-benchmark runs it; it writes
+    /// saved-search-benchmark.json into the runtime folder.</summary>
+    private void RunSearchBenchmark()=>SavedSearchBenchmark.Run(runtime,null);
 }

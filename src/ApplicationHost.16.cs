@@ -187,11 +187,10 @@ internal sealed partial class ApplicationHost : ApplicationContext
                     {
                         await WaitUntil(() => queryFixtureOwner.Form.View.Disk.CompletedSnapshot is not null);
                         await queryFixtureOwner.Form.OpenFolderForExercise(left);
-                        // SelectedId is dereferenced with "!" inside the wait, so the wait assumes
-                        // the map has a selection once a snapshot exists. The 25 second limit
-                        // allows for a slow first scan.
+                        // The wait lasts until the map shows the opened folder once a snapshot
+                        // exists. The 25 second limit allows for a slow first scan.
                         await WaitUntil(() => queryFixtureOwner.Form.View.Disk.CompletedSnapshot is not null
-                            && queryFixtureOwner.Form.View.ActiveTab.MapPanel.SelectedId!.Equals(left, StringComparison.OrdinalIgnoreCase), 25000);
+                            && queryFixtureOwner.Form.View.ActiveTab.MapPanel.Folder.Equals(left, StringComparison.OrdinalIgnoreCase), 25000);
                         await SavedSearchWorkflowExercise(root, checks);
                     }
                     finally
@@ -281,15 +280,15 @@ internal sealed partial class ApplicationHost : ApplicationContext
                 await ExerciseWorkspaceOrderingAsync(files.Id, checks);
 
                 // A new solo Files window must take its sort, column widths and hidden tree from
-                // saved settings. A BookmarksWidth of 0 is how a hidden tree shows up here.
+                // saved settings. A leaf whose tree is not visible is how a hidden tree shows up here.
                 OpenFreshFiles();
                 var freshFiles = windows.Last();
                 await WaitUntil(() => freshFiles.Form.View.ActiveTab.Panels.Any(p => p.Kind == PanelKind.Files));
                 var freshTab = freshFiles.Form.View.ActiveTab;
                 var fresh = freshTab.Panels.Where(p => p.Kind == PanelKind.Files).ToArray();
-                Expect(fresh.Length > 0 && fresh.All(p => p.SortColumn == SortColumn.Modified && p.SortDescending && p.ListWidth > 0
-                        && p.NameWidth > 0 && p.ModifiedWidth > 0 && p.TypeWidth > 0 && p.SizeWidth > 0
-                        && p.BookmarksWidth == 0),
+                Expect(fresh.Length > 0 && fresh.All(p => p.SortColumn == Array.IndexOf(FilesColumnSet.Keys, "modified") && p.SortDescending
+                        && p.FilesColumns.Contains("Width=")
+                        && WorkspaceLayout.LeafOf(freshTab.Layout, p.Id)?.FilesTreeVisible == false),
                     "new solo Files inherits saved Modified sort, column widths and hidden tree");
                 freshFiles.Form.ExerciseScreenshot(Path.Combine(runtime, "daily-this-pc.png"));
                 freshFiles.Form.Close();
@@ -361,7 +360,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
                 await WaitUntil(() => mapFirst.Form.View.Disk.CompletedSnapshot is not null);
                 await mapFirst.Form.OpenFolderForExercise(left);
                 await WaitUntil(() => mapFirst.Form.View.Disk.CompletedSnapshot is not null
-                    && mapFirst.Form.View.ActiveTab.MapPanel.SelectedId!.Equals(left, StringComparison.OrdinalIgnoreCase), 25000);
+                    && mapFirst.Form.View.ActiveTab.MapPanel.Folder.Equals(left, StringComparison.OrdinalIgnoreCase), 25000);
                 if (arguments.Contains("--saved-search-exercise"))
                     await SavedSearchWorkflowExercise(root, checks);
                 await ExerciseDailySearchAsync(checks, left);
@@ -369,7 +368,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
                 mapCopy = windows.Last();
                 await WaitUntil(() => mapCopy.Form.View.Disk.CompletedSnapshot is not null);
                 await mapCopy.Form.OpenFolderForExercise(left);
-                await WaitUntil(() => mapCopy.Form.View.ActiveTab.MapPanel.SelectedId!.Equals(left, StringComparison.OrdinalIgnoreCase), 25000);
+                await WaitUntil(() => mapCopy.Form.View.ActiveTab.MapPanel.Folder.Equals(left, StringComparison.OrdinalIgnoreCase), 25000);
                 // Two windows on the same root must share one disk source while keeping their own
                 // focus and freeze state.
                 Expect(ReferenceEquals(mapFirst.Form.View.Disk, mapCopy.Form.View.Disk),
@@ -385,10 +384,11 @@ internal sealed partial class ApplicationHost : ApplicationContext
                 mapFirst.Form.Interface.ToggleFreeze();
                 // These two records always pass. They only store scanner and observer counters to
                 // help explain a failure of the survival check that follows.
-                checks.Add(new { check = "map state before consumer close", pass = true, mapFirst.Form.View.Status.DiskEnabled, mapFirst.Form.View.Status.DiskScanning, mapFirst.Form.View.Status.DiskRevision, mapFirst.Form.View.Status.ActiveScannerRevision, mapFirst.Form.View.ActiveTab.Context!.DiskObserverCount, mapCopy.Form.View.Status.DiskRevision, mapCopy.Form.View.ActiveTab.Context.DiskObserverCount });
+                int DiskObservers(MainForm form) => form.View.Disks.Snapshot().Where(r => r.Root.Equals(form.View.Status.Root, StringComparison.OrdinalIgnoreCase)).Sum(r => r.Refs);
+                checks.Add(new { check = "map state before consumer close", pass = true, mapFirst.Form.View.Status.Phase, mapFirst.Form.View.Status.Provisional, DiskRevision = mapFirst.Form.View.Disk.Revision, DiskObserverCount = DiskObservers(mapFirst.Form), CopyDiskRevision = mapCopy.Form.View.Disk.Revision, CopyDiskObserverCount = DiskObservers(mapCopy.Form) });
                 mapFirst.Form.Close();
                 await Task.Delay(200);
-                checks.Add(new { check = "map state after consumer close", pass = true, mapCopy.Form.View.Status.DiskEnabled, mapCopy.Form.View.Status.DiskScanning, mapCopy.Form.View.Status.DiskRevision, mapCopy.Form.View.Status.ActiveScannerRevision, mapCopy.Form.View.ActiveTab.Context!.DiskObserverCount });
+                checks.Add(new { check = "map state after consumer close", pass = true, mapCopy.Form.View.Status.Phase, mapCopy.Form.View.Status.Provisional, DiskRevision = mapCopy.Form.View.Disk.Revision, DiskObserverCount = DiskObservers(mapCopy.Form) });
                 Expect(!mapCopy.Form.IsDisposed && mapCopy.Form.View.Status.Root.Length > 0,
                     "closing one map preserves the other consumer");
                 mapCopy.Form.Close();

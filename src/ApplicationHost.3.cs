@@ -344,9 +344,9 @@ internal sealed partial class ApplicationHost : ApplicationContext
             Check(group is not null, "a named group is created through the shared settings owner");
             string nested = ui
                 .CreateFavouriteGroupForExercise(group!, "References");
-            string link = ui.AddFavouriteForExercise(group!, file);
-            ui.AddFavouriteForExercise(group!, picture);
-            ui.AddFavouriteForExercise(nested, left, folder: true);
+            string link = ui.AddFavouriteForExercise(group!, file, false);
+            ui.AddFavouriteForExercise(group!, picture, false);
+            ui.AddFavouriteForExercise(nested, left, directory: true);
             await Visual(() => other.Settings.Favourites.Find(nested)?.Parent == group);
             Check(Settings.Favourites.Find(nested)?.Parent == group,
                 "nested file and folder bookmarks reach both windows");
@@ -422,7 +422,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             await owner.Form.ClickSavedSearchControl("files.view.tiles."
                 + panel.Id, MouseButtons.Left);
             await Visual(() => panel.FilesViewMode == FilesViewMode.Tiles
-                && ui.VisualImageReady(picture));
+                && ui.VisualImageReady(picture, true));
             Check(File.Exists(picture),
                 "a favourite group displays requested thumbnails for its file shortcuts");
             string groupScreenshot = Path.Combine(runtime, "favourite-group-tiles.png");
@@ -432,7 +432,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             ui.NavigateFilesForExercise(panel.Id, folder);
             panel.FilesViewMode = FilesViewMode.List;
             await Visual(() => panel.FilesViewMode == FilesViewMode.List
-                && ui.VisualImageReady(picture));
+                && ui.VisualImageReady(picture, true));
             await Task.Delay(100);
             PanelRectangle map = ui.Panels.Single(r => r.Id == panel.Id);
             Check(map.Contains(ui.ControlPoint("files.view." + panel.Id)),
@@ -442,7 +442,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             await owner.Form.ClickSavedSearchControl("files.view.tiles."
                 + panel.Id, MouseButtons.Left);
             await Visual(() => panel.FilesViewMode == FilesViewMode.Tiles
-                && ui.VisualImageReady(picture));
+                && ui.VisualImageReady(picture, true));
             owner.Form.View.Settings.PreviewSelectedImages = true;
             Session.Browser.Refresh(folder);
             ui.FocusFiles(panel.Id);
@@ -456,7 +456,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             Check(panel.FavouriteGroupId.Length == 0
                     && ui.FilesShown(panel.Id).Contains(picture),
                 "thumbnail mode uses the same current Files rows");
-            await Visual(() => ui.VisualImageReady(picture, preview: true));
+            await Visual(() => ui.VisualImageReady(picture, thumbnail: false));
             Check(ui.DetailsFilePath == picture,
                 "remembered image preview follows the active Files selection");
             // The budget is 32 MiB: 32L << 20 is 33,554,432 bytes.
@@ -465,14 +465,14 @@ internal sealed partial class ApplicationHost : ApplicationContext
             owner.Form.RecreateGraphicsForExercise();
             await Visual(() => panel.FilesViewMode == FilesViewMode.Tiles
                 && owner.Form.RowImageLoaded(panel.Id, picture)
-                && ui.VisualImageReady(picture, preview: true));
+                && ui.VisualImageReady(picture, thumbnail: false));
             Check(true, "thumbnails and the selected image recover after graphics recreation");
             owner.Settings.UiScale = 1.5f;
             // The delay gives the scale change time to trigger a relayout, so the wait below does
             // not pass on the images from before the scale change.
             await Task.Delay(500);
-            await Visual(() => ui.VisualImageReady(picture, preview: true));
-            Check(ui.VisualImageReady(picture, preview: true),
+            await Visual(() => ui.VisualImageReady(picture, thumbnail: false));
+            Check(ui.VisualImageReady(picture, thumbnail: false),
                 "image tiles remain usable at a larger UI scale");
             string screenshot = Path.Combine(runtime, "favourites-visual-files.png");
             owner.Form.ExerciseScreenshot(screenshot);

@@ -42,10 +42,10 @@ internal sealed partial class ApplicationHost : ApplicationContext
                 "left-click on the same saved row opens a new window with its first copy still open");
             WindowEntry openedLeft = windows.Single(window =>
                 !initial.Contains(window.Record.Id) && window.Record.Id != openedMiddle.Record.Id);
-            // Both new windows must point back to an original window through WorkspaceId, yet keep
-            // different active tab ids. This is how the checks confirm they are independent copies
-            // rather than shared tabs.
-            Check(new[] { openedMiddle, openedLeft }.All(window => initial.Contains(window.Record.WorkspaceId)) &&
+            // Both new windows must point back to a saved workspace through their tab's source, yet
+            // keep different active tab ids. This is how the checks confirm they are independent
+            // copies rather than shared tabs.
+            Check(new[] { openedMiddle, openedLeft }.All(window => Settings.Workspaces.Any(saved => saved.Id == window.Record.SourceOf(window.Form.View.ActiveTab))) &&
                 openedLeft.Form.View.ActiveTab.Id != openedMiddle.Form.View.ActiveTab.Id,
                 "both clicks open independent tabs from the same saved workspace");
             openedMiddle.Form.Close();
@@ -137,8 +137,8 @@ internal sealed partial class ApplicationHost : ApplicationContext
                 // Each step waits for the watched item to be both flagged and fully faded in,
                 // within 0.01 of 1. The extra 150 ms delay then lets the next frames settle before
                 // the tile size is read.
-                await WaitForExerciseAsync(() => ui.VisualWatchState.Item3 &&
-                    ui.VisualWatchState.Item4 && System.Math.Abs(ui.VisualWatchFade - 1f) < .01f);
+                await WaitForExerciseAsync(() => ui.VisualWatchState.Texture != IntPtr.Zero &&
+                    ui.VisualWatchState.Stamp is not null && System.Math.Abs(ui.VisualWatchFade - 1f) < .01f);
                 await Task.Delay(150);
                 if (step >= 3)
                 {

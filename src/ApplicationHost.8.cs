@@ -47,7 +47,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             // ready unchanged; otherwise a fallback before the first upload would count against
             // Search.
             await WaitAsync(
-                () => visualForm.ControlPoints().Any(p => Equals(p.Value.Payload, picture)
+                () => visualUi.HasControl($"files.tile.{visualPanel.Id}.{picture}")
                     && visualUi.VisibleUnchangedThumbnailReady(picture)), "visible image and fresh Search",
                 20);
             visualUi.VisualWatchPath = picture;
@@ -64,21 +64,21 @@ internal sealed partial class ApplicationHost : ApplicationContext
                     // the suite starts with older answers pending rather than from idle.
                     for (int warm = 0; warm < 2; warm++)
                     {
-                        queryUi.QueryFindForExercise = $"*{suffix}";
+                        string find = $"*{suffix}";
                         // Each warm-up gets its own revision from 100000 upward, so no two stale
                         // searches share a revision within the run.
-                        queryUi.QueryRevisionForExercise = (uint)(100_000 + visual);
-                        // Setting the panel's last revision one below the new revision makes this
-                        // edit look newer than what the panel holds, so the reprepare is not
+                        string revision = (100_000 + visual).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                        queryUi.QueryRevisionForExercise = _ => revision;
+                        // Repreparing clears the revision the panel observed, so the new revision
+                        // makes this edit look newer than what the panel holds and it is not
                         // skipped as already current.
-                        queryPanel.LastQueryRevision = queryUi.QueryRevisionForExercise.Value - 1;
-                        searchForm.ReprepareQueryPanel(queryPanel);
+                        searchForm.ReprepareQueryPanel(queryPanel, find);
                         visual++;
                     }
                     ExercisePhase times = searchForm.StartQueryPerformanceSuite(suffix);
                     WaitPhase(times);
                     if (times.Error is not null) throw new InvalidOperationException(times.Error);
-                    observations.Add(times.Observations);
+                    observations.AddRange(times.Observations);
                 }
                 // Leave the widened active query query-free so continuing idle
                 // frames prove visible-media retention alone.
@@ -96,7 +96,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
                 await Task.Delay(50);
                 // Any fallback frame fails the whole run at once rather than at the end, because a
                 // single fallback already breaks the retention claim.
-                if (visualUi.VisualWatchState.FallbackFrames > 0)
+                if (visualUi.VisualWatchState.Fallbacks > 0)
                 {
                     throw new InvalidOperationException(
                         "A visible unchanged thumbnail fell back while Search was measured.");
@@ -126,16 +126,16 @@ internal sealed partial class ApplicationHost : ApplicationContext
             // fallback frame, more than ninety GPU textures on the visual side and at least one
             // repaint during the run.
             bool passed = results.All(s => s.samples == 20 && s.p95Ms <= 500) &&
-                visualUi.VisualWatchState.FallbackFrames == 0 &&
-                visualUi.VisualWatchState.GpuTextures > 90 &&
+                visualUi.VisualWatchState.Fallbacks == 0 &&
+                visualUi.VisualWatchState.Draws > 90 &&
                 visualForm.ExerciseFrames > framesBefore;
             var report = new
             {
                 passed, started, completed = DateTime.UtcNow,
                 durationSeconds = clock.Elapsed.TotalSeconds,
                 repainted = visualForm.ExerciseFrames - framesBefore,
-                visualGpuTextures = visualUi.VisualWatchState.GpuTextures,
-                visualFallbackFrames = visualUi.VisualWatchState.FallbackFrames,
+                visualGpuTextures = visualUi.VisualWatchState.Draws,
+                visualFallbackFrames = visualUi.VisualWatchState.Fallbacks,
                 measurement = "Actual character input to a new candidate search5 answer and its rendered first-page rows over real permitted metadata. The displayed prepared rows must be the exact newly emitted candidate answer, so transient external deletions do not invalidate an old reference page. Independent global-order correctness is covered by engine fixtures. Twenty samples per pattern, Modified newest first. Focus/click setup excluded; query edit, debounce, ACL checks, preparation and rendering included. Concurrent visible Files image tiles; metadata import and service warm-up measured separately.",
                 results, observations,
             };

@@ -43,7 +43,7 @@ internal sealed record BenchmarkWorld(DiskSnapshot Disk, ProcessSnapshot Process
         // At most 96 distinct process groups start expanded; the rest stay collapsed.
         var expanded = processes.Select(ProcessSceneLayout.GroupKey).Distinct(StringComparer.Ordinal).Take(96).ToHashSet(StringComparer.Ordinal);
         return new BenchmarkWorld(disk, new ProcessSnapshot(1, processes, Array.Empty<WorldActivity>(), "Synthetic benchmark"),
-            new NetworkSnapshot(1, flows, Array.Empty<WorldActivity>(), "Synthetic benchmark", Ready: true, Enabled: true, SampledUtc: observedUtc),
+            new NetworkSnapshot(1, flows, Array.Empty<WorldActivity>(), "Synthetic benchmark", Enabled: true, TrafficAvailable: true, SampledUtc: observedUtc),
             new SceneOptions { ExpandedProcessGroups = expanded, NetworkMode = NetworkDisplayMode.AllGrouped }, true);
     }
 

@@ -5,7 +5,7 @@ using ImGuiNET;
 
 namespace BrariVo;
 
-public sealed unsafe partial class CompactUi
+public sealed partial class CompactUi
 {
     // Goes to what an activity row is about: its process, its connection or its item, when it is still there.
     private void NavigateActivity(SessionActivity item)
@@ -190,7 +190,7 @@ public sealed unsafe partial class CompactUi
             ImGui.PushStyleVar(ImGuiStyleVar.FramePadding, new Vector2(S(6f), (row - textH) / 2f));
             var flags = ImGuiInputTextFlags.EnterReturnsTrue | ImGuiInputTextFlags.AutoSelectAll |
                         ImGuiInputTextFlags.CallbackCompletion;
-            var enter = ImGui.InputTextWithHint("##typed", host.Hint, ref state.Typed, 1024, flags, state.Input);
+            var enter = ImGui.InputTextWithHint("##typed", host.Hint, ref state.Typed, 1024, flags, state.Input ??= CompletionOf(state));
             ImGui.PopStyleVar();
             ItemRelief(Relief.Sunken);
             Record(host.Record + ".edit." + host.Panel.Id);
@@ -215,6 +215,9 @@ public sealed unsafe partial class CompactUi
         // A path deeper than the shown one: the rest of it follows in its own colour.
         var ghost = state.Ghost.Length > 0 && Paths.Under(state.Ghost, host.Path) &&
                     !state.Ghost.Equals(host.Path, StringComparison.OrdinalIgnoreCase) ? [.. AddressCrumbs(state.Ghost).Skip(AddressCrumbs(host.Path).Count)] : new List<(string Label, string Path)>();
+        // What the crumbs from `folded` on take, with the ghost tail, and the « once anything is folded.
+        float CrumbWidth(int folded) =>
+            crumbs.Skip(folded).Concat(ghost).Sum(c => TextWidth(c.Label) + gap) + (folded > 0 ? TextWidth("«") + gap : 0f);
         // Crumbs fold from the front, but the last two always stay; the ghost tail is trimmed from
         // its end first.
         var folded = 0; var budget = MathF.Max(0f, width - pad * 2f - root0);
@@ -398,7 +401,7 @@ public sealed unsafe partial class CompactUi
         PanelKind.Files when q.FilesLocation.Kind is FilesLocationKind.ThisPC or FilesLocationKind.Folder => q.Folder,
         PanelKind.FolderMap => MapAddress(q),
         PanelKind.Composition => ScopePath(q),
-        PanelKind.Timeline when q.TimelineOf is TimelineOf.Map => ScopePath(q),
+        PanelKind.Timeline when q.TimelineOf is TimelineMode.Folders => ScopePath(q),
         _ => null,
     };
 

@@ -116,6 +116,7 @@ namespace BrariVo {
       public string MenuPart = "";
       public string MenuPath = "";
       public string MenuClip = "";
+      public ImGuiInputTextCallback? Input;
     }
     private sealed class AddressHost {
       public required PanelState Panel;

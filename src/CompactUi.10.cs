@@ -66,7 +66,7 @@ public sealed partial class CompactUi : IDisposable
     internal string[] ContextFilePaths => menuFileTarget?.Paths.ToArray() ?? [];
     public bool UseGlobalContextSelection
         => !findOpen && !IsTransientResultOwner(focusedPanel)
-           && ActiveTab.Panel(focusedPanel)?.Kind is null or PanelKind.Header;
+           && ActiveTab.Panel(focusedPanel)?.Kind is null or PanelKind.FolderMap;
     private void RememberPreparedItemRow(SceneItem item)
         => RememberPreparedItemRow(item.Key);
 

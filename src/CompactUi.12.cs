@@ -71,7 +71,7 @@ public sealed partial class CompactUi : IDisposable
         HoverIf(link);
         var swept = view.SweepActive && view.Swept.Contains(path);
         if (!current) MarkRow(origin, origin + new Vector2(width, h), link);
-        DropSpotHere(origin, origin + new Vector2(width, h), path, () => SetExpanded(p, view, path, expand: true));
+        DropSpotHere(origin, origin + new Vector2(width, h), path, () => SetExpanded(p, view, path, open: true));
         if (ImGui.IsItemActive() && ImGui.IsMouseDragging(ImGuiMouseButton.Left, S(6)) && !dragActive && !view.SweepActive && !view.TwistyPress)
             if (ImGui.GetIO().MouseClickedPos[0].X >= origin.X + twistyX + S(16) && Path.GetPathRoot(path) != path)
                 BeginFileDrag([path]);
@@ -93,8 +93,8 @@ public sealed partial class CompactUi : IDisposable
             {
                 if (session.Browser.Get(Paths.Parent(path)) is { } level && Paths.Parent(path) != path)
                     foreach (var o in level.Entries.Where(e => e.IsDirectory && !e.Path.Equals(path, StringComparison.OrdinalIgnoreCase)))
-                        SetExpanded(p, view, o.Path, false, others: true);
-                SetExpanded(p, view, path, expand: true, others: false);
+                        SetExpanded(p, view, o.Path, false, recursive: true);
+                SetExpanded(p, view, path, open: true, recursive: false);
             }
             else
             {
@@ -128,7 +128,7 @@ public sealed partial class CompactUi : IDisposable
         if (drawn && !view.TwistyPress)
         {
             view.TreeFocused = true;
-            BrowseTo(p, path, descend: true);
+            BrowseTo(p, path, byUser: true);
         }
 
         var draw = ImGui.GetWindowDrawList();
@@ -137,7 +137,7 @@ public sealed partial class CompactUi : IDisposable
         var arrowY = origin.Y + h / 2;
         var open = swept ? view.SweepTarget : expanded;   // a swept row shows the state the sweep leaves it in
         if (!can)
-            DrawIcon(draw, open ? Icon.ChevronDown : Icon.ChevronRight, new Vector2(arrowX, arrowY),
+            DrawIcon(draw, open ? Icon.Down : Icon.Forward, new Vector2(arrowX, arrowY),
                 S(8), Palette.U(swept ? Palette.Primary : Palette.Muted));
         if (view.TreeSeen.Add(path))
         {
@@ -151,7 +151,7 @@ public sealed partial class CompactUi : IDisposable
         }
         else
             draw.AddText(new Vector2(origin.X + twistyX + S(14), rowY2),
-                Palette.U(Settings.ColorByKind ? FileKinds.Tint(name, directory: true) : Palette.Body), Fit(name, width - twistyX - S(16)));
+                Palette.U(Settings.ColorByKind ? FileKinds.Tint(name, folder: true) : Palette.Body), Fit(name, width - twistyX - S(16)));
 
         if (!expanded) return;
         var children = session.Browser.Get(path);
@@ -237,8 +237,7 @@ public sealed partial class CompactUi : IDisposable
 
         // One filter over the listing: the condition words, then the narrowing tabs on their own.
         var rows = sortedKeys ? view.Sorted
-            : [.. listing.Entries.Where(e => (hidden || !e.Hidden) && conditions.Keeps(e, rowSizes, Settings.CountFolderUse ? view.Use : null)
-                && narrowing.Keeps(e.Path))];
+            : [.. listing.Entries.Where(e => ListingPasses(e, hidden, below, panelFilter, conditions, narrowing))];
         var rowMeasure = ItemViewStep(p);
         if (FileViewGeometry.Tiles(rowMeasure))
         {
@@ -255,6 +254,8 @@ public sealed partial class CompactUi : IDisposable
 
         // "This PC" lists the drives with a Space column: a drive's used space and what is free of it.
         var thisPc = listing.Path.Length == 0 && !below;
+        // The rows in the order of a column: drives by This PC's own order, a folder's by its column.
+        BrowseEntry[] Ordered(BrowseEntry[] shown, int by, bool down) => OrderListing(shown, thisPc, by, down, sizes, view);
         var columns = thisPc
             ? new[] { new ListColumn("Name", 0, false, ""),
                       new ListColumn("Space", 270, true, "A drive's used space and what is free of it; the bar turns to the warning tone when it is full or nearly. Sorted by free space."),
@@ -288,7 +289,7 @@ public sealed partial class CompactUi : IDisposable
             PublishFilesRows(p, tiles, !below || (!view.BelowSearching && view.BelowReadyFor == CurrentFilesKey(p)));
             OfferTable(p, ["Name", "Size (bytes)", "Modified", "Type", "Path"],
                 () => tiles.Select(e => 
-                    new[] { e.Name, e.IsDirectory ? "" : e.Bytes.ToString(), E(Google.Time(e.ModifiedUtc)), FileType(e.Name), e.Path}));
+                    new[] { e.Name, e.IsDirectory ? "" : e.Bytes.ToString(), Cell(e.ModifiedUtc), FileType(e.Name), e.Path}));
             DrawFileTiles(p, view, tiles, thisPc);
             return;
         }
@@ -370,15 +371,15 @@ public sealed partial class CompactUi : IDisposable
         view.SortedHidden = hidden;
         view.SortedSizes = sizes?.PreparedUtc;
         var groupStarts = thisPc ? ThisPc.GroupStarts(ordered) : [];
-        var groupAt = thisPc ? groupStarts.Select(g => g.Index).ToArray() : [];
-        var groups = thisPc ? groupStarts.Select(g => g.Place).ToArray() : [];
+        var groupAt = thisPc ? groupStarts.Select(g => g.start).ToArray() : [];
+        var groups = thisPc ? groupStarts.Select(g => g.group).ToArray() : [];
 
         view.Grid = thisPc && ordered.Length != 0
             ? new GroupedGrid(ordered, groupAt, 1, view.RowHeight, view.RowHeight) : null;
         PublishFilesRows(p, ordered, !below || (!view.BelowSearching && view.BelowReadyFor == CurrentFilesKey(p)));
         OfferTable(p, ["Name", "Size (bytes)", "Modified", "Type", "Path"],
             () => ordered.Select(e =>
-                new[] { e.Name, e.IsDirectory ? "" : e.Bytes.ToString(), E(Google.Time(e.ModifiedUtc)), FileType(e.Name), e.Path }));
+                new[] { e.Name, e.IsDirectory ? "" : e.Bytes.ToString(), Cell(e.ModifiedUtc), FileType(e.Name), e.Path }));
         // Never below 1, even for an empty or all-zero listing. Rows of zero bytes count as 1.
         rowMax = Math.Max(1L, ordered.Select(e => e.Bytes > 0 ? e.Bytes : 1).DefaultIfEmpty(1L).Max());
 
@@ -392,7 +393,7 @@ public sealed partial class CompactUi : IDisposable
 
         if (view.ScrollToCursor && view.RowHeight > 0)
         {
-            var hi = Array.FindIndex(ordered, e => Google.Same(e.Path, hilitePath));
+            var hi = Array.FindIndex(ordered, e => Paths.Same(e.Path, view.Cursor));
             if (hi >= 0)
             {
                 // With groups, the grid knows where label rows shift each row down; otherwise rows

@@ -376,9 +376,9 @@ public sealed partial class CompactUi : IDisposable
         // start in those coordinates.
         view.RowTop0 = ContentY(ImGui.GetCursorScreenPos().Y);
         // This PC lists its places in groups, each under a label line (GroupedGrid).
-        var starts = grouped ? ThisPc.GroupStarts(ordered) : Array.Empty<(PlaceGroup, int)>();
+        var starts = grouped ? ThisPc.GroupStarts(ordered) : Array.Empty<(PlaceGroup group, int start)>();
         view.Grid = grouped && ordered.Length > 0
-            ? new GroupedGrid(ordered, starts.Select(g => g.Index).ToArray(), columns, view.RowHeight,
+            ? new GroupedGrid(ordered, starts.Select(g => g.start).ToArray(), columns, view.RowHeight,
                 GroupLabelLineHeight())
             : null;
         if (view.RestoreScroll is { } restored)
@@ -412,9 +412,9 @@ public sealed partial class CompactUi : IDisposable
             ImGui.PushItemFlag(ImGuiItemFlags.NoNav, true);
             for (var g = 0; g < starts.Length; g++)
             {
-                DrawGroupLabelLine(starts[g].Group);
-                var end = g + 1 < starts.Length ? starts[g + 1].Index : ordered.Length;
-                for (var i = starts[g].Index; i < end; i++)
+                DrawGroupLabelLine(starts[g].group);
+                var end = g + 1 < starts.Length ? starts[g + 1].start : ordered.Length;
+                for (var i = starts[g].start; i < end; i++)
                 {
                     // A tile in any column past the first joins the previous tile's line. The
                     // grouped grid restarts its columns after each label.

@@ -101,8 +101,24 @@ public sealed partial class CompactUi : IDisposable
     {
         bool folder = panel.FilesLocation.IsFileSystem;
         bool query = panel.FilesLocation.IsQuery;
-        string[] items = CurrentFilesSelection(panel);
+        var selection = CurrentFilesSelection(panel);
+        string[] items = ItemPaths(selection);
         bool selected = items.Length > 0;
+        bool first = true;
+        // One edit command, as a toolbar button or a menu item; disabled also stands for a command the view cannot take.
+        void FilesCommand(string id, Icon icon, string label, string key, bool enabled, bool disabled = false)
+        {
+            FilesTool(panel, inMenu, id, icon, label, key, enabled && !disabled, id switch
+            {
+                "new-folder" => () => FilesNewFolder(panel),
+                "cut" => () => FilesClipboard(items, true),
+                "copy" => () => FilesClipboard(items, false),
+                "paste" => () => PasteIfInFolder(panel, folder),
+                "rename" => () => FilesRenameItems(panel, items),
+                _ => () => RecycleItems(selection),
+            }, first);
+            first = false;
+        }
         if (!query) FilesCommand("new-folder", Icon.NewFolder, "New folder", "F7 or Ctrl+Shift+N", folder);
         FilesCommand("cut", Icon.Cut, "Cut", "Ctrl+X", selected, disabled: query);
         FilesCommand("copy", Icon.Copy, "Copy", "Ctrl+C", selected);
@@ -129,7 +145,7 @@ public sealed partial class CompactUi : IDisposable
         // opens the popup just once.
         if (requested) filesFilterRequested = null;
         bool active = FilesFilterActive(panel);
-        if (IconButton("files-filter", Icon.Filter, "Filter this listing", true, false, null, false, true, active) || requested)
+        if (IconButton("files-filter", Icon.Funnel, "Filter this listing", true, false, null, false, true, active) || requested)
             ImGui.OpenPopup("files-filter-menu");
         Record("files.tool.filter." + panel.Id);
         UiFonts.Push(UiFonts.Body);
@@ -386,7 +402,7 @@ public sealed partial class CompactUi : IDisposable
         float gap = S(2);
         float height = MathF.Round(S(22f));
         bool browser = active.Kind == PanelKind.Files && width >= S(100);
-        var naturalWidths = panels.ToDictionary(p => p.Id, p => FolderTabWidth(p, FileTabName(p)), StringComparer.Ordinal);
+        var naturalWidths = panels.ToDictionary(p => p.Id, p => PanelTabWidth(p), StringComparer.Ordinal);
         // Overflow counts every tab's natural width, the gaps between them and the add button; if
         // they do not fit, room is kept for the reveal button as well.
         bool overflow = naturalWidths.Values.Sum() + gap * Math.Max(0, panels.Length - 1)
@@ -450,7 +466,7 @@ public sealed partial class CompactUi : IDisposable
                         leaf.Active = leaf.Panels.IndexOf(p.Id); focusedPanel = p.Id; SaveLayout(); }
                     Record("files.tabs.choose." + p.Id);
                     Tip(p.Kind == PanelKind.Files ? FileTabHint(p) : PanelTitle(p));
-                    FolderDropTarget(tab, leaf, p.Id, ImGui.GetItemRectMin(), ImGui.GetItemRectMax(), matchWidth: true);
+                    FolderDropTarget(tab, leaf, p.Id, ImGui.GetItemRectMin(), ImGui.GetItemRectMax(), popup: true);
                 }
                 if (active.Kind == PanelKind.Files) {
                     Separator();

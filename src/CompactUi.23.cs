@@ -175,7 +175,7 @@ public sealed partial class CompactUi : IDisposable
 
                 // Capped means the 16384 limit in PrepareProgramRows was passed, not the table
                 // cap.
-                bag.Capped = processes.Processes.Count > 16384;
+                bag.Capped = processes.Processes.Length > 16384;
                 var processesSortField =
                     p.ProgramSort is { } field ? field : request.ProcessSortField;
                 // GPU masks are fetched only for the rows that passed the filter; the mask follows
@@ -199,7 +199,7 @@ public sealed partial class CompactUi : IDisposable
                 // Filtered by family, or with at least MapRowCap processes, the total is the
                 // length of the prepared list; otherwise it comes from CountMatches over the whole
                 // snapshot, using the filter without its text.
-                bag.Total = (family is not null || processes.Processes.Count >= MapRowCap) ? all.Length
+                bag.Total = (family is not null || processes.Processes.Length >= MapRowCap) ? all.Length
                     : InvestigationFilter.CountMatches(conditions, processes.Processes).Value;
             }
             else if (mode == ListMode.Connections)

@@ -213,7 +213,7 @@ public sealed partial class CompactUi : IDisposable
         SaveLayout();
         // A map panel closed on the visible tab triggers the map to be activated again for that
         // tab.
-        if (panel.Kind == PanelKind.Map && tab == ActiveTab)
+        if (panel.Kind == PanelKind.FolderMap && tab == ActiveTab)
             Run(() => session.ActivateMapAsync(tab));
     }
     void ReopenClosedPanel()
@@ -236,7 +236,7 @@ public sealed partial class CompactUi : IDisposable
             closedPanels.RemoveAt(n);
             focusedPanel = panel.Id;
             SaveLayout();
-            if (panel.Kind == PanelKind.Map) Run(() => session.ActivateMapAsync(workspace));
+            if (panel.Kind == PanelKind.FolderMap) Run(() => session.ActivateMapAsync(workspace));
             return Task.CompletedTask;
         });
     }

@@ -170,7 +170,7 @@ public sealed partial class CompactUi : IDisposable {
 		if (ActorProcess(key) is { } process) {
 			// Without an executable path the process can only be spectated as a process, not as a
 			// program.
-			StartSpectating(process, string.IsNullOrWhiteSpace(process.ExecutablePath) ? SpectateKind.Process : SpectateKind.Program, FollowFileMode.All);
+			StartSpectating(process, string.IsNullOrWhiteSpace(process.ExecutablePath) ? SpectateKind.Process : SpectateKind.Application, FollowFileMode.All);
 		}
 	}
 
@@ -186,7 +186,7 @@ public sealed partial class CompactUi : IDisposable {
 
 	// Whether the panel's rows can be narrowed by conditions as well as by text.
 	private static bool Conditional(PanelState p) =>
-		p.Kind is PanelKind.Map or PanelKind.Files or PanelKind.World
+		p.Kind is PanelKind.FolderMap or PanelKind.Files or PanelKind.World
 		|| p.Kind == PanelKind.List && p.ListOf is ListMode.Files or ListMode.Programs or ListMode.Connections;
 
 	private static FilterField[] ConditionFields(PanelState p) {
@@ -270,7 +270,7 @@ public sealed partial class CompactUi : IDisposable {
 	};
 
 	private string FilterPanelLabel(PanelState p) {
-		string name = p.Kind == PanelKind.Map ? "the map" : Title(p.Kind);
+		string name = p.Kind == PanelKind.FolderMap ? "the map" : Title(p.Kind);
 		string detail = p.Kind switch {
 			PanelKind.List => " · " + ListLabel(p.ListOf).ToLowerInvariant(),
 			PanelKind.Files when p.Folder.Length > 0 => " · " + Paths.Name(p.Folder).TrimEnd('\\'),
@@ -310,7 +310,7 @@ public sealed partial class CompactUi : IDisposable {
 		string tip = (filter.IsActive ? "Filter: " + DescribeFilter(filter) + "\n" : "")
 			+ (leader != null ? "Follows " + FilterPanelLabel(leader) + "'s filter; type to give this panel its own.\n" : "")
 			+ "Shows only rows with this text, or names that fit * and ? (*.jpg). Right-click to copy or paste it, take another panel's, or follow one."
-			+ (p.Kind == PanelKind.Map ? " On the map, what does not match is dimmed or hidden." : "");
+			+ (p.Kind == PanelKind.FolderMap ? " On the map, what does not match is dimmed or hidden." : "");
 		if (narrow) {
 			if (this.IconButton("panel-filter-button", Icon.Funnel, tip, true, filter.IsActive, null, false, false, false)) {
 				ImGui.OpenPopup("panel-filter-pop");

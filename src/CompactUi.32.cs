@@ -64,8 +64,8 @@ public sealed partial class CompactUi : IDisposable
         // An empty key stands for no current choice.
         string currentKey = current == null ? "" : InstrumentProjector.WatchKey(current);
         int index = 0;
-        // Only processes with a non-empty PublicIp are offered.
-        var all = session.ProcessSnapshot.Processes.Where(p => p.PublicIp.Length > 0);
+        // Only processes with a known program file are offered, since a choice names that file.
+        var all = session.ProcessSnapshot.Processes.Where(p => (p.ExecutablePath ?? "").Length > 0);
         string? selectedPath = null;
         if (Selected is SceneItem s && s.IsProcess)
         {
@@ -227,13 +227,13 @@ public sealed partial class CompactUi : IDisposable
                 }
                 // A tree with no workspace context shows processes by default, so it asks for
                 // them.
-                bool needsProcesses = state.Kind == PanelKind.Tree && (workspace.Context?.ShowProcesses ?? true);
+                bool needsProcesses = state.Kind == PanelKind.FolderMap && (workspace.Context?.ShowProcesses ?? true);
                 programs |=
                     needsProcesses ||
                     state.Kind is PanelKind.Events or PanelKind.Performance or PanelKind.World ||
                     (state.Kind == PanelKind.Details && state.DetailsOf == DetailsMode.App) ||
                     (state.Kind == PanelKind.List && state.ListOf is ListMode.Programs or ListMode.Connections or ListMode.BusyPrograms or ListMode.Ports or ListMode.FilesItTouches) ||
-                    (state.Kind == PanelKind.Timeline && state.TimelineOf != TimelineMode.All);
+                    (state.Kind == PanelKind.Timeline && state.TimelineOf != TimelineMode.Folders);
                 network |=
                     needsProcesses ||
                     state.Kind is PanelKind.Events or PanelKind.World ||
@@ -388,6 +388,8 @@ public sealed partial class CompactUi : IDisposable
     {
         var draw = ImGui.GetForegroundDrawList();
         var size = MathF.Round(S(11));
+        // The glyph, the pointer tests and the planned change share this frame's drawing state.
+        var corners = new aow { draw = draw, size = size, seg = this, tab = tab };
         // Cleared every frame and rebuilt only while a corner drag is over a valid place, so a
         // release always runs the plan drawn in the last frame, or nothing.
         cornerAction = null;
@@ -399,7 +401,7 @@ public sealed partial class CompactUi : IDisposable
                 !seamCovers.Any(r => r.Contains(seamPointer)))
             {
                 ImGui.SetMouseCursor(ImGuiMouseCursor.ResizeAll);
-                DrawCornerGlyph(hovered, Palette.U(Palette.Muted));
+                corners.DrawCorner(hovered, Palette.U(Palette.Muted));
                 DragNote("drag in to split · into the next panel to join or extend over it", Palette.Body);
             }
             return;
@@ -413,7 +415,7 @@ public sealed partial class CompactUi : IDisposable
             return;
         }
         ImGui.SetMouseCursor(ImGuiMouseCursor.ResizeAll);
-        DrawCornerGlyph(corner, Palette.U(Palette.Primary));
+        corners.DrawCorner(corner, Palette.U(Palette.Primary));
         var step = seamPointer - cornerStart;
         var rect = corner.Rect;
         // Below ten scaled pixels from the press, nothing is planned, so cornerAction stays null
@@ -464,7 +466,7 @@ public sealed partial class CompactUi : IDisposable
             string split = horizontal ? "h" : "v";
             // The captured values are copied into locals so the action runs with this frame's plan
             // even after the corner or the pointer changes.
-            cornerAction = () => SplitByCorner(tab, leaf, split, ratio, newFirst);
+            cornerAction = new LeafSplit { leaf = leaf, split = split, ratio = ratio, newFirst = newFirst, seam = corners }.Apply;
             return;
         }
         var find = leafRects.FirstOrDefault(l => l.rect.Contains(seamPointer));
@@ -481,7 +483,10 @@ public sealed partial class CompactUi : IDisposable
             plan.Fresh != null ? "extend over this part; the rest splits in two" : "extend over this part; it keeps the rest",
             plan != null ? Palette.Primary : Palette.Deleted);
         if (plan != null)
-            cornerAction = () => ApplyCornerJoin(tab, plan);
+        {
+            corners.plan = plan;
+            cornerAction = corners.ApplyJoin;
+        }
     }
 
     /// <summary>The word on the other end of the drag, kept next to the cursor.</summary>

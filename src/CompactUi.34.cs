@@ -277,7 +277,7 @@ public sealed partial class CompactUi:IDisposable
         ImGui.BeginDisabled(Frozen||FilesystemViews.IsExploration(FilesystemView));
         var area=c.Metric!=AreaMetric.Bytes?1:0;
         ImGui.SetNextItemWidth(160*scale);
-        if(Combo("Area",ref area,"Size\0File count\0")){c.Metric=area==0?AreaMetric.Bytes:AreaMetric.FileCount;Changed();}
+        if(Combo("Area",ref area,"Size\0File count\0")){c.Metric=area==0?AreaMetric.Bytes:AreaMetric.Files;Changed();}
         Tip("Region area represents logical bytes or descendant file count. Not allocated disk space. Browsing layouts ignore it.");
         ImGui.EndDisabled();
         ImGui.BeginDisabled(Frozen);

@@ -92,10 +92,10 @@ public sealed partial class CompactUi : IDisposable
     readonly UiRecoveryState panelBodyRecovery = new();
     string syncedMapApp = "";
     string rootRequestKey = "";
-    readonly List<(CanvasRect Rectangle, ArrangedSeam Seam)> seamBands = new();
+    readonly List<(CanvasRect band, ArrangedSeam seam)> seamBands = new();
     Vector2 seamPointer = new(-1);
     CanvasRect[] seamCovers = Array.Empty<CanvasRect>();
-    readonly List<(CanvasRect Rectangle, LayoutNode Leaf)> leafRects = new();
+    readonly List<(CanvasRect rect, LayoutNode leaf)> leafRects = new();
     MachineSnapshot shownMachine = MachineSnapshot.Empty;
     Dictionary<string, ProcessEntity> liveByKey = new(StringComparer.Ordinal), liveByApp = new(StringComparer.Ordinal);
     ProgramUsage shownUsage = ProgramUsage.Empty;

@@ -201,15 +201,7 @@ public sealed partial class CompactUi : IDisposable
     {
         serviceBusy = true;
         serviceMessage = "";
-        Run(async () =>
-        {
-            bool saved = await Task.Run(() => IndexClient.SetSearchDates(enabled));
-            serviceMessage = saved
-                ? (enabled ? Text.ServiceDatesFetching : Text.ServiceDatesDone)
-                : Text.ServiceDatesFailed;
-            serviceBusy = false;
-            servicePolledUtc = DateTime.MinValue;
-        });
+        Run(() => SetSearchDatesAsync(enabled));
     }
 
     private void UpdateService()
@@ -220,15 +212,7 @@ public sealed partial class CompactUi : IDisposable
         // they were when the button was pressed.
         string runtime = RuntimeFolder;
         string channel = Settings.UpdateChannel;
-        Run(async () =>
-        {
-            bool began = await Task.Run(() => IndexClient.Update(runtime, channel));
-            serviceMessage = began
-                ? Text.ServiceUpdating
-                : Text.ServiceUpdateFailed;
-            serviceBusy = false;
-            servicePolledUtc = DateTime.MinValue;
-        });
+        Run(() => UpdateIndexServiceAsync(channel, runtime));
     }
 
     /// <summary>Registered, but stopped. Starting it elevates only when a plain start fails.</summary>

@@ -153,7 +153,7 @@ public sealed partial class CompactUi : IDisposable
                         if (link is { } sizeContext) { HoverIf(sizeContext); RowContext(item); }
                         Tip(more ? "What the map's view leaves out of this folder, summed." : $"{e.Path}{(hasKids ? "\nDouble-click to go in." : "")}{(e.IsUnscanned ? "\nNot scanned: its size is not known." : "")}");
                         ImGui.PopID();
-                        if (expandable) DrawIcon(draw, open ? Icon.ChevronDown : Icon.ChevronRight, new Vector2(origin.X + arrowAt + S(6f), origin.Y + lh / 2f), S(8f), Palette.U(Palette.Muted));
+                        if (expandable) DrawIcon(draw, open ? Icon.Down : Icon.Forward, new Vector2(origin.X + arrowAt + S(6f), origin.Y + lh / 2f), S(8f), Palette.U(Palette.Muted));
                         // Arrow and row anchors are recorded by row index each frame. Indices
                         // shift whenever folders open or close.
                         controls["sizes.arrow." + i] = new(origin.X + arrowAt + S(6f), origin.Y + lh / 2f);

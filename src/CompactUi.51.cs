@@ -166,14 +166,14 @@ public sealed partial class CompactUi : IDisposable {
         public readonly HashSet<string> AutoExpanded = new(StringComparer.OrdinalIgnoreCase);
         public readonly HashSet<string> Swept = new(StringComparer.OrdinalIgnoreCase);
         public string SweepStart = "";
-        public readonly List<(string, int, float, bool)> SweepRows = new();
+        public readonly List<(string Path, int Level, float Top, bool Can)> SweepRows = new();
         public readonly List<(string Path, int Depth, bool Expanded)> TreeRows = new();
         public readonly HashSet<string> TreeSeen = new(StringComparer.OrdinalIgnoreCase);
         public string[] SelectWhenListed = [];
         public string ExternalSelection = "";
         public readonly Stack<FilesLocation> Forward = new();
         public string Cursor = "";
-        public readonly Dictionary<string, (float, string)> Memory = new(StringComparer.OrdinalIgnoreCase);
+        public readonly Dictionary<string, (float Scroll, string Cursor)> Memory = new(StringComparer.OrdinalIgnoreCase);
         public string TypeAhead = "";
         public readonly FolderViews.Seen FolderViewSeen = new();
         public int TileColumns = 1;
@@ -219,5 +219,5 @@ public sealed partial class CompactUi : IDisposable {
         }
     }
 
-    internal readonly partial record struct FilesToolbarFit(bool Edit, bool ViewSort, bool Places, float Chip);
+    internal readonly partial struct FilesToolbarFit { }
 }

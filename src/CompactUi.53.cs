@@ -3,7 +3,7 @@ namespace BrariVo;
 public sealed partial class CompactUi : IDisposable
 {
     /// <summary>One listening port and the program that holds it.</summary>
-    private readonly partial record struct PortRow
+    private readonly partial struct PortRow
     {
         /// <summary>
         /// Out parameters follow this order, so positional deconstruction such as var (key,

@@ -59,7 +59,7 @@ public sealed partial class CompactUi
             }
             // A copied map panel needs its map activated after the split, run on the session
             // rather than inline.
-            if (dup is { Kind: PanelKind.Map })
+            if (dup is { Kind: PanelKind.FolderMap })
                 seam.seg.Run((Func<Task>)(() => { return seam.seg.session.ActivateMapAsync(seam.tab, false, default(bool?), false, false); }));
         }
     }

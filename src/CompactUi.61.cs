@@ -74,7 +74,7 @@ public sealed partial class CompactUi : IDisposable
             var demand = session.Demand;
             // Map coverage is left out for frozen panels so a paused view is not mixed with live
             // coverage.
-            var mapCoverage = frozen || copy.Kind != PanelKind.Map
+            var mapCoverage = frozen || copy.Kind != PanelKind.FolderMap
                 ? null : McpMapState(owner, panel, owner == ActiveTab
                     && panel.Folder.Equals(session.Status.Root, StringComparison.OrdinalIgnoreCase), session.OpenRoots);
             Action? prepareHook = McpPanelPreparationForExercise;
@@ -291,5 +291,5 @@ public sealed partial class CompactUi : IDisposable
 
     private enum Going { To, Back, Forward, Up }
 
-    internal enum AddressKind { Go, File, Search, Missing }
+    internal enum AddressKind { Open, File, Search, Missing }
 }

@@ -15,7 +15,7 @@ public sealed partial class CompactUi : IDisposable
         var view = FilesOf(panel);
         var layout = EnsureFilesView(panel);
         var start = ImGui.GetCursorScreenPos().X;
-        if (IconButton($"files-tree-toggle", Icon.Imported, "Show or hide folder tree",
+        if (IconButton($"files-tree-toggle", Icon.Sidebar, "Show or hide folder tree",
             true, layout.FilesTreeVisible ?? false)) { layout.FilesTreeVisible = !(layout.FilesTreeVisible ?? false); SaveLayout(); }
         Record("files.tree.toggle." + panel.Id);
         ImGui.SameLine();

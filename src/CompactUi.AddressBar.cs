@@ -104,9 +104,9 @@ public sealed partial class CompactUi
 
     /// The crumbs of a folder path, as label and path: This PC, the root, then
     /// each folder below it.
-    public static List<(string, string)> AddressCrumbs(string folder)
+    public static List<(string Label, string Path)> AddressCrumbs(string folder)
     {
-        var crumbs = new List<(string, string)> { ("This PC", "") };
+        var crumbs = new List<(string Label, string Path)> { ("This PC", "") };
         if (folder.Length == 0) return crumbs;
         // A path with no root, such as a relative one, becomes a single crumb after This PC.
         string root = Path.GetPathRoot(folder) ?? "";
@@ -130,6 +130,9 @@ public sealed partial class CompactUi
 
     /// Tab completion in the address box: cycles through the folders whose
     /// names start with what follows the last separator.
+    /// The completion callback of one address box, made once per box.
+    unsafe ImGuiInputTextCallback CompletionOf(AddressState view) => raw => CompleteAddress(view, raw);
+
     unsafe int CompleteAddress(AddressState view, ImGuiInputTextCallbackData* raw)
     {
         var data = new ImGuiInputTextCallbackDataPtr(raw);

@@ -487,3 +487,56 @@ public sealed partial class CompactUi
         .OrderByDescending(x => x.Item2).ThenBy(x => x.Key, StringComparer.OrdinalIgnoreCase)
         .ToArray();
 }
+
+public sealed partial class CompactUi
+{
+    /// <summary>One program in an app menu: chosen by its program file, checked when it is the current choice.
+    /// Entries of the trace menu are recorded by their place in it, the others by what they stand for.</summary>
+    void AppChoice(Action<SpectateTarget> choose, string currentKey, ref int index, bool tracing, ProcessEntity process, string label, string id)
+    {
+        var target = new SpectateTarget(SpectateKind.Application, process.ExecutablePath ?? process.Name, process.Name);
+        int at = index++;
+        ImGui.PushID("app-choice" + at);
+        if (ImGui.Selectable(label, InstrumentProjector.WatchKey(target) == currentKey) && !Frozen) choose(target);
+        ImGui.PopID();
+        Record(tracing ? "operation.trace.program." + at : "panel.app." + id);
+        Tip(process.ExecutablePath ?? process.Name);
+    }
+}
+
+public sealed partial class CompactUi
+{
+    /// <summary>Whether rows prepared under a stamp still belong on screen: some panel of the tab still reads exactly that way.</summary>
+    bool McpStampMatches(WorkspaceTab tab, McpPanelStamp stamp) => tab.Panels.Any(panel => McpStamp(tab, panel) == stamp);
+}
+
+public sealed partial class CompactUi
+{
+    /// <summary>
+    /// Lays readings out in columns across the last `bins` samples: each column is the average of
+    /// the finite readings whose second overlaps its slice, and a slice with none is a gap. The
+    /// slices are fixed in time, so a new reading changes only the newest column until its slice
+    /// is full, and then every column moves left by one unchanged.
+    /// </summary>
+    internal static void Columns(ReadOnlySpan<float> values, DateTime endUtc, double sampleSeconds, int bins, Span<float> columns)
+    {
+        int count = columns.Length;
+        if (count == 0) return;
+        long sample = Math.Max(1, (long)Math.Round(sampleSeconds * TimeSpan.TicksPerSecond));
+        long width = Math.Max(1, (long)Math.Round(bins * sampleSeconds * TimeSpan.TicksPerSecond / count));
+        long end = endUtc.Ticks, newest = (end - 1) / width * width;
+        int length = values.Length;
+        for (int c = 0; c < count; c++)
+        {
+            long from = newest - (long)(count - 1 - c) * width, to = from + width;
+            // Reading i covers [end - (length - i) * sample, that + sample).
+            long lo = (long)Math.Floor((double)(from - end) / sample) + length;
+            long hi = (long)Math.Ceiling((double)(to - end) / sample) + length - 1;
+            double sum = 0;
+            int finite = 0;
+            for (long i = Math.Max(0, lo); i <= Math.Min(length - 1, hi); i++)
+                if (float.IsFinite(values[(int)i])) { sum += values[(int)i]; finite++; }
+            columns[c] = finite > 0 ? (float)(sum / finite) : float.NaN;
+        }
+    }
+}

@@ -102,8 +102,8 @@ public sealed partial class CompactUi
     ProcessSnapshot? liveFrom;
 
     /// <summary>Whether the panel's CPU view needs the per-processor history: its grid is shown.</summary>
-    static bool CpuHistoryDemand(PanelState p, MachineSnapshot machine) =>
-        p.Kind == PanelKind.Performance && p.CpuView != 0 &&
+    static bool CpuHistoryDemand(PanelState p, MachineSnapshot? machine) =>
+        p.Kind == PanelKind.Performance && p.CpuView != 0 && machine is not null &&
         (ShownResources(p, machine).FirstOrDefault(r => r.Id == p.Resource) ?? ShownResources(p, machine).FirstOrDefault())?.Kind == MachineKind.Cpu;
 
     /// <summary>The Performance header: the parts shown under the large graph.</summary>

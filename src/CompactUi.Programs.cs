@@ -65,7 +65,7 @@ public sealed partial class CompactUi {
         RowContext(item);
         Tip(tip);
         if (show) {
-            if (grouped) DrawIcon(ImGui.GetWindowDrawList(), IsGroupExpanded(fold.Key) ? Icon.Chevron : Icon.Caret, top + new Vector2(cell / 2, height / 2), S(8), Palette.U(Palette.Muted, 1));
+            if (grouped) DrawIcon(ImGui.GetWindowDrawList(), IsGroupExpanded(fold.Key) ? Icon.Down : Icon.Forward, top + new Vector2(cell / 2, height / 2), S(8), Palette.U(Palette.Muted, 1));
             // Member rows are indented by a further 12 scaled units so they read as children of
             // their group.
             ImGui.SetCursorScreenPos(top + new Vector2(cell + (member != null ? S(12) : 0), 0));

@@ -140,7 +140,7 @@ public sealed partial class CompactUi
             }));
         switch (intent.Kind)
         {
-            case AddressKind.Go:
+            case AddressKind.Open:
                 BrowseTo(p, intent.Path, true);
                 break;
             case AddressKind.File:

@@ -119,3 +119,44 @@ public sealed partial class CompactUi
 
     private sealed record nb<T1, T2, T3, T4>(T1 id, T2 kind, T3 mode, T4 title);
 }
+
+/// <summary>The GPU engines a program's load is summed over.</summary>
+[Flags]
+public enum GpuLoadMask
+{
+    None = 0,
+    Render = 1 << 0,
+    Compute = 1 << 1,
+    Copy = 1 << 2,
+    Decode = 1 << 3,
+    Encode = 1 << 4,
+    Video = 1 << 5,
+    Processing = 1 << 6,
+    Any = Render | Compute | Copy | Decode | Encode | Video | Processing,
+}
+
+public static class GpuLoadFields
+{
+    /// <summary>The engines a GPU sort field is about; a field that is no GPU field reads as the render engine.</summary>
+    public static GpuLoadMask ToProcessGpuMask(this FilterField field) => field switch
+    {
+        FilterField.ProcessGpuAny => GpuLoadMask.Any,
+        FilterField.ProcessGpuCompute => GpuLoadMask.Compute,
+        FilterField.ProcessGpuCopy => GpuLoadMask.Copy,
+        FilterField.ProcessGpuDecode => GpuLoadMask.Decode,
+        FilterField.ProcessGpuEncode => GpuLoadMask.Encode,
+        FilterField.ProcessGpuVideo => GpuLoadMask.Video,
+        FilterField.ProcessGpuProcessing => GpuLoadMask.Processing,
+        _ => GpuLoadMask.Render,
+    };
+}
+
+/// <summary>How far a disk measurement can be trusted: complete, or why not.</summary>
+public enum MeasurementState
+{
+    Complete,
+    Partial,
+    Stale,
+    AccessLimited,
+    Unsupported,
+}

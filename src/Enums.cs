@@ -212,6 +212,15 @@ public enum FilterField
     PreviousName,
     PreviousPath,
     Any,
+    // A program's GPU load on one kind of engine, or on any of them.
+    ProcessGpuAny,
+    ProcessGpuRender,
+    ProcessGpuCompute,
+    ProcessGpuCopy,
+    ProcessGpuDecode,
+    ProcessGpuEncode,
+    ProcessGpuVideo,
+    ProcessGpuProcessing,
 }
 
 public enum FilterOperator

@@ -48,15 +48,15 @@ public static class FileActivityCoverageTests
         {
             using var session = new SessionController(data);
             // Skips the initial scan so that opening the folders is what drives the maps live.
-            await session.StartAsync(initialScan: false, requestElevation: true);
+            await session.StartAsync(requestElevation: true, restoreWorkspace: false);
             var firstTab = session.ActiveTab;
             await session.OpenFolderAsync(first);
             await Until(() => session.Status.Root == first && session.Status.Phase == "Live", "the first map is live");
             var secondTab = WorkspaceLayout.CreateTab("Disk");
             secondTab.MapPanel.Folder = second;
             session.Settings.Workspaces.Add(secondTab);
-            // Activating the new tab starts a second map; announce is off so this stays quiet.
-            session.ActivateTab(secondTab, announce: false);
+            // Activating the new tab starts a second map.
+            session.ActivateTab(secondTab);
             await Until(() => session.Status.Root == second && session.Status.Phase == "Live", "the second map is live");
 
             // Two maps of two folders: tracing covers both, and a map's probes and histories see only its own folder.
@@ -74,7 +74,7 @@ public static class FileActivityCoverageTests
                 "each map sees its own folder's file activity");
 
             // Switching tabs changes nothing in tracing.
-            session.ActivateTab(firstTab, announce: false);
+            session.ActivateTab(firstTab);
             await Until(() => session.Status.Root == first, "back to the first map");
             Check(session.FileIo.Snapshot().Roots.Length == 2, "switching tabs changes nothing in tracing");
 

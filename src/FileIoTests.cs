@@ -556,6 +556,95 @@ public static class FileIoTests
         }
     }
 
+    /// <summary>
+    /// Live file I/O through the administrator trace (Windows only; it asks for elevation): the
+    /// fixture, run as a child process, writes, reads, renames and deletes in the traced
+    /// "selected" folder and writes in "second" and beside them. Its I/O in the two traced folders
+    /// must reach its own flows, the file beside them must stay out, and what the shared helper
+    /// cost over the run is written to fileio-live.json.
+    /// </summary>
+    public static async Task RunLiveAsync(string runtimeDirectory)
+    {
+        var checks = 0;
+        void Require(bool ok, string text)
+        {
+            if (!ok) throw new InvalidOperationException("File I/O live: " + text);
+            checks++;
+        }
+        static async Task<bool> Until(Func<bool> condition, int milliseconds)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds >= milliseconds) return false;
+                await Task.Delay(50);
+            }
+            return true;
+        }
+        Directory.CreateDirectory(runtimeDirectory);
+        // The runtime folder is never traced, so the fixture lives outside it.
+        var fixture = Path.Combine(Path.GetTempPath(), "BrariVo-fileio-live-" + Guid.NewGuid().ToString("N"));
+        var selected = Path.Combine(fixture, "selected");
+        var second = Path.Combine(fixture, "second");
+        Directory.CreateDirectory(selected);
+        Directory.CreateDirectory(second);
+        var tracing = new TracingCoordinator();
+        try
+        {
+            using var processes = new ProcessSource(runtimeDirectory, tracing);
+            using var io = new FileIoSource(tracing, processes, runtimeDirectory);
+            await processes.StartAsync();
+            await io.StartAsync([selected, second], true);
+            // The wait covers the elevation prompt and the helper's start.
+            Require(await Until(() => tracing.FileIoLive, 60000),
+                "elevated file I/O tracing did not start: " + tracing.FileIoError);
+            var helper = tracing.HelperProcessId ??
+                throw new InvalidOperationException("File I/O live: tracing is live without a helper process.");
+            var first = MeasureHelper(helper);
+
+            var info = new ProcessStartInfo(Environment.ProcessPath!)
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                WorkingDirectory = AppContext.BaseDirectory
+            };
+            // Run through the dotnet host, the assembly comes before the switch.
+            if (Path.GetFileNameWithoutExtension(info.FileName).Equals("dotnet", StringComparison.OrdinalIgnoreCase))
+                info.ArgumentList.Add(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            info.ArgumentList.Add("--fileio-fixture");
+            info.ArgumentList.Add(fixture);
+            using var child = Process.Start(info) ?? throw new IOException("The file I/O fixture did not start.");
+            await child.WaitForExitAsync();
+            Require(child.ExitCode == 0, "the fixture ran to its end");
+
+            FileIoFlow[] Own() => io.Snapshot().Flows.Where(f => f.Pid == child.Id).ToArray();
+            var written = Path.Combine(selected, "io-Δ-日本語.bin");
+            Require(await Until(() => Own().Any(f => f.Path == written && f.WriteCount >= 4 && f.ReadCount >= 1), 5000),
+                "the fixture's writes and reads under a Unicode name reach its flow");
+            Require(await Until(() => Own().Any(f => f.RenameCount > 0) && Own().Any(f => f.DeleteCount > 0), 5000),
+                "the fixture's rename and delete are observed");
+            Require(Own().Any(f => Paths.Under(f.Path, second)), "the second traced folder sees its own file");
+            Require(!Own().Any(f => f.Path == Path.Combine(fixture, "outside-root.bin")),
+                "the file beside the traced folders stays out");
+            var last = MeasureHelper(helper);
+            await io.StopAsync();
+            await processes.StopAsync();
+            File.WriteAllText(Path.Combine(runtimeDirectory, "fileio-live.json"), JsonSerializer.Serialize(new
+            {
+                checks,
+                status = "passed",
+                helper = MeasurementInterval(first, last)
+            }, new JsonSerializerOptions { WriteIndented = true }));
+            Console.WriteLine($"File I/O live: {checks} checks passed.");
+        }
+        finally
+        {
+            tracing.Dispose();
+            try { Directory.Delete(fixture, true); }
+            catch (IOException) { }
+        }
+    }
+
     private sealed record HelperMeasurement(int Pid, long Timestamp, DateTime ObservedUtc,
         double? CpuMilliseconds, long? WorkingSetBytes, string? Error);
 

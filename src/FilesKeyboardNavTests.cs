@@ -71,13 +71,13 @@ internal static partial class FilesKeyboardNavTests
       // The arguments are: a Files list, whether the list owns the keys, ImGui window focus, and
       // text input active. For a Files list, the list's own key ownership decides, not ImGui
       // focus.
-      Expect(KeyboardNavigation.ListKeysApply(true, listOwnsKeys: true, false, false),
+      Expect(KeyboardNavigation.ListKeysApply(true, paneOwnsKeys: true, false, false),
          "a Files list that BrariVo focused answers the keys although ImGui's window focus is on the other pane (Tab)");
-      Expect(!KeyboardNavigation.ListKeysApply(true, listOwnsKeys: false, true, false),
+      Expect(!KeyboardNavigation.ListKeysApply(true, paneOwnsKeys: false, true, false),
          "a Files list BrariVo did not focus is deaf although ImGui's window focus is on it");
-      Expect(KeyboardNavigation.ListKeysApply(false, listOwnsKeys: false, true, false)
-         && !KeyboardNavigation.ListKeysApply(false, listOwnsKeys: true, false, false)
-         && !KeyboardNavigation.ListKeysApply(false, listOwnsKeys: false, true, true),
+      Expect(KeyboardNavigation.ListKeysApply(false, paneOwnsKeys: false, true, false)
+         && !KeyboardNavigation.ListKeysApply(false, paneOwnsKeys: true, false, false)
+         && !KeyboardNavigation.ListKeysApply(false, paneOwnsKeys: false, true, true),
          "other lists (Search panel, inspection owner) need ImGui's window focus and no text input");
       Expect(FedTabActivatesTextField(),
          "a fed Tab reaches a text field even with navigation off (the reason it is withheld)");

@@ -44,15 +44,15 @@ public static partial class FilesPanelTests
         // The address bar. Each folder between separators is one part, each going to its own
         // path. C:\ is the folder of that name, a drive rather than a pile of empty parts, and a
         // network share is a folder of its own, named \\server\share rather than server.
-        checks.Check(CompactUi.AddressCrumbs("").Select(c => c.Text).SequenceEqual(new[] { "This PC" }),
+        checks.Check(CompactUi.AddressCrumbs("").Select(c => c.Label).SequenceEqual(new[] { "This PC" }),
             "an empty address is This PC");
         checks.Check(CompactUi.AddressCrumbs(@"C:\").Select(c => c.Path).SequenceEqual(new[] { "", @"C:\" })
-            && CompactUi.AddressCrumbs(@"C:\")[1].Text == "C:", "a drive is one part, named C:");
-        checks.Check(CompactUi.AddressCrumbs(@"C:\Users\me\Downloads").Select(c => c.Text)
+            && CompactUi.AddressCrumbs(@"C:\")[1].Label == "C:", "a drive is one part, named C:");
+        checks.Check(CompactUi.AddressCrumbs(@"C:\Users\me\Downloads").Select(c => c.Label)
                 .SequenceEqual(new[] { "This PC", "C:", "Users", "me", "Downloads" })
             && CompactUi.AddressCrumbs(@"C:\Users\me\Downloads")[3].Path == @"C:\Users\me",
             "a deep folder becomes one part per folder, each going to its own path");
-        checks.Check(CompactUi.AddressCrumbs(@"\\server\share\docs") is [_, { Text: @"\\server\share" }, { Text: "docs", Path: @"\\server\share\docs" }],
+        checks.Check(CompactUi.AddressCrumbs(@"\\server\share\docs") is [_, { Label: @"\\server\share" }, { Label: "docs", Path: @"\\server\share\docs" }],
             "a network share is one part, then its folders");
 
         // Typing an address is a pasted path, with what shells let you write around it. Names and
@@ -177,7 +177,7 @@ public static partial class FilesPanelTests
         WorkspaceTab tab = WorkspaceLayout.CreateTab("Files");
         controller.Settings.Workspaces = new List<WorkspaceTab> { tab };
         controller.Settings.ActiveWorkspace = 0;
-        using var ui = new CompactUi(controller, () => { }, () => { }, () => { }, runClipboardAutoSend: false);
+        using var ui = new CompactUi(controller, () => { }, () => { }, () => { });
         PanelState panel = WorkspaceLayout.VisibleFiles(tab)[0];
 
         string folder = Path.Combine(runtime, "files-arrivals-folder");
@@ -203,18 +203,70 @@ public static partial class FilesPanelTests
         // that job finishes.
         Thread.Sleep(30);
         ui.SelectInFiles(panel.Id, new[] { itYou });
-        ui.ReceiveJobCompletion(makingYourFolder);
+        ui.ReceiveJobCompletion(makingYourFolder, true);
         Check(ui.FilesSelection(panel.Id).SequenceEqual(new[] { itYou }),
             "a job's arrivals do not replace an item the user picked after the job was queued");
 
         // This sleep puts the second job's creation after the pick, so that job does replace the
         // selection.
         Thread.Sleep(30);
-        ui.ReceiveJobCompletion(Job());
+        ui.ReceiveJobCompletion(Job(), true);
         // The arrived path was never created on disk, so after the replacement the selection is
         // empty rather than holding it.
         Check(ui.FilesSelection(panel.Id).Length == 0,
             "a job queued after the pick still replaces the selection with its arrivals");
+    }
+
+    /// <summary>The header drawn on its own, in a context of its own: Ctrl+F and a typed key
+    /// search the folder shown, and Up leaves the search for that folder, then goes above it.</summary>
+    private static unsafe void CheckFilesHeader(string runtime, Action<bool, string> Check)
+    {
+        using var controller = new SessionController(Path.Combine(runtime, "files-header"));
+        WorkspaceTab tab = WorkspaceLayout.CreateTab("Files");
+        controller.Settings.Workspaces = new List<WorkspaceTab> { tab };
+        controller.Settings.ActiveWorkspace = 0;
+        string folder = Path.Combine(runtime, "files-header-folder", "inner");
+        Directory.CreateDirectory(folder);
+        nint saved = ImGui.GetCurrentContext();
+        nint context = ImGui.CreateContext();
+        try
+        {
+            ImGui.SetCurrentContext(context);
+            ImGuiIOPtr io = ImGui.GetIO();
+            io.NativePtr->IniFilename = null;
+            io.DisplaySize = new Vector2(800f, 450f);
+            io.DeltaTime = 1f / 60f;
+            ImGuiRenderer.BuildFonts(1f);
+            io.Fonts.GetTexDataAsRGBA32(out IntPtr _, out int _, out int _);
+            var ui = new CompactUi(controller, () => { }, () => { }, () => { });
+            try
+            {
+                PanelState panel = WorkspaceLayout.VisibleFiles(tab)[0];
+                panel.FilesLocation = FilesLocation.ForFolder(folder);
+                ui.FocusFiles(panel.Id);
+                DrawHeader(ref ui, panel);
+                DrawHeader(ref ui, panel);
+
+                PressKey(ImGuiKey.F, true, ref ui, panel, ref io);
+                TypeCharacter('r', ref ui, panel, ref io);
+                Check(panel.FilesLocation is { IsQuery: true, Query: { Query: "r" } query } && Paths.Same(query.Folder ?? "", folder),
+                    "Ctrl+F and a typed key search the folder the panel shows");
+
+                ClickControl("files.up", ref ui, panel, ref io);
+                Check(!panel.FilesLocation.IsQuery && Paths.Same(panel.Folder, folder), "Up leaves a search for the folder it searched");
+                ClickControl("files.up", ref ui, panel, ref io);
+                Check(Paths.Same(panel.Folder, Paths.Parent(folder)), "Up goes to the folder above");
+            }
+            finally
+            {
+                ui.Dispose();
+            }
+        }
+        finally
+        {
+            ImGui.DestroyContext(context);
+            ImGui.SetCurrentContext(saved);
+        }
     }
 
     private static void DrawHeader(ref CompactUi ui, PanelState panel)

@@ -5,6 +5,8 @@ namespace BrariVo;
 
 public static class FontTests
 {
+    public static void Run() => CheckContexts();
+
     /// <summary>
     /// Each ImGui context must keep its own fonts, style and bevel scale, and switching the current
     /// context must bring them back.
@@ -50,7 +52,7 @@ public static class FontTests
             ImGui.DestroyContext(third);
             // Zeroing the handle keeps the finally block from destroying this context a second
             // time.
-            third = 0;
+            third = IntPtr.Zero;
             if ((nint)UiFonts.Mono.NativePtr != secondMono || Bevel.Line != 2f)
                 throw new InvalidOperationException("Fonts: closing another window must preserve the surviving window.");
         }
@@ -60,7 +62,7 @@ public static class FontTests
             // destroying the context.
             foreach (var context in new[] { second, third })
             {
-                if (context != 0)
+                if (context != IntPtr.Zero)
                 {
                     UiFonts.ForgetContext(context);
                     UiTheme.ForgetContext(context);

@@ -130,7 +130,7 @@ public static class FoundationTests
             using (var session = new SessionController(state))
             {
                 // The first argument is false, so no elevated tracing helper should start.
-                await session.StartAsync(false, launchProcess: true);
+                await session.StartAsync(false, restoreWorkspace: false);
                 await WaitAsync(() => session.ProcessSnapshot.Processes.Any(p => p.Pid == Environment.ProcessId), "process collection starts without a root or elevation");
                 Check(session.Status.Root.Length == 0 && session.Tracing.HelperProcessId == null, "startup scans no folder and asks for no administrator rights", ref checks);
                 await WaitAsync(() => session.NetworkSnapshot.Enabled, "network collection starts on demand");

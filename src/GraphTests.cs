@@ -31,7 +31,7 @@ public static class GraphTests
         // left by one and keeps its value.
         CompactUi.Columns(Run60(64), utc.AddSeconds(64), 1, 30, window);
         Check(firstSlice.Skip(1).Take(8).SequenceEqual(window.Take(8)), "after a whole slice the columns move left by exactly one, unchanged");
-        Check(window.All(float.IsFinite) && Enumerable.Zip(window, window.Skip(1)).All(p => p.Item2 > p.Item1), "each column is the average of its slice");
+        Check(window.All(float.IsFinite) && Enumerable.Zip(window, window.Skip(1), (a, b) => (a, b)).All(p => p.Item2 > p.Item1), "each column is the average of its slice");
 
         var gappy = Run60(60);
         // Readings 57 to 59 make up the newest three-second slice, so it is left with nothing and

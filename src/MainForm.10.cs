@@ -52,7 +52,7 @@ public sealed partial class MainForm : Form
         Task CheckTipAsync(bool compact, string image, string label) => verification.VerifySettingsPopupAsync(label, image, compact);
         try
         {
-        await WaitUntil(() => string.Equals(session.ProcessSnapshot.State, "Complete", StringComparison.Ordinal), 12000);
+        await WaitUntil(() => session.ProcessSnapshot.Processes.Length != 0, 12000);
         Assert(processSnapshot.Processes.Length != 0, "processes usable without opening disk");
         // The timeout is swallowed on purpose, so that the assert on the next line fails with its
         // own message instead of a bare timeout.

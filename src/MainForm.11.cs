@@ -68,7 +68,7 @@ public sealed partial class MainForm : Form
 				Check(renderer.Stats.Frames == pausedFrame, "native dialog guard suspends timer, queued wakeup and idle rendering");
 			}
 			finally { renderingSuspended = false; }
-			await WaitUntil(() => !scene.PendingGeometry, 1500);
+			await WaitUntil(() => !processMotion.IsMoving, 1500);
 
 			var before = processMotion.Target.Items.Where(i => i.IsProcess)
 				.ToDictionary(i => i.Key, i => (i.Minimum, i.Maximum));
@@ -79,7 +79,7 @@ public sealed partial class MainForm : Form
 			camera.Scale = Math.Min(450f, originalScale * 2.8f);
 			camera.Target += new Vector3(15f, 0f, 20f);
 			CameraChanged();
-			await WaitUntil(() => !scene.PendingGeometry, 5000);
+			await WaitUntil(() => !processMotion.IsMoving, 5000);
 			var items = processMotion.Target.Items.Where(i => i.IsProcess).ToArray();
 			// Each process box must still exist and keep its world-space minimum and maximum
 			// within 0.001 on every axis, so pan and zoom may only move the view and never rebuild
@@ -96,7 +96,7 @@ public sealed partial class MainForm : Form
 			{
 				// The earlier camera changes must have produced a newer scene revision before the
 				// network layout is checked.
-				await WaitUntil(() => scene.Revision > beforeRevision && !scene.PendingGeometry, 5000);
+				await WaitUntil(() => scene.Revision > beforeRevision && !processMotion.IsMoving, 5000);
 				Check(processMotion.Target.Items.Where(i => i.IsNetwork).All(i => i.Minimum.Y >= 20), "network occupies an elevated layer");
 				var networkItems = processMotion.Target.Items.Where(i => i.IsNetwork).ToArray();
 				Check(networkItems.All(i => i.Maximum.X < -50f)

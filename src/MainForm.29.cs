@@ -80,13 +80,13 @@ public sealed partial class MainForm : Form
             BringForward(false);
             await WaitFramesAsync(checks, 3);
             RecordCheck(checks, !IsDisposed && renderer is not null, "the owned test form is ready for menu input");
-            await session.SetProcessMonitoringAsync(true, interactive: false);
+            await session.SetProcessMonitoringAsync(true, requestElevation: false);
             session.SaveSettings();
             await WaitFramesAsync(checks, 5);
-            // Wait until a process snapshot exists and the scene is built from that same version,
-            // so the process row is in the list before the menu opens. The wait gives up after 15
+            // Wait until a process snapshot holds this process and a scene has been drawn, so the
+            // process row is in the list before the menu opens. The wait gives up after 15
             // seconds.
-            await WaitUntil(() => session.ProcessSnapshot.Created && session.SceneSnapshot.Version == session.ProcessSnapshot.Version, 15_000);
+            await WaitUntil(() => session.ProcessSnapshot.Processes.Any(candidate => candidate.Pid == Environment.ProcessId && candidate.ExitedUtc is null) && scene is not null, 15_000);
             ProcessEntity process = session.ProcessSnapshot.Processes.First(candidate => candidate.Pid == Environment.ProcessId && candidate.ExitedUtc is null);
             await OpenItemMenuAsync(checks, programPanel, process.Key, "program");
 
@@ -96,7 +96,7 @@ public sealed partial class MainForm : Form
             peerClient = await remoteServer.AcceptTcpClientAsync();
             programPanel.ListOf = ListMode.Connections;
             session.SaveSettings();
-            await session.SetNetworkMonitoringAsync(true, interactive: false);
+            await session.SetNetworkMonitoringAsync(true, requestElevation: false);
             await WaitFramesAsync(checks, 6);
             // The flow appears only after network monitoring reports it, so poll for a flow with
             // this process id and the chosen remote port before picking it.
@@ -141,8 +141,8 @@ public sealed partial class MainForm : Form
                 ui.FocusFiles(files.Id);
             }
             // Monitoring is put back to its earlier state even when a check threw, and then saved.
-            await session.SetProcessMonitoringAsync(wasMonitoring, interactive: false);
-            await session.SetNetworkMonitoringAsync(wasNetworkMonitoring, interactive: false);
+            await session.SetProcessMonitoringAsync(wasMonitoring, requestElevation: false);
+            await session.SetNetworkMonitoringAsync(wasNetworkMonitoring, requestElevation: false);
             session.SaveSettings();
             await WaitFramesAsync(checks, 3);
         }

@@ -262,7 +262,7 @@ public sealed partial class MainForm : Form
             Check(new[] { Path.Combine(selectedRoot, "io-Δ-日本語.bin"), Path.Combine(selectedRoot, "renamed-Δ.bin"), Path.Combine(parent, "outside-root.bin") }
                 .All(p => !File.Exists(p)), "fixture destinations are fresh and will not overwrite existing files");
 
-            await WaitUntil(() => processSnapshot?.Complete == true && processSnapshot.Processes.Length > 0, 6000);
+            await WaitUntil(() => processSnapshot?.Processes.Length > 0, 6000);
             context.AllProcesses = false;
             context.ShowProcesses = true;
             settings.FrameRateLimit = 30;
@@ -289,8 +289,8 @@ public sealed partial class MainForm : Form
             FileIoFlow observed = null;
             // The assignment inside the predicate keeps the flow that satisfied the wait, so
             // observed is set whenever the wait returns normally.
-            await WaitUntil(() => processSnapshot is { Complete: true } && session.FileIo?.Snapshot() is { Complete: true, TotalEvents: > 0 } snapshot &&
-                processSnapshot.Processes.Any(p => p.Pid == pid) && (observed = snapshot.Flows.FirstOrDefault(f => f.Pid == pid && f.ReadCount >= 1 && f.WriteCount >= 1 && f.HadReadWrite)) != null, 5000);
+            await WaitUntil(() => processSnapshot is { Processes.Length: > 0 } && session.FileIo?.Snapshot() is { Enabled: true, Flows.Length: > 0 } snapshot &&
+                processSnapshot.Processes.Any(p => p.Pid == pid) && (observed = snapshot.Flows.FirstOrDefault(f => f.Pid == pid && f.ReadCount >= 1 && f.WriteCount >= 1)) != null, 5000);
             DateTime processFreshAt = DateTime.UtcNow;
             observedSnapshot = session.FileIoSnapshot;
             // Visibility is timed from the earliest of the last read and last write observations,

@@ -33,6 +33,92 @@ public static class NetworkTests
         }
         return true;
     }
+    /// <summary>
+    /// Live capture through the administrator trace (Windows only; it asks for elevation): known
+    /// loopback traffic of this process must reach its TCP and UDP flows with the bytes it sent
+    /// and received, and the helper must end once capture ends. Every check is written to
+    /// network-live.json; any that did not pass fails the run.
+    /// </summary>
+    public static async Task RunLiveAsync(string runtimeDirectory)
+    {
+        Directory.CreateDirectory(runtimeDirectory);
+        var results = new List<LiveCheck>();
+        void Record(string test, bool passed, string detail, Stopwatch? watch = null) =>
+            results.Add(new LiveCheck(test, passed ? "passed" : "failed", detail, watch?.Elapsed.TotalMilliseconds));
+        int? helper = null;
+        using (var coordinator = new TracingCoordinator())
+        using (var processes = new ProcessSource(runtimeDirectory, coordinator))
+        using (var network = new NetworkSource(coordinator, processes))
+        {
+            var watch = Stopwatch.StartNew();
+            await network.StartAsync(requestElevation: true);
+            // The wait covers the elevation prompt and the helper's start.
+            bool live = await UntilLive(() => coordinator.NetworkLive, TimeSpan.FromSeconds(60));
+            helper = coordinator.HelperProcessId;
+            Record("elevated network trace", live && network.Snapshot().TrafficAvailable,
+                live ? network.Snapshot().Mode : network.Snapshot().Error ?? "no live trace", watch);
+            if (live)
+            {
+                const int sent = 256 * 1024, received = 64 * 1024;
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                try
+                {
+                    int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                    using var client = new TcpClient();
+                    var accept = listener.AcceptTcpClientAsync();
+                    await client.ConnectAsync(IPAddress.Loopback, port);
+                    using var server = await accept;
+                    int local = ((IPEndPoint)client.Client.LocalEndPoint!).Port;
+                    await client.GetStream().WriteAsync(new byte[sent], 0, sent);
+                    await ReadExactly(server.GetStream(), sent);
+                    await server.GetStream().WriteAsync(new byte[received], 0, received);
+                    await ReadExactly(client.GetStream(), received);
+                    watch.Restart();
+                    bool tcp = await UntilLive(() => Find(network, "TCP", local, port) is { } f
+                        && BoundedBytes(f.SentBytes, sent) && BoundedBytes(f.ReceivedBytes, received), TimeSpan.FromSeconds(10));
+                    var flow = Find(network, "TCP", local, port);
+                    Record("tcp bytes", tcp,
+                        $"sent {flow?.SentBytes} of {sent}, received {flow?.ReceivedBytes} of {received}", watch);
+                }
+                finally { listener.Stop(); }
+
+                using var receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+                using var sender = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+                var to = (IPEndPoint)receiver.Client.LocalEndPoint!;
+                int from = ((IPEndPoint)sender.Client.LocalEndPoint!).Port;
+                const int datagrams = 16, size = 1024;
+                for (int i = 0; i < datagrams; i++) await sender.SendAsync(new byte[size], size, to);
+                watch.Restart();
+                bool udp = await UntilLive(() => Find(network, "UDP", from, to.Port) is { } f
+                    && BoundedBytes(f.SentBytes, datagrams * size), TimeSpan.FromSeconds(10));
+                Record("udp bytes", udp, $"sent {Find(network, "UDP", from, to.Port)?.SentBytes} of {datagrams * size}", watch);
+            }
+            await network.StopAsync();
+        }
+        // Capture is over and the coordinator is gone, so its elevated helper must end too.
+        var ended = Stopwatch.StartNew();
+        Record("helper exit", helper is not { } pid || await UntilLive(() => HasExited(pid), TimeSpan.FromSeconds(15)),
+            helper is null ? "no helper was started" : "PID " + helper, ended);
+        File.WriteAllText(Path.Combine(runtimeDirectory, "network-live.json"),
+            JsonSerializer.Serialize(results, new JsonSerializerOptions { WriteIndented = true }));
+        var failed = results.Where(r => r.State != "passed").ToArray();
+        if (failed.Length > 0)
+            throw new InvalidOperationException("Network live test: " +
+                string.Join("; ", failed.Select(r => r.Test + " (" + r.Detail + ")")));
+        Console.WriteLine($"PASS {results.Count} live network checks.");
+
+        static async Task ReadExactly(NetworkStream stream, int count)
+        {
+            var buffer = new byte[64 * 1024];
+            for (int read = 0; read < count;)
+            {
+                int got = await stream.ReadAsync(buffer, 0, Math.Min(buffer.Length, count - read));
+                if (got == 0) throw new IOException("Network live test: the loopback peer closed early.");
+                read += got;
+            }
+        }
+    }
     public static async Task RunAsync(string runtimeDirectory)
     {
         var checks = 0;

@@ -65,13 +65,13 @@ internal static class NewWindowTabTests
                 "the solo window starts on the requested tab with its selection and name edit ready");
         }
 
-        var preset = ui.NewTab("Programs", openNewWindow: true);
+        var preset = ui.NewTab("Programs", newWindow: true);
         Check(requests.Count == 2 && ReferenceEquals(requests[1].Item1, preset)
             && preset.Template == "Programs" && preset.Panels.Any(p =>
                 p is { Kind: PanelKind.List, ListOf: ListMode.Programs }),
             "a Programs preset reaches the hook with its programs panel");
 
-        ui.OpenFolderOperation(CompactUi.FolderOperation.Sizes, @"C:\tab-fixture", newTab: true);
+        ui.OpenFolderOperation(CompactUi.FolderOperation.Sizes, @"C:\tab-fixture", newWindow: true);
         await ui.DispatchCommandsAsync();
         // The size job builds a Disk tab for the folder rather than reusing an existing tab, and
         // the request asks the destination to reopen the map.
@@ -79,7 +79,7 @@ internal static class NewWindowTabTests
             && requests[2].Item1 is { Template: "Disk", MapPanel.Folder: @"C:\tab-fixture" }
             && requests[2].Item2.ReopenMap,
             "the size job opens its requested folder and asks to reopen the map");
-        ui.OpenFolderOperation(CompactUi.FolderOperation.Files, @"C:\tab-fixture", newTab: true);
+        ui.OpenFolderOperation(CompactUi.FolderOperation.Files, @"C:\tab-fixture", newWindow: true);
         await ui.DispatchCommandsAsync();
         Check(requests.Count == 4 && requests[3].Item1.Panels.Single().FilesLocation.Query?.Folder == @"C:\tab-fixture"
             && requests[3].Item2.FocusQuery,
@@ -87,7 +87,7 @@ internal static class NewWindowTabTests
 
         // Duplicates a tab that is not active, so the copy has to come from the targeted tab and
         // not from the active one.
-        var copy = ui.DuplicateTab(inactive, openNewWindow: true);
+        var copy = ui.DuplicateTab(inactive, newWindow: true);
         Check(requests.Count == 5 && ReferenceEquals(requests[4].Item1, copy) && copy.Id != inactive.Id
             && copy.MapPanel?.Folder == @"C:\tab-fixture" && copy.Camera.SequenceEqual(inactive.Camera)
             && ReferenceEquals(ui.ActiveTab, original),
@@ -104,7 +104,7 @@ internal static class NewWindowTabTests
 
         // Built without the new-window flag so the two paths can be compared: same preset shape,
         // but a fresh Id each time.
-        var fallback = ui.NewTab("Programs", openNewWindow: false);
+        var fallback = ui.NewTab("Programs", newWindow: false);
         Check(fallback.Id != preset.Id && fallback.Name == preset.Name
             && fallback.Panels.Select(p => p.Kind).SequenceEqual(preset.Panels.Select(p => p.Kind)),
             "the window and plain paths build the same preset with independent identities");
@@ -125,7 +125,7 @@ internal static class NewWindowTabTests
         Trace.Listeners.Add(listener);
         try
         {
-            var blank = ui.NewTab("Blank", openNewWindow: true);
+            var blank = ui.NewTab("Blank", newWindow: true);
             Check(ui.Tabs.Count == count + 2 && ReferenceEquals(ui.ActiveTab, blank)
                 && session.Message == "A new window is unavailable. Opened the workspace in this window.",
                 "without a hook, a new-window request inserts in the current window and reports the fallback");

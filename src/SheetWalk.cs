@@ -630,7 +630,7 @@ private sealed partial class SheetWalk
             Id = id,
             Group = "panels",
             Title = title,
-            Setup = delegate { return ShowAsync(SoloTab(PanelKind.FolderMap, delegate (PanelState p) { p.Lens = lens; p.View = switched ? FilesystemViewMode.DiskMap : mode; })); },
+            Setup = delegate { return ShowAsync(SoloTab(PanelKind.FolderMap, delegate (PanelState p) { p.View = switched ? FilesystemViewMode.DiskMap : mode; }, context: delegate (TabContext c) { c.Lens = lens; })); },
             // The renderer reads the file list off the main thread and then builds the whole map
             // there, which can take a while with the disk activity on this machine.
             Ready = delegate { return MapReady(mode, lens); },

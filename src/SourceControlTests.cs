@@ -61,9 +61,9 @@ public static class SourceControlTests
                 !session.ProcessSnapshot.Mode.Contains("paused"),"resumed process sample");
             // The history entry is written after resuming so the next repeated start can be
             // checked against it for loss of recorded history.
-            session.ActivityStore.Append("control-fixture",new ActivityEntry<WorldActivity>(new WorldActivity(
+            session.ActivityStore.Append("control-fixture",new[]{new WorldActivity(
                 1,ActivityKind.Modified,"",null,DateTime.UtcNow,DateTime.UtcNow,"fixture",
-                "retained history",null,null)),null);
+                "retained history",null,null)},null);
             var running=session.Processes.Snapshot();
             await session.SetProcessMonitoringAsync(true,false);
             // Revision may stay the same or grow on a redundant start, but it must not go

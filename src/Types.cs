@@ -38,9 +38,9 @@ public sealed record FilterQuery
     public FilterClause[] Clauses { get; init; } = Array.Empty<FilterClause>();
     public FilterDisplayMode DisplayMode { get; init; }
     /// <summary>
-    /// A query counts as active when it leaves the FileSizes domain or carries text or clauses.
+    /// A query counts as active when it leaves the All domain or carries text or clauses.
     /// </summary>
-    public bool IsActive => Domain != FilterDomain.FileSizes || Text.Length > 0 || Clauses.Length > 0;
+    public bool IsActive => Domain != FilterDomain.All || Text.Length > 0 || Clauses.Length > 0;
 
     /// <summary>
     /// Repairs a query of unknown origin: undefined enum values fall back to defaults, and text and
@@ -50,8 +50,8 @@ public sealed record FilterQuery
     /// </summary>
     public FilterQuery Normalize() => this with
     {
-        Domain = Enum.IsDefined(Domain) ? Domain : FilterDomain.FileSizes,
-        DisplayMode = Enum.IsDefined(DisplayMode) ? DisplayMode : FilterDisplayMode.ShowMatches,
+        Domain = Enum.IsDefined(Domain) ? Domain : FilterDomain.All,
+        DisplayMode = Enum.IsDefined(DisplayMode) ? DisplayMode : FilterDisplayMode.Dim,
         Text = (Text ?? "")[..Math.Min(Text?.Length ?? 0, 512)],
         Clauses = (Clauses ?? Array.Empty<FilterClause>()).Where(c => c != null && Enum.IsDefined(c.Field) && Enum.IsDefined(c.Operator))
             .Take(24)

@@ -230,7 +230,7 @@ public static class WorkspaceDefinitionTests
         JsonElement Call(string tool,object args,CompactUi ui)=>JsonSerializer.SerializeToElement(ui.McpAnswer("workspace-tests",tool,JsonSerializer.SerializeToElement(args),_=>{}));
         bool Refused(string tool,object args,CompactUi ui){try{Call(tool,args,ui);return false;}catch(McpRefusal){return true;}}
         using var session=new SessionController(runtime);
-        await session.StartAsync(needProbe:false,startCapture:true);
+        await session.StartAsync(false,true);
         using var jobs=new FileJobs(()=>IntPtr.Zero);
         using var ui=new CompactUi(session,()=>{},()=>{},()=>{},false){RuntimeFolder=runtime,Jobs=jobs};
         // Arrange is the level these apply calls need; See is used later to show the level is

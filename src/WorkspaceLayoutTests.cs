@@ -1176,6 +1176,36 @@ public static partial class WorkspaceLayoutTests
         }
     }
 
+    /// <summary>
+    /// The folder operations open their preset at the folder asked for. "See what fills…" keeps
+    /// the open map's view and scan rather than the preset's; "Watch changes in…" maps the folder
+    /// in an Activity tab.
+    /// </summary>
+    static void OperationChecks(string folder, Action<bool, string> check)
+    {
+        // The session keeps its data beside the folder, so the folder holds nothing of its own.
+        using var app = new ApplicationSession(Path.Combine(Path.GetDirectoryName(folder)!, "workspace-operations"));
+        var open = WorkspaceLayout.CreateTab("Disk");
+        open.MapPanel.View = FilesystemViewMode.TreeV;
+        open.MapPanel.ScanMode = MapScanMode.ProcessPaths;
+        using var session = app.CreateView(new UserSettings { Workspaces = [open] });
+        using var ui = new CompactUi(session, () => { }, () => { }, () => { });
+
+        ui.OpenFolderOperation(CompactUi.FolderOperation.Sizes, folder);
+        ui.DispatchCommandsAsync().GetAwaiter().GetResult();
+        check(!ReferenceEquals(ui.ActiveTab, open) && ui.ActiveTab is
+            {
+                Template: "Disk",
+                MapPanel: { View: FilesystemViewMode.TreeV, ScanMode: MapScanMode.ProcessPaths } sizes
+            } && sizes.Folder == Paths.Normalize(folder),
+            "a size map of a folder opens in a new Disk tab with the open map's view and scan");
+
+        ui.OpenFolderOperation(CompactUi.FolderOperation.Changes, folder);
+        ui.DispatchCommandsAsync().GetAwaiter().GetResult();
+        check(ui.ActiveTab is { Template: "Activity", MapPanel: { } changes } && changes.Folder == Paths.Normalize(folder),
+            "watching a folder's changes opens an Activity tab mapping that folder");
+    }
+
     static void FilesSizeMigration(Action<bool, string> Check)
     {
         WorkspaceTab FilesTab(string columns)

@@ -127,7 +127,7 @@ public static class WorkspaceTests
                 await entered.Task.WaitAsync(TimeSpan.FromSeconds(10));
                 // The replacement tab is activated while the open is still held at the hook, so
                 // the check sees state before the original open finishes.
-                session.ActivateTab(replacement, startScan: false);
+                session.ActivateTab(replacement, reopenMap: false);
                 Check(session.ActiveTab == replacement && session.Status.Root.Length == 0 && session.Focus.Length == 0 && session.DiskSnapshot.Root.Length == 0 && !session.Opening && !session.CancelRequested && !session.Watching, "an empty map takes over immediately while a different tab's map is opening");
             }
             catch (Exception exception) { failure = exception; }
@@ -143,7 +143,7 @@ public static class WorkspaceTests
             // Rethrowing through ExceptionDispatchInfo keeps the original stack trace of the
             // failed check.
             if (failure is Exception error) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
-            session.ActivateTab(original, startScan: false);
+            session.ActivateTab(original, reopenMap: false);
             await WaitAsync(() => session.Status.Root == root && !session.Opening);
             Check(session.ActiveTab == original && session.Focus == root && original.MapPanel?.Folder == root, "switching back from an empty map restores the original tab's folder and focus");
         }
@@ -161,7 +161,7 @@ public static class WorkspaceTests
             try
             {
                 await entered.Task.WaitAsync(TimeSpan.FromSeconds(10));
-                session.ActivateTab(replacement, startScan: false);
+                session.ActivateTab(replacement, reopenMap: false);
                 // Removing the original tab and pointing ActiveWorkspace at the replacement mimics
                 // closing the tab whose folder is still opening.
                 session.Settings.Workspaces.Remove(original);
