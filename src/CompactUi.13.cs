@@ -232,7 +232,7 @@ public sealed partial class CompactUi : IDisposable
         if (hidden)
             ImGui.PushStyleColor(ImGuiCol.Text, e.Hidden ? Palette.Muted : FileKinds.Tint(e.Name, e.IsDirectory));
         var placeIconId = IsPlaceRow(e) ? PlaceIcons.IdOf(e) : null;
-        if (tileSize is null) DrawItemListIcon(e.Path, e.IsDirectory, ItemViewStep(p), false, placeIconId: placeIconId);
+        if (tileSize is null) DrawItemListIcon(e.Path, e.IsDirectory, ItemViewStep(p), false, place: placeIconId);
         var nameLeft = ImGui.GetCursorScreenPos();
         FolderUse.Heat? heat = e.IsDirectory && view.Use.TryGetValue(e.Path, out var recorded) ? recorded : null;
         Vector4? wash = heat is { } folderHeat ? Palette.UseWash(folderHeat, Settings.FilesTintIntensity / 100f) : null;   // this window's Files-use tint channel

@@ -19,13 +19,8 @@ public sealed partial class CompactUi : IDisposable {
         // reset so the map selection is observed again against the new items.
         if (!ReferenceEquals(itemView.Source, files)) {
             itemView.Source = files;
-            itemView.Items.Replace([.. files.Select(entry => new NameHit {
-                Path = entry.Path,
-                Name = entry.Name,
-                IsDirectory = entry.IsDirectory,
-                SizeBytes = entry.TotalBytes,
-                ModifiedUtc = entry.ModifiedUtc
-            })]);
+            itemView.Items.Replace([.. files.Select(entry => new NameHit(entry.Path, entry.Name, entry.IsDirectory,
+                entry.TotalBytes, entry.ModifiedUtc, session.Status.Root, DateTime.UtcNow, true, !entry.IsUnscanned))]);
             itemView.LastObservedSelectionKey = null;
         }
         string inspectionOwner = panel?.Id ?? LocalResultsInspectionOwner;
@@ -545,7 +540,7 @@ public sealed partial class CompactUi : IDisposable {
 
         // The session generation is captured so that the lookup can be tied to the session state
         // when it started.
-        ulong generation = session.Generation;
+        var generation = session.Generation;
         Run(async () => {
             string target = await FindEntryPath(generation, item.Path);
             // The resolved path is checked against the root again, because the lookup may return a

@@ -10,7 +10,7 @@ public sealed partial class CompactUi
 {
 	/// <summary>Renaming many items at once with a live preview.
 	/// Escape closes it.</summary>
-	private void DrawBatchRename()
+	private unsafe void DrawBatchRename()
 	{
 		var view = this.batch;
 		if (view is null) return;
@@ -40,6 +40,12 @@ public sealed partial class CompactUi
 
 		var label = S(92);
 		var third = S(220);
+		// A row's caption in the label column; what follows it starts where the column ends.
+		void Scs(string caption) {
+			ImGui.AlignTextToFramePadding();
+			TextDisabled(caption, false);
+			ImGui.SameLine(label);
+		}
 
 		//@ pos batch-rename-find
 		//@ more The words to replace in each name.
@@ -193,7 +199,7 @@ public sealed partial class CompactUi
 		EndPopup();
 	}
 
-	private void FilesUndo(bool redo)
+	private void FilesUndo(bool redo = false)
 	{
 		// A null result means either nothing to undo or redo, or a full queue; which one is read
 		// back from the history.

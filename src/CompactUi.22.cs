@@ -261,7 +261,7 @@ public sealed partial class CompactUi : System.IDisposable
 
     /// <summary>Read the last frame's header click as column and direction, for the Worker tables.
     /// <see langword="null"/> when there was none or it names the order already in force.</summary>
-    internal static (FilterField field, bool descending)? SortChange(FilterField current, bool descending)
+    internal static (FilterField Field, bool Descending)? SortChange(FilterField current, bool descending)
     {
         // Column ids are field + 1, so 0 means a column with no field or no click at all;
         // subtracting 1 recovers the FilterField.

@@ -19,7 +19,9 @@ public sealed partial class CompactUi : IDisposable
         var visible = Math.Max(0, Math.Min(rows.Length, (int)((available.Y - axis) / lane)));
         if (visible == 0) return;
         var windowStart = window.StartUtc; var windowEnd = window.EndUtc;
-        long seconds = window.Seconds;
+        var seconds = window.Seconds;
+        // Where a time falls across the plot.
+        float X(DateTime utc) => TimeX(utc, plotX, plotWidth, windowStart, seconds);
         draw.AddRectFilled(new(plotX, pos.Y), new(plotX + plotWidth, pos.Y + visible * lane), Palette.U(Palette.Plot));
         var mouse = ImGui.GetMousePos();
         ImGui.InvisibleButton(id + "-lifetimes", new(Math.Max(1, available.X), visible * lane + axis));

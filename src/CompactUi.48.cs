@@ -7,7 +7,7 @@ namespace BrariVo;
 
 public sealed partial class CompactUi : IDisposable
 {
-    private void DrawTraceList(WorkspaceTab tab, PanelState panel)
+    private unsafe void DrawTraceList(WorkspaceTab tab, PanelState panel)
     {
         if (!WorkspaceLayout.IsTraceTab(tab))
         {
@@ -401,14 +401,15 @@ public sealed partial class CompactUi : IDisposable
         VisualWatchState => (
             visualWatchDraws, visualWatchFallbacks, visualWatchTexture, visualWatchStamp);
     private void DrawFileIcon(string path, bool isDirectory, bool group = false,
-        bool framed = false)
+        bool framed = false, bool large = false)
     {
-        float size = ImGui.GetTextLineHeight(), height = framed
+        // A large icon is four lines high and shows the file's own picture where it has one.
+        float size = ImGui.GetTextLineHeight() * (large ? 4 : 1), height = framed && !large
             ? ImGui.GetFrameHeight() : size;
         var origin = ImGui.GetCursorScreenPos() + new Vector2(0, (height - size) / 2);
         ImGui.Dummy(new Vector2(size, height));
         if (ImGui.IsItemVisible())
-            DrawFileVisualAt(path, isDirectory, origin, new Vector2(size), false, group);
+            DrawFileVisualAt(path, isDirectory, origin, new Vector2(size), large, group);
         ImGui.SameLine(0, S(4));
     }
 

@@ -366,11 +366,11 @@ public sealed partial class CompactUi
             session.ReportMessage("Outside the current root; it is not drawn on the map.");
             return;
         }
-        ulong generation = (ulong)session.Generation;
+        var generation = session.Generation;
         Run(async () =>
         {
             string target = await FindEntryPath(generation, path);
-            if (generation != (ulong)session.Generation) return;
+            if (generation != session.Generation) return;
             if (!SelectEntryPath(target, selectProgram) && target != path)
                 session.ReportMessage("Selected the containing folder; " + Paths.Name(path) + " is not on the map yet.");
         });
@@ -378,14 +378,14 @@ public sealed partial class CompactUi
 
     /// <summary>The map entry for a path: the path itself once the map lists it, else the nearest folder above it
     /// that it lists. The map's scan gets two seconds to reach it; a new session generation stops the wait.</summary>
-    async Task<string> FindEntryPath(ulong generation, string path)
+    async Task<string> FindEntryPath(int generation, string path)
     {
         var until = DateTime.UtcNow.AddSeconds(2);
         while (true)
         {
             var entries = session.DiskSnapshot.Entries;
             if (entries.Any(e => Paths.Same(e.Path, path))) return path;
-            if (DateTime.UtcNow >= until || disposed || generation != (ulong)session.Generation) break;
+            if (DateTime.UtcNow >= until || disposed || generation != session.Generation) break;
             await Task.Delay(100);
         }
         var listed = session.DiskSnapshot.Entries.Select(e => e.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -538,5 +538,20 @@ public sealed partial class CompactUi
                 if (float.IsFinite(values[(int)i])) { sum += values[(int)i]; finite++; }
             columns[c] = finite > 0 ? (float)(sum / finite) : float.NaN;
         }
+    }
+}
+
+public sealed partial class CompactUi
+{
+    /// <summary>The rename box's callback: a selection asked for (the name without its extension) is applied once,
+    /// on the first frame the box has the text.</summary>
+    unsafe int EditSelection(FilesView view, ImGuiInputTextCallbackData* raw)
+    {
+        if (view.EditSelect is not (var start, var end)) return 0;
+        var data = new ImGuiInputTextCallbackDataPtr(raw);
+        data.SelectionStart = Math.Clamp(start, 0, data.BufTextLen);
+        data.SelectionEnd = data.CursorPos = Math.Clamp(end, 0, data.BufTextLen);
+        view.EditSelect = null;
+        return 0;
     }
 }

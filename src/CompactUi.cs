@@ -35,7 +35,7 @@ public sealed partial class CompactUi : IDisposable
         }));
     }
 
-    private void RequestEnd(string name, IReadOnlyList<string> keys, bool tree)
+    private void RequestEnd(string name, IReadOnlyList<string> keys, bool tree = false)
     {
         (EndRequest? request, var problem) = PrepareEnd(name, keys, tree, session.ProcessSnapshot.Processes, EndListProblem(), Environment.ProcessId);
         // A refused request opens no dialog; the reason goes to the status message instead.

@@ -582,8 +582,9 @@ public static class FileIoTests
             return true;
         }
         Directory.CreateDirectory(runtimeDirectory);
-        // The runtime folder is never traced, so the fixture lives outside it.
-        var fixture = Path.Combine(Path.GetTempPath(), "BrariVo-fileio-live-" + Guid.NewGuid().ToString("N"));
+        // The runtime folder is never traced, so the fixture lives beside it (the temporary folder
+        // can be named in its short form, which the trace never reports).
+        var fixture = Path.Combine(Paths.Parent(Paths.Normalize(runtimeDirectory)), "fileio-live-" + Guid.NewGuid().ToString("N"));
         var selected = Path.Combine(fixture, "selected");
         var second = Path.Combine(fixture, "second");
         Directory.CreateDirectory(selected);

@@ -199,9 +199,9 @@ public static class FolderUse
         }
         else
         {
-            // Both separators are trimmed and a backslash is added, so "C:\Work" and "C:\Work\"
-            // give the same prefix, and "C:\Workshop" does not match it.
-            var prefix = parent.TrimEnd('\\', '/') + "\\";
+            // Both separators are trimmed and the system's separator is added, so "C:\Work" and
+            // "C:\Work\" give the same prefix, and "C:\Workshop" does not match it.
+            var prefix = parent.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             foreach (var entry in store)
             {
                 var folder = entry?.Folder;
@@ -211,7 +211,7 @@ public static class FolderUse
                 {
                     continue;
                 }
-                var slash = folder.IndexOf('\\', prefix.Length);
+                var slash = folder.IndexOf(Path.DirectorySeparatorChar, prefix.Length);
                 var name = slash < 0 ? folder[prefix.Length..] : folder[prefix.Length..slash];
                 if (name.Length > 0)
                 {

@@ -63,7 +63,7 @@ public sealed partial class MainForm : Form
             session.Browser.Refresh(folder);
             // The panel must be showing the fixture folder before any row rectangles are used for
             // clicks.
-            await WaitUntil(() => session.Browser.Snapshot(files.Id).Folder == folder, 10000);
+            await WaitUntil(() => files.Folder == folder && session.Browser.Get(folder) is not null, 10000);
             await Frames(4);
             // A left click selects the row first, so the right-click below acts on that one item.
             await ClickDiagnostic(ui.ControlPoint(Rect(archive)));
@@ -209,7 +209,7 @@ public sealed partial class MainForm : Form
             // Windows' New menu, from the folder's background
             await OpenBackgroundMenu();
             await Reveal("context.new");
-            UndoEntry? undo = null;
+            FileJobs.Job? undo = null;
             string? document = null;
             await WaitUntil(() => ui.NewMenuForExercise.Item3.Length > 0, 20000);
             (bool, string, (string Text, string Verb)[]) kinds = ui.NewMenuForExercise;
@@ -362,7 +362,7 @@ public sealed partial class MainForm : Form
             {
                 // Only entries this run recycled are removed from the bin; cleanup errors are
                 // ignored so the check results stand.
-                try { ShellFileOperations.DeleteBin(IntPtr.Zero, [.. recycled], confirm: true); }
+                try { ShellFileOperations.DeleteBin(IntPtr.Zero, [.. recycled], quiet: false); }
                 catch (Exception cleanup) when (cleanup is IOException or InvalidOperationException or UnauthorizedAccessException) { }
             }
         }

@@ -171,7 +171,7 @@ public sealed partial class MainForm : Form
             owner.CameraChanged();
             // The scene revision must change, because otherwise a scene that was already settled
             // before the change would pass this check straight away.
-            await WaitUntil(() => !owner.session.Opening && owner.scene != null && owner.camera.Settled && owner.renderer.Labels.Ready && owner.scene.Revision != revision, 8000);
+            await WaitUntil(() => !owner.session.Opening && owner.scene != null && !owner.processMotion.IsMoving && owner.scene.Revision != revision, 8000);
             // Extra frames make sure the settled scene is actually drawn before callers sample or
             // click it.
             await WaitFramesAsync();

@@ -65,14 +65,14 @@ public sealed partial class MainForm : Form
                 scene = projector.Project(fixture.Graph, fixture.Buffer, processes, observed, Epoch);
                 checks.Add(Check("one file observation produces the file and both ancestor highlights", scene.ActivityObservations is { Length: 3 }));
                 var activities = scene.ActivityObservations ?? throw new InvalidOperationException("Projected fixture did not expose its event observations.");
-                var fileActivity = activities.Single(a => a.Kind == VisualActivityKind.File);
-                var parentActivity = activities.Single(a => a.Kind == VisualActivityKind.Parent);
-                var rootActivity = activities.Single(a => a.Kind == VisualActivityKind.Root);
+                var fileActivity = activities.Single(a => a.Entity.Value == fixture.File.Key);
+                var parentActivity = activities.Single(a => a.Entity.Value == fixture.Parent.Key);
+                var rootActivity = activities.Single(a => a.Entity.Value == fixture.Root.Key);
                 checks.Add(Check("prepared ancestors retain increasing delays without rewriting observation timestamps",
                     fileActivity.DelaySeconds == 0 && Math.Abs(parentActivity.DelaySeconds - .08f) < .0001f && Math.Abs(rootActivity.DelaySeconds - .16f) < .0001f));
-                // Ten seconds after the epoch is 10_000000000 ns. DateTime ticks are 100 ns, so
-                // 100,000,000 ticks * 100 gives the same 10_000000000.
-                checks.Add(Check("propagation preserves source and observation times", activities.All(a => a.SourceTimeUnixNanos == 10_000000000 && a.ObservedTimeUnixNanos == (observed - DateTime.UnixEpoch).Ticks * 100)));
+                // The fixture's event is both made and observed ten seconds after the epoch, and
+                // every highlight keeps those two times.
+                checks.Add(Check("propagation preserves source and observation times", activities.All(a => a.SourceUtc == observed && a.ObservedUtc == observed)));
                 renderer.SetScene(scene);
                 var originalScene = scene;
                 var originalInstances = scene.ActivityInstances;

@@ -276,12 +276,12 @@ public sealed partial class MainForm
                         Vector2.Distance(points[i], anchors[i]) < .001f),
                         "zooming into the formation returns each indicator to its exact source center");
                 var shownByKey = shown.ToDictionary(i => i.Key, StringComparer.Ordinal);
-                // Stems are matched to their marker by displayed center, so the base of each stem
-                // is compared with the world anchor at the same index.
+                // Stems are matched to their marker by displayed center, and the base of each stem
+                // is compared with that marker's world center.
                 check(scene.LineBindings.Length == 8 && scene.LineBindings.All(b =>
                     shownByKey.TryGetValue(b.AKey, out var marker) &&
                     Array.IndexOf(points, marker.IndicatorCenter ?? new Vector2(float.NaN)) is var index && index >= 0 &&
-                    Vector2.Distance(scene.Lines[b.Index].A, anchors[index]) < .001f),
+                    Vector3.Distance(scene.Lines[b.Index].A, ItemCenter(marker)) < .001f),
                     $"projected formation stems retain exact world bases at zoom {formationScale}");
                 check(shown.All(i => SceneBuilder.Pick(scene, camera, i.IndicatorCenter!.Value, viewport)?.Key == i.Key),
                     $"each projected-formation marker is picked at its displayed center at zoom {formationScale}");
@@ -338,15 +338,15 @@ public sealed partial class MainForm
                             $"native pixels contain every packed marker at UI scale {scale}");
                         var items = scene.Items.ToDictionary(i => i.Key, StringComparer.Ordinal);
                         // The first 12 bindings end at the folder item; the stem must start at the
-                        // displayed marker and its flow source must match that marker.
+                        // displayed marker while its folder end stays where the cluster left it.
                         var folderBindings = scene.LineBindings.Where(b => b.BKey == "folder").ToArray();
                         check(folderBindings.Length == 12 && folderBindings.All(b =>
-                            Vector2.Distance(items[b.AKey].IndicatorCenter!.Value, b.FlowSource) < .001f &&
-                                Vector2.Distance(scene.Lines[b.Index].A, items[b.AKey].IndicatorCenter!.Value) < .001f),
+                            scene.Lines[b.Index].B == cluster.Lines[b.Index].B &&
+                                Vector3.Distance(scene.Lines[b.Index].A, ItemCenter(items[b.AKey])) < .001f),
                             $"packing preserves real folder anchors while stems connect to displayed process markers at UI scale {scale}");
                         check(scene.LineBindings.Where(b => b.BKey != "folder").All(b =>
-                            Vector2.Distance(scene.Lines[b.Index].A, items[b.AKey].IndicatorCenter!.Value) < .001f &&
-                                Vector2.Distance(scene.Lines[b.Index].B, items[b.BKey].IndicatorCenter!.Value) < .001f),
+                            Vector3.Distance(scene.Lines[b.Index].A, ItemCenter(items[b.AKey])) < .001f &&
+                                Vector3.Distance(scene.Lines[b.Index].B, ItemCenter(items[b.BKey])) < .001f),
                             $"packed process and network ends remain connected at UI scale {scale}");
                         // Item 0 is the folder disk; packing may move only the screen-space
                         // indicators, never the world geometry.

@@ -435,7 +435,7 @@ public sealed partial class MainForm : Form
         }
         // The installer is set to run when the application exits, and the window closes only if it
         // could be started; otherwise the error is shown as the message.
-        if (updates.LaunchInstaller(applyAtExit: true, out string error))
+        if (updates.LaunchInstaller(relaunch: true, out string error))
         {
             restartingForUpdate = true;
             Close();

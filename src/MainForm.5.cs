@@ -104,7 +104,7 @@ public sealed partial class MainForm : Form
             new ActivityReference(leaf.Key, null, null, null));
         var disk = new DiskSnapshot(1, root, root, entries, new[] { world }, new DiskStatus("Synthetic", root, 3, 1, 4096, 0, 0, false, null, 0, false));
         var snapshot = new SceneSnapshot(1, gpu, Array.Empty<SceneLine>(), items, root, root, 3, 0);
-        snapshot = snapshot with { HighlightDuration = duration, HighlightInterval = delay, HighlightObservedUtc = observed };
+        snapshot = snapshot with { EventDurationSeconds = duration, AncestorDelaySeconds = delay, EventVisualUtc = observed };
         return (snapshot, disk, leaf, child, tree);
     }
 
@@ -244,22 +244,13 @@ public sealed partial class MainForm : Form
                     await settle(3);
                     var saved = processMotion.Target;
                     // GeometryVisible.First(_ => true) simply takes the first visible item to act
-                    // as the parent. The child is the first item with an observation whose target
-                    // descends from that parent.
+                    // as the parent. The child is the first other item whose path lies under that
+                    // parent.
                     var parent = GeometryVisible.First(_ => true);
-                    var child = GeometryVisible.First(i => context.ActivityIndex.TryGetValue(i.Key, out var observations) && observations.Any(o => o.Target?.IsDescendantOf == parent.Key));
+                    var child = GeometryVisible.First(i => i.Key != parent.Key && Paths.Under(i.Path, parent.Path));
                     var at = session.Epoch.AddSeconds(frozenElapsed);
-                    SceneActivity Activity(SceneItem item, VisualActivityKind kind) => new()
-                    {
-                        Index = Convert.ToUInt32(GeometryVisible.Select((visible, index) => (visible, index)).First(pair => pair.visible.Key == item.Key).index),
-                        Key = item.Key,
-                        Activity = kind,
-                        Started = at,
-                        Count = 7,
-                        Bytes = 4096,
-                        ParticipantCount = 2,
-                        TransferBytes = 8192
-                    };
+                    SceneActivity Activity(SceneItem item, VisualActivityKind kind) => new(item.Key, new EntityIdentity(item.Key), kind,
+                        item.Minimum, item.Maximum, EventHighlightColors.For(kind), at, at, 7, RegionShape: item.RegionShape);
                     var activity = new[] { Activity(parent, VisualActivityKind.Write), Activity(child, VisualActivityKind.Read) };
                     // This is a synthetic Write on the parent and a Read on the child, injected
                     // while the view is frozen. The saved target is restored afterwards so the

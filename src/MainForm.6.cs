@@ -340,7 +340,7 @@ public sealed partial class MainForm:Form
     }
    }});
    await frames(4);
-   await WaitUntil(()=>panel.PreparedTable!=null,5000);
+   await WaitUntil(()=>ui.RecipeResultOf(id)!=null,5000);
    await frames(2);
    string firstRow="recipe.row."+id+".0";
    float rowY=ui.ControlPoint(firstRow).Y;
@@ -352,6 +352,8 @@ public sealed partial class MainForm:Form
    do{await frames(1);stayedPut&=MathF.Abs(ui.ControlPoint(firstRow).Y-rowY)<0.5f;}
    while(ReferenceEquals(initialResult,ui.RecipeResultOf(id))&&Stopwatch.GetElapsedTime(started)<TimeSpan.FromSeconds(5));
    check(stayedPut&&!ReferenceEquals(initialResult,ui.RecipeResultOf(id)),"a live recipe refresh replaces its results without moving the first row");
+   // The rows prepared before any filter, which the filtered rows are compared with below.
+   int preparedRows=ui.RecipeResultOf(id)!.Table.Rows.Length;
    // The native header filter is the panel's own control.
    await ClickAsync("panel.filter."+id);
    check(ImGui.GetIO().WantTextInput,"the Custom panel's native header filter accepts typing");
@@ -360,7 +362,7 @@ public sealed partial class MainForm:Form
    await frames(4);
    // The wait ends once the filtered rows are fewer than the prepared rows, proving the filter
    // applied.
-   await WaitUntil(()=>panel.Filter!=null&&ui.RecipeResultOf(id).Table.Rows.Length<panel.PreparedTable!.Rows.Length,10000);
+   await WaitUntil(()=>panel.Filter!=null&&ui.RecipeResultOf(id).Table.Rows.Length<preparedRows,10000);
    int filtered=ui.RecipeResultOf(id).Table.Rows.Length;
    check(panel.Filter?.Text=="BrariVo","typing filters the Custom panel's prepared rows");
    renderer!.SaveScreenshot(Path.Combine(runtime,"mcp-custom-filter.png"));

@@ -27,7 +27,7 @@ namespace BrariVo
             // The saved recipe is kept here because most checks compare panel.Recipe to it by
             // value, proving that typing, Cancel and a refused Apply never write to the panel.
             var panel = ui.ActiveTab.Panel(id)!; var original = panel.Recipe;
-            await tool("update_tab", new { layout = WorkspaceLayout.Row, active = id });
+            await tool("update_panel", new { panel = id, show = true });
             await tool("update_panel", new { panel = id, type = PanelKind.Custom.ToString().ToLowerInvariant(), maximized = false });
             await frames(3);
             // Sets the text of one editor field, retrying once: if the draft text has not changed
@@ -216,7 +216,7 @@ namespace BrariVo
                 // This time only a folder request sets picked, so the wait below proves that the
                 // folder request itself reopened the picker.
                 picked = false; DiagnosticPicker = showFile => { if (showFile) return Path.Combine(root, "Band", "first.bin"); picked = true; return Path.Combine(runtime, "chosen-folder"); };
-                ChooseFolder(); await WaitUntil(() => picked, 5000); await WaitUntil(() => scene?.FileLayout != null, 10000); Check(!nativeDialogQueued && scene?.Root == root, "picker can reopen and accept a folder after cancellation"); DiagnosticPicker = null;
+                ChooseFolder(); await WaitUntil(() => picked, 5000); await WaitUntil(() => scene is { Items.Length: > 0 }, 10000); Check(!nativeDialogQueued && scene?.Root == root, "picker can reopen and accept a folder after cancellation"); DiagnosticPicker = null;
                 long count = renderer.Stats.Frames;
                 // Marking a frame as in progress makes DrawFrame a reentrant call, and the frame
                 // count must not move.
@@ -324,7 +324,7 @@ namespace BrariVo
             ui.SetFilesViewStepForExercise(panel.Id, 0);
             ui.NavigateFilesForExercise(panel.Id, folder);
             session.Browser.Refresh(folder);
-            await WaitUntil(() => session.Browser.Status == FileListingStatus.Complete && session.Browser.Items.Count >= 30, 8000);
+            await WaitUntil(() => session.Browser.Get(folder) is { Truncated: false, Error: null } listing && listing.Entries.Length >= 30, 8000);
             await FramesAsync(4);
 
             float listRight = RowSpan(FileViewGeometry.RowId(2)).X;
@@ -397,7 +397,7 @@ namespace BrariVo
                 foreach (string file in few) if (!File.Exists(file)) File.WriteAllText(file, "owned");
                 ui.NavigateFilesForExercise(panel.Id, small);
                 session.Browser.Refresh(small);
-                await WaitUntil(() => session.Browser.Status == FileListingStatus.Complete && session.Browser.Items.Count >= few.Length, 8000);
+                await WaitUntil(() => session.Browser.Get(small) is { Truncated: false, Error: null } listing && listing.Entries.Length >= few.Length, 8000);
                 await FramesAsync(4);
                 float paneBottom = ui.FilesListBottom(panel.Id);
                 // The wait is for the pane bottom to differ from its first reading, taken as the
@@ -443,7 +443,7 @@ namespace BrariVo
             ui.SetFilesViewStepForExercise(panel.Id, 0);
             ui.NavigateFilesForExercise(panel.Id, many);
             session.Browser.Refresh(many);
-            await WaitUntil(() => session.Browser.Status == FileListingStatus.Complete && session.Browser.Items.Count >= 300, 8000);
+            await WaitUntil(() => session.Browser.Get(many) is { Truncated: false, Error: null } listing && listing.Entries.Length >= 300, 8000);
             await FramesAsync(4);
             float before = ui.FilesListScroll(panel.Id);
             right = RowSpan(FileViewGeometry.RowId(1)).X - 80;

@@ -199,11 +199,11 @@ public sealed partial class MainForm : Form
         NetworkSnapshot networkEvidence = new(1, [flow], [], "Synthetic", null, 0, true, true, 2048, 4096, at);
         SceneOptions options = new() { ProcessMetric = metric, EventDurationSeconds = context.EventDurationSeconds, AncestorDelaySeconds = context.AncestorDelaySeconds };
         DiskSnapshot baseline = Activity(leaves, []);
-        builder.Build(baseline, processes, AreaMetric.Bytes, false, camera, ClientSize.Width, ClientSize.Height, Elapsed, Epoch, null, options, networkSnapshot: networkEvidence);
+        builder.Build(baseline, processes, AreaMetric.Bytes, false, camera, ClientSize.Width, ClientSize.Height, Elapsed, Epoch, null, options, network: networkEvidence);
         // The first Build primes the builder with the unchanged tree so the second one has a prior
         // state to compare against; with active false the same tree is built twice, which is what
         // yields no activity.
-        if (!active) return builder.Build(baseline, processes, AreaMetric.Bytes, false, camera, ClientSize.Width, ClientSize.Height, Elapsed, Epoch, null, options, networkSnapshot: networkEvidence);
+        if (!active) return builder.Build(baseline, processes, AreaMetric.Bytes, false, camera, ClientSize.Width, ClientSize.Height, Elapsed, Epoch, null, options, network: networkEvidence);
         DiskEntry moved = leaves[1] with { Path = root + "\\block2\\moved.bin", Parent = root + "\\block2", Name = "moved.bin" };
         DiskEntry added = new(500, root + "\\block1\\added.bin", root + "\\block1", "added.bin", false, 8192, at, 1, 8192, null, false);
         // Leaves 1 and 3 leave the tree: 1 comes back as moved.bin and 3 is deleted, while
@@ -223,7 +223,7 @@ public sealed partial class MainForm : Form
             FileIo("fixture-io1", leaves[5], FileIoOperation.Flush),
             FileIo("fixture-io2", leaves[6], FileIoOperation.Open)
         ], [], at, 0, 0);
-        return builder.Build(Activity(current, diff), processes, AreaMetric.Bytes, false, camera, ClientSize.Width, ClientSize.Height, Elapsed, Epoch, null, options, networkSnapshot: networkEvidence, fileSnapshot: fileSnapshot);
+        return builder.Build(Activity(current, diff), processes, AreaMetric.Bytes, false, camera, ClientSize.Width, ClientSize.Height, Elapsed, Epoch, null, options, network: networkEvidence, fileIo: fileSnapshot);
     }
 
     private async Task ExerciseFileIoAsync()
@@ -401,7 +401,7 @@ public sealed partial class MainForm : Form
         // Drive the same state machine the pane itself drives when a folder is entered.
         ui.NavigateFilesForExercise(id, folder);
         ui.FocusFiles(id);
-        await WaitUntil(() => panel.FilesLocation.State == LocationState.Ready, 8000);
+        await WaitUntil(() => session.Browser.Get(folder) is not null && FilesRowsReady(id), 8000);
 
         // Ctrl+E, then one character *without pressing Enter*.
         await SendKeyPress(Keys.Control | Keys.E);
@@ -417,7 +417,7 @@ public sealed partial class MainForm : Form
         await TypeSearchText(".rar");
         // The search itself decides when it is done; a fixed wait either races it or re-walks
         // every covered drive after it has already finished.
-        await WaitUntil(() => panel.FilesLocation is { IsQuery: true, State: LocationState.Ready }, 45000);
+        await WaitUntil(() => panel.FilesLocation.IsQuery && ui.QueryState(id)?.Execution.Phase is SearchViewPhase.Ready or SearchViewPhase.Empty, 45000);
         double scopedMs = Stopwatch.GetElapsedTime(entered).TotalMilliseconds;
         var query = panel.FilesLocation.Query;
         string scope = CompactUi.ScopeOf(query).Scope;
@@ -433,7 +433,7 @@ public sealed partial class MainForm : Form
 
         // Down moves from the search field onto the results.
         await SendKeyPress(Keys.Down);
-        await WaitUntil(() => panel.FilesLocation.UserMoved, 3000);
+        await WaitUntil(() => ui.QueryState(id).Items.Primary.Length > 0, 3000);
         // hits must be non-empty here; an empty result makes hits[0] throw, which fails the
         // exercise.
         Check(ui.QueryState(id).Items.Primary.Equals(hits[0].Path, StringComparison.OrdinalIgnoreCase),
@@ -454,7 +454,7 @@ public sealed partial class MainForm : Form
         // Enter with a pattern and no folder searches every covered drive, newest first.
         entered = Stopwatch.GetTimestamp();
         await SendKeyPress(Keys.Enter);
-        await WaitUntil(() => panel.FilesLocation is { IsQuery: true, State: LocationState.Ready }, 45000);
+        await WaitUntil(() => panel.FilesLocation.IsQuery && ui.QueryState(id)?.Execution.Phase is SearchViewPhase.Ready or SearchViewPhase.Empty, 45000);
         double everywhereMs = Stopwatch.GetElapsedTime(entered).TotalMilliseconds;
         var everywhere = panel.FilesLocation.Query;
         // A search with no folder scope has no fixed set of results to compare, so only the scope,
