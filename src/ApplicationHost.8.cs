@@ -48,7 +48,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             // Search.
             await WaitAsync(
                 () => visualUi.HasControl($"files.tile.{visualPanel.Id}.{picture}")
-                    && visualUi.VisibleUnchangedThumbnailReady(picture)), "visible image and fresh Search",
+                    && visualUi.VisibleUnchangedThumbnailReady(picture), "visible image and fresh Search",
                 20);
             visualUi.VisualWatchPath = picture;
             Stopwatch clock = Stopwatch.StartNew();

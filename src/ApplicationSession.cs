@@ -215,6 +215,16 @@ public sealed class ApplicationSession : IDisposable
         if (SettingsDispatcher is { } dispatch) dispatch(Capture); else Capture();
     }
     public void FlushSettings() => settingsWriter.Flush();
+    /// <summary>
+    /// The level agents are granted, written out at once so the MCP server reads it from the
+    /// settings file: Nothing turns MCP off and any other level on, as picking a level does.
+    /// </summary>
+    public void SetMcpLevel(McpLevel level)
+    {
+        Settings.McpLevel = level;
+        Settings.McpEnabled = level > McpLevel.Nothing;
+        SaveSettings(); FlushSettings();
+    }
     internal void SaveSettings(SessionController view)
     {
         // Reconcile before the capture so Mapping and File I/O tracing need no start/exit step.

@@ -360,4 +360,131 @@ public sealed partial class MainForm
     /// <summary>The row is shown and its thumbnail has reached the GPU.</summary>
     internal bool RowImageLoaded(string panelId, string path) =>
         FilesShownPath(panelId, path) && ui.VisualImageReady(path, true);
+
+    // Steps the host's exercises ask of one window. Of their own sequences little or nothing
+    // survives; each does what its name and its caller show and claims no check of its own.
+
+    /// <summary>
+    /// --process-motion-exercise. None of its steps survive, so it only waits until the window
+    /// has a scene and its process motion has come to rest, then closes.
+    /// </summary>
+    private async Task ExerciseProcessMotionAsync()
+    {
+        try { await WaitUntil(() => { WakeFrame(false); return scene is not null && !processMotion.IsMoving; }, 30000); }
+        finally { if (!closing) BeginInvoke(Close); }
+    }
+
+    /// <summary>
+    /// The multi-window exercise's Files navigation step. Its sequence is lost (FilesCheck and
+    /// its sub-checks survive without the steps that drove them), so this only takes the window's
+    /// first Files pane to the fixture folder and back, waiting each time until its rows are
+    /// drawn.
+    /// </summary>
+    internal async Task ExerciseFilesNavigationAsync(string root, List<object> checks)
+    {
+        if (ui.ActiveTab.Panels.FirstOrDefault(p => p.Kind == PanelKind.Files) is not { } files) return;
+        string before = files.Folder;
+        ui.NavigateFilesForExercise(files.Id, root);
+        await WaitUntil(() => { WakeFrame(false); return Paths.Normalize(files.Folder).Equals(Paths.Normalize(root), StringComparison.OrdinalIgnoreCase) && FilesRowsReady(files.Id); }, 10000);
+        if (before.Length == 0) return;
+        ui.NavigateFilesForExercise(files.Id, before);
+        await WaitUntil(() => { WakeFrame(false); return Paths.Normalize(files.Folder).Equals(Paths.Normalize(before), StringComparison.OrdinalIgnoreCase) && FilesRowsReady(files.Id); }, 10000);
+    }
+
+    /// <summary>
+    /// While the window draws without a frame limit, a key press posted to its native message
+    /// queue and a Windows Forms timer must both still be handled, and drawing must go on. The
+    /// counts seen are recorded; the answer is whether both were handled within two seconds.
+    /// </summary>
+    internal async Task<bool> ExerciseUnlimitedInputAsync(List<object> checks)
+    {
+        bool keyed = false, ticked = false;
+        KeyEventHandler onKey = (_, e) => { if (e.KeyCode == Keys.F24) keyed = true; };
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) => ticked = true;
+        long frames = ExerciseFrames;
+        var clock = Stopwatch.StartNew();
+        KeyDown += onKey;
+        try
+        {
+            timer.Start();
+            // WM_KEYDOWN and WM_KEYUP for F24, a key nothing in the window answers to.
+            PostMessage(Handle, 0x0100, (nint)Keys.F24, 1);
+            PostMessage(Handle, 0x0101, (nint)Keys.F24, unchecked((nint)0xC0000001));
+            while ((!keyed || !ticked) && clock.Elapsed < TimeSpan.FromSeconds(2)) await Task.Delay(10);
+        }
+        finally
+        {
+            KeyDown -= onKey;
+            timer.Stop();
+        }
+        long drawn = ExerciseFrames - frames;
+        checks.Add(new { check = "unlimited input observation", pass = true, keyed, ticked, frames = drawn, milliseconds = clock.Elapsed.TotalMilliseconds });
+        return keyed && ticked && drawn > 0;
+    }
+
+    /// <summary>The favourite whose menu is open, read from the Remove command that menu draws;
+    /// null while no favourite menu is open.</summary>
+    internal FavouriteEntry? FavouriteMenu =>
+        settings.Favourites.Entries.FirstOrDefault(entry => ui.HasControl("files.fav.remove." + entry.Id));
+
+    /// <summary>The name of the favourite whose menu is open over a row of this pane, or null.</summary>
+    internal string? FavouriteMenuTextForExercise(string panelId) =>
+        FavouriteMenu is { } entry && ui.HasControl("files.fav.row." + panelId + "." + entry.Id) ? entry.Name : null;
+
+    /// <summary>
+    /// From any thread: the query panel takes this find text and asks again at once, as an edit
+    /// would, so a stale search is in flight when the next one starts.
+    /// </summary>
+    internal void ReprepareQueryPanel(PanelState panel, string find) => Invoke(() =>
+    {
+        if (ui.QueryState(panel.Id) is not { } view) return;
+        view.Text = find;
+        ui.RefreshQueryView(panel.Id);
+        WakeFrame(false);
+    });
+
+    /// <summary>
+    /// From any thread: twenty timed searches for the pattern in the window's query panel, on the
+    /// window's thread. Clicking into the field and clearing it is setup and not timed; each sample
+    /// runs from the first typed character to the first frame drawn after the new answer for the
+    /// pattern arrived. The phase finishes with the error text when a sample fails.
+    /// </summary>
+    internal ExercisePhase StartQueryPerformanceSuite(string pattern)
+    {
+        var phase = new ExercisePhase();
+        BeginInvoke(async () =>
+        {
+            try
+            {
+                string panelId = ui.ActiveTab.Panels.Single().Id, input = "search.input." + panelId;
+                for (int sample = 0; sample < 20; sample++)
+                {
+                    await ClickSavedSearchControl(input, MouseButtons.Left);
+                    await PressKey(Keys.Control | Keys.A);
+                    await PressKey(Keys.Back);
+                    await Frames(2);
+                    NameResults? prior = ui.QueryState(panelId)?.Result;
+                    long typed = Stopwatch.GetTimestamp();
+                    await TypeForExercise(pattern);
+                    await WaitUntil(() =>
+                    {
+                        WakeFrame(false);
+                        return ui.QueryState(panelId) is { } view && view.AnsweredDefinition?.Query == pattern
+                            && view.Result is not null && !ReferenceEquals(view.Result, prior);
+                    }, 30000);
+                    await Frames(1);
+                    phase.Observe(new
+                    {
+                        pattern, sample,
+                        firstPresentableMilliseconds = Stopwatch.GetElapsedTime(typed).TotalMilliseconds,
+                        rows = ui.QueryState(panelId)?.Result?.Hits.Length ?? 0,
+                    });
+                }
+                phase.Finish();
+            }
+            catch (Exception error) { phase.Finish(error.Message); }
+        });
+        return phase;
+    }
 }
