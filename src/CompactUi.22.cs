@@ -226,7 +226,7 @@ public sealed partial class CompactUi : System.IDisposable
     /// direction; numeric columns open descending, like Task Manager; a column with no field cannot be
     /// sorted at all.</summary>
     internal static void SetupSortColumn(string label, FilterField? field, FilterField current, bool descending,
-        float pixels, bool numeric = false, bool hidden = false, bool keep = false)
+        float pixels, bool numeric = false, bool hidden = false, bool keep = false, bool matchesText = false)
     {
         var flags = ImGuiTableColumnFlags.WidthFixed;
         // An optional column starts hidden unless it is the one sorted by.

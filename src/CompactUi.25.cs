@@ -107,7 +107,7 @@ public sealed partial class CompactUi : IDisposable
         if (mcpRecords.Count > McpRecordLimit) mcpRecords.RemoveRange(0, mcpRecords.Count - McpRecordLimit);
     }
     // The same work as bursts, so Changes can line it up with the person's own edits.
-    private IEnumerable<ActivityBurst> McpBursts() => mcpRecords.Where(r=>r.Refusal is null && r.Level>=McpLevel.Watch).Select(r => new ActivityBurst(r.Utc, r.Utc, BurstKind.Mcp, "MCP · " + r.Client, r.Summary, 1, "", r.Tool, false, ""));
+    private IEnumerable<ActivityBurst> McpBursts() => mcpRecords.Where(r=>r.Refusal is null && r.Level>=McpLevel.Arrange).Select(r => new ActivityBurst(r.Utc, r.Utc, BurstKind.Mcp, "MCP · " + r.Client, r.Summary, 1, "", r.Tool, false, ""));
 
     // The whole view as the clients will get it, taken as the user sees it rather than what
     // was asked for.

@@ -62,7 +62,7 @@ public sealed partial class CompactUi : IDisposable
         {
             // Only these four kinds carry a folder; the same set is checked again when a panel is
             // updated.
-            if (panelKind is not (PanelKind.FolderMap or PanelKind.Composition or PanelKind.Cardinality or PanelKind.Files))
+            if (panelKind is not (PanelKind.FolderMap or PanelKind.Composition or PanelKind.Timeline or PanelKind.Files))
                 throw new McpRefusal(which + ": a " + kind + " panel has no folder.");
             // Folder text is normalised before it is stored, so the panel is created with the
             // checked path, not the raw one.
@@ -143,7 +143,7 @@ public sealed partial class CompactUi : IDisposable
             panel.Folder = s.Folder ?? "";
             // A map left without a scan depth scans a drive root fully and any other folder only
             // at its direct level.
-            panel.ScanMode = s.Scan ?? (s.Folder is not null && IsDriveRoot(s.Folder) ? MapScanMode.Full : MapScanMode.Direct);
+            panel.ScanMode = s.Scan ?? (s.Folder is not null && IsDriveRoot(s.Folder) ? MapScanMode.Full : MapScanMode.Default);
         }
         else if (s.Folder is not null)
         {
@@ -226,7 +226,7 @@ public sealed partial class CompactUi : IDisposable
             throw new McpRefusal("scan must be one of " + string.Join(", ", McpScans.Keys) + ".");
         if (folder is not null)
         {
-            if (panel.Kind is not (PanelKind.FolderMap or PanelKind.Composition or PanelKind.Cardinality or PanelKind.Files))
+            if (panel.Kind is not (PanelKind.FolderMap or PanelKind.Composition or PanelKind.Timeline or PanelKind.Files))
                 throw new McpRefusal("A " + kind + " panel has no folder.");
             if (panel.Kind == PanelKind.FolderMap && !Directory.Exists(folder))
                 throw new McpRefusal("No folder " + folder + ".");

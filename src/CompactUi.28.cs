@@ -161,7 +161,7 @@ public sealed partial class CompactUi
         };
     }
 
-    private (string, Numerics.Vector4, string)[] Collectors()
+    private (string Label, Numerics.Vector4 Color, string Status)[] Collectors()
     {
         // This gives the status text for a collector that is not running: not chosen, paused with
         // everything, or chosen but waiting on demand from a panel.
@@ -175,7 +175,7 @@ public sealed partial class CompactUi
         var network = session.NetworkSnapshot;
         var io = session.FileIoSnapshot;
         var demand = session.Demand;
-        return new (string, Numerics.Vector4, string)[]
+        return new (string Label, Numerics.Vector4 Color, string Status)[]
         {
             ("Processes",
                 !session.ProcessEnabled ? Palette.Faint : processes.Error == null ? Palette.Ok : Palette.Warn,

@@ -291,7 +291,7 @@ public sealed partial class CompactUi : IDisposable
             ImGui.SameLine();
             DrawQueryViewButton(panel);
             ImGui.SameLine();
-            DrawQuerySaveButtons(panel, view);
+            DrawQuerySaveButtons(panel, view, false);
         }
         else
         {
@@ -302,7 +302,7 @@ public sealed partial class CompactUi : IDisposable
             {
                 DrawItemViewSizes(panel);
                 Separator();
-                DrawQuerySaveButtons(panel, view, prefix: true);
+                DrawQuerySaveButtons(panel, view, menu: true);
                 if (ImGui.MenuItem("Background service…")) ShowService();
                 EndPopup();
             }
@@ -430,7 +430,7 @@ public sealed partial class CompactUi : IDisposable
         }
         ItemRelief(Relief.Sunken);
         Record("search.modified." + panel.Id);
-        Overridden(overrides.Dates);
+        Overridden(overrides.Date);
         definition = view.Definition;
         if (definition.Dates == SearchDateMode.Custom)
         {

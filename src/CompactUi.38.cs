@@ -128,7 +128,7 @@ public sealed partial class CompactUi
         var openScope = CrumbButton(scopeLabel, scopeWidth, height, Palette.Body);
         ImGui.PopID();
         if (openScope) {
-            BrowseTo(panel, scope ?? "", recordHistory: true);
+            BrowseTo(panel, scope ?? "", byUser: true);
         }
         Record($"files.query.scope.{panel.Id}");
         Tip((scope == null ? "Searching every covered drive" : $"Searching {scope} and its subfolders")
@@ -209,7 +209,7 @@ public sealed partial class CompactUi
             Record = "files.address",
             Path = QueryCommand(view),
             Hint = "A folder, a search, or a folder then a search",
-            Go = path => BrowseTo(panel, path, recordHistory: true),
+            Go = path => BrowseTo(panel, path, byUser: true),
             Typed = text => GoToAddress(panel, text)
         };
 

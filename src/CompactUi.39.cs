@@ -204,6 +204,8 @@ public sealed partial class CompactUi : IDisposable
         // the value's length + 1, even when the limit is lower.
         if (InputText("##" + key, ref value, (uint)Math.Max(limit, value.Length + 1), ImGuiInputTextFlags.None))
             d.Change(_ => body[key] = value);
+        // A folder field being typed into counts as the folder picker being open.
+        if (key == "folder" && ImGui.IsItemActive()) folderPickerFrame = ImGui.GetFrameCount();
         if (record.Length > 0) Record(record);
     }
     private static string EditorSourceName(string name) => name switch

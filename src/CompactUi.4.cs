@@ -110,7 +110,7 @@ public sealed partial class CompactUi : IDisposable
     readonly Dictionary<string, SearchView> searches = new(StringComparer.Ordinal);
     internal Func<DateTimeOffset> SearchClock { get; set; } = () => DateTimeOffset.UtcNow;
     readonly SearchRowStore recentQueryRows = new();
-    readonly Dictionary<string, (NameHit[] Rows, BrowseEntry[] Entries)> queryRows = new(StringComparer.Ordinal);
+    readonly Dictionary<string, (NameHit[] Hits, BrowseEntry[] Entries)> queryRows = new(StringComparer.Ordinal);
     readonly Dictionary<string, RecycleView> recycleViews = new(StringComparer.Ordinal);
     readonly ResultItems quickLocalItems = new(), quickIndexedItems = new();
     string saveSearchPanel = "", saveSearchName = "", saveSearchParent = "root";
@@ -190,7 +190,7 @@ public sealed partial class CompactUi : IDisposable
         Settings.Workspaces = WorkspaceLayout.Defaults();
         Settings.ActiveWorkspace = Math.Clamp(Settings.ActiveWorkspace, 0, Settings.Workspaces.Count - 1);
     }
-    public void SwitchTab(int index, bool browseOnly = false)
+    public void SwitchTab(int index, bool browseOnly = false, bool restoreSelection = true)
     {
         // Invalid indexes and the current tab are ignored, so nothing is saved or reactivated
         // without a real change.
@@ -201,15 +201,17 @@ public sealed partial class CompactUi : IDisposable
         // Drag and rename state belong to the tab being left and are dropped before activation.
         dragPanel = null;
         renameTab = null;
-        Activate(previous, ActiveTab, browseOnly);
+        Activate(previous, ActiveTab, browseOnly, restoreSelection: restoreSelection);
         session.SaveSettings();
         presentationChanged();
     }
-    void Activate(WorkspaceTab previous, WorkspaceTab next, bool browseOnly = false, bool reopenMap = false)
+    void Activate(WorkspaceTab previous, WorkspaceTab next, bool browseOnly = false, bool reopenMap = false,
+        bool preloadInactivePanels = true, bool restoreSelection = true)
     {
         // The outgoing tab's selection is recorded before the session switches, and
-        // lastSelectionKey keeps its key after Selected is cleared.
-        RememberRecipeSelection(previous, Selected);
+        // lastSelectionKey keeps its key after Selected is cleared. A switch that does not restore
+        // selections (a tab a client just built) leaves the outgoing record alone.
+        if (restoreSelection) RememberRecipeSelection(previous, Selected);
         session.ActivateTab(next, browseOnly, reopenMap);
         // The spectated app is read after ActivateTab so it matches the new tab's request.
         syncedMapApp = session.InvestigationRequest.Spectate is { } spectate ? InstrumentProjector.WatchKey(spectate) : "";

@@ -446,7 +446,7 @@ public sealed partial class CompactUi : IDisposable {
 	static bool InputTextWithHint(string label, string hint, ref string text, uint maxLength, InputTextFlags flags = InputTextFlags.None) { var edited = ImGui.InputTextWithHint(label, hint, ref text, maxLength, flags); ItemRelief(Relief.Sunken); return edited; }
 	static bool InputInt(string label, ref int value) { var edited = ImGui.InputInt(label, ref value, 0, 0); ItemRelief(Relief.Sunken); return edited; }
 	static bool InputTextMultiline(string label, ref string text, uint maxLength, Vector2 size, InputTextFlags flags = InputTextFlags.None) { var edited = ImGui.InputTextMultiline(label, ref text, maxLength, size, flags); ItemRelief(Relief.Sunken); return edited; }
-	static (ImDrawListPtr list, Vector2 min, Vector2 max) NextFrame(float width) {
+	static (ImDrawListPtr DrawList, Vector2 Min, Vector2 Max) NextFrame(float width) {
 		var min = ImGui.GetCursorScreenPos();
 		return (ImGui.GetWindowDrawList(), min, min + new Vector2(width, ImGui.GetFrameHeight()));
 	}

@@ -117,11 +117,13 @@ public sealed partial class CompactUi : IDisposable
 
     private static BrowseEntry ResultEntry(NameHit hit) => new(hit.Path, hit.Name, hit.IsDirectory, hit.Bytes, hit.ModifiedUtc, false) { SizeKnown = hit.SizeKnown };
 
-    private void ReconcileResultSelection(ResultItems items, string panelId, bool takeFocus = false)
+    private void ReconcileResultSelection(ResultItems items, string panelId, bool takeFocus = false, bool preview = true)
     {
         items.ReconcilePrimary();
         if (panelId is null) return;
         SyncQueryFilesSelection(panelId, items);
+        // Without preview the selection is only kept in step; inspection stays where it is.
+        if (!preview) return;
         if (takeFocus) focusedPanel = panelId;
         if (items.PrimaryHit is { } hit)
         {
@@ -255,7 +257,7 @@ public sealed partial class CompactUi : IDisposable
         if (io.KeyCtrl && ImGui.IsKeyPressed(ImGuiKey.C, false))
         {
             var paths = items.Hits.Where(h => items.Selected.Contains(h.Path)).Select(h => h.Path).ToArray();
-            if (paths.Length > 0) Shell(_ => ShellActions.ClipboardSet(paths));
+            if (paths.Length > 0) Shell(_ => ShellActions.ClipboardSet(paths, false));
         }
     }
 

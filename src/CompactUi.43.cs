@@ -509,11 +509,12 @@ public sealed partial class CompactUi : IDisposable
     }
 
     private bool IconButton(string id, Icon icon, string tip, bool enabled = true, bool active = false,
-        float? size = null, bool framed = false, bool dropdown = false, bool linked = false)
-        => IconButton(id, icon, tip, scale, enabled, active, size, framed, dropdown, linked);
+        float? size = null, bool framed = false, bool dropdown = false, bool linked = false, bool hot = false)
+        => IconButton(id, icon, tip, scale, enabled, active, size, framed, dropdown, linked, hot);
 
     internal static bool IconButton(string id, Icon icon, string tip, float scale, bool enabled = true,
-        bool active = false, float? size = null, bool framed = false, bool dropdown = false, bool linked = false)
+        bool active = false, float? size = null, bool framed = false, bool dropdown = false, bool linked = false,
+        bool hot = false)
     {
         float dim = size ?? MathF.Round(22 * scale);
         ImGui.BeginDisabled(!enabled);
@@ -537,8 +538,9 @@ public sealed partial class CompactUi : IDisposable
                 : latched ? Relief.Pressed : Relief.Raised);
         }
         Vector2 c = (min + max) / 2f + (latched ? new Vector2(Bevel.Line) : Vector2.Zero);
+        // A hot icon (a favourite already kept, say) stays lit in the watch colour.
         uint color = Palette.U(!enabled ? Palette.Faint : linked ? Palette.LinkedEdge
-            : hovered || active ? Palette.Primary : Palette.Body);
+            : hot ? Palette.Watched : hovered || active ? Palette.Primary : Palette.Body);
         DrawIcon(draw, icon, c - new Vector2(dropdown ? 4 * scale : 0, 0), dim * .5f, color, scale);
         if (dropdown) DrawIcon(draw, Icon.Down, c + new Vector2(8 * scale, 0), 7 * scale, color, scale);
         Tip(tip);

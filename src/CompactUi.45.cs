@@ -87,7 +87,7 @@ public sealed partial class CompactUi : IDisposable
                 long fold = all?.Where(k => k.Id > 0 && (k.IsDirectory && !state.Open.Contains(k.Path) || !k.IsDirectory)).Sum(k => k.TotalBytes) ?? 0;
                 // A synthetic summary row with Id -1 and a path that no real entry uses. Rows are
                 // recognised as summary rows by the Id and the "+ " name prefix.
-                rows.Add((new DiskEntry { Name = $"+ {hidden:N0} more items inside", Path = System.IO.Path.Combine(e.Path, "\u27e8more\u27e9"), TotalBytes = plussed + fold, IsDirectory = false, Id = -1 }, depth + 1, e.TotalBytes));
+                rows.Add((new DiskEntry(-1, System.IO.Path.Combine(e.Path, "\u27e8more\u27e9"), e.Path, $"+ {hidden:N0} more items inside", false, 0, null, 0, plussed + fold), depth + 1, e.TotalBytes));
             }
         }
         // Rows are stored on the panel state so SizeTreeRows can report the last drawn layout to
@@ -338,6 +338,9 @@ public sealed partial class CompactUi : IDisposable
     {
         var request = session.InvestigationRequest;
         int offset = FilterDomain.Processes == domain ? request.ProcessOffset : request.ConnectionOffset;
+        // Moves this domain's page, leaving the other domains where they are.
+        void Page(int value) => session.SetInvestigation(FilterDomain.Processes == domain
+            ? request with { ProcessOffset = value } : request with { ConnectionOffset = value });
         // Previous clamps to 0, so a short final step back lands on the first page.
         ImGui.BeginDisabled(Frozen || offset == 0); if (SmallButton("Previous")) Page(System.Math.Max(0, offset - request.PageSize)); ImGui.EndDisabled();
         // An empty page shows "0–offset", so offset + 1 is not shown for a page with no rows.

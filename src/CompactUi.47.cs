@@ -59,7 +59,7 @@ public sealed partial class CompactUi : IDisposable
         var win = (p.LongSpan ? this.instruments.LongWindow : null) ?? this.instruments.ActivityWindow;
         // Upper-cased so it compares with row keys, which are assumed to be upper-cased normalized
         // paths; an empty subject matches no row.
-        var subject = this.PanelInputs.SubjectApp(tab) is { Kind: SpectateKind.Application } app ? InvestigationProjector.NormalizeExecutable(app.Identity).ToUpperInvariant() : "";
+        var subject = PanelInputs.SubjectApp(tab) is { Kind: SpectateKind.Application } app ? InvestigationProjector.NormalizeExecutable(app.Identity).ToUpperInvariant() : "";
         var shown = (all ?? []).Where(r => this.Shown(p, r.Name, [r.ExecutablePath]));
         shown = sort switch
         {
@@ -359,7 +359,7 @@ public sealed partial class CompactUi : IDisposable
         // fallback always sorts descending whatever SortDescending says.
         return new(panel.Id, InvestigationProjector.NormalizeExecutable(subject.Identity),
             WorkspaceLayout.EffectiveFilter(tab, panel).Normalize().Text,
-            parsed ? (TraceFileSort)panel.SortColumn : TraceFileSort.LastUtc,
+            parsed ? (TraceFileSort)panel.SortColumn : TraceFileSort.Last,
             !parsed || panel.SortDescending);
     }
 

@@ -33,7 +33,7 @@ public sealed partial class CompactUi : IDisposable
 			() => ShellMenus.NewMenuAsync(folder), items => items);
 		if (!menu.Ready || catalog == null)
 		{
-			TextDisabled("Asking Windows…", warning: false);
+			TextDisabled("Asking Windows…");
 			// Keeps frames coming while Windows answers, so the list appears without waiting for
 			// input.
 			this.Animated = true;
@@ -51,7 +51,7 @@ public sealed partial class CompactUi : IDisposable
 		if (menu.Error.Length > 0)
 		{
 			ImGui.PushTextWrapPos(ImGui.GetFontSize() * 24f);
-			TextDisabled("Windows' own list is unavailable, so these come from the registry: " + menu.Error, warning: false);
+			TextDisabled("Windows' own list is unavailable, so these come from the registry: " + menu.Error);
 			ImGui.PopTextWrapPos();
 		}
 		EndMenu();

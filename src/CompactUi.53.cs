@@ -99,7 +99,7 @@ public sealed partial class CompactUi : IDisposable
 
     /// <summary>One MCP access, for the log.</summary>
     internal sealed record McpRecord(DateTime Utc, string Client, string Tool, McpLevel Level,
-        string Summary, string Refusal, string? WindowId = null);
+        string Summary, string? Refusal = null, string? WindowId = null);
     internal sealed class McpSessionState
     {
         internal int Pending;

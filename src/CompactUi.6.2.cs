@@ -195,9 +195,9 @@ public sealed partial class CompactUi
         internal async Task ApplyAsync()
         {
             var reply = await Task.Run(send ??= Send);
-            ui.indexStatus = reply.Full;
-            // A failed reply with an empty failure text shows its state instead.
-            ui.indexFailure = reply.Ok ? null : reply.Failure is null or "" ? reply.State : reply.Failure;
+            ui.indexStatus = reply.State;
+            // A reply with an error code is a failure; its state says what went wrong.
+            ui.indexFailure = reply.ErrorCode.Length == 0 ? null : reply.State;
         }
 
         internal IndexReply Send()

@@ -139,7 +139,7 @@ public sealed partial class CompactUi : IDisposable
             // with inputs that were copied above.
             work = Task.Run(async () => preparedPage ?? await CaptureMcpPanel(copy, owner, panel, stamp, request, query,
                 filter, frozen, data, app, family, context, familyDisk, recycling, favouriteRows, folderUse,
-                processMonitoring, networkMonitoring, demand, mapCoverage, privateRoots, prepareHook, stop.Token), stop.Token);
+                processMonitoring, networkMonitoring, demand, mapCoverage, privateRoots, prepareHook, stop.Token, offset, limit), stop.Token);
             var result = await work.WaitAsync(stop.Token);
             // WaitAsync can finish just as the timer fires, so the timeout is checked again before
             // any state is read.
@@ -163,7 +163,7 @@ public sealed partial class CompactUi : IDisposable
 
             // List and recipe results get their state and sample time from the live collector
             // snapshot taken before preparation, not from the table.
-            if (!frozen && copy.Kind == PanelKind.List && copy.ListOf == ListMode.Processes)
+            if (!frozen && copy.Kind == PanelKind.List && copy.ListOf == ListMode.Programs)
                 result = result with { State = !data.ProcessesOn
                         ? pausedAll || !processMonitoring ? "paused" : "idle"
                         : result.State,

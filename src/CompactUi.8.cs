@@ -47,7 +47,7 @@ public sealed partial class CompactUi : IDisposable
                 {
                     // Resolve is given the current local time, which is why date queries must be
                     // refreshed.
-                    everywhereResolved = new SearchDefinition(text, null, true, SearchKind.All, SearchDateMode.Any,
+                    everywhereResolved = new SearchDefinition(text, null, true, SearchKind.Both, SearchDateMode.Any,
                         null, null, currentSort, descending).Resolve(DateTimeOffset.Now) with
                         { ClientId = everywhereClientId };
                     everywhereResolveError = "";

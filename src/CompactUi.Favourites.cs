@@ -21,8 +21,7 @@ public sealed partial class CompactUi
                 room, entry.Group, target.Item1?.ModifiedUtc?.Ticks ?? 0,
                 entry.Shortcut && !entry.Directory && target.Item1?.SizeKnown == true
                     ? target.Item1.Bytes : null,
-                false, target.Item2, entry.SavedSearch, sizeKnownAtLoad: false,
-                placeName: entry.Place)
+                false, target.Item2, entry.SavedSearch, place: entry.Place)
             : ImGui.Selectable("##favourite", view.FavouriteSelected.Contains(entry.Id),
                 ImGuiSelectableFlags.AllowDoubleClick, room);
         var rowMin = ImGui.GetItemRectMin();
@@ -405,10 +404,7 @@ public sealed partial class CompactUi
             var added = await ShellActions.AddFavouriteLinksAsync(Settings, group, paths);
             if (added.Count == 0) return;
             SaveFavourites();
-            foreach (var panel in panels)
-                if (panel.FavouriteGroupId == group && panel.FilesList.Sort == FileSort.Custom)
-                    panel.FilesList.Fixed = null;
-            foreach (var id in added) AnimateFavouriteAddition(id);
+            foreach (var id in added) AnimateFavouriteAddition(group, id);
             favouriteNotice = added.Count == 1 ? "Shortcut added" : added.Count + " shortcuts added";
         });
     }

@@ -6,8 +6,8 @@ namespace BrariVo;
 
 public sealed partial class CompactUi
 {
-    private async Task RunRecipeAsync(PanelState p, RecipeState state, string recipe, ParsedRecipe parsed, IndexData data,
-        QueryContext context, FilterQuery filter, FilterQuery panelFilter, Workspace owner, string? bound, string origin,
+    private async Task RunRecipeAsync(PanelState p, RecipeState state, Recipe recipe, RecipeParser.Parsed parsed, RecipeData data,
+        RecipeQueryContext context, string filter, FilterQuery panelFilter, WorkspaceTab owner, string? bound, string origin,
         Func<string> currentOrigin, string key, bool scan, CancellationTokenSource cancellation)
     {
         try
@@ -49,7 +49,7 @@ public sealed partial class CompactUi
             // A run that is not a scan repeats after one second. Saved results wait the search
             // debounce, live results two seconds, and other scan phases the page walk limit.
             double delayMs = !scan ? 1
-                : result.Coverage?.Availability == "saved" ? SearchDebounceMs
+                : result.Coverage?.Availability == "saved" ? SearchDebounceMs.TotalSeconds
                 : result.Coverage?.Phase == "Live" ? 2 : PageWalkLimit;
             // The next run waits at least ten times the measured query time, so a query taking 50
             // ms is not repeated for 500 ms even when delayMs is smaller. delayMs is in seconds

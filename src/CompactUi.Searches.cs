@@ -37,7 +37,7 @@ public sealed partial class CompactUi {
         // sort, falling back to name. A negative column means descending.
         SearchDefinition fresh = panel.Kind == PanelKind.Files && panel.FilesLocation.IsQuery
             ? panel.FilesLocation.Query ?? new("", null, true, SearchKind.Both, SearchDateMode.Any, null, null, SearchSort.Modified, true)
-            : new("", null, true, SearchKind.Name, SearchDateMode.Any, null, null,
+            : new("", null, true, SearchKind.Both, SearchDateMode.Any, null, null,
                 (SearchSort)(panel.SortColumn >= 0 && panel.SortColumn < searchSorts.Length ? (int)searchSorts[panel.SortColumn] : (int)SearchSort.Name), panel.SortColumn < 0 || panel.SortDescending);
         // Only file lenses restore a stored page offset. Other panels ask for keyboard focus on
         // their first draw.
@@ -240,28 +240,10 @@ public sealed partial class CompactUi {
         // of an unchanged request leave the phase alone.
         if (changed || view.Execution.Phase == SearchViewPhase.Failed && !waitingForRetry)
             view.Execution.Begin(view.Result != null, DateTime.UtcNow, quiet);
-        Enqueue(async () => {
-            try {
-                // Sends the revision already shown, so the backend can report whether anything
-                // changed since then.
-                var answer = request with { Revision = view.Result?.RevisionUtc };
-                var result = await session.QueryAsync(answer, cancel.Token);
-                PrepareRows(result.Hits);
-                // Paging is reset only when a changed request had carried a revision and the
-                // answer still lands on a later page.
-                var outcome = new QueryAnswer(result, request, definition, generation, SearchClock.Invoke().UtcDateTime, quiet, changed && request.Revision != null && result.Page > 0);
-                HoldOrApply(panel, view, cancel.Token, outcome);
-            } catch (OperationCanceledException) {
-            } catch (InvalidOperationException exception) {
-                // a superseded request leaves the view's phase alone
-                if (view.Generation == generation && view.Execution.Drive(exception) is { } note)
-                    view.Execution.Fail(note.Message, note.BackendRestarted, note.StartedUtc);
-            } catch (Exception exception) {
-                // Any other failure counts as a failure without a backend restart. Answers from
-                // superseded generations are ignored.
-                if (view.Generation == generation) view.Execution.Fail(exception.Message, false);
-            }
-        });
+        // The run debounces edits, reads the index revision and applies or holds its answer.
+        Run(new QueryRun { cancel = cancel, ui = this, generation = generation, view = view, changed = changed,
+            waitingForRetry = waitingForRetry, request = request, definition = definition, quiet = quiet, cause = cause,
+            panel = panel }.RunAsync);
     }
     void ApplyQueryAnswer(PanelState panel, SearchView view, QueryAnswer outcome) {
         view.Result = outcome.Result;
@@ -315,7 +297,7 @@ public sealed partial class CompactUi {
         var view = QueryOf(panel);
         SyncSavedSearchLocation(panel, view);
         DrawQueryControls(panel, view);
-        DrawQueryResults(panel, view);
+        DrawQueryResults(panel, view, false);
         DrawQueryHelpPopup();
     }
 }

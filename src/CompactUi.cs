@@ -18,8 +18,8 @@ public sealed partial class CompactUi : IDisposable
         // Several paths show no size at all, so no background work is started for them.
         if (paths.Length != 1) return;
         // Only one item says what it is, what size and how many files, before anything asks for confirmation.
-        uint generation = session.Generation;
-        _ = Run(() => Task.Run(() =>
+        int generation = session.Generation;
+        Run(() => Task.Run(() =>
         {
             // Size and file count are read off the UI thread and may fail or be null; Retry wraps
             // each read by path.
@@ -385,7 +385,7 @@ public sealed partial class CompactUi : IDisposable
                 // task starts, so the ending works from one consistent view.
                 ProcessEntity[] live = session.ProcessSnapshot.Processes;
                 string? listProblem = EndListProblem();
-                _ = Run(() => Task.Run(() => session.ReportMessage(
+                Run(() => Task.Run(() => session.ReportMessage(
                     EndConfirmed(request, live, listProblem, Environment.ProcessId, (member, tree) => ShellActions.End(member.Pid, member.StartedUtc, member.StartTimeEstimated, tree)))));
                 close = true;
             }

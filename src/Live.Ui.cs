@@ -139,5 +139,136 @@ public static class UiFonts {
 public static class UiTheme {
     static readonly Dictionary<nint, ImGuiStyle> unscaledStyles = new();
     internal static void ForgetContext(nint context) => unscaledStyles.Remove(context);
+
+    /// <summary>
+    /// Sets the current context's style at a scale. The unscaled style is kept per context, so
+    /// each call scales from it rather than from an already scaled one, and a window keeps its own.
+    /// </summary>
+    public static unsafe void Apply(float scale) {
+        scale = float.IsFinite(scale) && scale > 0 ? scale : 1;
+        var context = ImGui.GetCurrentContext();
+        var style = ImGui.GetStyle();
+        if (!unscaledStyles.TryGetValue(context, out var unscaled)) {
+            Shape(style);
+            Colour(style);
+            unscaled = *style.NativePtr;
+            unscaledStyles[context] = unscaled;
+        }
+        *style.NativePtr = unscaled;
+        style.ScaleAllSizes(scale);
+        // Sizes land on whole pixels, and a window can never be made smaller than one.
+        style.WindowMinSize = Vector2.Max(Vector2.One, Round(style.WindowMinSize));
+        style.WindowPadding = Round(style.WindowPadding);
+        style.ItemSpacing = Round(style.ItemSpacing);
+        style.ItemInnerSpacing = Round(style.ItemInnerSpacing);
+        style.CellPadding = Round(style.CellPadding);
+        style.ScrollbarSize = MathF.Round(style.ScrollbarSize);
+        style.GrabMinSize = MathF.Round(style.GrabMinSize);
+        style.IndentSpacing = MathF.Round(style.IndentSpacing);
+    }
+
+    /// <summary>
+    /// Frames take the height every control row is drawn to, 22 units, whatever the font: the
+    /// padding shares what the text leaves above and below it.
+    /// </summary>
+    public static void FitControls(float fontSize, float scale) {
+        scale = float.IsFinite(scale) && scale > 0 ? scale : 1;
+        var style = ImGui.GetStyle();
+        float frame = MathF.Round(22 * scale);
+        style.FramePadding = new Vector2(MathF.Round(6 * scale), Math.Max(0, (frame - fontSize) / 2));
+    }
+
+    static Vector2 Round(Vector2 v) => new(MathF.Round(v.X), MathF.Round(v.Y));
+
+    /// <summary>Square corners, thin borders and the spacing the panels are laid out to, at 1x.</summary>
+    static void Shape(ImGuiStylePtr style) {
+        style.WindowPadding = new Vector2(8, 8);
+        style.FramePadding = new Vector2(6, 3);
+        style.ItemSpacing = new Vector2(6, 4);
+        style.ItemInnerSpacing = new Vector2(4, 4);
+        style.CellPadding = new Vector2(4, 2);
+        style.TouchExtraPadding = Vector2.Zero;
+        style.IndentSpacing = 14;
+        style.ScrollbarSize = 12;
+        style.GrabMinSize = 10;
+        style.WindowMinSize = new Vector2(32, 32);
+        style.WindowBorderSize = 1;
+        style.ChildBorderSize = 1;
+        style.PopupBorderSize = 1;
+        style.FrameBorderSize = 0;
+        style.TabBorderSize = 0;
+        style.WindowRounding = 0;
+        style.ChildRounding = 0;
+        style.FrameRounding = 0;
+        style.PopupRounding = 0;
+        style.ScrollbarRounding = 0;
+        style.GrabRounding = 0;
+        style.TabRounding = 0;
+        style.WindowTitleAlign = new Vector2(0, .5f);
+        style.SelectableTextAlign = new Vector2(0, .5f);
+        style.AntiAliasedLines = true;
+        style.AntiAliasedFill = true;
+    }
+
+    /// <summary>Every ImGui colour from the palette, so stock widgets sit with the hand-drawn ones.</summary>
+    static void Colour(ImGuiStylePtr style) {
+        void Set(ImGuiCol slot, Vector4 color) => style.Colors[(int)slot] = color;
+        Vector4 None = new(0, 0, 0, 0);
+        Set(ImGuiCol.Text, Palette.Body);
+        Set(ImGuiCol.TextDisabled, Palette.Muted);
+        Set(ImGuiCol.WindowBg, Palette.Card);
+        Set(ImGuiCol.ChildBg, None);
+        Set(ImGuiCol.PopupBg, Palette.Raised);
+        Set(ImGuiCol.Border, Palette.CardBorder);
+        Set(ImGuiCol.BorderShadow, None);
+        Set(ImGuiCol.FrameBg, Palette.Field);
+        Set(ImGuiCol.FrameBgHovered, Palette.Hover);
+        Set(ImGuiCol.FrameBgActive, Palette.Selected);
+        Set(ImGuiCol.TitleBg, Palette.Raised);
+        Set(ImGuiCol.TitleBgActive, Palette.Raised);
+        Set(ImGuiCol.TitleBgCollapsed, Palette.Raised);
+        Set(ImGuiCol.MenuBarBg, Palette.Raised);
+        Set(ImGuiCol.ScrollbarBg, Palette.Ground);
+        Set(ImGuiCol.ScrollbarGrab, Palette.BevelLight);
+        Set(ImGuiCol.ScrollbarGrabHovered, Palette.Faint);
+        Set(ImGuiCol.ScrollbarGrabActive, Palette.Muted);
+        Set(ImGuiCol.CheckMark, Palette.Primary);
+        Set(ImGuiCol.SliderGrab, Palette.BevelHi);
+        Set(ImGuiCol.SliderGrabActive, Palette.Primary);
+        Set(ImGuiCol.Button, Palette.Raised);
+        Set(ImGuiCol.ButtonHovered, Palette.Hover);
+        Set(ImGuiCol.ButtonActive, Palette.Card);
+        Set(ImGuiCol.Header, Palette.Selected);
+        Set(ImGuiCol.HeaderHovered, Palette.Hover);
+        Set(ImGuiCol.HeaderActive, Palette.Selected);
+        Set(ImGuiCol.Separator, Palette.CardBorder);
+        Set(ImGuiCol.SeparatorHovered, Palette.BevelHi);
+        Set(ImGuiCol.SeparatorActive, Palette.Primary);
+        Set(ImGuiCol.ResizeGrip, None);
+        Set(ImGuiCol.ResizeGripHovered, Palette.BevelHi);
+        Set(ImGuiCol.ResizeGripActive, Palette.Primary);
+        Set(ImGuiCol.Tab, Palette.Field);
+        Set(ImGuiCol.TabHovered, Palette.Hover);
+        Set(ImGuiCol.TabActive, Palette.Raised);
+        Set(ImGuiCol.TabUnfocused, Palette.Field);
+        Set(ImGuiCol.TabUnfocusedActive, Palette.Raised);
+        Set(ImGuiCol.PlotLines, Palette.Body);
+        Set(ImGuiCol.PlotLinesHovered, Palette.Primary);
+        Set(ImGuiCol.PlotHistogram, Palette.Disk);
+        Set(ImGuiCol.PlotHistogramHovered, Palette.Primary);
+        Set(ImGuiCol.TableHeaderBg, Palette.Raised);
+        Set(ImGuiCol.TableBorderStrong, Palette.CardBorder);
+        Set(ImGuiCol.TableBorderLight, Palette.Grid);
+        Set(ImGuiCol.TableRowBg, None);
+        Set(ImGuiCol.TableRowBgAlt, new Vector4(1, 1, 1, .025f));
+        Set(ImGuiCol.TextSelectedBg, Hex(0x2d4f73, .8f));
+        Set(ImGuiCol.DragDropTarget, Palette.LinkedEdge);
+        Set(ImGuiCol.NavHighlight, Palette.Primary);
+        Set(ImGuiCol.NavWindowingHighlight, Palette.Primary);
+        Set(ImGuiCol.NavWindowingDimBg, new Vector4(0, 0, 0, .5f));
+        Set(ImGuiCol.ModalWindowDimBg, new Vector4(0, 0, 0, .55f));
+    }
+
+    static Vector4 Hex(int rgb, float alpha) => Palette.Hex(rgb, alpha);
 }
 }

@@ -7,7 +7,7 @@ internal static class PopupGeometry
     /// <summary>Size a top-level modal for the current user interface scale and
     /// viewport.</summary>
     internal static Vector2 BoundedSize(
-        Vector2 viewport, float scale, float preferredWidth)
+        Vector2 viewport, float scale, float preferredWidth = 480f)
     {
         float width = Math.Max(1, float.IsFinite(viewport.X) ? viewport.X : 1);
         float height = Math.Max(1, float.IsFinite(viewport.Y) ? viewport.Y : 1);

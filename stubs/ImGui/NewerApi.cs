@@ -75,6 +75,16 @@ public static unsafe class ImGuiInternal
         public static bool BeginChild(string id, Vector2 size, ImGuiChildFlags childFlags, ImGuiWindowFlags flags) =>
             ImGui.BeginChild(id, size, (childFlags & ImGuiChildFlags.Borders) != 0, flags);
 
+        /// <summary>A modal without a close button, with window flags (later ImGui.NET has this overload).</summary>
+        public static bool BeginPopupModal(string name, ImGuiWindowFlags flags)
+        {
+            int length = System.Text.Encoding.UTF8.GetByteCount(name);
+            byte* bytes = stackalloc byte[length + 1];
+            fixed (char* chars = name) System.Text.Encoding.UTF8.GetBytes(chars, name.Length, bytes, length);
+            bytes[length] = 0;
+            return ImGuiNative.igBeginPopupModal(bytes, null, flags) != 0;
+        }
+
         /// <summary>Shows or hides the keyboard-navigation highlight (1.89: ImGuiContext::NavDisableHighlight).</summary>
         public static void SetNavCursorVisible(bool visible)
         {
