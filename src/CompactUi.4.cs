@@ -190,7 +190,7 @@ public sealed partial class CompactUi : IDisposable
         Settings.Workspaces = WorkspaceLayout.Defaults();
         Settings.ActiveWorkspace = Math.Clamp(Settings.ActiveWorkspace, 0, Settings.Workspaces.Count - 1);
     }
-    public void SwitchTab(int index, bool browseOnly = false, bool restoreSelection = true)
+    public void SwitchTab(int index, bool alt = false, bool restoreSelection = true)
     {
         // Invalid indexes and the current tab are ignored, so nothing is saved or reactivated
         // without a real change.
@@ -201,7 +201,8 @@ public sealed partial class CompactUi : IDisposable
         // Drag and rename state belong to the tab being left and are dropped before activation.
         dragPanel = null;
         renameTab = null;
-        Activate(previous, ActiveTab, browseOnly, restoreSelection: restoreSelection);
+        // A switch with Alt only browses the tab; its map is not reopened.
+        Activate(previous, ActiveTab, alt, restoreSelection: restoreSelection);
         session.SaveSettings();
         presentationChanged();
     }

@@ -77,7 +77,7 @@ public sealed partial class CompactUi : IDisposable
             var mapCoverage = frozen || copy.Kind != PanelKind.FolderMap
                 ? null : McpMapState(owner, panel, owner == ActiveTab
                     && panel.Folder.Equals(session.Status.Root, StringComparison.OrdinalIgnoreCase), session.OpenRoots);
-            Action? prepareHook = McpPanelPreparationForExercise;
+            Func<CancellationToken, Task>? prepareHook = McpPanelPreparationForExercise;
             // Empty roots are dropped before normalising, so only real folders take part in the
             // prefix test.
             var privateRoots = new[]

@@ -237,8 +237,8 @@ public sealed partial class CompactUi
     internal int OutcomeProbeForExercise => searches.Values.Count(view => view.Result != null);
 
     /// <summary>Whether a recipe panel's result is ready.</summary>
-    internal bool CustomReadyForExercise(PanelState panel) =>
-        recipeStates.TryGetValue(panel.Id, out var state) && state.Ready && state.Result != null;
+    internal bool CustomReadyForExercise(string panelId) =>
+        recipeStates.TryGetValue(panelId, out var state) && state.Ready && state.Result != null;
 
     /// <summary>Lines on the map that join the selection to another program on this PC.</summary>
     internal (SceneItem Program, SceneItem Connection)[] MapConnectionLinks()

@@ -199,10 +199,10 @@ public sealed partial class CompactUi
         InvestigationRequest request, SearchDefinition? query, FilterQuery filter, bool frozen, RecipeData data,
         SpectateTarget? app, HashSet<string>? family, RecipeQueryContext? context, DiskSnapshot familyDisk,
         RecycleSnapshot recycling, FavouriteEntry[] favouriteRows, FolderUseEntry[] folderUse, bool processMonitoring,
-        bool networkMonitoring, CollectorDemand demand, object? mapCoverage, string[] privateRoots, Action? prepareHook,
+        bool networkMonitoring, CollectorDemand demand, object? mapCoverage, string[] privateRoots, Func<CancellationToken, Task>? prepareHook,
         CancellationToken token, int offset = 0, int limit = McpPanelRowLimit)
     {
-        prepareHook?.Invoke();
+        if (prepareHook != null) await prepareHook(token).ConfigureAwait(false);
         token.ThrowIfCancellationRequested();
         var now = DateTime.UtcNow;
         switch (copy.Kind)

@@ -39,7 +39,7 @@ public sealed partial class CompactUi
     // Exercise and test hooks.
     internal Func<SearchRequest, CancellationToken, NameResults>? QueryFindForExercise { get; set; }
     internal Func<CancellationToken, string>? QueryRevisionForExercise { get; set; }
-    internal Action? McpPanelPreparationForExercise { get; set; }
+    internal Func<CancellationToken, Task>? McpPanelPreparationForExercise { get; set; }
     internal bool TestFailNextPanel { get; set; }
     string? testEditText, testRenameText, testExportPath;
 
