@@ -88,6 +88,7 @@ public sealed class ApplicationSession : IDisposable
     public FileIoSnapshot FileIoSnapshot => Volatile.Read(in fileIoSnapshot);
     public SessionActivity[] ActivityEntries => Volatile.Read(in activityEntries);
     public PlaceSnapshot Places => placeHistory.Snapshot;
+    internal void RecordPeerPlaces(IEnumerable<NetworkFlow> flows) => placeHistory.Record(flows, DateTime.UtcNow);
     public ProgramUsage Usage => Volatile.Read(in usage);
     public bool ProcessEnabled => processEnabled;
     /// <summary>Lets whichever controller owns the hosting window persist map/cap geometry during a save.</summary>

@@ -216,17 +216,9 @@ public sealed partial class CompactUi : IDisposable
             view.Below = null;
             // The first scan of a big tree takes a while; say so rather than sit blank.
             view.BelowSearching = true;
-            Run(async () =>
-            {
-                var listing = await session.Browser.ListBelowSnapshotAsync(folder,
-                    Settings.ShowHiddenFiles, session.Filter.HideRules(), token);
-                // A cancelled scan writes nothing, so a slow, superseded scan cannot overwrite a
-                // newer one's result.
-                if (token.IsCancellationRequested) return;
-                view.Below = session.Browser.ShowBelow(listing, session.Filter.Snapshot(), query).Snapshot;
-                view.BelowReadyFor = key;
-                view.BelowSearching = false;
-            });
+            // A cancelled scan writes nothing, so a slow, superseded scan cannot overwrite a
+            // newer one's result.
+            Run(() => DebouncedBelowAsync(view, key, folder, query, token));
         }
         // Until the scan for this key is ready, an empty listing is returned instead of null so
         // the list draws normally with no rows.

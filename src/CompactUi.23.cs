@@ -189,8 +189,7 @@ public sealed partial class CompactUi : IDisposable
                                 FilterField.ProcessGpuDecode or FilterField.ProcessGpuEncode or
                                 FilterField.ProcessGpuVideo or FilterField.ProcessGpuProcessing) => GpuLoadMask.Render,
                             var field0 => field0.ToProcessGpuMask(),
-                        },
-                        processesSortField);
+                        });
                 if (!McpStampMatches(ActiveTab, preparedStamp))
                     return;
                 // Only the first MapRowCap rows are kept for drawing; Total still counts all

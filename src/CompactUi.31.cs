@@ -568,7 +568,7 @@ public sealed partial class CompactUi
                     {
                         if (ImGui.MenuItem("Pause watching"))
                         {
-                            Run(() => session.CancelAsync());
+                            Run(() => Task.Run(session.CancelScan));
                         }
                         Record("map.pause");
                         Tip("Stops scanning and watching this map's folder; the map keeps what it shows. Resume reads it again.");

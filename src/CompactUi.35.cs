@@ -52,7 +52,7 @@ public sealed partial class CompactUi : IDisposable
         previewLoading = true;
         Run(async () =>
         {
-            preview = await session.ReadPreviewAsync(path, token);
+            await new PreviewLoad { path = path, token = token, ui = this }.LoadAsync();
             // A cancelled read leaves previewLoading alone, because a newer request now owns that
             // flag.
             if (!token.IsCancellationRequested)

@@ -188,9 +188,9 @@ public sealed partial class CompactUi
                 // than left to escape the background task.
                 if (File.Exists(path)) ShowInFolder(p, path);
                 else if (Directory.Exists(path)) BrowseTo(p, path);
-                else session.ReportMessage("Not a folder or file: " + path, true);
+                else session.ReportMessage("Not a folder or file: " + path);
             }
-            catch (Exception ex) { session.ReportMessage(ex.Message, true); }
+            catch (Exception ex) { session.ReportMessage(ex.Message); }
         });
     }
 

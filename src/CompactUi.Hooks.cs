@@ -226,6 +226,24 @@ public sealed partial class CompactUi
     internal IReadOnlySet<string> TexturedPathsForExercise =>
         visualTextures.Keys.Select(key => key.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>Holds pixels on the GPU as a folder's texture, in the cache the drawn rows use.</summary>
+    internal void HoldTextureForExercise(string folder, VisualPixels pixels)
+    {
+        ReleaseTextureForExercise(folder);
+        nint made = UploadImage?.Invoke(pixels.Width, pixels.Height, pixels.Rgba) ?? 0;
+        if (made == 0) return;
+        visualTextures[new FileVisualKey(folder, true, false, Math.Max(pixels.Width, pixels.Height))] =
+            new(made, null, pixels.Width, pixels.Height, pixels.Rgba.Length, ++visualClock);
+        visualTextureBytes += pixels.Rgba.Length;
+    }
+
+    /// <summary>Lets every texture held for a path go.</summary>
+    internal void ReleaseTextureForExercise(string path)
+    {
+        foreach (var pair in visualTextures.Where(pair => pair.Key.Path.Equals(path, StringComparison.OrdinalIgnoreCase)).ToArray())
+            ReleaseVisualTexture(pair.Key, pair.Value);
+    }
+
     /// <summary>How often each folder the active tab's Files panes list was opened, by path.</summary>
     internal IReadOnlyDictionary<string, FolderUse.Heat> FolderUsesForExercise =>
         ActiveTab.Panels.Where(p => p.Kind == PanelKind.Files && filesViews.ContainsKey(p.Id))

@@ -149,14 +149,19 @@ public static class GpuLoadFields
         FilterField.ProcessGpuProcessing => GpuLoadMask.Processing,
         _ => GpuLoadMask.Render,
     };
-}
 
-/// <summary>How far a disk measurement can be trusted: complete, or why not.</summary>
-public enum MeasurementState
-{
-    Complete,
-    Partial,
-    Stale,
-    AccessLimited,
-    Unsupported,
+    /// <summary>The engine kind a GPU engine type names, as the driver reports it ("3D", "Compute_0",
+    /// "VideoDecode", …); a type of no kind here is None and counts only towards Any.</summary>
+    public static GpuLoadMask EngineMask(string engineType) => engineType switch
+    {
+        "3D" or "GDI Render" => GpuLoadMask.Render,
+        "Copy" => GpuLoadMask.Copy,
+        "VideoDecode" => GpuLoadMask.Decode,
+        "VideoEncode" => GpuLoadMask.Encode,
+        "VideoProcessing" => GpuLoadMask.Processing,
+        _ when engineType.StartsWith("Compute", StringComparison.Ordinal) || engineType == "Cuda" => GpuLoadMask.Compute,
+        _ when engineType.StartsWith("Graphics", StringComparison.Ordinal) => GpuLoadMask.Render,
+        _ when engineType.StartsWith("Video", StringComparison.Ordinal) => GpuLoadMask.Video,
+        _ => GpuLoadMask.None,
+    };
 }

@@ -8,4 +8,20 @@ public sealed record DiskStatus(string Phase, string Root, long Entries, long Fi
 /// Exploration defaults to null, so readers must treat null as no exploration folders rather than
 /// an empty array.
 /// </summary>
-public sealed record DiskSnapshot(long Revision, string Root, string Focus, DiskEntry[] Entries, WorldActivity[] Activities, DiskStatus Status, ExplorationFolder[] Exploration = null);
+public sealed record DiskSnapshot(long Revision, string Root, string Focus, DiskEntry[] Entries, WorldActivity[] Activities, DiskStatus Status, ExplorationFolder[] Exploration = null)
+{
+    /// <summary>
+    /// How far these sizes can be trusted, read from the status: a scan still under way, stopped,
+    /// failed or limited to some folders is partial; a cached or provisional one may be behind the
+    /// disk; entries that could not be read leave it access limited.
+    /// </summary>
+    public MeasurementState State => Status switch
+    {
+        { Phase: "Opening" or "Scanning" or "Exploring" or "Resynchronizing" or "Catching up" or "Stopping" or "Cancelled" or "Error" } => MeasurementState.Partial,
+        { ProcessPathsOnly: true } => MeasurementState.Partial,
+        { Provisional: true } => MeasurementState.Stale,
+        { Phase: var phase } when phase.StartsWith("Cached", System.StringComparison.Ordinal) => MeasurementState.Stale,
+        { Errors: > 0 } => MeasurementState.AccessLimited,
+        _ => MeasurementState.Complete,
+    };
+}

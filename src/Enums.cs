@@ -248,6 +248,16 @@ public enum GraphStyle
     Area,
 }
 
+/// <summary>How far a disk measurement can be trusted: complete, or why not.</summary>
+public enum MeasurementState
+{
+    Complete,
+    Partial,
+    Stale,
+    AccessLimited,
+    Unsupported,
+}
+
 public enum IndexServiceState
 {
     NotInstalled,

@@ -72,4 +72,44 @@ public static class FolderUseTests
 
         Console.WriteLine($"PASS {checks} folder use checks.");
     }
+
+    /// <summary>
+    /// A Files panel read over MCP carries the Opens column: each listed folder with the visits
+    /// counted in it and below it, and nothing for a file or a folder never opened.
+    /// </summary>
+    public static async Task McpFilesAsync(string runtime, Action<bool, string> check)
+    {
+        string cache = Path.Combine(runtime, "folder-use-mcp-cache"), folder = Path.Combine(runtime, "folder-use-mcp");
+        Directory.CreateDirectory(cache);
+        Directory.CreateDirectory(Path.Combine(folder, "Often", "Inner"));
+        Directory.CreateDirectory(Path.Combine(folder, "Never"));
+        File.WriteAllText(Path.Combine(folder, "note.txt"), "");
+        using var session = new SessionController(cache);
+        // The Files panel sits on a tab that is not shown, so the rows come from the MCP read.
+        var settings = session.Settings;
+        var shown = WorkspaceLayout.CreateTab("Blank");
+        var files = WorkspaceLayout.CreateTab("Blank");
+        var panel = WorkspaceLayout.Create(PanelKind.Files)!;
+        panel.FilesLocation = FilesLocation.ForFolder(folder);
+        WorkspaceLayout.Place(files, panel, null, DockZone.Center, 0.5f);
+        settings.Workspaces = [shown, files];
+        settings.ActiveWorkspace = 0;
+        settings.McpLevel = McpLevel.Arrange;
+        settings.FolderUse =
+        [
+            new FolderUseEntry { Folder = Path.Combine(folder, "Often"), Score = 2, Opens = 2, LastUtc = DateTime.UtcNow },
+            new FolderUseEntry { Folder = Path.Combine(folder, "Often", "Inner"), Score = 1, Opens = 1, LastUtc = DateTime.UtcNow },
+        ];
+        using var ui = new CompactUi(session, () => { }, () => { }, () => { }, false) { RuntimeFolder = cache };
+
+        var answer = ui.McpAnswer("folder-use-tests", "get_panel",
+            JsonSerializer.SerializeToElement(new { panelId = panel.Id }), _ => { }, CancellationToken.None);
+        var payload = answer is Task<object> pending ? await pending : answer;
+        var reply = JsonSerializer.SerializeToElement(payload, payload.GetType());
+        // Opens is the column after the five every Files read carries; the first cell is the name.
+        var opens = reply.GetProperty("rows").EnumerateArray().ToDictionary(row => row[0].GetString()!, row => row[5]);
+        check(reply.GetProperty("columns")[5].GetString() == "Opens" && opens["Often"].GetInt32() == 3
+                && opens["Never"].ValueKind == JsonValueKind.Null && opens["note.txt"].ValueKind == JsonValueKind.Null,
+            "a Files panel read over MCP gives each folder its opens, with those below it, and a file none");
+    }
 }

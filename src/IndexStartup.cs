@@ -7,20 +7,31 @@ namespace BrariVo;
 /// </summary>
 internal static class IndexStartup
 {
-    internal static async Task EnsureAsync(bool automatic, string channel, CancellationToken token)
+    internal static Task EnsureAsync(bool automatic, string channel, CancellationToken token)
+        => EnsureAsync(automatic, channel, () => IndexClient.State(out _), () => IndexClient.Control(true),
+            () => IndexClient.Status(), chosen => IndexClient.Update(chosen), () => Task.Delay(1000, token), token);
+
+    /// <summary>
+    /// The service's state, start, status and update calls and the wait between polls are passed
+    /// in, so a test can stand in for the service.
+    /// </summary>
+    internal static async Task EnsureAsync(bool automatic, string channel, Func<IndexServiceState> state,
+        Func<bool> start, Func<IndexReply?> status, Func<string, IndexReply?> update, Func<Task> delay, CancellationToken token)
     {
-        IndexServiceState state = IndexClient.State(out _);
-        if (state is IndexServiceState.NotInstalled or IndexServiceState.Unknown) return;
-        if (state == IndexServiceState.Stopped && !IndexClient.Control(true)) return;
+        IndexServiceState current = state();
+        if (current is IndexServiceState.NotInstalled or IndexServiceState.Unknown) return;
+        if (current == IndexServiceState.Stopped && !start()) return;
+        // With updates off there is nothing to ask the service for.
+        if (!automatic) return;
         // A started service takes a moment to open its pipe; it is given half a minute.
         for (int attempt = 0; attempt < 30 && !token.IsCancellationRequested; attempt++)
         {
-            if (IndexClient.Status() is { } status)
+            if (status() is { } reply)
             {
-                if (automatic && status.Version != AppVersion.Number) IndexClient.Update(channel);
+                if (reply.Version != AppVersion.Number) update(channel);
                 return;
             }
-            await Task.Delay(1000, token).ConfigureAwait(false);
+            await delay().ConfigureAwait(false);
         }
     }
 }

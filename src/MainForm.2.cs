@@ -301,6 +301,29 @@ public sealed partial class MainForm : Form
         WakeFrame(false);
     }
 
+    // The picture of a file goes onto the GPU as a folder's texture, held the way drawn rows hold
+    // theirs; the folder is remembered under the file, so ForgetTexturedForExercise lets it go.
+    internal async Task InstallTextureForExercise(string file, string folder)
+    {
+        var picture = await Task.Run(() => FileContents.Preview(file, CancellationToken.None));
+        if (closing || IsDisposed || picture.Kind != PreviewKind.Image) return;
+        renderer?.ActivateContext();
+        ui.HoldTextureForExercise(folder, new VisualPixels(picture.Width, picture.Height, picture.Rgba));
+        texturedForExercise[file] = folder;
+        WakeFrame(false);
+    }
+
+    internal void ForgetTexturedForExercise(string file)
+    {
+        if (closing || IsDisposed || !texturedForExercise.TryGetValue(file, out var folder)) return;
+        texturedForExercise.Remove(file);
+        renderer?.ActivateContext();
+        ui.ReleaseTextureForExercise(folder);
+        WakeFrame(false);
+    }
+
+    readonly Dictionary<string, string> texturedForExercise = new(StringComparer.OrdinalIgnoreCase);
+
     internal async Task ClickForExercise(Vector2 point, MouseButtons button = MouseButtons.Left)
     {
         // Each await lets the form close in between. The state is checked again after every delay

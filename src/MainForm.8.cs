@@ -32,7 +32,7 @@ public sealed partial class MainForm : Form
         Task OpenRecipeEditor() => steps.OpenEditorAsync();
         async Task ToolStep(string control) { await tool("ui_click", new { control }); await frames(4); }
         Task SendKey(Keys key) => steps.PressKeyAsync(key);
-        await Task.Run(() => IndexFixtures.WriteReparse(offline));
+        await Task.Run(new OfflineScope { offline = offline, largeFixture = largeFixture, recipe = steps }.WriteFixtures);
         try
         {
             // A null scope leaves the recipe in its default "tab" mode. The Cancel checks below
@@ -244,20 +244,21 @@ public sealed partial class MainForm : Form
             ui.ShowService();
             await RenderExercise(4);
             check(ui.ServiceWindowOpen, "Background service opens from the menu");
-            await WaitUntil(() => ui.Service.Item1 != IndexServiceState.Checking
+            await WaitUntil(() => ui.Service.Item1 != IndexServiceState.Unknown
                 , 10_000, () => "the window did not learn the service's state");
             if (ui.Service.Item1 == IndexServiceState.NotInstalled)
             {
                 if (!withUac)
                     throw new InvalidOperationException("The service is not installed; run with --with-uac to install it from the window.");
                 await ToolStep("service.install");
-                await WaitUntil(() => ui.Service.Item1 == IndexServiceState.DatabaseReady, 180_000,
+                await WaitUntil(() => !ui.Service.Item4 && ui.Service is (IndexServiceState.Running, { State: "live" }, _, _), 180_000,
                     () => ui.Service.Item3);
                 check(ui.Service.Item3.StartsWith("Done", StringComparison.Ordinal),
                 "Install copies, registers and starts it, and every drive is live");
                 withUac = false; // A later remove-and-reinstall must not install twice.
             }
-            await WaitUntil(() => ui.Service.Item2 is { Ready: true }, 120_000, () => ui.Service.Item3);
+            await WaitUntil(() => ui.Service is (IndexServiceState.Running, { Drives: { Length: > 0 } drives }, _, _)
+                && drives.All(d => d.State.StartsWith("live", StringComparison.Ordinal)), 120_000, () => ui.Service.Item3);
             // 1,048,576 bytes is one MiB. For example, 52,428,800 bytes is shown as 50 MB.
             check(true, $"it runs, every drive live: {string.Join(", ", ui.Service.Item2!.Drives.Select(d => $"{d.Root} {d.Files:N0} names"))}; {ui.Service.Item2.MemoryBytes / 1_048_576:N0} MB");
             await RenderExercise(4);
@@ -274,7 +275,7 @@ public sealed partial class MainForm : Form
                     && !Directory.Exists(IndexServiceSetup.Folder),
                     "Remove unregisters the service and deletes its copy in Program Files");
                 await ToolStep("service.install");
-                await WaitUntil(() => ui.Service.Item1 == IndexServiceState.DatabaseReady, 180_000,
+                await WaitUntil(() => !ui.Service.Item4 && ui.Service is (IndexServiceState.Running, { State: "live" }, _, _), 180_000,
                     () => ui.Service.Item3);
                 check(ui.Service.Item3.StartsWith("Done", StringComparison.Ordinal),
                     "Install copies, registers and starts it, and every drive is live again");
@@ -291,13 +292,10 @@ public sealed partial class MainForm : Form
                 await ClickAt(ui.ControlPoint("service.install"));
                 // A timeout throws InvalidOperationException, so it is swallowed here and the loop
                 // simply tries again.
-                try { await WaitUntil(() => ui.Service.Item1 is IndexServiceState.DatabaseReady
-                    or IndexServiceState.Running or IndexServiceState.Busy, 6_000, () => ""); }
+                try { await WaitUntil(() => ui.Service.Item1 != IndexServiceState.Stopped, 6_000, () => ""); }
                 catch (InvalidOperationException) { }
             }
-            // Busy is accepted alongside DatabaseReady because a restarted service may still be
-            // catching up on changes.
-            await WaitUntil(() => ui.Service.Item1 is IndexServiceState.DatabaseReady or IndexServiceState.Busy, 120_000, () => ui.Service.Item3);
+            await WaitUntil(() => ui.Service is (IndexServiceState.Running, { State: "live" }, _, _), 120_000, () => ui.Service.Item3);
             check(ui.Service.Item3.StartsWith("Done", StringComparison.Ordinal),
                 "Start in the window starts it again without administrator rights, and every drive is live");
             await ClickAt(ui.ControlPoint("service.close"));

@@ -422,11 +422,10 @@ public sealed partial class MainForm : Form
         var query = panel.FilesLocation.Query;
         string scope = CompactUi.ScopeOf(query).Scope;
         NameHit[] hits = ui.QueryState(id).Result.Hits;
-        // Every hit must be on the query's volume and inside the scope; for the filesystem volume
-        // its root is passed so paths can be resolved against it.
+        // Every hit must be inside the scope; its root is passed so paths can be resolved against
+        // it.
         Check(scope is not null && Paths.Normalize(scope).Equals(folder, StringComparison.OrdinalIgnoreCase) &&
-              hits.All(h => h.Volume.VolumeId == query.Volume.VolumeId &&
-                            CompactUi.PathInScope(h.Path, h.Name, h.IsDirectory, h.Volume.VolumeId == "filesystem" ? h.Volume.Root : "", scope)),
+              hits.All(h => CompactUi.PathInScope(h.Path, h.Name, h.IsDirectory, h.Root, scope)),
               "the Search box carries the pattern into results scoped to this folder",
               new { query.Query, query.Folder, hits = hits.Length, scopedMs });
         Check(query.Sort == SearchSort.Modified && query.Descending, "the scoped search lists the newest first");

@@ -66,13 +66,23 @@ static extern int GetUserDefaultGeoName(System.Text.StringBuilder name, int coun
         // lastRevision is written outside the lock too, which assumes a single observing thread.
         if (!network.Enabled || network.Revision == lastRevision) return;
         lastRevision = network.Revision;
+        Record(network.Flows, now);
+        // Saves at most once every 30 seconds; unsaved changes wait for the next observed revision
+        // after that.
+        if (dirty && now - savedUtc > System.TimeSpan.FromSeconds(30)) Save(now);
+    }
+
+    /// <summary>Folds flows in: each tick's from Observe, or the peers a view lists. Saving is left
+    /// to Observe.</summary>
+    public void Record(IEnumerable<NetworkFlow> flows, System.DateTime now)
+    {
         lock (gate)
         {
             var day = localDay(now).ToString("yyyy-MM-dd");
             if (day != countedDay) { countedToday.Clear(); countedDay = day; }
             if (!stored.Days.TryGetValue(day, out var bucket)) { stored.Days[day] = bucket = new(); dirty = true; }
             if (stored.StartedUtc == default) { stored.StartedUtc = now; dirty = true; }
-            foreach (var f in network.Flows)
+            foreach (var f in flows)
             {
                 // Only open flows to a remote address placed in a country, owned by a process.
                 if (f.Place is not { IsLocal: false, Country.Length: 2 } p || f.Pid <= 0 || f.RemoteAddress.Length == 0
@@ -123,9 +133,6 @@ static extern int GetUserDefaultGeoName(System.Text.StringBuilder name, int coun
             Bound();
             snapshot = Prepare(now);
         }
-        // Saves at most once every 30 seconds; unsaved changes wait for the next observed revision
-        // after that.
-        if (dirty && now - savedUtc > System.TimeSpan.FromSeconds(30)) Save(now);
     }
 
     /// <summary>

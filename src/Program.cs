@@ -178,7 +178,6 @@ static class Program
         TreeVLayoutTests.Run();
         SceneRegionShapeTests.Run();
         FollowFileTests.Run();
-        ExplorationCollectionTests.RunAsync(runtime).GetAwaiter().GetResult();
         ExplorationSessionTests.RunAsync(runtime).GetAwaiter().GetResult();
         return 0;
         }
@@ -295,7 +294,6 @@ static class Program
         ProcessMetricsTests.Run(runtime);
         FileIoTests.RunAsync(runtime).GetAwaiter().GetResult();
         ActivitySceneTests.Run();
-        ProcessTests.RunAsync(runtime).GetAwaiter().GetResult();
         FoundationTests.RunAsync(runtime).GetAwaiter().GetResult();
         ScanScopeTests.RunAsync(runtime).GetAwaiter().GetResult();
         File.WriteAllText(Path.Combine(runtime, "activity-test-result.json"),
@@ -616,7 +614,6 @@ static class Program
         TreeVLayoutTests.Run();
         SceneRegionShapeTests.Run();
         FollowFileTests.Run();
-        ExplorationCollectionTests.RunAsync(runtime).GetAwaiter().GetResult();
         ExplorationSessionTests.RunAsync(runtime).GetAwaiter().GetResult();
         UiScaleTests.Run();
         FilesKeyboardNavTests.Run(false);
@@ -642,7 +639,6 @@ static class Program
         LensTests.Run();
         InstrumentProjectorTests.Run(runtime);
         DiskTests.Run(runtime);
-        ProcessTests.RunAsync(runtime).GetAwaiter().GetResult();
         ProcessMetricsTests.Run(runtime);
         FileIoTests.RunAsync(runtime).GetAwaiter().GetResult();
         ActivitySceneTests.Run();

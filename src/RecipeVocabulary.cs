@@ -61,6 +61,9 @@ public static class RecipeVocabulary
 	// The source a name names; null: there is none.
 	public static SourceInfo? Source(string name) => Sources.FirstOrDefault(s => s.Name == name);
 
+	// Whether sum, average, min and max take a column of this type: numbers only.
+	public static bool Numeric(RecipeType type) => type == RecipeType.Number;
+
 	// Whether the recipe shows country or owner: it must carry DB-IP's credit.
 	public static bool UsesPlaces(RecipeParser.Parsed parsed) =>
 		parsed.Recipe is { Source: "countries" or "first_contacts" or "log" } ||

@@ -615,6 +615,21 @@ public sealed class SessionController : IDisposable
 
     public InstrumentSnapshot Instruments => Volatile.Read(ref instruments);
     public PlaceSnapshot Places => application.Places;
+    /// <summary>The places of the peers a view lists go into the shared place history.</summary>
+    public void RecordPeerPlaces(IEnumerable<NetworkFlow> flows) => application.RecordPeerPlaces(flows);
+    /// <summary>
+    /// Each listed program's GPU load on the engines in the mask: its busiest such engine, read
+    /// from the current process snapshot. Programs with no valid GPU sample are left out.
+    /// </summary>
+    public Task<Dictionary<string, double>> GpuMasksAsync(ICollection<string> keys, GpuLoadMask mask) => Task.Run(() =>
+    {
+        var loads = new Dictionary<string, double>(StringComparer.Ordinal);
+        foreach (var process in ProcessSnapshot.Processes)
+            if (process.Gpu is { Valid: true } gpu && keys.Contains(process.Key))
+                loads[process.Key] = ProcessGpuMetrics.BusiestEngine(gpu.Engines.Where(e =>
+                    mask == GpuLoadMask.Any || (GpuLoadFields.EngineMask(e.EngineType) & mask) != 0));
+        return loads;
+    });
     public SpaceComposition SpaceFor(string path)
     {
         if (string.IsNullOrEmpty(path)) return SpaceComposition.Empty("", Status.Root.Length == 0 ? "Open a folder" : "Choose a folder");

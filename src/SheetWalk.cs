@@ -829,12 +829,12 @@ private sealed partial class SheetWalk
                 // window starts.
                 await UntilAsync(delegate
                 {
-                    return Ui.FolderUsesForExercise.Any(delegate (KeyValuePair<string, FolderUse> p) { return p.Value == FolderUse.Active; });
+                    return Ui.FolderUsesForExercise.Any(delegate (KeyValuePair<string, FolderUse.Heat> p) { return p.Value.Warmth is not null; });
                 }, 20000);
             },
             Ready = delegate
             {
-                return Ui.FolderUsesForExercise.Any(delegate (KeyValuePair<string, FolderUse> p) { return p.Value == FolderUse.Active; })
+                return Ui.FolderUsesForExercise.Any(delegate (KeyValuePair<string, FolderUse.Heat> p) { return p.Value.Warmth is not null; })
                     && Ui.TexturedPathsForExercise.Contains(fixtureWork);
             },
             Cleanup = delegate
