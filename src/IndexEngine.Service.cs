@@ -66,9 +66,7 @@ public sealed partial class IndexEngine
     {
         try
         {
-            string? line;
-            using (var reader = new StreamReader(pipe, Encoding.UTF8, false, 4096, leaveOpen: true))
-                line = await reader.ReadLineAsync().ConfigureAwait(false);
+            var line = await ReadRequest(pipe, token).ConfigureAwait(false);
             if (line is null) return;
             IndexRequest? request = null;
             if (line.Length <= IndexClient.RequestLimit)
@@ -100,6 +98,25 @@ public sealed partial class IndexEngine
         catch (ObjectDisposedException) { }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
         finally { pipe.Dispose(); }
+    }
+
+    /// <summary>
+    /// The request line, read up to its end; a line longer than a request may be is cut off there and
+    /// then fails to parse. Null when the client left without sending one.
+    /// </summary>
+    private static async Task<string?> ReadRequest(Stream pipe, CancellationToken token)
+    {
+        var line = new MemoryStream();
+        var buffer = new byte[4096];
+        while (line.Length <= IndexClient.RequestLimit)
+        {
+            var read = await pipe.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false);
+            if (read == 0) return line.Length == 0 ? null : Encoding.UTF8.GetString(line.ToArray());
+            var end = Array.IndexOf(buffer, (byte)'\n', 0, read);
+            line.Write(buffer, 0, end < 0 ? read : end);
+            if (end >= 0) break;
+        }
+        return Encoding.UTF8.GetString(line.ToArray()).TrimEnd('\r');
     }
 
     private IndexReply Dispatch(IndexRequest request, NamedPipeServerStream pipe, CancellationToken token) => request.Op switch

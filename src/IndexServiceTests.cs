@@ -300,9 +300,7 @@ public static class IndexServiceTests
 				new SearchStep("prepared", 0.4, "declined"),
 				new SearchStep("ordered", 3500, "expired, started again"),
 				new SearchStep("streamed", 210, "answered"),
-			], OrderBuilds: 2, OrderBuildsMs: 3400, OrderBuildsRefused: 1, OrderBuildsRefusedMs: 80,
-			OrderBuildsCanceled: 1, OrderBuildsCanceledMs: 9, OrderBuildsAbandoned: 1, OrderBuildsAbandonedMs: 4,
-			OrderBuildsDamaged: 2, ScanDrainMs: 18.5, DrainsCanceled: 3, Streamed: true, OrderCacheBytes: 123_456_789);
+			], OrderBuilds: 2, OrderBuildMs: 3400, OrderBuildsRefused: 1, Streamed: true, OrderCacheBytes: 123_456_789);
 		// The timings are attached with "with", because the constructor used here does not take
 		// them.
 		var sent = JsonSerializer.Serialize(new IndexReply("search5", [], 0, false, [], "0.34.0", "live", 0) with { Timings = timings });

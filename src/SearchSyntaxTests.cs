@@ -242,7 +242,7 @@ public static class SearchSyntaxTests
             each(new UsnEntry(101, 201, "bus.obj", false, 0, 0, 0, basis + 2592000000000));
             each(new UsnEntry(102, 202, "car.fbx", false, 0, 0, 0, basis + 4320000000000));
             each(new UsnEntry(103, 200, "notes.txt", false, 0, 0, 0, basis + 864000000000));
-        }, verify: true);
+        }, fallback: true);
         NameResults Find(string text) => IndexSearch.Find([index], Q(text), _ => true, "ready", CancellationToken.None, _ => true);
 
         // Newest first gives Cache\car.fbx (6 Nov), then Export\car.fbx (5 Nov), then bus.obj (4

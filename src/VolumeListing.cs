@@ -8,7 +8,7 @@ namespace BrariVo;
 /// </summary>
 public sealed class VolumeListing
 {
-    readonly record struct Folder(ulong Parent, string Name, FileAttributes Attributes, long Created, long Modified, uint SecurityId);
+    sealed record Folder(ulong Parent, string Name, FileAttributes Attributes, long Created, long Modified, uint SecurityId);
 
     readonly Dictionary<ulong, Folder> folders = [];
     readonly Dictionary<ulong, List<ulong>> children = [];
