@@ -124,7 +124,7 @@ public sealed partial class CompactUi : IDisposable
             history = new { nextUndo = Jobs?.History.NextUndo?.Label, nextRedo = Jobs?.History.NextRedo?.Label },
             asks = mcpAsks.Count,
             ask = Settings.McpAsks,
-            tabs = Settings.Workspaces.Select(t => new { id = t.Id, name = t.Name, panels = t.Panels.Count, active = t.Id == ActiveTab.Id, frozen = t.Context?.Paused ?? false, subject = McpSubject(t) }).ToArray(),
+            tabs = Settings.Workspaces.Select(new TabDescriber { active = active, owner = this, open = session.OpenRoots }.DescribeTab).ToArray(),
             recycleBin = chosen,
             focus = chosen is null && ActiveTab.Panel(focusedPanel)?.FilesLocation.IsRecycleBin != true && Selected is { } item
                 ? new { key = item.Key, label = item.Label, path = NullIfEmpty(item.Path), kind = item.IsProcess ? "program" : item.IsNetwork ? "connection" : item.IsDirectory ? "folder" : "file" }

@@ -714,14 +714,14 @@ internal static class RecipeTests
         // check_recipe may answer with a pending task; Answer waits for it before reading the
         // JSON.
         var checkedRecipe = await Answer(Tool("check_recipe", new { recipe = new { source = "connections", steps = new object[] { new { where = new { column = "contry", known = true } } }, view = new { table = new { } } } }));
-        check(!checkedRecipe.GetProperty("ok").GetBoolean() && checkedRecipe.GetProperty("problems")[0].GetProperty("problem").GetString()!.Contains("Did you mean \"country\"?"),
+        check(!checkedRecipe.GetProperty("ok").GetBoolean() && checkedRecipe.GetProperty("problems")[0].GetProperty("message").GetString()!.Contains("Did you mean \"country\"?"),
               "check_recipe answers a problem with the closest fit");
 
         var good = await Answer(Tool("check_recipe", new { recipe = RecipeExample(1) }));
         check(good.GetProperty("ok").GetBoolean() && good.GetProperty("columns").GetArrayLength() == 2 && good.GetProperty("columns")[1].GetProperty("unit").GetString() == "bytes" && good.GetProperty("view").GetString() == "bars",
               "check_recipe answers the columns, units and rows a panel would show");
 
-        var added = ToolElement(Tool("add_panel", new { panel = new { kind = "custom", recipe = RecipeExample(2), position = "bottom" } }));
+        var added = ToolElement(Tool("add_panel", new { panel = new { kind = "custom", recipe = RecipeExample(2), side = "bottom" } }));
         var custom = ui.ActiveTab.Panel(added.GetProperty("panel").GetString()!);
         check(custom is { Kind: PanelKind.Custom } && RecipeParser.Parse(custom.Recipe).Recipe?.Title == "Temperatures", "add_panel builds a custom panel from a recipe");
         var polled = ToolElement(Tool("get_view", new { }));
@@ -736,12 +736,12 @@ internal static class RecipeTests
 
         // Example 0 is a connections recipe, so after this call its source reads "connections".
         // The last record's summary names the recipe's title.
-        Tool("update_panel", new { id = custom!.Id, recipe = RecipeExample(0) });
+        Tool("update_panel", new { panel = custom!.Id, recipe = RecipeExample(0) });
         check(RecipeParser.Parse(custom.Recipe).Recipe?.Source == "connections" && ui.McpRecords[^1].Summary.Contains("Countries per program"),
               "update_panel replaces a custom panel's recipe, named in the list");
         var kept = custom.Recipe;
         // The panel must still hold the exact text it had before the refused update.
-        check(Refused("update_panel", new { id = custom.Id, recipe = new { source = "connections", view = new { bars = new { value = "program" } } } }).Contains("value must be a number")
+        check(Refused("update_panel", new { panel = custom.Id, recipe = new { source = "connections", view = new { bars = new { value = "program" } } } }).Contains("value must be a number")
               && custom.Recipe == kept, "a broken new recipe is refused and the panel keeps its own");
 
         // A custom panel's collectors follow its recipe's source.
@@ -750,8 +750,8 @@ internal static class RecipeTests
               "a custom panel needs what its recipe's source needs");
         // At this point the panel shows example 0, which is not a readout, so pinning is refused.
         // The next call switches to example 2 and pins it in one command.
-        check(Refused("update_panel", new { id = custom.Id, pinned = true }).Contains("readout"), "only a readout shows in the status bar");
-        Tool("update_panel", new { id = custom.Id, recipe = RecipeExample(2), pinned = true });
+        check(Refused("update_panel", new { panel = custom.Id, pinned = true }).Contains("readout"), "only a readout shows in the status bar");
+        Tool("update_panel", new { panel = custom.Id, recipe = RecipeExample(2), pinned = true });
         var after = ToolElement(Tool("get_view", new { }));
         var pinned = after.GetProperty("tabs").EnumerateArray().First(t => t.GetProperty("active").GetBoolean()).GetProperty("panels").EnumerateArray().First(p => p.GetProperty("id").GetString() == custom.Id);
         check(custom.Pinned && pinned.GetProperty("pinned").GetBoolean(), "update_panel pins a readout to the status bar, and get_view says so");
