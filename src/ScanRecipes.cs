@@ -65,13 +65,13 @@ public sealed class ScanRecipes : IDisposable
     {
         await foreach (var work in queue.Reader.ReadAllAsync().ConfigureAwait(false))
         {
-            // Dequeuing ends sharing: a request arriving after this point queues a fresh run
-            // rather than joining one already executing.
-            lock (gate) if (pending.TryGetValue(work.Key, out var current) && current == work) pending.Remove(work.Key);
             RecipeResult result;
-            // Waiters is read without the lock; a run whose callers all left before it started is
-            // skipped.
-            if (work.Cancel.IsCancellationRequested || work.Waiters == 0) result = Unavailable("cancelled", work.Folder, "Cancelled before execution.");
+            // A run stays pending, and so shared, until it is done. Waiters is read under the lock,
+            // after the request that queued the run has counted itself; a run whose callers all
+            // left before it started is skipped.
+            int waiters;
+            lock (gate) waiters = work.Waiters;
+            if (work.Cancel.IsCancellationRequested || waiters == 0) result = Unavailable("cancelled", work.Folder, "Cancelled before execution.");
             else if (catalog.Disposed) result = Unavailable("offline", work.Folder, "BrariVo does not have uninterrupted catalog access right now.");
             else try { result = ScanRecipeEngine.Evaluate(catalog, work.Recipe, new RecipeQueryContext(work.Folder), work.Filter, work.Cancel.Token, allow_cache: false); }
             catch (OperationCanceledException) { result = Unavailable("cancelled", work.Folder, "Cancelled before execution."); }
