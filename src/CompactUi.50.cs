@@ -389,7 +389,7 @@ public sealed partial class CompactUi : IDisposable
 			this.CheckWorkspacePaths(candidate.Tab);
 			return (new
 				{
-					valid = true,
+					ok = true,
 					version = 1,
 					name = candidate.Tab.Name,
 					panel_count = candidate.Tab.Panels.Count,
@@ -403,7 +403,7 @@ public sealed partial class CompactUi : IDisposable
 		{
 			return (new
 				{
-					valid = false,
+					ok = false,
 					problems = new[] { new { where = invalid.Where, message = invalid.Message } },
 				},
 				"checked a workspace definition: it has problems");

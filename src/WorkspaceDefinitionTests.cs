@@ -256,19 +256,19 @@ public static class WorkspaceDefinitionTests
         Check(ui.ActiveTab.Id==active, "get reads a hidden workspace without activation");
         var updated=JsonNode.Parse(definitionValue.GetRawText())!;
         updated["name"]="Updated";
-        var changed=Call("apply_workspace",new{tab=createdId,baseRevision=revision,definition=Element(updated)},ui);
+        var changed=Call("apply_workspace",new{tab=createdId,if_revision=revision,definition=Element(updated)},ui);
         Check(changed.GetProperty("name").GetString()=="Updated" && ui.ActiveTab.Id==active && changed.GetProperty("revision").GetString()!=revision,
             "hidden atomic update changes revision without activation");
         // A serialized snapshot of all tabs is the baseline for proving the refused calls below
         // change nothing.
         var beforeFailure=JsonSerializer.Serialize(ui.Tabs);
         // revision is the value from before the rename, so this base is stale and must be refused.
-        Check(Refused("apply_workspace",new{tab=createdId,baseRevision=revision,definition=definitionValue},ui)
+        Check(Refused("apply_workspace",new{tab=createdId,if_revision=revision,definition=definitionValue},ui)
             && JsonSerializer.Serialize(ui.Tabs)==beforeFailure, "stale revision has no partial mutation");
         // The edit sits in the second panel after a valid rename, so the refusal must also undo
         // the earlier parts.
         updated["panels"]![1]!["graphs"]!["main"]!["span_seconds"]=9000;
-        Check(Refused("apply_workspace",new{tab=createdId,baseRevision=changed.GetProperty("revision").GetString()!,definition=Element(updated)},ui)
+        Check(Refused("apply_workspace",new{tab=createdId,if_revision=changed.GetProperty("revision").GetString()!,definition=Element(updated)},ui)
             && JsonSerializer.Serialize(ui.Tabs)==beforeFailure, "late invalid panel leaves whole workspace unchanged");
         session.Settings.McpLevel=McpLevel.See;
         Check(Refused("apply_workspace",new{definition,request_id="denied"},ui) && ui.Tabs.Count==was+1,"Arrange rechecked immediately before commit");
@@ -291,7 +291,7 @@ public static class WorkspaceDefinitionTests
         visibleWatch["view"]!["follow_files"]="written";
         // The active tab is updated in place, so watch and follow mode must reach the running
         // session without switching tabs.
-        Call("apply_workspace",new{tab=active,baseRevision=current.GetProperty("revision").GetString(),definition=Element(visibleWatch)},ui);
+        Call("apply_workspace",new{tab=active,if_revision=current.GetProperty("revision").GetString(),definition=Element(visibleWatch)},ui);
         Check(ui.Context.Spectate?.Identity==@"C:\workspace-fixture\app.exe" && session.InvestigationRequest.Spectate==ui.Context.Spectate
               && session.InvestigationRequest.FollowFiles==FollowFileMode.Written,
             "active update publishes watch and file-follow mode without reactivation");
