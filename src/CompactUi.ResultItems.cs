@@ -13,7 +13,7 @@ public sealed partial class CompactUi
         public HashSet<string> Selected { get; } = new(StringComparer.OrdinalIgnoreCase);
         public string Cursor = "", Anchor = "", Primary = "", LastClickPath = "";
         /// <summary>The selected row inspection shows: the primary path's current row.</summary>
-        public NameHit? PrimaryHit { get; private set; }
+        public NameHit? PrimaryHit => Primary.Length == 0 ? null : Hits.FirstOrDefault(hit => hit.Path.Equals(Primary, StringComparison.OrdinalIgnoreCase));
         public string? HoveredPath;
         public DateTime KeyboardUtc;
         public bool PointerLatched, TakeFocus;
@@ -93,7 +93,6 @@ public sealed partial class CompactUi
         {
             if (!Selected.Contains(Primary))
                 Primary = Hits.FirstOrDefault(hit => Selected.Contains(hit.Path))?.Path ?? "";
-            PrimaryHit = Primary.Length == 0 ? null : Hits.FirstOrDefault(hit => hit.Path.Equals(Primary, StringComparison.OrdinalIgnoreCase));
         }
 
         int IndexOf(string path) => path.Length == 0 ? -1 : Array.FindIndex(Hits, hit => hit.Path.Equals(path, StringComparison.OrdinalIgnoreCase));
