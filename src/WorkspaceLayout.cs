@@ -86,12 +86,12 @@ public static class WorkspaceLayout
         if (leaf == null) return null;
         PanelState current = tab.Panel(closed.PlaceholderId);
         // The placeholder is reused only while it is untouched: no folder, group, filter or
-        // follows, still on a plain folder location, and still in this leaf.
+        // follows, still on This PC, and still in this leaf.
         bool replace = current != null
             && current.Kind == PanelKind.Files && current.Folder == ""
             && current.FavouriteGroupId == "" && current.Filter == null
             && current.Follows == "" && current.FilterFollows == ""
-            && current.FilesLocation.Kind == FilesLocationKind.Folder
+            && current.FilesLocation.Kind == FilesLocationKind.ThisPC
             && leaf.Panels.Contains(current.Id);
         // Replacing swaps one panel for another, so only an insert needs room under MaxPanels.
         if (!replace && !AllowsMore(tab)) return null;
