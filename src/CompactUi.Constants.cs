@@ -47,7 +47,7 @@ public sealed partial class CompactUi
     // ── Words ───────────────────────────────────────────────────────────────────────────────
 
     const string NewWindowTip = "Middle-click to open it in a new window.";
-    const string NewWindowFallback = "This window could not open another window, so the tab opened here.";
+    const string NewWindowFallback = "A new window is unavailable. Opened the workspace in this window.";
     const string OperationsLabel = "Operations";
     const string ShowInExplorerLabel = "Show in Explorer";
     const string PreviewPickedLabel = "Preview the picked file";
