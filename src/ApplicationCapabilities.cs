@@ -1,12 +1,16 @@
 using System.Reflection.Metadata;
 using System.Reflection.PortableExecutable;
 
+// The capability HasHost reads: this viewer hosts the application (ApplicationHost, --background).
+[assembly: System.Reflection.AssemblyMetadata("BrariVo.ApplicationHost", "1")]
+
 namespace BrariVo;
 
 static class ApplicationCapabilities
 {
     /// <summary>
-    /// Reads the managed assembly next to the executable without loading it. Hosting is supported
+    /// Reads the managed assembly next to the executable, or the executable itself when it is the
+    /// managed assembly, without loading it. Hosting is supported
     /// only when it has AssemblyMetadata("BrariVo.ApplicationHost", "1").
     /// </summary>
     internal static bool HasHost(string executable)
@@ -14,7 +18,9 @@ static class ApplicationCapabilities
         try
         {
             // Wide sharing lets the check run while the file is being replaced or deleted.
-            using var file = File.Open(Path.ChangeExtension(executable, ".dll"), FileMode.Open, FileAccess.Read,
+            // A framework build has no separate .dll: the executable is the managed assembly.
+            var managed = Path.ChangeExtension(executable, ".dll");
+            using var file = File.Open(File.Exists(managed) ? managed : executable, FileMode.Open, FileAccess.Read,
                 FileShare.Read | FileShare.Write | FileShare.Delete);
             using var pe = new PEReader(file);
             if (!pe.HasMetadata) return false;
