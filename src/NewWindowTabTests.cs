@@ -42,7 +42,7 @@ internal static class NewWindowTabTests
         transferred.Context = new() { Focus = @"C:\tab-fixture", SelectedKey = "selected-item" };
         // With a hook attached the tab is passed to the hook instead of being inserted here, so
         // the count and active tab below stay unchanged.
-        ui.InsertNewTab(transferred, new NewTabOpening(Rename: true, ReopenMap: true));
+        ui.InsertNewTab(transferred, new NewTabOpening(Rename: true, ReopenMap: true), newWindow: true);
         Check(requests.Count == 1 && ReferenceEquals(requests[0].Item1, transferred)
             && transferred.Name == CompactUi.AutomaticTabName(transferred),
             "the window hook receives the same named tab once");
