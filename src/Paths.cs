@@ -4,22 +4,25 @@ namespace BrariVo;
 
 public static class Paths
 {
-    // The system's separator: \ on Windows; under Mono elsewhere, /.
+    // The system's separator: \ on Windows; under Mono elsewhere, /. There a drive-letter or UNC
+    // path still reads the Windows way, by its text, since the system knows no drives.
     private static readonly char Separator = System.IO.Path.DirectorySeparatorChar;
+    private static bool Drive(string path) => Separator != '\\' && (path.Length >= 2 && path[1] == ':' || path.StartsWith(@"\\", StringComparison.Ordinal));
     // A bare drive keeps its trailing separator ("C:\") so it stays a rooted path, as does "/".
-    public static string Normalize(string path) { var full = System.IO.Path.GetFullPath(path).TrimEnd('\\', Separator); return full.EndsWith(':') ? full + "\\" : full.Length == 0 ? Separator.ToString() : full; }
+    public static string Normalize(string path) { var full = (Drive(path) ? path : System.IO.Path.GetFullPath(path)).TrimEnd('\\', Separator); return full.EndsWith(':') ? full + "\\" : full.Length == 0 ? Separator.ToString() : full; }
     /// <summary>
     /// Case-insensitive, and the match must end on a separator, so "C:\Data" is not under "C:\Dat".
     /// </summary>
-    public static bool Under(string path, string root) => path.Equals(root, StringComparison.OrdinalIgnoreCase) || path.StartsWith(root.TrimEnd('\\', Separator) + Separator, StringComparison.OrdinalIgnoreCase);
+    public static bool Under(string path, string root) => path.Equals(root, StringComparison.OrdinalIgnoreCase) || path.StartsWith(root.TrimEnd('\\', Separator) + (Drive(root) ? '\\' : Separator), StringComparison.OrdinalIgnoreCase);
     /// <summary>
     /// Returns an empty string for a root ("C:\\", "/"), which has no parent.
     /// </summary>
-    public static string Parent(string path) => path.TrimEnd('\\', Separator) is { Length: > 0 } trimmed && System.IO.Path.GetDirectoryName(trimmed) is { } parent ? Normalize(parent!) : "";
+    public static string Parent(string path) => path.TrimEnd('\\', Separator) is { Length: > 0 } trimmed
+        && (Drive(trimmed) ? trimmed.LastIndexOf('\\') is > 0 and var at ? trimmed[..at] : null : System.IO.Path.GetDirectoryName(trimmed)) is { } parent ? Normalize(parent!) : "";
     /// <summary>
     /// A root has no file name, so the path itself is returned.
     /// </summary>
-    public static string Name(string path) => System.IO.Path.GetFileName(path.TrimEnd('\\', Separator)) is { Length: > 0 } name ? name : path;
+    public static string Name(string path) => (path.TrimEnd('\\', Separator) is var trimmed && Drive(trimmed) ? (trimmed.LastIndexOf('\\') is >= 0 and var at ? trimmed[(at + 1)..] : "") : System.IO.Path.GetFileName(trimmed)) is { Length: > 0 } name ? name : path;
     /// <summary>
     /// One folder or file under two spellings: letter case and a trailing separator do not count.
     /// </summary>
