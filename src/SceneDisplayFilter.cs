@@ -22,7 +22,8 @@ public static class SceneDisplayFilter
         // Process-model queries only define actors. They must not erase the disk or socket evidence
         // a selected process touches. Any file/network/product-specific term keeps those resources in scope.
         bool actorConstraint = query.Domain == FilterDomain.Processes || query.Clauses.Any(c =>
-            c.Field is FilterField.ExecutablePath or FilterField.Directory or FilterField.PreviousName or FilterField.PreviousPath
+            c.Field is FilterField.Pid or FilterField.Cpu or FilterField.Gpu or FilterField.Memory or FilterField.IoRate or FilterField.NetworkRate
+                or FilterField.ExecutablePath or FilterField.Directory or FilterField.PreviousName or FilterField.PreviousPath
                 or FilterField.LocalAddress or FilterField.LocalPort or FilterField.RemoteAddress or FilterField.RemotePort);
         bool hide = filtering && query.DisplayMode == FilterDisplayMode.Hide;
         // These are copies, so adding keys here never alters the investigation snapshot.
