@@ -58,8 +58,8 @@ internal static class MapTextPolicy
 		int depth = 0;
 		// The scan starts at the focus length with trailing separators removed, so C:\a\ and C:\a
 		// give the same depth, e.g. C:\a\b\c has depth 2.
-		for (int separator = focus.TrimEnd('\\').Length; separator < path.Length; separator++) {
-			if (path[separator] == '\\') {
+		for (int separator = focus.TrimEnd('\\', Path.DirectorySeparatorChar).Length; separator < path.Length; separator++) {
+			if (path[separator] == '\\' || path[separator] == Path.DirectorySeparatorChar) {
 				depth++;
 			}
 		}
