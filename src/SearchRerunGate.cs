@@ -16,7 +16,7 @@ internal sealed class SearchRerunGate
 
     internal SearchRerunGate(Func<DateTime>? clock = null) => this.clock = clock ?? (() => DateTime.UtcNow);
 
-    internal TimeSpan Interval { get; set; }
+    internal TimeSpan Interval { get; set; } = TimeSpan.FromSeconds(BackgroundIntervalSeconds);
 
     /// <summary>When an answer last landed, and so when the current results took shape.</summary>
     internal DateTime LastAnswerUtc => lastAnswerUtc;
