@@ -29,6 +29,8 @@ public sealed partial class UserSettings
         if (!Enum.IsDefined(ProcessMetric)) ProcessMetric = ProcessMetric.Overview;
         if (!Enum.IsDefined(Tool)) Tool = InstrumentTool.Activity;
         if (!Enum.IsDefined(McpLevel)) McpLevel = McpLevel.Nothing;
+        // The old on switch is kept in step with the level, for readers that know only the switch.
+        McpEnabled = McpLevel > McpLevel.Nothing;
         // Non-finite values take the default, since a clamp would pass NaN through; finite ones
         // are held to the ranges the tab contexts and controls use.
         IndicatorSpacing = float.IsFinite(IndicatorSpacing) ? Math.Clamp(IndicatorSpacing, 0f, 32f) : 4f;

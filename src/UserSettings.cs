@@ -138,6 +138,9 @@ public sealed partial class UserSettings
             // A file written before Version existed is treated as version 1, not the current
             // version the property initialiser would give it, so that Normalize sees it as old.
             if (!json.RootElement.EnumerateObject().Any(p => p.Name.Equals("Version", StringComparison.OrdinalIgnoreCase))) settings.Version = 1;
+            // A file from before levels holds only the on switch, which reads as Read, as the MCP
+            // process reads it.
+            if (settings.McpEnabled && !json.RootElement.EnumerateObject().Any(p => p.Name.Equals(nameof(McpLevel), StringComparison.OrdinalIgnoreCase))) settings.McpLevel = McpLevel.Read;
             settings.Normalize();
             return settings;
         }
