@@ -121,10 +121,10 @@ public sealed partial class CompactUi : IDisposable
             tab = active.Id,
             monitoring = McpMonitoring(),
             jobs = Jobs?.Pending.Select(j => new { job = j.Id, j.Label, state = j.Started ? "running" : "waiting" }).ToArray() ?? [],
-            history = new { nextUndo = Jobs?.History.NextUndo?.Label, nextRedo = Jobs?.History.NextRedo?.Label },
+            fileSteps = new { undo = Jobs?.History.NextUndo?.Label, redo = Jobs?.History.NextRedo?.Label },
             asks = mcpAsks.Count,
-            ask = Settings.McpAsks,
-            tabs = Settings.Workspaces.Select(t => new { id = t.Id, name = t.Name, panels = t.Panels.Count, active = t.Id == ActiveTab.Id, frozen = t.Context?.Paused ?? false, subject = McpSubject(t) }).ToArray(),
+            asksFirst = Settings.McpAsks,
+            tabs = Settings.Workspaces.Select(new TabDescriber { active = active, owner = this, open = session.OpenRoots }.DescribeTab).ToArray(),
             recycleBin = chosen,
             focus = chosen is null && ActiveTab.Panel(focusedPanel)?.FilesLocation.IsRecycleBin != true && Selected is { } item
                 ? new { key = item.Key, label = item.Label, path = NullIfEmpty(item.Path), kind = item.IsProcess ? "program" : item.IsNetwork ? "connection" : item.IsDirectory ? "folder" : "file" }
@@ -305,7 +305,7 @@ public sealed partial class CompactUi : IDisposable
             tab = tab.Id,
             name = tab.Name,
             active = activate,
-            panels = tab.Panels.Select(p => new { panel = p.Id, kind = McpKindName(p.Kind), mode = McpModeName(p), tabName = FileTabName(p) }).ToArray()
+            panels = tab.Panels.Select(McpPanelKey).ToArray()
         }, $"created tab \"{tab.Name}\" with {tab.Panels.Count} panel{(tab.Panels.Count == 1 ? "" : "s")}");
     }
 
