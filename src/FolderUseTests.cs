@@ -103,7 +103,7 @@ public static class FolderUseTests
         using var ui = new CompactUi(session, () => { }, () => { }, () => { }, false) { RuntimeFolder = cache };
 
         var answer = ui.McpAnswer("folder-use-tests", "get_panel",
-            JsonSerializer.SerializeToElement(new { panelId = panel.Id }), _ => { }, CancellationToken.None);
+            JsonSerializer.SerializeToElement(new { panel = panel.Id }), _ => { }, CancellationToken.None);
         var payload = answer is Task<object> pending ? await pending : answer;
         var reply = JsonSerializer.SerializeToElement(payload, payload.GetType());
         // Opens is the column after the five every Files read carries; the first cell is the name.

@@ -344,10 +344,10 @@ internal static class McpTests
         JsonElement defaultRead = await Call(new { });
         // The private runtime folder has the highest counts, so C:\Work coming first proves it was
         // removed before sorting, not after.
-        check(defaultRead.GetProperty("enabled").GetBoolean() &&
+        check(defaultRead.GetProperty("countFolderUse").GetBoolean() &&
             defaultRead.GetProperty("folders").GetArrayLength() == 50 &&
             defaultRead.GetProperty("truncated").GetBoolean() &&
-            defaultRead.GetProperty("folders")[0].GetProperty("path").GetString() == @"C:\Work",
+            defaultRead.GetProperty("folders")[0].GetProperty("folder").GetString() == @"C:\Work",
             "folder_use defaults to 50 and excludes private runtime folders before ordering");
 
         JsonElement boundary = await Call(new { limit = 300 });
@@ -360,15 +360,15 @@ internal static class McpTests
         // itself and C:\Workshop are excluded because only strict descendants count.
         JsonElement limited = await Call(new { under = "c:/WORK/", limit = 2 });
         JsonElement[] rows = limited.GetProperty("folders").EnumerateArray().ToArray();
-        JsonElement lastOpened = rows[0].GetProperty("lastOpenedUtc");
+        JsonElement lastOpened = rows[0].GetProperty("lastUtc");
         // Zulu ranks first on opens even with a score of one, and its warmth is null while the
         // deep folder's is one; the row order and warmth values are fixed by this fixture.
         check(rows.Length == 2 && limited.GetProperty("truncated").GetBoolean() &&
-            rows[0].GetProperty("path").GetString() == @"C:\Work\Zulu" &&
+            rows[0].GetProperty("folder").GetString() == @"C:\Work\Zulu" &&
             rows[0].GetProperty("opens").GetInt32() == 15 &&
             lastOpened.GetDateTime() == last && lastOpened.GetString()!.EndsWith('Z') &&
             rows[0].GetProperty("warmth").ValueKind == JsonValueKind.Null &&
-            rows[1].GetProperty("path").GetString() == @"C:\Work\A\Deep" &&
+            rows[1].GetProperty("folder").GetString() == @"C:\Work\A\Deep" &&
             rows[1].GetProperty("warmth").GetSingle() == 1,
             "under matches strict descendants before limiting, and rows have direct counts, UTC dates and fading warmth");
         check(File.ReadAllBytes(settingsFile).SequenceEqual(before),
@@ -377,15 +377,15 @@ internal static class McpTests
         settings.CountFolderUse = false;
         settings.Save(runtime);
         JsonElement off = await Call(new { });
-        check(!off.GetProperty("enabled").GetBoolean() &&
+        check(!off.GetProperty("countFolderUse").GetBoolean() &&
             off.GetProperty("folders").GetArrayLength() == 0 &&
-            off.GetProperty("note").GetString()!.Contains("turned off"),
+            off.GetProperty("fieldsUnavailable").GetString()!.Contains("turned off"),
             "turning folder use off hides saved counts and explains why");
         settings.CountFolderUse = true;
         settings.FolderUse.Clear();
         settings.Save(runtime);
         JsonElement none = await Call(new { });
-        check(none.GetProperty("enabled").GetBoolean() &&
+        check(none.GetProperty("countFolderUse").GetBoolean() &&
             none.GetProperty("folders").GetArrayLength() == 0,
             "forgotten counts give no rows with counting on");
     }
@@ -427,12 +427,12 @@ internal static class McpTests
         // Quotes, percent and bang in the folder name exercise path handling in SQL and JSON; the
         // GUID suffix keeps its cache file unique.
         string root = @"C:\Mcp fixture_!%'" + Guid.NewGuid().ToString("N")[..8];
-        JsonElement empty = await Call("folder_sizes", new { folder = root, depth = 1 });
-        check(empty.GetProperty("items").GetArrayLength() == 0 &&
-            empty.GetProperty("state").GetString()!.Contains("scan", StringComparison.OrdinalIgnoreCase),
+        JsonElement empty = await Call("folder_sizes", new { path = root, depth = 1 });
+        check(empty.GetProperty("folders").GetArrayLength() == 0 &&
+            empty.GetProperty("note").GetString()!.Contains("scan", StringComparison.OrdinalIgnoreCase),
             "missing scan is explicit");
-        JsonElement noHistory = await Call("recent_changes", new { folder = root, minutes = 60 });
-        check(noHistory.GetProperty("items").GetArrayLength() == 0,
+        JsonElement noHistory = await Call("recent_changes", new { path = root, minutes = 60 });
+        check(noHistory.GetProperty("changes").GetArrayLength() == 0,
             "missing history has no invented events");
 
         // The cache file name must come from the same identity function the tools use, or the
@@ -485,26 +485,26 @@ internal static class McpTests
         byte[] cacheBefore = File.ReadAllBytes(cache);
         byte[] historyBefore = File.ReadAllBytes(Path.Combine(runtime, "session-activity.sqlite"));
 
-        JsonElement files = await Call("largest_files", new { folder = root, limit = 200 });
-        check(files.GetProperty("items").GetArrayLength() == 200 &&
+        JsonElement files = await Call("largest_files", new { path_or_drive = root, limit = 200 });
+        check(files.GetProperty("files").GetArrayLength() == 200 &&
             files.GetProperty("truncated").GetBoolean(),
             "largest files are bounded and truncation explicit");
         // The nested 1000-byte file lives under the child folder and still outranks every direct
         // file.
-        check(files.GetProperty("items")[0].GetProperty("bytes").GetInt64() == 1000,
+        check(files.GetProperty("files")[0].GetProperty("bytes").GetInt64() == 1000,
             "largest files rank by bytes");
-        JsonElement folders = await Call("folder_sizes", new { folder = root, depth = 2 });
-        check(folders.GetProperty("items").GetArrayLength() <= 200 &&
+        JsonElement folders = await Call("folder_sizes", new { path = root, depth = 2 });
+        check(folders.GetProperty("folders").GetArrayLength() <= 200 &&
             folders.GetProperty("truncated").GetBoolean(),
             "folder depth has one total row cap");
         check(folders.GetRawText().Contains("scannedUtc"), "saved scan time is reported");
         JsonElement search = await Call("search_files", new { query = "file", limit = 5 });
-        check(search.GetProperty("items").GetArrayLength() <= 5 &&
+        check(search.GetProperty("results").GetArrayLength() <= 5 &&
             search.GetProperty("truncated").GetBoolean() &&
             search.GetProperty("source").GetString()!.Length > 0,
             "name search reports source and cut list");
-        JsonElement changes = await Call("recent_changes", new { folder = root, minutes = 60 });
-        check(changes.GetProperty("items").GetArrayLength() <= 200 &&
+        JsonElement changes = await Call("recent_changes", new { path = root, minutes = 60 });
+        check(changes.GetProperty("changes").GetArrayLength() <= 200 &&
             changes.GetProperty("truncated").GetBoolean(),
             "recent history is bounded and truncation explicit");
         check(!changes.GetRawText().Contains("sibling.txt") &&
@@ -512,33 +512,33 @@ internal static class McpTests
             !changes.GetRawText().Contains("mcp_private_detail_sentinel"),
             "history excludes sibling paths, sensitive rename origins and freeform details");
         JsonElement processes = await Call("list_processes", new { sort = "pid", limit = 200 });
-        check(processes.GetProperty("items").GetArrayLength() <= 200, "process list is bounded");
-        JsonElement unknown = processes.GetProperty("items").EnumerateArray()
+        check(processes.GetProperty("processes").GetArrayLength() <= 200, "process list is bounded");
+        JsonElement unknown = processes.GetProperty("processes").EnumerateArray()
             .Single(row => row.GetProperty("pid").GetInt32() == 4242);
         check(unknown.GetProperty("workingSet").ValueKind == JsonValueKind.Null &&
             unknown.GetProperty("startedUtc").ValueKind == JsonValueKind.Null &&
-            unknown.GetProperty("path").ValueKind == JsonValueKind.Null,
+            unknown.GetProperty("executablePath").ValueKind == JsonValueKind.Null,
             "unavailable process metadata stays null");
-        check(processes.GetProperty("items").EnumerateArray().All(row =>
+        check(processes.GetProperty("processes").EnumerateArray().All(row =>
             row.GetProperty("cpuPercent").ValueKind == JsonValueKind.Null),
             "one-shot CPU rate stays unknown");
         JsonElement details = await Call("process_details", new { pid = Environment.ProcessId });
         check(details.GetProperty("process").GetProperty("pid").GetInt32() == Environment.ProcessId,
             "process details include own stable native metadata");
-        JsonElement connections = await Call("list_connections", new { protocol = "TCP", limit = 2 });
-        check(connections.GetProperty("items").GetArrayLength() <= 2,
+        JsonElement connections = await Call("list_connections", new { filter = "TCP", limit = 2 });
+        check(connections.GetProperty("connections").GetArrayLength() <= 2,
             "connections filter and limit execute");
-        JsonElement machine = await Call("machine_performance", new { seconds = 5 });
+        JsonElement machine = await Call("machine_performance", new { limit = 5 });
         check(machine.GetProperty("resources").EnumerateArray().Any(r =>
                 r.GetProperty("kind").GetString() == "cpu" &&
-                r.GetProperty("readings")[0].GetProperty("value").GetDouble() is >= 0 and <= 100) &&
+                r.GetProperty("samples")[0].GetProperty("value").GetDouble() is >= 0 and <= 100) &&
             machine.GetProperty("resources").EnumerateArray().Any(r => r.GetProperty("kind").GetString() == "memory") &&
-            machine.GetProperty("busiestByCpu").GetArrayLength() is > 0 and <= 5 &&
-            machine.GetProperty("busiestByCpu").EnumerateArray().All(row =>
+            machine.GetProperty("topCpu").GetArrayLength() is > 0 and <= 5 &&
+            machine.GetProperty("topCpu").EnumerateArray().All(row =>
                 row.GetProperty("cpuPercent").GetDouble() is >= 0 and <= 100),
             "machine_performance samples a second: CPU, memory and the busiest programs, bounded");
         JsonElement index = await Call("index_status", new { });
-        check(index.TryGetProperty("serviceState", out _), "index status reports installation/running state");
+        check(index.TryGetProperty("state", out _), "index status reports installation/running state");
         JsonElement info = await Call("brarivo_info", new { });
         check(info.GetProperty("runtimeFolder").GetString() == Path.GetFullPath(runtime),
             "brarivo_info reports runtime location");
@@ -552,8 +552,8 @@ internal static class McpTests
             "saved databases remain byte-for-byte unchanged");
         // A classic injection suffix must be treated as part of the path, which matches no scan
         // and yields no rows.
-        JsonElement attempt = await Call("largest_files", new { folder = root + "' OR 1=1 --", limit = 5 });
-        check(attempt.GetProperty("items").GetArrayLength() == 0, "path query is parameterized");
+        JsonElement attempt = await Call("largest_files", new { path_or_drive = root + "' OR 1=1 --", limit = 5 });
+        check(attempt.GetProperty("files").GetArrayLength() == 0, "path query is parameterized");
         JsonElement missing = await Call("process_details", new { pid = int.MaxValue });
         check(missing.GetProperty("process").ValueKind == JsonValueKind.Null,
             "missing process is null, never zero");
@@ -578,7 +578,7 @@ internal static class McpTests
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase
             });
         check(liveStatus.GetProperty("running").GetBoolean() &&
-            liveStatus.GetProperty("names").GetInt64() == 12,
+            liveStatus.GetProperty("totalFiles").GetInt64() == 12,
             "index status runs against a fixture reply");
         using JsonDocument searchArgs = JsonDocument.Parse("{\"query\":\"file\",\"limit\":5}");
         JsonElement liveFind = JsonSerializer.SerializeToElement(
@@ -586,7 +586,7 @@ internal static class McpTests
             {
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase
             });
-        check(liveFind.GetProperty("items").EnumerateArray()
+        check(liveFind.GetProperty("results").EnumerateArray()
             .Any(row => row.GetProperty("path").GetString() == @"C:\Elsewhere\file.txt") &&
             !liveFind.GetRawText().Contains("settings.json"),
             "index-service search source filters private runtime rows");
