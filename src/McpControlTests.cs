@@ -176,7 +176,7 @@ internal static class McpControlTests
         // tab's panels and layout, and each tab's map.
         var view = AsJson(Answer("get_view", new { })!);
         check(view.GetProperty("tabs").GetArrayLength() == ui.Tabs.Count
-              && view.GetProperty("activeTab").GetString() == ui.ActiveTab.Id
+              && view.GetProperty("tab").GetString() == ui.ActiveTab.Id
               && view.GetProperty("tabs").EnumerateArray().Count(t => t.GetProperty("active").GetBoolean()) == 1,
             "get_view lists every tab and marks the active one");
         var first = view.GetProperty("tabs")[0];
@@ -192,9 +192,9 @@ internal static class McpControlTests
             name = "Dashboard", folder = fixture,
             panels = new object[]
             {
-                new { kind = "map", key = "map", mode = "treev" },
-                new { kind = "list", mode = "programs", relative_to = "map", side = "right", ratio = 0.35 },
-                new { kind = "timeline", mode = "runs", relative_to = "map", side = "bottom", ratio = 0.30 },
+                new { kind = "map", @ref = "map", mode = "treev" },
+                new { kind = "list", mode = "programs", beside = "map", side = "right", share = 0.35 },
+                new { kind = "timeline", mode = "runs", beside = "map", side = "bottom", share = 0.30 },
                 new { kind = "details", mode = "selection", side = "tab" }
             }
         })!);
@@ -223,10 +223,10 @@ internal static class McpControlTests
         // closes below.
         var withPanel = AsJson(Answer("create_tab", new
         {
-            switch_to = false,
+            activate = false,
             panels = new[]
             {
-                new { kind = "custom", recipe = new { title = "Memory by program", source = "programs", columns = new { memory = new { } } } }
+                new { kind = "custom", recipe = new { title = "Memory by program", source = "programs", steps = new object[] { new { columns = new[] { "memory" } } }, view = new { table = new { } } } }
             }
         })!);
         check(withPanel.GetProperty("name").GetString() == "Memory by program"
@@ -240,7 +240,7 @@ internal static class McpControlTests
             "an unknown kind is refused, listing the kinds");
         check(Refused("create_tab", new { panels = new object[] { new { kind = "list", mode = "treev" } } }).Contains("mode must be one of programs"),
             "a mode of another kind is refused, listing the modes");
-        check(Refused("create_tab", new { panels = new object[] { new { kind = "list" }, new { kind = "log", relative_to = "nowhere" } } }).Contains("no earlier panel"),
+        check(Refused("create_tab", new { panels = new object[] { new { kind = "list" }, new { kind = "log", beside = "nowhere" } } }).Contains("no earlier panel"),
             "an unknown ref is refused");
         check(Refused("create_tab", new { template = "Disk", panels = new object[] { new { kind = "list" } } }).Contains("not both"),
             "a template with panels is refused");
@@ -270,14 +270,14 @@ internal static class McpControlTests
         // Fill up to the 12-tab limit without switching, keeping each new id so the tabs can be
         // closed afterwards.
         while (ui.Tabs.Count < 12)
-            extra.Add(AsJson(Answer("create_tab", new { switch_to = false })!).GetProperty("tab").GetString()!);
-        check(ui.ActiveTab == madeDash && Refused("create_tab", new { switch_to = false }).Contains("At most 12 tabs"),
+            extra.Add(AsJson(Answer("create_tab", new { activate = false })!).GetProperty("tab").GetString()!);
+        check(ui.ActiveTab == madeDash && Refused("create_tab", new { activate = false }).Contains("At most 12 tabs"),
             "tabs open without switching, up to 12");
         foreach (string tab in extra) Answer("close_tab", new { tab });
         check(ui.Tabs.Count == baseline + 1, "and close again");
 
         // Tabs: rename, and change how a tab shows things.
-        Answer("update_tab", new { name = "Renamed", lens = "type", metric = "files", processes = false });
+        Answer("update_tab", new { name = "Renamed", lens = "type", metric = "files", show_programs = false });
         check(madeDash != null && madeDash.Name == "Renamed"
               && madeDash.Context is { Lens: MapLens.Type, Metric: AreaMetric.Files, ShowProcesses: false },
             "update_tab renames and changes how the tab shows things");
@@ -292,24 +292,24 @@ internal static class McpControlTests
         check(!ui.Frozen, "and returns to Live");
 
         // Panels: add, change, move and remove.
-        var added = AsJson(Answer("add_panel", new { panel = new { kind = "world", side = "bottom", ratio = 0.4 } })!);
+        var added = AsJson(Answer("add_panel", new { panel = new { kind = "world", side = "bottom", share = 0.4 } })!);
         string added_id = added.GetProperty("panel").GetString()!;
         var addedPanel = madeDash.Panel(added_id);
         check(addedPanel != null && addedPanel.Kind == PanelKind.World
               && WorkspaceLayout.LeafOf(madeDash.Layout, added_id) != null,
             "add_panel places a panel beside the map by default");
         string listId = madeDash.Panels.First(p => p.Kind == PanelKind.List).Id;
-        Answer("update_panel", new { id = listId, mode = "connections", filter = "chrome" });
+        Answer("update_panel", new { panel = listId, mode = "connections", filter = "chrome" });
         var listPanel = madeDash.Panel(listId);
         check(listPanel != null && listPanel.ListOf == ListMode.Connections && listPanel.Filter?.Text == "chrome",
             "update_panel changes a list's mode and filter");
-        Answer("update_panel", new { id = added_id, filter_from = listId });
+        Answer("update_panel", new { panel = added_id, filter_follows = listId });
         check(madeDash.Panel(added_id)!.FilterFollows == listId
-              && Refused("update_panel", new { id = listId, filter_from = added_id }).Contains("circle"),
+              && Refused("update_panel", new { panel = listId, filter_follows = added_id }).Contains("circle"),
             "a panel uses another's filter, and a circle is refused");
-        check(Refused("update_panel", new { id = added_id, mode = "programs" }).Contains("no modes"),
+        check(Refused("update_panel", new { panel = added_id, mode = "programs" }).Contains("no modes"),
             "a mode for a panel without modes is refused");
-        Answer("move_panel", new { id = added_id, relative_to = listId, side = "tab" });
+        Answer("move_panel", new { panel = added_id, beside = listId, side = "tab" });
         check(WorkspaceLayout.LeafOf(madeDash.Layout, listId)!.Panels.Contains(added_id),
             "move_panel moves a panel beside another");
         Answer("remove_panel", new { panel = added_id });
@@ -330,9 +330,9 @@ internal static class McpControlTests
             "the active map opens the folder");
         // The same navigation an open panel's search field makes: into the
         // folder, never outside it.
-        Answer("focus", new { folder = Path.Combine(fixture, "inner") });
+        Answer("focus", new { path = Path.Combine(fixture, "inner") });
         check(focused == Path.Combine(fixture, "inner"), "focus shows a folder inside the map's folder");
-        check(Refused("focus", new { folder = Path.GetTempPath() }).Contains("not inside"),
+        check(Refused("focus", new { path = Path.GetTempPath() }).Contains("not inside"),
             "a folder outside the map's folder is refused");
         // A process, chosen by PID; an unknown PID is refused.
         await wait(() => session.ProcessSnapshot.Processes.Any(p => p.Pid == Environment.ProcessId)
@@ -561,7 +561,7 @@ internal static class McpControlTests
         {
             // `create_tab` reads the legacy request, and the answer speaks the
             // offered mode's name for it.
-            var legacyTab = AsJson(Answer("create_tab", new { switch_to = false, panels = new[] { new { kind = "map", mode = legacyMode } } })!);
+            var legacyTab = AsJson(Answer("create_tab", new { activate = false, panels = new[] { new { kind = "map", mode = legacyMode } } })!);
             string legacyTabId = legacyTab.GetProperty("tab").GetString()!;
             string legacyMapId = legacyTab.GetProperty("panels")[0].GetProperty("id").GetString()!;
             check(legacyTab.GetProperty("panels")[0].GetProperty("mode").GetString() == "nested_circles"
@@ -662,7 +662,7 @@ internal static class McpControlTests
             Kept("update_tab clearing About and renaming");
             foreach (string template in WorkspaceLayout.Templates)
             {
-                string tab = TabOf(Answer("create_tab", new { template, switch_to = false }));
+                string tab = TabOf(Answer("create_tab", new { template, activate = false }));
                 await ui.DispatchCommandsAsync();
                 Kept("create_tab " + template);
                 Answer("close_tab", new { tab });
