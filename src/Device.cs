@@ -27,11 +27,11 @@ public sealed class SharedValue
 public static class PanelInputs
 {
     /// A panel takes the application from a shared value (or conforms to it).
-    public static bool HasApp(PanelState panel) => panel.Kind is PanelKind.List or PanelKind.Process
+    public static bool HasApp(PanelState panel) => panel.Kind is PanelKind.Process
         or PanelKind.World or PanelKind.Events
         || panel.Kind is PanelKind.Details && panel.DetailsOf is DetailsMode.App
         || panel.Kind is PanelKind.Timeline && panel.TimelineOf is TimelineMode.Runs
-        || panel.Kind is PanelKind.List && panel.ListOf is ListMode.Files or ListMode.FilesItTouches
+        || panel.Kind is PanelKind.List && panel.ListOf is ListMode.Programs or ListMode.Connections
             or ListMode.Ports;
 
     /// A panel takes an area from a shared value (or conforms to it).
