@@ -190,14 +190,14 @@ public static partial class ProgramFoldsTests
         var parsed = WorkspaceDefinition.Parse(JsonSerializer.SerializeToElement(
                 new
                 {
-                    version = 1,
+                    workspace = 1,
                     panels = new[]
                     {
                         new
                         {
                             // An old definition lists only six columns. Parsing must still yield
                             // all eight, and export must write eight.
-                            id = "p", type = "list", mode = "programs",
+                            @ref = "p", kind = "list", mode = "programs",
                             programs = new
                             {
                                 sort = "io_rate",
