@@ -270,12 +270,13 @@ public sealed partial class CompactUi
 
     // ── Tables ──────────────────────────────────────────────────────────────────────────────
 
-    /// <summary>The sort the current table's header shows: the column's user id (its index plus one) and
-    /// whether it runs descending; none when the table has no sort.</summary>
+    /// <summary>The sort the current table's header shows when it has changed since it was last read (a
+    /// click, or the table's first frame): the column's user id (its index plus one) and whether it runs
+    /// descending; none when the table has no sort or its sort is unchanged.</summary>
     internal static unsafe (uint Column, bool Descending)? HeaderSort()
     {
         var specs = ImGui.TableGetSortSpecs();
-        if (specs.NativePtr == null || specs.SpecsCount == 0) return null;
+        if (specs.NativePtr == null || !specs.SpecsDirty || specs.SpecsCount == 0) return null;
         specs.SpecsDirty = false;
         var spec = specs.Specs;
         return (spec.ColumnUserID, spec.SortDirection == ImGuiSortDirection.Descending);

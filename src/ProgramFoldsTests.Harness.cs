@@ -93,10 +93,13 @@ public static partial class ProgramFoldsTests
                             max[c] = ImGui.GetItemRectMax();
                         }
                     }
+                    // The sort the table carries is the one it drew with the list's sort, before any
+                    // click: a click's sort is asked for, not adopted.
                     var specs = ImGui.TableGetSortSpecs();
-                    sorted = Sorts(specs)
-                        ? ((FilterField)(specs.Specs.ColumnUserID - 1), specs.Specs.SortDirection == ImGuiSortDirection.Descending)
-                        : null;
+                    if (!clicked)
+                        sorted = Sorts(specs)
+                            ? ((FilterField)(specs.Specs.ColumnUserID - 1), specs.Specs.SortDirection == ImGuiSortDirection.Descending)
+                            : null;
                     ImGui.EndTable();
                 }
                 ImGui.End();
