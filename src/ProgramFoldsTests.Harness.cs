@@ -4,7 +4,8 @@ using ImGuiNET;
 namespace BrariVo;
 
 // The frames the sort and column checks run their tables in: each in an ImGui context of its own
-// with a fixed display, the built-in font and no settings file, so nothing reaches the caller's.
+// with a fixed display, the built-in font, keyboard navigation and no settings file, so nothing
+// reaches the caller's.
 public static partial class ProgramFoldsTests
 {
     private static readonly Vector2 Display = new(1290, 830);
@@ -18,6 +19,8 @@ public static partial class ProgramFoldsTests
         io.NativePtr->IniFilename = null;
         io.DisplaySize = Display;
         io.DeltaTime = 1f / 60f;
+        // Keyboard navigation is on, as in a window whose panel leaves the keys to ImGui.
+        KeyboardNavigation.Apply(io, false);
         UseFont(font);
         return context;
     }
