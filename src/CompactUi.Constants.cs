@@ -59,7 +59,7 @@ public sealed partial class CompactUi
     const string ProcessesStarting = "BrariVo's program list is still starting. Try again in a moment.";
     const string ProcessesOff = "Process monitoring is paused, so BrariVo's program list may be out of date. Resume it in Monitoring, in the status bar.";
     const string SeveralPrograms = "These are several programs. BrariVo ends one program at a time.";
-    const string WithoutChildren = " End it without its children to end only this program.";
+    const string WithoutChildren = " Choose End task without its children instead.";
     const string WithoutTree = " Call end_program without tree to end only this program.";
     const string PlacesCreditText = "IP Geolocation by DB-IP";
     const string PlacesCreditUrl = "https://db-ip.com";
