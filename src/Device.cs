@@ -51,9 +51,9 @@ public static class PanelInputs
     /// Informed of a panel's own application: the map stores it, a panel adopts it.
     public static void SetOwnApp(WorkspaceTab tab, PanelState panel, SpectateTarget? target)
     {
-        // The map panel's application is the tab's followed target, so storing it there makes it
-        // visible to every panel that follows the tab.
-        if (panel.Kind is PanelKind.World)
+        // The map panel's application (the folder map's, as the world map's) is the tab's followed
+        // target, so storing it there makes it visible to every panel that follows the tab.
+        if (panel.Kind is PanelKind.FolderMap or PanelKind.World)
             (tab.Context ??= new()).Spectate = target;
         else
         {
