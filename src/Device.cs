@@ -27,7 +27,7 @@ public sealed class SharedValue
 public static class PanelInputs
 {
     /// A panel takes the application from a shared value (or conforms to it).
-    public static bool HasApp(PanelState panel) => panel.Kind is PanelKind.Process
+    public static bool HasApp(PanelState panel) => panel.Kind is PanelKind.Process or PanelKind.Lifetimes
         or PanelKind.World or PanelKind.Events
         || panel.Kind is PanelKind.Details && panel.DetailsOf is DetailsMode.App
         || panel.Kind is PanelKind.Timeline && panel.TimelineOf is TimelineMode.Runs

@@ -99,7 +99,7 @@ public static class SharedValueTests
         old.Context = new TabContext();
         // Every process or app panel in this tab, the map included, is bound to one shared app,
         // which is the case that should become the tab's subject.
-        foreach (var p in old.Panels.Where(p => p.Kind == PanelKind.Process || PanelInputs.HasApp(p))) p.Bindings["app"] = "va";
+        foreach (var p in old.Panels.Where(p => p.Kind is PanelKind.Process or PanelKind.FolderMap || PanelInputs.HasApp(p))) p.Bindings["app"] = "va";
         var mixed = WorkspaceLayout.CreateTab("Blank");
         mixed.Context = new TabContext { Spectate = code };
         var differentApp = WorkspaceLayout.Add(mixed, PanelKind.Lifetimes);
