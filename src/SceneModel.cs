@@ -44,9 +44,9 @@ public sealed record SceneOptions
     public string? HoveredPath { get; init; }
     public MapLens Lens { get; init; }
     /// <summary>
-    /// Null and -1 are distinct values here, and SameView treats them as different views.
+    /// The lens colour shown alone, every other one dimmed; null shows every colour.
     /// </summary>
-    public int? LensIsolate { get; init; } = -1;
+    public int? LensIsolate { get; init; }
 
     /// <summary>True when two option sets describe the same view, so a
     /// previously built scene can be redrawn instead of rebuilt.</summary>
