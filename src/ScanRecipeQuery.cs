@@ -98,16 +98,15 @@ internal static class ScanRecipeQuery {
         return new RecipeResult(empty, null, [], new RecipeCoverage("missing", folder, scan.Root, scan.Written, DateTime.UtcNow, true, false, 0, 0, "", 0));
       }
     }
-    // The trailing separator makes a sibling such as a folder named with the same prefix plus more
-    // letters fall outside the scope.
-    string inside = folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-    // Only rows strictly below the pinned folder.
-    db.CreateFunction("brarivo_inside", (string p) => p.Length > folder.Length && p.StartsWith(inside, StringComparison.OrdinalIgnoreCase), true);
+    // Only rows strictly below the pinned folder; Paths.Under ends the match on a separator, so a
+    // sibling such as a folder named with the same prefix plus more letters falls outside the scope.
+    db.CreateFunction("brarivo_inside", (string p) => p.Length > folder.Length && Paths.Under(p, folder), true);
     // The extension column and its grouping key share one culture-invariant rule.
     db.CreateFunction("brarivo_extension", (string p) => Path.GetExtension(p).ToLowerInvariant(), true);
     db.CreateFunction("brarivo_extension_key", (string p) => RecipeRunner.KeyOf(Path.GetExtension(p).ToLowerInvariant()), true);
-    // A path's depth below the pinned folder (1 for the root's immediate children).
-    db.CreateFunction("brarivo_depth", (string p) => p.Substring(folder.TrimEnd(Path.DirectorySeparatorChar).Length).Count(c => c == Path.DirectorySeparatorChar), true);
+    // A path's depth below the pinned folder (1 for the root's immediate children), counting the
+    // system separator as well as \, as Paths does.
+    db.CreateFunction("brarivo_depth", (string p) => p.Substring(folder.TrimEnd('\\', Path.DirectorySeparatorChar).Length).Count(c => c == '\\' || c == Path.DirectorySeparatorChar), true);
     // A scan's scope decides which rows were observed and which folders were enumerated;
     // an unscoped scan observes everything.
     db.CreateFunction("brarivo_observed", (string p) => scan.Scope?.Observes(p, scan.Root) ?? true, true);
