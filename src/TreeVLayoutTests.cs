@@ -433,7 +433,7 @@ public static class TreeVLayoutTests
     private static DiskEntry Entry(long id, string path, string parent, bool directory,
         long bytes = 100) => new(id, path, parent, Paths.Name(path),
             directory, directory ? 0 : bytes, null, directory ? 0 : 1,
-            directory ? 0 : bytes);
+            directory ? 0 : bytes, IsUnscanned: directory);
 
     private static DiskSnapshot Snapshot(string root, DiskEntry[] entries,
         ExplorationFolder[]? states = null) =>
