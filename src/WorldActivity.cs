@@ -5,9 +5,10 @@ using System.Text.Json.Serialization;
 namespace BrariVo;
 
 /// <summary>
-/// Detail defaults to an empty string, while Details and Reference default to null, meaning absent.
+/// Source defaults to a filesystem observation and Detail to an empty string, while Details and
+/// Reference default to null, meaning absent.
 /// </summary>
-public sealed record WorldActivity(long Id, ActivityKind Kind, string Path, string OldPath, DateTime SourceUtc, DateTime ObservedUtc, string Source = "", string Detail = "", FileActivityDetails Details = null, ActivityReference Reference = null);
+public sealed record WorldActivity(long Id, ActivityKind Kind, string Path, string OldPath, DateTime SourceUtc, DateTime ObservedUtc, string Source = "filesystem", string Detail = "", FileActivityDetails Details = null, ActivityReference Reference = null);
 
 // ActivityReference is canonicalized when details are written and attached back to the live activity when details are read. The reference SPI is a row-level typed value, not a free-form JSON payload; raw payloads are owned by the detail plugins.
 internal static class ActivityReferenceJson
