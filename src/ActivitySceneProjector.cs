@@ -25,7 +25,7 @@ internal sealed class ActivitySceneProjector {
    // to Budget.
    if(current.Count>=Budget*2)break;
    if(!Accepts(scene,a.SourceUtc,a.ObservedUtc,now,epoch) || !a.Source.StartsWith("filesystem",StringComparison.Ordinal)
-    || a.Kind is ActivityKind.Gap)continue;
+    || a.Kind is ActivityKind.Gap or ActivityKind.Snapshot)continue;
    var path=a.Details?.OriginalPath??a.Path; var oldPath=a.Details?.OriginalOldPath??a.OldPath??path;
    var vk=a.Kind switch { ActivityKind.Added=>VisualActivityKind.Added, ActivityKind.Deleted=>VisualActivityKind.Deleted, ActivityKind.Renamed=>VisualActivityKind.Moved, _=>VisualActivityKind.Modified };
    var key="disk-event:"+a.Id+":"+a.Kind+":"+a.ObservedUtc.Ticks; bool hasGhost=false;
