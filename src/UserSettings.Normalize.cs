@@ -47,7 +47,9 @@ public sealed partial class UserSettings
         if (Version < 9) NetworkConsentRetired = true;
         WorkspaceShortcut ??= "Win+S";
         UpdateChannel ??= "stable";
-        PanelOrder ??= [];
+        // The panel order keeps each known panel once, in its saved order, and then every one it lacks.
+        string[] panels = ["disk", "processes", "network", "inspector", "activity", "performance"];
+        PanelOrder = (PanelOrder ?? []).Where(panels.Contains).Concat(panels).Distinct(StringComparer.Ordinal).ToArray();
         CollapsedPanels ??= new(StringComparer.Ordinal);
         Investigation = (Investigation ?? new()).Normalize();
         DockWorkspace ??= new();
