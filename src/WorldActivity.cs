@@ -5,7 +5,8 @@ using System.Text.Json.Serialization;
 namespace BrariVo;
 
 /// <summary>
-/// Detail defaults to an empty string, while Details and Reference default to null, meaning absent.
+/// Source defaults to a filesystem observation and Detail to an empty string, while Details and
+/// Reference default to null, meaning absent.
 /// </summary>
 public sealed record WorldActivity(long Id, ActivityKind Kind, string Path, string OldPath, DateTime SourceUtc, DateTime ObservedUtc, string Source = "filesystem", string Detail = "", FileActivityDetails Details = null, ActivityReference Reference = null);
 
