@@ -46,11 +46,11 @@ public sealed partial class CompactUi
         if (text == "~" || text.StartsWith("~\\", StringComparison.Ordinal)
             || text.StartsWith("~/", StringComparison.Ordinal))
             text = home + text[1..];
-        if (!Path.IsPathRooted(text) && current.Length > 0)
-            text = Path.Combine(current, text);
+        if (!Paths.Rooted(text) && current.Length > 0)
+            text = Paths.Join(current, [text]);
         try
         {
-            return Path.GetFullPath(text);
+            return Paths.Full(text);
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException)
         {

@@ -221,7 +221,7 @@ public sealed partial class NameIndex
         // The walk follows parents up to the root and stops after 256 pieces, so a parent chain
         // that loops cannot spin forever.
         for (var position = index; position >= 0 && pieces.Count < 256; pieces.Add(root.Parents[position] < 0 ? root.Path : Name(position)), position = root.Parents[position]) ;
-        pieces.Reverse(); var full = pieces.Count == 1 ? pieces[0] : Path.Combine(pieces[0], string.Join(Path.DirectorySeparatorChar, pieces.Skip(1)));
+        pieces.Reverse(); var full = pieces.Count == 1 ? pieces[0] : Paths.Join(pieces[0], pieces.Skip(1));
         var changed = root.Modified[index]; var name = root.Parents[index] < 0 ? root.Path : Name(index);
         var folder = root.Directory[index];
         var bytes = root.Bytes[index];

@@ -5,11 +5,32 @@ namespace BrariVo;
 public static class Paths
 {
     // The system's separator: \ on Windows; under Mono elsewhere, /. There a drive-letter or UNC
-    // path still reads the Windows way, by its text, since the system knows no drives.
+    // path still reads the Windows way (\ and / both separate), by its text, since the system
+    // knows no drives.
     private static readonly char Separator = System.IO.Path.DirectorySeparatorChar;
     private static bool Drive(string path) => Separator != '\\' && (path.Length >= 2 && path[1] == ':' || path.StartsWith(@"\\", StringComparison.Ordinal));
+    private static readonly char[] WindowsSeparators = ['\\', '/'];
+    // A drive-letter or UNC path made full by its text, as Windows does: / reads as \, "." and ".."
+    // steps resolve but never climb above C:\ or \\server\share, and a trailing separator stays.
+    private static string Windows(string path)
+    {
+        var parts = path.Split(WindowsSeparators);
+        var root = path.StartsWith(@"\\", StringComparison.Ordinal) ? Math.Min(4, parts.Length) : 1;
+        var kept = parts.Take(root).ToList();
+        foreach (var part in parts.Skip(root))
+            if (part == "..") { if (kept.Count > root) kept.RemoveAt(kept.Count - 1); }
+            else if (part is not ("." or "")) kept.Add(part);
+        return string.Join("\\", kept) + (kept.Count == 1 || parts[^1].Length == 0 ? "\\" : "");
+    }
+    /// <summary>The full path, as System.IO.Path.GetFullPath gives it on Windows.</summary>
+    public static string Full(string path) => Drive(path) ? Windows(path) : System.IO.Path.GetFullPath(path);
+    /// <summary>Rooted as System.IO.Path.IsPathRooted reads it on Windows.</summary>
+    public static bool Rooted(string path) => System.IO.Path.IsPathRooted(path) || Drive(path);
+    /// <summary>Names joined below a folder with that folder's separator.</summary>
+    public static string Join(string folder, IEnumerable<string> names) => Drive(folder)
+        ? folder.TrimEnd(WindowsSeparators) + "\\" + string.Join("\\", names) : System.IO.Path.Combine(folder, string.Join(Separator, names));
     // A bare drive keeps its trailing separator ("C:\") so it stays a rooted path, as does "/".
-    public static string Normalize(string path) { var full = (Drive(path) ? path : System.IO.Path.GetFullPath(path)).TrimEnd('\\', Separator); return full.EndsWith(':') ? full + "\\" : full.Length == 0 ? Separator.ToString() : full; }
+    public static string Normalize(string path) { var full = Full(path).TrimEnd('\\', Separator); return full.EndsWith(':') ? full + "\\" : full.Length == 0 ? Separator.ToString() : full; }
     /// <summary>
     /// Case-insensitive, and the match must end on a separator, so "C:\Data" is not under "C:\Dat".
     /// </summary>
@@ -18,11 +39,11 @@ public static class Paths
     /// Returns an empty string for a root ("C:\\", "/"), which has no parent.
     /// </summary>
     public static string Parent(string path) => path.TrimEnd('\\', Separator) is { Length: > 0 } trimmed
-        && (Drive(trimmed) ? trimmed.LastIndexOf('\\') is > 0 and var at ? trimmed[..at] : null : System.IO.Path.GetDirectoryName(trimmed)) is { } parent ? Normalize(parent!) : "";
+        && (Drive(trimmed) ? trimmed.LastIndexOfAny(WindowsSeparators) is > 0 and var at ? trimmed[..at] : null : System.IO.Path.GetDirectoryName(trimmed)) is { } parent ? Normalize(parent!) : "";
     /// <summary>
     /// A root has no file name, so the path itself is returned.
     /// </summary>
-    public static string Name(string path) => (path.TrimEnd('\\', Separator) is var trimmed && Drive(trimmed) ? (trimmed.LastIndexOf('\\') is >= 0 and var at ? trimmed[(at + 1)..] : "") : System.IO.Path.GetFileName(trimmed)) is { Length: > 0 } name ? name : path;
+    public static string Name(string path) => (path.TrimEnd('\\', Separator) is var trimmed && Drive(trimmed) ? (trimmed.LastIndexOfAny(WindowsSeparators) is >= 0 and var at ? trimmed[(at + 1)..] : "") : System.IO.Path.GetFileName(trimmed)) is { Length: > 0 } name ? name : path;
     /// <summary>
     /// One folder or file under two spellings: letter case and a trailing separator do not count.
     /// </summary>
