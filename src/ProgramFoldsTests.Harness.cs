@@ -181,6 +181,8 @@ public static partial class ProgramFoldsTests
             max = new Vector2[ProgramColumn.Keys.Length];
             Scale = 1f;
             KeepSort = true;
+            // As the program's table does while frozen: a refused click reloads the stored columns.
+            ReloadRefused = true;
             Frames(2);
         }
 
