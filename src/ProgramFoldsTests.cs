@@ -1385,16 +1385,16 @@ public static partial class ProgramFoldsTests
             io.AddMouseButtonEvent(1, true);
             Frames(1);
             io.AddMouseButtonEvent(1, false);
-            // Three frames let the context menu open before keys are sent. Down then Enter picks
-            // the second item.
+            // Three frames let the context menu open before keys are sent. Down then Space picks
+            // the second item (Space is the key the Dear ImGui served here activates an item with).
             Frames(3);
             io.AddKeyEvent(ImGuiKey.DownArrow, true);
             Frames(1);
             io.AddKeyEvent(ImGuiKey.DownArrow, false);
             Frames(1);
-            io.AddKeyEvent(ImGuiKey.Enter, true);
+            io.AddKeyEvent(ImGuiKey.Space, true);
             Frames(1);
-            io.AddKeyEvent(ImGuiKey.Enter, false);
+            io.AddKeyEvent(ImGuiKey.Space, false);
             Frames(1);
         }
 
