@@ -123,13 +123,13 @@ public sealed partial class CompactUi
     static readonly ListColumn[] FolderColumns =
     [
         new("Name", 0, false, ""),
-        new("Size", 96, true, "Files by their size; folders by what BrariVo's scans and the search index know of them."),
+        new("Size", 140, true, "Files by their size; folders by what BrariVo's scans and the search index know of them."),
         new("Modified", 126, true, ""),
-        new("Type", 150, false, ""),
-        new("Opens", 68, true, "How often you opened the folder lately; warmer is more often."),
+        new("Type", 64, false, ""),
+        new("Opens", 64, true, "How often you opened the folder lately; warmer is more often."),
         new("Created", 126, true, ""),
-        new("Kind", 96, false, "Files by kind, from their names."),
-        new("Age", 80, false, "How long since it last changed."),
+        new("Kind", 100, false, "Files by kind, from their names."),
+        new("Age", 72, false, "How long since it last changed."),
     ];
     /// <summary>The sort fields the flat process table has columns for, in column order.</summary>
     internal static readonly FilterField[] ProcessTableFields = [FilterField.Name, FilterField.Pid, FilterField.Cpu, FilterField.Memory, FilterField.Status, FilterField.Path];

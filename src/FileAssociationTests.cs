@@ -315,7 +315,7 @@ public static class FileAssociationTests
         string[] Names()
         {
             var answer = ui.McpAnswer("file-association-tests", "get_panel",
-                JsonSerializer.SerializeToElement(new { panelId = panel.Id }), _ => { }, CancellationToken.None);
+                JsonSerializer.SerializeToElement(new { panel = panel.Id }), _ => { }, CancellationToken.None);
             // The answer may be a finished value or a Task. Blocking here is acceptable in the
             // test and waits for the rows.
             var payload = answer is Task<object> pending ? pending.GetAwaiter().GetResult() : answer;
