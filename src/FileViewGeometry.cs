@@ -20,13 +20,13 @@ public static class FileViewGeometry
 
     /// <summary>
     /// The step to show: a step never chosen (below 0) follows the view mode, tiles starting at
-    /// their smallest size; the retired steps 1 and 2 are the list, and a step past the largest
-    /// is the largest.
+    /// their smallest size; the retired steps 1 and 2, and any step past the largest, are the
+    /// list.
     /// </summary>
     public static int Normalize(int step, FilesViewMode mode = FilesViewMode.List) =>
         step < 0 ? (mode == FilesViewMode.Tiles ? 3 : 0)
-        : step is 1 or 2 ? 0
-        : Math.Min(step, 6);
+        : step is 1 or 2 or > 6 ? 0
+        : step;
 
     /// <summary>One zoom notch in or out: the list and the first tiles are neighbours, and the
     /// ends stay put.</summary>
