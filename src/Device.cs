@@ -27,11 +27,11 @@ public sealed class SharedValue
 public static class PanelInputs
 {
     /// A panel takes the application from a shared value (or conforms to it).
-    public static bool HasApp(PanelState panel) => panel.Kind is PanelKind.List or PanelKind.Process
+    public static bool HasApp(PanelState panel) => panel.Kind is PanelKind.Process or PanelKind.Lifetimes
         or PanelKind.World or PanelKind.Events
         || panel.Kind is PanelKind.Details && panel.DetailsOf is DetailsMode.App
         || panel.Kind is PanelKind.Timeline && panel.TimelineOf is TimelineMode.Runs
-        || panel.Kind is PanelKind.List && panel.ListOf is ListMode.Files or ListMode.FilesItTouches
+        || panel.Kind is PanelKind.List && panel.ListOf is ListMode.Programs or ListMode.Connections
             or ListMode.Ports;
 
     /// A panel takes an area from a shared value (or conforms to it).
@@ -51,9 +51,9 @@ public static class PanelInputs
     /// Informed of a panel's own application: the map stores it, a panel adopts it.
     public static void SetOwnApp(WorkspaceTab tab, PanelState panel, SpectateTarget? target)
     {
-        // The map panel's application is the tab's followed target, so storing it there makes it
-        // visible to every panel that follows the tab.
-        if (panel.Kind is PanelKind.World)
+        // The map panel's application (the folder map's, as the world map's) is the tab's followed
+        // target, so storing it there makes it visible to every panel that follows the tab.
+        if (panel.Kind is PanelKind.FolderMap or PanelKind.World)
             (tab.Context ??= new()).Spectate = target;
         else
         {

@@ -4,7 +4,8 @@ using ImGuiNET;
 namespace BrariVo;
 
 // The frames the sort and column checks run their tables in: each in an ImGui context of its own
-// with a fixed display, the built-in font and no settings file, so nothing reaches the caller's.
+// with a fixed display, the built-in font, keyboard navigation and no settings file, so nothing
+// reaches the caller's.
 public static partial class ProgramFoldsTests
 {
     private static readonly Vector2 Display = new(1290, 830);
@@ -18,6 +19,8 @@ public static partial class ProgramFoldsTests
         io.NativePtr->IniFilename = null;
         io.DisplaySize = Display;
         io.DeltaTime = 1f / 60f;
+        // Keyboard navigation is on, as in a window whose panel leaves the keys to ImGui.
+        KeyboardNavigation.Apply(io, false);
         UseFont(font);
         return context;
     }
@@ -93,10 +96,13 @@ public static partial class ProgramFoldsTests
                             max[c] = ImGui.GetItemRectMax();
                         }
                     }
+                    // The sort the table carries is the one it drew with the list's sort, before any
+                    // click: a click's sort is asked for, not adopted.
                     var specs = ImGui.TableGetSortSpecs();
-                    sorted = Sorts(specs)
-                        ? ((FilterField)(specs.Specs.ColumnUserID - 1), specs.Specs.SortDirection == ImGuiSortDirection.Descending)
-                        : null;
+                    if (!clicked)
+                        sorted = Sorts(specs)
+                            ? ((FilterField)(specs.Specs.ColumnUserID - 1), specs.Specs.SortDirection == ImGuiSortDirection.Descending)
+                            : null;
                     ImGui.EndTable();
                 }
                 ImGui.End();
@@ -175,6 +181,8 @@ public static partial class ProgramFoldsTests
             max = new Vector2[ProgramColumn.Keys.Length];
             Scale = 1f;
             KeepSort = true;
+            // As the program's table does while frozen: a refused click reloads the stored columns.
+            ReloadRefused = true;
             Frames(2);
         }
 

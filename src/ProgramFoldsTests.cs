@@ -190,14 +190,14 @@ public static partial class ProgramFoldsTests
         var parsed = WorkspaceDefinition.Parse(JsonSerializer.SerializeToElement(
                 new
                 {
-                    version = 1,
+                    workspace = 1,
                     panels = new[]
                     {
                         new
                         {
                             // An old definition lists only six columns. Parsing must still yield
                             // all eight, and export must write eight.
-                            id = "p", type = "list", mode = "programs",
+                            @ref = "p", kind = "list", mode = "programs",
                             programs = new
                             {
                                 sort = "io_rate",
@@ -1385,16 +1385,16 @@ public static partial class ProgramFoldsTests
             io.AddMouseButtonEvent(1, true);
             Frames(1);
             io.AddMouseButtonEvent(1, false);
-            // Three frames let the context menu open before keys are sent. Down then Enter picks
-            // the second item.
+            // Three frames let the context menu open before keys are sent. Down then Space picks
+            // the second item (Space is the key the Dear ImGui served here activates an item with).
             Frames(3);
             io.AddKeyEvent(ImGuiKey.DownArrow, true);
             Frames(1);
             io.AddKeyEvent(ImGuiKey.DownArrow, false);
             Frames(1);
-            io.AddKeyEvent(ImGuiKey.Enter, true);
+            io.AddKeyEvent(ImGuiKey.Space, true);
             Frames(1);
-            io.AddKeyEvent(ImGuiKey.Enter, false);
+            io.AddKeyEvent(ImGuiKey.Space, false);
             Frames(1);
         }
 

@@ -29,6 +29,8 @@ public sealed partial class UserSettings
         if (!Enum.IsDefined(ProcessMetric)) ProcessMetric = ProcessMetric.Overview;
         if (!Enum.IsDefined(Tool)) Tool = InstrumentTool.Activity;
         if (!Enum.IsDefined(McpLevel)) McpLevel = McpLevel.Nothing;
+        // The old on switch is kept in step with the level, for readers that know only the switch.
+        McpEnabled = McpLevel > McpLevel.Nothing;
         // Non-finite values take the default, since a clamp would pass NaN through; finite ones
         // are held to the ranges the tab contexts and controls use.
         IndicatorSpacing = float.IsFinite(IndicatorSpacing) ? Math.Clamp(IndicatorSpacing, 0f, 32f) : 4f;
@@ -47,7 +49,9 @@ public sealed partial class UserSettings
         if (Version < 9) NetworkConsentRetired = true;
         WorkspaceShortcut ??= "Win+S";
         UpdateChannel ??= "stable";
-        PanelOrder ??= [];
+        // The panel order keeps each known panel once, in its saved order, and then every one it lacks.
+        string[] panels = ["disk", "processes", "network", "inspector", "activity", "performance"];
+        PanelOrder = (PanelOrder ?? []).Where(panels.Contains).Concat(panels).Distinct(StringComparer.Ordinal).ToArray();
         CollapsedPanels ??= new(StringComparer.Ordinal);
         Investigation = (Investigation ?? new()).Normalize();
         DockWorkspace ??= new();
