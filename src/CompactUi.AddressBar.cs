@@ -109,7 +109,7 @@ public sealed partial class CompactUi
         var crumbs = new List<(string Label, string Path)> { ("This PC", "") };
         if (folder.Length == 0) return crumbs;
         // A path with no root, such as a relative one, becomes a single crumb after This PC.
-        string root = Path.GetPathRoot(folder) ?? "";
+        string root = Paths.Root(folder) ?? "";
         if (root.Length == 0)
         {
             crumbs.Add((folder, folder));

@@ -61,6 +61,10 @@ public static class Paths
     private static IEnumerable<System.IO.FileInfo> Below(string folder) =>
         new System.IO.DirectoryInfo(folder).EnumerateFiles("*", new System.IO.EnumerationOptions
         { RecurseSubdirectories = true, IgnoreInaccessible = false, AttributesToSkip = System.IO.FileAttributes.ReparsePoint });
+    /// <summary>The root, as System.IO.Path.GetPathRoot gives it on Windows: C:\ or \\server\share.</summary>
+    public static string? Root(string path) => !Drive(path) ? System.IO.Path.GetPathRoot(path)
+        : path.StartsWith(@"\\", StringComparison.Ordinal) ? string.Join("\\", path.Split(WindowsSeparators).Take(4))
+        : path.Length > 2 && path[2] is '\\' or '/' ? path[..3] : path[..2];
 }
 
 /// <summary>Stable cross-scan identity of a disk, process or endpoint entity.</summary>
