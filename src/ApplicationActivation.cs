@@ -25,13 +25,13 @@ sealed class ApplicationActivation(string runtime, Func<ApplicationRequest, Canc
     bool disposed;
 
     /// <summary>
-    /// The name hashes the user SID with the normalized, upper-cased install path, so a different
-    /// user or install gets a different pipe and mutex. Only the first 20 hex digits, 80 bits, are
-    /// used.
+    /// The name hashes the user SID (<see cref="McpLink.Account"/>) with the normalized,
+    /// upper-cased install path, so a different user or install gets a different pipe and mutex.
+    /// Only the first 20 hex digits, 80 bits, are used.
     /// </summary>
     internal static string Name(string runtime)
     {
-        var user = WindowsIdentity.GetCurrent().User?.Value ?? "unknown";
+        var user = McpLink.Account;
         var source = user + "|" + Path.GetFullPath(runtime).TrimEnd('\\').ToUpperInvariant();
         return "BrariVo.Host." + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(source))).Substring(0, 20);
     }
@@ -52,6 +52,25 @@ sealed class ApplicationActivation(string runtime, Func<ApplicationRequest, Canc
         catch (Exception e) when (e is IOException or TimeoutException or UnauthorizedAccessException) { return false; }
     }
 
+    /// <summary>
+    /// Whether a host listens for this runtime: its pipe takes a connection within 250 ms. The
+    /// probe sends an empty line, which the host refuses without a reply by closing the
+    /// connection; the read waits for that, so the host is ready for the next client after it.
+    /// </summary>
+    internal static bool Listening(string runtime)
+    {
+        try
+        {
+            using var pipe = new NamedPipeClientStream(".", Name(runtime), PipeDirection.InOut, PipeOptions.CurrentUserOnly);
+            pipe.Connect(250);
+            pipe.WriteByte((byte)'\n');
+            pipe.Flush();
+            pipe.ReadByte();
+            return true;
+        }
+        catch (Exception e) when (e is IOException or TimeoutException or UnauthorizedAccessException) { return false; }
+    }
+
     internal static ActivationReply Send(string runtime, ApplicationRequest request, int timeout = 4000) =>
         SendAsync(runtime, request, timeout).GetAwaiter().GetResult();
 
@@ -65,8 +84,9 @@ sealed class ApplicationActivation(string runtime, Func<ApplicationRequest, Canc
                 PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
             await pipe.ConnectAsync(stop.Token).ConfigureAwait(false);
             // Lets the server process take foreground focus when it shows its window for this
-            // request; a failed lookup only skips that.
-            if (GetNamedPipeServerProcessId(pipe.SafePipeHandle, out var server)) AllowSetForegroundWindow(server);
+            // request; a failed lookup, or one the system lacks (Mono elsewhere), only skips that.
+            try { if (GetNamedPipeServerProcessId(pipe.SafePipeHandle, out var server)) AllowSetForegroundWindow(server); }
+            catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { }
             var data = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(valid) + "\n");
             await pipe.WriteAsync(data, stop.Token).ConfigureAwait(false);
             await pipe.FlushAsync(stop.Token).ConfigureAwait(false);
@@ -121,7 +141,10 @@ sealed class ApplicationActivation(string runtime, Func<ApplicationRequest, Canc
                 // that failure and client errors delay 100 ms before the next try.
                 using var pipe = NamedPipeServerStreamAcl.Create(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
                     PipeOptions.Asynchronous | PipeOptions.FirstPipeInstance, 128, 128, McpLink.Security());
-                await pipe.WaitForConnectionAsync(lifetime.Token).ConfigureAwait(false);
+                // Mono's pipes ignore the token while they wait for a client; there closing the
+                // pipe ends the wait.
+                using (lifetime.Token.Register(pipe.Dispose))
+                    await pipe.WaitForConnectionAsync(lifetime.Token).ConfigureAwait(false);
                 using var timeout = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
                 // Each client has two seconds in total to send its request, get it handled and
                 // read the reply.
@@ -143,6 +166,7 @@ sealed class ApplicationActivation(string runtime, Func<ApplicationRequest, Canc
                 }
             }
             catch (OperationCanceledException) { }
+            catch (ObjectDisposedException) when (lifetime.IsCancellationRequested) { }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
                 if (!lifetime.IsCancellationRequested) await Task.Delay(100, lifetime.Token).ConfigureAwait(false);

@@ -86,6 +86,9 @@ internal sealed partial class ApplicationHost:ApplicationContext{
   // The mutex name is derived from the runtime, so each runtime has its own single instance;
   // "owns" tells whether this process became the host or must hand its request to the running one.
   using var owner=new Mutex(true,"Local\\"+ApplicationActivation.Name(runtime),out bool owns);
+  // Mono's named mutexes are each process's own, so there the running host is found by its
+  // activation pipe answering instead.
+  if(owns&&Type.GetType("Mono.Runtime")!=null&&ApplicationActivation.Listening(runtime))owns=false;
   // The one out-of-process surface the application accepts is its local
   // activation channel. Request construction stays here, before traffic can
   // reach the worker thread; the worker parses, authenticates and answers it.

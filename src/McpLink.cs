@@ -64,17 +64,38 @@ internal static class McpLink
             if (pipe is { Length: > 0 and <= 128 } && pipe.All(c =>
                     char.IsAsciiLetterOrDigit(c) || c is '-' or '.' or '_'))
                 return pipe;
-            var user = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value ?? "unknown";
-            return $"BrariVo.App.{user}";
+            return $"BrariVo.App.{Account}";
         }
     }
 
-    /// <summary>Who may connect: this account only, and never the network.</summary>
-    internal static PipeSecurity Security()
+    /// <summary>
+    /// The account the per-user names follow: its SID, or the user's name where the system has
+    /// no Windows accounts (Mono has no SID to give and throws).
+    /// </summary>
+    internal static string Account
+    {
+        get
+        {
+            try { return System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value ?? "unknown"; }
+            catch (NotImplementedException) { return Environment.UserName; }
+        }
+    }
+
+    /// <summary>
+    /// Who may connect: this account only, and never the network. Where the system has no
+    /// Windows accounts (Mono), there is no access list to set: null leaves the pipe what the
+    /// system makes it, a socket file that its file permissions guard.
+    /// </summary>
+    internal static PipeSecurity? Security()
     {
         var rule = new PipeSecurity();
-        var user = System.Security.Principal.WindowsIdentity.GetCurrent().User
-            ?? throw new InvalidOperationException("No user identity.");
+        SecurityIdentifier user;
+        try
+        {
+            user = System.Security.Principal.WindowsIdentity.GetCurrent().User
+                ?? throw new InvalidOperationException("No user identity.");
+        }
+        catch (NotImplementedException) { return null; }
         rule.AddAccessRule(new(user, PipeAccessRights.FullControl,
             System.Security.AccessControl.AccessControlType.Allow));
         // The Deny entry for network logons holds even for this same account, so the pipe cannot

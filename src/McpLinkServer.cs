@@ -12,7 +12,7 @@ internal sealed partial class McpLinkServer
     /// </summary>
     private async Task ServeAsync(CancellationToken token)
     {
-        PipeSecurity security = McpLink.Security();
+        PipeSecurity? security = McpLink.Security();
         try
         {
             while (!token.IsCancellationRequested)
@@ -25,8 +25,11 @@ internal sealed partial class McpLinkServer
                 }
                 catch (IOException) { await Task.Delay(TimeSpan.FromSeconds(1), token).ConfigureAwait(false); continue; }
                 Serving = true;
-                try { await pipe.WaitForConnectionAsync(token).ConfigureAwait(false); }
-                catch (OperationCanceledException) { pipe.Dispose(); break; }
+                // Mono's pipes ignore the token while they wait for a client; there closing the
+                // pipe ends the wait.
+                try { using (token.Register(pipe.Dispose)) await pipe.WaitForConnectionAsync(token).ConfigureAwait(false); }
+                catch (Exception e) when (e is OperationCanceledException || e is ObjectDisposedException && token.IsCancellationRequested)
+                { pipe.Dispose(); break; }
                 catch (IOException) { pipe.Dispose(); continue; }
                 _ = Task.Run(() => ConnectionAsync(pipe, token));
             }

@@ -86,8 +86,11 @@ namespace BrariVo
                 ApplicationActivation.Send(runtime ?? Environment.GetEnvironmentVariable("BRARIVO_RUNTIME") ?? System.IO.Path.Combine(AppContext.BaseDirectory, "runtime"), "open", 1500);
                 return new { opened = true, launched = false };
             }
-            var executable = Environment.ProcessPath
-                ?? System.IO.Path.Combine(AppContext.BaseDirectory, "BrariVo.exe");
+            var executable = Environment.ProcessPath;
+            // Under Mono the process is the runtime's (mono), not this program's; there the
+            // program's own file is started, which Mono runs as a program.
+            if (executable == null || Type.GetType("Mono.Runtime") != null)
+                executable = System.IO.Path.Combine(AppContext.BaseDirectory, "BrariVo.exe");
             Process.Start(new ProcessStartInfo(executable) { UseShellExecute = true,
                 WorkingDirectory = System.IO.Path.GetDirectoryName(executable) })?.Dispose();
             // This polls 24 times, every 500 ms, so a freshly started app has about 12 s to open
