@@ -6,8 +6,17 @@ namespace BrariVo;
 /// </summary>
 internal static class IndexTray
 {
-    /// <summary>The message the "Search everywhere" tray item posts to a running viewer.</summary>
-    public static readonly uint FindMessage = RegisterWindowMessage("BrariVo.FindEverywhere");
+    /// <summary>
+    /// The message the "Search everywhere" tray item posts to a running viewer; zero, which no
+    /// message matches, where the system has no user32 to register it (Mono).
+    /// </summary>
+    public static readonly uint FindMessage = RegisterFindMessage();
+
+    private static uint RegisterFindMessage()
+    {
+        try { return RegisterWindowMessage("BrariVo.FindEverywhere"); }
+        catch (Exception exception) when (exception is DllNotFoundException or EntryPointNotFoundException) { return 0; }
+    }
     private delegate bool EnumWindowProc(IntPtr window, IntPtr parameter);
 
     [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
@@ -130,7 +139,7 @@ internal static class IndexTray
     internal static void RelinquishLegacyTray()
     {
         var session = System.Diagnostics.Process.GetCurrentProcess().SessionId;
-        var user = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value;
+        var user = McpLink.Account;
         foreach (var process in System.Diagnostics.Process.GetProcessesByName("BrariVo"))
         {
             using (process)

@@ -15,6 +15,11 @@ internal sealed class WindowFrameScheduler : NativeWindow, IDisposable
     private readonly Action draw;
     private readonly nint endpoint;
     private readonly FrameWakeup yieldWake;
+    /// <summary>
+    /// Set where the system has no message-only windows (Mono): frames are then posted to the
+    /// message loop's synchronization context instead of this window.
+    /// </summary>
+    private readonly SynchronizationContext? loop;
     private int pending, disposed;
 
     [DllImport("user32.dll")] private static extern bool PostMessage(nint window, int message, nint w, nint l);
@@ -25,7 +30,9 @@ internal sealed class WindowFrameScheduler : NativeWindow, IDisposable
         this.draw = draw;
         // Parent -3 makes this a message-only window, which is never shown and only receives
         // posted messages.
-        CreateHandle(new CreateParams { Caption = "BrariVo frame scheduling", Parent = (nint)(-3) });
+        try { CreateHandle(new CreateParams { Caption = "BrariVo frame scheduling", Parent = (nint)(-3) }); }
+        // Mono's windowing can't make a message-only window and throws.
+        catch (NullReferenceException) { loop = SynchronizationContext.Current; }
         endpoint = Handle;
         yieldWake = new(() => Request());
     }
@@ -35,25 +42,32 @@ internal sealed class WindowFrameScheduler : NativeWindow, IDisposable
         // The pending flag collapses many requests into one posted message until that message
         // runs.
         if (Volatile.Read(ref disposed) != 0 || Interlocked.Exchange(ref pending, 1) != 0) return;
+        if (loop != null) loop.Post(_ => Frame(), null);
         // If posting fails the flag is cleared, otherwise no later request could post again.
-        if (!PostMessage(endpoint, FrameMessage, 0, 0)) Volatile.Write(ref pending, 0);
+        else if (!PostMessage(endpoint, FrameMessage, 0, 0)) Volatile.Write(ref pending, 0);
     }
 
     protected override void WndProc(ref Message message)
     {
         if (message.Msg == FrameMessage)
         {
-            // Cleared before drawing so a request made during the draw queues another frame.
-            Volatile.Write(ref pending, 0);
-            if (Volatile.Read(ref disposed) == 0)
-            {
-                // Do not starve keyboard, wheel, minimise or close messages by priming animation.
-                if ((GetQueueStatus(0x1cb7) & 0xffff0000) != 0) yieldWake.Arm(0.001);
-                else draw();
-            }
+            Frame();
             return;
         }
         base.WndProc(ref message);
+    }
+
+    private void Frame()
+    {
+        // Cleared before drawing so a request made during the draw queues another frame.
+        Volatile.Write(ref pending, 0);
+        if (Volatile.Read(ref disposed) == 0)
+        {
+            // Do not starve keyboard, wheel, minimise or close messages by priming animation.
+            // A loop without user32 (Mono) takes its posted frames in turn with its input.
+            if (loop == null && (GetQueueStatus(0x1cb7) & 0xffff0000) != 0) yieldWake.Arm(0.001);
+            else draw();
+        }
     }
 
     public void Dispose()

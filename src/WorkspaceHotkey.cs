@@ -25,11 +25,17 @@ internal sealed class WorkspaceHotkey : NativeWindow, IDisposable
     public WorkspaceHotkey(Action invoked)
     {
         this.invoked = invoked;
-        CreateHandle(new CreateParams
+        try
         {
-            Caption = "BrariVo workspace shortcut",
-            Parent = (nint)(-3)
-        });
+            CreateHandle(new CreateParams
+            {
+                Caption = "BrariVo workspace shortcut",
+                Parent = (nint)(-3)
+            });
+        }
+        // Mono's windowing can't make a message-only window and throws; without the window (and
+        // user32) no shortcut can be registered, which Apply reports.
+        catch (NullReferenceException) { }
     }
 
     public void Apply(string binding, bool enabled)
@@ -44,6 +50,11 @@ internal sealed class WorkspaceHotkey : NativeWindow, IDisposable
         if (!TryParse(binding, out uint modifiers, out uint key))
         {
             Status = "Choose modifiers and a key, for example Win+S or Ctrl+Alt+S.";
+            return;
+        }
+        if (Handle == nint.Zero)
+        {
+            Status = binding + " is unavailable (this system has no global shortcuts).";
             return;
         }
         if (RegisterHotKey(Handle, HotkeyId, modifiers | 0x4000, key))
@@ -214,6 +225,8 @@ internal sealed class WorkspaceHotkey : NativeWindow, IDisposable
     private void Stop()
     {
         active = false;
+        // Without the window nothing was registered or hooked.
+        if (Handle == nint.Zero) return;
         UnregisterHotKey(Handle, HotkeyId);
         if (hookThread is null) return;
         // 0x0012 is WM_QUIT; Join waits until the hook is removed before a new one can be set.
