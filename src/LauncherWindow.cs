@@ -50,7 +50,7 @@ internal sealed class LauncherWindow : Form
     /// <summary>The labels of the row menu while it is open.</summary>
     internal string[] RowLabelsForExercise => rowMenu.Visible ? [.. rowMenu.Items.Cast<ToolStripItem>().Select(item => item.Text)] : [];
 
-    private float DpiScale => DeviceDpi / 96f;
+    private float DpiScale => MainForm.DeviceDpiOf(this) / 96f;
     private int Row => (int)(RowHeight * DpiScale);
     private int Edge => (int)(EdgeSize * DpiScale);
 

@@ -207,7 +207,7 @@ public sealed partial class MainForm : Form
         MouseDoubleClick += (_, e) => { ui.DoubleClick(e.X, e.Y); WakeFrame(false); };
         Resize += (_, _) => { RecreateGraphics(); WakeFrame(false); };
         MouseCaptureChanged += (_, _) => { ui.MouseRelease(); WakeFrame(false); };
-        DpiChanged += OnDpiChanged;
+        FollowDpi();
         Move += (_, _) => WakeFrame(false);
         timer.Tick += (_, _) => { using var wait = RunningCost.Measure("update"); Tick(); };
         // Only a standalone window drives its own idle loop. Under a host, the host schedules

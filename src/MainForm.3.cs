@@ -70,18 +70,27 @@ public sealed partial class MainForm : Form
         BitConverter.TryWriteBytes(devMode.AsSpan(68), (ushort)devMode.Length);
         // Mode -1 asks for the current settings rather than an enumerated mode; the refresh rate
         // is read back from byte 184 of the filled buffer.
-        return EnumDisplaySettingsW(device,
-            -1, devMode)
-            ? BitConverter.ToInt32(devMode, 184) : 0;
+        try
+        {
+            return EnumDisplaySettingsW(device,
+                -1, devMode)
+                ? BitConverter.ToInt32(devMode, 184) : 0;
+        }
+        // Without user32 (Mono elsewhere) the mode can't be read either.
+        catch (Exception exception) when (exception is DllNotFoundException or EntryPointNotFoundException)
+        {
+            return 0;
+        }
     }
 
     private void OnApplicationIdle(object? sender, EventArgs e)
     {
+        bool drawn = false;
         // Draws back-to-back only while no window message is queued; any pending input or paint
         // message ends the loop so the message pump stays responsive.
         while (!closing && !frameInProgress && !renderingSuspended && renderer != null &&
                WindowState != FormWindowState.Minimized && Realtime &&
-               !PeekMessage(out _, 0, 0, 0, 0))
+               !MessageQueued(drawn))
         {
             FramePacer chosen = framePacer;
             int budget = FrameLimit;
@@ -95,7 +104,23 @@ public sealed partial class MainForm : Form
                 return;
             }
             DrawFrame(true);
+            drawn = true;
         }
+    }
+
+    private static bool noPeek;
+
+    /// <summary>
+    /// Whether a window message waits. Without user32 (Mono elsewhere) the queue can't be peeked:
+    /// a frame drawn in this idle pass then counts as one, so each pass draws once and the loop's
+    /// next message, or the armed wakeup, brings the next frame.
+    /// </summary>
+    private static bool MessageQueued(bool drawn)
+    {
+        if (!noPeek)
+            try { return PeekMessage(out _, 0, 0, 0, 0); }
+            catch (Exception exception) when (exception is DllNotFoundException or EntryPointNotFoundException) { noPeek = true; }
+        return drawn;
     }
 
     private void WakeFrame(bool mapOnlyAllowed = false)

@@ -1,4 +1,5 @@
 using System.Numerics;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -28,6 +29,35 @@ public sealed partial class MainForm
     private void OnKeyPress(object? sender, KeyPressEventArgs e) => Wiring.OnKeyPress(sender, e);
     private void OnMouseWheel(object? sender, MouseEventArgs e) => Relay.Wheel(sender, e);
     private void OnDpiChanged(object? sender, DpiChangedEventArgs e) => Wiring.OnDpiChanged(sender, e);
+
+    /// <summary>Follows the window's DPI changes. Mono's Windows Forms has no DpiChanged (nor
+    /// DeviceDpi): a method naming them can't load there, so the window keeps Mono's one DPI.</summary>
+    private void FollowDpi()
+    {
+        try { FollowDpiChanges(); }
+        catch (TypeLoadException) { }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void FollowDpiChanges() => DpiChanged += OnDpiChanged;
+
+    private static bool noDeviceDpi;
+
+    /// <summary>The DPI of the control's display; 96, the one Mono's Windows Forms lays out at,
+    /// where it has no DeviceDpi.</summary>
+    internal static int DeviceDpiOf(Control control)
+    {
+        if (!noDeviceDpi)
+            try { return ControlDeviceDpi(control); }
+            catch (MissingMethodException) { noDeviceDpi = true; }
+        return 96;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static int ControlDeviceDpi(Control control) => control.DeviceDpi;
+
+    /// <summary>The DPI of the window's display (<see cref="DeviceDpiOf"/>).</summary>
+    internal new int DeviceDpi => DeviceDpiOf(this);
 
     /// <summary>A standalone window's heartbeat: with no host to do it, the window shows the
     /// Recycle Bin it wants and draws what changed.</summary>
