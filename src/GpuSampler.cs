@@ -221,14 +221,14 @@ internal sealed class GpuSampler : IDisposable
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct FormattedItem
+    internal struct FormattedItem
     {
         public nint Name;
         public FormattedValue Value;
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct FormattedValue
+    internal struct FormattedValue
     {
         public uint Status;
         public double Value;

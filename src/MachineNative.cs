@@ -299,11 +299,11 @@ internal static class MachineNative
                     status = PdhGetFormattedCounterArrayW(handle, FormatDouble, ref bytes, out count, buffer);
                     if (status == MoreData) continue;
                     if (status != 0) return [];
-                    int itemSize = Marshal.SizeOf<FormattedItem>();
+                    int itemSize = Marshal.SizeOf<GpuSampler.FormattedItem>();
                     var values = new List<(string, double)>((int)count);
                     for (int i = 0; i < count && (i + 1) * itemSize <= bytes; i++)
                     {
-                        var item = Marshal.PtrToStructure<FormattedItem>(IntPtr.Add(buffer, i * itemSize));
+                        var item = Marshal.PtrToStructure<GpuSampler.FormattedItem>(IntPtr.Add(buffer, i * itemSize));
                         // A status above 1 (PDH_CSTATUS_NEW_DATA) is no valid reading.
                         if (item.Value.Status <= 1 && double.IsFinite(item.Value.Value))
                             values.Add((Marshal.PtrToStringUni(item.Name) ?? "", item.Value.Value));
@@ -343,19 +343,6 @@ internal static class MachineNative
         }
     }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct FormattedItem
-    {
-        public nint Name;
-        public FormattedValue Value;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct FormattedValue
-    {
-        public uint Status;
-        public double Value;
-    }
 
     [StructLayout(LayoutKind.Sequential)]
     private struct MemoryStatusEx

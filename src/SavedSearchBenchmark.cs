@@ -21,13 +21,7 @@ public static class SavedSearchBenchmark
         Search();
         clock.Stop();
         for (int i = 0; i < 2; ++i) Search();
-        var times = new List<double>(); NameResults result = null!;
-        for (int i = 0; i < 20; ++i)
-        {
-            var warm = Stopwatch.StartNew(); result = Search(); times.Add(warm.Elapsed.TotalMilliseconds);
-        }
-        // Nearest-rank p95: with 20 samples ceil(19) - 1 picks the 19th sorted time.
-        times.Sort(); double p95 = times[(int)Math.Ceiling(times.Count * 0.95) - 1];
+        var (result, times, p95) = Sample(Search);
         bool budget = p95 <= 250;
         var report = new
         {
@@ -49,5 +43,18 @@ public static class SavedSearchBenchmark
                           JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true }));
         Console.WriteLine($"Warm {query}: p95 {p95:0.0} ms over {result.Entries:N0} saved names; {result.Hits.Length} rows.");
         if (!budget) throw new InvalidOperationException("Warm saved Search p95 exceeded 250 ms.");
+    }
+
+    // Twenty timed warm searches, sorted, with their nearest-rank p95: with 20 samples ceil(19) - 1
+    // picks the 19th sorted time.
+    internal static (NameResults Last, List<double> Times, double P95) Sample(Func<NameResults> search)
+    {
+        var times = new List<double>(); NameResults result = null!;
+        for (int i = 0; i < 20; ++i)
+        {
+            var warm = Stopwatch.StartNew(); result = search(); times.Add(warm.Elapsed.TotalMilliseconds);
+        }
+        times.Sort();
+        return (result, times, times[(int)Math.Ceiling(times.Count * 0.95) - 1]);
     }
 }

@@ -19,13 +19,7 @@ public static class SearchTrustBenchmark
                                                  "ready", default, SearchItemAccess.CanRead);
         // Three untimed calls warm the indexes and caches before sampling.
         for (int i = 0; i < 3; ++i) Search();
-        var times = new List<double>(); NameResults result = null!;
-        for (int i = 0; i < 20; ++i)
-        {
-            var warm = Stopwatch.StartNew(); result = Search(); times.Add(warm.Elapsed.TotalMilliseconds);
-        }
-        // Nearest-rank p95: with 20 samples ceil(19) - 1 picks the 19th sorted time.
-        times.Sort(); double p95 = times[(int)Math.Ceiling(times.Count * 0.95) - 1];
+        var (result, times, p95) = SavedSearchBenchmark.Sample(Search);
         bool budget = p95 <= 250;
         var report = new
         {
