@@ -80,20 +80,33 @@ sealed class ApplicationActivation(string runtime, Func<ApplicationRequest, Canc
         try
         {
             using var stop = new CancellationTokenSource(timeout);
-            using var pipe = new NamedPipeClientStream(".", Name(runtime), PipeDirection.InOut,
-                PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
-            await pipe.ConnectAsync(stop.Token).ConfigureAwait(false);
-            // Lets the server process take foreground focus when it shows its window for this
-            // request; a failed lookup, or one the system lacks (Mono elsewhere), only skips that.
-            try { if (GetNamedPipeServerProcessId(pipe.SafePipeHandle, out var server)) AllowSetForegroundWindow(server); }
-            catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { }
-            var data = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(valid) + "\n");
-            await pipe.WriteAsync(data, stop.Token).ConfigureAwait(false);
-            await pipe.FlushAsync(stop.Token).ConfigureAwait(false);
-            using var reader = new StreamReader(pipe, Encoding.UTF8, false, 1024, true);
-            // Replies are limited to 4096 characters so a faulty server cannot grow the read
-            // without bound.
-            var line = await TracingCoordinator.ReadBoundedLineAsync(reader, 4096, stop.Token).ConfigureAwait(false);
+            // Mono elsewhere may queue this connection on a listener that is closing after its
+            // previous client, which resets it; a replay is idempotent, so the request goes again to
+            // the next listener if one takes it within 250 ms.
+            string? line;
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    using var pipe = new NamedPipeClientStream(".", Name(runtime), PipeDirection.InOut,
+                        PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+                    await (attempt == 0 ? pipe.ConnectAsync(stop.Token) : pipe.ConnectAsync(250, stop.Token)).ConfigureAwait(false);
+                    // Lets the server process take foreground focus when it shows its window for
+                    // this request; a failed lookup, or one the system lacks (Mono elsewhere), only
+                    // skips that.
+                    try { if (GetNamedPipeServerProcessId(pipe.SafePipeHandle, out var server)) AllowSetForegroundWindow(server); }
+                    catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { }
+                    var data = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(valid) + "\n");
+                    await pipe.WriteAsync(data, stop.Token).ConfigureAwait(false);
+                    await pipe.FlushAsync(stop.Token).ConfigureAwait(false);
+                    using var reader = new StreamReader(pipe, Encoding.UTF8, false, 1024, true);
+                    // Replies are limited to 4096 characters so a faulty server cannot grow the
+                    // read without bound.
+                    line = await TracingCoordinator.ReadBoundedLineAsync(reader, 4096, stop.Token).ConfigureAwait(false);
+                    break;
+                }
+                catch (IOException) when (attempt < 3 && Type.GetType("Mono.Runtime") is not null) { }
+            }
             return line is null
                 ? new("unavailable", "The running BrariVo did not accept this request. Restart BrariVo and try again.")
                 : JsonSerializer.Deserialize<ActivationReply>(line) ?? ActivationReply.Refused("BrariVo returned an invalid activation reply.");
