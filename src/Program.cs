@@ -28,7 +28,11 @@ static class Program
         if (args.Length >= 3 && args[0] == "--shell-menu-dump")
         return ShellMenuTests.Dump(args[1], args[2..]);
         if (args.Length != 0 && args[0] == "--remove-windows-integration")
+        {
+        // DefaultRuntime sets DevelopmentLayout, by which RemoveCurrent leaves a development copy alone.
+        DefaultRuntime();
         return WindowsIntegration.RunRemove(args);
+        }
         if (args.Length != 0 && args[0] == "--windows-integration-native")
         return WindowsIntegrationTests.Native(args);
         if (args.Length != 0 && args[0] == "--apply-update")
