@@ -340,10 +340,10 @@ public sealed partial class MainForm : Forms.Form
         TaskCompletionSource<object?> answered = new(TaskCreationOptions.RunContinuationsAsynchronously);
         using CancellationTokenRegistration registration = token.Register(() =>
             answered.TrySetCanceled(token));
-        // McpActions.Run executes on the UI thread via BeginInvoke; if the form handle is gone
-        // BeginInvoke throws InvalidOperationException, which is reported as a refusal instead of
-        // a crash.
-        try { BeginInvoke(() => answered.TrySetResult(McpActions.Run(Session(), request))); }
+        // McpActions.Run executes on the UI thread via BeginInvoke, and what it throws (a refusal)
+        // goes back to the request; if the form handle is gone BeginInvoke throws
+        // InvalidOperationException, which is reported as a refusal instead of a crash.
+        try { BeginInvoke(() => { try { answered.TrySetResult(McpActions.Run(Session(), request)); } catch (Exception e) { answered.TrySetException(e); } }); }
         catch (InvalidOperationException) { throw new McpRefusal("BrariVo is closing."); }
         // ConfigureAwait(false) keeps the resumed request off the UI thread, which is busy
         // dispatching the action itself.
