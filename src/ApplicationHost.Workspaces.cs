@@ -329,7 +329,8 @@ internal sealed partial class ApplicationHost : ApplicationContext
                 ?? throw new McpRefusal("That window is no longer open. get_view lists the open windows.");
         }
         IEnumerable<WindowEntry> candidates = windows;
-        if (arguments.TryGetProperty("panel", out var panel))
+        // add_panel's panel is the new panel itself, not an id; that call goes by its tab.
+        if (arguments.TryGetProperty("panel", out var panel) && panel.ValueKind == JsonValueKind.String)
         {
             candidates = candidates.Where(w => w.Settings.Workspaces.Any(t => t.Panel(panel.GetString()) != null));
         }
