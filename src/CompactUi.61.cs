@@ -241,7 +241,7 @@ public sealed partial class CompactUi : IDisposable
                 collectedAt = result.Sampled,
                 targetRevision = startedRevision,
                 focused = active,
-                visible = !active,
+                visible = active,
                 frozen,
                 state = result.State == "ready" && aged ? "stale" : result.State,
                 stale = aged,
