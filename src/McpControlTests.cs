@@ -365,7 +365,7 @@ internal static class McpControlTests
         check(mapRead.GetProperty("background").GetBoolean() && ui.ActiveTab == madeDash,
             "a background read leaves the active tab unchanged");
         // The Timeline sits behind Details in its place: show brings it forward.
-        Answer("update_panel", new { id = timelineId, show = true });
+        Answer("update_panel", new { panel = timelineId, show = true });
         check(WorkspaceLayout.LeafOf(madeDash.Layout, timelineId)!.ActivePanel == timelineId,
             "update_panel show brings a panel to the front");
         // A collapsed panel is not shown.
@@ -377,7 +377,7 @@ internal static class McpControlTests
             "collapsed panels are not reported as shown");
         check((await Then(new { panel = timelineId })).GetProperty("state").GetString() == "unavailable",
             "a collapsed panel without compatible rows reports unavailable");
-        Answer("update_panel", new { id = timelineId, show = true });
+        Answer("update_panel", new { panel = timelineId, show = true });
         check(!WorkspaceLayout.LeafOf(madeDash.Layout, timelineId)!.Collapsed,
             "explicit Arrange show restores a collapsed panel");
         // A panel without rows answers with a note, not an empty table.
@@ -414,7 +414,7 @@ internal static class McpControlTests
         // Monitoring: set_monitoring goes through the window's Monitoring menu.
         check(Refused("set_monitoring", new { }).Contains("Nothing to change"),
             "set_monitoring needs something to change");
-        check(Refused("set_monitoring", new { traffic = false }).Contains("only start"),
+        check(Refused("set_monitoring", new { count_traffic = false }).Contains("only start"),
             "traffic counting only starts");
         // The UI was built with its last argument false, which is taken here as elevation not
         // allowed. Tracing is therefore refused with that reason.
@@ -427,7 +427,7 @@ internal static class McpControlTests
         // With programs paused, nothing samples them, so selecting or watching one
         // is refused with the reason instead of answering with a stale snapshot.
         check(Refused("select", new { pid = Environment.ProcessId }).Contains("set_monitoring")
-              && Refused("update_tab", new { pid = Environment.ProcessId }).Contains("set_monitoring"),
+              && Refused("update_tab", new { watch_process = Environment.ProcessId }).Contains("set_monitoring"),
             "with programs paused, select and watch say why, and what resumes them");
         var paused = AsJson(Answer("get_view", new { })!);
         // The check assumes process monitoring is the first collector listed.
@@ -456,28 +456,28 @@ internal static class McpControlTests
         // Watching: the request carries every change, so get_view moves with it.
         var self = session.ProcessSnapshot.Processes.First(p => p.Pid == Environment.ProcessId && !p.ExitedUtc.HasValue);
         string defaultMapId = madeDash.MapPanel!.Id;
-        Answer("update_tab", new { pid = Environment.ProcessId });
+        Answer("update_tab", new { watch_process = Environment.ProcessId });
         check(madeDash.Context!.Spectate is { Kind: SpectateKind.Process } watched && watched.Identity == self.Key
               && session.InvestigationRequest.Spectate == watched,
             "watch_process makes one process the tab's subject, and the session watches it");
-        Answer("update_tab", new { app = self.ExecutablePath });
+        Answer("update_tab", new { watch_app = self.ExecutablePath });
         check(madeDash.Context.Spectate is { Kind: SpectateKind.Application, Identity: var app }
               && app.Equals(self.ExecutablePath, StringComparison.OrdinalIgnoreCase)
               && AsJson(Answer("get_view", new { })!).GetProperty("tabs").EnumerateArray()
                      .First(t => t.GetProperty("id").GetString() == madeDash.Id)
                      .GetProperty("subject").GetProperty("kind").GetString() == "app",
             "watch_app makes every copy of a program the subject, and get_view says so");
-        check(Refused("update_tab", new { app = "no-such-program-" + Guid.NewGuid().ToString("N")[..6] + ".exe" }).Contains("No running program named"),
+        check(Refused("update_tab", new { watch_app = "no-such-program-" + Guid.NewGuid().ToString("N")[..6] + ".exe" }).Contains("No running program named"),
             "an unknown program name is refused");
-        check(Refused("update_tab", new { app = "", pid = 1 }).Contains("not both"),
+        check(Refused("update_tab", new { watch_app = "", watch_process = 1 }).Contains("not both"),
             "watch_app and watch_process together are refused");
         // The refused PID must leave the name from earlier untouched, so update_tab applies all of
         // its changes or none.
-        check(Refused("update_tab", new { name = "Changed", pid = int.MaxValue }).Contains("No running program") && madeDash.Name == "Renamed",
+        check(Refused("update_tab", new { name = "Changed", watch_process = int.MaxValue }).Contains("No running program") && madeDash.Name == "Renamed",
             "a refused update_tab changes nothing, its name included");
         // A List follows the tab's subject, spelled "tab" next to names and
         // paths.
-        Answer("update_panel", new { id = listId, app = "tab" });
+        Answer("update_panel", new { panel = listId, app = "tab" });
         check(madeDash.Panel(listId) is { FollowTab: true, Target: null }
               && PanelInputs.AppOf(madeDash, madeDash.Panel(listId)!) == madeDash.Context.Spectate,
             "a List follows the tab's subject when asked");
@@ -486,44 +486,44 @@ internal static class McpControlTests
                                      .GetProperty("panels").EnumerateArray().First(p => p.GetProperty("id").GetString() == listId);
         check(followPanel.GetProperty("app").GetString() == "tab",
             "get_view says what app a panel shows");
-        Answer("update_panel", new { id = listId, app = self.ExecutablePath });
+        Answer("update_panel", new { panel = listId, app = self.ExecutablePath });
         check(madeDash.Panel(listId) is { FollowTab: false } fixedPanel
               && fixedPanel.Target is { Kind: SpectateKind.Application } target
               && target.Identity.Equals(self.ExecutablePath, StringComparison.OrdinalIgnoreCase),
             "or one app of its own");
-        Answer("update_panel", new { id = listId, app = "all" });
+        Answer("update_panel", new { panel = listId, app = "all" });
         check(madeDash.Panel(listId) is { FollowTab: false, Target: null },
             "or every program again");
         // A map takes no app, and Details shows the selection or one app,
         // never everything.
-        check(Refused("update_panel", new { id = defaultMapId, app = "tab" }).Contains("shows no app"),
+        check(Refused("update_panel", new { panel = defaultMapId, app = "tab" }).Contains("shows no app"),
             "a map takes no app");
         string detailsId = madeDash.Panels.First(p => p.Kind == PanelKind.Details).Id;
-        check(Refused("update_panel", new { id = detailsId, app = "all" }).Contains("selection"),
+        check(Refused("update_panel", new { panel = detailsId, app = "all" }).Contains("selection"),
             "Details shows the selection or one app, never everything");
-        Answer("update_panel", new { id = detailsId, app = "tab" });
+        Answer("update_panel", new { panel = detailsId, app = "tab" });
         check(madeDash.Panel(detailsId) is { DetailsOf: DetailsMode.App, FollowTab: true },
             "Details follows the tab's subject when asked");
-        Answer("update_panel", new { id = detailsId, mode = "selection" });
-        Answer("update_tab", new { app = "" });
+        Answer("update_panel", new { panel = detailsId, mode = "selection" });
+        Answer("update_tab", new { watch_app = "" });
         check(madeDash.Context.Spectate == null && session.InvestigationRequest.Spectate == null,
             "an empty watch_app stops watching");
         // Only the active tab's map pauses its watching.
         string mapId = madeDash.MapPanel!.Id;
-        check(Refused("update_panel", new { id = listId, file_activity = false }).Contains("Only a map"),
+        check(Refused("update_panel", new { panel = listId, watching = false }).Contains("Only a map"),
             "only a map pauses watching");
-        check(Refused("update_panel", new { tab = other.Id, id = other.MapPanel!.Id, file_activity = false }).Contains("active tab"),
+        check(Refused("update_panel", new { tab = other.Id, panel = other.MapPanel!.Id, watching = false }).Contains("active tab"),
             "only the active tab's map");
-        Answer("update_panel", new { id = mapId, file_activity = false });
+        Answer("update_panel", new { panel = mapId, watching = false });
         check(ui.HasCommands, "pausing a map's watching is queued like the user's own");
         await ui.DispatchCommandsAsync();
-        Answer("update_panel", new { id = mapId, file_activity = true });
+        Answer("update_panel", new { panel = mapId, watching = true });
         await ui.DispatchCommandsAsync();
         // Resuming reads the folder fresh and watches it again, as the
         // Monitoring menu's own resume does.
         await wait(() => session.Status.Root == fixture && session.Status.Phase == "Live",
                    "and resuming reads the folder and watches it again");
-        check(Refused("update_panel", new { id = listId, mode = "programs", folder = "relative" }).Contains("absolute")
+        check(Refused("update_panel", new { panel = listId, mode = "programs", folder = "relative" }).Contains("absolute")
               && madeDash.Panel(listId)!.ListOf == ListMode.Connections,
             "a refused update_panel changes nothing, its mode included");
 
@@ -570,8 +570,8 @@ internal static class McpControlTests
 
             // `update_panel` and `get_view` do the same, once there is a map to
             // change rather than one just created.
-            Answer("update_panel", new { tab = legacyTabId, id = legacyMapId, mode = "disk_map" });
-            var legacyPanel = AsJson(Answer("update_panel", new { tab = legacyTabId, id = legacyMapId, mode = legacyMode })!);
+            Answer("update_panel", new { tab = legacyTabId, panel = legacyMapId, mode = "disk_map" });
+            var legacyPanel = AsJson(Answer("update_panel", new { tab = legacyTabId, panel = legacyMapId, mode = legacyMode })!);
             var legacyView = AsJson(Answer("get_view", new { })!);
             var inLegacyTab = legacyView.GetProperty("tabs").EnumerateArray().Single(t => t.GetProperty("id").GetString() == legacyTabId);
             check(legacyPanel.GetProperty("mode").GetString() == "nested_circles"
@@ -654,11 +654,11 @@ internal static class McpControlTests
             await ui.DispatchCommandsAsync();
             check(!session.FileIo.Snapshot().Enabled, "MCP stops the unelevated file activity trace");
             Kept("set_monitoring off");
-            Answer("update_tab", new { tab = map, app = Watched });
+            Answer("update_tab", new { tab = map, watch_app = Watched });
             await ui.DispatchCommandsAsync();
             check(ui.ActiveTab.Context?.Spectate?.Identity == Watched, "MCP update_tab sets the fixture watch");
             Kept("watch_app in update_tab");
-            Answer("update_tab", new { tab = map, app = "", name = "Trace boundary map" });
+            Answer("update_tab", new { tab = map, watch_app = "", name = "Trace boundary map" });
             Kept("update_tab clearing About and renaming");
             foreach (string template in WorkspaceLayout.Templates)
             {
@@ -670,20 +670,20 @@ internal static class McpControlTests
 
             var definition = new
             {
-                version = 1,
+                workspace = 1,
                 name = "Watched program",
-                about = new { kind = "app", path = Watched, name = "Watched" },
-                panels = new[] { new { kind = "details", key = "details", mode = "app" } },
+                watch = new { kind = "app", identity = Watched, label = "Watched" },
+                panels = new[] { new { kind = "details", @ref = "details", mode = "app" } },
                 layout = new { panels = new[] { "details" } }
             };
-            string saved = TabOf(Answer("apply_workspace", new { layout = definition, name = Guid.NewGuid().ToString("N") }));
+            string saved = TabOf(Answer("apply_workspace", new { definition, request_id = Guid.NewGuid().ToString("N") }));
             await ui.DispatchCommandsAsync();
             Kept("apply_workspace");
             // Copy the tab into the application-wide saved workspaces. McpOpenSavedWorkspace then
             // finds it there rather than in this view.
             session.Application.Settings.Workspaces.Add(WorkspaceLayout.Clone(
                 session.Settings.Workspaces.Single(t => t.Id == saved)));
-            var open = JsonSerializer.SerializeToElement(new { workspace = saved });
+            var open = JsonSerializer.SerializeToElement(new { workspace_id = saved });
             // The callback switches this window to the opened tab and reports the view id and
             // active tab, as a host would.
             object? opened = ApplicationHost.McpOpenSavedWorkspace(session.Application, new McpLink.Request(1, "tests", "open_workspace", open),
@@ -750,7 +750,7 @@ internal static class McpControlTests
             await ScopeKeptAsync([Chosen], "with a user-selected program");
 
             // Changing a Trace tab's subject or closing it removes its program.
-            Answer("update_tab", new { tab = trace.Id, app = Watched });
+            Answer("update_tab", new { tab = trace.Id, watch_app = Watched });
             await wait(() => session.Application.TracedPrograms.Count == 0, "an About change removes the old trace program");
             check(session.Application.TraceScopes.Length == 0 && trace.Context?.Spectate?.Identity == Watched,
                   "MCP may change the Trace tab's subject and removes the earlier scope without adding the new subject");
@@ -761,7 +761,7 @@ internal static class McpControlTests
             check(session.Application.TraceScopes.Length == 0, "MCP close_tab clears the associated user trace");
 
             // An exported Trace layout comes back stopped, about the same program.
-            string reopened = TabOf(Answer("apply_workspace", new { layout = exported, name = "reopen-trace-fixture", switch_to = true }));
+            string reopened = TabOf(Answer("apply_workspace", new { definition = exported, request_id = "reopen-trace-fixture", activate = true }));
             check(WorkspaceLayout.IsTraceTab(ui.ActiveTab)
                   && ui.ActiveTab.Context?.Spectate?.Identity == Chosen
                   && !session.Application.HasProgramTrace(reopened, Chosen)
@@ -779,7 +779,7 @@ internal static class McpControlTests
             using (var launched = new ApplicationSession(launcherRuntime))
             {
                 object? opened = ApplicationHost.McpOpenSavedWorkspace(launched,
-                    new McpLink.Request(1, "tests", "open_workspace", JsonSerializer.SerializeToElement(new { workspace = launcher.Id })),
+                    new McpLink.Request(1, "tests", "open_workspace", JsonSerializer.SerializeToElement(new { workspace_id = launcher.Id })),
                     id => ("fixture-window", id), (_, _) => { });
                 check(TabOf(JsonSerializer.SerializeToElement(opened)) == launcher.Id
                       && launched.Settings.Workspaces.FirstOrDefault(t => t.Id == launcher.Id)?.Context?.Spectate?.Identity == Chosen
