@@ -57,7 +57,7 @@ public sealed partial class CompactUi
     const string TraceNoElevation = "Tracing needs administrator rights, and this window was started without them (--no-elevation).";
     const string TraceLimit = "Four programs are being traced already. Close one of their tabs to trace another.";
     const string ProcessesStarting = "BrariVo's program list is still starting. Try again in a moment.";
-    const string ProcessesOff = "Process monitoring is paused, so BrariVo's program list may be out of date. Resume it in Monitoring, in the status bar.";
+    const string ProcessesOff = "Process monitoring is paused, so BrariVo's program list may be out of date. Resume it with set_monitoring processes.";
     const string SeveralPrograms = "These are several programs. BrariVo ends one program at a time.";
     const string WithoutChildren = " Choose End task without its children instead.";
     const string WithoutTree = " Call end_program without tree to end only this program.";
