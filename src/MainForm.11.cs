@@ -35,7 +35,7 @@ public sealed partial class MainForm : Form
 			var times = new List<double>();
 			// This pause lets the new cap settle before any frame times are sampled.
 			await Task.Delay(100);
-			Action<double, double, double> measured = (ms, _, _) => times.Add(ms);
+			Action<double, double, double> measured = (_, ms, _) => times.Add(ms);
 			FrameMeasured += measured;
 			await Task.Delay(800);
 			FrameMeasured -= measured;
