@@ -193,7 +193,7 @@ public sealed partial class MainForm : Form
 
         try
         {
-            await WaitUntil(() => scene?.FilesystemView == FilesystemViewMode.Exploration, 15000);
+            await WaitUntil(() => scene is not null && FilesystemViews.IsExploration(scene.FilesystemView), 15000);
             check(session.Status.ProcessPathsOnly && session.Status.Provisional, "browsing layouts use partial metadata discovery");
             ui.ToggleFreeze();
             await settle(3);
