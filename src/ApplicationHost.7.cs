@@ -64,10 +64,9 @@ internal sealed partial class ApplicationHost : ApplicationContext
 
         void Check(bool passed, string name) => checks.Add(new { name, passed });
 
-        // Waits for a saved row that is neither the source workspace nor one of the windows
-        // already open. 17 is passed through to the wait helper as given.
-        Task<Point> SavedRowPoint() => workspaceMenu.WaitForHitPointAsync(
-            record => record.Id != sourceId && !initial.Contains(record.Id), 17);
+        // Waits for the source workspace's saved row, the one both clicks open again. 17 is passed
+        // through to the wait helper as given.
+        Task<Point> SavedRowPoint() => workspaceMenu.WaitForHitPointAsync(record => record.Id == sourceId, 17);
     }
 
     /// <summary>

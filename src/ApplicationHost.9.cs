@@ -395,6 +395,10 @@ internal sealed partial class ApplicationHost : ApplicationContext
             OpenWorkspace(workspaceId);
             await WaitForConsentAsync(() => windows.Count == 1 && windows[0].Form.Interface.FirstRunOpen);
             WindowEntry welcome = windows[0];
+            // The welcome's first frame lays it out hidden, at Dear ImGui's default place and full
+            // height; Continue stands where it is drawn only from the next frame on.
+            long shown = welcome.Form.ExerciseFrames;
+            await WaitForConsentAsync(() => welcome.Form.ExerciseFrames > shown + 1);
             await welcome.Form.ClickForExercise(welcome.Form.Interface.ControlPoint("firstrun.continue"));
             await WaitForConsentAsync(() => Settings.FirstRunVersion >= 5 && !welcome.Form.Interface.FirstRunOpen);
         }
