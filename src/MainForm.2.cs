@@ -205,7 +205,7 @@ public sealed partial class MainForm : Form
         KeyDown += OnKeyDown;
         KeyUp += OnKeyUp;
         MouseDoubleClick += (_, e) => { ui.DoubleClick(e.X, e.Y); WakeFrame(false); };
-        Resize += (_, _) => { RecreateGraphics(); WakeFrame(false); };
+        Resize += Wiring.OnResize;
         MouseCaptureChanged += (_, _) => { ui.MouseRelease(); WakeFrame(false); };
         FollowDpi();
         Move += (_, _) => WakeFrame(false);

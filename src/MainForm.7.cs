@@ -194,9 +194,10 @@ namespace BrariVo
             {
                 await WaitUntil(() => scene != null, 15000);
                 string root = session.Status.Root; bool picked = false;
-                // The first picker, asked for a folder, never sets picked and returns a path that
-                // is never created; the checks below count this run as a cancelled folder picker.
-                DiagnosticPicker = showFile => { picked = true; return showFile ? Path.Combine(root, "Band", "first.bin") : Path.Combine(runtime, "chosen-folder"); };
+                // The first picker, asked for a folder, notes in picked whether it runs from the
+                // dialog queue, and returns a path that is never created; the checks below count
+                // this run as a cancelled folder picker.
+                DiagnosticPicker = showFile => { picked = nativeDialogQueued; return showFile ? Path.Combine(root, "Band", "first.bin") : Path.Combine(runtime, "chosen-folder"); };
                 Task FramesAsync(int count) => Frames(count);
                 await FramesAsync(1);
                 // A failing check throws, so checks lists every step that passed plus the one that
@@ -208,7 +209,9 @@ namespace BrariVo
                 var browse = ui.ControlPoint("disk.browse"); int x = (int)browse.X, y = (int)browse.Y;
                 OnMouseMove(this, new MouseEventArgs(MouseButtons.None, 0, x, y, 0)); await FramesAsync(1);
                 OnMouseDown(this, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); await FramesAsync(1);
-                OnMouseUp(this, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); await WaitUntil(() => nativeDialogQueued, 3000);
+                // The queued state lasts only from the click's frame to the next message, too short
+                // to poll for, so the picker's note stands for it.
+                OnMouseUp(this, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); await WaitUntil(() => picked, 3000);
                 // Five frames beyond the count taken here show that rendering went on while the
                 // dialog was queued.
                 long resumed = renderer.Stats.Frames; await WaitUntil(() => renderer.Stats.Frames > resumed + 5, 3000);
