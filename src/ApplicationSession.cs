@@ -424,15 +424,17 @@ public sealed class ApplicationSession : IDisposable
         lock (stateGate) if (root.Shared.Consumers.ContainsKey(root)) root.Shared.Consumers[root] = scope;
     }
 
-    private DiskScanScope CombinedScope(ApplicationRoot root)
+    private DiskScanScope CombinedScope(ApplicationRoot root, bool reopen = false)
     {
         DiskScanScope[] consumers = [.. root.Consumers.Values];
+        // A reopen opens the root afresh, so the scope it was opened with no longer binds it.
+        DiskScanScope? opened = reopen ? null : root.OpenedScope;
         // Any consumer wanting a full scan, or a root first opened with a full scan, forces a full
         // scan for everyone sharing the root.
-        if ((root.OpenedScope is { ProcessPathsOnly: false }) || consumers.Any(s => !s.ProcessPathsOnly)) return DiskScanScope.Full;
+        if ((opened is { ProcessPathsOnly: false }) || consumers.Any(s => !s.ProcessPathsOnly)) return DiskScanScope.Full;
         // Exploration stays on only while every consumer and the opened scope agree on it; an
         // opened scope of null counts as agreeing.
-        bool exploration = (root.OpenedScope?.Exploration ?? true) && consumers.All(s => s.Exploration);
+        bool exploration = (opened?.Exploration ?? true) && consumers.All(s => s.Exploration);
         return new(true, consumers.SelectMany(s => s.RequiredDirectories), exploration);
     }
 
@@ -462,7 +464,7 @@ public sealed class ApplicationSession : IDisposable
                 if (root.Consumers.Count == 0) throw new OperationCanceledException(cancellation);
                 operationLease = Disks.Acquire(root.Root);
                 if (!ReferenceEquals(operationLease.Source, root.Source)) throw new OperationCanceledException(cancellation);
-                scope = CombinedScope(root);
+                scope = CombinedScope(root, reopen);
             }
             CheckRootRequest(root, revision, cancellation);
             bool widened = root.OpenedScope is not null && ((root.OpenedScope.ProcessPathsOnly && !scope.ProcessPathsOnly) ||

@@ -49,7 +49,7 @@ public sealed partial class CompactUi
         {
             map.ScanMode = mode;
             SaveLayout();
-            Run(() => session.ActivateMapAsync(tab));
+            Run(() => session.ActivateMapAsync(tab, true));
         }
         Record("map.scan." + mode);
     }
