@@ -2,9 +2,9 @@ namespace BrariVo;
 
 /// <summary>
 /// Admits at most one frame per interval of a frame-rate limit, on a monotonic clock in seconds.
-/// A limit of 0 or less is unlimited. An admitted frame keeps the cadence when it is less than one
-/// interval late; a later frame starts a fresh interval, so lateness never causes catch-up bursts.
-/// Changing the limit admits at once and starts the new interval.
+/// A limit of 0 or less is unlimited. Each admitted frame starts a fresh interval, so no two frames
+/// are closer than one interval and lateness never causes catch-up bursts. Changing the limit
+/// admits at once and starts the new interval.
 /// </summary>
 public sealed class FramePacer
 {
@@ -20,8 +20,7 @@ public sealed class FramePacer
             return true;
         }
         if (now < next) return false;
-        double interval = 1.0 / frameLimit;
-        next = now - next < interval ? next + interval : now + interval;
+        next = now + 1.0 / frameLimit;
         return true;
     }
 
