@@ -94,8 +94,14 @@ public sealed partial class CompactUi : IDisposable
         // callers outside drawing.
         Walk(root, 0, root.TotalBytes); state.Rows = rows;
         // Its Copy table (and MCP's get_panel) gives the rows as drawn, an unknown size as null.
-        OfferTable(p, ["Folder", "Size (bytes)", "Share %", "Files", "Path"], () => rows.Select(r => new object?[] { r.e.Name.Length > 0 ? r.e.Name : r.e.Path,
-            r.e.IsUnscanned ? null : r.e.TotalBytes, r.e.IsUnscanned || r.parentTotal <= 0 ? null : r.e.TotalBytes * 100d / r.parentTotal, r.e.IsDirectory || r.e.Id <= 0 ? r.e.Files : 1, r.e.Id <= 0 ? null : r.e.Path }));
+        OfferTable(p, ["Folder", "Size (bytes)", "Share %", "Files", "Path"], () => rows.Select(r => new object?[]
+        {
+            r.e.Name.Length > 0 ? r.e.Name : r.e.Path,
+            r.e.IsUnscanned ? null : r.e.TotalBytes,
+            r.e.IsUnscanned || r.parentTotal <= 0 ? null : r.e.TotalBytes * 100d / r.parentTotal,
+            r.e.IsDirectory || r.e.Id <= 0 ? r.e.Files : 1,
+            r.e.Id <= 0 ? null : r.e.Path
+        }));
         // The height is at least 50 so the table stays usable when the panel is nearly collapsed.
         if (!ImGui.BeginTable("size-tree", 4, ImGuiTableFlags.Resizable | ImGuiTableFlags.Reorderable | ImGuiTableFlags.Hideable | ImGuiTableFlags.RowBg | ImGuiTableFlags.BordersInnerV | ImGuiTableFlags.SizingFixedFit | ImGuiTableFlags.ScrollX | ImGuiTableFlags.ScrollY, new Vector2(0, Math.Max(50, ImGui.GetContentRegionAvail().Y)))) return;
         try

@@ -340,8 +340,8 @@ public sealed partial class MainForm : Forms.Form
         TaskCompletionSource<object?> answered = new(TaskCreationOptions.RunContinuationsAsynchronously);
         using CancellationTokenRegistration registration = token.Register(() =>
             answered.TrySetCanceled(token));
-        // McpActions.Run executes on the UI thread via BeginInvoke, and what it throws (a refusal)
-        // goes back to the request; if the form handle is gone BeginInvoke throws
+        // McpActions.Run executes on the UI thread via BeginInvoke, and whatever it throws, a
+        // refusal above all, goes back to the request; if the form handle is gone BeginInvoke throws
         // InvalidOperationException, which is reported as a refusal instead of a crash.
         try { BeginInvoke(() => { try { answered.TrySetResult(McpActions.Run(Session(), request)); } catch (Exception e) { answered.TrySetException(e); } }); }
         catch (InvalidOperationException) { throw new McpRefusal("BrariVo is closing."); }

@@ -479,7 +479,8 @@ public sealed partial class MainForm : Form
                         ui.Draw(scene, hovered, renderer.Stats, new Vector2(ClientSize.Width, ClientSize.Height), uiScale);
                         KeyboardNavigation.Apply(ImGui.GetIO(), ui.FilesHasKeyboard);
                         // Dear ImGui's double-click on a folder of the map opens it.
-                        if (ImGui.IsMouseDoubleClicked(ImGuiMouseButton.Left)) Wiring.OnMouseClick(this, new MouseEventArgs(MouseButtons.Left, 2, (int)ImGui.GetMousePos().X, (int)ImGui.GetMousePos().Y, 0));
+                        if (ImGui.IsMouseDoubleClicked(ImGuiMouseButton.Left) && ImGui.GetMousePos() is var at)
+                            Wiring.OnMouseClick(this, new MouseEventArgs(MouseButtons.Left, 2, (int)at.X, (int)at.Y, 0));
                     }
                     catch (Exception error) when (error is not OutOfMemoryException)
                     {
