@@ -394,7 +394,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
                 mapCopy.Form.Close();
                 OpenWorkspace(files.Id);
                 var dialogWindow = windows.Last().Form;
-                await WaitUntil(() => windows.Count == 2
+                await WaitUntil(() => windows.Count == 3
                     && windows.All(w => w.Form.ExerciseFrames > 2));
                 System.Windows.Forms.Timer? closeDuringModal = null;
                 // The timer closes the dialog's owner window 180 ms after the modal opens, while
