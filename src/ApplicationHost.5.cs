@@ -92,7 +92,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             // panel instead of a new window.
             await WaitAsync(() => secondTab.Panels.Count(p => p.Kind==PanelKind.Files)==before+1,"MRU window adds new sibling folder tab");
             var dPanel=secondTab.Panels.Single(p => p.Kind==PanelKind.Files&&p.FilesLocation.Kind==FilesLocationKind.ThisPC&&p.Folder==d);
-            Expect(cPanel.Folder==c&&first.Settings.Workspaces.SelectMany(t => t.Panels).Any(p => p.Kind==PanelKind.Files&&p.FilesLocation.Kind==FilesLocationKind.ThisPC&&p.Folder==selected),"new request keeps both prior folders unchanged");
+            Expect(cPanel.Folder==c&&first.Settings.Workspaces.SelectMany(t => t.Panels).Any(p => p.Kind==PanelKind.Files&&p.FilesLocation.Kind==FilesLocationKind.ThisPC&&p.Folder==a),"new request keeps both prior folders unchanged");
             await WaitAsync(() => dPanel.Folder==d&&second.Form.View.GetVisibleFolder(d) is not null,"new folder listing");
             // A filter and selection on d give the state that an exact repeat request must keep.
             second.Form.Interface.SetFilesFilter(dPanel.Id,"*.txt",false);second.Form.Interface.PickInFiles(dPanel.Id,Path.Combine(d,"keep.txt"));
