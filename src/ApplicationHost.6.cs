@@ -103,7 +103,7 @@ internal sealed partial class ApplicationHost : ApplicationContext {
                 Ctx(first));
 
             // The tint appears as each count is found.
-            await Wait(() => Count(first, projects) is FolderUseEntry item && item.Score > 0 && item.Score < 0.30, 5000);
+            await Wait(() => Val(first, projects) is > 0 and < 0.3f, 5000);
             // Projects outranks one open because Alpha, opened inside it, adds to its tint.
             // Textures, with one open of its own, gets a grey mark rather than a tint.
             check(Val(first, projects) is > 0 and < 0.3f && Val(first, textures) is null && Val(first, renders) is null,
@@ -305,7 +305,7 @@ internal sealed partial class ApplicationHost : ApplicationContext {
             check(Current(first).FolderUseSinceUtc is null && Val(first, projects) is null && !Tint(first, projects) && !Mark(first, archive),
                 "Forget folder use clears the counts, tints and grey marks");
             // Counting resumes from empty rather than from what was forgotten.
-            await Nav(first, projects);
+            await Navigate(first, projects);
             await Wait(() => first.Form.ExerciseFocused, 5000);
             // A since-date must be set again by the first new open. The count starts at 1 rather
             // than continuing from the forgotten 61.
