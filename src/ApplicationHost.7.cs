@@ -146,9 +146,9 @@ internal sealed partial class ApplicationHost : ApplicationContext
                         $"the tile cell matches physical size step {step}");
                 }
             }
-            // This walks the steps from highest to lowest, skipping 0. Each Ctrl+wheel down (-120)
+            // This walks the steps below the highest, down to 0. Each Ctrl+wheel down (-120)
             // should land on the next lower step, so the panel ends at step 0.
-            foreach (int step in FileViewGeometry.Steps.Reverse().Where(step => step > 0))
+            foreach (int step in FileViewGeometry.Steps.Reverse().Skip(1))
             {
                 await form.WheelForPolishExercise(ListPoint(), -120);
                 // The step is recorded before waiting on it, so the log shows what one wheel notch
