@@ -112,23 +112,32 @@ public static class BatchRename
         // Paths that are vacated by this plan do not count as taken, which lets chains and swaps
         // through.
         var changing = new HashSet<string>(
-            rows.Where(r => r.Changes).Select(r => r.Path), StringComparer.OrdinalIgnoreCase);
+            rows.Where(r => r.Changes).Select(r => r.Path.TrimEnd('\\')), StringComparer.OrdinalIgnoreCase);
         // Grouping is case-insensitive because Windows names are, so "A.txt" and "a.txt" in one
         // folder clash.
         var wouldCollide = rows.Where(r => r.Problem == null)
             .GroupBy(r => Target(r), StringComparer.OrdinalIgnoreCase)
             .Where(g => g.Count() > 1).Select(g => g.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        for (int i = 0; i < rows.Length; i++)
+        bool refused;
+        do
         {
-            var r = rows[i];
-            if (!r.Changes) continue;
-            string target = Target(r);
-            if (wouldCollide.Contains(target))
-                rows[i] = r with { Problem = "Another item would get this name too." };
-            else if (!string.Equals(target, r.Path, StringComparison.OrdinalIgnoreCase)
-                && !changing.Contains(target) && taken(target))
-                rows[i] = r with { Problem = "Something called \"" + r.NewName + "\" is already there." };
-        }
+            refused = false;
+            for (int i = 0; i < rows.Length; i++)
+            {
+                var r = rows[i];
+                if (!r.Changes) continue;
+                string target = Target(r);
+                if (wouldCollide.Contains(target))
+                    rows[i] = r with { Problem = "Another item would get this name too." };
+                else if (!string.Equals(target, r.Path.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)
+                    && !changing.Contains(target) && taken(target))
+                    rows[i] = r with { Problem = "Something called \"" + r.NewName + "\" is already there." };
+                else continue;
+                refused = true;
+            }
+            // A refused row stays put, so its path no longer counts as vacated.
+            changing.IntersectWith(rows.Where(r => r.Changes).Select(r => r.Path.TrimEnd('\\')));
+        } while (refused);
         return rows;
     }
 
