@@ -231,8 +231,9 @@ public sealed partial class CompactUi : IDisposable
             + (below ? "\nbelow" : "")
             + (narrowing.IsActive ? "\nnarrow:" + narrowing.Key : "");
         // The cached filtered rows are reused only for the same listing object, filter key and
-        // hidden setting; any change rebuilds them.
-        var sortedKeys = ReferenceEquals(view.SortedFor, listing) && view.SortedSearch == filterKey && view.SortedHidden == hidden;
+        // hidden setting, and for the same sizes when conditions are set; any change rebuilds them.
+        var sortedKeys = ReferenceEquals(view.SortedFor, listing) && view.SortedSearch == filterKey && view.SortedHidden == hidden
+            && !(conditions.Clauses.Length != 0 && view.SortedSizes != rowSizes?.PreparedUtc);
         if (!sortedKeys) narrowing.Prepare(listing, hidden);
 
         // One filter over the listing: the condition words, then the narrowing tabs on their own.
@@ -277,7 +278,7 @@ public sealed partial class CompactUi : IDisposable
         {
             var tiles = ReferenceEquals(view.SortedFor, listing)
                 && view.SortedColumn == column && view.SortedDescending == descending && view.SortedSearch == filterKey
-                && view.SortedHidden == hidden && !(column == 1 && view.SortedSizes != sizes?.PreparedUtc)
+                && view.SortedHidden == hidden && !((column == 1 || conditions.Clauses.Length != 0) && view.SortedSizes != sizes?.PreparedUtc)
                 ? view.Sorted : view.Sorted = Ordered(rows, column, descending);
             view.Sorted = tiles;
             view.SortedFor = listing;
@@ -358,10 +359,10 @@ public sealed partial class CompactUi : IDisposable
         var defaultColumns = !thisPc && DrawFilesColumnsPopup(p);
 
         // The sort is redone when the listing, column, direction, filter or hidden setting
-        // changes, or when the Size column is on and the sizes were prepared at another time.
+        // changes, or when the Size column or a condition is on and the sizes were prepared at another time.
         var ordered = ReferenceEquals(view.SortedFor, listing)
             && view.SortedColumn == column && view.SortedDescending == descending && view.SortedSearch == filterKey
-            && view.SortedHidden == hidden && !(column == 1 && view.SortedSizes != sizes?.PreparedUtc)
+            && view.SortedHidden == hidden && !((column == 1 || conditions.Clauses.Length != 0) && view.SortedSizes != sizes?.PreparedUtc)
             ? view.Sorted : view.Sorted = Ordered(rows, column, descending);
         view.Sorted = ordered;
         view.SortedFor = listing;
