@@ -68,23 +68,21 @@ public sealed partial class CompactUi : IDisposable
         void Walk(DiskEntry e, int depth, long parentTotal)
         {
             rows.Add((e, depth, parentTotal));
-            // Entries with Id <= 0 are never walked. Closed folders are not walked either. Files
-            // are always walked.
+            // Entries with Id <= 0 are never walked. Closed folders get a row, but their contents
+            // are not walked. Files are always walked.
+            if (e.IsDirectory && !state.Open.Contains(e.Path)) return;
             if (children.TryGetValue(e.Path, out var kids))
                 foreach (var k in kids)
-                    if (k.Id > 0 && k.IsDirectory && state.Open.Contains(k.Path)) Walk(k, depth + 1, e.TotalBytes);
-                    else if (k.Id > 0 && !k.IsDirectory) Walk(k, depth + 1, e.TotalBytes);
-            // The hidden count covers placeholder entries (Id <= 0) and closed folders, but not
-            // files.
-            int hidden = (children.TryGetValue(e.Path, out var all) ? all.Count(k => k.Id <= 0)
-                           + all.Where(k => k.Id > 0 && (k.IsDirectory ? !state.Open.Contains(k.Path) : false)).Count() : 0);
+                    if (k.Id > 0) Walk(k, depth + 1, e.TotalBytes);
+            // The hidden count covers placeholder entries (Id <= 0), but not closed folders or
+            // files, which have rows of their own.
+            int hidden = (children.TryGetValue(e.Path, out var all) ? all.Count(k => k.Id <= 0) : 0);
             if (hidden > 0)
             {
                 long plussed = all?.Where(k => k.Id <= 0).Sum(k => k.TotalBytes) ?? 0;
-                // The bytes counted here differ from the hidden count: they include visible files
-                // as well as closed folders. The summary row's size can therefore exceed what the
-                // items it counts hold.
-                long fold = all?.Where(k => k.Id > 0 && (k.IsDirectory && !state.Open.Contains(k.Path) || !k.IsDirectory)).Sum(k => k.TotalBytes) ?? 0;
+                // The bytes counted here differ from the hidden count: they include visible files.
+                // The summary row's size can therefore exceed what the items it counts hold.
+                long fold = all?.Where(k => k.Id > 0 && !k.IsDirectory).Sum(k => k.TotalBytes) ?? 0;
                 // A synthetic summary row with Id -1 and a path that no real entry uses. Rows are
                 // recognised as summary rows by the Id and the "+ " name prefix.
                 rows.Add((new DiskEntry(-1, System.IO.Path.Combine(e.Path, "\u27e8more\u27e9"), e.Path, $"+ {hidden:N0} more items inside", false, 0, null, 0, plussed + fold), depth + 1, e.TotalBytes));
