@@ -37,7 +37,7 @@ public static class PanelInputs
     /// A panel takes an area from a shared value (or conforms to it).
     public static bool HasFolder(PanelState panel)
         => panel.Kind is PanelKind.Activity or PanelKind.Composition
-            or PanelKind.Timeline && panel.TimelineOf is TimelineMode.Folders;
+            || panel.Kind is PanelKind.Timeline && panel.TimelineOf is TimelineMode.Folders;
 
     /// The application a panel shows: its own unless it conforms.
     public static SpectateTarget? AppOf(WorkspaceTab tab, PanelState panel)
