@@ -29,6 +29,8 @@ public static class ExplorationCollectionTests {
             var budgetRoot = Path.Combine( root, "budget" );
             var folderRoot = Path.Combine( root, "folders" );
             Directory.CreateDirectory( depthLeaf );
+            File.WriteAllText( Path.Combine( branch, "branch.txt" ), "x" );
+            File.WriteAllText( Path.Combine( deep, "deep.txt" ), "GENERATION-ONE" );
             // Creates half the supplemental discovery limit plus four folders, so this tree stays
             // near that limit without filling it; with a limit of 40 that is 24 folders.
             foreach ( var folder in Enumerable.Range( 0, DiskSource.SupplementalDiscoveryLimit / 2 + 4 ).Select( i => Path.Combine( budgetRoot, $"folder-{i:D2}" ) ) )
