@@ -308,7 +308,7 @@ public sealed partial class InstrumentProjector
         if (!familyCpu.TryGetValue(rootKey, out Dictionary<string, Ring>? layers)) familyCpu[rootKey] = layers = new(StringComparer.OrdinalIgnoreCase);
         foreach (var program in tree.Where(n => n.CpuPercent.HasValue).GroupBy(n => n.Name, StringComparer.OrdinalIgnoreCase))
         {
-            if (!layers.TryGetValue(program.Key, out Ring? ring)) { layers[program.Key] = ring = new Ring(2); Trim(layers, ActorLimit); }
+            if (!layers.TryGetValue(program.Key, out Ring? ring)) { Trim(layers, ActorLimit - 1); layers[program.Key] = ring = new Ring(2); }
             ring.Add(nowBin, 0, (float)program.Sum(n => n.CpuPercent!.Value));
             ring.Add(nowBin, 1, 1);
         }

@@ -396,9 +396,9 @@ public sealed partial class InstrumentProjector
             }
             if (flow.ProcessKey is { } actorKey)
             {
-                // The actor map is trimmed as soon as a new key is added, keeping it within
+                // The actor map is trimmed just before a new key is added, keeping it within
                 // ActorLimit.
-                if (!actors.TryGetValue(actorKey, out Ring? ring)) { actors[actorKey] = ring = new Ring(2); Trim(actors, ActorLimit); }
+                if (!actors.TryGetValue(actorKey, out Ring? ring)) { Trim(actors, ActorLimit - 1); actors[actorKey] = ring = new Ring(2); }
                 ring.Add(bin, 0, writes); ring.Add(bin, 1, reads);
                 actorNames[actorKey] = (flow.ProcessName, null);
             }
@@ -475,7 +475,7 @@ public sealed partial class InstrumentProjector
     {
         // New folder rings are created with three lanes (write, read, change), and the map is
         // trimmed to FolderLimit.
-        if (!folders.TryGetValue(key, out Ring? ring)) { folders[key] = ring = new Ring(3); Trim(folders, FolderLimit); }
+        if (!folders.TryGetValue(key, out Ring? ring)) { Trim(folders, FolderLimit - 1); folders[key] = ring = new Ring(3); }
         return ring;
     }
 
