@@ -233,8 +233,8 @@ public static class MachineTests
               && self.Name == read.Name
               && read.CpuTicks - self.CpuTicks is >= 0 and < 10_000_000
               && self.WorkingSet > 0 && Math.Abs(self.WorkingSet - read.WorkingSet) < read.WorkingSet / 2
-              && rio0.ReadBytes <= pio0.ReadBytes && pio0.ReadBytes - rio0.ReadBytes < 268_435_456
-              && rio0.ReadOperations <= pio0.ReadOperations,
+              && pio0.ReadBytes <= rio0.ReadBytes && rio0.ReadBytes - pio0.ReadBytes < 268_435_456
+              && pio0.ReadOperations <= rio0.ReadOperations,
               "the system's process list reads this process's start, path, CPU time, working set and I/O as opening it does");
         Check(self!.ParentPid > 0 && processes.Any(x => x.Pid == self.ParentPid),
               "and its parent");
