@@ -25,9 +25,9 @@ namespace BrariVo
         public async Task KeyAsync(bool down, Keys key)
       {
         opl.renderer?.ActivateContext();
-        // A release feeds Keys.None, so the key is never reported as still held once the call
-        // ends.
-        opl.FeedKey(new KeyEventArgs(down ? key : Keys.None), down);
+        // A release feeds the key and then Keys.None, so the key is never reported as still held
+        // once the call ends.
+        opl.FeedKey(new KeyEventArgs(key), down);
         if (!down)
           opl.FeedKey(new KeyEventArgs(Keys.None), false);
         await opo(1);
