@@ -406,9 +406,9 @@ internal static class McpControlTests
               && firstRow[3].GetDouble() == 5
               && firstRow[2].GetString()!.StartsWith(when.ToLocalTime().ToString("yyyy-MM-dd'T'HH:mm", System.Globalization.CultureInfo.InvariantCulture), StringComparison.Ordinal),
             "get_panel returns the rows shown, a page at a time, numbers as numbers and times local");
-        // offset 1 with no limit starts at row p1, which is not the NaN row. This check depends on
+        // offset 0 with no limit starts at row p0, which is the NaN row. This check depends on
         // how offset is counted.
-        var unknown = await Then(new { panel = timelineId, offset = 1 });
+        var unknown = await Then(new { panel = timelineId, offset = 0 });
         check(unknown.GetProperty("rows")[0][3].ValueKind == JsonValueKind.Null,
             "an unknown value is null, never 0");
         // Monitoring: set_monitoring goes through the window's Monitoring menu.
