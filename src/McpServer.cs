@@ -302,7 +302,11 @@ namespace BrariVo
                         // JSON-RPC envelope, the reply can still fit under MaxReplyBytes.
                         var bytes = SerializeBounded(structured!, MaxToolBytes);
                         string text = Encoding.UTF8.GetString(bytes);
-                        return Result(id, new { content = new[] { new { type = "text", text } }, isError = false });
+                        // The whole reply is measured here too, so an escaped answer that still
+                        // overflows gets a tool error that carries the request id.
+                        var done = Result(id, new { content = new[] { new { type = "text", text } }, isError = false });
+                        _ = SerializeBounded(done, MaxReplyBytes);
+                        return done;
                     }
                     catch (McpRefusal refusal) when (window && refusal.Message == "BrariVo is not open. Call open_brarivo to start it, or ask the user to open it." && level() < needed)
                     {
