@@ -27,7 +27,7 @@ namespace BrariVo; internal sealed class NetworkTable { private readonly Diction
   // Coverage restarts when no sample came for more than max(0.75 s, 1.5 intervals), so rates after
   // a pause aren't reported as a complete second.
   if(coverageStart is null||(SampledUtc is{}last&&now>last&&(now-last).TotalSeconds>Math.Max(.75,interval*1.5)))coverageStart=now.AddSeconds(-interval);
-  var priorDropped=Dropped;
+  var priorDropped=Dropped;var priorLost=pendingLost;
   foreach(var e in entries)
   { var flow=Observe(e,observed,resolve,true,interval);
     if(flow is null)continue;
@@ -36,7 +36,8 @@ namespace BrariVo; internal sealed class NetworkTable { private readonly Diction
     samples.Enqueue(new(now,interval,e.SentBytes,e.ReceivedBytes));
   }
   SampledUtc=now;Expire(observed);Revision++;
-  if(Dropped>priorDropped)Gap(observed,$"Flow capacity reached: {Dropped-priorDropped} observations omitted; totals are partial.");}
+  var omitted=Dropped-priorDropped-(pendingLost-priorLost);
+  if(omitted>0)Gap(observed,$"Flow capacity reached: {omitted} observations omitted; totals are partial.");}
  /// <summary>
  /// Closed flows are removed 30 s after closing; open remote UDP flows after 30 s without an
  /// observation.
