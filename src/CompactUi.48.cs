@@ -213,7 +213,7 @@ public sealed partial class CompactUi : IDisposable
         string t = text.Trim().ToLowerInvariant().Replace(" ", "");
         // Any trailing "m" counts as minutes, so "90m" is 5400 seconds; a bare number or "s" stays
         // in seconds.
-        double scale = t.EndsWith('h') ? 3600 : t.EndsWith("min") || t.EndsWith('m') ? 60 : 1;
+        double scale = t.EndsWith('h') ? 3600 : t.EndsWith("min") || t.EndsWith("mins") || t.EndsWith('m') ? 60 : 1;
         // Trimming any mix of the unit letters lets "2h", "5min", "30s" and "10m" all reduce to
         // their number; "1.5h" gives 1.5 × 3600 = 5400.
         double? n = ParseNumber(t.TrimEnd('h', 'm', 'i', 'n', 's'));

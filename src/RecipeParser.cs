@@ -554,7 +554,7 @@ public static class RecipeParser
       if (value.Length == 0 || !char.IsAsciiDigit(value[0])) return null;
       // Spaces are removed first, so "30 s" becomes "30s" and gives 30, "10 min" gives 600 and
       // "2h" gives 7200. A bare trailing m counts as minutes.
-      var scale = value.EndsWith('h') ? 3_600.0 : value.EndsWith("min") || value.EndsWith('m') ? 60.0 : 1.0;
+      var scale = value.EndsWith('h') ? 3_600.0 : value.EndsWith("min") || value.EndsWith("mins") || value.EndsWith('m') ? 60.0 : 1.0;
       // TrimEnd removes any run of the letters h, m, i, n and s from the end, so the number is
       // whatever remains. Negative and non-finite results are rejected.
       return double.TryParse(value.TrimEnd('h', 'm', 'i', 'n', 's'), NumberStyles.Float, CultureInfo.InvariantCulture, out var number) && double.IsFinite(number) && number >= 0 ? number * scale : null;
