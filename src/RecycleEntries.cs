@@ -113,7 +113,7 @@ public static class RecyclePaths
 	/// Any segment named $Recycle.Bin, in any case and at any depth, marks the path as internal.
 	/// </summary>
 	public static bool IsInternal(string path) =>
-		path.Split('\\', '/', StringSplitOptions.RemoveEmptyEntries)
+		path.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries)
 			.Any(part => part.Equals("$Recycle.Bin", StringComparison.OrdinalIgnoreCase));
 
 	public static void RequireOrdinary(string path)
