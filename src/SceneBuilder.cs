@@ -59,7 +59,11 @@ public sealed class SceneBuilder
         }
         // Activity projection depends on the area metric, so it is reset when the metric changes
         // even though the world key stays the same.
-        if (worldMetric != metric) activityLayout.Clear();
+        if (worldMetric != metric)
+        {
+            activityLayout.Clear();
+            if (options.FilesystemView != FilesystemViewMode.DiskMap) worldMetric = metric;
+        }
         // Rebuilding is keyed on the entries array reference, not its contents. A new snapshot
         // array forces a rebuild even if it holds the same entries.
         if (options.FilesystemView == FilesystemViewMode.DiskMap &&
