@@ -245,7 +245,7 @@ public static class SearchChurnBenchmark
                 }
                 Console.WriteLine($"\"{query}\" {sort}: first {firstMs:0} ms; repeats p50 {p50:0.0} ms, p95 {p95:0.0} ms, max {max:0.0} ms; page 2 {pageTwoMs:0} ms; " +
                     $"{empty} empty, {changed} flagged changed; {queryBuilds} rescans, {orderBuilds} whole-drive orders in 40 repeats; {answer.Total:N0}{(answer.TotalCapped ? "+" : "")} matches; {probe.Text}");
-                results.Add(new { Query = query, Sort = sort.ToString(), FirstMs = firstMs, P50Ms = p50, P95Ms = p95, MaxMs = max, PageTwoMs = pageTwoMs,
+                results.Add(new { Query = query, Sort = sort.ToString(), FirstMs = firstMs, P50Ms = p50, P95Ms = p95, MaxMs = max, PageTwoMs = double.IsNaN(pageTwoMs) ? (double?)null : pageTwoMs,
                     Empty = empty, FlaggedChanged = changed, Rescans = queryBuilds, WholeDriveOrders = orderBuilds, answer.Total, probe.LongestMs, probe.Over20, probe.LongestWithGcMs });
             }
 

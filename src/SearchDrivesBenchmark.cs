@@ -352,7 +352,7 @@ public static class SearchDrivesBenchmark
                         $"page 2 {followMs:0} ms{(followFresh ? " (restarted at page 1)" : "")}; {tally.empty} empty, {tally.flagged} flagged changed, {tally.failed} not answered; " +
                         $"{streams} rescans, {rebuilds} whole-drive orders, {streamsB} streamed drive passes; {perAnswer:0} access checks per answer; {matches:N0}{(first.Capped ? "+" : "")} matches; order cache {SearchOrderCache.Bytes / 1_048_576.0:0} MB in use; {lockProbe.Text}{JournalCopy()}");
                     results.Add(new { word, sort = sort.ToString(), firstMs, p50, p95, max = worst,
-                        resortMs, followMs, followFresh, empties = tally.empty, flagged = tally.flagged, failed = tally.failed,
+                        resortMs, followMs = double.IsNaN(followMs) ? (double?)null : followMs, followFresh, empties = tally.empty, flagged = tally.flagged, failed = tally.failed,
                         streams, rebuilds, streamsB, perAnswer, matches,
                         cacheBytes = SearchOrderCache.Bytes,
                         copyHoldMs = lockProbe.LongestMs, lockSpans20 = lockProbe.Over20,

@@ -1048,7 +1048,7 @@ public static class SearchRealShapeBenchmark
                     repeatP50Ms = first1,
                     repeatMaxMs = p99,
                     resortMs = reorder,
-                    page3Ms = page3,
+                    page3Ms = double.IsNaN(page3) ? (double?)null : page3,
                     page = page,
                     trace = trace,
                     line
