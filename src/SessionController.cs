@@ -316,13 +316,15 @@ public sealed class SessionController : IDisposable
                 AddExplorationRequests(candidate, chain);
             }
         }
-        lock (Workspace) { var c = ActiveContext; c.Focus = normalized; c.SelectedKey = ""; }
+        var c = ActiveContext;
+        lock (Workspace) { c.Focus = normalized; c.SelectedKey = ""; }
         SaveSettings(); MarkSceneDirty();
     }
     public void SetSelection(string key)
     {
         lock (stateGate) selectedKey = key ?? "";
-        lock (Workspace) ActiveContext.SelectedKey = key ?? "";
+        var context = ActiveContext;
+        lock (Workspace) context.SelectedKey = key ?? "";
         MarkSceneDirty();
     }
     public void ReportMessage(string value) => Volatile.Write(ref message, value);
