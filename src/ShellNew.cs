@@ -351,6 +351,7 @@ public static class ShellNew
         for (var tryCount = 0; tryCount < 8; tryCount++)
         {
             var path = FreePath(folder, entry.Stem, entry.Extension);
+            var created = false;
             try
             {
                 if (entry.Kind == ShellNewKind.Template)
@@ -361,21 +362,37 @@ public static class ShellNew
                     // name after FreePath.
                     using var output = new FileStream(path, FileMode.CreateNew,
                         FileAccess.Write, FileShare.None);
+                    created = true;
                     input.CopyTo(output);
                 }
                 else
                 {
                     using var output = new FileStream(path, FileMode.CreateNew,
                         FileAccess.Write, FileShare.None);
+                    created = true;
                     output.Write(entry.Kind == ShellNewKind.Data
                         ? entry.Data : []);
                 }
                 return path;
             }
-            catch (IOException) when (File.Exists(path) || Directory.Exists(path))
+            catch (IOException) when (!created &&
+                (File.Exists(path) || Directory.Exists(path)))
             {
                 // Something else took the name between the test and the
                 // create; try the next free one.
+            }
+            catch when (created)
+            {
+                // The file was made here but not filled; remove it before
+                // passing the error on.
+                try
+                {
+                    File.Delete(path);
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                {
+                }
+                throw;
             }
         }
         throw new IOException("Could not find a free name for the new item.");
