@@ -368,14 +368,16 @@ public static class UpdateInstaller
                 WorkingDirectory = Path.GetDirectoryName(executable)!,
             });
             if (process == null) return "";
-            string output = process.StandardOutput.ReadToEnd();
-            // ReadToEnd returns when the child closes its output; the wait then bounds how long it
-            // may linger before exiting.
-            if (!process.WaitForExit(30_000))
+            var reading = process.StandardOutput.ReadToEndAsync();
+            // The read completes when the child closes its output; both the read and the exit are
+            // bounded, so a child that keeps its output open or lingers is killed. A failed read
+            // throws from GetResult, as ReadToEnd did.
+            if (Task.WaitAny(new Task[] { reading }, 30_000) < 0 || !process.WaitForExit(30_000))
             {
                 process.Kill();
                 return "";
             }
+            string output = reading.GetAwaiter().GetResult();
             // Anything after '+' is dropped, so "1.4.0+abc" compares as "1.4.0".
             return process.ExitCode == 0 ? output.Trim().Split('+')[0] : "";
         }
