@@ -226,7 +226,7 @@ public static class WorkspaceLayout
     public static float SnapRatio(float ratio, float size, float snapPixels = 10f)
     {
         foreach (float guide in new[] { 1f / 3f, 0.5f, 2f / 3f })
-            if (Math.Abs(ratio - guide) * size <= snapPixels) return guide;
+            if (size > 0 && Math.Abs(ratio - guide) * size <= snapPixels) return guide;
         return Math.Clamp(ratio, 0.1f, 0.9f);
     }
 
@@ -349,11 +349,13 @@ public static class WorkspaceLayout
         // change nothing.
         if (LeafOf(tab.Layout, panelId) == target && (zone == DockZone.Center || target.Panels.Count == 1)) return; // it is the whole leaf
         if (!tab.Layout.Leaves().Contains(target)) return; // the target left the tree mid-drag
+        var home = ParentOf(tab.Layout, LeafOf(tab.Layout, panelId));
         Detach(tab, panelId);
         // When Detach empties a leaf, its parent takes on the sibling's content, so target may no
         // longer be in the tree; re-finding it through one of its panels follows the node that now
         // holds them.
         target = LeafOf(tab.Layout, target.Panels.FirstOrDefault()) ?? target; // Detach folds away a leaf a lone panel vacated; heal the target onto whatever took its place
+        if (home != null && !tab.Layout.Leaves().Contains(target)) target = home;
         if (zone == DockZone.Center || (target.Panels.Count == 0 && target == tab.Layout))
         {
             target.Panels.Add(panelId);
