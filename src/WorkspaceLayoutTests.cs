@@ -192,6 +192,11 @@ public static partial class WorkspaceLayoutTests
             && Math.Abs(WorkspaceLayout.SnapRatio(.34f, 1000, 10) - 1f / 3) < 1e-6
             && Math.Abs(WorkspaceLayout.SnapRatio(.42f, 1000, 10) - .42f) < 1e-6,
             "seams snap to a third, a half and two thirds only when close");
+        // The lone panel dropped on the edge of the empty part beside it stays in the tab.
+        WorkspaceLayout.SplitLeaf(empty, empty.Layout, "h", .5f, false, null);
+        WorkspaceLayout.Dock(empty, first.Id, empty.Layout.B, DockZone.Right);
+        Check(TreeIds(empty.Layout).SequenceEqual([first.Id]),
+            "a lone panel docked on the edge of its empty neighbour stays in the layout");
 
         var process = WorkspaceLayout.CreateTab("Process");
         var copy = WorkspaceLayout.Duplicate(process);
