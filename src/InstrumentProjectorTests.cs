@@ -84,6 +84,18 @@ public static class InstrumentProjectorTests
         Check(later.Mix.Created == 1 && later.Folders.Single().Path == root + "\\b",
             "the first changes in a quiet folder are counted");
 
+        // With the folder map already full, a change in a folder not yet tracked still gets a row.
+        var full = new InstrumentProjector();
+        full.Update(Activity(), bareProcesses, bareNetwork, bareFiles, null, 60, t0);
+        full.Update(Activity(Enumerable.Range(0, InstrumentProjector.FolderLimit)
+            .Select(i => Watch(i + 1, root + $"\\f{i}\\y.txt", t0.AddSeconds(5), ActivityKind.Added)).ToArray()),
+            bareProcesses, bareNetwork, bareFiles, null, 60, t0.AddSeconds(6));
+        var fresh = full.Update(Activity(Watch(1000, root + "\\new\\y.txt", t0.AddSeconds(7), ActivityKind.Added),
+            Watch(1001, root + "\\new\\z.txt", t0.AddSeconds(7), ActivityKind.Added)),
+            bareProcesses, bareNetwork, bareFiles, null, 60, t0.AddSeconds(8));
+        Check(fresh.Folders.FirstOrDefault()?.Path == root + "\\new",
+            "a new folder is tracked once the folder map is full");
+
         // Application watch: the executable, its loader children, then everything that wrote the
         // same executable files. A process that started before the parent is never a child of it
         // even when the PID matches -- PIDs are recycled.
