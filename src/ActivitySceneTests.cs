@@ -287,6 +287,14 @@ public static class ActivitySceneTests
             expiredEvent.ActivityObservations.Where(a => a.Entity.Value == afterBounds.Key)
                 .All(a => a.Minimum == afterBounds.Minimum && a.Maximum == afterBounds.Maximum),
             "a retained pulse keeps current bounds after the source event leaves the latest batch");
+        var explored = new SceneBuilder();
+        var exploreOptions = new SceneOptions { FilesystemView = FilesystemViewMode.Exploration, ShowProcesses = false };
+        var exploreDisk = bytesDisk with { Exploration = [new ExplorationFolder(@"C:\ActivityWorld", ExplorationLoadState.Loaded)] };
+        explored.Build(exploreDisk, idleProcesses, AreaMetric.Files, false, camera, 1920, 1080, 10, epoch, options: exploreOptions);
+        var exploreRetained = explored.Build(exploreDisk with { Activities = [] }, idleProcesses, AreaMetric.Files, false,
+            camera, 1920, 1080, 10.5f, epoch, options: exploreOptions);
+        Expect(exploreRetained.ActivityObservations.Any(a => a.ObservedUtc == now),
+            "exploration counting files keeps a pulse after the source event leaves the latest batch");
 
         var real = detailBuilder.Build(diskDisplay with { Activities = [Operation(30, ActivityKind.Modified, second.Path)] },
             idleProcesses, AreaMetric.Bytes, false, camera, 1920, 1080, 10, epoch);
