@@ -226,6 +226,13 @@ public static class NetworkTests
              drained.Any(a => a.Kind == ActivityKind.Gap && a.Detail.Contains("history overflow")) &&
              bounded.DrainActivities().Length == 0,
             "network activity drain is bounded, reports history loss, and delivers once");
+        var backlog = new NetworkTable();
+        // 10000 new flows fill the undrained activity queue; the next new flow evicts its oldest
+        // entry, which is history loss, not flow capacity.
+        backlog.Apply(Enumerable.Range(0, 10000).Select(i => send with { Pid = i + 1 }).ToArray(), now, 0.25, _ => null);
+        backlog.Apply([send with { Pid = 20000 }], now.AddMilliseconds(250), 0.25, _ => null);
+        Pass(!backlog.Activities().Any(a => a.Kind == ActivityKind.Gap),
+            "a full activity queue is not reported as reaching flow capacity");
 
         using (var complete = new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes("one\ntwo\n"))))
         {
