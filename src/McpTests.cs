@@ -224,6 +224,14 @@ internal static class McpTests
             Check(bounded.GetProperty("result").GetProperty("isError").GetBoolean() &&
                 Encoding.UTF8.GetByteCount(bounded.GetRawText()) <= 512 * 1024,
                 "UTF-8 reply bytes are bounded and oversize answers have an explicit error");
+            // 40,000 one-letter strings come to about 160 KB of text, under the tool cap, but
+            // escaping their quotes inside the envelope takes the reply past 512 KiB.
+            McpServer escaped = new(() => McpLevel.Read, (_, _, _) =>
+                Task.FromResult<object>(Enumerable.Repeat("a", 40_000).ToArray()));
+            await Exchange(escaped, Initialize + "\n" + Ready + "\n");
+            JsonElement grown = (await Exchange(escaped, CallRequest("brarivo_info", new { }) + "\n")).Single();
+            Check(grown.GetProperty("id").GetRawText() == "10" && grown.GetProperty("result").GetProperty("isError").GetBoolean(),
+                "an answer that escaping takes past the limit is an explicit error for the same request");
 
             // The handler itself revokes permission, so the level is read again after the tool
             // finishes and the result must be dropped.
