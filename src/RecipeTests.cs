@@ -336,6 +336,7 @@ internal static class RecipeTests
         // Seen 1, 30, 5, 120 and 2 minutes before the fixed clock, so only a (1), c (5) and e (2)
         // fall within 10 minutes.
         check(Names(Run(table, "where seen within 10min")).SequenceEqual(["a", "c", "e"]), "within keeps recent times");
+        check(Names(Run(table, "where seen within 10mins")).SequenceEqual(["a", "c", "e"]), "within reads \"mins\" as minutes");
         // Kinds are x, x, y, y, z; the list X|Z matches a, b and e only if case is ignored. "?"
         // matches any one character, so every name matches.
         check(Names(Run(table, "where name contains ?")).Length == 5 && Names(Run(table, "where kind equals X|Z")).SequenceEqual(["a", "b", "e"]),
