@@ -76,6 +76,9 @@ public static class FileUndoTests
         // b.txt is reported as existing, and the b.txt in the batch keeps its name, so a.txt may
         // not take it even though it belongs to the batch.
         Check(BatchRename.Plan(Batch("a.txt", "b.txt"), new BatchRename.Options("a", "b", false, false, false, BatchRename.Letters.Keep, "", "", BatchRename.Numbering.None, 1, 1, 1), (p) => p.EndsWith("b.txt", StringComparison.OrdinalIgnoreCase))[0].Problem == "Another item would get this name too.", "an item that keeps its name keeps it from the others", ref a);
+        // ab.txt cannot become abb.txt, which is already there, so it stays put and a.txt may not
+        // take its name.
+        Check(BatchRename.Plan(Batch("a.txt", "ab.txt"), new BatchRename.Options("a", "ab", false, false, false, BatchRename.Letters.Keep, "", "", BatchRename.Numbering.None, 1, 1, 1), (p) => p.EndsWith("b.txt", StringComparison.OrdinalIgnoreCase))[0].Problem == "Something called \"ab.txt\" is already there.", "a name whose item is refused its rename stays taken", ref a);
         Check(Rename(new BatchRename.Options("a", "a:", false, false, false, BatchRename.Letters.Keep, "", "", BatchRename.Numbering.None, 1, 1, 1), "a.txt")[0].Problem != null, "names Windows refuses are marked", ref a);
         // A folder gets no extension split, so every dot in "v1.2" is open to the replace.
         Check(BatchRename.Plan(new[] { (@"X:\Batch\v1.2", true) }, new BatchRename.Options(".", "_", false, false, false, BatchRename.Letters.Keep, "", "", BatchRename.Numbering.None, 1, 1, 1), (_) => false)[0].NewName == "v1_2", "a folder's name is taken whole", ref a);
