@@ -4,9 +4,9 @@ internal sealed partial class ApplicationHost : ApplicationContext
 {
     // The Recycle Files exercise's shared state: the windows, panes and owned fixture files it
     // works on, the permanent-delete prompt it answers, and the trace of what it did.
-    private sealed partial class yk
+    private sealed partial class RecycleFilesState
     {
-        public lto lto;
+        public RecycleFilesRun run;
         public CompactUi ui;
         public MainForm form;
         public WorkspaceTab tab;
@@ -21,32 +21,32 @@ internal sealed partial class ApplicationHost : ApplicationContext
         public System.IntPtr permanentPrompt;
         public System.Collections.Generic.List<object> inputTrace;
         /// <summary>Records a step with the Bin pane's state, so a failure shows what led to it.</summary>
-        internal void ltr(string step) { inputTrace.Add(new { Step = step, Now = System.DateTime.UtcNow, State = ui.RecycleStateForExercise(panel.Id) }); }
+        internal void Trace(string step) { inputTrace.Add(new { Step = step, Now = System.DateTime.UtcNow, State = ui.RecycleStateForExercise(panel.Id) }); }
     }
     // The Recycle Files exercise's outer state: the host, the fixture folder and the checks.
-    private sealed class lto
+    private sealed class RecycleFilesRun
     {
-        public ApplicationHost ltg;
+        public ApplicationHost host;
         public string fixture;
         public System.Collections.Generic.List<object> checks;
         /// <summary>Records the result under a "Recycle Files: " label and throws on failure.</summary>
-        internal void lth(bool value, string text)
+        internal void Check(bool value, string text)
         {
             checks.Add(new { Name = "Recycle Files: " + text, Passed = value });
             if (!value) throw new System.InvalidOperationException(text);
         }
         /// <summary>The newest Bin entry recycled from this path, or null while there is none.</summary>
-        internal RecycleEntry ltj(string path) { return ltg.Session.Recycling.Snapshot.Entries.Where(e => PathOrder.Equal(e.OriginalPath, path)).OrderByDescending(e => e.DeletedUtc).FirstOrDefault(); }
+        internal RecycleEntry NewestRecycled(string path) { return host.Session.Recycling.Snapshot.Entries.Where(e => PathOrder.Equal(e.OriginalPath, path)).OrderByDescending(e => e.DeletedUtc).FirstOrDefault(); }
         /// <summary>Whether the window is still an open file-work dialog of this application.</summary>
-        internal bool ltk(System.IntPtr window) { return window != System.IntPtr.Zero && ltg.IsOwnedFileWorkDialog(window); }
+        internal bool IsOwnedDialog(System.IntPtr window) { return window != System.IntPtr.Zero && host.IsOwnedFileWorkDialog(window); }
         /// <summary>
         /// Answers the owned confirmation with Yes (6) or No (7) by clicking that button; false when
         /// the window is no longer owned file work or has no such button.
         /// </summary>
-        internal bool ltl(System.IntPtr prompt, bool yes)
+        internal bool AnswerPrompt(System.IntPtr prompt, bool yes)
         {
             const uint BM_CLICK = 0x00F5;
-            if (!ltk(prompt)) return false;
+            if (!IsOwnedDialog(prompt)) return false;
             var button = RecycleDialogButton(prompt, yes ? 6 : 7);
             if (button == System.IntPtr.Zero) return false;
             RecycleDialogMessage(button, BM_CLICK, System.IntPtr.Zero, System.IntPtr.Zero);

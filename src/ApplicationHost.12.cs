@@ -7,7 +7,7 @@ using ImGuiNET;
 namespace BrariVo;
 internal sealed partial class ApplicationHost : ApplicationContext
 {
-    private sealed partial class yk
+    private sealed partial class RecycleFilesState
     {
         /// <summary>
         /// Selects one recycle-bin row by clicking it. The control name is "recycle.row." + panel
@@ -20,9 +20,9 @@ internal sealed partial class ApplicationHost : ApplicationContext
             // Only this row's control is refreshed, so its screen position is current for the
             // click that follows.
             await form.RefreshSavedSearchControls(new[] { "recycle.row." + at.Id + "." + id.Value });
-            ltr("before owned row click");
+            Trace("before owned row click");
             await ApplicationHost.god(form, "recycle.row." + at.Id + "." + id.Value, System.Windows.Forms.MouseButtons.Left);
-            ltr("after owned row click");
+            Trace("after owned row click");
         }
         /// <summary>
         /// Selects the row, presses Delete and answers the permanent-delete prompt with Yes or No,
@@ -42,24 +42,24 @@ internal sealed partial class ApplicationHost : ApplicationContext
             var d = (long)RecycleDialogMessage(permanentPrompt, 0x400, System.IntPtr.Zero, System.IntPtr.Zero);
             // A low word of 7 is treated as the No button being the default. If the prompt ever
             // defaulted to Yes, this check fails before any answer is sent.
-            lto.lth((d & 0xffffL) == 7, "permanent deletion defaults to No");
+            run.Check((d & 0xffffL) == 7, "permanent deletion defaults to No");
             // Only the prompt found by PermanentPromptAppeared is answered, never an arbitrary
             // dialog. The label records which button was chosen.
-            lto.lth(lto.ltl(permanentPrompt, yes), "the exercise answers only its owned permanent-delete confirmation with " + (yes ? "Yes" : "No"));
+            run.Check(run.AnswerPrompt(permanentPrompt, yes), "the exercise answers only its owned permanent-delete confirmation with " + (yes ? "Yes" : "No"));
             // Finished means no pending file jobs remain and the owned prompt no longer satisfies
-            // lto.ltk. Both are required, because the dialog can close before the job drains.
+            // run.IsOwnedDialog. Both are required, because the dialog can close before the job drains.
             await ApplicationHost.goc(new System.Func<bool>(PermanentDeleteFinished), "confirmed permanent-delete job finishes", 30000);
             // Clear the stored handle once the job finishes so a later PermanentPromptAppeared or
             // PermanentDeleteFinished never sees a stale prompt.
             permanentPrompt = System.IntPtr.Zero;
         }
         internal bool PermanentPromptAppeared() {
-            // Takes the first owned file-work dialog accepted by lto.ltk and stores it, or
+            // Takes the first owned file-work dialog accepted by run.IsOwnedDialog and stores it, or
             // IntPtr.Zero when there is none.
-            permanentPrompt = lto.ltg.OwnedFileWorkDialogs().FirstOrDefault(lto.ltk);
+            permanentPrompt = run.host.OwnedFileWorkDialogs().FirstOrDefault(run.IsOwnedDialog);
             return permanentPrompt != System.IntPtr.Zero;
         }
-        internal bool PermanentDeleteFinished() { return lto.ltg.Jobs.Pending.Length == 0 && !lto.ltk(permanentPrompt); }
+        internal bool PermanentDeleteFinished() { return run.host.Jobs.Pending.Length == 0 && !run.IsOwnedDialog(permanentPrompt); }
         internal bool AnyNewRecyclePanel() { return tab.Panels.Any(p => !originalPanels.Contains(p.Id) && p.FilesLocation.IsRecycleBin); }
         internal bool IsNewRecyclePanel(PanelState p) { return !originalPanels.Contains(p.Id) && p.FilesLocation.IsRecycleBin; }
         internal bool IsAddedRecyclePanel(PanelState p) { return !originalPanels.Contains(p.Id) && p.FilesLocation.IsRecycleBin; }
@@ -68,13 +68,13 @@ internal sealed partial class ApplicationHost : ApplicationContext
         /// Removal also requires an empty job queue, so a file that has vanished while its job is
         /// still running does not count yet.
         /// </summary>
-        internal bool AlphaRemoved() { return !System.IO.File.Exists(alpha) && lto.ltg.Jobs.Pending.Length == 0; }
-        internal bool AlphaRecycled() { return panel.FilesLocation.IsRecycleBin && lto.ltj(alpha) != null; }
+        internal bool AlphaRemoved() { return !System.IO.File.Exists(alpha) && run.host.Jobs.Pending.Length == 0; }
+        internal bool AlphaRecycled() { return panel.FilesLocation.IsRecycleBin && run.NewestRecycled(alpha) != null; }
         /// <summary>
         /// Restore likewise counts only once no jobs are pending.
         /// </summary>
-        internal bool AlphaRestored() { return System.IO.File.Exists(alpha) && lto.ltg.Jobs.Pending.Length == 0; }
-        internal bool BetaRecycled() { return lto.ltj(beta) != null; }
+        internal bool AlphaRestored() { return System.IO.File.Exists(alpha) && run.host.Jobs.Pending.Length == 0; }
+        internal bool BetaRecycled() { return run.NewestRecycled(beta) != null; }
         internal bool ItemViewAtStepThree() { return panel.ItemViewStep == 3; }
         internal bool ItemViewAtStepZero() { return panel.ItemViewStep == 0; }
         internal bool RecycleRowsEmpty() { return ui.RecycleRowsForExercise(panel.Id).Length == 0; }
@@ -90,7 +90,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
         /// Entries must both come from under the fixture path and carry the exercise prefix,
         /// matched ordinally. This keeps checks away from unrelated recycle-bin items.
         /// </summary>
-        internal bool IsOwnedFixtureEntry(RecycleEntry e) { return Paths.Under(e.OriginalPath, lto.fixture) && e.Name.StartsWith(prefix, StringComparison.Ordinal); }
+        internal bool IsOwnedFixtureEntry(RecycleEntry e) { return Paths.Under(e.OriginalPath, run.fixture) && e.Name.StartsWith(prefix, StringComparison.Ordinal); }
         internal bool IsNewOtherPanel(PanelState p) { return !originalPanels.Contains(p.Id) && p.Id != panel.Id; }
     }
     private sealed class RecycleFollowUp
@@ -107,7 +107,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
         public PanelState placeholder;
         public string screenshot;
         public FileJobs.Job cleanup;
-        public yk recycle;
+        public RecycleFilesState recycle;
         internal bool AlphaRowGone() { return !recycle.ui.RecycleRowsForExercise(recycle.panel.Id).Any(IsRecycledAlpha); }
         internal bool IsRecycledAlpha(RecycleEntry e) { return e.Id == recycledAlpha.Id; }
         internal bool MoveJobDone() { return toJob.Done; }
@@ -115,9 +115,9 @@ internal sealed partial class ApplicationHost : ApplicationContext
         /// Undoing a restore must finish the job and also leave no file at the restored path.
         /// </summary>
         internal bool UndoRestoreDone() { return undoRestore.Done && !System.IO.File.Exists(restoredBeta); }
-        internal bool RestoredBetaRecycled() { return recycle.lto.ltj(restoredBeta) != null; }
+        internal bool RestoredBetaRecycled() { return recycle.run.NewestRecycled(restoredBeta) != null; }
         internal bool IsBetaAgain(RecycleEntry e) { return e.Id == betaAgain.Id; }
-        internal bool GammaRecycled() { return recycleGamma.Done && recycle.lto.ltj(recycle.gamma) != null; }
+        internal bool GammaRecycled() { return recycleGamma.Done && recycle.run.NewestRecycled(recycle.gamma) != null; }
         internal bool GammaRowGone() { return !recycle.ui.RecycleRowsForExercise(recycle.panel.Id).Any(IsRecycledGamma); }
         internal bool IsRecycledGamma(RecycleEntry e) { return e.Id == recycledGamma.Id; }
         internal bool PanelInNestedGroup() { return recycle.panel.FavouriteGroupId == nested; }

@@ -62,16 +62,16 @@ internal sealed partial class ApplicationHost:System.Windows.Forms.ApplicationCo
             Handle=sender is Form item&&item.IsHandleCreated?item.Handle.ToString():null});
         // Unsubscribed in finally; both forms outlive this method.
         form.KeyPress+=keyTrace;other.Form.KeyPress+=keyTrace;
-        var lto=new lto{ltg=this,fixture=fixture,checks=checks};
-        var recycle=new yk{lto=lto,ui=ui,form=form,tab=tab,panel=panel,otherPanel=otherPanel,leaf=leaf,originalPanels=originalPanels,prefix=prefix,alpha=alpha,beta=beta,gamma=gamma,inputTrace=inputTrace};
-        void Checks(bool value,string text)=>lto.lth(value,text);
+        var run=new RecycleFilesRun{host=this,fixture=fixture,checks=checks};
+        var recycle=new RecycleFilesState{run=run,ui=ui,form=form,tab=tab,panel=panel,otherPanel=otherPanel,leaf=leaf,originalPanels=originalPanels,prefix=prefix,alpha=alpha,beta=beta,gamma=gamma,inputTrace=inputTrace};
+        void Checks(bool value,string text)=>run.Check(value,text);
         static Task WaitUntil(Func<bool> ready,string label,int milliseconds)=>WaitForRecycleAsync(ready,label,milliseconds);
         static Task Click(MainForm at,string control,MouseButtons button)=>ClickControlAsync(at,control,button);
         static Task PressControlMouse(MainForm at,PanelState pane,string parent,string entry,bool middle)=>ClickFavouriteRowAsync(at,pane,parent,entry,middle);
-        void Trace(string step)=>recycle.ltr(step);
-        RecycleEntry FindRecycled(string path)=>lto.ltj(path)??throw new InvalidOperationException("The Bin shows no entry recycled from "+path);
-        bool IsPromptOpen(IntPtr window)=>lto.ltk(window);
-        bool PromptReplyPending(IntPtr prompt,bool yes)=>lto.ltl(prompt,yes);
+        void Trace(string step)=>recycle.Trace(step);
+        RecycleEntry FindRecycled(string path)=>run.NewestRecycled(path)??throw new InvalidOperationException("The Bin shows no entry recycled from "+path);
+        bool IsPromptOpen(IntPtr window)=>run.IsOwnedDialog(window);
+        bool PromptReplyPending(IntPtr prompt,bool yes)=>run.AnswerPrompt(prompt,yes);
         Task SelectRecycled(PanelState at,RecycleItemId id)=>recycle.ClickOwnedRecycleRow(at,id);
         async Task ConfirmPermanentDelete(PanelState at,RecycleItemId id,bool yes)
         {
