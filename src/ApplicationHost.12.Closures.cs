@@ -53,9 +53,9 @@ internal sealed partial class ApplicationHost : ApplicationContext
             return true;
         }
     }
-    internal static System.Threading.Tasks.Task goc(System.Func<bool> ready, string label, int milliseconds) { return WaitForRecycleAsync(ready, label, milliseconds); }
-    internal static System.Threading.Tasks.Task god(MainForm at, string control, MouseButtons button) { return ClickControlAsync(at, control, button); }
-    internal static System.Threading.Tasks.Task gof(System.Func<bool> condition, string label, int milliseconds) { return WaitForSavedSearchesAsync(condition, label, milliseconds); }
-    internal static System.Threading.Tasks.Task gog(MainForm target, string control) { return ClickSavedSearchAsync(target, control); }
-    internal static System.Threading.Tasks.Task goh(MainForm target, string panelId, string action) { return RunSearchActionAsync(target, panelId, action); }
+    internal static System.Threading.Tasks.Task WaitForRecycle(System.Func<bool> ready, string label, int milliseconds) { return WaitForRecycleAsync(ready, label, milliseconds); }
+    internal static System.Threading.Tasks.Task ClickControl(MainForm at, string control, MouseButtons button) { return ClickControlAsync(at, control, button); }
+    internal static System.Threading.Tasks.Task WaitForSavedSearches(System.Func<bool> condition, string label, int milliseconds) { return WaitForSavedSearchesAsync(condition, label, milliseconds); }
+    internal static System.Threading.Tasks.Task ClickSavedSearch(MainForm target, string control) { return ClickSavedSearchAsync(target, control); }
+    internal static System.Threading.Tasks.Task RunSearchAction(MainForm target, string panelId, string action) { return RunSearchActionAsync(target, panelId, action); }
 }

@@ -16,12 +16,12 @@ internal sealed partial class ApplicationHost : ApplicationContext
         internal async System.Threading.Tasks.Task ClickOwnedRecycleRow(PanelState at, RecycleItemId id) {
             // Wait up to 30 seconds for the row to exist in the exercise view before refreshing
             // controls. Clicking earlier would target a control that has not been laid out yet.
-            await ApplicationHost.goc(new System.Func<bool>(() => ui.RecycleRowsForExercise(at.Id).Any(e => e.Id == id)), "owned Bin row prepared", 30000);
+            await ApplicationHost.WaitForRecycle(new System.Func<bool>(() => ui.RecycleRowsForExercise(at.Id).Any(e => e.Id == id)), "owned Bin row prepared", 30000);
             // Only this row's control is refreshed, so its screen position is current for the
             // click that follows.
             await form.RefreshSavedSearchControls(new[] { "recycle.row." + at.Id + "." + id.Value });
             Trace("before owned row click");
-            await ApplicationHost.god(form, "recycle.row." + at.Id + "." + id.Value, System.Windows.Forms.MouseButtons.Left);
+            await ApplicationHost.ClickControl(form, "recycle.row." + at.Id + "." + id.Value, System.Windows.Forms.MouseButtons.Left);
             Trace("after owned row click");
         }
         /// <summary>
@@ -32,7 +32,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
         {
             await ClickOwnedRecycleRow(at, id);
             await form.PressFilesForExercise(System.Windows.Forms.Keys.Delete);
-            await ApplicationHost.goc(new System.Func<bool>(PermanentPromptAppeared), "an owned permanent-delete confirmation appears", 30000);
+            await ApplicationHost.WaitForRecycle(new System.Func<bool>(PermanentPromptAppeared), "an owned permanent-delete confirmation appears", 30000);
             // Bring the confirmation forward and give it a short settle delay before querying and
             // answering it, so the answer goes to a dialog that is already in front.
             FileWorkWindows.BringForward(permanentPrompt);
@@ -48,7 +48,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
             run.Check(run.AnswerPrompt(permanentPrompt, yes), "the exercise answers only its owned permanent-delete confirmation with " + (yes ? "Yes" : "No"));
             // Finished means no pending file jobs remain and the owned prompt no longer satisfies
             // run.IsOwnedDialog. Both are required, because the dialog can close before the job drains.
-            await ApplicationHost.goc(new System.Func<bool>(PermanentDeleteFinished), "confirmed permanent-delete job finishes", 30000);
+            await ApplicationHost.WaitForRecycle(new System.Func<bool>(PermanentDeleteFinished), "confirmed permanent-delete job finishes", 30000);
             // Clear the stored handle once the job finishes so a later PermanentPromptAppeared or
             // PermanentDeleteFinished never sees a stale prompt.
             permanentPrompt = System.IntPtr.Zero;
@@ -167,14 +167,14 @@ internal sealed partial class ApplicationHost : ApplicationContext
         }
         internal async System.Threading.Tasks.Task SaveSearch(MainForm target, string panelId, string name, string parent)
         {
-            await goh(target, panelId, "search.save.");
+            await RunSearchAction(target, panelId, "search.save.");
             // The suggested name must equal the live query text, which shows that the dialog did
             // not reuse an earlier saved name.
             Check(target.Interface.SavedSearchSuggestedNameForExercise == target.Interface.QueryState(panelId).Definition.Query, "Save suggests the current query rather than an earlier saved name");
             await target.ReplaceSavedSearchInput("search.save.name", name);
-            await gog(target, "search.save.group");
-            await gog(target, "search.save.group." + parent);
-            await gog(target, "search.save.confirm");
+            await ClickSavedSearch(target, "search.save.group");
+            await ClickSavedSearch(target, "search.save.group." + parent);
+            await ClickSavedSearch(target, "search.save.confirm");
         }
     }
     private sealed class SavedSearchScenario
@@ -199,12 +199,12 @@ internal sealed partial class ApplicationHost : ApplicationContext
         internal async System.Threading.Tasks.Task<string> CreateGroup(string parent, string name) {
             ui.NavigateFavouriteForExercise(panel.Id, parent);
             await form.RefreshSavedSearchControls(["files.fav.new.body." + panel.Id]);
-            await gog(form, "files.fav.new.body." + panel.Id);
+            await ClickSavedSearch(form, "files.fav.new.body." + panel.Id);
             await form.ReplaceSavedSearchInput("files.fav.name.input", name);
-            await gog(form, "files.fav.name.save");
+            await ClickSavedSearch(form, "files.fav.name.save");
             // Waits up to 45 seconds for the group to appear under the parent in the owner's
             // favourites. The Single call that follows throws if two groups share the name.
-            await gof(() => owner.Settings.Favourites.Children(parent).Any(e => e.Group && e.Name == name), "new group is shared", 45000);
+            await WaitForSavedSearches(() => owner.Settings.Favourites.Children(parent).Any(e => e.Group && e.Name == name), "new group is shared", 45000);
             return owner.Settings.Favourites.Children(parent).Single(e => e.Group && e.Name == name).Id;
         }
         internal bool IsAlphaHit(NameHit h) { return h.Path == alpha; }
