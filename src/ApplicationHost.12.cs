@@ -333,7 +333,7 @@ internal sealed partial class ApplicationHost : ApplicationContext
         internal bool UndoDone() { return undo.Done; }
         internal bool LinkRestored() { return favouriteChecks.first.View.Settings.Favourites.Find(link)?.Path == rar; }
     }
-    private sealed partial class zd
+    private sealed partial class SearchTrustFixture
     {
         public CompactUi.SearchView view;
         public string revisionTag;

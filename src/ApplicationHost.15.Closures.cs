@@ -8,106 +8,106 @@ internal sealed partial class ApplicationHost : ApplicationContext
     /// search service while Stop, Retry, retries, service restarts, paging and empty and unavailable
     /// answers are checked, and the real service is put back at the end.
     /// </summary>
-    [AsyncStateMachine(typeof(aav))]
+    [AsyncStateMachine(typeof(SearchTrustStateMachine))]
     private Task ExerciseSearchTrustAsync(MainForm form, string panelId, List<object> checks)
     {
-        aav stateMachine = default(aav);
-        stateMachine.mjj = AsyncTaskMethodBuilder.Create();
-        stateMachine.mjn = this;
+        SearchTrustStateMachine stateMachine = default(SearchTrustStateMachine);
+        stateMachine.builder = AsyncTaskMethodBuilder.Create();
+        stateMachine.owner = this;
         stateMachine.form = form;
         stateMachine.panelId = panelId;
         stateMachine.checks = checks;
-        stateMachine.mji = -1;
-        stateMachine.mjj.Start(ref stateMachine);
-        return stateMachine.mjj.Task;
+        stateMachine.currentState = -1;
+        stateMachine.builder.Start(ref stateMachine);
+        return stateMachine.builder.Task;
     }
 
     // The search trust exercise's state: its arguments, the awaiter being resumed, the saved real
     // find and revision delegates, the row it watches and the exception held through cleanup.
-    private partial struct aav
+    private partial struct SearchTrustStateMachine
     {
-        public int mji;
-        public AsyncTaskMethodBuilder mjj;
-        public ApplicationHost mjn;
+        public int currentState;
+        public AsyncTaskMethodBuilder builder;
+        public ApplicationHost owner;
         public MainForm form;
         public string panelId;
         public List<object> checks;
-        private zd mjk;
-        private ze mjl;
-        private zc mjm;
-        private CompactUi mjo;
-        private Func<SearchRequest, CancellationToken, NameResults> mjp;
-        private Func<CancellationToken, string> mjq;
-        private string mjr;
-        private TaskAwaiter mjs;
-        private object mjt;
+        private SearchTrustFixture fixture;
+        private SearchTrustPaging paging;
+        private SearchTrustChecks trustChecks;
+        private CompactUi ui;
+        private Func<SearchRequest, CancellationToken, NameResults> realFind;
+        private Func<CancellationToken, string> realRevision;
+        private string rowControl;
+        private TaskAwaiter pendingAwaiter;
+        private object heldException;
         private int mju;
-        private string mjv;
-        private float mjw;
-        private int mjx;
+        private string primary;
+        private float rowY;
+        private int walkedBefore;
 
         void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
         {
-            mjj.SetStateMachine(stateMachine);
+            builder.SetStateMachine(stateMachine);
         }
     }
 
     // What the exercise's checks write to.
-    private struct zc
+    private struct SearchTrustChecks
     {
         public List<object> checks;
     }
 
     /// <summary>Records one named search trust result.</summary>
-    private static void gol(bool passed, string name, ref zc closure)
+    private static void RecordSearchTrust(bool passed, string name, ref SearchTrustChecks closure)
     {
         closure.checks.Add(new { name, passed });
     }
 
-    private static Task gom(Func<bool> condition, string message, int seconds) { return WaitAsync(condition, message, seconds); }
+    private static Task WaitForSearchTrust(Func<bool> condition, string message, int seconds) { return WaitAsync(condition, message, seconds); }
 
-    private sealed partial class zd
+    private sealed partial class SearchTrustFixture
     {
-        internal bool lzd() { return HasHits(); }
-        internal string lze(System.Threading.CancellationToken token) { return RevisionTag(token); }
-        internal NameResults lzf(SearchRequest request, System.Threading.CancellationToken token) { return ObsoleteSearch(request, token); }
-        internal bool lzg() { return FirstRequestRunning(); }
-        internal bool lzh() { return StoppedAfterSupersede(); }
-        internal NameResults lzi(SearchRequest request, System.Threading.CancellationToken token) { return CurrentSearch(request, token); }
-        internal bool lzj() { return ReadyWithoutPending(); }
-        internal bool lzk() { return OldCompleted(); }
-        internal NameResults lzl(SearchRequest request, System.Threading.CancellationToken token) { return TimedOutSearch(request, token); }
-        internal bool lzm() { return RetriesExhausted(); }
-        internal NameResults lzn(SearchRequest request, System.Threading.CancellationToken token) { return RetrySearch(request, token); }
-        internal bool lzo() { return PendingDoneAndReady(); }
-        internal NameHit lzp(int i) { return PagedHit(i); }
-        internal bool lzq() { return FirstPageHasMore(); }
-        internal bool lzr() { return SecondPageReady(); }
-        internal bool lzs() { return ThirdPageReady(); }
+        internal bool InitialSearchShown() { return HasHits(); }
+        internal string FixtureRevision(System.Threading.CancellationToken token) { return RevisionTag(token); }
+        internal NameResults FindObsolete(SearchRequest request, System.Threading.CancellationToken token) { return ObsoleteSearch(request, token); }
+        internal bool ReplacementBegun() { return FirstRequestRunning(); }
+        internal bool StopCancelled() { return StoppedAfterSupersede(); }
+        internal NameResults FindCurrent(SearchRequest request, System.Threading.CancellationToken token) { return CurrentSearch(request, token); }
+        internal bool RetryReturned() { return ReadyWithoutPending(); }
+        internal bool ObsoleteWorkerFinished() { return OldCompleted(); }
+        internal NameResults FindTimedOut(SearchRequest request, System.Threading.CancellationToken token) { return TimedOutSearch(request, token); }
+        internal bool RetriesUsedUp() { return RetriesExhausted(); }
+        internal NameResults FindAfterRestart(SearchRequest request, System.Threading.CancellationToken token) { return RetrySearch(request, token); }
+        internal bool RestartRecovered() { return PendingDoneAndReady(); }
+        internal NameHit FixtureHit(int i) { return PagedHit(i); }
+        internal bool FullPageReady() { return FirstPageHasMore(); }
+        internal bool PageTwoReached() { return SecondPageReady(); }
+        internal bool PageThreeReached() { return ThirdPageReady(); }
         /// <summary>
         /// A revision refresh is complete once the view has observed the current tag and nothing is
         /// pending.
         /// </summary>
-        internal bool lzt() { return view.Pending == null && view.ObservedRevision == System.Threading.Volatile.Read(ref revisionTag); }
-        internal bool lzu() { return view.Pending == null && view.PreparedFor?.Offset == 300 && view.Execution.Phase == SearchViewPhase.Ready; }
-        internal NameResults lzv(SearchRequest request, System.Threading.CancellationToken token) { return original with { Query = request.Query }; }
-        internal bool lzw() { return view.Pending == null && view.PreparedFor?.Offset == 0 && view.Execution.Phase == SearchViewPhase.Ready; }
-        internal bool lzx() { return view.Pending == null && view.Execution.Phase == SearchViewPhase.Ready && view.PreparedFor?.Offset == 0 && view.Result.HasMore; }
-        internal bool lzy() { return view.Pending == null && view.PreparedFor?.Offset == 300 && view.Execution.Phase == SearchViewPhase.Ready; }
-        internal bool lzz() { return view.Pending == null && view.ObservedRevision == System.Threading.Volatile.Read(ref revisionTag); }
+        internal bool ChurnRefreshed() { return view.Pending == null && view.ObservedRevision == System.Threading.Volatile.Read(ref revisionTag); }
+        internal bool PreviousPageShown() { return view.Pending == null && view.PreparedFor?.Offset == 300 && view.Execution.Phase == SearchViewPhase.Ready; }
+        internal NameResults FindPlain(SearchRequest request, System.Threading.CancellationToken token) { return original with { Query = request.Query }; }
+        internal bool PlainFixtureShown() { return view.Pending == null && view.PreparedFor?.Offset == 0 && view.Execution.Phase == SearchViewPhase.Ready; }
+        internal bool PagedFixtureReady() { return view.Pending == null && view.Execution.Phase == SearchViewPhase.Ready && view.PreparedFor?.Offset == 0 && view.Result.HasMore; }
+        internal bool SecondPageShown() { return view.Pending == null && view.PreparedFor?.Offset == 300 && view.Execution.Phase == SearchViewPhase.Ready; }
+        internal bool PagingReset() { return view.Pending == null && view.ObservedRevision == System.Threading.Volatile.Read(ref revisionTag); }
         /// <summary>A successful answer with no hits.</summary>
-        internal NameResults maa(SearchRequest request, System.Threading.CancellationToken token) { return original with { Query = request.Query, Hits = System.Array.Empty<NameHit>(), Total = 0 }; }
-        internal bool mab() { return view.Pending == null && view.Result != null && view.Result.Hits.Length == 0; }
-        internal bool mac() { return view.Pending == null && view.Execution.Phase == SearchViewPhase.Failed; }
-        internal bool mad() { return oldCompleted.IsSet; }
-        internal bool mae() { return view.Pending == null && view.Execution.Phase == SearchViewPhase.Ready && view.Result?.Hits.Length > 0; }
+        internal NameResults FindNothing(SearchRequest request, System.Threading.CancellationToken token) { return original with { Query = request.Query, Hits = System.Array.Empty<NameHit>(), Total = 0 }; }
+        internal bool EmptyAnswerShown() { return view.Pending == null && view.Result != null && view.Result.Hits.Length == 0; }
+        internal bool UnavailableShown() { return view.Pending == null && view.Execution.Phase == SearchViewPhase.Failed; }
+        internal bool WorkerCleanedUp() { return oldCompleted.IsSet; }
+        internal bool RealServiceResumed() { return view.Pending == null && view.Execution.Phase == SearchViewPhase.Ready && view.Result?.Hits.Length > 0; }
     }
 
     // The paging fixtures of the search trust exercise: the rows every page holds, how many later
     // pages were reached through their cursor, and whether the snapshot has narrowed to one page.
-    private sealed class ze
+    private sealed class SearchTrustPaging
     {
-        public zd mag;
+        public SearchTrustFixture fixture;
         public NameHit[] full;
         public int walked;
         public bool narrowed;
@@ -116,23 +116,23 @@ internal sealed partial class ApplicationHost : ApplicationContext
         /// it handed out; a request without it (after a revision change, or going back) expires, so
         /// the view has to walk the page chain again from the first page.
         /// </summary>
-        internal NameResults mah(SearchRequest request, System.Threading.CancellationToken token)
+        internal NameResults FindByCursor(SearchRequest request, System.Threading.CancellationToken token)
         {
             if (request.Offset > 0 && request.PageCursor != "owned-page:" + request.Offset)
-                return mag.original with { Query = request.Query, Hits = System.Array.Empty<NameHit>(), Offset = request.Offset, RevisionExpired = true };
+                return fixture.original with { Query = request.Query, Hits = System.Array.Empty<NameHit>(), Offset = request.Offset, RevisionExpired = true };
             if (request.Offset > 0) System.Threading.Interlocked.Increment(ref walked);
-            return mag.original with { Query = request.Query, Hits = full, Offset = request.Offset, HasMore = true, PageCursor = "owned-page:" + (request.Offset + full.Length) };
+            return fixture.original with { Query = request.Query, Hits = full, Offset = request.Offset, HasMore = true, PageCursor = "owned-page:" + (request.Offset + full.Length) };
         }
         /// <summary>
         /// Full pages at any offset while the snapshot reaches them. Narrowed, the snapshot holds the
         /// first page only, so a later page comes back empty.
         /// </summary>
-        internal NameResults mai(SearchRequest request, System.Threading.CancellationToken token)
+        internal NameResults FindNarrowable(SearchRequest request, System.Threading.CancellationToken token)
         {
             bool narrow = System.Threading.Volatile.Read(ref narrowed);
             if (narrow && request.Offset > 0)
-                return mag.original with { Query = request.Query, Hits = System.Array.Empty<NameHit>(), Offset = request.Offset, HasMore = false };
-            return mag.original with { Query = request.Query, Hits = full, Offset = request.Offset, HasMore = !narrow };
+                return fixture.original with { Query = request.Query, Hits = System.Array.Empty<NameHit>(), Offset = request.Offset, HasMore = false };
+            return fixture.original with { Query = request.Query, Hits = full, Offset = request.Offset, HasMore = !narrow };
         }
     }
 }
