@@ -389,7 +389,7 @@ public sealed partial class CompactUi : IDisposable
         var draw = ImGui.GetForegroundDrawList();
         var size = MathF.Round(S(11));
         // The glyph, the pointer tests and the planned change share this frame's drawing state.
-        var corners = new aow { draw = draw, size = size, seg = this, tab = tab };
+        var corners = new CornerDrag { draw = draw, size = size, ui = this, tab = tab };
         // Cleared every frame and rebuilt only while a corner drag is over a valid place, so a
         // release always runs the plan drawn in the last frame, or nothing.
         cornerAction = null;

@@ -5,7 +5,7 @@ namespace BrariVo;
 
 public sealed partial class CompactUi
 {
-    sealed partial class aow
+    sealed partial class CornerDrag
     {
         internal void DrawCorner(Corner c, uint color)
         {
@@ -16,17 +16,17 @@ public sealed partial class CompactUi
 
         internal bool PointerIn(CanvasRect r)
         {
-            return r.Contains(seg.seamPointer);
+            return r.Contains(ui.seamPointer);
         }
 
         internal Task ActivateMap()
         {
-            return seg.session.ActivateMapAsync(tab, false, default(bool?), false, false);
+            return ui.session.ActivateMapAsync(tab, false, default(bool?), false, false);
         }
 
         internal bool PointerInLeaf((CanvasRect, LayoutNode) l)
         {
-            return l.Item1.Contains(seg.seamPointer);
+            return l.Item1.Contains(ui.seamPointer);
         }
 
         internal void ApplyJoin()
@@ -34,7 +34,7 @@ public sealed partial class CompactUi
             // ApplyJoin returns false when the plan no longer fits the tab, and the user is told
             // instead of the layout changing.
             if (!WorkspaceLayout.ApplyJoin(tab, plan))
-                seg.session.ReportMessage("These panels changed while dragging; nothing was joined.");
+                ui.session.ReportMessage("These panels changed while dragging; nothing was joined.");
         }
     }
 
@@ -44,7 +44,7 @@ public sealed partial class CompactUi
         public string split;
         public float ratio;
         public bool newFirst;
-        public aow seam;
+        public CornerDrag seam;
 
         internal void Apply()
         {
@@ -54,13 +54,13 @@ public sealed partial class CompactUi
             var dup = newKind != default(PanelState) && WorkspaceLayout.AllowsAnother(seam.tab, newKind.Kind) && WorkspaceLayout.AllowsMore(seam.tab) ? WorkspaceLayout.CopyPanel(newKind) : null;
             if (!WorkspaceLayout.SplitLeaf(seam.tab, leaf, split, ratio, newFirst, dup))
             {
-                seam.seg.session.ReportMessage("This area cannot be split further.");
+                seam.ui.session.ReportMessage("This area cannot be split further.");
                 return;
             }
             // A copied map panel needs its map activated after the split, run on the session
             // rather than inline.
             if (dup is { Kind: PanelKind.FolderMap })
-                seam.seg.Run((Func<Task>)(() => { return seam.seg.session.ActivateMapAsync(seam.tab, false, default(bool?), false, false); }));
+                seam.ui.Run((Func<Task>)(() => { return seam.ui.session.ActivateMapAsync(seam.tab, false, default(bool?), false, false); }));
         }
     }
 }
