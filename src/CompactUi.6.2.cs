@@ -186,7 +186,7 @@ public sealed partial class CompactUi
         }
     }
 
-    sealed partial class asl
+    sealed partial class SearchDatesChange
     {
         public bool enabled;
         public CompactUi ui;
