@@ -51,7 +51,7 @@ namespace BrariVo {
     /// </summary>
     internal static bool SamePath(string a, string b) => a is { Length: > 0 } && b is { Length: > 0 } && a.Equals(b, StringComparison.OrdinalIgnoreCase);
 
-    private nb<string, string, string, string> McpPanelKey(PanelState p) => new nb<string, string, string, string>(p.Id, McpKindName(p.Kind), McpModeName(p), FileTabName(p));
+    private McpPanelKeyShape<string, string, string, string> McpPanelKey(PanelState p) => new McpPanelKeyShape<string, string, string, string>(p.Id, McpKindName(p.Kind), McpModeName(p), FileTabName(p));
     private static string McpText(int max, string which, string property, JsonElement value) {
       // This refuses a non-string value, a JSON null and any text longer than max.
       if (value.ValueKind is not JsonValueKind.String || value.GetString() is not { } text || text.Length > max)

@@ -192,7 +192,7 @@ public sealed partial class CompactUi : IDisposable
         /// Builds the description of one tab for the assistant. A tab without a Context reports not
         /// paused, the Size lens, the Bytes metric and processes shown.
         /// </summary>
-        internal mq<string, string, bool, string, bool, object, string, string, bool, object, mr<string, string, string, string, string, string, SearchDefinition, bool?, string, string, string, string, object, RecipeCoverage, bool?, bool>[], object> DescribeTab(WorkspaceTab tab)
+        internal McpTabShape<string, string, bool, string, bool, object, string, string, bool, object, McpPanelShape<string, string, string, string, string, string, SearchDefinition, bool?, string, string, string, string, object, RecipeCoverage, bool?, bool>[], object> DescribeTab(WorkspaceTab tab)
         {
             string id = tab.Id;
             string name = tab.Name;
@@ -244,7 +244,7 @@ public sealed partial class CompactUi : IDisposable
             // The map state is filled in only when the tab has a map panel, and each panel is
             // marked visible only when its layout leaf exists, is not collapsed and shows that
             // panel.
-            return new mq<string, string, bool, string, bool, object, string, string, bool, object, mr<string, string, string, string, string, string, SearchDefinition, bool?, string, string, string, string, object, RecipeCoverage, bool?, bool>[], object>(id, name, isActive, template, paused, subject, lensName, metricName, showProcesses, mapPanel != null ? owner.McpMapState(tab, mapPanel, tab == active, open) : null, Enumerable.ToArray(Enumerable.Select<PanelState, mr<string, string, string, string, string, string, SearchDefinition, bool?, string, string, string, string, object, RecipeCoverage, bool?, bool>>(tab.Panels, new Func<PanelState, mr<string, string, string, string, string, string, SearchDefinition, bool?, string, string, string, string, object, RecipeCoverage, bool?, bool>>((PanelState p) =>
+            return new McpTabShape<string, string, bool, string, bool, object, string, string, bool, object, McpPanelShape<string, string, string, string, string, string, SearchDefinition, bool?, string, string, string, string, object, RecipeCoverage, bool?, bool>[], object>(id, name, isActive, template, paused, subject, lensName, metricName, showProcesses, mapPanel != null ? owner.McpMapState(tab, mapPanel, tab == active, open) : null, Enumerable.ToArray(Enumerable.Select<PanelState, McpPanelShape<string, string, string, string, string, string, SearchDefinition, bool?, string, string, string, string, object, RecipeCoverage, bool?, bool>>(tab.Panels, new Func<PanelState, McpPanelShape<string, string, string, string, string, string, SearchDefinition, bool?, string, string, string, string, object, RecipeCoverage, bool?, bool>>((PanelState p) =>
             {
                 FilterQuery filter;
                 LayoutNode leaf;
@@ -371,7 +371,7 @@ public sealed partial class CompactUi : IDisposable
                     pinned = p.Pinned;
                 }
                 leaf = WorkspaceLayout.LeafOf(tab.Layout, p.Id);
-                return new mr<string, string, string, string, string, string, SearchDefinition, bool?, string, string, string, string, object, RecipeCoverage, bool?, bool>(panelId, kind, mode, tabName, folder, location, query, dirty, filterText, follows, filterFollows, target, recipe, coverage, pinned, leaf != null && !leaf.Collapsed && leaf.ActivePanel == p.Id);
+                return new McpPanelShape<string, string, string, string, string, string, SearchDefinition, bool?, string, string, string, string, object, RecipeCoverage, bool?, bool>(panelId, kind, mode, tabName, folder, location, query, dirty, filterText, follows, filterFollows, target, recipe, coverage, pinned, leaf != null && !leaf.Collapsed && leaf.ActivePanel == p.Id);
             }))), CompactUi.McpLayout(tab.Layout));
         }
     }
@@ -386,7 +386,7 @@ public sealed partial class CompactUi : IDisposable
         /// Describes one panel with the same fields and rules as the panel step inside DescribeTab;
         /// the two must be changed together or the assistant will see panels described differently.
         /// </summary>
-        internal mr<string, string, string, string, string, string, SearchDefinition, bool?, string, string, string, string, object, RecipeCoverage, bool?, bool> DescribePanel(PanelState p)
+        internal McpPanelShape<string, string, string, string, string, string, SearchDefinition, bool?, string, string, string, string, object, RecipeCoverage, bool?, bool> DescribePanel(PanelState p)
         {
             FilterQuery filter;
             LayoutNode leaf;
@@ -503,7 +503,7 @@ public sealed partial class CompactUi : IDisposable
                 pinned = p.Pinned;
             }
             leaf = WorkspaceLayout.LeafOf(tab.Layout, p.Id);
-            return new mr<string, string, string, string, string, string, SearchDefinition, bool?, string, string, string, string, object, RecipeCoverage, bool?, bool>(panelId, kind, mode, tabName, folder, location, query, dirty, filterText, follows, filterFollows, target, recipe, coverage, pinned, leaf != null && !leaf.Collapsed && leaf.ActivePanel == p.Id);
+            return new McpPanelShape<string, string, string, string, string, string, SearchDefinition, bool?, string, string, string, string, object, RecipeCoverage, bool?, bool>(panelId, kind, mode, tabName, folder, location, query, dirty, filterText, follows, filterFollows, target, recipe, coverage, pinned, leaf != null && !leaf.Collapsed && leaf.ActivePanel == p.Id);
         }
     }
 

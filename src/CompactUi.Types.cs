@@ -110,14 +110,14 @@ public sealed partial class CompactUi
     }
 
     // The shapes the automation side describes tabs and panels in, as JSON objects with these names.
-    private sealed record mq<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12>(T1 id, T2 name, T3 active, T4 template,
+    private sealed record McpTabShape<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12>(T1 id, T2 name, T3 active, T4 template,
         T5 frozen, T6 subject, T7 lens, T8 metric, T9 show_processes, T10 map, T11 panels, T12 layout);
 
-    private sealed record mr<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16>(T1 id, T2 kind, T3 mode,
+    private sealed record McpPanelShape<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16>(T1 id, T2 kind, T3 mode,
         T4 title, T5 folder, T6 location, T7 query, T8 dirty, T9 filter, T10 follows, T11 filter_follows, T12 app,
         T13 recipe, T14 coverage, T15 pinned, T16 shown);
 
-    private sealed record nb<T1, T2, T3, T4>(T1 id, T2 kind, T3 mode, T4 title);
+    private sealed record McpPanelKeyShape<T1, T2, T3, T4>(T1 id, T2 kind, T3 mode, T4 title);
 }
 
 /// <summary>The GPU engines a program's load is summed over.</summary>
