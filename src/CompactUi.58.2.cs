@@ -5,8 +5,8 @@ public sealed partial class CompactUi
     private sealed partial class Lambdas
     {
         // The one instance the cached delegates are bound to, and the delegates, made on first use.
-        internal static readonly Lambdas qoy = new();
-        internal static Func<ProcessEntity, bool>? qys, rda;
-        internal static Func<ProcessEntity, double>? qyt, rdb;
+        internal static readonly Lambdas Instance = new();
+        internal static Func<ProcessEntity, bool>? hasCpuFilter, appHasCpuFilter;
+        internal static Func<ProcessEntity, double>? cpuSelector, appCpuSelector;
     }
 }

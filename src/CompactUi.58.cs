@@ -51,7 +51,7 @@ public sealed partial class CompactUi : IDisposable
         /// </summary>
         internal ValueTuple<ProcessEntity, int, double> SummarizeProgram(IGrouping<string, ProcessEntity> g)
         {
-            return new ValueTuple<ProcessEntity, int, double>(Enumerable.First(g), Enumerable.Count(g), Enumerable.Sum(Enumerable.Where(g, qys ?? (qys = new Func<ProcessEntity, bool>(qoy.HasCpu))), qyt ?? (qyt = new Func<ProcessEntity, double>(qoy.CpuOf))));
+            return new ValueTuple<ProcessEntity, int, double>(Enumerable.First(g), Enumerable.Count(g), Enumerable.Sum(Enumerable.Where(g, hasCpuFilter ?? (hasCpuFilter = new Func<ProcessEntity, bool>(Instance.HasCpu))), cpuSelector ?? (cpuSelector = new Func<ProcessEntity, double>(Instance.CpuOf))));
         }
 
         internal bool HasCpu(ProcessEntity x)
@@ -106,7 +106,7 @@ public sealed partial class CompactUi : IDisposable
 
         internal ValueTuple<ProcessEntity, int, double> SummarizeApp(IGrouping<string, ProcessEntity> g)
         {
-            return new ValueTuple<ProcessEntity, int, double>(Enumerable.First(g), Enumerable.Count(g), Enumerable.Sum(Enumerable.Where(g, rda ?? (rda = new Func<ProcessEntity, bool>(qoy.AppHasCpu))), rdb ?? (rdb = new Func<ProcessEntity, double>(qoy.AppCpuOf))));
+            return new ValueTuple<ProcessEntity, int, double>(Enumerable.First(g), Enumerable.Count(g), Enumerable.Sum(Enumerable.Where(g, appHasCpuFilter ?? (appHasCpuFilter = new Func<ProcessEntity, bool>(Instance.AppHasCpu))), appCpuSelector ?? (appCpuSelector = new Func<ProcessEntity, double>(Instance.AppCpuOf))));
         }
 
         internal bool AppHasCpu(ProcessEntity p)
