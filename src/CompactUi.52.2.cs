@@ -6,21 +6,21 @@ public sealed partial class CompactUi
     /// <summary>What fits in a Files panel's toolbar: the edit tools, the view and sort buttons, the places, and the filter chip's width.</summary>
     internal readonly partial struct FilesToolbarFit
     {
-        readonly bool qfy, qfz, qga;
-        readonly float qgb;
+        readonly bool edit, viewSort, places;
+        readonly float chip;
 
         public FilesToolbarFit(bool Edit, bool ViewSort, bool Places, float Chip)
         {
-            qfy = Edit;
-            qfz = ViewSort;
-            qga = Places;
-            qgb = Chip;
+            edit = Edit;
+            viewSort = ViewSort;
+            places = Places;
+            chip = Chip;
         }
 
-        public bool Edit => qfy;
-        public bool ViewSort => qfz;
-        public bool Places => qga;
-        public float Chip => qgb;
+        public bool Edit => edit;
+        public bool ViewSort => viewSort;
+        public bool Places => places;
+        public float Chip => chip;
 
         public static bool operator ==(FilesToolbarFit left, FilesToolbarFit right) => left.Equals(right);
         public static bool operator !=(FilesToolbarFit left, FilesToolbarFit right) => !left.Equals(right);

@@ -22,7 +22,7 @@ public sealed partial class CompactUi : IDisposable
             {
                 // Wrapping arithmetic is intended: the multiply-and-add chain mixes all four
                 // fields and may overflow.
-                return ((qfy.GetHashCode() * -1521134295 + qfz.GetHashCode()) * -1521134295 + qga.GetHashCode()) * -1521134295 + qgb.GetHashCode();
+                return ((edit.GetHashCode() * -1521134295 + viewSort.GetHashCode()) * -1521134295 + places.GetHashCode()) * -1521134295 + chip.GetHashCode();
             }
         }
 
@@ -33,7 +33,7 @@ public sealed partial class CompactUi : IDisposable
         /// GetHashCode.
         /// </summary>
         public bool Equals(FilesToolbarFit other) =>
-            qfy == other.qfy && qfz == other.qfz && qga == other.qga && qgb.Equals(other.qgb);
+            edit == other.edit && viewSort == other.viewSort && places == other.places && chip.Equals(other.chip);
 
         public void Deconstruct(out bool Edit, out bool ViewSort, out bool Places, out float Chip)
         {
