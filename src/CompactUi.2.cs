@@ -41,7 +41,7 @@ public sealed partial class CompactUi
 		var label = S(92);
 		var third = S(220);
 		// A row's caption in the label column; what follows it starts where the column ends.
-		void Scs(string caption) {
+		void RowCaption(string caption) {
 			ImGui.AlignTextToFramePadding();
 			TextDisabled(caption, false);
 			ImGui.SameLine(label);
@@ -49,7 +49,7 @@ public sealed partial class CompactUi
 
 		//@ pos batch-rename-find
 		//@ more The words to replace in each name.
-		Scs("Find");
+		RowCaption("Find");
 		//@ click Find
 		//@ more Inside the popup now; the first field is where the typing belongs.
 		if (ImGui.IsWindowAppearing()) ImGui.SetKeyboardFocusHere();
@@ -72,18 +72,18 @@ public sealed partial class CompactUi
 		Checkbox("extension too", ref view.Extension);
 		Tip("Off: a file's extension (.jpg) is kept as it is. Folders are always renamed whole.");
 
-		Scs("Letters");
+		RowCaption("Letters");
 		var casing = Segmented("batch-case", BatchCases, view.Case, null, true, "batch.case");
 		if (casing != view.Case) view.Case = casing;
 
-		Scs("Add");
+		RowCaption("Add");
 		ImGui.SetNextItemWidth(third);
 		InputTextWithHint("##batch-before", "before the name", ref view.Before, 120);
 		ImGui.SameLine(0, S(12));
 		ImGui.SetNextItemWidth(third);
 		InputTextWithHint("##batch-after", "after the name", ref view.After, 120);
 
-		Scs("Number");
+		RowCaption("Number");
 		var numbers = Segmented("batch-number", BatchNumbers, view.Number, null, true, "batch.number");
 		if (numbers != view.Number) view.Number = numbers;
 		if (view.Number != 0)
