@@ -13,23 +13,23 @@ namespace BrariVo;
 
 public sealed partial class MainForm
 {
-    private sealed partial class acm
+    private sealed partial class WindowWiring
     {
         internal void Exit()
         {
             // Without a host this window closes itself after the current frame. With a host, the
             // exit goes through the host on the UI thread.
-            if (host is null) nqk.CloseAfterFrame(null);
-            else nqk.BeginInvoke(() => { host.ExitAsync(false, false, false); });
+            if (host is null) form.CloseAfterFrame(null);
+            else form.BeginInvoke(() => { host.ExitAsync(false, false, false); });
         }
 
-        internal void CloseWindow() => nqk.CloseAfterFrame(null);
+        internal void CloseWindow() => form.CloseAfterFrame(null);
 
         internal void RunWorkspaceCommand(WorkspaceCommand command, string id) => host.ExecuteWorkspaceCommand(command, record.Id, id);
 
         internal string SavedWorkspaceName(string id) => host.SavedWorkspaceName(record, id);
 
-        internal void OpenTabInNewWindow(WorkspaceTab tab, NewTabOpening activation) => host.Post(() => host.OpenTabInNewWindow(tab, activation, nqk.session));
+        internal void OpenTabInNewWindow(WorkspaceTab tab, NewTabOpening activation) => host.Post(() => host.OpenTabInNewWindow(tab, activation, form.session));
 
         internal void ShowWorkspaceMenu() => host.Post(() => host.ShowWorkspaceMenu());
 
@@ -39,153 +39,153 @@ public sealed partial class MainForm
         {
             // The delete flag is set from the after-frame callback, so it is applied at the same
             // moment the window closes.
-            if (host is null) nqk.CloseAfterFrame(() => nqk.deleteDataOnExit = true);
-            else nqk.BeginInvoke(() => { host.ExitAsync(false, true, false); });
+            if (host is null) form.CloseAfterFrame(() => form.deleteDataOnExit = true);
+            else form.BeginInvoke(() => { host.ExitAsync(false, true, false); });
         }
 
-        internal void OnUsage(object? a, EventArgs b) => nqk.ObserveUsage(true);
+        internal void OnUsage(object? a, EventArgs b) => form.ObserveUsage(true);
 
         internal void LookDown()
         {
-            nqk.camera.Elevation = 0.5f * MathF.PI;
-            nqk.CameraChanged();
+            form.camera.Elevation = 0.5f * MathF.PI;
+            form.CameraChanged();
         }
 
-        internal void SaveCamera(WorkspaceTab tab) => tab.Camera = new[] { nqk.camera.Target.X, nqk.camera.Target.Y, nqk.camera.Target.Z, nqk.camera.Scale, nqk.camera.Azimuth, nqk.camera.Elevation };
+        internal void SaveCamera(WorkspaceTab tab) => tab.Camera = new[] { form.camera.Target.X, form.camera.Target.Y, form.camera.Target.Z, form.camera.Scale, form.camera.Azimuth, form.camera.Elevation };
 
         internal void SwitchTab(WorkspaceTab previous, WorkspaceTab next)
         {
-            nqk.treeVRootFramePending = null;
+            form.treeVRootFramePending = null;
             // The camera is stored as six floats in a fixed order: target X, Y, Z, then scale,
             // azimuth and elevation. The restore below reads them back by the same index, so
             // SaveCamera must keep this order too.
-            previous.Camera = new[] { nqk.camera.Target.X, nqk.camera.Target.Y, nqk.camera.Target.Z, nqk.camera.Scale, nqk.camera.Azimuth, nqk.camera.Elevation };
-            nqk.SaveNavigation(previous);
+            previous.Camera = new[] { form.camera.Target.X, form.camera.Target.Y, form.camera.Target.Z, form.camera.Scale, form.camera.Azimuth, form.camera.Elevation };
+            form.SaveNavigation(previous);
             var restored = next.Camera;
             // Only a complete six-value camera is restored. A null or wrong-length array falls
             // back to the opening frame fit, so no partial camera is ever applied.
             if (restored != null && restored.Length == 6)
             {
-                nqk.camera.Target = new Vector3(restored[0], restored[1], restored[2]);
-                nqk.camera.Scale = restored[3];
-                nqk.camera.Azimuth = restored[4];
-                nqk.camera.Elevation = restored[5];
+                form.camera.Target = new Vector3(restored[0], restored[1], restored[2]);
+                form.camera.Scale = restored[3];
+                form.camera.Azimuth = restored[4];
+                form.camera.Elevation = restored[5];
                 // A restored camera marks the initial fit as already done, so that fit does not
                 // overwrite the saved view.
-                nqk.restoringCamera = true;
-                nqk.initialFit = true;
-                nqk.tabOpeningFrame = false;
+                form.restoringCamera = true;
+                form.initialFit = true;
+                form.tabOpeningFrame = false;
             }
             else
             {
-                nqk.restoringCamera = false;
-                nqk.initialFit = false;
-                nqk.tabOpeningFrame = true;
+                form.restoringCamera = false;
+                form.initialFit = false;
+                form.tabOpeningFrame = true;
             }
-            nqk.LoadNavigation(next);
+            form.LoadNavigation(next);
             // A frozen view keeps showing the held scene across tabs. Otherwise the last live
             // scene seen for the next tab is used, and it may be absent.
-            var target = nqk.ui.Frozen ? nqk.ui.HeldScene : nqk.lastLiveScene.GetValueOrDefault(next.Id);
+            var target = form.ui.Frozen ? form.ui.HeldScene : form.lastLiveScene.GetValueOrDefault(next.Id);
             if (target != null)
             {
-                var now = (float)nqk.session.ElapsedSeconds;
-                nqk.processMotion.SetTarget(target, now);
+                var now = (float)form.session.ElapsedSeconds;
+                form.processMotion.SetTarget(target, now);
                 // Rebasing at the same time stamp as SetTarget keeps the process motion from
                 // animating the jump between tabs.
-                nqk.processMotion.Rebase(now);
+                form.processMotion.Rebase(now);
                 // While frozen, elapsed time is pinned to the previous frame, so the new scene
                 // does not advance.
-                if (nqk.ui.Frozen) nqk.frozenElapsed = nqk.previousFrame;
-                nqk.scene = nqk.processMotion.Display;
-                nqk.sceneUploadPending = true;
-                nqk.ui.UpdateScene(nqk.scene);
+                if (form.ui.Frozen) form.frozenElapsed = form.previousFrame;
+                form.scene = form.processMotion.Display;
+                form.sceneUploadPending = true;
+                form.ui.UpdateScene(form.scene);
             }
-            nqk.presentedFilesystemView = nqk.ui.FilesystemView;
-            nqk.CameraChanged();
+            form.presentedFilesystemView = form.ui.FilesystemView;
+            form.CameraChanged();
         }
 
         internal void FreezeChanged(bool frozen)
         {
             // Freezing pins the time to the last frame. Unfreezing rebases the motion to now, so
             // time spent frozen does not show up as one sudden jump.
-            if (frozen) nqk.frozenElapsed = nqk.previousFrame;
-            else nqk.processMotion.Rebase((float)nqk.session.ElapsedSeconds);
-            nqk.CameraChanged();
+            if (frozen) form.frozenElapsed = form.previousFrame;
+            else form.processMotion.Rebase((float)form.session.ElapsedSeconds);
+            form.CameraChanged();
         }
 
         internal void OnDragLeave(object? a, EventArgs b)
         {
-            nqk.ui.ExternalDragLeave();
-            nqk.WakeFrame(false);
+            form.ui.ExternalDragLeave();
+            form.WakeFrame(false);
         }
 
         internal void OnKeyPress(object? a, KeyPressEventArgs e)
         {
-            if (nqk.closing || nqk.renderer is null || nqk.IgnoresRealKeys) return;
+            if (form.closing || form.renderer is null || form.IgnoresRealKeys) return;
             // The renderer's ImGui context must be current before input is queued, or the
             // character would go to another context.
-            nqk.renderer.ActivateContext();
+            form.renderer.ActivateContext();
             ImGui.GetIO().AddInputCharacter(e.KeyChar);
         }
 
         internal void OnKeyDown(object? a, KeyEventArgs e)
         {
-            if (!nqk.IgnoresRealKeys) nqk.FeedKey(e, true);
+            if (!form.IgnoresRealKeys) form.FeedKey(e, true);
         }
 
         internal void OnKeyUp(object? a, KeyEventArgs e)
         {
-            if (!nqk.IgnoresRealKeys) nqk.FeedKey(e, false);
+            if (!form.IgnoresRealKeys) form.FeedKey(e, false);
         }
 
         internal void OnMouseClick(object? a, MouseEventArgs e)
         {
-            if (nqk.closing || nqk.IsDisposed) return;
-            nqk.renderer?.ActivateContext();
+            if (form.closing || form.IsDisposed) return;
+            form.renderer?.ActivateContext();
             // A click that ended a drag (gestureMoved), or one that lands on ImGui UI, is not
             // treated as a scene pick.
-            if (nqk.renderer is null || e.Button != MouseButtons.Left || nqk.gestureMoved || nqk.ui.CapturesPointer(new Vector2(e.X, e.Y), false)) return;
-            var item = nqk.Pick(e.Location, false);
+            if (form.renderer is null || e.Button != MouseButtons.Left || form.gestureMoved || form.ui.CapturesPointer(new Vector2(e.X, e.Y), false)) return;
+            var item = form.Pick(e.Location, false);
             // Clicking a process group toggles it open or closed instead of navigating. A grouped
             // directory navigates to its parent, and a single directory navigates into itself.
-            if (item is { IsProcess: true, IsGroup: true }) { nqk.ui.ToggleGroup(item.Key, false); return; }
-            if (item is { IsDirectory: true }) nqk.NavigateTo(item.IsGroup ? Paths.Parent(item.Path) : item.Path);
+            if (item is { IsProcess: true, IsGroup: true }) { form.ui.ToggleGroup(item.Key, false); return; }
+            if (item is { IsDirectory: true }) form.NavigateTo(item.IsGroup ? Paths.Parent(item.Path) : item.Path);
         }
 
         internal void OnResize(object? a, EventArgs b)
         {
-            nqk.resizePending = true;
-            nqk.CameraChanged();
+            form.resizePending = true;
+            form.CameraChanged();
         }
 
         internal void OnCaptureChanged(object? a, EventArgs b)
         {
             // Losing capture only matters while a drag is running.
-            if (nqk.Capture || nqk.dragging == MouseButtons.None) return;
+            if (form.Capture || form.dragging == MouseButtons.None) return;
             // If the dragged button is still held, capture is taken back on a later message, and
             // the conditions are checked again then because the state may have changed. If the
             // button is already released, the drag ends.
-            if ((Control.MouseButtons & nqk.dragging) != 0) nqk.BeginInvoke(() => { if (!nqk.closing && nqk.dragging != MouseButtons.None && (Control.MouseButtons & nqk.dragging) != 0) nqk.Capture = true; });
-            else nqk.dragging = MouseButtons.None;
+            if ((Control.MouseButtons & form.dragging) != 0) form.BeginInvoke(() => { if (!form.closing && form.dragging != MouseButtons.None && (Control.MouseButtons & form.dragging) != 0) form.Capture = true; });
+            else form.dragging = MouseButtons.None;
         }
 
         internal void OnDpiChanged(object? a, DpiChangedEventArgs b)
         {
-            if (nqk.closing || nqk.IsDisposed) return;
-            nqk.renderer?.ActivateContext();
-            nqk.NoteDisplay(false);
-            nqk.CameraChanged();
+            if (form.closing || form.IsDisposed) return;
+            form.renderer?.ActivateContext();
+            form.NoteDisplay(false);
+            form.CameraChanged();
         }
 
-        internal void OnDisplayChanged(object? a, EventArgs b) => nqk.NoteDisplay(false);
+        internal void OnDisplayChanged(object? a, EventArgs b) => form.NoteDisplay(false);
 
-        internal void OnDrawRequested(object? a, EventArgs b) => nqk.DrawFrame(false);
+        internal void OnDrawRequested(object? a, EventArgs b) => form.DrawFrame(false);
     }
 
     private sealed class MouseRelay
     {
         public bool scripted;
-        public acm wiring;
+        public WindowWiring wiring;
 
         /// <summary>
         /// While input is scripted, real mouse events are dropped so they cannot disturb the
@@ -193,7 +193,7 @@ public sealed partial class MainForm
         /// </summary>
         internal void MouseMoved(object? s, MouseEventArgs n)
         {
-            if (!scripted) wiring.nqk.OnMouseMove(s, n);
+            if (!scripted) wiring.form.OnMouseMove(s, n);
         }
 
         internal void MouseDown(object? s, MouseEventArgs n)
@@ -201,22 +201,22 @@ public sealed partial class MainForm
             if (scripted) return;
             // Modifier keys are synced before each button or wheel event, because key state can
             // change while the window lacks focus.
-            wiring.nqk.SyncModifiers();
-            wiring.nqk.OnMouseDown(s, n);
+            wiring.form.SyncModifiers();
+            wiring.form.OnMouseDown(s, n);
         }
 
         internal void MouseUp(object? s, MouseEventArgs n)
         {
             if (scripted) return;
-            wiring.nqk.SyncModifiers();
-            wiring.nqk.OnMouseUp(s, n);
+            wiring.form.SyncModifiers();
+            wiring.form.OnMouseUp(s, n);
         }
 
         internal void Wheel(object? s, MouseEventArgs n)
         {
             if (scripted) return;
-            wiring.nqk.SyncModifiers();
-            wiring.nqk.OnWheel(s, n);
+            wiring.form.SyncModifiers();
+            wiring.form.OnWheel(s, n);
         }
     }
 

@@ -7,18 +7,18 @@ namespace BrariVo;
 
 public sealed partial class MainForm
 {
-    private sealed partial class acm
+    private sealed partial class WindowWiring
     {
-        public MainForm nqk = null!;
+        public MainForm form = null!;
         public ApplicationHost? host;
         public WorkspaceWindowRecord? record;
     }
 
-    private acm? wiring;
+    private WindowWiring? wiring;
     private MouseRelay? relay;
 
     /// <summary>The window's own handlers, made once this window, its host and record are known.</summary>
-    private acm Wiring => wiring ??= new acm { nqk = this, host = applicationHost, record = windowRecord };
+    private WindowWiring Wiring => wiring ??= new WindowWiring { form = this, host = applicationHost, record = windowRecord };
 
     /// <summary>The wheel goes through the same relay as a scripted run's pointer: real wheel
     /// turns are dropped while an exercise drives the window.</summary>
