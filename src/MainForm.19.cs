@@ -221,7 +221,7 @@ public sealed partial class MainForm : Form
   /// Stores the first program key that has no sized row but does have an arrow control. The result
   /// is kept in `several` for the checks that follow, and stays null when no row qualifies.
   /// </summary>
-  internal bool FindUnsizedProgram() => (this.several = Enumerable.FirstOrDefault(Enumerable.Select(Enumerable.Where(this.ProgramRows(), MainForm.aci.nag ?? (MainForm.aci.nag = new Func<(string, int?, int), bool>(MainForm.aci.mvb.nku))), MainForm.aci.nah ?? (MainForm.aci.nah = new Func<(string, int?, int), string>(MainForm.aci.mvb.nkv))), this.unsizedKeyFilter ?? (this.unsizedKeyFilter = new Func<string, bool>(this.IsUnsizedWithArrow)))) != null;
+  internal bool FindUnsizedProgram() => (this.several = Enumerable.FirstOrDefault(Enumerable.Select(Enumerable.Where(this.ProgramRows(), MainForm.ExerciseLambdas.severalFilter ?? (MainForm.ExerciseLambdas.severalFilter = new Func<(string, int?, int), bool>(MainForm.ExerciseLambdas.Instance.RunsAsSeveral))), MainForm.ExerciseLambdas.severalKey ?? (MainForm.ExerciseLambdas.severalKey = new Func<(string, int?, int), string>(MainForm.ExerciseLambdas.Instance.SeveralKey))), this.unsizedKeyFilter ?? (this.unsizedKeyFilter = new Func<string, bool>(this.IsUnsizedWithArrow)))) != null;
 
   internal bool IsUnsizedWithArrow(string key) => this.SizedRowCount(key) == 0 && this.form.ui.HasControl(this.ArrowControl(key));
 
@@ -237,7 +237,7 @@ public sealed partial class MainForm : Form
 
   internal bool CpuWidthStored()
   {
-   return Enumerable.Any(Enumerable.SelectMany(MainForm.PersistedTabs(this.form.runtime), MainForm.aci.nal ?? (MainForm.aci.nal = new Func<WorkspaceTab, IEnumerable<PanelState>>(MainForm.aci.mvb.nkz))), this.storedPanelFilter ?? (this.storedPanelFilter = new Func<PanelState, bool>(this.PanelStoresCpuWidth)));
+   return Enumerable.Any(Enumerable.SelectMany(MainForm.PersistedTabs(this.form.runtime), MainForm.ExerciseLambdas.panelsForCpuWidth ?? (MainForm.ExerciseLambdas.panelsForCpuWidth = new Func<WorkspaceTab, IEnumerable<PanelState>>(MainForm.ExerciseLambdas.Instance.PanelsForCpuWidth))), this.storedPanelFilter ?? (this.storedPanelFilter = new Func<PanelState, bool>(this.PanelStoresCpuWidth)));
   }
 
   internal bool PanelStoresCpuWidth(PanelState p)
@@ -257,7 +257,7 @@ public sealed partial class MainForm : Form
     return false;
    if (!Enumerable.Any(p.ProgramColumns, this.storedCpuColumnFilter ?? (this.storedCpuColumnFilter = new Func<ProgramColumn, bool>(this.IsStoredCpuWidth))))
     return false;
-   return Enumerable.Any(p.ProgramColumns, MainForm.aci.nao ?? (MainForm.aci.nao = new Func<ProgramColumn, bool>(MainForm.aci.mvb.nlc)));
+   return Enumerable.Any(p.ProgramColumns, MainForm.ExerciseLambdas.hiddenColumnFilter ?? (MainForm.ExerciseLambdas.hiddenColumnFilter = new Func<ProgramColumn, bool>(MainForm.ExerciseLambdas.Instance.IsHiddenColumn)));
   }
 
   internal bool IsStoredCpuWidth(ProgramColumn c) => c.Key == "cpu" && c.Width == this.cpuStoredAfter;
@@ -268,7 +268,7 @@ public sealed partial class MainForm : Form
   /// </summary>
   internal bool HotPanelsMatch()
   {
-   return Enumerable.All(Enumerable.Where(Enumerable.SelectMany(MainForm.PersistedTabs(this.form.runtime), MainForm.aci.nap ?? (MainForm.aci.nap = new Func<WorkspaceTab, IEnumerable<PanelState>>(MainForm.aci.mvb.nld))), this.hotPanelFilter ?? (this.hotPanelFilter = new Func<PanelState, bool>(this.IsHotPanel))), MainForm.aci.naq ?? (MainForm.aci.naq = new Func<PanelState, bool>(MainForm.aci.mvb.nle)));
+   return Enumerable.All(Enumerable.Where(Enumerable.SelectMany(MainForm.PersistedTabs(this.form.runtime), MainForm.ExerciseLambdas.panelsForHotPanel ?? (MainForm.ExerciseLambdas.panelsForHotPanel = new Func<WorkspaceTab, IEnumerable<PanelState>>(MainForm.ExerciseLambdas.Instance.PanelsForHotPanel))), this.hotPanelFilter ?? (this.hotPanelFilter = new Func<PanelState, bool>(this.IsHotPanel))), MainForm.ExerciseLambdas.defaultColumnsFilter ?? (MainForm.ExerciseLambdas.defaultColumnsFilter = new Func<PanelState, bool>(MainForm.ExerciseLambdas.Instance.HasDefaultColumns)));
   }
 
   internal bool IsHotPanel(PanelState p) => p.Id == this.hotPanel.Id;
@@ -358,7 +358,7 @@ public sealed partial class MainForm : Form
   {
    // Stores in `program` the first key from the shown rows whose row control exists, and stays
    // null when none does.
-   return (this.program = Enumerable.FirstOrDefault(Enumerable.Select(Enumerable.Where(this.state.form.ui.ProgramRowsShown(this.programsList.Id), MainForm.aci.mzy ?? (MainForm.aci.mzy = new Func<(string, int?, int), bool>(MainForm.aci.mvb.nkm))), MainForm.aci.mzz ?? (MainForm.aci.mzz = new Func<(string, int?, int), string>(MainForm.aci.mvb.nkn))), this.rowFilter ?? (this.rowFilter = new Func<string, bool>(this.HasRow)))) != null;
+   return (this.program = Enumerable.FirstOrDefault(Enumerable.Select(Enumerable.Where(this.state.form.ui.ProgramRowsShown(this.programsList.Id), MainForm.ExerciseLambdas.ownRowFilter ?? (MainForm.ExerciseLambdas.ownRowFilter = new Func<(string, int?, int), bool>(MainForm.ExerciseLambdas.Instance.IsOwnRow))), MainForm.ExerciseLambdas.ownRowKey ?? (MainForm.ExerciseLambdas.ownRowKey = new Func<(string, int?, int), string>(MainForm.ExerciseLambdas.Instance.OwnRowKey))), this.rowFilter ?? (this.rowFilter = new Func<string, bool>(this.HasRow)))) != null;
   }
 
   internal bool HasRow(string key) => this.state.form.ui.HasControl(this.RowControl(key));
@@ -446,7 +446,7 @@ public sealed partial class MainForm : Form
   {
   }
 
-  internal bool GraphStored() => Enumerable.Any(Enumerable.SelectMany(MainForm.PersistedTabs(this.state.form.runtime), MainForm.aci.nay ?? (MainForm.aci.nay = new Func<WorkspaceTab, IEnumerable<PanelState>>(MainForm.aci.mvb.nlm))), this.panelFilter ?? (this.panelFilter = new Func<PanelState, bool>(this.HoldsMainGraph)));
+  internal bool GraphStored() => Enumerable.Any(Enumerable.SelectMany(MainForm.PersistedTabs(this.state.form.runtime), MainForm.ExerciseLambdas.panelsForGraph ?? (MainForm.ExerciseLambdas.panelsForGraph = new Func<WorkspaceTab, IEnumerable<PanelState>>(MainForm.ExerciseLambdas.Instance.PanelsForGraph))), this.panelFilter ?? (this.panelFilter = new Func<PanelState, bool>(this.HoldsMainGraph)));
 
   internal bool HoldsMainGraph(PanelState x)
   {

@@ -30,28 +30,28 @@ public sealed partial class MainForm
     }
 
     /// <summary>Cached delegates of the exercises' static lambdas.</summary>
-    private sealed partial class aci
+    private sealed partial class ExerciseLambdas
     {
-        public static readonly aci mvb = new();
-        public static Func<(string, int?, int), bool>? mzy, nag;
-        public static Func<(string, int?, int), string>? mzz, nah;
-        public static Func<WorkspaceTab, IEnumerable<PanelState>>? nal, nap, nay;
-        public static Func<ProgramColumn, bool>? nao;
-        public static Func<PanelState, bool>? naq;
+        public static readonly ExerciseLambdas Instance = new();
+        public static Func<(string, int?, int), bool>? ownRowFilter, severalFilter;
+        public static Func<(string, int?, int), string>? ownRowKey, severalKey;
+        public static Func<WorkspaceTab, IEnumerable<PanelState>>? panelsForCpuWidth, panelsForHotPanel, panelsForGraph;
+        public static Func<ProgramColumn, bool>? hiddenColumnFilter;
+        public static Func<PanelState, bool>? defaultColumnsFilter;
 
         /// <summary>A program's own row, not one of its expanded copies.</summary>
-        internal bool nkm((string Key, int? Pid, int Members) r) => !r.Pid.HasValue;
-        internal string nkn((string Key, int? Pid, int Members) r) => r.Key;
+        internal bool IsOwnRow((string Key, int? Pid, int Members) r) => !r.Pid.HasValue;
+        internal string OwnRowKey((string Key, int? Pid, int Members) r) => r.Key;
         /// <summary>A program that runs as several copies.</summary>
-        internal bool nku((string Key, int? Pid, int Members) r) => r.Members > 1;
-        internal string nkv((string Key, int? Pid, int Members) r) => r.Key;
-        internal IEnumerable<PanelState> nkz(WorkspaceTab t) => t.Panels;
+        internal bool RunsAsSeveral((string Key, int? Pid, int Members) r) => r.Members > 1;
+        internal string SeveralKey((string Key, int? Pid, int Members) r) => r.Key;
+        internal IEnumerable<PanelState> PanelsForCpuWidth(WorkspaceTab t) => t.Panels;
         /// <summary>A column the person hid, kept with the panel.</summary>
-        internal bool nlc(ProgramColumn c) => !c.Visible;
-        internal IEnumerable<PanelState> nld(WorkspaceTab t) => t.Panels;
+        internal bool IsHiddenColumn(ProgramColumn c) => !c.Visible;
+        internal IEnumerable<PanelState> PanelsForHotPanel(WorkspaceTab t) => t.Panels;
         /// <summary>A panel back on the default columns keeps none of its own.</summary>
-        internal bool nle(PanelState p) => p.ProgramColumns.Length == 0;
-        internal IEnumerable<PanelState> nlm(WorkspaceTab t) => t.Panels;
+        internal bool HasDefaultColumns(PanelState p) => p.ProgramColumns.Length == 0;
+        internal IEnumerable<PanelState> PanelsForGraph(WorkspaceTab t) => t.Panels;
     }
 
     /// <summary>The self-test run the Files checks belong to.</summary>
