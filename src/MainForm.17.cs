@@ -16,14 +16,14 @@ public sealed partial class MainForm : Form {
             {
                 // The filter toolbar button is clicked first, and only after that is the panel
                 // control asked for. The panel is only registered once it has been opened.
-                await this.nuk.nsx.ClickSavedSearchControl(string.Concat("files.tool.filter.", this.right.Id), MouseButtons.Left);
-                await this.nuk.nsx.RefreshSavedSearchControls(new[] {
+                await this.run.form.ClickSavedSearchControl(string.Concat("files.tool.filter.", this.right.Id), MouseButtons.Left);
+                await this.run.form.RefreshSavedSearchControls(new[] {
                     string.Concat("panel.filter.", this.right.Id)
                 });
                 // Polls for up to 5000 ms until the filter panel control exists. ControlPoint
                 // below depends on the control being present.
-                await MainForm.WaitUntil(() => this.nuk.nsx.ui.HasControl(string.Concat("panel.filter.", this.right.Id)), 5000);
-                await this.nuk.nsx.gqd(this.nuk.nsx.ui.ControlPoint(string.Concat("panel.filter.", this.right.Id)));
+                await MainForm.WaitUntil(() => this.run.form.ui.HasControl(string.Concat("panel.filter.", this.right.Id)), 5000);
+                await this.run.form.gqd(this.run.form.ui.ControlPoint(string.Concat("panel.filter.", this.right.Id)));
             }
         }
     }
@@ -35,7 +35,7 @@ public sealed partial class MainForm : Form {
         internal bool ArrowsShown() { 
             // Both tree arrows must be present. Each control id joins the left panel id and the
             // folder path with dots, for example "files.tree.arrow.<id>.<path>".
-            return (this.scenario.nuk.nsx.ui.HasControl(("files.tree.arrow." + this.scenario.left.Id) + ("." + this.archive)) && this.scenario.nuk.nsx.ui.HasControl(("files.tree.arrow." + this.scenario.left.Id) + ("." + this.projects)));
+            return (this.scenario.run.form.ui.HasControl(("files.tree.arrow." + this.scenario.left.Id) + ("." + this.archive)) && this.scenario.run.form.ui.HasControl(("files.tree.arrow." + this.scenario.left.Id) + ("." + this.projects)));
         }
 
         internal bool MentionsArchive(string r) { 
@@ -49,13 +49,13 @@ public sealed partial class MainForm : Form {
         public int parentIndex;
         public MainForm.FilesCheck scenario = null!;
         internal bool ParentShown() { 
-            return this.scenario.nuk.nsx.ui.HasControl("files.address.segment." + this.scenario.left.Id + "." + this.parentIndex.ToString());
+            return this.scenario.run.form.ui.HasControl("files.address.segment." + this.scenario.left.Id + "." + this.parentIndex.ToString());
         }
 
         internal bool NextShown() { 
             // The segment after the parent is checked at parentIndex + 1. With parentIndex = 2,
             // this looks for segment "3".
-            return this.scenario.nuk.nsx.ui.HasControl("files.address.segment." + this.scenario.left.Id + "." + (this.parentIndex + 1).ToString());
+            return this.scenario.run.form.ui.HasControl("files.address.segment." + this.scenario.left.Id + "." + (this.parentIndex + 1).ToString());
         }
     }
 
@@ -65,11 +65,11 @@ public sealed partial class MainForm : Form {
         public string mediaPath = null!;
         public MainForm.FilesCheck scenario = null!;
         internal bool PartShown() { 
-            return this.scenario.nuk.nsx.ui.HasControl("files.address.segment." + this.scenario.left.Id + "." + this.partIndex.ToString());
+            return this.scenario.run.form.ui.HasControl("files.address.segment." + this.scenario.left.Id + "." + this.partIndex.ToString());
         }
 
         internal bool MenuOnSeparator() { 
-            return this.scenario.nuk.nsx.ui.AddressMenuPart(this.scenario.left.Id) == this.separatorPart;
+            return this.scenario.run.form.ui.AddressMenuPart(this.scenario.left.Id) == this.separatorPart;
         }
 
         internal bool AtMedia() { 
@@ -86,7 +86,7 @@ public sealed partial class MainForm : Form {
         internal bool HasSize() { 
             // Stores the size in sized as a side effect, so the caller can read the value once the
             // wait finishes. A null size or a zero size both count as not yet sized.
-            var h = this.sized = this.scenario.nuk.nsx.ui.FilesFolderSize(this.scenario.left.Id, this.sizedFolder);
+            var h = this.sized = this.scenario.run.form.ui.FilesFolderSize(this.scenario.left.Id, this.sizedFolder);
             return (h.HasValue && (h.GetValueOrDefault() > 0));
         }
     }
@@ -98,7 +98,7 @@ public sealed partial class MainForm : Form {
             // Waits until at least two frames past the frame captured in frame. With frame = 40,
             // this returns true from frame 42 on. The extra frame covers a state change made
             // during one frame that is only drawn on the next.
-            return this.sizeCheck.scenario.nuk.nsx.renderer.Stats.Frames >= (this.frame + 2);
+            return this.sizeCheck.scenario.run.form.renderer.Stats.Frames >= (this.frame + 2);
         }
     }
 
@@ -108,7 +108,7 @@ public sealed partial class MainForm : Form {
         internal bool FramesPassed() { 
             // Same two-frame rule as the other frame waits: true once Stats.Frames reaches frame +
             // 2.
-            return this.scenario.nuk.nsx.renderer.Stats.Frames >= (this.frame + 2);
+            return this.scenario.run.form.renderer.Stats.Frames >= (this.frame + 2);
         }
     }
 
@@ -138,13 +138,13 @@ public sealed partial class MainForm : Form {
             // Both the browser's cached listing and the rows shown must hold exactly three
             // entries. Entries is null-propagated, so a folder with no cached listing compares as
             // not equal to 3 and reads as false.
-            return (this.scenario.nuk.nsx.session.Browser.Get(this.lab)?.Entries.Length == 3 && this.scenario.nuk.nsx.ui.FilesShown(this.scenario.left.Id).Length == 3);
+            return (this.scenario.run.form.session.Browser.Get(this.lab)?.Entries.Length == 3 && this.scenario.run.form.ui.FilesShown(this.scenario.left.Id).Length == 3);
         }
 
         internal bool EditingOne() { 
             // Editing counts only when the edited path is one.txt and ImGui reports that it wants
             // text input. This means the rename box actually has keyboard focus.
-            if (this.scenario.nuk.nsx.ui.FilesEditing(this.scenario.left.Id).Equals(this.InLab("one.txt"), StringComparison.OrdinalIgnoreCase))
+            if (this.scenario.run.form.ui.FilesEditing(this.scenario.left.Id).Equals(this.InLab("one.txt"), StringComparison.OrdinalIgnoreCase))
                 return ImGui.GetIO().WantTextInput;
             else
                 return false;
@@ -153,15 +153,15 @@ public sealed partial class MainForm : Form {
         internal bool RenamedFirst() { 
             // The rename passes only when first.txt exists, one.txt is gone, and the renamed file
             // is still selected.
-            return (File.Exists(this.InLab("first.txt")) && (File.Exists(this.InLab("one.txt")) == false) && this.scenario.nuk.nsx.ui.FilesSelection(this.scenario.left.Id).Contains(this.InLab("first.txt"), StringComparer.OrdinalIgnoreCase));
+            return (File.Exists(this.InLab("first.txt")) && (File.Exists(this.InLab("one.txt")) == false) && this.scenario.run.form.ui.FilesSelection(this.scenario.left.Id).Contains(this.InLab("first.txt"), StringComparer.OrdinalIgnoreCase));
         }
 
         internal bool ShowsFirst() { 
-            return this.scenario.nuk.nsx.ui.FilesShown(this.scenario.left.Id).Contains(this.InLab("first.txt"), StringComparer.OrdinalIgnoreCase);
+            return this.scenario.run.form.ui.FilesShown(this.scenario.left.Id).Contains(this.InLab("first.txt"), StringComparer.OrdinalIgnoreCase);
         }
 
         internal bool EditingThree() { 
-            if (this.scenario.nuk.nsx.ui.FilesEditing(this.scenario.left.Id).Equals(this.InLab("three.txt"), StringComparison.OrdinalIgnoreCase))
+            if (this.scenario.run.form.ui.FilesEditing(this.scenario.left.Id).Equals(this.InLab("three.txt"), StringComparison.OrdinalIgnoreCase))
                 return ImGui.GetIO().WantTextInput;
             else
                 return false;
@@ -174,10 +174,10 @@ public sealed partial class MainForm : Form {
             {
                 // The label text must match the undo entry for a three-item rename exactly. Any
                 // other or later undo entry makes this false.
-                if (this.scenario.nuk.nsx.ui.UndoLabel == "rename 3 items") {
+                if (this.scenario.run.form.ui.UndoLabel == "rename 3 items") {
                     // Selected file names are sorted ordinally before comparing. This only matches
                     // if numbered is itself stored in that sorted order.
-                    var h = this.scenario.nuk.nsx.ui.FilesSelection(this.scenario.left.Id).Select<string, string>(Path.GetFileName).Order<string>();
+                    var h = this.scenario.run.form.ui.FilesSelection(this.scenario.left.Id).Select<string, string>(Path.GetFileName).Order<string>();
                     return h.SequenceEqual<string>(this.numbered);
                 }
             }
@@ -211,13 +211,13 @@ public sealed partial class MainForm : Form {
         }
 
         internal bool ShowsThree() { 
-            return this.scenario.nuk.nsx.ui.FilesShown(this.scenario.left.Id).Contains(this.InLab("02 three.txt"), StringComparer.OrdinalIgnoreCase);
+            return this.scenario.run.form.ui.FilesShown(this.scenario.left.Id).Contains(this.InLab("02 three.txt"), StringComparer.OrdinalIgnoreCase);
         }
 
         internal bool ThreeRecycled() { 
             // The recycle passes only when the file is gone and the top undo entry names that
             // recycle. A file that simply disappears does not count.
-            return (File.Exists(this.InLab("02 three.txt")) == false && this.scenario.nuk.nsx.ui.UndoLabel == "recycle 02 three.txt");
+            return (File.Exists(this.InLab("02 three.txt")) == false && this.scenario.run.form.ui.UndoLabel == "recycle 02 three.txt");
         }
 
         internal bool ThreeRestored() { 
@@ -227,7 +227,7 @@ public sealed partial class MainForm : Form {
         internal bool RowsReady() { 
             // Waits for the source row in the left panel and for the list end in the right panel.
             // The drag goes from the first to the second.
-            return (this.scenario.nuk.nsx.ui.HasControl("files.row." + this.scenario.left.Id + "." + this.InLab("01 first.txt")) && this.scenario.nuk.nsx.ui.HasControl("files.listend." + this.scenario.right.Id));
+            return (this.scenario.run.form.ui.HasControl("files.row." + this.scenario.left.Id + "." + this.InLab("01 first.txt")) && this.scenario.run.form.ui.HasControl("files.listend." + this.scenario.right.Id));
         }
 
         internal bool FirstMoved() { 
@@ -241,7 +241,7 @@ public sealed partial class MainForm : Form {
         internal bool RowsShown() { 
             // Requires the moved-back file in the left list, the photos row in the right panel,
             // and the "03 two.txt" row in the left panel.
-            return (this.scenario.nuk.nsx.ui.FilesShown(this.scenario.left.Id).Contains(this.InLab("01 first.txt"), StringComparer.OrdinalIgnoreCase) && this.scenario.nuk.nsx.ui.HasControl("files.row." + this.scenario.right.Id + "." + this.photos) && this.scenario.nuk.nsx.ui.HasControl("files.row." + this.scenario.left.Id + "." + this.InLab("03 two.txt")));
+            return (this.scenario.run.form.ui.FilesShown(this.scenario.left.Id).Contains(this.InLab("01 first.txt"), StringComparer.OrdinalIgnoreCase) && this.scenario.run.form.ui.HasControl("files.row." + this.scenario.right.Id + "." + this.photos) && this.scenario.run.form.ui.HasControl("files.row." + this.scenario.left.Id + "." + this.InLab("03 two.txt")));
         }
 
         internal Vector2 RestPoint() {
@@ -250,7 +250,7 @@ public sealed partial class MainForm : Form {
             // will land.
             this.restFolder = this.scenario.right.Folder;
             this.opened2 = this.scenario.right.Folder.Equals(this.photos, StringComparison.OrdinalIgnoreCase);
-            return this.scenario.nuk.nsx.ui.ControlPoint("files.listend." + this.scenario.right.Id);
+            return this.scenario.run.form.ui.ControlPoint("files.listend." + this.scenario.right.Id);
         }
 
         internal bool TwoCopied() { 
@@ -266,9 +266,9 @@ public sealed partial class MainForm : Form {
 
     private sealed class SessionFrameWait {
         public long frame;
-        public MainForm.adc owner = null!;
+        public MainForm.FilesSelfTestRun owner = null!;
         internal bool FramesPassed() { 
-            return this.owner.nsx.renderer.Stats.Frames >= (this.frame + 2);
+            return this.owner.form.renderer.Stats.Frames >= (this.frame + 2);
         }
     }
 
@@ -276,7 +276,7 @@ public sealed partial class MainForm : Form {
         public long frame;
         public MainForm.LabCheck labCheck = null!;
         internal bool FramesPassed() { 
-            return this.labCheck.scenario.nuk.nsx.renderer.Stats.Frames >= (this.frame + 2);
+            return this.labCheck.scenario.run.form.renderer.Stats.Frames >= (this.frame + 2);
         }
     }
 
@@ -284,7 +284,7 @@ public sealed partial class MainForm : Form {
         public long frame;
         public MainForm.LabCheck labCheck = null!;
         internal bool FramesPassed() { 
-            return this.labCheck.scenario.nuk.nsx.renderer.Stats.Frames >= (this.frame + 2);
+            return this.labCheck.scenario.run.form.renderer.Stats.Frames >= (this.frame + 2);
         }
     }
 
@@ -292,7 +292,7 @@ public sealed partial class MainForm : Form {
         public long frame;
         public MainForm.FilesCheck scenario = null!;
         internal bool FramesPassed() { 
-            return this.scenario.nuk.nsx.renderer.Stats.Frames >= (this.frame + 2);
+            return this.scenario.run.form.renderer.Stats.Frames >= (this.frame + 2);
         }
     }
 
@@ -300,7 +300,7 @@ public sealed partial class MainForm : Form {
         public long frame;
         public MainForm.FilesCheck scenario = null!;
         internal bool FramesPassed() { 
-            return this.scenario.nuk.nsx.renderer.Stats.Frames >= (this.frame + 2);
+            return this.scenario.run.form.renderer.Stats.Frames >= (this.frame + 2);
         }
     }
 
@@ -308,32 +308,32 @@ public sealed partial class MainForm : Form {
         public long frame;
         public MainForm.FilesCheck scenario = null!;
         internal bool FramesPassed() { 
-            return this.scenario.nuk.nsx.renderer.Stats.Frames >= (this.frame + 2);
+            return this.scenario.run.form.renderer.Stats.Frames >= (this.frame + 2);
         }
     }
 
     private sealed class MapAddressCheck {
         public PanelState map = null!;
         public string projects = null!;
-        public MainForm.adc owner = null!;
+        public MainForm.FilesSelfTestRun owner = null!;
         internal bool PasteShown() { 
-            return this.owner.nsx.ui.HasControl("map.address.paste." + this.map.Id);
+            return this.owner.form.ui.HasControl("map.address.paste." + this.map.Id);
         }
 
         internal bool FocusOnProjects() { 
-            return MainForm.gqo(this.owner.nsx.session.Focus, this.projects);
+            return MainForm.gqo(this.owner.form.session.Focus, this.projects);
         }
 
         internal bool CopyShown() { 
-            return this.owner.nsx.ui.HasControl("map.address.copy." + this.map.Id);
+            return this.owner.form.ui.HasControl("map.address.copy." + this.map.Id);
         }
     }
 
     private sealed class SessionSecondFrameWait {
         public long frame;
-        public MainForm.adc owner = null!;
+        public MainForm.FilesSelfTestRun owner = null!;
         internal bool FramesPassed() { 
-            return this.owner.nsx.renderer.Stats.Frames >= (this.frame + 2);
+            return this.owner.form.renderer.Stats.Frames >= (this.frame + 2);
         }
     }
 
@@ -341,16 +341,16 @@ public sealed partial class MainForm : Form {
         public string alpha = null!;
         public string media = null!;
         public string to = null!;
-        public MainForm.adc owner = null!;
+        public MainForm.FilesSelfTestRun owner = null!;
         public Func<SceneItem, bool>? alphaMatch;
         public Func<SceneItem, bool>? mediaMatch;
         internal bool BothPresent() {
             // scene can be null while loading; the ?? false treats that case as not present. The
             // null-forgiving read on the next line relies on the same field not becoming null
             // between the two reads.
-            if ((this.owner.nsx.scene?.Items.Any<SceneItem>(this.alphaMatch ??= this.IsAlpha) ?? false))
+            if ((this.owner.form.scene?.Items.Any<SceneItem>(this.alphaMatch ??= this.IsAlpha) ?? false))
             {
-                return this.owner.nsx.scene!.Items.Any<SceneItem>(this.mediaMatch ??= this.IsMedia);
+                return this.owner.form.scene!.Items.Any<SceneItem>(this.mediaMatch ??= this.IsMedia);
             }
 
             return false;
@@ -365,7 +365,7 @@ public sealed partial class MainForm : Form {
         }
 
         internal bool LineBound() {
-            var scene = this.owner.nsx.scene;
+            var scene = this.owner.form.scene;
             if (scene != null)
             {
                 var h = scene.Items.FirstOrDefault<SceneItem>(i => i.Path.Equals(this.alpha, StringComparison.OrdinalIgnoreCase));
@@ -382,14 +382,14 @@ public sealed partial class MainForm : Form {
     private sealed class ChildProcessCheck {
         public Process child = null!;
         public ProcessEntity matching = null!;
-        public MainForm.adc owner = null!;
+        public MainForm.FilesSelfTestRun owner = null!;
         public Func<ProcessEntity, bool>? childMatch;
         public Func<SceneItem, bool>? sceneMatch;
         public Func<ProcessEntity, bool>? exitedMatch;
         internal bool ChildListed() { 
             // Listed means a snapshot entry has the child's PID. The same PID could belong to a
             // reused process after the child exits.
-            return this.owner.nsx.processSnapshot.Processes.Any<ProcessEntity>(this.childMatch ??= this.IsChild);
+            return this.owner.form.processSnapshot.Processes.Any<ProcessEntity>(this.childMatch ??= this.IsChild);
         }
 
         internal bool IsChild(ProcessEntity p) { 
@@ -402,7 +402,7 @@ public sealed partial class MainForm : Form {
 
         internal bool MatchingInScene() { 
             // scene is dereferenced without a null check here, unlike in LineCheck.
-            return this.owner.nsx.scene.Items.Any<SceneItem>(this.sceneMatch ??= this.IsMatching);
+            return this.owner.form.scene.Items.Any<SceneItem>(this.sceneMatch ??= this.IsMatching);
         }
 
         internal bool IsMatching(SceneItem i) { 
@@ -414,7 +414,7 @@ public sealed partial class MainForm : Form {
         }
 
         internal bool ChildExited() { 
-            return this.owner.nsx.processSnapshot.Processes.Any<ProcessEntity>(this.exitedMatch ??= this.IsExitedChild);
+            return this.owner.form.processSnapshot.Processes.Any<ProcessEntity>(this.exitedMatch ??= this.IsExitedChild);
         }
 
         internal bool IsExitedChild(ProcessEntity p) {
@@ -431,17 +431,17 @@ public sealed partial class MainForm : Form {
         public long frame;
         public MainForm.LineCheck lineCheck = null!;
         internal bool FramesPassed() { 
-            return this.lineCheck.owner.nsx.renderer.Stats.Frames >= (this.frame + 2);
+            return this.lineCheck.owner.form.renderer.Stats.Frames >= (this.frame + 2);
         }
     }
 
     private sealed class EverywhereCheck {
         public string two = null!;
-        public MainForm.adc owner = null!;
+        public MainForm.FilesSelfTestRun owner = null!;
         public Func<NameHit, bool>? hitMatch;
         public Func<DiskEntry, bool>? fileMatch;
         internal bool HitFound() { 
-            var h = this.owner.nsx.ui.Everywhere;
+            var h = this.owner.form.ui.Everywhere;
             return ((h != null) && h.Hits.Any<NameHit>(this.hitMatch ??= this.IsTwoHit));
         }
 
@@ -456,7 +456,7 @@ public sealed partial class MainForm : Form {
         internal bool InvestigationFound() {
             // Passes only when the investigation was requested for "two.jpg" exactly and its
             // results include the two path.
-            return this.owner.nsx.session.Investigation.Request.Find == "two.jpg" && this.owner.nsx.session.Investigation.Files.Any<DiskEntry>(this.fileMatch ??= this.IsTwoFile);
+            return this.owner.form.session.Investigation.Request.Find == "two.jpg" && this.owner.form.session.Investigation.Files.Any<DiskEntry>(this.fileMatch ??= this.IsTwoFile);
         }
 
         internal bool IsTwoFile(DiskEntry f) { 
@@ -468,7 +468,7 @@ public sealed partial class MainForm : Form {
         public long frame;
         public MainForm.EverywhereCheck everywhereCheck = null!;
         internal bool FramesPassed() { 
-            return this.everywhereCheck.owner.nsx.renderer.Stats.Frames >= (this.frame + 2);
+            return this.everywhereCheck.owner.form.renderer.Stats.Frames >= (this.frame + 2);
         }
     }
 
@@ -477,7 +477,7 @@ public sealed partial class MainForm : Form {
         public MainForm.ChildProcessCheck childCheck = null!;
         public Func<WorldActivity, bool>? stopMatch;
         internal bool StopLogged() { 
-            return this.childCheck.owner.nsx.processSnapshot.Activities.Any<WorldActivity>(this.stopMatch ??= this.IsStop);
+            return this.childCheck.owner.form.processSnapshot.Activities.Any<WorldActivity>(this.stopMatch ??= this.IsStop);
         }
 
         internal bool IsStop(WorldActivity a) { 
@@ -489,41 +489,41 @@ public sealed partial class MainForm : Form {
 
     private sealed class SessionThirdFrameWait {
         public long frame;
-        public MainForm.adc owner = null!;
+        public MainForm.FilesSelfTestRun owner = null!;
         internal bool FramesPassed() { 
-            return this.owner.nsx.renderer.Stats.Frames >= (this.frame + 2);
+            return this.owner.form.renderer.Stats.Frames >= (this.frame + 2);
         }
     }
 
     private sealed class SessionFourthFrameWait {
         public long frame;
-        public MainForm.adc owner = null!;
+        public MainForm.FilesSelfTestRun owner = null!;
         internal bool FramesPassed() { 
-            return this.owner.nsx.renderer.Stats.Frames >= (this.frame + 2);
+            return this.owner.form.renderer.Stats.Frames >= (this.frame + 2);
         }
     }
 
     private sealed class SessionFifthFrameWait {
         public long frame;
-        public MainForm.adc owner = null!;
+        public MainForm.FilesSelfTestRun owner = null!;
         internal bool FramesPassed() { 
-            return this.owner.nsx.renderer.Stats.Frames >= (this.frame + 2);
+            return this.owner.form.renderer.Stats.Frames >= (this.frame + 2);
         }
     }
 
     private sealed class SessionSixthFrameWait {
         public long frame;
-        public MainForm.adc owner = null!;
+        public MainForm.FilesSelfTestRun owner = null!;
         internal bool FramesPassed() { 
-            return this.owner.nsx.renderer.Stats.Frames >= (this.frame + 2);
+            return this.owner.form.renderer.Stats.Frames >= (this.frame + 2);
         }
     }
 
     private sealed class SessionSeventhFrameWait {
         public long frame;
-        public MainForm.adc owner = null!;
+        public MainForm.FilesSelfTestRun owner = null!;
         internal bool FramesPassed() { 
-            return this.owner.nsx.renderer.Stats.Frames >= (this.frame + 2);
+            return this.owner.form.renderer.Stats.Frames >= (this.frame + 2);
         }
     }
 

@@ -55,14 +55,14 @@ public sealed partial class MainForm
     }
 
     /// <summary>The self-test run the Files checks belong to.</summary>
-    private sealed class adc
+    private sealed class FilesSelfTestRun
     {
-        public MainForm nsx = null!;
+        public MainForm form = null!;
     }
 
     private sealed partial class FilesCheck
     {
-        public adc nuk = null!;
+        public FilesSelfTestRun run = null!;
     }
 
     /// <summary>The scope exercise's window.</summary>
