@@ -5,14 +5,14 @@ namespace BrariVo;
 
 public sealed partial class MainForm : Form
 {
-    private sealed partial class ael
+    private sealed partial class ScopeBranchesCheck
     {
         internal bool ExecutableShown() {
-            if (oab.nzv.disk.Get(executable) != null) {
-                SceneSnapshot? scene = oab.nzv.scene;
-                // The predicate delegate is cached in oac, so repeated polling does not allocate a
+            if (window.form.disk.Get(executable) != null) {
+                SceneSnapshot? scene = window.form.scene;
+                // The predicate delegate is cached in executableFilter, so repeated polling does not allocate a
                 // new delegate each time.
-                return scene != null && scene.Items.Any(oac ?? (oac = new Func<SceneItem, bool>(IsExecutableProcess)));
+                return scene != null && scene.Items.Any(executableFilter ?? (executableFilter = new Func<SceneItem, bool>(IsExecutableProcess)));
             }
             return false;
         }
@@ -20,8 +20,8 @@ public sealed partial class MainForm : Form
             return i.IsProcess && i.Path.Equals(executable, StringComparison.OrdinalIgnoreCase);
         }
         internal bool DocumentsFocused() {
-            if (oab.nzv.disk.Get(root + "\\Documents\\item-00.dat") != null) {
-                SceneSnapshot? scene = oab.nzv.scene;
+            if (window.form.disk.Get(root + "\\Documents\\item-00.dat") != null) {
+                SceneSnapshot? scene = window.form.scene;
                 return scene?.Focus == root + "\\Documents";
             }
             return false;
@@ -29,14 +29,14 @@ public sealed partial class MainForm : Form
         internal bool FullScanLive() {
             // A full scan counts as live only when it is not opening, is in the "Live" phase, is
             // not limited to process paths and is not provisional.
-            if (mapPanel.ScanMode == MapScanMode.Full && !oab.nzv.opening && oab.nzv.lastStatus.Phase == "Live" && !oab.nzv.lastStatus.ProcessPathsOnly) {
-                return !oab.nzv.lastStatus.Provisional;
+            if (mapPanel.ScanMode == MapScanMode.Full && !window.form.opening && window.form.lastStatus.Phase == "Live" && !window.form.lastStatus.ProcessPathsOnly) {
+                return !window.form.lastStatus.Provisional;
             }
             return false;
         }
         internal bool ProcessPathsLive() {
-            if (mapPanel.ScanMode == MapScanMode.ProcessPaths && !oab.nzv.opening && oab.nzv.lastStatus.Phase == "Live") {
-                return oab.nzv.lastStatus.ProcessPathsOnly;
+            if (mapPanel.ScanMode == MapScanMode.ProcessPaths && !window.form.opening && window.form.lastStatus.Phase == "Live") {
+                return window.form.lastStatus.ProcessPathsOnly;
             }
             return false;
         }

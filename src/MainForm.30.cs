@@ -24,9 +24,9 @@ public sealed partial class MainForm : Form
         Task SelectMapScanModeAsync(MapScanMode mode) => scan.ChooseScanMode(mode);
         bool IsScopeCheckReady() => scan.IsLive() && ui.ActiveTab.MapPanel != null && lastStatus.Root.Length > 0;
         ProcessPathsCheck ScopedPaths(string root) => new() { mapPanel = ui.ActiveTab.MapPanel!, root = root, scanChecks = scan };
-        ael Branches(string root, string executable = "") => new()
+        ScopeBranchesCheck Branches(string root, string executable = "") => new()
         {
-            oab = new aeo { nzv = this }, mapPanel = ui.ActiveTab.MapPanel!, root = root, executable = executable
+            window = new ScopeWindow { form = this }, mapPanel = ui.ActiveTab.MapPanel!, root = root, executable = executable
         };
         bool IsScopedMapOpened(string root) => ScopedPaths(root).ProcessPathsLive();
         bool IsScopedScanSettled(string root) => ScopedPaths(root).RootUnscanned();

@@ -66,18 +66,18 @@ public sealed partial class MainForm
     }
 
     /// <summary>The scope exercise's window.</summary>
-    private sealed class aeo
+    private sealed class ScopeWindow
     {
-        public MainForm nzv = null!;
+        public MainForm form = null!;
     }
 
-    private sealed partial class ael
+    private sealed partial class ScopeBranchesCheck
     {
-        public aeo oab = null!;
+        public ScopeWindow window = null!;
         public PanelState mapPanel = null!;
         public string root = null!;
         public string executable = null!;
-        public Func<SceneItem, bool>? oac;
+        public Func<SceneItem, bool>? executableFilter;
     }
 
     /// <summary>The indicator exercise: its coincident cluster and the projection its probes use.</summary>
