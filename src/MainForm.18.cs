@@ -142,7 +142,7 @@ public sealed partial class MainForm : Form
             return Vector3.Distance(probe!.SampleColor(initial, point), fileStart) <= 2f;
         }
     }
-    private sealed partial class aeq
+    private sealed partial class ExplorationSteps
     {
         public List<string> checks = null!;
         public MainForm owner = null!;

@@ -160,7 +160,7 @@ public sealed partial class MainForm : Form
             checks.Add(name);
         }
         // The layout steps: frames, a layout switch through the map's own menu, the process layer.
-        var steps = new aeq { checks = checks, owner = this };
+        var steps = new ExplorationSteps { checks = checks, owner = this };
         Task settle(int count) => steps.WaitFramesAsync(count);
         Task SetFilesystemView(FilesystemViewMode mode) => steps.SwitchLayoutAsync(mode);
         Task EnableProcessLayer() => steps.ApplyAndSettleAsync(steps.ShowAllProcesses);
