@@ -11,7 +11,7 @@ public sealed partial class MainForm : Form
  private sealed class IndicatorProbe
  {
   public float scale;
-  public MainForm.afl owner;
+  public MainForm.IndicatorExercise owner;
   public Func<SceneItem, bool> nearFilter;
   public IndicatorProbe()
   {
@@ -22,7 +22,7 @@ public sealed partial class MainForm : Form
   /// UI scale; the 0.02 slack absorbs float rounding, so at scale 1.5 the limit is 144.02. Single
   /// throws unless exactly one cluster item shares the key.
   /// </summary>
-  internal bool IsNearAnchor(SceneItem i) => Vector2.Distance(i.IndicatorCenter.Value, this.owner.ofx.ofw(MainForm.gre(Enumerable.Single(this.owner.cluster.Items, s => s.Key == i.Key)))) <= 96f * this.scale + 0.02f;
+  internal bool IsNearAnchor(SceneItem i) => Vector2.Distance(i.IndicatorCenter.Value, this.owner.projection.ToCanvas(MainForm.gre(Enumerable.Single(this.owner.cluster.Items, s => s.Key == i.Key)))) <= 96f * this.scale + 0.02f;
  }
 
  private sealed class LayoutProbe
@@ -59,13 +59,13 @@ public sealed partial class MainForm : Form
   /// The B end must stay exactly where the cluster left it while the A end follows its item;
   /// positions count as equal within 0.0001 to allow for float error.
   /// </summary>
-  internal bool KeepsLineEnd(SceneLineBinding b) => this.probe.owner.ofx.ofq.scene.Lines[b.Index].B == this.probe.owner.cluster.Lines[b.Index].B && Vector3.Distance(this.probe.owner.ofx.ofq.scene.Lines[b.Index].A, MainForm.gre(this.items[b.AKey])) < 0.0001f;
+  internal bool KeepsLineEnd(SceneLineBinding b) => this.probe.owner.projection.current.scene.Lines[b.Index].B == this.probe.owner.cluster.Lines[b.Index].B && Vector3.Distance(this.probe.owner.projection.current.scene.Lines[b.Index].A, MainForm.gre(this.items[b.AKey])) < 0.0001f;
 
   /// <summary>
   /// Both ends must sit on their items within 0.0001. The indexer throws when either key is missing
   /// from the items map.
   /// </summary>
-  internal bool FollowsItems(SceneLineBinding b) => Vector3.Distance(this.probe.owner.ofx.ofq.scene.Lines[b.Index].A, MainForm.gre(this.items[b.AKey])) < 0.0001f && Vector3.Distance(this.probe.owner.ofx.ofq.scene.Lines[b.Index].B, MainForm.gre(this.items[b.BKey])) < 0.0001f;
+  internal bool FollowsItems(SceneLineBinding b) => Vector3.Distance(this.probe.owner.projection.current.scene.Lines[b.Index].A, MainForm.gre(this.items[b.AKey])) < 0.0001f && Vector3.Distance(this.probe.owner.projection.current.scene.Lines[b.Index].B, MainForm.gre(this.items[b.BKey])) < 0.0001f;
  }
 
  /// <summary>

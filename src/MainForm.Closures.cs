@@ -81,27 +81,27 @@ public sealed partial class MainForm
     }
 
     /// <summary>The indicator exercise: its coincident cluster and the projection its probes use.</summary>
-    private sealed class afl
+    private sealed class IndicatorExercise
     {
-        public afo ofx = null!;
+        public IndicatorProjection projection = null!;
         public SceneSnapshot cluster = null!;
     }
 
-    private sealed class afo
+    private sealed class IndicatorProjection
     {
         public MainForm form = null!;
         public Vector2 viewport;
-        public afq ofq = null!;
+        public CurrentScene current = null!;
 
         /// <summary>A world point on the canvas, in the canvas's own pixels (as indicator centres are).</summary>
-        internal Vector2 ofw(Vector3 world)
+        internal Vector2 ToCanvas(Vector3 world)
         {
             Vector4 clip = Vector4.Transform(new Vector4(world, 1), form.camera.ViewProjection(viewport.X / viewport.Y));
             return new Vector2((clip.X / clip.W + 1f) * viewport.X / 2f, (1f - clip.Y / clip.W) * viewport.Y / 2f);
         }
     }
 
-    private sealed class afq
+    private sealed class CurrentScene
     {
         public SceneSnapshot scene = null!;
     }
