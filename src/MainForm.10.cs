@@ -41,7 +41,7 @@ public sealed partial class MainForm : Form
         // toggles, reachable controls, hints and the settings popup's verification.
         var probe = new UiProbe { owner = this };
         var route = new SettingsRouteProbe { checks = checks, form = this };
-        var sources = new ahv { otb = this, checks = checks };
+        var sources = new InstrumentExercise { form = this, checks = checks };
         var verification = new InterfaceVerification { checks = checks, form = this };
         void Assert(bool value, string text) => route.Check(value, text);
         Task RenderFramesAsync(int count) => probe.WaitFrames(count);

@@ -10,7 +10,7 @@ public sealed partial class MainForm
         public System.Numerics.Vector2 maximum;
         public string label;
 
-        public ahv steps;
+        public InstrumentExercise steps;
 
         /// <summary>
         /// Scrolls the settings popup until the control sits strictly inside it with an 8-pixel
@@ -23,9 +23,9 @@ public sealed partial class MainForm
             {
                 // The popup bounds are re-read on every pass, since the popup can move or resize
                 // while scrolling.
-                minimum = steps.otb.ui.ControlPoint("settings.popup-min");
-                maximum = steps.otb.ui.ControlPoint("settings.popup-max");
-                var c = steps.otb.ui.ControlPoint(id);
+                minimum = steps.form.ui.ControlPoint("settings.popup-min");
+                maximum = steps.form.ui.ControlPoint("settings.popup-max");
+                var c = steps.form.ui.ControlPoint(id);
                 a = c.X > minimum.X && c.X < maximum.X && c.Y > minimum.Y + 8 && c.Y < maximum.Y - 8;
                 if (a)
                 {
@@ -35,20 +35,20 @@ public sealed partial class MainForm
                 // The pointer is moved to the popup centre first so the wheel event scrolls the
                 // popup rather than whatever was under the cursor.
                 var d = (minimum + maximum) * .5f;
-                steps.otb.OnMouseMove(steps.otb, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, (0), ((int)(d.X)), ((int)(d.Y)), (0)));
-                await steps.otb.gti(2);
-                steps.otb.OnWheel(steps.otb, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, (0), ((int)(d.X)), ((int)(d.Y)), c.Y >= maximum.Y - 8 ? -120 : 120));
-                await steps.otb.gti(2);
+                steps.form.OnMouseMove(steps.form, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, (0), ((int)(d.X)), ((int)(d.Y)), (0)));
+                await steps.form.gti(2);
+                steps.form.OnWheel(steps.form, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, (0), ((int)(d.X)), ((int)(d.Y)), c.Y >= maximum.Y - 8 ? -120 : 120));
+                await steps.form.gti(2);
             }
             // A screenshot is saved before the check fails, so the unreachable layout can be
             // inspected.
             if (!a)
             {
-                await steps.otb.gth("unreachable-" + id + ".png");
+                await steps.form.gth("unreachable-" + id + ".png");
             }
             // The message carries the control point, popup bounds and host size so a failure can
             // be diagnosed from the text alone.
-            steps.otc(a, label + " settings control is reachable: " + id + $" (control {steps.otb.ui.ControlPoint(id)}, popup {minimum}–{maximum}, host {steps.otb.ClientSize.Width}×{steps.otb.ClientSize.Height})");
+            steps.Check(a, label + " settings control is reachable: " + id + $" (control {steps.form.ui.ControlPoint(id)}, popup {minimum}–{maximum}, host {steps.form.ClientSize.Width}×{steps.form.ClientSize.Height})");
         }
 
         internal async System.Threading.Tasks.Task ClickReachable(string id)
@@ -56,7 +56,7 @@ public sealed partial class MainForm
             // Clicks only after reachability is checked, which throws first if the control never
             // came into view.
             await EnsureReachable(id);
-            await steps.otd(id);
+            await steps.ClickAsync(id);
         }
     }
 
@@ -76,11 +76,11 @@ public sealed partial class MainForm
 
         public long frame;
 
-        public ahv steps;
+        public InstrumentExercise steps;
 
         internal bool IsExpanded()
         {
-            var a = steps.otb.scene;
+            var a = steps.form.scene;
             if (((object)a) == null) return false;
             return a.Groups != null && System.Linq.Enumerable.Any(a.Groups, MatchesExpanded);
         }
@@ -104,7 +104,7 @@ public sealed partial class MainForm
         internal bool HasNewFrame()
         {
             // True once the renderer has drawn at least one frame after the recorded frame count.
-            return steps.otb.renderer.Stats.Frames > frame;
+            return steps.form.renderer.Stats.Frames > frame;
         }
     }
 
@@ -118,19 +118,19 @@ public sealed partial class MainForm
 
         internal bool NetworkChanged()
         {
-            return (groupCheck.steps.otb.session.NetworkSnapshot.Enabled != initialNetwork);
+            return (groupCheck.steps.form.session.NetworkSnapshot.Enabled != initialNetwork);
         }
 
         internal bool NetworkRestored()
         {
-            return (groupCheck.steps.otb.session.NetworkSnapshot.Enabled == initialNetwork);
+            return (groupCheck.steps.form.session.NetworkSnapshot.Enabled == initialNetwork);
         }
 
         internal bool MachineRefreshed()
         {
             // Passes only when the machine snapshot ends later than the recorded time, meaning a
             // fresh snapshot was taken.
-            return (groupCheck.steps.otb.session.Machine.Snapshot.EndUtc > machineAt);
+            return (groupCheck.steps.form.session.Machine.Snapshot.EndUtc > machineAt);
         }
     }
 
@@ -142,7 +142,7 @@ public sealed partial class MainForm
 
         internal bool IsShown()
         {
-            return System.Linq.Enumerable.Any(groupCheck.steps.otb.scene.Items, IsProcessItem);
+            return System.Linq.Enumerable.Any(groupCheck.steps.form.scene.Items, IsProcessItem);
         }
 
         internal bool IsProcessItem(SceneItem i)
@@ -204,7 +204,7 @@ public sealed partial class MainForm
 
         internal bool IsLinked()
         {
-            var a = flowTalk.groupCheck.steps.otb.scene;
+            var a = flowTalk.groupCheck.steps.form.scene;
             if (((object)a) == null) return false;
             return a.LineBindings != null && System.Linq.Enumerable.Any(a.LineBindings, Connects);
         }
@@ -228,14 +228,14 @@ public sealed partial class MainForm
             // Coordinates are truncated to whole pixels for the mouse events.
             var a = (int)(at.X);
             var b = (int)(at.Y);
-            flowTalk.groupCheck.steps.otb.OnMouseMove(flowTalk.groupCheck.steps.otb, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, (0), a, b, (0)));
-            await flowTalk.groupCheck.steps.otb.gti(2);
-            flowTalk.groupCheck.steps.otb.OnMouseDown(flowTalk.groupCheck.steps.otb, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, (1), a, b, (0)));
-            await flowTalk.groupCheck.steps.otb.gti(2);
-            flowTalk.groupCheck.steps.otb.OnMouseUp(flowTalk.groupCheck.steps.otb, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, (1), a, b, (0)));
+            flowTalk.groupCheck.steps.form.OnMouseMove(flowTalk.groupCheck.steps.form, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, (0), a, b, (0)));
+            await flowTalk.groupCheck.steps.form.gti(2);
+            flowTalk.groupCheck.steps.form.OnMouseDown(flowTalk.groupCheck.steps.form, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, (1), a, b, (0)));
+            await flowTalk.groupCheck.steps.form.gti(2);
+            flowTalk.groupCheck.steps.form.OnMouseUp(flowTalk.groupCheck.steps.form, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, (1), a, b, (0)));
             // Waits one more frame after release than between the other steps, giving the click's
             // effect time to reach the scene.
-            await flowTalk.groupCheck.steps.otb.gti(3);
+            await flowTalk.groupCheck.steps.form.gti(3);
         }
 
         internal bool IsBusiestFilter(FilterClause c)

@@ -107,13 +107,13 @@ public sealed partial class MainForm
     }
 
     /// <summary>The instrument exercise: the window and the checks it has passed.</summary>
-    private sealed partial class ahv
+    private sealed partial class InstrumentExercise
     {
-        public MainForm otb = null!;
+        public MainForm form = null!;
         public List<string> checks = null!;
 
         /// <summary>Throws on the first failure, so the checks list only what held.</summary>
-        internal void otc(bool passed, string text)
+        internal void Check(bool passed, string text)
         {
             if (!passed) throw new InvalidOperationException(text);
             checks.Add(text);
@@ -121,16 +121,16 @@ public sealed partial class MainForm
 
         /// <summary>A click on a control as a person makes it: over it, press, release, frames
         /// between, the point read again after the hover frames in case they moved it.</summary>
-        internal async Task otd(string id)
+        internal async Task ClickAsync(string id)
         {
-            Vector2 at = otb.ui.ControlPoint(id);
-            otb.OnMouseMove(otb, new MouseEventArgs(MouseButtons.None, 0, (int)at.X, (int)at.Y, 0));
-            await otb.gti(2);
-            at = otb.ui.ControlPoint(id);
-            otb.OnMouseDown(otb, new MouseEventArgs(MouseButtons.Left, 1, (int)at.X, (int)at.Y, 0));
-            await otb.gti(2);
-            otb.OnMouseUp(otb, new MouseEventArgs(MouseButtons.Left, 1, (int)at.X, (int)at.Y, 0));
-            await otb.gti(3);
+            Vector2 at = form.ui.ControlPoint(id);
+            form.OnMouseMove(form, new MouseEventArgs(MouseButtons.None, 0, (int)at.X, (int)at.Y, 0));
+            await form.gti(2);
+            at = form.ui.ControlPoint(id);
+            form.OnMouseDown(form, new MouseEventArgs(MouseButtons.Left, 1, (int)at.X, (int)at.Y, 0));
+            await form.gti(2);
+            form.OnMouseUp(form, new MouseEventArgs(MouseButtons.Left, 1, (int)at.X, (int)at.Y, 0));
+            await form.gti(3);
         }
     }
 

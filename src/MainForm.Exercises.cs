@@ -86,7 +86,7 @@ public sealed partial class MainForm
         List<string> checks = [];
         string? failure = null;
         var stopwatch = Stopwatch.StartNew();
-        var steps = new ahv { otb = this, checks = checks };
+        var steps = new InstrumentExercise { form = this, checks = checks };
         PanelState? worldPanel = null;
         try
         {
@@ -95,7 +95,7 @@ public sealed partial class MainForm
             await gti(3);
 
             // Every instrument control in the settings popup can be scrolled to and used.
-            await steps.otd("map.gear");
+            await steps.ClickAsync("map.gear");
             var reach = new PopupReach { steps = steps, label = "instrument" };
             foreach (string id in new[] { "settings.screenspace-indicators", "settings.indicator-layout",
                 "settings.indicator-spacing", "settings.process-grouping", "settings.event-duration", "settings.ancestor-delay" })
@@ -105,7 +105,7 @@ public sealed partial class MainForm
             if (scene!.Items.FirstOrDefault(i => i.IsProcess && !i.IndicatorHidden && i.IndicatorCenter != null) is { } candidate)
             {
                 var indicator = new IndicatorCheck { candidate = candidate };
-                steps.otc(scene.Items.Any(indicator.HasIndicator), "a process on the map carries its screen-space marker");
+                steps.Check(scene.Items.Any(indicator.HasIndicator), "a process on the map carries its screen-space marker");
             }
 
             // A process group opens into its members and closes again.
@@ -116,13 +116,13 @@ public sealed partial class MainForm
                 ui.ToggleGroup(group.Key, false);
                 await WaitUntil(groups.IsExpanded, 5000);
                 await WaitUntil(groups.HasNewFrame, 5000);
-                steps.otc(scene.Items.Any(groups.IsFirstMemberItem), "an expanded group shows its members as pins of their own");
+                steps.Check(scene.Items.Any(groups.IsFirstMemberItem), "an expanded group shows its members as pins of their own");
                 if (processSnapshot.Processes.FirstOrDefault(groups.IsFirstMemberProcess) is { } member)
                 {
                     var shown = new ProcessCheck { process = member, groupCheck = groups };
                     ui.SelectProcess(member);
                     await WaitUntil(shown.IsShown, 5000);
-                    steps.otc(selectedKey == member.Key, "a member of an open group can be selected on its own");
+                    steps.Check(selectedKey == member.Key, "a member of an open group can be selected on its own");
                 }
                 ui.ToggleGroup(group.Key, false);
                 await gti(3);
@@ -135,13 +135,13 @@ public sealed partial class MainForm
             };
             await steps.ClickSourceControl("network.toggle");
             await WaitUntil(toggle.NetworkChanged, 5000);
-            steps.otc(true, "the network drawer's toggle changes network monitoring");
+            steps.Check(true, "the network drawer's toggle changes network monitoring");
             await steps.ClickSourceControl("network.toggle");
             await WaitUntil(toggle.NetworkRestored, 5000);
-            steps.otc(true, "the network drawer's toggle restores network monitoring");
+            steps.Check(true, "the network drawer's toggle restores network monitoring");
             ui.Escape();
             await WaitUntil(toggle.MachineRefreshed, 5000);
-            steps.otc(true, "performance readings keep coming while the instruments are used");
+            steps.Check(true, "performance readings keep coming while the instruments are used");
 
             if (session.NetworkSnapshot.Enabled)
             {
@@ -159,7 +159,7 @@ public sealed partial class MainForm
                         ui.SelectItem(one);
                         var link = new FlowLineCheck { one = one, two = two, flowTalk = talk };
                         await WaitUntil(link.IsLinked, 5000);
-                        steps.otc(true, "selecting a program joins it to the program it talks to");
+                        steps.Check(true, "selecting a program joins it to the program it talks to");
                         ui.ClearSelection();
                     }
                 }
@@ -171,7 +171,7 @@ public sealed partial class MainForm
                 {
                     var country = new CountryClick { at = at, busiest = busiest, flowTalk = talk };
                     await country.ClickAt();
-                    steps.otc(ui.PanelFilterOf(worldPanel.Id).Clauses.Any(country.IsBusiestFilter),
+                    steps.Check(ui.PanelFilterOf(worldPanel.Id).Clauses.Any(country.IsBusiestFilter),
                         "clicking the busiest country keeps only it in the World panel's filter");
                 }
             }
