@@ -10,7 +10,7 @@ namespace BrariVo
 {
     public sealed partial class MainForm : Form
     {
-      private sealed partial class ahh
+      private sealed partial class RectangleSelectionSteps
       {
         public async Task WaitFramesAsync(int count)
       {
@@ -18,36 +18,36 @@ namespace BrariVo
         // for example 5 frames take 200 ms.
         for (int i = 0; i < count; i++)
         {
-          opl.WakeFrame(false);
+          form.WakeFrame(false);
           await Task.Delay(40);
         }
       }
         public async Task KeyAsync(bool down, Keys key)
       {
-        opl.renderer?.ActivateContext();
+        form.renderer?.ActivateContext();
         // A release feeds the key and then Keys.None, so the key is never reported as still held
         // once the call ends.
-        opl.FeedKey(new KeyEventArgs(key), down);
+        form.FeedKey(new KeyEventArgs(key), down);
         if (!down)
-          opl.FeedKey(new KeyEventArgs(Keys.None), false);
-        await opo(1);
+          form.FeedKey(new KeyEventArgs(Keys.None), false);
+        await Frames(1);
       }
         public async Task PressAtAsync(Vector2 at)
       {
         // The pointer moves onto the spot and frames pass before the press, so the widget under it
         // is hovered when the button goes down.
-        opp(at, false);
-        await opo(2);
+        MovePointer(at, false);
+        await Frames(2);
 
-        opl.renderer?.ActivateContext();
-        opl.OnMouseDown(opl, new MouseEventArgs(MouseButtons.Left, 1, (int) at.X, (int) at.Y, 0));
-        await opo(2);
+        form.renderer?.ActivateContext();
+        form.OnMouseDown(form, new MouseEventArgs(MouseButtons.Left, 1, (int) at.X, (int) at.Y, 0));
+        await Frames(2);
       }
         public async Task ReleaseAtAsync(Vector2 at)
       {
-        opl.renderer?.ActivateContext();
-        opl.OnMouseUp(opl, new MouseEventArgs(MouseButtons.Left, 1, (int) at.X, (int) at.Y, 0));
-        await opo(3);
+        form.renderer?.ActivateContext();
+        form.OnMouseUp(form, new MouseEventArgs(MouseButtons.Left, 1, (int) at.X, (int) at.Y, 0));
+        await Frames(3);
       }
       }
       private sealed class TileScope
@@ -56,24 +56,24 @@ namespace BrariVo
         public string[] few;
         public float paneBottom;
 
-        public MainForm.ahh outer;
+        public MainForm.RectangleSelectionSteps outer;
         public string SmallFile(int i)
           => Path.Combine(small, $"few-{i}.txt");
         public string TileControl(int i)
           => "files.tile." + outer.panel.Id + "." + few[i];
 
         public bool HasThirdTile()
-          => outer.opl.ui.HasControl(TileControl(2));
+          => outer.form.ui.HasControl(TileControl(2));
         public float TileWidth(int i)
-          => outer.opl.ui.HasControl(TileControl(i))
-            ? outer.opu(TileControl(i)).X - outer.opl.ui.ControlCorner(TileControl(i)).X
+          => outer.form.ui.HasControl(TileControl(i))
+            ? outer.FarCorner(TileControl(i)).X - outer.form.ui.ControlCorner(TileControl(i)).X
             : -1f;
 
         public bool FirstTileResized()
           => TileWidth(0) > 0 && TileWidth(0) != outer.lastWidth;
         public bool TileFits(int i)
           => i == 0
-            || (Math.Abs(TileWidth(i) - outer.lastWidth) < 1f && outer.opl.ui.ControlCorner(TileControl(i)).Y + 20 < paneBottom);
+            || (Math.Abs(TileWidth(i) - outer.lastWidth) < 1f && outer.form.ui.ControlCorner(TileControl(i)).Y + 20 < paneBottom);
       }
       private sealed class RecipeScope
       {

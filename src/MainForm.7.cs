@@ -288,9 +288,9 @@ namespace BrariVo
             for (int i = 0; i < 300; i++) File.WriteAllText(Path.Combine(many, $"many-{i:000}.txt"), "owned");
 
             // The pointer, keys and frames go through the rectangle exercise's own steps.
-            var steps = new ahh { opl = this, panel = panel };
+            var steps = new RectangleSelectionSteps { form = this, panel = panel };
             Task FramesAsync(int count) => steps.WaitFramesAsync(count);
-            System.Numerics.Vector2 RowSpan(string id) => steps.opu(id);
+            System.Numerics.Vector2 RowSpan(string id) => steps.FarCorner(id);
             Task DragAsync(System.Numerics.Vector2 at) => steps.PressAtAsync(at);
             Task DropAsync(System.Numerics.Vector2 at) => steps.ReleaseAtAsync(at);
             Task Key(Keys key, bool down) => steps.KeyAsync(down, key);
@@ -299,12 +299,12 @@ namespace BrariVo
             {
                 for (int step = 1; step <= count; step++)
                 {
-                    steps.opp(System.Numerics.Vector2.Lerp(from, to, step / (float)count), true);
-                    await steps.opo(1);
+                    steps.MovePointer(System.Numerics.Vector2.Lerp(from, to, step / (float)count), true);
+                    await steps.Frames(1);
                 }
             }
             // The held pointer kept over a point, as a drag resting there.
-            void DragOver(System.Numerics.Vector2 at, bool held) => steps.opp(at, held);
+            void DragOver(System.Numerics.Vector2 at, bool held) => steps.MovePointer(at, held);
             void Check(bool passed, string name, object? detail = null)
             {
                 checks.Add(new { name = "Rectangle selection: " + name, passed, detail });

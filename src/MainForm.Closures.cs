@@ -135,23 +135,23 @@ public sealed partial class MainForm
     }
 
     /// <summary>The rectangle-selection exercise: its window, pane and the last tile width seen.</summary>
-    private sealed partial class ahh
+    private sealed partial class RectangleSelectionSteps
     {
-        public MainForm opl = null!;
+        public MainForm form = null!;
         public PanelState panel = null!;
         public float lastWidth;
 
-        internal Task opo(int count) => WaitFramesAsync(count);
+        internal Task Frames(int count) => WaitFramesAsync(count);
 
         /// <summary>The pointer to a point, with the left button held or not.</summary>
-        internal void opp(Vector2 at, bool held)
+        internal void MovePointer(Vector2 at, bool held)
         {
-            opl.renderer?.ActivateContext();
-            opl.OnMouseMove(opl, new MouseEventArgs(held ? MouseButtons.Left : MouseButtons.None, 0, (int)at.X, (int)at.Y, 0));
+            form.renderer?.ActivateContext();
+            form.OnMouseMove(form, new MouseEventArgs(held ? MouseButtons.Left : MouseButtons.None, 0, (int)at.X, (int)at.Y, 0));
         }
 
         /// <summary>A control's far (bottom-right) corner: its centre is halfway from the near one.</summary>
-        internal Vector2 opu(string id) => opl.ui.ControlPoint(id) * 2 - opl.ui.ControlCorner(id);
+        internal Vector2 FarCorner(string id) => form.ui.ControlPoint(id) * 2 - form.ui.ControlCorner(id);
     }
 
     private sealed partial class ahn
