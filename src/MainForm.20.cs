@@ -149,7 +149,7 @@ namespace BrariVo
         public bool TotalGrew()
         => fixtures.recipe.form.ui.RecipeResultOf(fixtures.recipe.id) is { Total: { } total } && total > before;
       }
-      private sealed partial class ahn
+      private sealed partial class ServiceExercise
       {
         public List<string> checks;
         public MainForm form;
@@ -224,8 +224,8 @@ namespace BrariVo
         // (Item4), so a click that already took is never repeated.
         for (int attempt = 0; attempt < 4 && !form.ui.Service.Item4; attempt++)
         {
-          await osd(form.ui.ControlPoint(control));
-          await osc(2);
+          await ClickAt(form.ui.ControlPoint(control));
+          await Frames(2);
         }
 
         // After four clicks with no busy state this throws, with the window state and message to

@@ -228,11 +228,11 @@ public sealed partial class MainForm : Form
         string renamed = created.Replace("brarivo-live-", "brarivo-moved-", StringComparison.Ordinal);
         // The service exercise's own steps: checks, frames, clicks, and a control clicked until the
         // service says it is busy with it. A wait keeps frames coming and says why it gave up.
-        var service = new ahn { checks = checks, form = this, created = created, renamed = renamed };
+        var service = new ServiceExercise { checks = checks, form = this, created = created, renamed = renamed };
         var probe = new UiProbe { owner = this, created = created };
         void check(bool value, string description) => service.Check(value, description);
-        Task RenderExercise(int count) => service.osc(count);
-        Task ClickAt(System.Numerics.Vector2 at) => service.osd(at);
+        Task RenderExercise(int count) => service.Frames(count);
+        Task ClickAt(System.Numerics.Vector2 at) => service.ClickAt(at);
         Task ToolStep(string control) => service.ClickUntilBusyAsync(control);
         Task WaitUntil(Func<bool> condition, int milliseconds, Func<string>? why = null) =>
             probe.WaitFor(condition, milliseconds, why ?? (() => "the service exercise timed out"));

@@ -154,11 +154,11 @@ public sealed partial class MainForm
         internal Vector2 FarCorner(string id) => form.ui.ControlPoint(id) * 2 - form.ui.ControlCorner(id);
     }
 
-    private sealed partial class ahn
+    private sealed partial class ServiceExercise
     {
-        internal Task osc(int count) => form.Frames(count);
+        internal Task Frames(int count) => form.Frames(count);
 
-        internal Task osd(Vector2 at) => form.ClickDiagnostic(at);
+        internal Task ClickAt(Vector2 at) => form.ClickDiagnostic(at);
     }
 
     /// <summary>The Windows menu exercise: its window and the owned fixture folder.</summary>
