@@ -39,7 +39,7 @@ public sealed partial class MainForm : Form
         string returnTo = files.Folder;
         // The Windows menu exercise's own steps: its checks and notes, a row's control, right
         // clicks with modifiers, submenus revealed by hovering, menus closed by clicking beside.
-        var pointer = new ail { ovf = this, folder = folder };
+        var pointer = new WindowsMenuPointer { form = this, folder = folder };
         var menuChecks = new WindowsMenuChecks { checks = checks, form = this };
         void check(bool passed, string test) => menuChecks.Check(passed, test);
         void Hollow(string test, string note) => menuChecks.Note(test, note);

@@ -7,16 +7,16 @@ using System.Windows.Forms;
 
 public sealed partial class MainForm
 {
-    private sealed partial class ail
+    private sealed partial class WindowsMenuPointer
     {
         // --- waits for the control, then rests the mouse over it ---
         internal async Task HoverControl(string control) {
             // The wait is capped at 8000, so a control that never appears stops the test instead
             // of hanging it.
-            await WaitUntil(() => ovf.ui.HasControl(control), 8000);
-            await ovi(4);
-            await ovf.HoverDiagnostic(ovf.ui.ControlPoint(control));
-            await ovi(4);
+            await WaitUntil(() => form.ui.HasControl(control), 8000);
+            await Frames(4);
+            await form.HoverDiagnostic(form.ui.ControlPoint(control));
+            await Frames(4);
         }
 
         // --- a right click at a point, with the given modifier keys held around it ---
@@ -25,33 +25,33 @@ public sealed partial class MainForm
             // comes up, so the whole click is seen with them held; with Keys.None no key events
             // are sent at all.
             if (modifiers != Keys.None) {
-                ovf.FeedKey(new KeyEventArgs(modifiers), true);
-                await ovi(1);
+                form.FeedKey(new KeyEventArgs(modifiers), true);
+                await Frames(1);
             }
-            ovf.OnMouseMove(ovf, new MouseEventArgs(MouseButtons.None, 0, (int)at.X, (int)at.Y, 0));
-            await ovi(2);
-            ovf.OnMouseDown(ovf, new MouseEventArgs(MouseButtons.Right, 1, (int)at.X, (int)at.Y, 0));
-            await ovi(2);
-            ovf.OnMouseUp(ovf, new MouseEventArgs(MouseButtons.Right, 1, (int)at.X, (int)at.Y, 0));
-            await ovi(3);
+            form.OnMouseMove(form, new MouseEventArgs(MouseButtons.None, 0, (int)at.X, (int)at.Y, 0));
+            await Frames(2);
+            form.OnMouseDown(form, new MouseEventArgs(MouseButtons.Right, 1, (int)at.X, (int)at.Y, 0));
+            await Frames(2);
+            form.OnMouseUp(form, new MouseEventArgs(MouseButtons.Right, 1, (int)at.X, (int)at.Y, 0));
+            await Frames(3);
             if (modifiers != Keys.None) {
                 // Releasing sends Keys.None rather than the pressed value, so every modifier is
                 // dropped together.
-                ovf.FeedKey(new KeyEventArgs(Keys.None), false);
-                await ovi(1);
+                form.FeedKey(new KeyEventArgs(Keys.None), false);
+                await Frames(1);
             }
         }
 
         // --- clicks beside the open menus, up to three times, until they close ---
         internal async Task CloseMenusByClickingBeside() {
-            for (int attempt = 0; attempt < 3 && ovf.ui.PopupOpenForExercise; attempt++) {
+            for (int attempt = 0; attempt < 3 && form.ui.PopupOpenForExercise; attempt++) {
                 // The target is 100 by 80 pixels in from the bottom-right client corner, e.g.
                 // (1180, 640) in a 1280x720 window, assumed to lie outside any menu.
-                await ovf.ClickDiagnostic(new Vector2(ovf.ClientSize.Width - 100, ovf.ClientSize.Height - 80));
-                await ovi(3);
+                await form.ClickDiagnostic(new Vector2(form.ClientSize.Width - 100, form.ClientSize.Height - 80));
+                await Frames(3);
             }
             // Three clicks that leave a menu open count as failure, not as time still needed.
-            if (ovf.ui.PopupOpenForExercise)
+            if (form.ui.PopupOpenForExercise)
                 throw new InvalidOperationException("Windows menu: a click beside BrariVo's menus did not close them.");
         }
 
@@ -59,12 +59,12 @@ public sealed partial class MainForm
         internal async Task ControlClickAt(Vector2 at) {
             // Keys.ControlKey is sent beside the Control modifier flag so the key press itself is
             // seen, not only the modifier state.
-            ovf.FeedKey(new KeyEventArgs(Keys.Control | Keys.ControlKey), true);
-            await ovi(1);
-            await ovf.ClickDiagnostic(at);
-            await ovi(2);
-            ovf.FeedKey(new KeyEventArgs(Keys.None), false);
-            await ovi(1);
+            form.FeedKey(new KeyEventArgs(Keys.Control | Keys.ControlKey), true);
+            await Frames(1);
+            await form.ClickDiagnostic(at);
+            await Frames(2);
+            form.FeedKey(new KeyEventArgs(Keys.None), false);
+            await Frames(1);
         }
     }
 }

@@ -162,17 +162,17 @@ public sealed partial class MainForm
     }
 
     /// <summary>The Windows menu exercise: its window and the owned fixture folder.</summary>
-    private sealed partial class ail
+    private sealed partial class WindowsMenuPointer
     {
-        public MainForm ovf = null!;
+        public MainForm form = null!;
         public string folder = null!;
 
-        internal Task ovi(int count) => ovf.Frames(count);
+        internal Task Frames(int count) => form.Frames(count);
     }
 
     private sealed class ArchiveScope
     {
-        public ail Parent = null!;
+        public WindowsMenuPointer Parent = null!;
     }
 
     sealed partial class ArchiveDialogScope
