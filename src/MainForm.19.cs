@@ -470,7 +470,7 @@ public sealed partial class MainForm : Form
   /// </summary>
   internal void Check(bool passed, string test)
   {
-   this.checks.Add(new bh<string, bool>("Item menus: " + test, passed));
+   this.checks.Add(new CheckResult<string, bool>("Item menus: " + test, passed));
    if (!passed)
     throw new InvalidOperationException("Item menus: " + test);
   }

@@ -23,7 +23,7 @@ public sealed partial class MainForm
                 throw new System.InvalidOperationException(test);
             }
 
-            checks.Add(((object)new bh<string, bool>(test, true)));
+            checks.Add(((object)new CheckResult<string, bool>(test, true)));
         }
 
         internal bool HasProcesses()
@@ -126,7 +126,7 @@ public sealed partial class MainForm
         /// </summary>
         internal void Check(bool passed, string test)
         {
-            checks.Add(((object)new bh<string, bool>("Windows menu: " + test, passed)));
+            checks.Add(((object)new CheckResult<string, bool>("Windows menu: " + test, passed)));
             if (!passed)
             {
                 throw new System.InvalidOperationException("Windows menu: " + test);
@@ -136,7 +136,7 @@ public sealed partial class MainForm
         internal void Note(string test, string note)
         {
             // Notes are stored as passed entries carrying extra text, so they never fail the run.
-            checks.Add(((object)new iu<string, bool, string>(("Windows menu: " + test), (true), (note))));
+            checks.Add(((object)new NotedCheckResult<string, bool, string>(("Windows menu: " + test), (true), (note))));
         }
 
         internal async System.Threading.Tasks.Task ClickRepeatedly(int count = 3)

@@ -9,10 +9,10 @@ namespace BrariVo;
 public sealed partial class MainForm
 {
     /// <summary>One check as the reports list it: what was checked, and whether it held.</summary>
-    private sealed record bh<TName, TPassed>(TName name, TPassed passed);
+    private sealed record CheckResult<TName, TPassed>(TName name, TPassed passed);
 
     /// <summary>A check that carries a note beside its outcome.</summary>
-    private sealed record iu<TName, TPassed, TNote>(TName name, TPassed passed, TNote note);
+    private sealed record NotedCheckResult<TName, TPassed, TNote>(TName name, TPassed passed, TNote note);
 
     /// <summary>One tab-controls check and its outcome.</summary>
     private sealed record Pair<TName, TPassed>(TName name, TPassed passed);
