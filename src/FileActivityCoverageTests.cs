@@ -2,7 +2,7 @@ using Microsoft.Data.Sqlite;
 
 namespace BrariVo;
 
-/// <summary>Drives a real session through two maps and the way folders join and leave tracing (#81).</summary>
+/// <summary>Drives a real session through two maps and the way folders join and leave tracing.</summary>
 public static class FileActivityCoverageTests
 {
     /// <summary>
@@ -34,7 +34,7 @@ public static class FileActivityCoverageTests
         }
 
         // A directory of its own, so the SessionController's log and settings writes cannot end up
-        // in the working directory when the run cancels and unwinds mid-way (#83).
+        // in the working directory when the run cancels and unwinds mid-way.
         var directory = Path.Combine(runtime, "coverage-" + Guid.NewGuid().ToString("N")[..8]);
         // first and second get one file each, so each map has something to trace.
         var data = Path.Combine(directory, "cache");
