@@ -75,9 +75,9 @@ public static class WorkspaceLayout
     }
 
     /// <summary>
-    /// Reopen folder state closed from this tab. If its placeholder is still the
-    /// leaf's only Files panel, the saved panel id comes back so links and filter
-    /// followers reconnect. Otherwise it opens beside <paramref name="fallbackPanel"/>.
+    /// Reopen folder state closed from this tab, under a fresh panel id. If its placeholder
+    /// is still untouched, the restored panel takes its place. Otherwise it opens beside
+    /// <paramref name="fallbackPanel"/>.
     /// </summary>
     public static PanelState RestoreFolder(WorkspaceTab tab, ClosedFolderPanel closed, string fallbackPanel)
     {
