@@ -299,7 +299,7 @@ namespace BrariVo
                         if (current == McpLevel.Nothing) return Result(id, ToolError(DisabledMessage));
                         if (!window && current < needed) return Result(id, ToolError(McpLevels.Refusal(needed)));
                         // Tool text is capped at 192 KiB so that, once it is escaped inside the
-                        // JSON-RPC envelope, the reply can still fit under MaxReplyBytes.
+                        // JSON-RPC envelope, the reply mostly still fits under MaxReplyBytes.
                         var bytes = SerializeBounded(structured!, MaxToolBytes);
                         string text = Encoding.UTF8.GetString(bytes);
                         // The whole reply is measured here too, so an escaped answer that still

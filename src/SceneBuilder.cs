@@ -62,6 +62,7 @@ public sealed class SceneBuilder
         if (worldMetric != metric)
         {
             activityLayout.Clear();
+            // The disk map records the metric when PrepareWorld runs below; other views record it here.
             if (options.FilesystemView != FilesystemViewMode.DiskMap) worldMetric = metric;
         }
         // Rebuilding is keyed on the entries array reference, not its contents. A new snapshot

@@ -355,6 +355,7 @@ public static class WorkspaceLayout
         // longer be in the tree; re-finding it through one of its panels follows the node that now
         // holds them.
         target = LeafOf(tab.Layout, target.Panels.FirstOrDefault()) ?? target; // Detach folds away a leaf a lone panel vacated; heal the target onto whatever took its place
+        // An empty target has no panel to follow; when it was folded away, its parent holds what is left.
         if (home != null && !tab.Layout.Leaves().Contains(target)) target = home;
         if (zone == DockZone.Center || (target.Panels.Count == 0 && target == tab.Layout))
         {
