@@ -5,7 +5,7 @@ using System.Numerics;
 namespace BrariVo;
 
 // The other halves of the exercises' decompiled state classes: the fields their methods read,
-// and the small lifted steps (frames, clicks) they call by their own names.
+// and the small lifted steps (frames, clicks) they call.
 public sealed partial class MainForm
 {
     /// <summary>One check as the reports list it: what was checked, and whether it held.</summary>
@@ -125,12 +125,12 @@ public sealed partial class MainForm
         {
             Vector2 at = form.ui.ControlPoint(id);
             form.OnMouseMove(form, new MouseEventArgs(MouseButtons.None, 0, (int)at.X, (int)at.Y, 0));
-            await form.PassFrames(2);
+            await form.Frames(2);
             at = form.ui.ControlPoint(id);
             form.OnMouseDown(form, new MouseEventArgs(MouseButtons.Left, 1, (int)at.X, (int)at.Y, 0));
-            await form.PassFrames(2);
+            await form.Frames(2);
             form.OnMouseUp(form, new MouseEventArgs(MouseButtons.Left, 1, (int)at.X, (int)at.Y, 0));
-            await form.PassFrames(3);
+            await form.Frames(3);
         }
     }
 
@@ -274,20 +274,6 @@ public sealed partial class MainForm
             await ClickAsync(id);
         }
     }
-
-    // The exercises' lifted steps, under their own names, joined to the named helpers
-    // that hold the same bodies.
-    private Task PassFrames(int count) => Frames(count);
-    private Task SaveShot(string name) => CaptureShot(name);
-    private Task ClickAtPoint(Vector2 at) => ClickDiagnostic(at);
-    private static bool IsSamePath(string a, string b) => SamePath(a, b);
-    private static (int Width, int Height) MeasureChange(Bitmap actual, Bitmap baseline, Vector2 center, int radius) =>
-        ChangedExtent(actual, baseline, center, radius);
-    private static Vector3 CenterOf(SceneItem item) => ItemCenter(item);
-    private static CanvasRect IndicatorRect(SceneItem item, float scale) => IndicatorBounds(item, scale);
-    private static bool IsApart(CanvasRect a, CanvasRect b, float gap) => AreSeparated(a, b, gap);
-    private static float GapBetween(CanvasRect a, CanvasRect b) => RectDistance(a, b);
-    private Vector2 TopOnScreen(SceneItem item) => ItemTop(item);
 
     /// <summary>Where the map's activity overlay stands: nothing shown, events still lit, or all
     /// of them faded.</summary>

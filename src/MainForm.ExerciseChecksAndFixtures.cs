@@ -354,7 +354,7 @@ public sealed partial class MainForm : Form
     private bool ShowsKeepAndOmit() => scene is not null && scene.Items.Any(i => i.Label == "keep.bin")
         && scene.Items.Any(i => i.Label == "omit.bin");
     private bool IsKeepQuery() => session.Investigation.Request.Query.Text == "keep.bin";
-    private (SceneItem item, Vector2 position) WithScreenPosition(SceneItem i) => (i, TopOnScreen(i));
+    private (SceneItem item, Vector2 position) WithScreenPosition(SceneItem i) => (i, ItemTop(i));
     private bool IsPickable((SceneItem item, Vector2 position) pair) =>
         ui.MapRect.Contains(pair.position)
         && SceneBuilder.Pick(scene, camera, ui.MapRect.ToLocal(pair.position), ui.MapRect.Size)?.Key == pair.item.Key;

@@ -92,7 +92,7 @@ public sealed partial class MainForm
         {
             await WaitUntil(() => scene != null && renderer != null && processSnapshot.Processes.Length > 0 &&
                 scene.Items.Any(i => i.IsProcess), 15000);
-            await PassFrames(3);
+            await Frames(3);
 
             // Every instrument control in the settings popup can be scrolled to and used.
             await steps.ClickAsync("map.gear");
@@ -125,7 +125,7 @@ public sealed partial class MainForm
                     steps.Check(selectedKey == member.Key, "a member of an open group can be selected on its own");
                 }
                 ui.ToggleGroup(group.Key, false);
-                await PassFrames(3);
+                await Frames(3);
             }
 
             // The network source toggles from its drawer and back, and readings keep coming.
@@ -166,7 +166,7 @@ public sealed partial class MainForm
 
                 // One click on the busiest country keeps only it in the World panel's filter.
                 worldPanel = WorkspaceLayout.Add(ui.ActiveTab, PanelKind.World, ui.ActiveTab.MapPanel?.Id, DockZone.Bottom);
-                await PassFrames(4);
+                await Frames(4);
                 if (ui.WorldCountries().FirstOrDefault() is { } busiest && ui.WorldPointOf(worldPanel.Id, busiest) is { } at)
                 {
                     var country = new CountryClick { at = at, busiest = busiest, flowTalk = talk };
@@ -175,7 +175,7 @@ public sealed partial class MainForm
                         "clicking the busiest country keeps only it in the World panel's filter");
                 }
             }
-            await SaveShot("instrument-native.png");
+            await CaptureShot("instrument-native.png");
         }
         catch (Exception error)
         {

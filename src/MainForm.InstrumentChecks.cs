@@ -36,15 +36,15 @@ public sealed partial class MainForm
                 // popup rather than whatever was under the cursor.
                 var d = (minimum + maximum) * .5f;
                 steps.form.OnMouseMove(steps.form, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, (0), ((int)(d.X)), ((int)(d.Y)), (0)));
-                await steps.form.PassFrames(2);
+                await steps.form.Frames(2);
                 steps.form.OnWheel(steps.form, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, (0), ((int)(d.X)), ((int)(d.Y)), c.Y >= maximum.Y - 8 ? -120 : 120));
-                await steps.form.PassFrames(2);
+                await steps.form.Frames(2);
             }
             // A screenshot is saved before the check fails, so the unreachable layout can be
             // inspected.
             if (!a)
             {
-                await steps.form.SaveShot("unreachable-" + id + ".png");
+                await steps.form.CaptureShot("unreachable-" + id + ".png");
             }
             // The message carries the control point, popup bounds and host size so a failure can
             // be diagnosed from the text alone.
@@ -229,13 +229,13 @@ public sealed partial class MainForm
             var a = (int)(at.X);
             var b = (int)(at.Y);
             flowTalk.groupCheck.steps.form.OnMouseMove(flowTalk.groupCheck.steps.form, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, (0), a, b, (0)));
-            await flowTalk.groupCheck.steps.form.PassFrames(2);
+            await flowTalk.groupCheck.steps.form.Frames(2);
             flowTalk.groupCheck.steps.form.OnMouseDown(flowTalk.groupCheck.steps.form, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, (1), a, b, (0)));
-            await flowTalk.groupCheck.steps.form.PassFrames(2);
+            await flowTalk.groupCheck.steps.form.Frames(2);
             flowTalk.groupCheck.steps.form.OnMouseUp(flowTalk.groupCheck.steps.form, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, (1), a, b, (0)));
             // Waits one more frame after release than between the other steps, giving the click's
             // effect time to reach the scene.
-            await flowTalk.groupCheck.steps.form.PassFrames(3);
+            await flowTalk.groupCheck.steps.form.Frames(3);
         }
 
         internal bool IsBusiestFilter(FilterClause c)

@@ -11,7 +11,7 @@ public sealed partial class MainForm
             // Ids starting with "process" open the processes source; every other id opens the
             // network source.
             form.ui.OpenSource(id.StartsWith("process", System.StringComparison.Ordinal) ? "processes" : "network");
-            await form.PassFrames(3);
+            await form.Frames(3);
             // Scrolls at most 30 times; each pass re-reads the panel and control positions because
             // scrolling moves them.
             for (var a = 0; a < 30; a++)
@@ -28,11 +28,11 @@ public sealed partial class MainForm
                 }
                 var center = panel.Position + panel.Size * .5f;
                 form.OnMouseMove(form, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, (0), ((int)(center.X)), ((int)(center.Y)), (0)));
-                await form.PassFrames(2);
+                await form.Frames(2);
                 // A control at or below the bottom band scrolls down (-120, one wheel notch);
                 // otherwise it scrolls up.
                 form.OnWheel(form, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, (0), ((int)(center.X)), ((int)(center.Y)), point.Y >= panel.Position.Y + panel.Size.Y - 24 * form.frameUiScale ? -120 : 120));
-                await form.PassFrames(2);
+                await form.Frames(2);
             }
             throw new System.InvalidOperationException("Source control cannot be reached: " + id);
         }

@@ -23,7 +23,7 @@ public sealed partial class MainForm : Form {
                 // Polls for up to 5000 ms until the filter panel control exists. ControlPoint
                 // below depends on the control being present.
                 await MainForm.WaitUntil(() => this.run.form.ui.HasControl(string.Concat("panel.filter.", this.right.Id)), 5000);
-                await this.run.form.ClickAtPoint(this.run.form.ui.ControlPoint(string.Concat("panel.filter.", this.right.Id)));
+                await this.run.form.ClickDiagnostic(this.run.form.ui.ControlPoint(string.Concat("panel.filter.", this.right.Id)));
             }
         }
     }
@@ -321,7 +321,7 @@ public sealed partial class MainForm : Form {
         }
 
         internal bool FocusOnProjects() { 
-            return MainForm.IsSamePath(this.owner.form.session.Focus, this.projects);
+            return MainForm.SamePath(this.owner.form.session.Focus, this.projects);
         }
 
         internal bool CopyShown() { 

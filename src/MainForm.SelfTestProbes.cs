@@ -22,7 +22,7 @@ public sealed partial class MainForm : Form
   /// UI scale; the 0.02 slack absorbs float rounding, so at scale 1.5 the limit is 144.02. Single
   /// throws unless exactly one cluster item shares the key.
   /// </summary>
-  internal bool IsNearAnchor(SceneItem i) => Vector2.Distance(i.IndicatorCenter.Value, this.owner.projection.ToCanvas(MainForm.CenterOf(Enumerable.Single(this.owner.cluster.Items, s => s.Key == i.Key)))) <= 96f * this.scale + 0.02f;
+  internal bool IsNearAnchor(SceneItem i) => Vector2.Distance(i.IndicatorCenter.Value, this.owner.projection.ToCanvas(MainForm.ItemCenter(Enumerable.Single(this.owner.cluster.Items, s => s.Key == i.Key)))) <= 96f * this.scale + 0.02f;
  }
 
  private sealed class LayoutProbe
@@ -41,31 +41,31 @@ public sealed partial class MainForm : Form
   /// True only when every other shown item keeps at least the scaled gap from this one; an item is
   /// never compared with itself because matching keys pass.
   /// </summary>
-  internal bool IsSeparated(SceneItem a) => Enumerable.All(this.shown, b => a.Key == b.Key || MainForm.IsApart(MainForm.IndicatorRect(a, this.probe.scale), MainForm.IndicatorRect(b, this.probe.scale), this.gap * this.probe.scale));
+  internal bool IsSeparated(SceneItem a) => Enumerable.All(this.shown, b => a.Key == b.Key || MainForm.AreSeparated(MainForm.IndicatorBounds(a, this.probe.scale), MainForm.IndicatorBounds(b, this.probe.scale), this.gap * this.probe.scale));
 
   /// <summary>
   /// Min throws on an empty sequence, so at least two items must be shown before this is called.
   /// </summary>
-  internal float NearestGap(SceneItem a) => Enumerable.Min<SceneItem>(Enumerable.Where(this.shown, b => b.Key != a.Key), new Func<SceneItem, float>(b => MainForm.GapBetween(MainForm.IndicatorRect(a, this.probe.scale), MainForm.IndicatorRect(b, this.probe.scale))));
+  internal float NearestGap(SceneItem a) => Enumerable.Min<SceneItem>(Enumerable.Where(this.shown, b => b.Key != a.Key), new Func<SceneItem, float>(b => MainForm.RectDistance(MainForm.IndicatorBounds(a, this.probe.scale), MainForm.IndicatorBounds(b, this.probe.scale))));
 
   /// <summary>
   /// Samples a square of radius five units, scaled, around the indicator centre in the two bitmaps;
   /// any positive first count means the indicator is drawn over. At scale 2 the radius is 10
   /// pixels, and the cast truncates, so scale 1.3 gives 6.
   /// </summary>
-  internal bool IsCovered(SceneItem i) => MainForm.MeasureChange(this.packed, this.floor, i.IndicatorCenter.Value, (int)(5f * this.probe.scale)).Item1 > 0;
+  internal bool IsCovered(SceneItem i) => MainForm.ChangedExtent(this.packed, this.floor, i.IndicatorCenter.Value, (int)(5f * this.probe.scale)).Item1 > 0;
 
   /// <summary>
   /// The B end must stay exactly where the cluster left it while the A end follows its item;
   /// positions count as equal within 0.0001 to allow for float error.
   /// </summary>
-  internal bool KeepsLineEnd(SceneLineBinding b) => this.probe.owner.projection.current.scene.Lines[b.Index].B == this.probe.owner.cluster.Lines[b.Index].B && Vector3.Distance(this.probe.owner.projection.current.scene.Lines[b.Index].A, MainForm.CenterOf(this.items[b.AKey])) < 0.0001f;
+  internal bool KeepsLineEnd(SceneLineBinding b) => this.probe.owner.projection.current.scene.Lines[b.Index].B == this.probe.owner.cluster.Lines[b.Index].B && Vector3.Distance(this.probe.owner.projection.current.scene.Lines[b.Index].A, MainForm.ItemCenter(this.items[b.AKey])) < 0.0001f;
 
   /// <summary>
   /// Both ends must sit on their items within 0.0001. The indexer throws when either key is missing
   /// from the items map.
   /// </summary>
-  internal bool FollowsItems(SceneLineBinding b) => Vector3.Distance(this.probe.owner.projection.current.scene.Lines[b.Index].A, MainForm.CenterOf(this.items[b.AKey])) < 0.0001f && Vector3.Distance(this.probe.owner.projection.current.scene.Lines[b.Index].B, MainForm.CenterOf(this.items[b.BKey])) < 0.0001f;
+  internal bool FollowsItems(SceneLineBinding b) => Vector3.Distance(this.probe.owner.projection.current.scene.Lines[b.Index].A, MainForm.ItemCenter(this.items[b.AKey])) < 0.0001f && Vector3.Distance(this.probe.owner.projection.current.scene.Lines[b.Index].B, MainForm.ItemCenter(this.items[b.BKey])) < 0.0001f;
  }
 
  /// <summary>

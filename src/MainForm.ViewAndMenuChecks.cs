@@ -142,27 +142,27 @@ public sealed partial class MainForm
         internal async System.Threading.Tasks.Task ClickRepeatedly(int count = 3)
         {
             // Lets pending frames settle before the source panel is switched.
-            await form.PassFrames(2);
+            await form.Frames(2);
             form.OpenSource("windows");
             for (var a = 0; a < count; a++)
             {
                 // A move with no button at the origin comes before each press, so hover state is
                 // updated before the click lands.
                 form.OnMouseMove(form, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, (0), (0), (0), (0)));
-                await form.PassFrames(2);
+                await form.Frames(2);
                 form.OnMouseDown(form, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, (1), (0), (0), (0)));
-                await form.PassFrames(2);
+                await form.Frames(2);
                 form.OnMouseUp(form, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, (1), (0), (0), (0)));
-                await form.PassFrames(2);
+                await form.Frames(2);
             }
         }
 
         internal async System.Threading.Tasks.Task PressKey(System.Windows.Forms.Keys key)
         {
             form.OpenSource("windows");
-            await form.PassFrames(2);
+            await form.Frames(2);
             form.OnKeyDown(form, new System.Windows.Forms.KeyEventArgs(key));
-            await form.PassFrames(2);
+            await form.Frames(2);
         }
 
         internal async System.Threading.Tasks.Task Hover(string control)
@@ -170,7 +170,7 @@ public sealed partial class MainForm
             form.OpenSource("windows");
             var a = form.ui.ControlPoint(control);
             form.OnMouseMove(form, new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, (0), ((int)(a.X)), ((int)(a.Y)), (0)));
-            await form.PassFrames(2);
+            await form.Frames(2);
         }
     }
 }
