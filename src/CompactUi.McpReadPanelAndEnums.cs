@@ -172,7 +172,7 @@ public sealed partial class CompactUi : IDisposable
                 result = result with
                 {
                     State = !data.Network.Enabled
-                        ? pausedAll || demand.Network ? "paused" : "idle" : result.State,
+                        ? pausedAll || !networkMonitoring ? "paused" : "idle" : result.State,
                     Sampled = data.Network.SampledUtc
                 };
             else if (!frozen && copy.Kind == PanelKind.Custom && result.Coverage is null

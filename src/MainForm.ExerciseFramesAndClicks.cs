@@ -66,5 +66,5 @@ sealed record NavigationPoint(string Root,string Focus,string Selection,Vector3 
 async Task CaptureShot(string name) { var frame=renderer!.Stats.Frames; renderer.SaveScreenshot(Path.Combine(runtime,name)); await WaitUntil(()=>renderer.Stats.Frames>=frame+2,3000); }
 async Task CaptureFrames(int count=2) { for(var i=0;i<count;i++) { var before=renderer!.Stats.Frames; WakeFrame(false); await WaitUntil(()=>renderer.Stats.Frames>before && !frameInProgress && !renderingSuspended,3000); } }
 async Task PressEscape() { FeedKey(new KeyEventArgs(Keys.Escape),true); await CaptureFrames(); FeedKey(new KeyEventArgs(Keys.Escape),false); await CaptureFrames(); }
-bool HasDirectory()=>scene is not null && scene.Items.Any(i=>i.IsProcess);
+bool HasDirectory()=>scene is not null && scene.Items.Any(i=>i.IsDirectory);
 }

@@ -141,7 +141,7 @@ public sealed partial class ProcessSource : IDisposable
                     // cancelled.
                     if (!token.IsCancellationRequested)
                     {
-                        // The first pass runs with generation false.
+                        // The first pass runs with emit false.
                         table.Reconcile(observations, now, emit: !initial);
                         pollingError = null;
                     }
