@@ -39,6 +39,11 @@ public static class ExplorationCollectionTests {
             // exceed the limit and the later wait proves that work stays bounded.
             var folders = Enumerable.Range( 0, DiskSource.ExpensiveUnitLimit + 24 ).Select( i => Path.Combine( folderRoot, $"folder-{i:D3}" ) ).ToList();
             for ( var i = 0; i < folders.Count; i++ ) Directory.CreateDirectory( folders[ i ] );
+            // Creates 24 more files than the 256 entries exploration lists of one folder, so
+            // expanding the large folder must stop at that cap and leave it Partial.
+            Directory.CreateDirectory( large );
+            foreach ( var file in Enumerable.Range( 0, 256 + 24 ).Select( i => Path.Combine( large, $"file-{i:D3}.txt" ) ) )
+                File.WriteAllText( file, "x" );
             var source = new DiskSource();
             try {
                 source.Start( "BrariVo.Exploration.Plan", new[] { root }, scope );

@@ -34,8 +34,8 @@ public static class ProcessTests
         await WaitUntil(() => source.Snapshot().Processes.Any(p => p.Pid == Environment.ProcessId), 15000);
         var snapshot = source.Snapshot();
         var sample = snapshot.Processes.First(p => p.Pid == Environment.ProcessId);
-        var firstName = snapshot.Processes.First(p => p.Name == "two.exe");
-        var secondName = snapshot.Processes.Last(p => p.Name == "two.exe");
+        var firstName = sample with { Name = "two.exe", ExecutablePath = Path.Combine(runtimeDirectory, "first", "two.exe") };
+        var secondName = firstName with { ExecutablePath = Path.Combine(runtimeDirectory, "second", "two.exe") };
         var sequenceA = new[] { new WorldActivity(DateTimeOffset.Now, ActivityKind.ProcessStarted, "starting"), new WorldActivity(DateTimeOffset.Now, ActivityKind.Gap, "snapshot stale (2 missed)") };
         // Copies the timestamps of sequenceA, so equal JSON shows serialization depends only on
         // field values and not on object identity.
