@@ -32,7 +32,8 @@ public sealed class CameraState
     // viewer is close to horizontal.
     // The depth range reaches the floor no matter how shallow the viewer. Scale-based clearance
     // only covers the default tilt, and on very tall slices that left the floor past the far plane.
-    public Matrix4x4 ViewProjection(float aspect) { var s = Basis(); var tilt = MathF.Max(MathF.Sin(Elevation), MinimumTiltSine); var floor = Math.Max(HeightAllowance, (Scale * .5f * MathF.Cos(Elevation) + HeightAllowance) / tilt); var distance = Math.Max(Math.Max(300, Scale * 2), floor); var eyeHeight = distance - Target.Y / tilt; return new Matrix4x4(s.Right.X, s.Up.X, s.Forward.X, 0, s.Right.Y, s.Up.Y, s.Forward.Y, 0, s.Right.Z, s.Up.Z, s.Forward.Z, 0, -Vector3.Dot(s.Right, Target), -Vector3.Dot(s.Up, Target), -Vector3.Dot(s.Forward, Target) - eyeHeight, 1) * Matrix4x4.CreateOrthographic(Scale * aspect, Scale, .1f, distance * 2 + 1000); }
+    // A target above the floor adds its height, so the eye also stays above the target.
+    public Matrix4x4 ViewProjection(float aspect) { var s = Basis(); var tilt = MathF.Max(MathF.Sin(Elevation), MinimumTiltSine); var floor = Math.Max(HeightAllowance, (Scale * .5f * MathF.Cos(Elevation) + HeightAllowance + Math.Max(0, Target.Y)) / tilt); var distance = Math.Max(Math.Max(300, Scale * 2), floor); var eyeHeight = distance - Target.Y / tilt; return new Matrix4x4(s.Right.X, s.Up.X, s.Forward.X, 0, s.Right.Y, s.Up.Y, s.Forward.Y, 0, s.Right.Z, s.Up.Z, s.Forward.Z, 0, -Vector3.Dot(s.Right, Target), -Vector3.Dot(s.Up, Target), -Vector3.Dot(s.Forward, Target) - eyeHeight, 1) * Matrix4x4.CreateOrthographic(Scale * aspect, Scale, .1f, distance * 2 + 1000); }
     public void OrbitAround(Vector3 pivot, float azimuth, float elevation) {
         // Rotate around the anchored world point instead of the target. The target's offset from
         // the pivot is kept in camera coordinates so the pivot stays where it was on screen.

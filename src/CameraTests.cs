@@ -162,6 +162,13 @@ public static class CameraTests
                 // The default view is Scale 115, Target at the origin; this expected NDC depth of
                 // Target pins down the eye distance and the near and far planes.
                 Check(MathF.Abs(distance.Z / distance.W - 0.1874492f) < .0002f, "the default view keeps its eye 300 units back and its depth range");
+                // A tall model fitted and then zoomed in: Target stands 600 above the floor at a small
+                // Scale, and it and the floor under the view's centre must both lie in clip depth 0..1.
+                foreach (var tilt in new[] { 1f, 35f, 90f })
+                {
+                    var raised = new CameraState { Elevation = tilt * MathF.PI / 180, Scale = 30, Target = new Vector3(4, 600, -9) };
+                    Check(InDepth(raised.ViewProjection(aspect), raised.Target) && raised.PointOnPlane(viewport / 2, viewport, 0, out var under) && InDepth(raised.ViewProjection(aspect), under), $"a Target 600 above the floor at Scale 30 and tilt {tilt} stays in front of the eye with the floor still in range");
+                }
                 var traveller = new CameraState();
                 var escapes = ""; var kept = 0;
                 // Repeated upward pans and zooms at the top and bottom edges push Target well
