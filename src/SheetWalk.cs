@@ -742,10 +742,14 @@ private sealed partial class SheetWalk
             Id = id,
             Group = "panels",
             Title = title,
-            Setup = delegate { return ShowAsync(SoloTab(PanelKind.Search)); },
+            Setup = async delegate
+            {
+                await ShowAsync(SoloTab(PanelKind.Search, delegate (PanelState p) { p.ItemViewStep = step; }));
+                await Form.TypeSearchFixture(P0, query);
+            },
             // The walk's own folder holds no directory, and the counts are asked of it: an empty
             // outcome says nothing about whether the search answered.
-            Ready = delegate { return Ui.OutcomeProbeForExercise > 0; },
+            Ready = delegate { return Ui.QueryState(P0)?.Result != null; },
             ReadyMs = 10000,
             SettleMs = step >= 3 ? 2500 : 1200
         });
