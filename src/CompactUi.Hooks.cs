@@ -251,9 +251,6 @@ public sealed partial class CompactUi
             .GroupBy(pair => pair.Key, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.First().Value, StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>How many search panels have had an answer.</summary>
-    internal int OutcomeProbeForExercise => searches.Values.Count(view => view.Result != null);
-
     /// <summary>Whether a recipe panel's result is ready.</summary>
     internal bool CustomReadyForExercise(string panelId) =>
         recipeStates.TryGetValue(panelId, out var state) && state.Ready && state.Result != null;
