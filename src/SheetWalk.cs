@@ -747,8 +747,8 @@ private sealed partial class SheetWalk
                 await ShowAsync(SoloTab(PanelKind.Search, delegate (PanelState p) { p.ItemViewStep = step; }));
                 await Form.TypeSearchFixture(P0, query);
             },
-            // The walk's own folder holds no directory, and the counts are asked of it: an empty
-            // outcome says nothing about whether the search answered.
+            // The shot waits for this panel's own answer, whatever it holds: the walk's own folder
+            // holds no directory, so an empty result still means the search answered.
             Ready = delegate { return Ui.QueryState(P0)?.Result != null; },
             ReadyMs = 10000,
             SettleMs = step >= 3 ? 2500 : 1200
